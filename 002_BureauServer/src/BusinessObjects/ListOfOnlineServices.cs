@@ -1,0 +1,11 @@
+using System.Collections.Generic;
+
+namespace BureauServer.BusinessObjects
+{
+    /// <summary>
+    /// Plain List of OnlineService, without the untyped list interface.
+    /// </summary>
+    public class ListOfOnlineServices : List<OnlineService>
+    {
+    }
+}

@@ -1,0 +1,11 @@
+using Alsavan;
+
+
+namespace Alsavan.KlientDLL
+{
+    /// <summary>
+    /// Unknown is first, so a default or zero-initialised value means the customer type is not yet
+    /// chosen.
+    /// </summary>
+    public enum eCreateCustomerType { Unknown, Company, Person };
+}
