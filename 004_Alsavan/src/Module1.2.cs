@@ -83,7 +83,7 @@ internal unsafe partial class Module1
 		uint size = (uint)(cov((ch*)str) + 1);
 		if (size != 0u && size <= 2147483647u)
 		{
-			bzx(copy, size, 0, source, 2147483646u);
+			bzx(copy, size, null, source, 2147483646u);
 		}
 		else if (size > 0u)
 		{

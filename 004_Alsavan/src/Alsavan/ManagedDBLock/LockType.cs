@@ -17,7 +17,19 @@ namespace Alsavan.ManagedDBLock
 		LockNote = 8,
 		LockCheckList = 9,
 		LockActivity = 10,
-		LockBureauInformation = 11
+		LockBureauInformation = 11,
+		// The names Bureau uses for the same locks.
+		Customer = LockCustomer, CUSTOMER_SUC = LockCustomer, CUSTOMER_POC = LockCustomer, CUSTOMER_PERSON = LockCustomer, MISSION_SUC = LockCustomer,
+		HoldLockToEntryAssemblyClose = LockCustomer, HiddenForAll = LockCustomer, Single = LockCustomer, ttlOneMinute = LockCustomer,
+		ProgramUser = LockProgramUser, ProgramUserData = LockProgramUser, HoldLockToPersonChange = LockProgramUser,
+		Post = LockPost,
+		LineOfTrade = LockLineOfTrade,
+		Base = LockCustomerCategory,
+		Person = LockPerson, PlPerson = LockPerson, PERSON_MULTIUSER_COLUMN = LockPerson,
+		Note = LockNote, Write = LockNote, ldltBlockTypeInfo = LockNote, Update = LockNote, PICKUP = LockNote,
+		GlobalReadLock = LockCheckList, CommandExec = LockCheckList,
+		CheckPointDef = LockActivity,
+		BureauInformation = LockBureauInformation
 		}; 
 	#endregion
 }
