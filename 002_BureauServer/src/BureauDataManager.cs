@@ -3,7 +3,6 @@ using System.Data.SqlClient;
 using BureauServer.Helpers;
 using BureauServer.BusinessObjects;
 using Util.Diagnostics;
-using PunoBase;
 using BureauServer.DAL;
 
 namespace BureauServer

@@ -3,12 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 
 using Util;
-using Util.Logging;
-using Util.Configuration;
-using Util.Settings;
-using Util.DB.SqlAccess;
 using Util.DataTypeExtension;
-using Util.BLL;
 using Util.Transactions;
 
 using BureauServer.BusinessObjects;

@@ -6,17 +6,13 @@ using System.Text;
 using System.Transactions;
 
 using Util;
-using Util.Collections;
 using Util.Diagnostics;
 using Util.IO;
-using Util.Text;
 using Util.Transactions;
-using Util.Debugging;
 using Util.DataTypes;
 using Util.DataTypeExtension;
 
 using BureauServer.BusinessObjects;
-using BureauServer.Collections;
 using BureauServer.DAL;
 
 using BureauInterop.Klient;

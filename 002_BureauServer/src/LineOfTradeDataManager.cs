@@ -2,12 +2,7 @@ using System;
 using System.Collections.Generic;
 
 using Util;
-using Util.Logging;
-using Util.Configuration;
-using Util.Settings;
-using Util.DB.SqlAccess;
 using Util.DataTypeExtension;
-using Util.BLL;
 using Util.Transactions;
 
 using BureauServer.BusinessObjects;

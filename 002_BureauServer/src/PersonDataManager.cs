@@ -3,14 +3,9 @@ using System.Linq;
 using System.Collections.Generic;
 
 using Util;
-using Util.Logging;
-using Util.Configuration;
-using Util.Settings;
-using Util.DB.SqlAccess;
 using Util.DataTypeExtension;
 using Util.Diagnostics;
 using Util.IO;
-using Util.BLL;
 using Util.Transactions;
 
 using BureauServer.Selections;

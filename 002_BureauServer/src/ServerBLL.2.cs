@@ -6,14 +6,10 @@ using System.Data.SqlClient;
 using System.Transactions;
 using System.Xml.XPath;
 using System.Diagnostics;
-using Util.Data.SqlClient;
 using Util.DataTypeExtension;
-using Util.Json;
 using Util.Object;
-using Util.Sdk;
-using Util.Security;
-using MiriVia.BureauInterop;
 using BureauServer.BusinessObjects;
+using Activity = BureauServer.BusinessObjects.Activity;
 
 namespace BureauServer
 {

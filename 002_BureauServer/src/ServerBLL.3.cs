@@ -24,7 +24,7 @@ namespace BureauServer
         if (!includeInactive)
         {
           // Inactive customers are left out unless asked for.
-          sql += String.Format("AND CustomerStatus <> {0} \n", (short)CustomerStatusEnum.Inactive);
+          sql += String.Format("AND CustomerStatus <> {0} \n", (short)Customer.CustomerStatusEnum.NotActive);
         }
         return sql;
       }
@@ -102,9 +102,9 @@ namespace BureauServer
       {
         // Hämta aktuella uppdrag
         List<MissionEnum> missions = new List<MissionEnum>();
-        missions.Add(MissionEnum.VATReturns);
-        missions.Add(MissionEnum.PeriodicSummary);
-        missions.Add(MissionEnum.EmployerContributions);
+        missions.Add(MissionEnum.VATAndEmploymentTaxes);
+        missions.Add(MissionEnum.VATAndEmploymentTaxes);
+        missions.Add(MissionEnum.VATAndEmploymentTaxes);
 
         // Valda kolumner
         List<string> fields = new List<string>();
@@ -407,7 +407,7 @@ namespace BureauServer
           {
             // An export without a specific customer always keeps only active customers, on top of
             // any status selection.
-            sqlGetFY += String.Format("AND C.CustomerStatus = {0} \n", (short)CustomerStatusEnum.Active); // Bara aktiva kunder vid export
+            sqlGetFY += String.Format("AND C.CustomerStatus = {0} \n", (short)Customer.CustomerStatusEnum.Active); // Bara aktiva kunder vid export
           }
         }
         else
@@ -452,14 +452,14 @@ namespace BureauServer
           // choices put no staff filter on the list.
           if (ServerObject.SessionData.Bureau.NoParticipantCheck)
           {
-            if (programUserRoleSel == (Int16)ProgramUserRoleEnum.All || programUserRoleSel == (Int16)ProgramUserRoleEnum.Participant)
+            if (programUserRoleSel == (Int16)ProgramUserRelation.RoleEnum.NotUsed || programUserRoleSel == (Int16)ProgramUserRelation.RoleEnum.Participate)
             {
               return string.Empty;
             }
           }
           // Responsible participant is decided only by the customer's own responsible-user column,
           // not by mission roles.
-          if (programUserRoleSel == (Int16)ProgramUserRoleEnum.ResponsibleParticipant)
+          if (programUserRoleSel == (Int16)ProgramUserRelation.RoleEnum.CustomerResponsible)
           {
             return String.Format("AND C.ResponsibleProgramUserId = {0} \n", programUserSel.Value.ToStringSQL());
           }
@@ -488,14 +488,14 @@ namespace BureauServer
             string sql = "AND ( EXISTS (SELECT NULL FROM CustomerMissions AS CM3 JOIN Roles AS R3 ON R3.CustomerMissionId = CM3.CustomerMissionId \n" +
                      String.Format(" WHERE CM3.CustomerId = C.CustomerId AND R3.ProgramUserId = {0} {1} \n", programUserSel.Value.ToStringSQL(), missionSQLSel);
             // Only the responsible role narrows by role type. Other choices accept any role.
-            if (programUserRoleSel == (Int16)ProgramUserRoleEnum.Responsible)
+            if (programUserRoleSel == (Int16)ProgramUserRelation.RoleEnum.AssignmentResponsible)
             {
               sql += String.Format(" AND R3.RoleType = {0} \n", programUserRoleSel);
             }
             sql += ")";
             // "All roles" also includes customers where the user is the main responsible, through
             // the outer OR.
-            if (programUserRoleSel == (Int16)ProgramUserRoleEnum.All)
+            if (programUserRoleSel == (Int16)ProgramUserRelation.RoleEnum.NotUsed)
             { // Vid alla roller tas även kunder med där användaren är huvudansvarig
               sql += String.Format("OR C.ResponsibleProgramUserId = {0} \n", programUserSel.Value.ToStringSQL());
             }
@@ -521,10 +521,10 @@ namespace BureauServer
 
             return string.Empty;
           case (short)CustomerTypeSelectionEnum.CompaniesAndOthers:
-            return String.Format("AND C.CustomerType <> {0} \n", (short)CustomerTypeEnum.NaturalPerson);
+            return String.Format("AND C.CustomerType <> {0} \n", (short)Customer.CustomerTypeEnum.NaturalPerson);
           case (short)CustomerTypeSelectionEnum.PersonsAndOthers:
             // This choice covers natural persons and companies only.
-            return String.Format("AND (C.CustomerType = {0} OR C.CustomerType = {1}) \n", (short)CustomerTypeEnum.NaturalPerson, (short)CustomerTypeEnum.Company);
+            return String.Format("AND (C.CustomerType = {0} OR C.CustomerType = {1}) \n", (short)Customer.CustomerTypeEnum.NaturalPerson, (short)Customer.CustomerTypeEnum.Foretag);
           default:
             // Any other value is taken as a single customer type to match.
             return String.Format("AND C.CustomerType = {0} \n", customerTypeSel);
@@ -541,7 +541,7 @@ namespace BureauServer
       /// <returns>True if the type was found.</returns>
       private bool HasColumnTypeMissionResponsibleIncomeTaxes(List<CheckListColumn> checkListColumns)
       {
-        return checkListColumns.Exists(delegate (CheckListColumn f) { return f.ColumnType == (Int16)ColumnTypeEnum.IncomeTaxResponsibly; });
+        return checkListColumns.Exists(delegate (CheckListColumn f) { return f.ColumnType == (Int16)CheckListColumn.ColumnTypeEnum.MissionResponsibleIncomeTaxes; });
       }
 
       /// <summary>
@@ -551,7 +551,7 @@ namespace BureauServer
       /// <returns>True if the type was found.</returns>
       private bool HasColumnTypeMissionResponsibleAnnualAccounting(List<CheckListColumn> checkListColumns)
       {
-        return checkListColumns.Exists(delegate (CheckListColumn f) { return f.ColumnType == (Int16)ColumnTypeEnum.AnnualAccountingResponsibly; });
+        return checkListColumns.Exists(delegate (CheckListColumn f) { return f.ColumnType == (Int16)CheckListColumn.ColumnTypeEnum.MissionResponsibleAnnualAccounting; });
       }
 
       /// <summary>
@@ -641,9 +641,9 @@ namespace BureauServer
           // data. When such columns are present, the repeated rows per customer are kept as the
           // query returned them.
           if (!(checkListColumns.Exists(f => (f.MissionCode == MissionEnum.IncomeTaxes || f.MissionCode == MissionEnum.AnnualAccounting || f.MissionCode == MissionEnum.CorpGroupAccounting || f.MissionCode == MissionEnum.Auditing)
-          || ((f.ActivityType == (short)0 && f.ColumnType == (Int16)ColumnTypeEnum.MissionResponsibleNameFromRolesId)
-          || (f.ActivityType == (short)0 && f.ColumnType == (Int16)ColumnTypeEnum.MissionResponsibleReversedCurrentProgramUserIdFlagsLastYearRoles) // Which missions has roles form last year
-          || (f.ActivityType == (short)0 && f.ColumnType == (Int16)ColumnTypeEnum.MissionResponsibleReversedCurrentProgramUserIdFlagsCurrentYearRoles)))) // Which missions has roles for the current year
+          || ((f.ActivityType == (short)0 && f.ColumnType == (Int16)CheckListColumn.ColumnTypeEnum.MissionResponsibleNameFromRolesId)
+          || (f.ActivityType == (short)0 && f.ColumnType == (Int16)CheckListColumn.ColumnTypeEnum.MissionResponsibleReversedCurrentProgramUserIdFlagsLastYearRoles) // Which missions has roles form last year
+          || (f.ActivityType == (short)0 && f.ColumnType == (Int16)CheckListColumn.ColumnTypeEnum.MissionResponsibleReversedCurrentProgramUserIdFlagsCurrentYearRoles)))) // Which missions has roles for the current year
           )
           {
             Customer custPrec = null;
@@ -740,7 +740,7 @@ namespace BureauServer
         {
           if (!sqlRoleType.IsEmpty())
             sqlRoleType += "AND ";
-          sqlRoleType += String.Format("R.RoleType = {0} \n", (short)ProgramUserRoleEnum.Responsible);
+          sqlRoleType += String.Format("R.RoleType = {0} \n", (short)ProgramUserRelation.RoleEnum.AssignmentResponsible);
         }
         if (!sqlRoleType.IsEmpty())
         {

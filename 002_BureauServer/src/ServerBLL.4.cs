@@ -11,7 +11,6 @@ using Util.DataTypeExtension;
 using BureauServer.BusinessObjects;
 using BureauServer.DAL;
 using BureauServer.Selections;
-using BureauServer.BusinessLogic;
 #endregion
 
 namespace BureauServer
@@ -169,7 +168,7 @@ namespace BureauServer
                     // The first branch matches active customers with a matching mission that is
                     // included in checklists.
                     sqlCustomerListWithAccoutingPeriodCommand += "OR ( \n" +
-                        String.Format("C.CustomerStatus = {0} \n", (short)CustomerStatus.Customer) +
+                        String.Format("C.CustomerStatus = {0} \n", (short)Customer.CustomerStatusEnum.Active) +
                         " AND EXISTS (SELECT NULL FROM CustomerMissions AS CM \n" +
                         "         WHERE CM.CustomerId = C.CustomerId AND CM.IncludeInCheckLists = 1 \n" +
                         "         AND (1=0 \n";
@@ -320,8 +319,8 @@ namespace BureauServer
                     "WHERE \n" +
                     String.Format("C.BureauId = {0} \n", ServerBLLObject.SessionData.Bureau.BureauId.ToStringSQL()) +
                     "AND ( \n  ( \n" +
-                    String.Format("    C.CustomerStatus = {0} \n", (short)CustomerStatus.Customer) +
-                    String.Format("    AND (C.CustomerType <> {0} OR C.LatestRekoYear >= {1} \n)", (short)CustomerType.NaturalPerson, fromYear) +
+                    String.Format("    C.CustomerStatus = {0} \n", (short)Customer.CustomerStatusEnum.Active) +
+                    String.Format("    AND (C.CustomerType <> {0} OR C.LatestRekoYear >= {1} \n)", (short)Customer.CustomerTypeEnum.NaturalPerson, fromYear) +
                     "  ) \n  OR (EXISTS (SELECT NULL FROM CheckPoints AS CP \n              JOIN Activities AS A ON CP.ActivityId = A.ActivityId \n              WHERE CP.CustomerId = C.CustomerId \n" +
                     String.Format("              AND A.MissionId = {0} \n", Mission.RekoId.ToStringSQL()) +
                     String.Format("              AND CP.Period = {0} \n", fromYear) +
@@ -347,7 +346,7 @@ namespace BureauServer
                         || statementOfRevenue || statementOfInterest || dividendLimitSmallCompany)
                     {
                         sqlCustomerListWithYearPeriodMissions += "OR ( \n" +
-                            String.Format("C.CustomerStatus = {0} \n", (short)CustomerStatus.Customer) +
+                            String.Format("C.CustomerStatus = {0} \n", (short)Customer.CustomerStatusEnum.Active) +
                             " AND EXISTS (SELECT NULL FROM CustomerMissions AS CM \n" +
                             "         WHERE CM.CustomerId = C.CustomerId \n";
                         // When isRespiteOrIncomeTaxSend is set, missions count even if they are
@@ -390,12 +389,12 @@ namespace BureauServer
                 // as natural persons.
                 if (onlyNaturalPersonCustomers)
                 {
-                    sqlCustomerListWithYearPeriodMissions += String.Format("AND (C.CustomerType = {0} OR C.CustomerType = {1}) \n", (short)CustomerType.NaturalPerson, (short)CustomerType.IntervivosEstateWithBusinessNatural);
+                    sqlCustomerListWithYearPeriodMissions += String.Format("AND (C.CustomerType = {0} OR C.CustomerType = {1}) \n", (short)Customer.CustomerTypeEnum.NaturalPerson, (short)Customer.CustomerTypeEnum.Privatperson);
                 }
                 else
                     if (onlyCompanyCustomers)
                 {
-                    sqlCustomerListWithYearPeriodMissions += String.Format("AND NOT (C.CustomerType = {0} OR C.CustomerType = {1}) \n", (short)CustomerType.NaturalPerson, (short)CustomerType.IntervivosEstateWithBusinessNatural);
+                    sqlCustomerListWithYearPeriodMissions += String.Format("AND NOT (C.CustomerType = {0} OR C.CustomerType = {1}) \n", (short)Customer.CustomerTypeEnum.NaturalPerson, (short)Customer.CustomerTypeEnum.Privatperson);
                 }
 
                 if (sel.UseSelection)

@@ -4,15 +4,11 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Linq;
 using System.Text;
-using Marknad = BureauServer.BusinessObjects.Marknad;
-using BureauServer.Interface;
 using System.Diagnostics;
-using BureauServer.BusinessLogicCalculations.CertifiedPublicAccountant;
 using BureauServer.DAL;
 using System.Collections;
 using Util;
 using Util.DataTypeExtension;
-using Util.Enum;
 using Timer = Util.Diagnostics.Timer;
 using Trace = Util.Diagnostics.Trace;
 
@@ -62,7 +58,7 @@ namespace BureauServer
             {
                 CommonParams prms = new CommonParams(this);
 
-                String where = String.Format("(CustomerStatus = {0} OR OnlineCompanyGuid IS NOT NULL)", (short)CustomerStatus.Aktiv);
+                String where = String.Format("(CustomerStatus = {0} OR OnlineCompanyGuid IS NOT NULL)", (short)BusinessObjects.Customer.CustomerStatusEnum.Active);
                 if (!orgNo.IsEmptyTrimEnd())
                 { where += String.Format(" AND OrgNo = {0}", Util.DataTypes.OrgNo.GetOrgNoForSave(orgNo).ToStringSQL()); }
 
@@ -75,7 +71,7 @@ namespace BureauServer
 
                 // Unlike GetListForOnlineSync, both conditions must hold and there is no orgNo
                 // filter.
-                String where = String.Format("CustomerStatus = {0} AND OnlineCompanyGuid IS NOT NULL", (short)CustomerStatus.Aktiv);
+                String where = String.Format("CustomerStatus = {0} AND OnlineCompanyGuid IS NOT NULL", (short)BusinessObjects.Customer.CustomerStatusEnum.Active);
                 return GetCustomersForOnline(prms, where);
             }
 

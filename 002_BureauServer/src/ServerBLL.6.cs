@@ -1,4 +1,3 @@
-using BureauInterop.ServerMessageManager;
 using BureauServer.BusinessObjects;
 using BureauServer.DAL;
 using BureauServer.Helpers;

@@ -4,8 +4,6 @@ using BureauServer.BusinessObjects;
 using BureauServer.DAL;
 using Util.DataTypeExtension;
 using Util.Transactions;
-using BH;
-using Util.ServiceModelContract;
 
 
 namespace BureauServer

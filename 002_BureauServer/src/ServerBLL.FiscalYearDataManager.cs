@@ -2,14 +2,12 @@ using System;
 using System.Linq;
 using BureauServer.BusinessObjects;
 using BureauServer.Selections;
-using Util.Seldom;
 
 using BureauServer.DAL;
 using System.Transactions;
 using Util.DataTypeExtension;
 
 using BureauInterop = BureauServer.BusinessObjects;
-using BureauServer.DAL.Imports;
 
 namespace BureauServer
 {

@@ -6,9 +6,7 @@ using System.Diagnostics;
 using BureauServer.BusinessObjects;
 using BureauServer.DAL;
 using Util.Diagnostics;
-using Util.Seldom;
 using Util.DataTypeExtension;
-using Util.Caching;
 
 using BureauInterop = BureauServer.BusinessObjects;
 using BureauServer.Selections;

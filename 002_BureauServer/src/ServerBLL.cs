@@ -14,7 +14,6 @@ using Trace = Util.Diagnostics.Trace;
 using Debug = Util.Diagnostics.Debug;
 using Util;
 using static BureauServer.ServerBLL;
-using Util.ServerExtension;
 
 namespace BureauServer
 {

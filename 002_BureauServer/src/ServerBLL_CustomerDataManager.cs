@@ -5,13 +5,9 @@ using System.Text;
 using System.Transactions;
 using BureauServer.BusinessObjects;
 using BureauServer.DAL;
-using BureauServer.TalvodexOnlineSolutionService;
 using Util;
 using Util.DataTypeExtension;
 
-using BureauXmlNamespace = KlientDLL.DataAccessObjects.BureauXmlNamespace;
-using OnlineTax = BureauServer.TalvodexOnlineSolutionService.OnlineTax;
-using RowPeriod = KlientDLL.RowPeriod;
 using Trace = Util.Diagnostics.Trace;
 
 namespace BureauServer

@@ -4,7 +4,6 @@ using System.Data.SqlClient;
 using System.IO;
 using System.Xml.Serialization;
 using Util;
-using Util.BaseDAL;
 using Util.DataTypeExtension;
 using BureauServer.BusinessObjects;
 

@@ -1,21 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using BureauInterop.Bravarel;
-using BureauInterop.Bravarel.Configuration;
-using BureauInterop.AppInfo;
-using BureauServer.Accessor;
 using BureauServer.Database;
-using Util.DataType;
-using Util.SqlQuery;
 using Util.DataTypeExtension;
 using BureauServer.Helpers;
-using Util.SqlType;
 using Util.Object;
 using Util.Diagnostics;
-using Util.SqlExpression;
 using BureauInterop.Klient;
 using System.Diagnostics;
+using Debug = Util.Diagnostics.Debug;
 
 
 namespace BureauServer.BusinessObjects

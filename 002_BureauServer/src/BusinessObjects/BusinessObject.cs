@@ -212,6 +212,18 @@ namespace BureauServer.BusinessObjects
     public virtual bool IsEmpty { get { return false; } }
 
     /// <summary>
+    /// The id of the object's database row; each business object with a row overrides both.
+    /// </summary>
+    public virtual Guid GetUniqueId()
+    {
+      return Guid.Empty;
+    }
+
+    public virtual void SetUniqueId(Guid id)
+    {
+    }
+
+    /// <summary>
     /// Runs from the constructor, before derived constructors; overrides must not depend on derived
     /// fields set there.
     /// </summary>

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BureauServer.Database;
 using Util.DataTypeExtension;
-using BureauServer.BusinessRules;
 
 namespace BureauServer.BusinessObjects
 {

@@ -672,7 +672,7 @@ namespace BureauServer.BusinessObjects
             {
                 if (CheckPoint.OriginalBusinessObject == null)
                 {
-                     int id = CheckPoint.CheckPointId;
+                     Guid id = CheckPoint.CheckPointId;
 
                     CheckPoint.OriginalBusinessObject = new CheckPoint();
                     

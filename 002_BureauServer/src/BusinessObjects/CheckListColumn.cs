@@ -38,6 +38,9 @@ namespace BureauServer.BusinessObjects
 			AnnualAccountingFileMedia = 270,
 			PeriodicSummaryPeriod = 280,
 			PeriodicSummaryType = 290,
+			MissionResponsibleNameFromRolesId = 300,
+			MissionResponsibleReversedCurrentProgramUserIdFlagsLastYearRoles = 310,
+			MissionResponsibleReversedCurrentProgramUserIdFlagsCurrentYearRoles = 320,
 		}
 
 		public const int		DefaultWidthCheckBoxCol = 50;

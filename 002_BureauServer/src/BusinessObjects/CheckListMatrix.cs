@@ -2,7 +2,6 @@
 
 using System;
 using System.Collections.Generic;
-using Util.DataAccess;
 using Util.DataTypeExtension;
 
 using Util.Diagnostics;
@@ -847,7 +846,7 @@ namespace BureauServer.BusinessObjects
                             // customer's other rows, so later edits and deletes reach all of them.
                             if (CheckListColumns.Exists(cc => (cc.MissionCode == MissionEnum.IncomeTaxes || cc.MissionCode == MissionEnum.AnnualAccounting
                             || cc.MissionCode == MissionEnum.CorpGroupAccounting || cc.MissionCode == MissionEnum.Auditing) ||
-                            (cc.ActivityType == ActivityTypeEnum.TextActivity && (cc.ColumnType == 150 || cc.ColumnType == 160 || cc.ColumnType == 165))))
+                            (cc.ActivityType == Activity.ActivityTypeEnum.None && (cc.ColumnType == 150 || cc.ColumnType == 160 || cc.ColumnType == 165))))
                             {
                                 foreach (CheckListRow checkListRow in CheckListRows.FindAll(rr => rr.CustomerId == checkListCell.CheckListRow.CustomerId && rr != checkListCell.CheckListRow))
                                 {
@@ -898,7 +897,7 @@ namespace BureauServer.BusinessObjects
                 {
                     if (CheckListColumns.Exists(cc => (cc.MissionCode == MissionEnum.IncomeTaxes || cc.MissionCode == MissionEnum.AnnualAccounting
                     || cc.MissionCode == MissionEnum.CorpGroupAccounting || cc.MissionCode == MissionEnum.Auditing) ||
-                    (cc.ActivityType == ActivityTypeEnum.TextActivity && (cc.ColumnType == 150 || cc.ColumnType == 160 || cc.ColumnType == 165))))
+                    (cc.ActivityType == Activity.ActivityTypeEnum.None && (cc.ColumnType == 150 || cc.ColumnType == 160 || cc.ColumnType == 165))))
                     {
                         foreach (CheckListRow checkListRow in CheckListRows.FindAll(rr => rr.CustomerId == checkListCell.CheckListRow.CustomerId && rr != checkListCell.CheckListRow))
                         {

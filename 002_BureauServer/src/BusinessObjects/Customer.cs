@@ -7,13 +7,10 @@ using Util.DataTypeExtension;
 using Util.Object;
 using BureauInterop.Klient;
 using Util.DataClasses;
-using BureauServer.Properties;
 using Util.DataTypes;
-using BureauServer.BLL;
 using System.Xml;
 using System.IO;
 using Util.Assembly;
-using BureauServer.Classes;
 using BureauServer.Database;
 
 namespace BureauServer.BusinessObjects
@@ -3160,6 +3157,7 @@ namespace BureauServer.BusinessObjects
         /// </summary>
         public enum CustomerTypeEnum : short
         {
+            All = 0,
             AB = 110,
             HB = 120,
             Stiftelse = 130,
@@ -3188,6 +3186,7 @@ namespace BureauServer.BusinessObjects
 
         public enum CustomerStatusEnum : short
         {
+            All = 0,
             NotActive = 200,
             Prospect = 210,
             Active = 220,

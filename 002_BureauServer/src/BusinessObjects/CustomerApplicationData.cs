@@ -1,6 +1,5 @@
 using System;
 using Util.Object;
-using BureauInterop.Bravarel;
 
 namespace BureauServer.BusinessObjects
 {

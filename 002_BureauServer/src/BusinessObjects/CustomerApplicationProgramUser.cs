@@ -1,5 +1,4 @@
 using System;
-using BureauInterop.Bravarel;
 
 namespace BureauServer.BusinessObjects
 {

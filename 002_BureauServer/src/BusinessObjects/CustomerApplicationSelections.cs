@@ -4,7 +4,7 @@ using System.ComponentModel;
 using System.Linq;
 using Util;
 using Util.DataTypeExtension;
-using ServerBLL;
+using static BureauServer.ServerBLL;
 
 namespace BureauServer.BusinessObjects
 {
@@ -547,7 +547,7 @@ namespace BureauServer.BusinessObjects
                 this.Application == ApplEnum.Skatt;
           }
 
-          //MissionEnum.Unknown returneras implicit som icke mission.
+          //MissionEnum.NotUsed returneras implicit som icke mission.
           return false;
         }
       }
@@ -726,7 +726,7 @@ namespace BureauServer.BusinessObjects
           {
             // A service with no connected application is invitable when it has no connected
             // mission, or when the customer has that mission.
-            return (this.OnlineService.ConnectedMission == MissionEnum.Unknown) ||
+            return (this.OnlineService.ConnectedMission == MissionEnum.NotUsed) ||
                      this.Customer.MissionSelections.GetMissionInfo(this.OnlineService.ConnectedMission).HasMission;
           }
         }

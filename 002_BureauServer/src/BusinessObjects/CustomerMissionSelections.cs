@@ -1,11 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
-using KlientDLL.Data.DefaultObject;
-using ServerBLL;
-using ServerBLL.Data;
-using ServerBLL.ServerObject;
-using Util.DataTypes.Enum;
+using static BureauServer.ServerBLL;
 using Util.DataTypeExtension;
 using Util.Object;
 
@@ -203,7 +199,7 @@ namespace BureauServer.BusinessObjects
         {
             // One RoleInfo instance is shared by every mission filled here, so a later edit to it
             // shows up in all of them.
-            RoleInfo roleInfo = new RoleInfo(null, SessionData.ProgramUser.ProgramUserId, SessionData.ProgramUser.Signature, SessionData.ProgramUser.OnlineUserGuid, ProgramUser.RoleTypeEnum.Responsible);
+            RoleInfo roleInfo = new RoleInfo(null, ServerObject.SessionData.ProgramUser.ProgramUserId, ServerObject.SessionData.ProgramUser.Signature, ServerObject.SessionData.ProgramUser.OnlineUserGuid, ProgramUser.RoleTypeEnum.Responsible);
 
             if (Accounting.IsResponsibleMissing)
                 Accounting.Responsible = roleInfo;
@@ -593,7 +589,7 @@ namespace BureauServer.BusinessObjects
                     string displayResult = string.Empty;
                     // With the bureau-wide setting on, "<Alla>" is shown whatever the participants
                     // or HasMission are.
-                    if (SessionData.Bureau.NoParticipantCheck)
+                    if (ServerObject.SessionData.Bureau.NoParticipantCheck)
                     {
                         displayResult = "<Alla>";   // Means everyone or all participants
                     }

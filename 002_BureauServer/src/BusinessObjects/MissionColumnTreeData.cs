@@ -60,7 +60,7 @@ namespace BureauServer.BusinessObjects
                 mission = new Mission(CoreMission.Name, (MissionEnum)CoreMission.MissionCode, CoreMission.MissionId);
                 colItems = new List<Column>();
                 foreach (Activity Act in CoreMission.Activities) {
-                    colItem = new Column(mission, Act.Name, Act.ShortName ,CheckListColumn.ColumnTypeEnum.Handlingstyp, Act.ActivityId, Act.UserDefined, Act.ActivityType);
+                    colItem = new Column(mission, Act.Name, Act.ShortName ,CheckListColumn.ColumnTypeEnum.Activity, Act.ActivityId, Act.UserDefined, Act.ActivityType);
                     colItems.Add(colItem);
                 }
                 mission.Columns = colItems;

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.ComponentModel;
 using System.IO;
 using Util.DataTypeExtension;
-using Log;
 using Util.Object;
 using System.Diagnostics;
-using Util.Return;
 using Util.Diagnostics;
 using System.Text.RegularExpressions;
 
@@ -512,6 +510,7 @@ namespace BureauServer.BusinessObjects
 
     public enum StatusEnum : short
     {
+      NotUsed = 0,
       NotReady = 1,
       Ready = 2
     }

@@ -4,9 +4,7 @@ using System.Linq;
 
 using Util.DataTypes;
 using Util.DataTypeExtension;
-using Util.Data;
 using Util.Object;
-using Util.Persist;
 
 namespace BureauServer.BusinessObjects
 {

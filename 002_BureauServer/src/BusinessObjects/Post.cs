@@ -4,11 +4,7 @@ using System.Collections.Generic;
 using Util.Object;
 using Util.DataTypes;
 using Util.DataTypeExtension;
-using Util.Persist;
-using QueryBaseLib;
 using Util;
-using Util.Data;
-using OfficeFixes;
 
 namespace BureauServer.BusinessObjects
 {

@@ -12,28 +12,16 @@ using System.Text;
 using System.Reflection;
 
 using Util;
-using Util.Data;
-using Util.Compare;
 using Util.Object;
-using Util.DataTypeHelper;
-using Util.Preference;
 using Util.Diagnostics;
 using Util.DataTypes;
 using Util.DataTypeExtension;
 using Util.StringUtil;
 
-using Prinofen.Session;
-using Prinofen.ErrorHandling;
-using Prinofen.ErrorHandling.ErrorAccess;
 
-using Prinofen.ProgramGenerator.Common;
-using Prinofen.ProgramGenerator.Database;
-using Prinofen.ProgramGenerator.Tables;
-using Prinofen.ProgramGenerator.Tables.DefinitionTables;
 
 using BureauServer.BusinessObjects;
 using BureauServer.Database;
-using BureauServer.Database.DataAccessLayer;
 using BureauServer.DAL;
 using Util.CommonDialogSupport;
 
@@ -764,7 +752,7 @@ namespace BureauServer.ConvertDatabase
 
         private void FillEmployeePostDictionary()
         {
-            List<Post> posts = ServerBLLObject.Posts.GetList(true);
+            var posts = ServerBLLObject.Posts.GetList(true);
             foreach (Post post in posts)
             {
                 EmployeePostDictionary.Add(post.PostName, post.PostId);
@@ -3350,7 +3338,7 @@ namespace BureauServer.ConvertDatabase
             // CompanyName length.
             if ((c.CustomerType == Customer.CustomerTypeEnum.EnskildFirma) && oldC.CompanyName.IsEmpty())
             {
-                string newName = (c.LastName.AppendToResult(c.FirstName, ", ")).SubstringSafe(0, (int)AppDatabase.GetTextBoxMaxInputLength(DatabaseDefinition.TableId.Customers, "CompanyName"));
+                string newName = (c.LastName.AppendToResult(c.FirstName, ", ")).SubstringSafe(0, (int)AppDatabase.GetTextBoxMaxInputLength((short)DatabaseDefinition.TableId.Customers, "CompanyName"));
                 c.CompanyName = newName;
             }
 

@@ -220,7 +220,7 @@ FROM Bureaus AS B
 UPDATE Customers SET OnlineCompanyGuid = NULL 
 " +
 string.Format("DELETE CustomerApplications WHERE Application >= {0}",
-(short)ApplEnum.HandDenMobile);
+(short)ApplEnum.ResaStampla);
                 ServerBLL.ExecuteSQL(commonParams.SqlConnection, sql);
                 // Only true is ever returned; failures surface as exceptions.
                 return true;

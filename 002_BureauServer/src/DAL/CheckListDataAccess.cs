@@ -3,10 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using Util;
 using Util.Diagnostics;
-using Util.DataType;
 using Util.DataTypeExtension;
-using Util.Type;
-using Util.Expression.Entities;
 
 using BureauServer.BusinessObjects;
 using BureauInterop;
@@ -25,7 +22,7 @@ namespace BureauServer.DAL
         string sql =
           "SELECT * FROM CheckLists \n" +
           String.Format("WHERE BureauId = {0} \n", commonParams.BureauId.ToStringSQL()) +
-          String.Format("AND CheckListType <> {0} \n", (short)CheckList.CheckListTypeEnum.UserSettings);
+          String.Format("AND CheckListType <> {0} \n", (short)CheckList.CheckListTypeEnum.Internal);
         // Inactive lists are excluded unless explicitly requested; user settings lists are never
         // returned.
         if (!includeInactive)
@@ -37,7 +34,7 @@ namespace BureauServer.DAL
         {
           // Non-admins see private lists only when they own them.
           sql += String.Format("AND (CheckListType <> {0} OR ProgramUserId = {1} ) \n",
-            (short)CheckList.ShareAccess.Private, programUserId.ToStringSQL());
+            (short)CheckList.CheckListTypeEnum.Private, programUserId.ToStringSQL());
         }
 
         ListOfCheckLists checklists = new ListOfCheckLists();
@@ -154,7 +151,7 @@ namespace BureauServer.DAL
         
         string sql = String.Format(SQL,
           commonParams.BureauId.ToStringSQL(),
-          (short)CheckList.CheckListTypeEnum.BusinessRelation,
+          (short)CheckList.CheckListTypeEnum.Standard,
           RETIRED_ACTIVITY_ID);
         ServerBLL.ExecuteSQL(commonParams.SqlConnection, sql);
       }

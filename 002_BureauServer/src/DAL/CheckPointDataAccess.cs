@@ -4,6 +4,7 @@ namespace BureauServer.DAL
     using System;
     using System.Collections.Generic;
     using Util;
+    using Util.DataTypeExtension;
 
     public class CheckPointDataAccess : DataAccessBase, ICheckPointDataAccess
     {
@@ -218,7 +219,7 @@ namespace BureauServer.DAL
                   "WHERE \n" +
                   string.Format("C.BureauId = {0} \n", commonParams.BureauId.ToStringSQL()) +
                   string.Format("AND (CP.Period / 10000) = {0} \n", incomeYear) +
-                  string.Format("AND C.RSVMedia = {0} \n", onPaper ? (int)Media.Paper : (int)Media.Internet) +
+                  string.Format("AND C.RSVMedia = {0} \n", onPaper ? (int)Customer.RSVMediaEnum.PaperForm : (int)Customer.RSVMediaEnum.SRU) +
                   string.Format("AND CP.ActivityId = {0} \n", Activity.IncomeTaxesRespiteClaimed.ToStringSQL());
 
                 GetDataRows(commonParams.SqlConnection, "CheckPoints", selection,
@@ -246,7 +247,7 @@ namespace BureauServer.DAL
                   string.Format("C.BureauId = {0} \n", commonParams.BureauId.ToStringSQL()) +
                   string.Format("AND (CP.Period / 10000) = {0} \n", incomeYear) +
                   string.Format("AND CP.ActivityId = {0} \n", Activity.IncomeTaxesSubmitted.ToStringSQL()) +
-                  string.Format("AND C.RSVMedia = {0} \n", onPaper ? (int)Media.Paper : (int)Media.Internet) +
+                  string.Format("AND C.RSVMedia = {0} \n", onPaper ? (int)Customer.RSVMediaEnum.PaperForm : (int)Customer.RSVMediaEnum.SRU) +
                   "AND EXISTS( \n" +
                   " SELECT NULL FROM CheckPoints AS CP2 \n" +
                   " WHERE \n" +
@@ -284,9 +285,9 @@ namespace BureauServer.DAL
                     "FROM Customers AS C \n" +
                     "JOIN FiscalYears AS FY ON C.CustomerId = FY.CustomerId WHERE \n" +
                     string.Format("C.BureauId = {0} \n", commonParams.BureauId.ToStringSQL()) +
-                    string.Format("AND CustomerType NOT IN ({0}, {1}) \n", (int)CustomerType.eTypeOfCustomer.IndividualEnskIntakter, (int)CustomerType.eTypeOfCustomer.IndividualAgandeStuderande) +
+                    string.Format("AND CustomerType NOT IN ({0}, {1}) \n", (int)Customer.CustomerTypeEnum.EnskildFirma, (int)Customer.CustomerTypeEnum.Privatperson) +
                     string.Format("AND {0} <= FY.EndDate AND FY.EndDate < {1} \n", fromDate.ToStringSQL(), toDate.AddDays(1).ToStringSQL()) +
-                    string.Format("AND ((C.CustomerStatus = {0} AND EXISTS (SELECT NULL FROM CustomerMissions WHERE CustomerId = C.CustomerId AND MissionId = {1})) OR EXISTS (SELECT NULL FROM CheckPoints WHERE CustomerId = C.CustomerId AND Period >= {2} AND Period <= {3}  AND ActivityId = {4}))", (int)CustomerStatus.eTypeOfCustomerStatus.Active, Mission.IncomeTaxesId.ToStringSQL(), (fromDate.Year * 100 + fromDate.Month) * 100 + fromDate.Day, (toDate.Year * 100 + toDate.Month) * 100 + toDate.Day, Mission.IncomeTaxesId.ToStringSQL());
+                    string.Format("AND ((C.CustomerStatus = {0} AND EXISTS (SELECT NULL FROM CustomerMissions WHERE CustomerId = C.CustomerId AND MissionId = {1})) OR EXISTS (SELECT NULL FROM CheckPoints WHERE CustomerId = C.CustomerId AND Period >= {2} AND Period <= {3}  AND ActivityId = {4}))", (int)Customer.CustomerStatusEnum.Active, Mission.IncomeTaxesId.ToStringSQL(), (fromDate.Year * 100 + fromDate.Month) * 100 + fromDate.Day, (toDate.Year * 100 + toDate.Month) * 100 + toDate.Day, Mission.IncomeTaxesId.ToStringSQL());
 
                 GetDataRows(commonParams.SqlConnection, "CheckPoints", query,
                     delegate(int noOfMainEntriesToAllocate) { customerStatistics.Capacity = noOfMainEntriesToAllocate; },
@@ -296,8 +297,8 @@ namespace BureauServer.DAL
 
                 foreach (IncomeTaxSubmitStatisticsData currentCustomer in customerStatistics)
                 {
-                    eSign += (currentCustomer.RespiteType == (int)Media.Radio) ? 1 : 0;
-                    forms += (currentCustomer.RSVMedia == (int)Media.Paper) ? 1 : 0;
+                    eSign += (currentCustomer.RespiteType == (int)Customer.RespiteTypeEnum.ElectronicSignature) ? 1 : 0;
+                    forms += (currentCustomer.RSVMedia == (int)Customer.RSVMediaEnum.PaperForm) ? 1 : 0;
                     sumitted += currentCustomer.Submitted;
                 }
             }

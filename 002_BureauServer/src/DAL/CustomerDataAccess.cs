@@ -4,21 +4,14 @@ namespace BureauServer.DAL
     using System.Collections.Generic;
     using System.Linq;
     using BureauServer;
-    using BureauServer.BLL;
     using BureauServer.BusinessObjects;
     using System.Data.SqlClient;
     using Util.Object;
-    using Util.Logging;
     using Util.Transactions;
     using System.Transactions;
     using Util;
     using Util.DataTypes;
     using Util.DataTypeExtension;
-    using Util.Configuration;
-    using structs;
-    using BusEnums;
-    using Util.Report;
-    using objects;
 
     public class CustomerDataAccess : DataAccessBase, ICustomerDataAccess
     {
@@ -456,7 +449,7 @@ namespace BureauServer.DAL
             {
                 string sql = "SELECT C.*, 1 AS Table_CustomerPersons, CP.*, P.* \nFROM Customers AS C \nJOIN CustomerPersons AS CP ON CP.CustomerId = C.CustomerId \nJOIN Persons AS P ON P.PersonId = CP.PersonId \nWHERE \n" +
                     String.Format("C.BureauId = {0} \n", commonParams.BureauId.ToStringSQL()) +
-                    String.Format("AND (CP.Post IN ({0}, {1}, {2}, {3})) \n", (short)Post.ChairMan, (short)Post.Board, (short)Post.DeputyBoard, (short)Post.CEO) +
+                    String.Format("AND (CP.Post IN ({0}, {1}, {2}, {3})) \n", (short)CustomerPerson.PostEnum.ChairMan, (short)CustomerPerson.PostEnum.BoardMember, (short)CustomerPerson.PostEnum.DeputyBoardMember, (short)Selections.PersonListSelection.RoleEnum.CEO) +
                     String.Format("AND P.PersonalNo = {0} \n", OrgNo.GetOrgNoForSave(personalNo).ToStringSQL()) +
                     "ORDER BY C.CustomerNo";
 
@@ -667,7 +660,7 @@ namespace BureauServer.DAL
                 string notParticipants = string.Empty;
 
                 if (ignoreParticipants)
-                    notParticipants = string.Format(" AND R.RoleType <> {0} \n", (Int16)RoleType.CrossReferral);
+                    notParticipants = string.Format(" AND R.RoleType <> {0} \n", (Int16)ProgramUser.RoleTypeEnum.Participant);
 
                 string sqlWhere =
                      "SELECT TOP 1 NULL FROM Customers AS C \n" +
@@ -699,14 +692,14 @@ namespace BureauServer.DAL
                 string notParticipants = string.Empty;
 
                 if (ignoreParticipants)
-                    notParticipants = string.Format(" AND R.RoleType <> {0} \n", (Int16)RoleType.CrossReferral);
+                    notParticipants = string.Format(" AND R.RoleType <> {0} \n", (Int16)ProgramUser.RoleTypeEnum.Participant);
 
                 string sqlWhere =
                      "SELECT TOP 1 NULL FROM Customers AS C \n" +
                      "LEFT OUTER JOIN CustomerMissions AS CM ON CM.CustomerId = C.CustomerId \n" +
                      "LEFT OUTER JOIN Roles AS R ON R.CustomerMissionId = CM.CustomerMissionId \n" +
                      string.Format("WHERE ( R.ProgramUserId = {0} {1} ) \n", programUserId.ToStringSQL(), notParticipants) +
-                     string.Format(" AND C.CustomerStatus = {0} \n", (Int16)CustomerStatus.Active) +
+                     string.Format(" AND C.CustomerStatus = {0} \n", (Int16)Customer.CustomerStatusEnum.Active) +
                      " AND (C.TaskNoticeVATReturns = 1 OR C.TaskNoticePeriodicSummary = 1 OR C.TaskNoticeEmployerContributions = 1 \n" +
                      " OR C.TaskNoticeStatementOfIncome = 1 OR C.TaskNoticeIncomeTax = 1 OR C.TaskNoticeExciseTax = 1)";
 
@@ -735,7 +728,7 @@ namespace BureauServer.DAL
                      "LEFT OUTER JOIN Roles AS R ON R.CustomerMissionId = CM.CustomerMissionId \n" +
                      String.Format("WHERE C.ResponsibleProgramUserId = {0} \n", programUserId.ToStringSQL()) +
                      String.Format("OR R.ProgramUserId = {0} \n", programUserId.ToStringSQL()) +
-                     String.Format("AND R.RoleType = {0} \n", (Int16)RoleType.Responsible);
+                     String.Format("AND R.RoleType = {0} \n", (Int16)ProgramUser.RoleTypeEnum.Responsible);
 
                 object oObject = new object();
 

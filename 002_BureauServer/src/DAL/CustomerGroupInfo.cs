@@ -1,7 +1,6 @@
 using System;
 using BureauServer.BusinessObjects;
 using Util.Diagnostics;
-using Util.ErrorHandling;
 
 namespace BureauServer.DAL
 {

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using Util.Dialogs;
 using Util.Diagnostics;
-using Util.ErrorHandling;
-using BureauServer.Enums;
 using BureauServer.BusinessObjects;
 using Util.DataTypeExtension;
 

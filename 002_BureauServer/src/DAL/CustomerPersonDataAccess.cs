@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Text;
 using Util.Diagnostics;
-using Util.ErrorHandling;
-using BureauServer.Enums;
 using BureauServer.BusinessObjects;
 using Util.DataTypeExtension;
 
@@ -317,7 +315,7 @@ namespace BureauServer.DAL
             if (customerId.Equals(Guid.Empty) || excludeCustomerPersonId.Equals(Guid.Empty))
                 throw new ArgumentException("Felaktig parameter till RemoveChairMan.");
 
-            string sql = "UPDATE CustomerPersons SET Post={0} WHERE CustomerId={1} AND CustomerPersonId<>{2} AND Post={3}".Args((Int16)ePersonPost.Undefined, customerId.ToStringSQL(), excludeCustomerPersonId.ToStringSQL(), (Int16)ePersonPost.ChairMan);
+            string sql = "UPDATE CustomerPersons SET Post={0} WHERE CustomerId={1} AND CustomerPersonId<>{2} AND Post={3}".Args((Int16)CustomerPerson.PostEnum.NoPost, customerId.ToStringSQL(), excludeCustomerPersonId.ToStringSQL(), (Int16)CustomerPerson.PostEnum.ChairMan);
             ServerBLL.ExecuteSQL(commonParams.SqlConnection, sql);
         }
 

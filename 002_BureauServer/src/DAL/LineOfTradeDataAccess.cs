@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using BureauServer.BusinessObjects;
 using Util.DataTypeExtension;
 using Util.Diagnostics;
-using Util.ErrorHandling;
 
 namespace BureauServer.DAL
 {

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using Util.DataType;
 using Util.DataTypeExtension;
-using Util.Type;
 
 using BureauServer.BusinessObjects;
 using BureauInterop;

@@ -1,5 +1,4 @@
 using System;
-using Util.ErrorHandling;
 using BureauServer.BusinessObjects;
 using BureauServer.Selections;
 using Util.DataTypeExtension;

@@ -5,11 +5,9 @@ namespace BureauServer.DAL
    using System;
    using System.Collections.Generic;
    using System.Linq;
-   using Util.Constants;
    using Util.DataTypeExtension;
    using Util.DataTypes;
    using Util.Diagnostics;
-   using Util.Kit;
 
    /// <summary>
    /// Data access for the ProgramUsers table. Signature, login and work e-mail checks are scoped by
@@ -71,7 +69,7 @@ namespace BureauServer.DAL
 
             if (!includeInactive)
             {
-               sql += $"AND PU.ProgramUserStatus = {(short)ProgramUserStatusType.ActiveUser} \n";
+               sql += $"AND PU.ProgramUserStatus = {(short)ProgramUser.ProgramUserStatusEnum.Active} \n";
             }
 
             sql += "ORDER BY PU.LastName, PU.FirstName \n";
@@ -258,7 +256,7 @@ namespace BureauServer.DAL
                $"BureauId = {commonParams.BureauId.ToStringSQL()} " +
                $"AND EmailWork = {emailWork.ToStringSQL()} " +
                $"AND ({nameof(ProgramUser.ProgramUserStatus)}" +
-              $" = {(short)ProgramUserStatusType.ActiveUser} " +
+              $" = {(short)ProgramUser.ProgramUserStatusEnum.Active} " +
                $"OR {nameof(ProgramUser.OnlineUserGuid)} IS NOT NULL) ";
 
             if (excludeProgramUserId != null)
@@ -376,7 +374,7 @@ namespace BureauServer.DAL
          try
          {
             string sql =
-               $"SELECT TOP 1 NULL FROM ProgramUsers WHERE {nameof(ProgramUser.InterbranchAssociation)} <> {(short)InterbranchAssociation.None} " +
+               $"SELECT TOP 1 NULL FROM ProgramUsers WHERE {nameof(ProgramUser.InterbranchAssociation)} <> {(short)ProgramUser.InterbranchAssociationEnum.No} " +
                $"AND {nameof(ProgramUser.ProgramUserId)} IN ( {programUserIdsString} )";
 
             object programUserObject = new object();

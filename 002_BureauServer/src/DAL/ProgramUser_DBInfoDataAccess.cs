@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using BureauServer.BusinessObjects;
 using Util.Diagnostics;
-using Util.ErrorHandling;
 using Util.DataTypeExtension;
 
 namespace BureauServer.DAL

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using Util.DataType;
 using Util.DataTypeExtension;
-using Util.Type;
 
 using BureauServer.BusinessObjects;
 using BureauInterop;
@@ -55,7 +53,7 @@ namespace BureauServer.DAL
         // Without this filter every role of the user is returned, including participant roles.
         if (!includeParticipants)
         {
-          sql += String.Format("AND R.RoleType <> {0} \n", (short)BusinessEnums.RoleType.Participant);
+          sql += String.Format("AND R.RoleType <> {0} \n", (short)ProgramUser.RoleTypeEnum.Participant);
         }
 
         GetDataRows(commonParams.SqlConnection, "Roles", sql,

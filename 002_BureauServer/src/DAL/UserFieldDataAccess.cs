@@ -3,11 +3,7 @@ using System.Collections.Generic;
 using System.Data.SqlClient;
 using System.Text;
 using Util.Diagnostics;
-using Util.Type;
-using Util.DataType;
 using Util.DataTypeExtension;
-using Util.Expression;
-using Util.Expression.Entities;
 using Util;
 
 using BureauServer.BusinessObjects;

@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
-using Util.Type;
-using Util.DataType;
 using Util.DataTypeExtension;
 
 using BureauServer.BusinessObjects;

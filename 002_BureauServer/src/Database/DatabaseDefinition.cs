@@ -251,7 +251,7 @@ namespace BureauServer.Database
                                                             connectedMissionFixID.ToStringSQL(),
                                                             onlSvc.Name.ToStringSQL(),
                                                             onlSvc.ShortName.ToStringSQL(),
-                                                            (short)ActivityType.Tidbok
+                                                            (short)Activity.ActivityTypeEnum.OnlineService
                                                             ));
 
             }

@@ -8,10 +8,7 @@ using System.Text;
 using Util;
 using Util.Diagnostics;
 
-using Emaj = BureauServer.BusinessObjects.Emaj;
 
-using KvaNummerOchMiljo = BureauServer.BusinessObjects.KvaNummerOchMiljo;
-using KvaInformation = BureauServer.BusinessObjects.KvaInformation;
 using Customer = BureauServer.BusinessObjects.Customer;
 using Note = BureauServer.BusinessObjects.Note;
 using ProgramUserAppSettings = BureauServer.BusinessObjects.ProgramUserAppSettings;

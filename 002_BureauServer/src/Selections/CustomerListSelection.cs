@@ -2,7 +2,7 @@ using System;
 using System.Linq.Expressions;
 using System.Text;
 using BureauServer.BusinessObjects;
-using ServerBLL;
+using static BureauServer.ServerBLL;
 using Util;
 using Util.DataClasses;
 using Util.DataTypeExtension;
@@ -319,7 +319,7 @@ namespace BureauServer.Selections
                 return " Medarbetare:\u00A0" + pu.DisplayName;
         }
 
-        private short _programUserRole = (short)BusinessObjects.CustomerUser.RoleEnum.None;
+        private short _programUserRole = (short)BusinessObjects.ProgramUserRelation.RoleEnum.NotUsed;
         /// <summary>
         /// Medarbetarens roll i sammanhanget (kundansvarig/uppdragsansvarig)
         /// Används inte när ProgramUserSelected är false
@@ -337,7 +337,7 @@ namespace BureauServer.Selections
         private string ProgramUserRoleText()
         {
             // The role is only shown together with a chosen user.
-            if ((ProgramUser == null) || (ProgramUserRole == (short)BusinessObjects.CustomerUser.RoleEnum.None))
+            if ((ProgramUser == null) || (ProgramUserRole == (short)BusinessObjects.ProgramUserRelation.RoleEnum.NotUsed))
                 return string.Empty;
 
             var role = ProgramUserRole;
@@ -345,11 +345,11 @@ namespace BureauServer.Selections
 
             switch (role)
             {
-                case (short)BusinessObjects.CustomerUser.RoleEnum.Mission:
+                case (short)BusinessObjects.ProgramUserRelation.RoleEnum.AssignmentResponsible:
                     return result + "Uppdragsansvarig";
-                case (short)BusinessObjects.CustomerUser.RoleEnum.Client:
+                case (short)BusinessObjects.ProgramUserRelation.RoleEnum.CustomerResponsible:
                     return result + "Kundansvarig";
-                case (short)BusinessObjects.CustomerUser.RoleEnum.Participate:
+                case (short)BusinessObjects.ProgramUserRelation.RoleEnum.Participate:
                     return result + "Deltar";
                 default:
                     return string.Empty;
@@ -380,7 +380,7 @@ namespace BureauServer.Selections
             return "Bokslutsdatum:\u00A0" + AccountingDate.ToStringXShortNoSep();
         }
 
-        private short _missionCode = (short)BusinessObjects.MissionEnum.None;
+        private short _missionCode = (short)BusinessObjects.MissionEnum.NotUsed;
         /// <summary>
         /// Uppdragskoden som ska in i sökningen/utskriften.
         /// </summary>
@@ -396,7 +396,7 @@ namespace BureauServer.Selections
 
         private string MissionText()
         {
-            if (MissionCode == (short)BusinessObjects.MissionEnum.None)
+            if (MissionCode == (short)BusinessObjects.MissionEnum.NotUsed)
                 return string.Empty;
             var mission = (BusinessObjects.MissionEnum)MissionCode;
             var result = "Uppdrag:\u00A0";
@@ -454,14 +454,14 @@ namespace BureauServer.Selections
                 LockSelectionUpdate = true; //Stop ResetSelection() in Resolve().
 
                 UseSelection = false;
-                ProgramUserRole = (short)BusinessObjects.CustomerUser.RoleEnum.None;
+                ProgramUserRole = (short)BusinessObjects.ProgramUserRelation.RoleEnum.NotUsed;
                 ProgramUser = null;
                 // Going through the property also clears the field definition, text value and
                 // range.
                 UserFieldDefinitionId = Guid.Empty;
                 CustomerStatus = (short)Customer.CustomerStatusEnum.All;
                 CustomerType = (short)Customer.CustomerTypeEnum.All;
-                MissionCode = (short)BusinessObjects.MissionEnum.None;
+                MissionCode = (short)BusinessObjects.MissionEnum.NotUsed;
                 AccountingDate = null;
             }
             finally

@@ -3,12 +3,10 @@ using System.Collections.Generic;
 using System.Text;
 using System.Transactions;
 using BureauServer.BusinessObjects;
-using ServerBLL;
+using static BureauServer.ServerBLL;
 using Util;
 using Util.DataClasses;
 using Util.DataTypeExtension;
-using Util.GuiServices;
-using Util.rs;
 
 namespace BureauServer.Selections
 {
@@ -18,6 +16,24 @@ namespace BureauServer.Selections
     /// </summary>
     public class CustomerNotesSelection : SelectionBase
     {
+        /// <summary>
+        /// The choices of the note selection, as its short properties hold them. The type choices
+        /// follow Note.TypeOfNoteEnum; 0 is every note.
+        /// </summary>
+        public static class eType
+        {
+            public const short All = (short)Note.TypeOfNoteEnum.All, WorkNote = (short)Note.TypeOfNoteEnum.Note, ManagementReport = (short)Note.TypeOfNoteEnum.Corr,
+                RemindNote = (short)Note.TypeOfNoteEnum.SMS, ReadyNote = (short)Note.TypeOfNoteEnum.Email, ArchivedNote = (short)Note.TypeOfNoteEnum.Other;
+        }
+
+        public static class eRemind { public const short All = (short)ReadyLatestEnum.None; }
+
+        public static class eReadyLatest { public const short All = (short)ReadyLatestEnum.None; }
+
+        public static class eStatus { public const short Open = (short)Note.StatusEnum.NotReady, Completed = (short)Note.StatusEnum.Ready; }
+
+        public static class eDate { public const short All = (short)DateSelectionEnum.None; }
+
         #region Properties
 
         public bool IsToDoList { get; set; }
@@ -345,7 +361,7 @@ namespace BureauServer.Selections
 
         public DateTime GetDateStartDate()
         {
-            if (Date == (short)DateSelectionEnum.DateSelection)
+            if (Date == (short)DateSelectionEnum.Other)
             {
                 if (DateStartDate == null)
                     return DateTime.Today;
@@ -358,7 +374,7 @@ namespace BureauServer.Selections
 
         public DateTime GetDateEndDate()
         {
-            if (Date == (short)DateSelectionEnum.DateSelection)
+            if (Date == (short)DateSelectionEnum.Other)
             {
                 if (DateEndDate == null)
                     return DateTime.Today;
@@ -555,7 +571,7 @@ namespace BureauServer.Selections
 
             var result = "Datum: ";
 
-            if (Date == (short)DateSelectionEnum.DateSelection)
+            if (Date == (short)DateSelectionEnum.Other)
             {
                 if (DateStartDate == null || DateEndDate == null)
                     return "";
@@ -716,7 +732,7 @@ namespace BureauServer.Selections
                 StoreValue("RemindEndDate");
             }
             StoreValue("Date");
-            if (Date == (short)DateSelectionEnum.DateSelection)
+            if (Date == (short)DateSelectionEnum.Other)
             {
                 StoreValue("DateStartDate");
                 StoreValue("DateEndDate");

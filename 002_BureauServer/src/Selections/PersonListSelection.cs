@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using Util;
+using Util.DataTypeExtension;
 using BureauServer.BusinessObjects;
 
 namespace BureauServer.Selections

@@ -3,7 +3,6 @@ using System.Text;
 using BureauServer.BusinessObjects;
 using Util;
 using Util.DataTypeExtension;
-using KlientDLL;
 
 namespace BureauServer.Selections
 {

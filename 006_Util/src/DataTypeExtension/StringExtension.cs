@@ -71,6 +71,14 @@ namespace Util.DataTypeExtension
             return src.Substring(startIndex, length);
         }
 
+        /// <summary>
+        /// Appends the text on a new line, e.g. for collecting error messages.
+        /// </summary>
+        public static string AppendToResult(this string stringObject, string appendText)
+        {
+            return AppendToResult(stringObject, appendText, Environment.NewLine);
+        }
+
         //allowEmpty = false for backward compatibility
         public static string AppendToResult(this string stringObject, string appendText, string separator)
         {
@@ -121,6 +129,11 @@ namespace Util.DataTypeExtension
         public static bool IsOrgNo(this string stringObject, bool allowEmpty)
         {
             return OrgNo.IsValidOrgNo(stringObject, allowEmpty);
+        }
+
+        public static string GetOrgNoForDisplay(this string stringObject)
+        {
+            return OrgNo.GetOrgNoForDisplay(stringObject);
         }
 
         public static bool IsPersonalNo(this string stringObject)
@@ -416,6 +429,14 @@ namespace Util.DataTypeExtension
             tempStr = tempStr.Replace("'", "''");
 
             return tempStr;
+        }
+
+        /// <summary>
+        /// string.Format with the string as the format, e.g. "Id = {0}".Args(id).
+        /// </summary>
+        public static string Args(this string format, params object[] args)
+        {
+            return string.Format(format, args);
         }
 
         public static string UppercaseFirst(this string stringObject)

@@ -5,6 +5,7 @@ using System.Runtime.CompilerServices;
 
 namespace Util.Diagnostics
 {
+  using Object = System.Object;
   /// <summary>
   /// Debug helpers. Members marked Conditional("DEBUG") disappear from calls made in builds without
   /// DEBUG, and many of them have empty bodies.

@@ -1,0 +1,71 @@
+using System.Configuration;
+using Util.CommandLine;
+
+namespace BureauServer
+{
+	/// <summary>
+	/// What the application knows about its installation: the database servers, the start options,
+	/// the folders and the licence. Server names and folders come from the application settings
+	/// (appSettings); on this machine they name the SQL Server stand-in's folder.
+	/// </summary>
+	public static class AppInfo
+	{
+		static AppInfo()
+		{
+			ServerDatabaseServer = Setting("ServerDatabaseServer");
+			LocalDatabaseServer = Setting("LocalDatabaseServer");
+			LocalDBServerInstanceName = Setting("LocalDBServerInstanceName");
+			BureauDBPassword = Setting("BureauDBPassword");
+			LicenseInfo = new LicenseInfo();
+			AppDirUtil = new AppDirUtil();
+		}
+
+		internal static string Setting(string name)
+		{
+			return ConfigurationManager.AppSettings[name] ?? string.Empty;
+		}
+
+		public static string ServerDatabaseServer { get; set; }
+
+		public static string LocalDatabaseServer { get; set; }
+
+		public static string LocalDBServerInstanceName { get; set; }
+
+		public static bool LocalSQLServerExist
+		{
+			get { return !string.IsNullOrEmpty(LocalDatabaseServer); }
+		}
+
+		/// <summary>
+		/// Checking customers out needs a local SQL Server to check them out to.
+		/// </summary>
+		public static bool IsCheckInOutPossible
+		{
+			get { return LocalSQLServerExist; }
+		}
+
+		public static bool StartWithoutServer { get; set; }
+
+		public static bool StartWithoutLocal { get; set; }
+
+		public static Arguments CommandLineArgs { get; set; }
+
+		/// <summary>
+		/// The password of each bureau database's own login.
+		/// </summary>
+		public static string BureauDBPassword { get; private set; }
+
+		public static LicenseInfo LicenseInfo { get; private set; }
+
+		public static AppDirUtil AppDirUtil { get; private set; }
+
+		/// <summary>
+		/// The COM server is told by its caller which server and data folder to use.
+		/// </summary>
+		public static void SetCOMServerInfo(string databaseServerInstance, string databaseName, string serverBaseDataDirectory)
+		{
+			ServerDatabaseServer = databaseServerInstance;
+			AppDirUtil.ServerBaseDataDirectory = serverBaseDataDirectory;
+		}
+	}
+}

@@ -1,0 +1,17 @@
+// Stand-in for SQL Server's error (System.Data.SqlClient.SqlException): the server's error number and message.
+using System.Data.Common;
+
+namespace System.Data.SqlClient
+{
+    public sealed class SqlException : DbException
+    {
+        internal SqlException(int number, string message, Exception innerException = null) : base(message, innerException)
+        {
+            Number = number;
+        }
+
+        public int Number { get; }
+        public byte Class { get { return (byte)(Number == 18456 || Number == 4060 ? 14 : 16); } }
+        public override string Source { get { return ".Net SqlClient Data Provider"; } }
+    }
+}
