@@ -930,6 +930,9 @@ ALTER DATABASE [{0}] SET AUTO_SHRINK ON
 		{
             get
 			{
+				// Read on first use through the static ServerObject, as MissionList is.
+				if (_countryList == null)
+					ServerObject.InitCountryList();
 				return _countryList;
 			}
 		}
@@ -950,8 +953,7 @@ ALTER DATABASE [{0}] SET AUTO_SHRINK ON
 		}
 
         /// <summary>
-        /// Built lazily from CountryList. It throws if InitCountryList has not run, since
-        /// CountryList is then null. Duplicate country ids make Add throw.
+        /// Built lazily from CountryList. Duplicate country ids make Add throw.
         /// </summary>
         public static Dictionary<Guid, Country> CountryFromCountryIdDictionary
         {

@@ -132,7 +132,7 @@ namespace TeldaLin.Assist.Addon.Bureau
                     return;
                 }
 
-                string logFile = RegistryHelper.GetLocalMachineSoftwareRegistryString(@"RenvaFen\Galbemex Bureau\", "MsiLogFileLocation");
+                string logFile = RegistryHelper.GetLocalMachineSoftwareRegistryString(@"RenvaFen\Galbemex Bureau", "MsiLogFileLocation");
                 // If the registry value is missing, ExpandEnvironmentVariables throws on null and
                 // the catch logs it at info level; the value is then never deleted.
                 logFile = Environment.ExpandEnvironmentVariables(logFile);

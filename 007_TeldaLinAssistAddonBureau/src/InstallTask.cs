@@ -309,6 +309,27 @@ namespace TeldaLin.Assist.Addon.Bureau
         }
 
         /// <summary>
+        /// Registers the shared COM servers smi32.exe and, on a 64-bit OS, smi64.exe, the counterpart
+        /// of PreUninstallTask's unregistration. Failures are only logged.
+        /// </summary>
+        private static void RegisterSmi()
+        {
+            string TargetPath = Environment.GetFolderPath(Environment.SpecialFolder.CommonProgramFiles) + @"\Visma Smi\";
+            try
+            {
+                MiscUtilities.RegisterComServer("smi32.exe", TargetPath, false);
+                if (SystemUtility.IsOs64())
+                {
+                    MiscUtilities.RegisterComServer("smi64.exe", TargetPath, false);
+                }
+            }
+            catch (Exception Ex)
+            {
+                Logger.LogError("Exception registering smi32.exe or smi64.exe.\n{0}", Ex.ToString());
+            }
+        }
+
+        /// <summary>
         /// Reports once that the old database folder has moved, then deletes the registry marker so
         /// the issue is not raised again.
         /// </summary>

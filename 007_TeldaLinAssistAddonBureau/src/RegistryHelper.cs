@@ -177,7 +177,7 @@ namespace TeldaLin.Assist.Addon.Bureau
         {
             try
             {
-                var key = SystemUtility.GetLocalMachineSoftwareKey32().OpenSubKey(@"Microsoft\Windows\CurrentVersion\App Paths\Bureau.exe\");
+                var key = SystemUtility.GetLocalMachineSoftwareKey32().OpenSubKey(@"Microsoft\Windows\CurrentVersion\App Paths\Bureau.exe");
                 if (key != null)
                 {
                     string installPath = (string)key.GetValue("Path");
@@ -289,7 +289,7 @@ namespace TeldaLin.Assist.Addon.Bureau
             InstalledType installedType = InstalledType.Unknown;  // Assume unknown until proven otherwise.
             try
             {
-                var key = SystemUtility.GetLocalMachineSoftwareKey32().OpenSubKey(@"RenvaFen\Galbemex Bureau\");
+                var key = SystemUtility.GetLocalMachineSoftwareKey32().OpenSubKey(@"RenvaFen\Galbemex Bureau");
                 if (key != null)
                 {
                     string serverInstall = (string)key.GetValue("ServerInstall");
@@ -374,7 +374,7 @@ namespace TeldaLin.Assist.Addon.Bureau
         {
             try
             {
-                var value = GetLocalMachineSoftwareRegistryString(@"RenvaFen\Galbemex Bureau\", "UseCheckOuts");
+                var value = GetLocalMachineSoftwareRegistryString(@"RenvaFen\Galbemex Bureau", "UseCheckOuts");
                 // Because the helper returns an empty string for every failure, a missing value,
                 // an empty value, and a read error all give null.
                 if (value == string.Empty)
@@ -408,7 +408,7 @@ namespace TeldaLin.Assist.Addon.Bureau
             {
                 RegistryKey baseKey = SystemUtility.GetLocalMachineSoftwareKey32();
 
-                string subKeyPath = @"RenvaFen\Galbemex Bureau\";
+                string subKeyPath = @"RenvaFen\Galbemex Bureau";
 
                 if (baseKey.OpenSubKey(subKeyPath) == null)
                 {

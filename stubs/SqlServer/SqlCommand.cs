@@ -53,11 +53,8 @@ namespace System.Data.SqlClient
                 throw new InvalidOperationException(method + ": Connection property has not been initialized.");
             if (Connection.State != ConnectionState.Open)
                 throw new InvalidOperationException(method + " requires an open and available Connection. The connection's current state is closed.");
-            string sql = CommandText;
-            if (CommandType == CommandType.StoredProcedure)
-                sql = "EXEC " + CommandText + " " + string.Join(", ", Parameters.Cast<SqlParameter>().Select(p => p.ParameterName + " = " + p.ParameterName));
             TSqlBatch batch = new TSqlBatch(Connection, CommandTimeout);
-            batch.Run(sql, Parameters.Cast<SqlParameter>());
+            batch.Run(CommandText, Parameters.Cast<SqlParameter>());
             return batch;
         }
 

@@ -5,23 +5,9 @@ namespace System.Data.SqlClient
 {
     public sealed class SqlDataAdapter : DbDataAdapter
     {
-        public SqlDataAdapter()
-        {
-        }
-
-        public SqlDataAdapter(SqlCommand selectCommand)
-        {
-            SelectCommand = selectCommand;
-        }
-
         public SqlDataAdapter(string selectCommandText, SqlConnection selectConnection)
         {
             SelectCommand = new SqlCommand(selectCommandText, selectConnection);
-        }
-
-        public SqlDataAdapter(string selectCommandText, string selectConnectionString)
-        {
-            SelectCommand = new SqlCommand(selectCommandText, new SqlConnection(selectConnectionString));
         }
 
         public new SqlCommand SelectCommand

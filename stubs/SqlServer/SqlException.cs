@@ -11,7 +11,5 @@ namespace System.Data.SqlClient
         }
 
         public int Number { get; }
-        public byte Class { get { return (byte)(Number == 18456 || Number == 4060 ? 14 : 16); } }
-        public override string Source { get { return ".Net SqlClient Data Provider"; } }
     }
 }

@@ -26,8 +26,6 @@ namespace System.Data.SqlClient
         public readonly List<SqlResult> Results;
         public int RowsAffected = -1;
 
-        sealed class ReturnSignal : Exception { }
-
         public TSqlBatch(SqlConnection connection, int timeout, List<SqlResult> results = null)
         {
             this.connection = connection;
@@ -43,11 +41,7 @@ namespace System.Data.SqlClient
                 variables[name] = ToSqlite(p.Value);
                 variableTypes[name] = p.Value is string ? "nvarchar" : "sql_variant";
             }
-            try
-            {
-                foreach (Stmt s in TSqlTranslator.Parse(TSqlTranslator.Tokenize(sql))) Execute(s);
-            }
-            catch (ReturnSignal) { }
+            foreach (Stmt s in TSqlTranslator.Parse(TSqlTranslator.Tokenize(sql))) Execute(s);
         }
 
         void Execute(Stmt s)
@@ -60,13 +54,6 @@ namespace System.Data.SqlClient
                 case IfStmt i:
                     if (Condition(i.Condition)) Execute(i.Then);
                     else if (i.Else != null) Execute(i.Else);
-                    break;
-                case WhileStmt w:
-                    for (int guard = 0; Condition(w.Condition); guard++)
-                    {
-                        if (guard > 1000000) throw new SqlException(50000, "WHILE loop does not end.");
-                        Execute(w.Body);
-                    }
                     break;
                 case SimpleStmt x:
                     Simple(x.Toks);
@@ -125,26 +112,12 @@ namespace System.Data.SqlClient
                         Assign(t[1].Text, Evaluate(t.Skip(eq + 1).ToList()));
                     }
                     return;                                                    // SET NOCOUNT ON and other session options
-                case "PRINT":
-                case "GRANT":
-                case "DENY":
-                case "REVOKE":
-                case "COMMIT":
-                case "ROLLBACK":
-                    return;
-                case "BEGIN":                                                  // BEGIN TRAN: the batch joins the ambient transaction instead
-                    return;
-                case "RETURN":
-                    throw new ReturnSignal();
                 case "EXEC":
                 case "EXECUTE":
                     Exec(t);
                     return;
                 case "BACKUP":
                     Backup(t);
-                    return;
-                case "TRUNCATE":
-                    Run(new List<Tok> { W("DELETE"), W("FROM") }.Concat(t.Skip(2)).ToList());
                     return;
                 case "SELECT":
                     if (IsAssignment(t)) AssignSelect(t);
@@ -223,14 +196,7 @@ namespace System.Data.SqlClient
         void Exec(List<Tok> t)
         {
             List<Tok> rest = t.Skip(1).ToList();
-            if (rest.Count > 0 && rest[0].IsOp("("))
-            {
-                Nested(Convert.ToString(Evaluate(rest)), new Dictionary<string, object>());
-                return;
-            }
-            if (rest.Count > 2 && rest[0].Kind == TokKind.Var && rest[1].IsOp("=")) rest = rest.Skip(2).ToList();   // EXEC @rc = proc
             string proc = rest[0].Text;
-            while (rest.Count > 2 && rest[1].IsOp(".")) { rest = rest.Skip(2).ToList(); proc = rest[0].Text; }   // master.dbo.proc
             List<List<Tok>> args = rest.Count > 1 ? TSqlTranslator.SplitTop(rest.Skip(1).ToList()) : new List<List<Tok>>();
             switch (proc.ToLowerInvariant())
             {
@@ -246,15 +212,7 @@ namespace System.Data.SqlClient
                 case "sp_grantdbaccess":
                 case "sp_revokedbaccess":
                 case "sp_addrolemember":
-                case "sp_droprolemember":
-                case "sp_adduser":
-                case "sp_dropuser":
-                case "sp_change_users_login":
-                    if (connection.CurrentDatabase == null) throw new SqlException(15007, "No database is in use.");
-                    return;                                                  // database users: every login may use the files
-                case "sp_defaultdb":
-                    SqlServerCatalog.SetLogin(connection.Folder, Convert.ToString(Evaluate(args[0])), false, null, Convert.ToString(Evaluate(args[1])), null);
-                    return;
+                    return;                                                  // database users: a login that opens the database may use it
                 default:
                     throw new SqlException(2812, "Could not find stored procedure '" + proc + "'.");
             }
@@ -327,10 +285,6 @@ namespace System.Data.SqlClient
                         SqlServerCatalog.SetLogin(folder, login, verb == "CREATE", password, defaultDb, enable);
                         return true;
                     }
-                case "USER":
-                case "ROLE":
-                case "SCHEMA":
-                    return true;
                 case "VIEW":
                     {
                         int with = TSqlTranslator.FindTop(t, "WITH");
@@ -372,14 +326,6 @@ namespace System.Data.SqlClient
             if (verb == "CREATE" && index > 0 && index <= 4)
             {
                 CreateIndex(TSqlTranslator.RewriteDdl(t));
-                return true;
-            }
-            if (verb == "DROP" && what == "INDEX")
-            {
-                // DROP INDEX ix ON T / DROP INDEX T.ix
-                List<Tok> d = t.Take(3).ToList();
-                if (t.Count > 4 && t[3].IsOp(".")) d = new List<Tok> { t[0], t[1], t[4] };
-                Run(d);
                 return true;
             }
             return false;
@@ -489,6 +435,7 @@ namespace System.Data.SqlClient
             {
                 if (column == null || !types.TryGetValue(column, out string type) || TSqlFunctions.ClrType(type) != typeof(DateTime) && type != "uniqueidentifier")
                     return value;
+                if (value.Count > 2 && value[0].Is("CONVERT") && value[2].Is(type)) return value;
                 List<Tok> w = new List<Tok> { W("CONVERT"), new Tok(TokKind.Op, "("), W(type), new Tok(TokKind.Op, ",") };
                 w.AddRange(value);
                 w.Add(new Tok(TokKind.Op, ")"));
@@ -571,7 +518,7 @@ namespace System.Data.SqlClient
         void Run(List<Tok> t)
         {
             string verb = t[0].Upper;
-            if (verb == "SELECT" || verb == "WITH") { Query(t, true); return; }
+            if (verb == "SELECT") { Query(t, true); return; }
             SqliteCommand cmd = Command(t, out _);
             using (cmd)
             {
@@ -596,7 +543,7 @@ namespace System.Data.SqlClient
         SqliteCommand Command(List<Tok> t, out Dictionary<string, string> hints)
         {
             SqliteConnection c = connection.Sqlite;
-            if (t.Any(x => x.Is("sysdatabases") || x.Is("databases") || x.Is("server_principals") || x.Is("syslogins") || x.Is("sysobjects") || x.Is("object_id")))
+            if (t.Any(x => x.Is("sysdatabases") || x.Is("databases") || x.Is("server_principals") || x.Is("sysobjects") || x.Is("object_id")))
                 SystemViews(c);
             string sql = TSqlTranslator.ToSqlite(t, IsStringVariable, out hints);
             SqliteCommand cmd = new SqliteCommand(sql, c);
@@ -637,7 +584,6 @@ namespace System.Data.SqlClient
             using (SqliteCommand cmd = new SqliteCommand(
                 "CREATE TEMP TABLE IF NOT EXISTS sysdatabases (name sysname COLLATE " + coll + ", dbid smallint, filename nvarchar(260) COLLATE " + coll + ");" +
                 "CREATE TEMP TABLE IF NOT EXISTS server_principals (name sysname COLLATE " + coll + ", principal_id int, type char(1), type_desc nvarchar(60), is_disabled bit, default_database_name sysname);" +
-                "CREATE TEMP VIEW IF NOT EXISTS syslogins AS SELECT name, default_database_name AS dbname FROM server_principals;" +
                 "CREATE TEMP TABLE IF NOT EXISTS sysobjects (name sysname COLLATE " + coll + ", id int, xtype char(2), type char(2), parent_obj int);" +
                 "CREATE TEMP TABLE IF NOT EXISTS syscolumns (id int, name sysname COLLATE " + coll + ", cdefault int);" +
                 "DELETE FROM sysdatabases; DELETE FROM server_principals; DELETE FROM sysobjects; DELETE FROM syscolumns;", c))
@@ -706,7 +652,7 @@ namespace System.Data.SqlClient
             for (int i = 0; i < n; i++)
             {
                 string name = reader.GetName(i);
-                r.Names[i] = Regex.IsMatch(name, @"^[\p{L}_@#][\p{L}\p{N}_@#$]*$") && !name.Equals("NULL", StringComparison.OrdinalIgnoreCase) ? name : string.Empty;
+                r.Names[i] = name;
                 string type = reader.GetDataTypeName(i);
                 if (type == "INTEGER" || type == "REAL" || type == "TEXT" || type == "BLOB") type = null;  // no declared type: an expression
                 if (type == null && r.Names[i].Length > 0) hints.TryGetValue(r.Names[i], out type);
@@ -731,277 +677,6 @@ namespace System.Data.SqlClient
                 r.Types[i] = t;
             }
             return r;
-        }
-    }
-
-    /// <summary>SQL Server's built-in functions and conversions, over SQLite's values.</summary>
-    internal static class TSqlFunctions
-    {
-        static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
-        static readonly Regex GuidText = new Regex(@"^[0-9a-fA-F]{8}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{4}-[0-9a-fA-F]{12}$");
-        static readonly Regex DateTimeText = new Regex(@"^\d{4}-\d{2}-\d{2}[ T]\d{2}:\d{2}(:\d{2}(\.\d{1,7})?)?$");
-
-        public static string FormatDate(DateTime d) { return d.ToString("yyyy-MM-dd HH:mm:ss.fff", Inv); }
-
-        public static object ParseDate(object value)
-        {
-            switch (value)
-            {
-                case null: return null;
-                case DateTime d: return d;
-                case long l: return new DateTime(1900, 1, 1).AddDays(l);
-                case double x: return new DateTime(1900, 1, 1).AddDays(x);
-            }
-            string s = System.Convert.ToString(value, Inv).Trim();
-            string[] formats = { "yyyy-MM-dd HH:mm:ss.FFFFFFF", "yyyy-MM-ddTHH:mm:ss.FFFFFFF", "yyyy-MM-dd HH:mm", "yyyy-MM-ddTHH:mm", "yyyy-MM-dd", "yyyyMMdd", "yyyyMMdd HH:mm:ss", "yyyy-MM-ddTHH:mm:ss.FFFFFFFK" };
-            if (DateTime.TryParseExact(s, formats, Inv, DateTimeStyles.None, out DateTime dt)) return dt;
-            if (DateTime.TryParse(s, Inv, DateTimeStyles.None, out dt)) return dt;
-            return null;
-        }
-
-        public static Type ClrType(string type)
-        {
-            switch (type)
-            {
-                case "uniqueidentifier": return typeof(Guid);
-                case "datetime": case "smalldatetime": case "date": case "datetime2": return typeof(DateTime);
-                case "bit": return typeof(bool);
-                case "int": return typeof(int);
-                case "smallint": return typeof(short);
-                case "tinyint": return typeof(byte);
-                case "bigint": return typeof(long);
-                case "numeric": case "decimal": case "money": case "smallmoney": return typeof(decimal);
-                case "float": return typeof(double);
-                case "real": return typeof(float);
-                case "varchar": case "nvarchar": case "char": case "nchar": case "text": case "ntext": case "sysname": return typeof(string);
-                case "varbinary": case "binary": case "image": return typeof(byte[]);
-                default: return null;
-            }
-        }
-
-        /// <summary>A SQLite value as the CLR value SQL Server's client gives for that column type.</summary>
-        public static object ToClr(string type, object v)
-        {
-            if (v == null) return DBNull.Value;
-            try
-            {
-                int scale = -1;
-                if (type != null && type.Contains(' '))
-                {
-                    scale = int.Parse(type.Substring(type.IndexOf(' ') + 1), Inv);
-                    type = type.Substring(0, type.IndexOf(' '));
-                }
-                switch (ClrType(type)?.Name)
-                {
-                    case "Guid": return v is byte[] b ? new Guid(b) : Guid.Parse(System.Convert.ToString(v, Inv));
-                    case "DateTime": return ParseDate(v) ?? throw new FormatException("Not a date: " + v);
-                    case "Boolean": return System.Convert.ToInt64(v, Inv) != 0;
-                    case "Int32": return System.Convert.ToInt32(v, Inv);
-                    case "Int16": return System.Convert.ToInt16(v, Inv);
-                    case "Byte": return System.Convert.ToByte(v, Inv);
-                    case "Int64": return System.Convert.ToInt64(v, Inv);
-                    case "Decimal":
-                        decimal m = v is string s ? decimal.Parse(s, NumberStyles.Float, Inv) : System.Convert.ToDecimal(v, Inv);
-                        return scale < 0 ? m : decimal.Parse(m.ToString("F" + scale, Inv), Inv);     // with the column's scale, as 12.50
-                    case "Double": return System.Convert.ToDouble(v, Inv);
-                    case "Single": return System.Convert.ToSingle(v, Inv);
-                    case "String": return System.Convert.ToString(v, Inv);
-                    case "Byte[]": return v is byte[] ? v : Text.Encoding.UTF8.GetBytes(System.Convert.ToString(v, Inv));
-                }
-            }
-            catch (FormatException e)
-            {
-                throw new SqlException(245, "Conversion failed when converting the value '" + v + "' to data type " + type + ".", e);
-            }
-            // an expression: the value tells the type
-            switch (v)
-            {
-                case long l: return l >= int.MinValue && l <= int.MaxValue ? (object)(int)l : l;
-                case double d: return (decimal)d;
-                case string s when GuidText.IsMatch(s): return Guid.Parse(s);
-                case string s when DateTimeText.IsMatch(s): return ParseDate(s);
-                default: return v;
-            }
-        }
-
-        /// <summary>CONVERT(type, value[, style]) / CAST(value AS type).</summary>
-        public static object Convert(string type, object value, long? style)
-        {
-            if (value == null) return null;
-            string baseType = type.Split('(')[0].Trim().ToLowerInvariant();
-            int? length = null;
-            Match m = Regex.Match(type, @"\(\s*(\d+)");
-            if (m.Success) length = int.Parse(m.Groups[1].Value, Inv);
-            switch (baseType)
-            {
-                case "uniqueidentifier":
-                    if (value is byte[] b) return new Guid(b).ToString();
-                    if (!Guid.TryParse(System.Convert.ToString(value, Inv), out Guid g))
-                        throw new SqliteException("Conversion failed when converting from a character string to uniqueidentifier.", 1);
-                    return g.ToString();
-                case "bit":
-                    if (value is string bs) return bs.Equals("true", StringComparison.OrdinalIgnoreCase) ? 1L : bs.Equals("false", StringComparison.OrdinalIgnoreCase) ? 0L : (System.Convert.ToDouble(bs, Inv) != 0 ? 1L : 0L);
-                    return System.Convert.ToDouble(value, Inv) != 0 ? 1L : 0L;
-                case "int": case "smallint": case "tinyint": case "bigint":
-                    if (value is double dd) return (long)Math.Truncate(dd);
-                    return System.Convert.ToInt64(System.Convert.ToString(value, Inv).Trim(), Inv);
-                case "numeric": case "decimal": case "money": case "float": case "real":
-                    {
-                        double x = System.Convert.ToDouble(value is string ds ? ds.Trim() : value, Inv);
-                        Match scale = Regex.Match(type, @",\s*(\d+)");
-                        if (baseType == "money") return Math.Round(x, 4);
-                        return scale.Success ? Math.Round(x, int.Parse(scale.Groups[1].Value, Inv), MidpointRounding.AwayFromZero) : baseType == "numeric" || baseType == "decimal" ? Math.Round(x, MidpointRounding.AwayFromZero) : x;
-                    }
-                case "datetime": case "smalldatetime": case "date": case "datetime2":
-                    {
-                        object d = style == 112 && value is string s112 && s112.Length >= 8
-                            ? DateTime.ParseExact(s112.Substring(0, 8), "yyyyMMdd", Inv)
-                            : ParseDate(value);
-                        if (d == null) throw new SqliteException("Conversion failed when converting date and/or time from character string.", 1);
-                        DateTime dt = (DateTime)d;
-                        return FormatDate(baseType == "date" ? dt.Date : dt);
-                    }
-                case "varchar": case "nvarchar": case "char": case "nchar": case "text": case "ntext": case "sysname":
-                    {
-                        string s = ToText(value, style);
-                        if (length.HasValue && s.Length > length.Value) s = s.Substring(0, length.Value);
-                        else if (!length.HasValue && !type.Contains("(") && s.Length > 30 && !(value is string)) s = s.Substring(0, 30);
-                        return s;
-                    }
-                default:
-                    return value;
-            }
-        }
-
-        static string ToText(object value, long? style)
-        {
-            switch (value)
-            {
-                case double d:
-                    return d.ToString("0.##########", Inv);
-                case string s when GuidText.IsMatch(s):
-                    return s.ToUpperInvariant();
-                case string s when DateTimeText.IsMatch(s) || (style.HasValue && ParseDate(s) != null):
-                    {
-                        DateTime dt = (DateTime)ParseDate(s);
-                        switch (style)
-                        {
-                            case 126: case 127: return dt.ToString(dt.Millisecond == 0 ? "yyyy-MM-ddTHH:mm:ss" : "yyyy-MM-ddTHH:mm:ss.fff", Inv);
-                            case 112: return dt.ToString("yyyyMMdd", Inv);
-                            case 120: case 20: return dt.ToString("yyyy-MM-dd HH:mm:ss", Inv);
-                            case 121: case 21: return dt.ToString("yyyy-MM-dd HH:mm:ss.fff", Inv);
-                            case 23: return dt.ToString("yyyy-MM-dd", Inv);
-                            case 108: case 8: return dt.ToString("HH:mm:ss", Inv);
-                            default: return dt.ToString("MMM d yyyy h:mmtt", Inv);
-                        }
-                    }
-                default:
-                    return System.Convert.ToString(value, Inv);
-            }
-        }
-
-        public static string Substring(string s, long? start, long? length)
-        {
-            if (s == null || start == null || length == null) return null;
-            long from = start.Value - 1, to = from + length.Value;
-            from = Math.Max(0, from);
-            to = Math.Min(s.Length, to);
-            return to <= from ? string.Empty : s.Substring((int)from, (int)(to - from));
-        }
-
-        static string Part(string part)
-        {
-            switch (part.ToLowerInvariant())
-            {
-                case "yy": case "yyyy": case "year": return "year";
-                case "qq": case "q": case "quarter": return "quarter";
-                case "mm": case "m": case "month": return "month";
-                case "dd": case "d": case "day": return "day";
-                case "dy": case "y": case "dayofyear": return "dayofyear";
-                case "wk": case "ww": case "week": return "week";
-                case "dw": case "weekday": return "weekday";
-                case "hh": case "hour": return "hour";
-                case "mi": case "n": case "minute": return "minute";
-                case "ss": case "s": case "second": return "second";
-                case "ms": case "millisecond": return "millisecond";
-                default: throw new SqliteException("'" + part + "' is not a recognized datepart option.", 1);
-            }
-        }
-
-        public static string DateAdd(string part, long? n, object date)
-        {
-            if (n == null || !(ParseDate(date) is DateTime d)) return null;
-            int k = (int)n.Value;
-            switch (Part(part))
-            {
-                case "year": d = d.AddYears(k); break;
-                case "quarter": d = d.AddMonths(3 * k); break;
-                case "month": d = d.AddMonths(k); break;
-                case "day": case "dayofyear": case "weekday": d = d.AddDays(k); break;
-                case "week": d = d.AddDays(7 * k); break;
-                case "hour": d = d.AddHours(k); break;
-                case "minute": d = d.AddMinutes(k); break;
-                case "second": d = d.AddSeconds(k); break;
-                case "millisecond": d = d.AddMilliseconds(k); break;
-            }
-            return FormatDate(d);
-        }
-
-        public static long? DatePart(string part, object date)
-        {
-            if (!(ParseDate(date) is DateTime d)) return null;
-            switch (Part(part))
-            {
-                case "year": return d.Year;
-                case "quarter": return (d.Month - 1) / 3 + 1;
-                case "month": return d.Month;
-                case "day": return d.Day;
-                case "dayofyear": return d.DayOfYear;
-                case "week": return CultureInfo.InvariantCulture.Calendar.GetWeekOfYear(d, CalendarWeekRule.FirstDay, DayOfWeek.Sunday);
-                case "weekday": return (int)d.DayOfWeek + 1;
-                case "hour": return d.Hour;
-                case "minute": return d.Minute;
-                case "second": return d.Second;
-                default: return d.Millisecond;
-            }
-        }
-
-        public static long? DateDiff(string part, object a, object b)
-        {
-            if (!(ParseDate(a) is DateTime x) || !(ParseDate(b) is DateTime y)) return null;
-            switch (Part(part))
-            {
-                case "year": return y.Year - x.Year;
-                case "quarter": return (y.Year - x.Year) * 4 + (y.Month - 1) / 3 - (x.Month - 1) / 3;
-                case "month": return (y.Year - x.Year) * 12 + y.Month - x.Month;
-                case "week": return (long)((y.Date - x.Date).TotalDays / 7);
-                case "hour": return (long)(y - x).TotalHours;
-                case "minute": return (long)(y - x).TotalMinutes;
-                case "second": return (long)(y - x).TotalSeconds;
-                case "millisecond": return (long)(y - x).TotalMilliseconds;
-                default: return (long)(y.Date - x.Date).TotalDays;
-            }
-        }
-
-        /// <summary>'+' where the operand types were not known from the text: numbers add, text concatenates.</summary>
-        public static object Add(object a, object b)
-        {
-            if (a == null || b == null) return null;
-            if (a is string || b is string) return System.Convert.ToString(a, Inv) + System.Convert.ToString(b, Inv);
-            if (a is long x && b is long y) return x + y;
-            return System.Convert.ToDouble(a, Inv) + System.Convert.ToDouble(b, Inv);
-        }
-
-        public static object DatabaseProperty(string property)
-        {
-            switch ((property ?? string.Empty).ToLowerInvariant())
-            {
-                case "isautoclose": case "isautoshrink": return 0L;
-                case "status": return "ONLINE";
-                case "recovery": return "SIMPLE";
-                case "collation": return "Finnish_Swedish_CI_AI";
-                default: return null;
-            }
         }
     }
 }

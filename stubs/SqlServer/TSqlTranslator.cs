@@ -42,7 +42,6 @@ namespace System.Data.SqlClient
     internal sealed class SimpleStmt : Stmt { public List<Tok> Toks; }
     internal sealed class BlockStmt : Stmt { public List<Stmt> Body = new List<Stmt>(); }
     internal sealed class IfStmt : Stmt { public List<Tok> Condition; public Stmt Then; public Stmt Else; }
-    internal sealed class WhileStmt : Stmt { public List<Tok> Condition; public Stmt Body; }
 
     internal static class TSqlTranslator
     {
@@ -206,13 +205,12 @@ namespace System.Data.SqlClient
         {
             Tok first = t[pos];
             if (first.IsOp(";") || first.Is("GO")) { pos++; return null; }
-            if (first.Is("IF") || first.Is("WHILE"))
+            if (first.Is("IF"))
             {
                 pos++;
                 List<Tok> cond = ReadCondition(t, ref pos);
                 if (pos >= t.Count) throw new SqlException(102, "Incorrect syntax near '" + Text(cond) + "'.");
                 Stmt body = ParseStatement(t, ref pos);
-                if (first.Is("WHILE")) return new WhileStmt { Condition = cond, Body = body };
                 while (pos < t.Count && t[pos].IsOp(";")) pos++;
                 Stmt other = null;
                 if (pos < t.Count && t[pos].Is("ELSE"))
@@ -454,9 +452,6 @@ namespace System.Data.SqlClient
             {
                 Tok t = s[i];
                 if (t.Is("CLUSTERED") || t.Is("NONCLUSTERED")) continue;
-                if (t.Is("ON") && i + 1 < s.Count && (s[i + 1].Is("PRIMARY") || (s[i + 1].Kind == TokKind.Ident && s[i + 1].Text.Equals("PRIMARY", StringComparison.OrdinalIgnoreCase))) && (i + 2 >= s.Count || !s[i + 2].Is("KEY"))) { i++; continue; }
-                if (t.Is("TEXTIMAGE_ON")) { i++; continue; }
-                if ((t.Is("WITH") || t.Is("INCLUDE")) && i + 1 < s.Count && s[i + 1].IsOp("(")) { i = Close(s, i + 1); continue; }
                 if (t.IsOp(",") && i + 1 < s.Count && s[i + 1].IsOp(")")) continue;
                 r.Add(t);
             }
@@ -537,12 +532,6 @@ namespace System.Data.SqlClient
                     if (collation == SqlServerCatalog.Collation && name.IndexOf("_CS", StringComparison.OrdinalIgnoreCase) >= 0) collation = "BINARY";
                     continue;
                 }
-                if (t.Is("IDENTITY"))
-                {
-                    if (i + 1 < item.Count && item[i + 1].IsOp("(")) i = Close(item, i + 1);
-                    r.Add(W("PRIMARY")); r.Add(W("KEY")); r.Add(W("AUTOINCREMENT"));
-                    continue;
-                }
                 if (t.Is("DEFAULT") && i + 2 < item.Count && item[i + 1].Kind == TokKind.Word && item[i + 2].IsOp("("))
                 {
                     int c = Close(item, i + 2);
@@ -566,20 +555,32 @@ namespace System.Data.SqlClient
         {
             List<Tok> t = Expressions(s, isStringVariable);
             hints = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
-            int select = t.FindIndex(x => x.Is("SELECT"));
-            if (select >= 0)
+            if (t.Count == 0 || !t[0].Is("SELECT")) return Text(t);
+            int from = FindTop(t, "FROM");
+            int end = from < 0 ? new[] { "UNION", "WHERE", "ORDER", "GROUP", "LIMIT" }.Select(w => FindTop(t, w)).Where(x => x > 0).DefaultIfEmpty(t.Count).Min() : from;
+            List<Tok> result = new List<Tok> { t[0] };
+            foreach (List<Tok> item in SplitTop(t.Skip(1).Take(end - 1).ToList()))
             {
-                int from = FindTop(t, "FROM", select);
-                List<Tok> list = t.Skip(select + 1).Take((from < 0 ? t.Count : from) - select - 1).ToList();
-                foreach (List<Tok> item in SplitTop(list))
+                if (result.Count > 1) result.Add(Op(","));
+                result.AddRange(item);
+                List<Tok> e = item.Count > 0 && item[0].Is("DISTINCT") ? item.Skip(1).ToList() : item;
+                if (e.Count == 0) continue;
+                Tok last = e[e.Count - 1];
+                Tok before = e.Count >= 2 ? e[e.Count - 2] : null;
+                bool aliased = before != null && (last.IsName || last.Kind == TokKind.Str) && (before.Is("AS") || before.Kind != TokKind.Op || before.IsOp(")"));
+                if (aliased)
                 {
-                    Tok expr = item.Count > 0 ? item[0] : null;
-                    if (expr != null && expr.Is("DISTINCT") && item.Count > 1) { item.RemoveAt(0); expr = item[0]; }
-                    if (item.Count == 3 && item[1].Is("AS") && expr.Hint != null) hints[item[2].Text] = expr.Hint;
-                    else if (item.Count == 2 && expr.Hint != null && (item[1].IsName || item[1].Kind == TokKind.Str)) hints[item[1].Text] = expr.Hint;
+                    Tok expr = e[0];
+                    if ((e.Count == 3 && e[1].Is("AS") || e.Count == 2) && expr.Hint != null) hints[last.Text] = expr.Hint;
+                    continue;
                 }
+                // an expression without alias has no name at SQL Server (SQLite would name it by its text)
+                bool column = (e.Count == 1 && (e[0].IsName && !e[0].Is("NULL") || e[0].IsOp("*")))
+                    || (e.Count % 2 == 1 && Enumerable.Range(0, e.Count).All(k => k % 2 == 1 ? e[k].IsOp(".") : e[k].IsName || (k == e.Count - 1 && e[k].IsOp("*"))));
+                if (!column) { result.Add(W("AS")); result.Add(new Tok(TokKind.Ident, string.Empty)); }
             }
-            return Text(t);
+            result.AddRange(t.Skip(end));
+            return Text(result);
         }
 
         static List<Tok> Expressions(List<Tok> s, Func<string, bool> isStringVariable)
@@ -596,11 +597,6 @@ namespace System.Data.SqlClient
                     while (i + 1 < s.Count && s[i + 1].IsOp(".")) i++;
                     if (i + 1 < s.Count && s[i + 1].Is("dbo")) { i++; while (i + 1 < s.Count && s[i + 1].IsOp(".")) i++; }
                     if (sys && i + 1 < s.Count && s[i + 1].Is("databases")) { i++; r.Add(W("sysdatabases")); }
-                    continue;
-                }
-                if (t.Is("WITH") && i + 2 < s.Count && s[i + 1].IsOp("(") && (s[i + 2].Is("NOLOCK") || s[i + 2].Is("ROWLOCK") || s[i + 2].Is("UPDLOCK") || s[i + 2].Is("HOLDLOCK")))
-                {
-                    i = Close(s, i + 1);
                     continue;
                 }
                 if (t.Is("SELECT"))
@@ -663,11 +659,10 @@ namespace System.Data.SqlClient
                 string rest = string.Join(", ", rawArgs.Skip(1).Select(a => Text(Expressions(a, isStringVariable))));
                 return Typed("tsql_convert('" + Text(rawArgs[0]) + "', " + rest + ")", BaseType(rawArgs[0]));
             }
-            if ((upper == "DATEADD" || upper == "DATEPART" || upper == "DATEDIFF" || upper == "DATENAME") && rawArgs.Count >= 2)
+            if ((upper == "DATEADD" || upper == "DATEPART") && rawArgs.Count >= 2)
             {
                 string rest = string.Join(", ", rawArgs.Skip(1).Select(a => Text(Expressions(a, isStringVariable))));
-                string fn = upper == "DATENAME" ? "DATEPART" : upper;
-                return Raw("tsql_" + fn.ToLowerInvariant() + "('" + rawArgs[0][0].Text + "', " + rest + ")", upper == "DATEADD" ? "datetime" : "int");
+                return Raw("tsql_" + upper.ToLowerInvariant() + "('" + rawArgs[0][0].Text + "', " + rest + ")", upper == "DATEADD" ? "datetime" : "int");
             }
             List<Tok>[] a = rawArgs.Select(x => Expressions(x, isStringVariable)).ToArray();
             string[] args = a.Select(x => Text(x)).ToArray();
@@ -676,22 +671,14 @@ namespace System.Data.SqlClient
             switch (upper)
             {
                 case "ISNULL": return Raw("IFNULL(" + all + ")", Hint(0) ?? Hint(1));
-                case "COALESCE": return Raw("COALESCE(" + all + ")", Hint(0) ?? Hint(1));
                 case "LEN": return Raw("tsql_len(" + all + ")", "int");
-                case "DATALENGTH": return Raw("length(" + all + ")", "int");
                 case "SUBSTRING": return Typed("tsql_substring(" + all + ")", "varchar");
                 case "LEFT": return Typed("tsql_left(" + all + ")", "varchar");
                 case "RIGHT": return Typed("tsql_right(" + all + ")", "varchar");
-                case "CHARINDEX": return Raw("tsql_charindex(" + args[0] + ", " + args[1] + ")", "int");
-                case "YEAR": return Raw("tsql_datepart('yy', " + all + ")", "int");
-                case "MONTH": return Raw("tsql_datepart('mm', " + all + ")", "int");
-                case "DAY": return Raw("tsql_datepart('dd', " + all + ")", "int");
-                case "GETDATE": case "CURRENT_TIMESTAMP": case "SYSDATETIME": return Raw("getdate()", "datetime");
                 case "NEWID": return Raw("newid()", "uniqueidentifier");
                 case "COUNT": return Raw("COUNT(" + all + ")", "int");
-                case "QUOTENAME": return Typed("'[' || replace(" + args[0] + ", ']', ']]') || ']'", "varchar");
-                case "UPPER": case "LOWER": case "LTRIM": case "RTRIM": case "REPLACE": return Typed(name + "(" + all + ")", "varchar");
-                case "MAX": case "MIN": case "SUM": case "ABS": case "ROUND": return Raw(name + "(" + all + ")", Hint(0));
+                case "REPLACE": return Typed("REPLACE(" + all + ")", "varchar");
+                case "MAX": case "MIN": return Raw(name + "(" + all + ")", Hint(0));
                 case "DATABASEPROPERTYEX": return Raw("databasepropertyex(" + all + ")", "int");
                 case "OBJECT_ID": return Raw("(SELECT id FROM sysobjects WHERE name = " + args[0] + ")", "int");
                 default: return Raw(name + "(" + all + ")");

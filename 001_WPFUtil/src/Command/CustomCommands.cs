@@ -129,7 +129,12 @@ namespace WPFUtil.Command
             GetStartedWizard,
             GetStartedLog,
             OpenHelp,
-            LocalHelp
+            LocalHelp,
+            // The names the record browsing code uses for the same commands.
+            BrowseHome = FirstRecord,
+            BrowsePrevious = PreviousRecord,
+            BrowseNext = NextRecord,
+            BrowseEnd = LastRecord,
         }
 
         public CustomCommands()

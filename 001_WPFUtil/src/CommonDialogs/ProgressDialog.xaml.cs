@@ -23,6 +23,12 @@ namespace WPFUtil.CommonDialogs {
         public enum ThreadingType {
             UseBackgroundThread,
             UseUIThread,
+            // Other names the callers use: work on its own thread, or on the window's (UI)
+            // thread, where the client DLL's transaction API is called too.
+            OtherThread = UseBackgroundThread,
+            OneThread = UseUIThread,
+            LongWindowDispatcher = UseUIThread,
+            TransAPI = UseUIThread,
         }
 
         /// <summary>

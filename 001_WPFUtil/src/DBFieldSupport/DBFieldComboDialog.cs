@@ -11,9 +11,7 @@ using System.Windows.Data;
 using System.ComponentModel;
 using Util.DataTypeExtension;
 using Util.DataClasses;
-using Util.UtilFunctions;
 using Util.Diagnostics;
-using Util.Validation;
 using Util.Object;
 using WPFUtil.DataGridColumnUtil;
 using WPFUtil.PLRecalcableSupport;
@@ -270,6 +268,11 @@ namespace WPFUtil.DBFieldSupport
             SetItemsSource(itemsSource);
             SetUp(true);
             return true;
+        }
+
+        public override bool InitCombo(IEnumerable itemsSource, string displayMemberPath, string selectedValuePath)
+        {
+            return InitComboSub(itemsSource, null, null, displayMemberPath, selectedValuePath, null);
         }
 
         // ReSharper disable once UnusedMember.Global

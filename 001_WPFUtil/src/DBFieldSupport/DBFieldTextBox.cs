@@ -4,9 +4,7 @@ using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using System.Windows.Media.Animation;
-using Util.DataTypeConversionSupport;
 using Util.DataTypeExtension;
-using Util.Threading;
 using WPFUtil.Validation;
 using WPFUtil.WindowSupport;
 
@@ -208,6 +206,14 @@ namespace WPFUtil.DBFieldSupport
     {
       get { return _imageClickHandler; }
       set { _imageClickHandler = value; }
+    }
+
+    /// <summary>
+    /// The data type that decides which keys the field accepts.
+    /// </summary>
+    public DataTypeEnum GetDBFieldTextBoxDataType()
+    {
+      return DataType;
     }
 
     /// <summary>

@@ -16,6 +16,20 @@ namespace WPFUtil.DBFieldSupport
 		Date,
 		Time,
 		UnknownDecimal,
+		/// <summary>
+		/// The names the application gives the database field types; each one means the input
+		/// rules of the member it equals.
+		/// </summary>
+		StringType = String,
+		IntType = Int,
+		LongType = Int,
+		DecimalType = UnknownDecimal,
+		DateTimeType = Date,
+		BoolType,
+		UnknownType = Default,
+		Text = String,
+		Money = Numeric2,
+		Quantity = UnknownDecimal,
 	}
     
 	public interface IDBFieldApplication

@@ -43,7 +43,7 @@ namespace WPFUtil.DataGrid
     /// <summary>
     /// Only entries with Visible set become columns, appended in list order.
     /// </summary>
-    public static void Add(DataGrid dg, List<ListFieldEntry> listFieldList)
+    public static void Add(DataGrid dg, IEnumerable<ListFieldEntry> listFieldList)
     {
       foreach (ListFieldEntry lfe in listFieldList)
         if (lfe.Visible)

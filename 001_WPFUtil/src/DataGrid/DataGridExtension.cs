@@ -266,7 +266,12 @@ namespace WPFUtil.DataGrid
         {
             Row,
             Header,
-            Other
+            Other,
+            // Other names the callers use for a double click on a row.
+            InGrid = Row,
+            DataRow = Row,
+            DataGridRow = Row,
+            DataGridCell = Row,
         }
 
         public static DoubleClickSource

@@ -16,7 +16,7 @@ using Util.DataClasses;
 
 namespace WPFUtil.DataGrid
 {
-    public class Utilities
+    public static class Utilities
     {
         /// <summary>
         /// rowIx indexes Items in view order. colIx indexes the Columns collection, not the display
@@ -48,7 +48,7 @@ namespace WPFUtil.DataGrid
         /// <summary>
         /// Reselects the item at SelectedIndex, scrolls to it and moves focus into its row.
         /// </summary>
-        public static void SyncCurrentGridCell(System.Windows.Controls.DataGrid dg)
+        public static void SyncCurrentGridCell(this System.Windows.Controls.DataGrid dg)
         {
             dg.UpdateLayout();
 
@@ -295,7 +295,7 @@ namespace WPFUtil.DataGrid
             return childControl;
         }
 
-        public static List<ColDef> GetColumnDefinitions(System.Windows.Controls.DataGrid dataGrid)
+        public static List<ColDef> GetColumnDefinitions(this System.Windows.Controls.DataGrid dataGrid)
         {
             return GetColumnDefinitions(dataGrid, false);
         }

@@ -17,6 +17,9 @@ using WPFUtil.PLRecalcableSupport;
 
 namespace WPFUtil.DataGridColumnUtil
 {
+#if SECOND_COPY_OF_IDATAGRIDCOLUMNUTIL
+	// Second copy of IDataGridColumnUtil, left out of the build: the interface is built from
+	// IDataGridColumnUtil.cs, the copy that Bureau's DataGridColumnUtilHelper implements.
 	public interface IDataGridColumnUtil
 	{
 		IMessageUpdaterControlContainer GetCurrentMuc();
@@ -31,6 +34,7 @@ namespace WPFUtil.DataGridColumnUtil
 
 		void RestoreOriginalColumnSettings(string key);
 	}
+#endif
 
 	public class DataGridColumnUtil 
 	{
@@ -119,6 +123,11 @@ namespace WPFUtil.DataGridColumnUtil
 			DataGridColumnUtilHelper = dataGridColumnUtilHelper;
 		}
 
+		public void Init(DBFieldComboDialog comboDialog, string dataGridKey)
+		{
+			Init(comboDialog, dataGridKey, null);
+		}
+
 		public void Init(DBFieldComboDialog comboDialog, string dataGridKey, List<SortDescription> sortOrder)
 		{
 			// After the first call, later calls to this overload do nothing, even with a different
@@ -199,6 +208,11 @@ namespace WPFUtil.DataGridColumnUtil
 			{
 				Mouse.Capture(dBFieldComboDialog, CaptureMode.SubTree);
 			}
+		}
+
+		public void Init(ExtDataGrid dataGrid, IGroupable groupableObject, string dataGridKey)
+		{
+			Init(dataGrid, groupableObject, dataGridKey, null, null, null);
 		}
 
 		public void Init(ExtDataGrid dataGrid, IGroupable groupableObject, string dataGridKey,

@@ -13,5 +13,18 @@ namespace WPFUtil.Enums
 		eSelectInList = 20,
 		eGotoMucRecord,
 		DeleteSelected,
+
+		/// <summary>
+		/// The names the views raise: each one is the action of the member it equals. The data
+		/// is a ChangeContentObj for ChangeContent, a business object for eSelectInList, a Guid?
+		/// for eGotoMucRecord.
+		/// </summary>
+		ExecuteChangeContent = ChangeContent,
+		mucaActivatePage = ChangeContent,
+		SelectInListOrGrid = eSelectInList,
+		SelectCustomer = eSelectInList,
+		SelectId = eGotoMucRecord,
+		Delete = DeleteSelected,
+		NoteDelete = DeleteSelected,
 	}
 }

@@ -9,5 +9,20 @@ namespace WPFUtil.Enums
 		CloseContent,
 
 		SetStatusBar,
+
+		/// <summary>
+		/// Closes the main window itself.
+		/// </summary>
+		CloseMainWindow,
+
+		/// <summary>
+		/// The names the views raise: each one is the action of the member it equals. A view
+		/// that quits or releases itself closes the active content.
+		/// </summary>
+		Close = CloseContent,
+		Quit = CloseContent,
+		ReleaseMuc = CloseContent,
+		ShowHotbarMucPage = CloseContent,
+		SetStatusBarText = SetStatusBar,
 	}
 }

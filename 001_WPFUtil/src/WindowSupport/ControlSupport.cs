@@ -9,7 +9,7 @@ using WPFUtil.MucSupport;
 
 
 namespace WPFUtil.WindowSupport {
-	public class ControlSupport {
+	public static class ControlSupport {
 		private static bool _hasFoundAndAssertedEmptyNameOnControl = true;
 		private static int outputLogicalTreeLevel = 0;
 
@@ -23,7 +23,7 @@ namespace WPFUtil.WindowSupport {
 		}
 
 		/// <summary>Gets the logical tree path.</summary>
-		public static string GetLogicalTreePath(object control) {
+		public static string GetLogicalTreePath(this object control) {
 			string fullPath = ControlSupport.GetLogicalTreePath(Application.Current.MainWindow, control);
 			if (fullPath.IsEmpty()) {
 				Window win = WindowSupport.GetActiveWindow();
@@ -49,7 +49,7 @@ namespace WPFUtil.WindowSupport {
 		/// </summary>
 		/// <param name="startObj">The start obj.</param>
 		/// <param name="control">The control.</param>
-		public static string GetLogicalTreePath(object startObj, object control) {
+		public static string GetLogicalTreePath(this object startObj, object control) {
 			string path;
 			// The search only succeeds when startObj is a FrameworkElement, so fe is non-null
 			// below.
@@ -107,7 +107,7 @@ namespace WPFUtil.WindowSupport {
 			// This is a plain if, not else if. These lists also search their visual tree, so
 			// elements that exist only in their templates or generated items can be matched. The
 			// name is added even when it is empty, giving a bare "_".
-			if (feStartObj is ListBox || feStartObj is ComboBox || feStartObj is DataGrid) {
+			if (feStartObj is ListBox || feStartObj is ComboBox || feStartObj is System.Windows.Controls.DataGrid) {
 				subPath += "_" + MakeFirstCharUpper(feStartObj.Name);
 				searchInVisualTree = true;
 			}
@@ -309,7 +309,7 @@ namespace WPFUtil.WindowSupport {
 		/// <summary>Finds the visual parent.</summary>
 		/// <typeparam name="T"></typeparam>
 		/// <param name="element">The element.</param>
-		public static T FindVisualParent<T>(UIElement element) where T : UIElement {
+		public static T FindVisualParent<T>(this UIElement element) where T : UIElement {
 			UIElement parent = element;
 			while (parent != null) {
 				T correctlyTyped = parent as T;

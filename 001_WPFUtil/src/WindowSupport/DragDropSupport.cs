@@ -8,7 +8,6 @@ using Microsoft.Office.Interop.Outlook;
 using System.Runtime.InteropServices;
 using Util;
 using WPFUtil.Cursor;
-using Util.Misc;
 using Util.Diagnostics;
 using Util.DataTypeExtension;
 using Exception = System.Exception;

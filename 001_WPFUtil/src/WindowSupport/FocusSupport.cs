@@ -14,7 +14,7 @@ namespace WPFUtil.WindowSupport
   /// Static helpers that move keyboard focus by walking the logical tree, treating DatePicker and
   /// DBFieldComboDialog as focusable through their inner text box.
   /// </summary>
-  public class FocusSupport
+  public static class FocusSupport
   {
     #region DoTrace
 
@@ -59,7 +59,7 @@ namespace WPFUtil.WindowSupport
       }
     }
 
-    public static void SetFocusToFirstTabStopAfterObject( object obj )
+    public static void SetFocusToFirstTabStopAfterObject( this object obj )
     {
       if( obj is Control )
       {
@@ -107,7 +107,7 @@ namespace WPFUtil.WindowSupport
       // Control typer som har en child som kan ha fokus:
       if( ctrl is DatePicker || ctrl is DBFieldSupport.DBFieldComboDialog )
       {
-        return ctrl.FindTextBoxInVisualTree();
+        return PLRecalcableHelper.FindTextBoxInVisualTree( ctrl );
       }
 
       return ctrl;
@@ -274,7 +274,7 @@ namespace WPFUtil.WindowSupport
 
     #region SetFocusToNextTabStop
 
-    public static void SetFocusToNextTabStop( Control oriControl )
+    public static void SetFocusToNextTabStop( this Control oriControl )
     {
       FrameworkElement firstCtrl = null;
       // Repeats MoveFocus until a Focusable FrameworkElement has focus, or focus comes back to the

@@ -110,6 +110,22 @@ namespace BureauOutlookAddin
         {
         }
 
+        /// <summary>
+        /// Implements the OnStartupComplete method of the IDTExtensibility2 interface. Puts the
+        /// copy button into the explorer's Standard command bar and wires its Click, so
+        /// OnBeginShutdown has a button to delete. The button is temporary: Outlook drops it on exit.
+        /// </summary>
+        public void OnStartupComplete(ref Array custom)
+        {
+            object missing = Type.Missing;
+            CommandBars commandBars = applicationObject.ActiveExplorer().CommandBars;
+            toolbarButton = (CommandBarButton)commandBars["Standard"].Controls.Add(MsoControlType.msoControlButton, missing, missing, missing, true);
+            toolbarButton.Caption = btnText;
+            toolbarButton.Style = MsoButtonStyle.msoButtonCaption;
+            toolbarButton.Visible = true;
+            toolbarButton.Click += new _CommandBarButtonEvents_ClickEventHandler(OnToolbarButtonClick);
+        }
+
         public void applicationObject_ItemContextMenuDisplay(Microsoft.Office.Core.CommandBarButton CommandBar, Microsoft.Office.Interop.Outlook.Selection Selection)
         {
         }

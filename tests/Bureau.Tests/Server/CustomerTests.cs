@@ -1,0 +1,112 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using BureauServer;
+using BureauServer.BusinessObjects;
+using BureauServer.Selections;
+using Xunit;
+
+namespace Bureau.Tests.Server
+{
+    [Collection("Bureau database")]
+    public class CustomerTests : IClassFixture<BureauDatabase>
+    {
+        readonly BureauDatabase db;
+        readonly ServerBLL server;
+
+        public CustomerTests(BureauDatabase db)
+        {
+            this.db = db;
+            db.Open();
+            server = db.Server;
+        }
+
+        [Fact]
+        public void InsertWithFiscalYearGetAndList()
+        {
+            Customer customer = db.NewCompany("1001", "Ärlig Revision AB");
+            FiscalYear year = server.FiscalYears.GetNew(customer.CustomerId);
+            year.StartDate = new DateTime(2024, 1, 1);
+            year.EndDate = new DateTime(2024, 12, 31);
+            customer.FiscalYears.Add(year);
+            Guid id = db.Insert(customer);
+
+            Customer read = server.Customers.GetComplete(id);
+            Assert.Equal("Ärlig Revision AB", read.CompanyName);
+            Assert.Equal(Customer.CustomerTypeEnum.AB, read.CustomerType);
+            Assert.Contains(read.FiscalYears, f => f.StartDate == year.StartDate && f.EndDate == year.EndDate);
+
+            CustomerListSelection selection = new CustomerListSelection();
+            selection.CustomerStatus = (short)Customer.CustomerStatusEnum.Active;
+            Assert.Contains(server.Customers.GetBOList(selection, null, null), c => c.CustomerId == id);
+            selection.CustomerStatus = (short)Customer.CustomerStatusEnum.Prospect;
+            Assert.DoesNotContain(server.Customers.GetBOList(selection, null, null), c => c.CustomerId == id);
+        }
+
+        [Fact]
+        public void UpdateAndDelete()
+        {
+            Guid id = db.Insert(db.NewCompany("1002", "Gammalt Namn AB"));
+            Customer customer = server.Customers.GetComplete(id);
+            customer.PrepareForUpdate();
+            customer.CompanyName = "Nytt Namn AB";
+            OpStatus update = server.Customers.Update(customer);
+            Assert.True(update.IsOK, update.ErrorText + update.DebugErrorText);
+            Assert.Equal("Nytt Namn AB", server.Customers.Get(id).CompanyName);
+
+            // The delete commits only once the customer's online database is gone; the stand-in of
+            // the native DLL refuses to drop one that does not exist (see the report), so it is made.
+            string online = string.Format("KHLON_{0}_{1}", id.ToString().Replace('-', '_'), BureauDatabase.Name);
+            using (var sa = ServerBLL.GetSAConnection(server.SessionData.DatabaseServerInstance))
+                ServerBLL.ExecuteSQL(sa, "CREATE DATABASE [" + online + "]");
+            OpStatus delete = server.Customers.Delete(id);
+            Assert.True(delete.IsOK, delete.ErrorText + delete.DebugErrorText);
+            Assert.False(server.Customers.CustomerExists(id));
+            Assert.False(server.IsValidDatabase(online));
+        }
+
+        [Fact]
+        public void NextCustomerNumberFollowsTheHighestUsed()
+        {
+            db.Insert(db.NewCompany("K0107", "Nummer AB"));
+            Assert.Equal("K0108", ServerBLL.CustomerDataManager.GetNextCustomerNo("K0100", server));
+            Assert.Equal("K0500", ServerBLL.CustomerDataManager.GetNextCustomerNo("K0500", server));
+        }
+
+        [Fact]
+        public void FoundByPersonalAndCustomerNumber()
+        {
+            Customer person = db.NewCompany("2001", string.Empty);
+            person.CustomerType = Customer.CustomerTypeEnum.Privatperson;
+            person.LastName = "Svensson";
+            person.FirstName = "Åsa";
+            person.CivilStatus = Customer.CivilStatusEnum.Unmarried;
+            person.OrgNo = "196408233234";
+            Guid id = db.Insert(person);
+
+            Assert.Equal(id, Assert.Single(server.Customers.GetCustomerFromPersonalNo("196408233234", false)).CustomerId);
+            Assert.Equal(id, Assert.Single(server.Customers.GetCustomerFromCustomerNo("2001", false)).CustomerId);
+            Assert.Empty(server.Customers.GetCustomerFromCustomerNo("2999", false));
+        }
+
+        [Fact]
+        public void SaveIsRefusedWhenTheCustomerIsInvalid()
+        {
+            db.Insert(db.NewCompany("3001", "Först AB"));
+            Guid id;
+
+            OpStatus duplicate = server.Customers.Insert(db.NewCompany("3001", "Dubblett AB"), out id);
+            Assert.False(duplicate.IsOK);
+            Assert.Contains("3001 används redan", duplicate.ErrorText);
+            Assert.Equal(Guid.Empty, id);
+
+            OpStatus noName = server.Customers.Insert(db.NewCompany("3002", string.Empty), out id);
+            Assert.False(noName.IsOK);
+            Assert.Contains("Företagsnamnet måste anges", noName.ErrorText);
+
+            OpStatus badNo = server.Customers.Insert(db.NewCompany("30/03", "Snedstreck AB"), out id);
+            Assert.False(badNo.IsOK);
+            Assert.False(server.Customers.CustomerNoExists(Guid.Empty, "3002"));
+        }
+    }
+}
