@@ -214,12 +214,18 @@ namespace Microsoft.Office.Interop.Excel
         /// <summary>Marks the range's columns to take the width of their contents.</summary>
         public object AutoFit()
         {
-            for (int column = column1; column <= column2 && column > 0; column++)
+            if (column2 == int.MaxValue)
             {
-                sheet.AutoFitColumns.Add(column);
-                if (column == int.MaxValue)
-                    break;
+                foreach (long key in sheet.CellStore.Keys)
+                {
+                    int column = (int)(key & 0xffffffff);
+                    if (column >= column1)
+                        sheet.AutoFitColumns.Add(column);
+                }
+                return true;
             }
+            for (int column = column1; column <= column2; column++)
+                sheet.AutoFitColumns.Add(column);
             return true;
         }
 

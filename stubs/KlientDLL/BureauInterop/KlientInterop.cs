@@ -16,6 +16,13 @@ namespace BureauInterop.Klient
                 using (SqlConnection connection = new SqlConnection(string.Format("Data Source={0};Initial Catalog=master;Integrated Security=True", databaseServerInstance)))
                 {
                     connection.Open();
+                    // A database that isn't there is already deleted.
+                    using (SqlCommand exists = new SqlCommand("SELECT COUNT(*) FROM master..sysdatabases WHERE name = @name", connection))
+                    {
+                        exists.Parameters.AddWithValue("@name", databaseName);
+                        if (Convert.ToInt32(exists.ExecuteScalar()) == 0)
+                            return true;
+                    }
                     using (SqlCommand command = new SqlCommand(string.Format("DROP DATABASE [{0}]", databaseName.Replace("]", "]]")), connection))
                         command.ExecuteNonQuery();
                 }

@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using BureauServer;
 using BureauServer.BusinessObjects;
-using Util;
 using Xunit;
 
 namespace Bureau.Tests.Server
@@ -18,6 +17,8 @@ namespace Bureau.Tests.Server
         public readonly string Folder = Path.Combine(Path.GetTempPath(), "BureauTests", Guid.NewGuid().ToString("N"));
         public readonly ServerBLL Server = new ServerBLL();
         public readonly bool Created;
+        /// <summary>A new database has no program users: the first login is made with an empty signature.</summary>
+        public readonly bool EmptyWhenCreated;
 
         public BureauDatabase()
         {
@@ -28,6 +29,7 @@ namespace Bureau.Tests.Server
             Server.CreateSessionData(true);
             Created = Server.CreateDatabaseTables(Name, "Testbyrån AB", "556677-8899");
             Open();
+            EmptyWhenCreated = !Server.ProgramUsers.HasProgramUsers(Server.SessionData.Bureau.BureauId);
             ProgramUser admin = NewProgramUser("ADM", ProgramUser.AccessRightsEnum.BureauAdm);
             admin.NewPassword = AdminPassword;
             admin.WindowsUserName = "byraadmin";

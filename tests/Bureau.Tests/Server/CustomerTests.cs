@@ -43,10 +43,26 @@ namespace Bureau.Tests.Server
             Assert.DoesNotContain(server.Customers.GetBOList(selection, null, null), c => c.CustomerId == id);
         }
 
+        // Deleting a customer takes its missions, contacts and notes with it; the contact person stays.
         [Fact]
         public void UpdateAndDelete()
         {
-            Guid id = db.Insert(db.NewCompany("1002", "Gammalt Namn AB"));
+            Customer created = db.NewCompany("1002", "Gammalt Namn AB");
+            created.MissionSelections.Accounting.HasMission = true;
+            created.MissionSelections.Accounting.Responsible = new CustomerMissionSelections.RoleInfo(null, db.AdminId, "ADM", null, ProgramUser.RoleTypeEnum.Responsible);
+            Guid id = db.Insert(created);
+            CustomerPerson contact = server.CustomerPersons.GetNew();
+            contact.CustomerId = id;
+            contact.FirstName = "Lena";
+            contact.LastName = "Ström";
+            Guid contactId, personId, noteId;
+            Assert.True(server.CustomerPersons.Insert(contact, out contactId, out personId).IsOK);
+            Note note = server.Notes.GetNew();
+            note.CustomerId = id;
+            note.ProgramUserId = db.AdminId;
+            note.Text = "Möte";
+            Assert.True(server.Notes.Insert(note, out noteId).IsOK);
+
             Customer customer = server.Customers.GetComplete(id);
             customer.PrepareForUpdate();
             customer.CompanyName = "Nytt Namn AB";
@@ -54,15 +70,13 @@ namespace Bureau.Tests.Server
             Assert.True(update.IsOK, update.ErrorText + update.DebugErrorText);
             Assert.Equal("Nytt Namn AB", server.Customers.Get(id).CompanyName);
 
-            // The delete commits only once the customer's online database is gone; the stand-in of
-            // the native DLL refuses to drop one that does not exist (see the report), so it is made.
-            string online = string.Format("KHLON_{0}_{1}", id.ToString().Replace('-', '_'), BureauDatabase.Name);
-            using (var sa = ServerBLL.GetSAConnection(server.SessionData.DatabaseServerInstance))
-                ServerBLL.ExecuteSQL(sa, "CREATE DATABASE [" + online + "]");
             OpStatus delete = server.Customers.Delete(id);
             Assert.True(delete.IsOK, delete.ErrorText + delete.DebugErrorText);
             Assert.False(server.Customers.CustomerExists(id));
-            Assert.False(server.IsValidDatabase(online));
+            Assert.Null(server.Notes.Get(noteId));
+            Assert.Empty(server.CustomerPersons.GetCustomerPersonsFromPersonId(personId));
+            Assert.NotNull(server.Persons.Get(personId));
+            Assert.False(server.CustomerMissions.HasCustomerMission(id, Mission.AccountingId));
         }
 
         [Fact]
