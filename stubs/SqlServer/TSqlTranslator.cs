@@ -51,15 +51,14 @@ namespace System.Data.SqlClient
             "BY", "ORDER", "GROUP", "HAVING", "IS", "IN", "LIKE", "BETWEEN", "SET", "VALUES", "INTO", "UNION", "ALL", "DISTINCT",
             "THEN", "WHEN", "ELSE", "END", "CASE", "EXISTS", "ASC", "DESC", "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP",
             "TABLE", "VIEW", "INDEX", "DEFAULT", "CHECK", "CONSTRAINT", "PRIMARY", "KEY", "FOREIGN", "REFERENCES", "UNIQUE", "COLLATE",
-            "LIMIT", "ESCAPE", "WITH", "IF", "BEGIN", "TOP", "EXCEPT", "INTERSECT", "DECLARE", "EXEC", "EXECUTE", "USE", "PRINT",
-            "WHILE", "RETURN", "GO", "CLUSTERED", "NONCLUSTERED", "TRUNCATE", "GRANT"
+            "LIMIT", "ESCAPE", "WITH", "IF", "BEGIN", "TOP", "EXCEPT", "INTERSECT", "DECLARE", "EXEC", "EXECUTE", "USE", "GO",
+            "CLUSTERED", "NONCLUSTERED"
         };
 
         static readonly HashSet<string> StatementStarts = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
         {
             "SELECT", "INSERT", "UPDATE", "DELETE", "CREATE", "ALTER", "DROP", "IF", "ELSE", "BEGIN", "END", "DECLARE", "SET", "USE",
-            "EXEC", "EXECUTE", "PRINT", "GRANT", "DENY", "REVOKE", "TRUNCATE", "RETURN", "WHILE", "COMMIT", "ROLLBACK", "BACKUP",
-            "RESTORE", "GO", "OPEN", "CLOSE", "FETCH", "DEALLOCATE"
+            "EXEC", "EXECUTE", "BACKUP", "GO"
         };
 
         // ---------------------------------------------------------------- tokens
@@ -220,7 +219,7 @@ namespace System.Data.SqlClient
                 }
                 return new IfStmt { Condition = cond, Then = body, Else = other };
             }
-            if (first.Is("BEGIN") && !(pos + 1 < t.Count && (t[pos + 1].Is("TRAN") || t[pos + 1].Is("TRANSACTION"))))
+            if (first.Is("BEGIN"))
             {
                 pos++;
                 BlockStmt block = new BlockStmt();
