@@ -19,6 +19,7 @@ using System.Collections;
 using System.IO;
 using BureauServer.BusinessObjects;
 using System.Diagnostics;
+using Activity = BureauServer.BusinessObjects.Activity;
 using Message = WPFUtil.Message.Message;
 using Util.CommonDialogSupport;
 using Bureau.Dialogs;
@@ -38,7 +39,7 @@ using System.Windows.Documents;
 using System.Xml.Linq;
 
 
-public partial class AnnualReportSendMuc : Bureau.UserControls.MainUserControl, ISearchCombo
+public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserControl, ISearchCombo
 {
   public static List<ComboAnnualReportTypeEntry> AnnualReportTypes = new List<ComboAnnualReportTypeEntry>
     {
@@ -596,7 +597,7 @@ public partial class AnnualReportSendMuc : Bureau.UserControls.MainUserControl, 
     }
     using (new WPFUtil.Cursor.WaitCursor()) {
 
-      if (dialog.TypeOfPrint == PrintSelectionDialog.PrintTypeEnum.List) { // Skriv ut lista över kunder
+      if (dialog.TypeOfPrint == PrintSelectionDialog.TypeOfPrintEnum.List) { // Skriv ut lista över kunder
 
         // The value 0 is passed as the Muc index to the column and print helpers.
         short? MucIndex = (SByte)0;
@@ -1410,7 +1411,7 @@ public partial class AnnualReportSendMuc : Bureau.UserControls.MainUserControl, 
 
       // The Exported checkpoint is inserted first and the Submitted checkpoint for the same period
       // is deleted second. If the insert fails, the delete is skipped.
-      var response = App.BureauServerAPI.CheckPoints.Insert(checkPoint, ref id);
+      var response = App.BureauServerAPI.CheckPoints.Insert(checkPoint, out id);
       if (!response.IsOK) {
         Message.Error("Fel uppstod i databasen och datum kunde inte uppdateras.");
         return;

@@ -10,7 +10,7 @@ using WPFUtil.DBFieldSupport;
 /// <summary>
 /// Interaction logic for AnnualReportSendMuc.xaml
 /// </summary>
-public partial class AnnualReportSendMuc : Bureau.UserControls.MainUserControl, ISearchCombo
+public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserControl, ISearchCombo
 {
   /// <summary>
   /// The program user objects to load into the combo.

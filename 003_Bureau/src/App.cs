@@ -22,7 +22,7 @@ using WPFUtil.WindowSupport;
 using BureauServer;
 using BureauServer.BusinessObjects;
 using BureauServer.Database;
-using BureauServer.Database.DatabaseDefinition;
+using static BureauServer.Database.DatabaseDefinition;
 using Util.Diagnostics;
 using Util.DataTypeExtension;
 using Util.IO;
@@ -30,15 +30,12 @@ using Util.Object;
 using Util.Assembly;
 using Util.CommandLine;
 using Util.SystemUtil;
-using Util.Windows;
 using Util;
 using Bureau.Settings;
 using Bureau.KlientDLL;
 using Bureau.UserControls;
 using BureauInterop.Klient;
-using BureauServer.Database.Import;
-using BureauServer.Database.SendReceive;
-using Visma.Online.Comm;
+using Galbemex.Online.Comm;
 using Trace = Util.Diagnostics.Trace;
 using Debug = Util.Diagnostics.Debug;
 using Guid = System.Guid;
@@ -305,17 +302,25 @@ namespace Bureau
         }
 
         /// <summary>
+        /// The running application object.
+        /// </summary>
+        public static App CurrentApp
+        {
+            get { return (App)Application.Current; }
+        }
+
+        /// <summary>
         /// Created on first use; ResetProgramUserAppSettings forces a fresh object on the next
         /// read.
         /// </summary>
-        static ProgramUserAppSettings _xxProgramUserAppSettings = null;
-        internal static ProgramUserAppSettings XxProgramUserAppSettings
+        static global::Bureau.Settings.ProgramUserAppSettings _xxProgramUserAppSettings = null;
+        internal static global::Bureau.Settings.ProgramUserAppSettings XxProgramUserAppSettings
         {
             get
             {
                 if (_xxProgramUserAppSettings == null)
                 {
-                    _xxProgramUserAppSettings = new ProgramUserAppSettings();
+                    _xxProgramUserAppSettings = new global::Bureau.Settings.ProgramUserAppSettings();
                 }
                 return _xxProgramUserAppSettings;
             }

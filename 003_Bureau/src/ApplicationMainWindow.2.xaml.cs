@@ -3,38 +3,21 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.ComponentModel;
-using Bureau.ApplicationForms;
 using System.Diagnostics;
-using Bureau.Database;
 using Util.SystemUtil;
 using WPFUtil.Command;
 using WPFUtil.CommonDialogs;
 using WPFUtil.Events;
 using WPFUtil.Message;
 using WPFUtil.WindowSupport;
-using WPFUtil.UserControlSupport;
 using System.IO;
-using Bureau.Backup;
 using Util.Assembly;
 using BureauServer;
 using BureauServer.Database;
-using BureauServer.CompanyManager;
-using BureauServer.Backup;
-using BureauServer.Administration.UserParameters;
-using BureauServer.Support;
-using WPFUtil.DataTypeExtension;
 using Util.DataTypeExtension;
-using Util.FileUtil;
 using System.Windows.Media;
 using System.Windows.Shapes;
-using Bureau.CheckListsManager;
-using Bureau.NoteService;
-using Bureau.FormManager;
-using Bureau.ExportService;
-using Bureau.Administration.UserParameters;
 using System.Windows.Controls.Primitives;
-using Bureau.ImportService;
-using Bureau.Administration;
 using System.Windows.Input.StylusPlugIns;
 using Bureau.UserControls;
 using System.Configuration;
@@ -287,19 +270,19 @@ namespace Bureau
         CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.DisplayLinesOfTrade,         ExecuteDisplayLinesOfTrade,          CanExecuteDisplayLinesOfTrade));
         CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.DisplayCustomerCategory,     ExecuteDisplayCustomerCategory,      CanExecuteDisplayCustomerCategory));
         CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.DisplayPosts,                ExecuteDisplayPosts,                 CanExecuteDisplayPosts));
-        CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.SyncVismaOnline,            ExecuteSyncVismaOnline,              CanExecuteSyncVismaOnline));
-        CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.ResetVismaOnlineGuid,        ExecuteResetVismaOnlineGuid,         CanExecuteResetVismaOnlineGuid));
-        CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.SendSMSVismaOnline,          ExecuteSendSMSVismaOnline,           CanExecuteSendSMSVismaOnline));
+        CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.SyncGalbemexOnline,            ExecuteSyncVismaOnline,              CanExecuteSyncVismaOnline));
+        CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.ResetGalbemexOnlineGuid,        ExecuteResetVismaOnlineGuid,         CanExecuteResetVismaOnlineGuid));
+        CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.SendSMSGalbemexOnline,          ExecuteSendSMSVismaOnline,           CanExecuteSendSMSVismaOnline));
         CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.SendEmail,                   ExecuteSendEmail,                    CanExecuteSendEmail));
 
-        CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.StartVismaTime,              ExecuteStartVismaTime,               CanExecuteStartVismaTime));
+        CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.StartGalbemexTime,              ExecuteStartVismaTime,               CanExecuteStartVismaTime));
 
         CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.OpenHelp,               ExecuteOpenHelp,     OpenHelpCanExecute));
         CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.VersionNews,            ExecuteVersionNews,  CanExecuteVersionNews));
         CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.Help,                   HelpExecuted,        HelpCanExecute));
         CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.About,                  ExecuteAbout,        CanExecuteAlways));
 
-        CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.SpcsSupport,            ViewSupportPage,     CanExecuteAlways));
+        CommandBindings.Add(new System.Windows.Input.CommandBinding(CustomCommands.BraneliaSupport,            ViewSupportPage,     CanExecuteAlways));
         
         // Add Edit command events
         CommandBindings.Add(new System.Windows.Input.CommandBinding(System.Windows.Input.ApplicationCommands.Undo,       ExecuteEditUndo,       CanExecuteEditUndo));

@@ -22,34 +22,16 @@ using WPFUtil.PLRecalcableSupport;
 using System.Threading;
 using BureauInterop.Klient;
 using BureauServer;
-using BureauServer.BASAPI;
 using BureauServer.BusinessObjects;
-using BureauServer.BusinessObjects.ReportModels;
-using BureauServer.ExcelTransfer;
-using BureauServer.FileServer;
 using BureauServer.Helpers;
 using Bureau.KlientDLL;
-using Bureau.Mcod;
-using Bureau.ServerLayer;
-using Bureau.Server;
-using Bureau.Utilities;
-using Bureau.VUEImport;
-using Bureau.WpfUtilities;
-using Bureau.AnnualReportBSEnkel;
 using Bureau.UserControls;
 using Bureau.ExternalAppControl;
-using Bureau.ExternalParterSendControl.ViewModels;
-using Bureau.ExternalParterSendControl;
 using Alsavan;
-using Alsavan.Constants;
 using Util;
-using Util.Configuration;
 using Util.DataTypeExtension;
 using Util.Diagnostics;
 using Util.IO;
-using Util.Printing;
-using Print;
-using KlientDLL;
 using WinFormsUtil;
 namespace Bureau
 {
@@ -150,7 +132,7 @@ namespace Bureau
                 return;
             BureauSettingsDialog bureauSettingsDialog = new BureauSettingsDialog();
             DialogResult dr = bureauSettingsDialog.ShowDialog(this);
-            if (dr == System.Windows.Forms.DialogResult.OK)
+            if (dr == WPFUtil.Enums.DialogResult.OK)
             {
                 ShowAndEnableMenuItems();
             }

@@ -9,11 +9,8 @@ using System.Runtime.CompilerServices;
 using System.Windows.Markup;
 using System.Windows.Media;
 using WPFUtil.MucSupport;
-using RMEClasses = Bureau.UserControls.RMEClasses;
-using WPFUtil.Dialogs;
 using WPFUtil;
 using Util;
-using Util.WindowsApi;
 using Util.DataTypeExtension;
 using Util.Diagnostics;
 using Util.Mail;
@@ -22,20 +19,16 @@ using System.Collections.Generic;
 using BureauServer;
 using BureauServer.BusinessObjects;
 using BureauServer.Helpers;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 using Bureau.KlientDLL;
 using Bureau.Settings;
 using Alsavan.ManagedDBLock;
-using WPFUtil.AccessManagement;
-using WPFUtil.Dialogs.TaskWindow;
 using WPFUtil.Cursor;
 using Bureau.UserControls;
 using System.Configuration;
 using Bureau.BureauUtil;
-using Bureau.Comm;
 using WPFUtil.Enums;
 using System.Diagnostics;
-using WPFUtil.Printing;
 using Bureau.Dialogs;
 using WPFUtil.Message;
 using Trace = Util.Diagnostics.Trace;
@@ -194,7 +187,7 @@ namespace Bureau
                 return;
 
             OnlineSynchronizeDialog osd = new OnlineSynchronizeDialog();
-            if (osd.ShowDialog(Application.Current.MainWindow) == DialogResult.OK)
+            if (osd.ShowDialog(Application.Current.MainWindow) == WPFUtil.Enums.DialogResult.OK)
             {
                 if (App.CurrentSession.OnlineStatus == OnlineAccessStatus.Missing)
                 {
@@ -280,10 +273,10 @@ namespace Bureau
             if (customer != null || programUser != null)
             {
                 OnlineAdvancedStepOneDialog osaom = new OnlineAdvancedStepOneDialog() { InvokeInText = invokeInText };
-                if (osaom.ShowDialog(Application.Current.MainWindow) == DialogResult.OK)
+                if (osaom.ShowDialog(Application.Current.MainWindow) == WPFUtil.Enums.DialogResult.OK)
                 {
                     OnlineAdvancedStepTwoDialog osatd = new OnlineAdvancedStepTwoDialog() { InvokeInText = invokeInText };
-                    if (osatd.ShowDialog(Application.Current.MainWindow) == DialogResult.OK)
+                    if (osatd.ShowDialog(Application.Current.MainWindow) == WPFUtil.Enums.DialogResult.OK)
                     {
                         OnlineAdvancedStepThreeDialog osath = new OnlineAdvancedStepThreeDialog()
                         {
@@ -291,7 +284,7 @@ namespace Bureau
                             DisplayNumberAndName = (customer != null) ? customer.DisplayCustomerNoAndName :
                                 programUser.EmploymentNo + " " + programUser.DisplayName
                         };
-                        if (osath.ShowDialog(Application.Current.MainWindow) == DialogResult.OK)
+                        if (osath.ShowDialog(Application.Current.MainWindow) == WPFUtil.Enums.DialogResult.OK)
                         {
                             OpStatus opStatus = new OpStatus(OpStatus.eErrorCode.TxtBureauError, String.Format(
                                 "Borttagning av {0} koppling till Vismas internettjänster misslyckades.", invokeInText));
@@ -710,7 +703,7 @@ namespace Bureau
                     if (startUpWindow != null)
                         startUpWindow.Show();
                     
-                    if (result != DialogResult.Abort)
+                    if (result != WPFUtil.Enums.DialogResult.Abort)
                     {
                         if (wdow.OpenTrainingBureau)
                         {
@@ -792,7 +785,7 @@ namespace Bureau
                 if (startUpWindow != null)
                     startUpWindow.Show();
 
-                if (result == DialogResult.OK)
+                if (result == WPFUtil.Enums.DialogResult.OK)
                 {
                     // EmptyDatabase counts as a login without a program user. The ProgramUser
                     // check at the end then sends the user to create the first employee.

@@ -19,9 +19,7 @@ using System.Diagnostics;
 using System.Xml;
 using System.Xml.Linq;
 using System.IO;
-using BureauServer.Lists;
 using BureauServer;
-using KlientDLL;
 using Util.IO;
 using Util.DataTypeExtension;
 using WPFUtil.Enums;
@@ -270,7 +268,7 @@ namespace Bureau
                             return;
                         }
 
-                        using (KlientDLL.Backup backup = new KlientDLL.Backup(ManagedBackup.eBackupType.OPENINGDATABASECREATEDFROMENTERPRISEMANAGER))
+                        using (KlientDLL.Backup backup = new KlientDLL.Backup(Alsavan.ManagedBackup.eBackupType.OPENINGDATABASECREATEDFROMENTERPRISEMANAGER))
                         {
                             try
                             {
@@ -635,7 +633,7 @@ namespace Bureau
             d.OverwritePrompt = true;
             d.SupportMultiDottedExtensions = true;
 
-            if (d.ShowDialog() == WinFormsUtil.CommonDialogs.DialogResult.Ok)
+            if (d.ShowDialog() == WinFormsUtil.CommonDialogs.DialogResult.OK)
             {
                 fileName = d.FileName;
                 return true;
@@ -957,7 +955,7 @@ namespace Bureau
             d.OverwritePrompt = true;
             d.SupportMultiDottedExtensions = true;
 
-            if (d.ShowDialog() == WinFormsUtil.CommonDialogs.DialogResult.Ok)
+            if (d.ShowDialog() == WinFormsUtil.CommonDialogs.DialogResult.OK)
             {
                 fileName = d.FileName;
                 return true;

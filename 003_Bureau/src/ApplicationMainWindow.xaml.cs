@@ -22,8 +22,6 @@ namespace Bureau {
 
 	// util
 	using Util.DataTypeExtension;
-	using Util.DataVerifier;
-	using Util.IOExtension;
 	using Util.Object;
 	using Util.Diagnostics;
 	using Debug = Util.Diagnostics.Debug;
@@ -31,10 +29,8 @@ namespace Bureau {
 
 	// WPFUtil
 	using WPFUtil.Controls;
-	using WPFUtil.Dialogs;
 	using WPFUtil.Enums;
 	using WPFUtil.Message;
-	using WPFUtil.SettingsBase;
 	using WPFUtil.Toolbar;
 	using WPFUtil.WindowSupport;
 
@@ -493,7 +489,7 @@ namespace Bureau {
 
 		private void GetOutLookIntegrationDir (out string dirName, out string fileName) {
 
-			dirName = Path.Combine (Environment.GetFolderPath(Environment.SpecialFolder.Personal), @"BRANELIA\Nordvik Byråstöd\DropCorrNote");
+			dirName = Path.Combine (Environment.GetFolderPath(Environment.SpecialFolder.Personal), "BRANELIA\\" + Util.Assembly.AssemblyInfo.EntryAssemblyProduct + "\\DropCorrNote");
 			fileName = @"CorrInfo.dat";
 		}
 

@@ -10,8 +10,6 @@ using System.Windows.Media;
 using System.Data.SqlClient;
 using System.Windows.Data;
 using WPFUtil.Message;
-using WPFUtil.Keyboard;
-using WPFUtil.Controls.InfoStripeControl;
 using WPFUtil.Cursor;
 using WPFUtil.DBFieldSupport;
 using WPFUtil.Enums;
@@ -19,14 +17,12 @@ using WPFUtil.DataGrid;
 using BureauServer;
 using BureauServer.BusinessObjects;
 using Column = BureauServer.BusinessObjects.MissionColumnTreeData.Column;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 using Bureau.UserControls;
 using Bureau.KlientDLL;
-using Bureau.LicenseBLL;
 using Bureau.Dialogs;
 using Bureau.Mucs;
 using Bureau.BureauUtil;
-using Bureau.ModalDialogs;
 using Util;
 using Alsavan.ManagedDBLock;
 
@@ -111,7 +107,7 @@ namespace Bureau
 			}
 			catch (Exception exc)
 			{
-				Diagnostics.Debug.ExceptionAlert(exc);
+				Util.Diagnostics.Debug.ExceptionAlert(exc);
 				throw exc;
 			}
 
@@ -159,7 +155,7 @@ namespace Bureau
 			}
 			catch(Exception exc)
 			{
-				Diagnostics.Debug.ExceptionAlert(exc);
+				Util.Diagnostics.Debug.ExceptionAlert(exc);
 				throw exc;
 			}
 

@@ -10,23 +10,19 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using WPFUtil;
 using WPFUtil.Events;
-using Util.Constants;
 using BureauServer;
 using BureauServer.BusinessObjects;
 using System.Printing;
 using System.Windows.Documents;
 using System.Windows.Xps;
 using System.Windows.Markup;
-using Util.Exceptions;
 using Util.Diagnostics;
 using System.Windows.Threading;
 using WPFUtil.Command;
-using Util.Collections;
 using Util.DataTypeExtension;
-using Util.OS;
 using System.Transactions;
 using Util;
-using Visma.Online.Comm;
+using Galbemex.Online.Comm;
 using Bureau.UserControls;
 
 namespace Bureau

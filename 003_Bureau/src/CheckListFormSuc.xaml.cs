@@ -10,33 +10,24 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using BureauServer.BusinessObjects;
 using BureauServer.Selections;
-using Bureau.Dialogues;
 using Bureau.Dialogs;
 using Bureau.UserControls;
 using Bureau.Mucs;
 using Bureau.BureauUtil;
-using Util.Dates;
 using Util.DataClasses;
 using Util.DataTypeExtension;
 using Util.Diagnostics;
-using WPFUtil.AccessRights;
-using WPFUtil.AccessRights.DefaultAccessRights;
 using WPFUtil.DataGrid;
 using WPFUtil.DataGridColumnUtil;
 using WPFUtil.DBFieldSupport;
-using WPFUtil.Dialogs;
 using WPFUtil.Enums;
 using WPFUtil.Events;
-using WPFUtil.EventsMediator;
-using WPFUtil.FormBulder;
 using WPFUtil.MucSupport;
-using WPFUtil.TextMenu;
 using WPFUtil.Command;
 using WPFUtil.Cursor;
 using WPFUtil.Message;
 using WPFUtil.QuerySaveResult;
 using WPFUtil.PLRecalcableSupport;
-using WPFUtil.Functions;
 using db = Alsavan.ManagedDBLock;
 
 namespace Bureau
@@ -1610,7 +1601,7 @@ namespace Bureau
             if (e.PropertyName.Equals("UserFieldDefinitionId"))
             {
                 // Skapa comboNycklar om det finns
-                if (UserSelection.UserFieldDefinition != null && UserSelection.UserFieldDefinition.Type == UserFieldDefinition.DataTypeEnum.DateTime)
+                if (UserSelection.UserFieldDefinition != null && UserSelection.UserFieldDefinition.Type == UserFieldDefinition.DataTypeEnum.Date)
                 {
                     List<ComboBoxEntryGeneric<string, string>> dummy = new List<ComboBoxEntryGeneric<string, string>>();
                     // Alternatives are split on ';'; each part becomes both the id and the text of
@@ -1638,18 +1629,18 @@ namespace Bureau
                     }
                 }
 
-                UserFieldTextValueCombo.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.DateTime) ? Visibility.Visible : Visibility.Hidden;
-                UserFieldTextValue.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.All) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.String) ? Visibility.Visible : Visibility.Hidden;
+                UserFieldTextValueCombo.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) ? Visibility.Visible : Visibility.Hidden;
+                UserFieldTextValue.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.All) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text) ? Visibility.Visible : Visibility.Hidden;
 
-                UserFieldTextValue.IsEnabled = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.String);
+                UserFieldTextValue.IsEnabled = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text);
 
-                UserFieldFromLabel.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Decimal) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Int) ? Visibility.Visible : Visibility.Hidden;
+                UserFieldFromLabel.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Amount) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Number) ? Visibility.Visible : Visibility.Hidden;
                 datePickerUserFieldValueFrom.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) ? Visibility.Visible : Visibility.Hidden;
-                UserFieldValueFrom.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Decimal) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Int) ? Visibility.Visible : Visibility.Hidden;
+                UserFieldValueFrom.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Amount) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Number) ? Visibility.Visible : Visibility.Hidden;
 
-                UserFieldToLabel.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Decimal) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Int) ? Visibility.Visible : Visibility.Collapsed; //Collapsed, Hidden buggas av okänd anledning
+                UserFieldToLabel.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Amount) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Number) ? Visibility.Visible : Visibility.Collapsed; //Collapsed, Hidden buggas av okänd anledning
                 datePickerUserFieldValueTo.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) ? Visibility.Visible : Visibility.Collapsed;
-                UserFieldValueTo.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Decimal) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Int) ? Visibility.Visible : Visibility.Collapsed;
+                UserFieldValueTo.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Amount) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Number) ? Visibility.Visible : Visibility.Collapsed;
             }
 
             if (!UserSelection.IsSelectionLockedForUpdate())

@@ -5,7 +5,6 @@ using System.ComponentModel;
 using WPFUtil;
 using WPFUtil.DataGrid;
 using WPFUtil.DataGridColumnUtil;
-using WPFUtil.DataGridBinding;
 using WPFUtil.ValueConverters;
 
 using BureauServer.BusinessObjects;

@@ -460,13 +460,13 @@ namespace Bureau
 
       if (dialog.ShowDialog(this) == DialogResult.Cancel) return;
 
-      String outputDevice = dialog.OutputDevice;
+      Print.OutputDeviceEnum outputDevice = dialog.OutputDevice;
 
       using (new WaitCursor())
       {
         // Only the standard three-page layout produces output. Other print types just close the
         // wait cursor and save the print settings.
-        if (dialog.TypeOfPrint == PrintSelectionDialog.TypeOfPrintEnum.PrintStandardIn3Pages)
+        if (dialog.TypeOfPrint == PrintSelectionDialog.TypeOfPrintEnum.List)
         {
           short? checkListType =
             (listSuc.CheckListDataGrid.SelectedItem as CheckList).CheckListType.Value;

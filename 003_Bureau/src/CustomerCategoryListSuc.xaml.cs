@@ -1,7 +1,8 @@
 using Util;
 using Util.Diagnostics;
 using WPFUtil.DataGrid;
-using BureauServer.Database.DatabaseDefinition;
+using BureauServer.Database;
+using static BureauServer.Database.DatabaseDefinition;
 using Bureau.UserControls;
 using System.Windows;
 using Bureau.BureauUtil;

@@ -8,23 +8,19 @@ using System.Collections.ObjectModel;
 using System.IO;
 
 using BureauServer.BusinessObjects;
-using BureauServer.ServerBLL;
-using BureauServer.Database.BusinessTransactions.Persistant;
+using BureauServer;
+using static BureauServer.ServerBLL;
 using Bureau.BureauUtil;
 using WPFUtil.DataGridColumnUtil;
 using Bureau.UserControls;
 using Bureau.Dialogs;
 using WPFUtil.IO;
-using WPFUtil.Dialogs;
 using WPFUtil.WindowSupport;
 using WPFUtil.Command;
 using Util.Diagnostics;
 using Util.Object;
 
-using BureauServer.BusinessObjects.Customer;
-using BureauServer.ServerBLL.BLLDataAffectedEvent;
-using BureauServer.DBAffectObjects.Customer;
-using BureauServer.DBAffectObjects.Accountant;
+using static BureauServer.BusinessObjects.Customer;
 
 namespace Bureau
 {
@@ -78,6 +74,7 @@ namespace Bureau
 			try
 			{
 				this.InitializeComponent();
+				this.ConnectLayoutEvents();
 				// Skip the rest of the setup outside a running application (designer or help id
 				// generation), where sessions, server access and locks are not available.
 				if (!App.IsRunning || BureauUtil.HelpUtil.IsDuringGenerateHelpIdFile)
@@ -166,7 +163,7 @@ namespace Bureau
 
 				this.CustomerType.InitCombo(this.customerTypes, "Text", "Code");
 				this.CustomerStatus.InitCombo(this.customerStatuses, "Text", "Code");
-				this.CivilStatus.InitCombo(this.civilStatuses, "Text", "Code");
+				this.CivilStatus.InitCombo(civilStatuses, "Text", "Code");
                 this.CustomerCategory.InitCombo(
                    () => plCustomer.ServerBLL.CustomerCategories.GetSelList()
                    , "CustomerCategoryId"

@@ -13,10 +13,9 @@ using System.Threading;
 
 using Message = WPFUtil.Message.Message;
 using DataTypes = Util.DataTypes;
-using DialogInfo = WPFUtil.Controls.DialogInfo;
 
 using BureauServer.BusinessObjects;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 
 using WPFUtil.PLRecalcableSupport;
 using WPFUtil.Controls;
@@ -25,15 +24,12 @@ using WPFUtil.WindowSupport;
 
 using Util;
 using Util.DataTypes;
-using Util.Common;
 using Util.DataTypeExtension;
 
 using Bureau.UserControls;
-using Bureau.BureauTable;
 
 using System.Runtime.CompilerServices;
 using Bureau.BureauUtil;
-using BureauServer.BLL.Datev.Response;
 using Util.Diagnostics;
 
 namespace Bureau

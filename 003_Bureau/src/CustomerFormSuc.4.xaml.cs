@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using Bureau.BureauUtil;
 using Bureau.Dialogs;
 using Bureau.UserControls;
-using BureauServer.AccessServices;
 using BureauServer.BusinessObjects;
 using System.Windows.Media.Imaging;
 using WPFUtil.WindowSupport;
@@ -23,7 +22,6 @@ using WPFUtil.DataGrid;
 using WPFUtil.MucSupport;
 using Util.DataTypeExtension;
 using Util.Diagnostics;
-using Util.Enums;
 using Util.Mail;
 using WPFUtil.Message;
 
@@ -327,7 +325,7 @@ namespace Bureau
         case "mobilScannerBtn":
           return ApplEnum.MobilScanner;
         case "eEFaktureringBtn":
-          return ApplEnum.EFakturering;
+          return ApplEnum.eEFakturering;
         case "autoInvoiceBtn":
           return ApplEnum.AutoInvoice;
         default:

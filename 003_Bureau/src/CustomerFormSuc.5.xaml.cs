@@ -1,14 +1,10 @@
 using BureauInterop;
 using BureauServer;
-using BureauServer.BLL;
 using BureauServer.BusinessObjects;
 using Bureau.KlientDLL;
 using Bureau.UserControls;
 using Alsavan.ManagedDBLock;
 using Util;
-using Util.Config;
-using Util.Controls;
-using Util.Event;
 using Util.IO;
 using Util.DataTypeExtension;
 using Util.Diagnostics;
@@ -32,7 +28,6 @@ using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Controls.Primitives;
 using WPFUtil.DataGrid;
-using FindReplace;
 using Debug = Util.Diagnostics.Debug;
 
 namespace Bureau
@@ -357,7 +352,7 @@ namespace Bureau
                         // created either by copying an earlier year or as a new structure, and is
                         // then stored as the customer's latest year.
                         int nextRekoYear = 0;
-                        App.CurrentSession.DataDirectoryInfo.GetNextRekoYear(this.plCustomer.Selected.CustomerNo, ref nextRekoYear);
+                        App.CurrentSession.DataDirectoryInfo.GetNextRekoYear(this.plCustomer.Selected.CustomerNo, out nextRekoYear);
                         if (createNewDir.CopyRekoYear)
                         {
                             int nFromYear = createNewDir.GetCopyFromYear();

@@ -1,10 +1,6 @@
 using Bureau.Dialogs;
 using Bureau.UserControls;
 using BureauServer.BusinessObjects;
-using BureauServer.Customer.CustomerCorrespondenceEmail;
-using KlientDLL.PaymentAutomation;
-using KlientDLL.SMS;
-using KlientDLL.ViewModels.SMS;
 using System;
 using System.IO;
 using System.Linq;
@@ -16,16 +12,11 @@ using System.Windows.Input;
 using System.Windows.Shapes;
 using System.Windows.Threading;
 using Util;
-using Util.BusinessObject;
-using Util.Comm;
-using Util.Comm.Util;
 using Util.DataTypeExtension;
 using Util.IO;
 using Util.Object;
 using WinFormsUtil.CommonDialogs;
 using WPFUtil;
-using WPFUtil.Control;
-using WPFUtil.Control.ClosableTabControl;
 using WPFUtil.DataGrid;
 using WPFUtil.DBFieldSupport;
 using WPFUtil.Enums;
@@ -118,7 +109,7 @@ namespace Bureau
                 if (this.plCustomer.Selected != null)
                 {
                     Guid? id;
-                    if (NoteDialog.HandleNewNoteFromCustomerNotes(plCustomer.Selected.CustomerId, plCustomer.Selected, isNewCorrNote, out id) == DialogResult.OK)
+                    if (NoteDialog.HandleNewNoteFromCustomerNotes(plCustomer.Selected.CustomerId, plCustomer.Selected, isNewCorrNote, out id) == WPFUtil.Enums.DialogResult.OK)
                         InitNotesTab(id);
                 }
                 else

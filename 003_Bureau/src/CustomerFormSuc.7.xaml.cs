@@ -5,38 +5,21 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 
 using WPFUtil;
-using WPFUtil.Misc;
-using WPFUtil.Aspects;
-using WPFUtil.Adorners;
 using WPFUtil.WindowSupport;
-using WPFUtil.Tools;
 using WPFUtil.DataGrid;
 
-using BureauCtrls;
 
 using Util;
-using Util.Services;
 
-using BureauProxy;
-using BureauProxy.ProxyServiceRef;
 using BureauServer;
 using BureauServer.BusinessObjects;
-using BureauShared;
-using BureauShared.BusinessServices;
-using BureauShared.BusinessObjects;
+using static BureauServer.BusinessObjects.Customer;
 
-using BureauApp;
-using BureauApp.Services;
-using BureauApp.Util;
-using BureauApp.Enums;
 
-using Bureau.ViewWindows;
-using Bureau.BusinessSpecific;
 using Bureau.UserControls;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System.Windows.Threading;
-using BureauResources.Localization;
 
 namespace Bureau
 {

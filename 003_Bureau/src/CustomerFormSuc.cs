@@ -3,21 +3,14 @@ using System.Collections.Generic;
 using System.Windows;
 using Util.Diagnostics;
 using WPFUtil.DBFieldSupport;
-using Util.Util;
 using WPFUtil.Events;
-using WPFUtil.ColumnInfo;
 using Bureau.UserControls;
-using BureauServer.BureauBLL;
-using BureauServer.DataHandle;
 using BureauServer.BusinessObjects;
 using WPFUtil.Cursor;
-using WPFUtil.Undo;
 using System.Windows.Controls;
 using WPFUtil.WindowSupport;
-using BureauServer.BureauBLL.LineOfTradeBLL;
 using Util.IO;
 using System.IO;
-using BureauServer.BureauBLL.CustomerCategoryBLL;
 
 namespace Bureau
 {
@@ -302,7 +295,7 @@ namespace Bureau
 				// applications is in use, so an existing choice is never overwritten. Each of them
 				// is switched on only if it belongs to the mission and is installed.
 				if(plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Admin].UsesApplication
-					== false && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.CompactA].UsesApplication
+					== false && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Compact].UsesApplication
 					== false && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Bravarel].UsesApplication
                     == false && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Ekonomisystem].UsesApplication
                     == false)
@@ -313,9 +306,9 @@ namespace Bureau
                     plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Bravarel].UsesApplication
                         = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Bravarel].IsMissionApp(mission)
                         && settings.IsApplicationInstalled(ApplEnum.Bravarel);
-                    plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.CompactA].UsesApplication
-						= plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.CompactA].IsMissionApp(mission)
-                        && settings.IsApplicationInstalled(ApplEnum.CompactA);
+                    plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Compact].UsesApplication
+						= plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Compact].IsMissionApp(mission)
+                        && settings.IsApplicationInstalled(ApplEnum.Compact);
                     plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Ekonomisystem].UsesApplication
                         = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Ekonomisystem].IsMissionApp(mission)
                         && settings.IsApplicationInstalled(ApplEnum.Ekonomisystem);
@@ -324,7 +317,7 @@ namespace Bureau
                     // as long as it belongs to the mission, even when it is not installed. That
                     // way the mission still ends up with an application.
                     if (plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Admin].UsesApplication == false
-						&& plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.CompactA].UsesApplication == false
+						&& plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Compact].UsesApplication == false
                         && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Bravarel].UsesApplication == false
                         && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Ekonomisystem].UsesApplication == false)
 					{
@@ -342,9 +335,9 @@ namespace Bureau
                     {
                         plCustomer.Selected.StandardAccountingApplication = ApplEnum.Bravarel;
                     }
-					else if (plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.CompactA].UsesApplication)
+					else if (plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Compact].UsesApplication)
 					{
-                        plCustomer.Selected.StandardAccountingApplication = ApplEnum.CompactA;
+                        plCustomer.Selected.StandardAccountingApplication = ApplEnum.Compact;
                     }
                     else if (plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Ekonomisystem].UsesApplication)
                     {
@@ -387,7 +380,7 @@ namespace Bureau
 
                 plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.ElectronicSigningF].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.ElectronicSigningF].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.ElectronicSigningF].IsMissionApp(mission);
 
-				plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Auditing].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Auditing].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Auditing].IsMissionApp(mission);
+				plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Revision].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Revision].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Revision].IsMissionApp(mission);
 				plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.IncomeTax].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.IncomeTax].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.IncomeTax].IsMissionApp(mission);
 
 				plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Leasing].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Leasing].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Leasing].IsMissionApp(mission);
@@ -419,7 +412,7 @@ namespace Bureau
 				{
 				case "accountingHasMission":
 					where = ApplEnum.Admin;
-					where1 = ApplEnum.CompactA;
+					where1 = ApplEnum.Compact;
                     where2 = ApplEnum.Bravarel;
                     where3 = ApplEnum.Ekonomisystem;
                     where4 = (ApplEnum)(-1);
@@ -450,7 +443,7 @@ namespace Bureau
                     where4 = (ApplEnum)(-1);
                     break;
 				case "auditingHasMission":
-					where = ApplEnum.Auditing;
+					where = ApplEnum.Revision;
                     where1 = (ApplEnum)(-1);
                     where2 = (ApplEnum)(-1);
                     where3 = (ApplEnum)(-1);
@@ -501,7 +494,7 @@ namespace Bureau
 			customer.SetStandardApplication();
             rbAdmin.IsEnabled = apps.Applications[ApplEnum.Admin].UsesApplication;
             rbBravarel.IsEnabled = apps.Applications[ApplEnum.Bravarel].UsesApplication;
-            rbCompact.IsEnabled = apps.Applications[ApplEnum.CompactA].UsesApplication;
+            rbCompact.IsEnabled = apps.Applications[ApplEnum.Compact].UsesApplication;
             rbFirma.IsEnabled = apps.Applications[ApplEnum.Ekonomisystem].UsesApplication;
             rbLon600.IsEnabled = apps.Applications[ApplEnum.Lon600].UsesApplication;
             rbLonSpecial.IsEnabled = apps.Applications[ApplEnum.Salary].UsesApplication;
@@ -628,7 +621,7 @@ namespace Bureau
 							FileInfo fi = new FileInfo(dir);
 							bool needUpdateYearMap = false;
 
-							if (App.CurrentSession.DataDirectoryInfo.IsCustomerRekoDirectory(dir, this.plCustomer.Selected.CustomerNo, ref needUpdateYearMap))
+							if (App.CurrentSession.DataDirectoryInfo.IsCustomerRekoDirectory(dir, this.plCustomer.Selected.CustomerNo, out needUpdateYearMap))
 							{
 								// Only subfolders whose name starts with "Årsakt" are treated as
 								// year folders, and each needs at least six characters for

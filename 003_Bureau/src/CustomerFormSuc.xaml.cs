@@ -1,38 +1,18 @@
 using System;
 using System.Windows;
 using WPFUtil;
-using VismaTeam.Ionic.Zip;
-using Bureau.BureauService;
-using Bureau.DBManager;
 using Bureau.UserControls;
 using BureauServer.BusinessObjects;
-using BureauServer.BusinessObjects.LinKedPersons;
-using KlientDLL.TDK.BusinessLogic;
-using BureauServer.Stored_procedures;
-using SingletonNS;
-using KlientDLL.Utils;
-using ControlControlNamespace;
 using System.Windows.Controls;
-using WPFUtil.Misc;
 using System.Windows.Threading;
-using BureauServer.BusinessObjects.DocumentsInfoLogic;
 using System.Collections.Generic;
 using BureauInterop;
-using static BureauInterop.LegalNoticeEinvoicesClass;
 using WinFormsUtil;
-using EinvoiceModel;
 using BureauServer;
-using BureauServer.Configuration.EInvoiceOperator.Parsers;
-using Bureau.CreditServiceReference;
 using Bureau.Mucs;
-using static KlientDLL.Utils.AddressAutocompleteHelper;
 using System.Windows.Markup;
 using WPFUtil.WindowSupport;
-using Visma.Online.Comm.BasicInfo;
 using WPFUtil.WindowSupport;
-using Bureau.BureauAdminInfoServiceReference;
-using KlientDLL.ExchangeClasses;
-using WPFUtil.CustomCommands;
 
 namespace Bureau
 {

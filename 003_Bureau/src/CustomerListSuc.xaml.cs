@@ -21,8 +21,6 @@ using System.Collections;
 using WPFUtil.DataGridColumnUtil;
 using WPFUtil.MucSupport;
 
-using Bureau.Forms.CustomerForm;
-using BureauServer.Core;
 
 namespace Bureau {
     /// <summary>
@@ -143,7 +141,7 @@ namespace Bureau {
             // The "Utcheckad" column is added only when check-in/out is possible or checkout is in
             // use in the database. When added, it comes after the fixed fields and before the user
             // fields.
-            if (BureauServer.AppInfo.IsCheckInOutPossible || App.CurrentSession.Visma_BureauAppSettings.CheckoutUsedInDatabase) {
+            if (BureauServer.AppInfo.IsCheckInOutPossible || App.CurrentSession.Galbemex_BureauAppSettings.CheckoutUsedInDatabase) {
                 fldList.Add(new ListFieldEntry() { Hdr="Utcheckad", Fld="DisplayCheckedOut",  PixWidth=100 });
             }
             // User field columns always come last, in the order of the session's definitions.
@@ -219,18 +217,18 @@ namespace Bureau {
         /// </summary>
         public static List<MissionSelectionEntry> missionTypes = new List<MissionSelectionEntry>() { 
             new MissionSelectionEntry(  MissionEnum.None, "<Alla>" ), 
-            new MissionSelectionEntry(  MissionEnum.MissionAccounting, "Redovisning" ), 
-            new MissionSelectionEntry(  MissionEnum.MissionSalaries, "Lönehantering" )   ,                         
-            new MissionSelectionEntry(  MissionEnum.MissionVATAndEmploymentTaxes  , "Skattedeklaration" ),
-            new MissionSelectionEntry(  MissionEnum.MissionAnnualAccounting, "Bokslut" ),
-            new MissionSelectionEntry(  MissionEnum.MissionCorpGroupAccounting, "Koncern" ), 
-            new MissionSelectionEntry(  MissionEnum.MissionAuditing, "Revision" ),
-            new MissionSelectionEntry(  MissionEnum.MissionIncomeTaxes, "Deklaration" ),
-            new MissionSelectionEntry(  MissionEnum.MissionStatementOfIncome, "Kontrolluppgift löner" ),
-            new MissionSelectionEntry(  MissionEnum.MissionContractInsurance, "Avtalsförsäkringar" ),
-            new MissionSelectionEntry(  MissionEnum.MissionStatementOfRevenue, "Kontrolluppgift utdelning" ),
-            new MissionSelectionEntry(  MissionEnum.MissionStatementOfInterest, "Kontrolluppgift ränta" ),
-            new MissionSelectionEntry( MissionEnum.MissionDividendLimitSmallCompany, "Utdelningsutrymme fåmansbolag")
+            new MissionSelectionEntry(  MissionEnum.Accounting, "Redovisning" ), 
+            new MissionSelectionEntry(  MissionEnum.Salaries, "Lönehantering" )   ,                         
+            new MissionSelectionEntry(  MissionEnum.VATAndEmploymentTaxes  , "Skattedeklaration" ),
+            new MissionSelectionEntry(  MissionEnum.AnnualAccounting, "Bokslut" ),
+            new MissionSelectionEntry(  MissionEnum.CorpGroupAccounting, "Koncern" ), 
+            new MissionSelectionEntry(  MissionEnum.Auditing, "Revision" ),
+            new MissionSelectionEntry(  MissionEnum.IncomeTaxes, "Deklaration" ),
+            new MissionSelectionEntry(  MissionEnum.StatementOfIncome, "Kontrolluppgift löner" ),
+            new MissionSelectionEntry(  MissionEnum.ContractInsurance, "Avtalsförsäkringar" ),
+            new MissionSelectionEntry(  MissionEnum.StatementOfRevenue, "Kontrolluppgift utdelning" ),
+            new MissionSelectionEntry(  MissionEnum.StatementOfInterest, "Kontrolluppgift ränta" ),
+            new MissionSelectionEntry( MissionEnum.DividendLimitSmallCompany, "Utdelningsutrymme fåmansbolag")
 
         };
 
@@ -660,18 +658,18 @@ namespace Bureau {
                 UserFieldTextValue.IsEnabled = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text);
                 UserFieldFromLabel.Visibility =
                     this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) ||
-                    this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Decimal) ||
-                    this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Integer)
+                    this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Amount) ||
+                    this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Number)
                     ? Visibility.Visible : Visibility.Hidden;
 
                 datePickerUserFieldValueFrom.Visibility = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) ? Visibility.Visible : Visibility.Hidden;
-                UserFieldValueFrom.Visibility = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Decimal) || this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Integer) ? Visibility.Visible : Visibility.Hidden;
+                UserFieldValueFrom.Visibility = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Amount) || this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Number) ? Visibility.Visible : Visibility.Hidden;
 
                 // The "to" controls collapse while the "from" controls are only hidden. This means
                 // they release their layout space in a different way.
-                UserFieldToLabel.Visibility = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) || this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Decimal) || this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Integer) ? Visibility.Visible : Visibility.Collapsed;
+                UserFieldToLabel.Visibility = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) || this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Amount) || this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Number) ? Visibility.Visible : Visibility.Collapsed;
                 datePickerUserFieldValueTo.Visibility = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) ? Visibility.Visible : Visibility.Collapsed;
-                UserFieldValueTo.Visibility = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Decimal) || this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Integer) ? Visibility.Visible : Visibility.Collapsed;
+                UserFieldValueTo.Visibility = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Amount) || this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Number) ? Visibility.Visible : Visibility.Collapsed;
             }
             // Changes made while the selection is locked do not start a new refresh. That stops
             // the handler re-entering itself when it assigns UseSelectionRB below.

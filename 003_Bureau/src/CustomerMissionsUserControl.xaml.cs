@@ -10,13 +10,10 @@ using WPFUtil.DBFieldSupport;
 using Bureau.BureauUtil;
 using Bureau.Dialogs;
 using Util.Diagnostics;
-using Util.String;
 using BureauServer;
 using BureauServer.BusinessObjects;
 using Util;
-using PLBase;
 using WPFUtil.PLRecalcableSupport;
-using KlientDLL;
 using WPFUtil.Message;
 using WPFUtil.DataGridColumnUtil;
 

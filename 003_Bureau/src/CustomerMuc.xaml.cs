@@ -17,23 +17,20 @@ using WPFUtil.MucSupport;
 using BureauServer;
 using BureauServer.BusinessObjects;
 using WPFUtil.Message;
-using BureauServer.ServerBLL;
-using WPFUtil.DataGrid.Print;
+using static BureauServer.ServerBLL;
 using WPFUtil.Cursor;
-using BureauServer.BusinessObjects.CustomerMissionSelections;
+using static BureauServer.BusinessObjects.CustomerMissionSelections;
 using Bureau.ExternalAppControl;
 using Util.Assembly;
 using Bureau.Dialogs;
-using WPFUtil.Interfaces;
 using WPFUtil.Enums;
 using static Bureau.Dialogs.CustomerCorpGroupDialog;
 using System.Windows.Documents;
 using Util.SystemUtil;
 using System.Text;
-using WPFUtil.Delegates;
 using System.Diagnostics;
 using System.IO;
-using BureauServer.BusinessObjects.CustomerApplicationSelections;
+using static BureauServer.BusinessObjects.CustomerApplicationSelections;
 using OpStatus = BureauServer.OpStatus;
 using Trace = Util.Diagnostics.Trace;
 using Debug = Util.Diagnostics.Debug;
@@ -45,7 +42,7 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using BureauInterop.Klient;
 using Microsoft.Win32;
-using Visma.Online.Comm;
+using Galbemex.Online.Comm;
 using static BureauServer.BusinessObjects.ProgramUser;
 using Util.DataClasses;
 using Util.Object;
@@ -424,7 +421,7 @@ namespace Bureau
       menu.Items.Add(item5);
 
       // Visma_SkattPrivat is not Visma_Skatt, so the recursion runs only one level deep.
-      if (applicationCode == ApplEnum.Visma_Skatt
+      if (applicationCode == ApplEnum.Skatt
           && isEnabled)
       {
         AddStartMenuItem(menu, ApplEnum.Visma_SkattPrivat, customer,
@@ -508,7 +505,7 @@ namespace Bureau
           // under Visma_Skatt, while the program is still started with the original code.
           if (startMenuData.ApplicationCode == ApplEnum.Visma_SkattPrivat)
           {
-            applCode = ApplEnum.Visma_Skatt;
+            applCode = ApplEnum.Skatt;
           }
           else
           {
@@ -769,32 +766,32 @@ namespace Bureau
 
       switch (applEnum)
       {
-        case ApplEnum.Visma_Administration:
-        case ApplEnum.Visma_EnskildFirma:
-        case ApplEnum.Bravarel_Ekonomi:
+        case ApplEnum.Admin:
+        case ApplEnum.Firma:
+        case ApplEnum.Bravarel:
         case ApplEnum.Bravarel_Firma:
           missionID = Mission.AccountingId;
           break;
-        case ApplEnum.Visma_Lon600:
+        case ApplEnum.Lon600:
         case ApplEnum.Visma_Lon300:
           missionID = Mission.SalariesId;
           break;
-        case ApplEnum.Visma_Bokslut:
+        case ApplEnum.Bokslut:
           missionID = Mission.AnnualAccountingId;
           break;
-        case ApplEnum.Visma_Koncern:
+        case ApplEnum.Koncern:
           missionID = Mission.CorpGroupAccountingId;
           break;
-        case ApplEnum.Visma_Revision:
+        case ApplEnum.Revision:
           missionID = Mission.AuditingId;
           break;
-        case ApplEnum.Visma_Skatt:
+        case ApplEnum.Skatt:
           missionID = Mission.IncomeTaxesId;
           break;
-        case ApplEnum.Visma_Analys:
+        case ApplEnum.Analys:
           missionID = Mission.AnalysisId;
           break;
-        case ApplEnum.Visma_AnlaggningsRegister:
+        case ApplEnum.Anlaggning:
           missionID = Mission.InventoriesId;
           break;
       }
@@ -891,9 +888,9 @@ namespace Bureau
             !HasProgramStart(applInfo.Application, selectedCustomer))
           continue;
 
-        if (applInfo.Application.Equals(ApplEnum.Visma_Administration) ||
-            applInfo.Application.Equals(ApplEnum.Visma_EnskildFirma) ||
-            applInfo.Application.Equals(ApplEnum.Bravarel_Ekonomi) ||
+        if (applInfo.Application.Equals(ApplEnum.Admin) ||
+            applInfo.Application.Equals(ApplEnum.Firma) ||
+            applInfo.Application.Equals(ApplEnum.Bravarel) ||
             applInfo.Application.Equals(ApplEnum.Bravarel_Firma))
         {
           // Only the customer's standard accounting program goes in the top menu. The other
@@ -910,7 +907,7 @@ namespace Bureau
               StartMenuItemActive(selectedCustomer, Mission.AccountingId));
           }
         }
-        else if (applInfo.Application.Equals(ApplEnum.Visma_Lon600) ||
+        else if (applInfo.Application.Equals(ApplEnum.Lon600) ||
                  applInfo.Application.Equals(ApplEnum.Visma_Lon300))
         {
           if (applInfo.Application.Equals(
@@ -996,7 +993,7 @@ namespace Bureau
       }
       finally
       {
-        App.SetBureauServerAPI();
+        App.SetBureauServerAPI(true);
         App.ExitAltBureauServerAPI();
       }
       return;
@@ -1064,7 +1061,7 @@ namespace Bureau
           if (!VerifyFileAccessRights(workingDirectory))
           {
             Message.Error(string.Format("Programmet har inte rättigheter att skapa filer i katalogen {0}. Kontrollera att programmet är korrekt installerad.\n\n", workingDirectory));
-            App.SetBureauServerAPI();
+            App.SetBureauServerAPI(true);
             return;
           }
 
@@ -1078,7 +1075,7 @@ namespace Bureau
             // working against the server.
             case DBVersionEnum.ResetTablesNeeded:
               Message.Error("Den utcheckade byrån är antingen skadad eller skapad med en så tidig betaversion att den inte längre går att använda.");
-              App.SetBureauServerAPI();
+              App.SetBureauServerAPI(true);
               return;
 
             case DBVersionEnum.TablesNeedsUpdating:
@@ -1089,7 +1086,7 @@ namespace Bureau
 
             case DBVersionEnum.ClientNeedsUpdating:
               Message.Error("Den utcheckade byråns databas har uppdaterats till en senare version. Du måste installera en nyare version av programmet för att kunna logga in i byrån.");
-              App.SetBureauServerAPI();
+              App.SetBureauServerAPI(true);
               return;
           }
         }
@@ -1101,11 +1098,11 @@ namespace Bureau
         }
 
         // Reset the API for using the selected database
-        App.SetBureauServerAPI();
+        App.SetBureauServerAPI(true);
 
         // Turn on same settings in the database too
-        if (!App.CurrentSession.Visma_BureauAppSettings.CheckoutUsedInDatabase)
-          App.CurrentSession.Visma_BureauAppSettings.CheckoutUsedInDatabase = true;
+        if (!App.CurrentSession.Galbemex_BureauAppSettings.CheckoutUsedInDatabase)
+          App.CurrentSession.Galbemex_BureauAppSettings.CheckoutUsedInDatabase = true;
 
         customer = App.BureauServerAPI.Customers.GetComplete((Guid)plCustomer.Selected.CustomerId);
 
@@ -1184,7 +1181,7 @@ namespace Bureau
         if (App.AltServerBLLObject.CheckDBVersion(bureauId) != DBVersionEnum.IsEqual)
         {
           Message.Error("Den utcheckade byrån och byrån på servern har olika versionsdatum. Prova att logga in på servern.");
-          App.SetBureauServerAPI();
+          App.SetBureauServerAPI(true);
           return;
         }
 
@@ -1294,7 +1291,7 @@ namespace Bureau
       if (App.AltServerBLLObject.CheckDBVersion(bureauId) != DBVersionEnum.IsEqual)
       {
         Message.Error("Den utcheckade byrån och byrån på servern har olika versionsdatum. Prova att logga in på servern.");
-        App.SetBureauServerAPI();
+        App.SetBureauServerAPI(true);
         return;
       }
 
@@ -1557,10 +1554,10 @@ namespace Bureau
               case "AccountingBackup":
                 // The Administration backup needs the newer integration DLL. Without it, the user
                 // is told to make the backup inside the program.
-                if (ExternalAppControl.ExternalAppControl.IsExcternalAppDllPresent(ApplEnum.Visma_Administration))
+                if (ExternalAppControl.ExternalAppControl.IsExcternalAppDllPresent(ApplEnum.Admin))
                 {
                   BravarelHelper.SendExternalAppBackup(plCustomer.Selected,
-                    ApplEnum.Visma_Administration);
+                    ApplEnum.Admin);
                 }
                 else
                 {
@@ -1570,7 +1567,7 @@ namespace Bureau
                 break;
 
               case "BravarelBackup":
-                BravarelHelper.SendExternalAppBackup(plCustomer.Selected, ApplEnum.Bravarel_Ekonomi);
+                BravarelHelper.SendExternalAppBackup(plCustomer.Selected, ApplEnum.Bravarel);
                 break;
             }
           }
@@ -1607,7 +1604,7 @@ namespace Bureau
           {
             case "AccountingBackup":
               if (ExternalAppControl.ExternalAppControl.IsExcternalAppDllPresent(
-                    ApplEnum.Visma_Administration))
+                    ApplEnum.Admin))
               {
                 // The receive folder defaults to My Documents the first time and is remembered in
                 // the local settings.
@@ -1619,7 +1616,7 @@ namespace Bureau
                       Environment.SpecialFolder.Personal);
 
                 BravarelHelper.ReceiveExternalAppBackup(plCustomer.Selected,
-                  ApplEnum.Visma_Administration,
+                  ApplEnum.Admin,
                   (Application.Current as App).LocalSettings.SendReceiveSettings
                   .ReceiveAdminPath);
               }
@@ -1638,7 +1635,7 @@ namespace Bureau
                   Environment.GetFolderPath(
                     Environment.SpecialFolder.Personal);
               BravarelHelper.ReceiveExternalAppBackup(plCustomer.Selected,
-                ApplEnum.Bravarel_Ekonomi,
+                ApplEnum.Bravarel,
                 (Application.Current as App).LocalSettings.SendReceiveSettings.ReceiveBravarelPath);
 
               break;
@@ -1755,9 +1752,9 @@ namespace Bureau
           if (SIE4AutoGenerate)
           {
             //om VA/EF: föregående år eller innevarande
-            bool getPrevYear = (plCustomer.Selected.StandardAccountingApplication == ApplEnum.Visma_Administration
+            bool getPrevYear = (plCustomer.Selected.StandardAccountingApplication == ApplEnum.Admin
                                 || plCustomer.Selected.StandardAccountingApplication ==
-                                ApplEnum.Visma_EnskildFirma) &&
+                                ApplEnum.Firma) &&
                                sendDialog.radiobuttonAutoGeneratePrevYear.IsChecked.HasValue
                                && sendDialog.radiobuttonAutoGeneratePrevYear.IsChecked.Value;
 
@@ -1775,16 +1772,16 @@ namespace Bureau
             // The built-in path runs only after the external route has declined or failed.
             if (!GetSIE4FileFromStandardAccAppl(out errorMessage, getPrevYear))
             {
-              if (plCustomer.Selected.StandardAccountingApplication == ApplEnum.Visma_Administration
+              if (plCustomer.Selected.StandardAccountingApplication == ApplEnum.Admin
                   ||
                   plCustomer.Selected.StandardAccountingApplication ==
-                  ApplEnum.Visma_EnskildFirma)
+                  ApplEnum.Firma)
               {
                 errorFormat =
                   "Fel vid generering av SIE4-fil, överföringen avbryts.\r\n\r\nDetta kan bero på att:\r\n\r\n- du har {0} öppet i annat fönster. Avsluta programmet och prova att skicka SIE-filen igen.\r\n\r\n- du inte har lagt upp kundens företag i {0}. Starta programmet från Visma Byråstöd och lägg upp företaget. Stäng sedan {0} och prova att skicka SIE-filen igen.\r\n\r\n- du inte har skapat innevarande räkenskapsår i {0}.\r\n\r\n- företaget är utcheckat.";
               }
               else if (plCustomer.Selected.StandardAccountingApplication ==
-                       ApplEnum.Bravarel_Ekonomi)
+                       ApplEnum.Bravarel)
               {
                 errorFormat = "Fel vid generering av SIE4-fil, överföringen avbryts.\r\n\r\n";
                 if (errorMessage.IsEmptyTrimEnd())
@@ -1857,7 +1854,7 @@ namespace Bureau
       // Only Visma Administration, and only when it is installed locally, goes through the
       // external integration program. Every other case returns false so the caller falls back to
       // generating the SIE file itself.
-      if (accountingAppl != ApplEnum.Visma_Administration ||
+      if (accountingAppl != ApplEnum.Admin ||
           !(Application.Current as App).LocalSettings.PathSettings.IsApplicationInstalled(accountingAppl))
       {
         return false;
@@ -1990,12 +1987,12 @@ namespace Bureau
       // same field to find the file to upload and delete.
       SIE4FilePath = Path.Combine(Path.GetTempPath(), filename);
 
-      if (plCustomer.Selected.StandardAccountingApplication.Equals(ApplEnum.Visma_Administration))
+      if (plCustomer.Selected.StandardAccountingApplication.Equals(ApplEnum.Admin))
       {
-        if (ExternalAppControl.ExternalAppControl.IsExcternalAppDllPresent(ApplEnum.Visma_Administration))
+        if (ExternalAppControl.ExternalAppControl.IsExcternalAppDllPresent(ApplEnum.Admin))
         {
           var operationStatus =
-            ExternalAppControl.ExternalAppControl.GetSIEFile(ApplEnum.Visma_Administration, plCustomer.Selected, DateTime.Today,
+            ExternalAppControl.ExternalAppControl.GetSIEFile(ApplEnum.Admin, plCustomer.Selected, DateTime.Today,
               SIE4FilePath);
           if (operationStatus.IsOperationOK)
           {
@@ -2022,7 +2019,7 @@ namespace Bureau
         {
           string adminDbPath =
             App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(
-              plCustomer.Selected.CustomerNo, ApplEnum.Visma_Administration);
+              plCustomer.Selected.CustomerNo, ApplEnum.Admin);
           string commonFilesPath =
             App.CurrentSession.Bureau.CommonFilesPathAdmin;
 
@@ -2045,10 +2042,10 @@ namespace Bureau
             adminDbPath, commonFilesPath, filename, Path.GetTempPath());
         }
       }
-      else if (plCustomer.Selected.StandardAccountingApplication.Equals(ApplEnum.Bravarel_Ekonomi))
+      else if (plCustomer.Selected.StandardAccountingApplication.Equals(ApplEnum.Bravarel))
       {
         var operationStatus =
-          ExternalAppControl.ExternalAppControl.GetSIEFile(ApplEnum.Bravarel_Ekonomi, plCustomer.Selected, DateTime.Today,
+          ExternalAppControl.ExternalAppControl.GetSIEFile(ApplEnum.Bravarel, plCustomer.Selected, DateTime.Today,
             SIE4FilePath);
         if (operationStatus.IsOperationOK)
         {
@@ -2069,14 +2066,14 @@ namespace Bureau
 
         return false;
       }
-      else if (plCustomer.Selected.StandardAccountingApplication.Equals(ApplEnum.Visma_EnskildFirma))
+      else if (plCustomer.Selected.StandardAccountingApplication.Equals(ApplEnum.Firma))
       {
         string compactDbPath =
           App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(
-            plCustomer.Selected.CustomerNo, ApplEnum.Visma_EnskildFirma);
+            plCustomer.Selected.CustomerNo, ApplEnum.Firma);
         string compactPath =
           (Application.Current as App).LocalSettings.PathSettings.GetProgramPath(
-            ApplEnum.Visma_EnskildFirma);
+            ApplEnum.Firma);
         // The interop is given the program's folder, not the path to its executable. An empty path
         // is passed on unchanged.
         if (!compactPath.IsEmpty())
@@ -2192,7 +2189,7 @@ namespace Bureau
 
       AddSubMenuItem(ref mainItem, "NewSalariesBackup",
         "Visma Lön 100, 300, 600",
-        SendItemActive(ApplEnum.Visma_Lon600, MissionEnum.Salaries,
+        SendItemActive(ApplEnum.Lon600, MissionEnum.Salaries,
           MissionEnum.VATAndEmploymentTaxes),
         selectedCustomer.MissionSelections.Salaries.HasMission
           ? String.Empty
@@ -2200,7 +2197,7 @@ namespace Bureau
         HandleSendMenu_Click);
       AddSubMenuItem(ref mainItem, "AccountingBackup",
         "Visma Administration",
-        SendItemActive(ApplEnum.Visma_Administration, MissionEnum.Accounting,
+        SendItemActive(ApplEnum.Admin, MissionEnum.Accounting,
           MissionEnum.VATAndEmploymentTaxes),
         selectedCustomer.MissionSelections.Accounting.HasMission
           ? String.Empty
@@ -2208,7 +2205,7 @@ namespace Bureau
         HandleSendMenu_Click);
       AddSubMenuItem(ref mainItem, "BravarelBackup",
         "Visma Bravarel Ekonomi",
-        SendItemActive(ApplEnum.Bravarel_Ekonomi, MissionEnum.Accounting,
+        SendItemActive(ApplEnum.Bravarel, MissionEnum.Accounting,
           MissionEnum.VATAndEmploymentTaxes),
         selectedCustomer.MissionSelections.Accounting.HasMission
           ? String.Empty
@@ -2220,14 +2217,14 @@ namespace Bureau
       mainItem = AddMenuItem(ref contextMenu, "menuItemAnnualAccounting", "Bokslut");
       AddSubMenuItem(ref mainItem, "AnnualAccounting",
         "Visma Bokslut",
-        SendItemActive(ApplEnum.Visma_Bokslut, MissionEnum.AnnualAccounting),
+        SendItemActive(ApplEnum.Bokslut, MissionEnum.AnnualAccounting),
         selectedCustomer.MissionSelections.AnnualAccounting.HasMission
           ? String.Empty
           : "Menyvalet kan inte väljas eftersom aktuell kund saknar uppdraget Bokslut.",
         HandleSendMenu_Click);
       AddSubMenuItem(ref mainItem, "CorpGroupAccounting",
         "Visma Koncern",
-        SendItemActive(ApplEnum.Visma_Koncern, MissionEnum.CorpGroupAccounting),
+        SendItemActive(ApplEnum.Koncern, MissionEnum.CorpGroupAccounting),
         selectedCustomer.MissionSelections.CorpGroupAccounting.HasMission
           ? String.Empty
           : "Menyvalet kan inte väljas eftersom aktuell kund saknar uppdraget Koncernbokslut.",
@@ -2238,14 +2235,14 @@ namespace Bureau
       mainItem = AddMenuItem(ref contextMenu, "menuItemAuditing", "Revision");
       AddSubMenuItem(ref mainItem, "AuditingBase",
         "Revisionsunderlag",
-        SendItemActive(ApplEnum.Visma_Bokslut, MissionEnum.AnnualAccounting),
+        SendItemActive(ApplEnum.Bokslut, MissionEnum.AnnualAccounting),
         selectedCustomer.MissionSelections.AnnualAccounting.HasMission
           ? String.Empty
           : "Menyvalet kan inte väljas eftersom aktuell kund saknar uppdraget Bokslut.",
         HandleSendMenu_Click);
       AddSubMenuItem(ref mainItem, "Auditing",
         "Revisionsakt",
-        SendItemActive(ApplEnum.Visma_Revision, MissionEnum.Auditing),
+        SendItemActive(ApplEnum.Revision, MissionEnum.Auditing),
         selectedCustomer.MissionSelections.Auditing.HasMission
           ? String.Empty
           : "Menyvalet kan inte väljas eftersom aktuell kund saknar uppdraget Revision.",
@@ -2279,7 +2276,7 @@ namespace Bureau
         App.CurrentSession.ProgramUser.OnlineUserGuid != null &&
         selectedCustomer.ApplicationSelections.Applications.Ekonomioversikt.UsesApplication &&
         (App.CurrentSession.Bureau.NoParticipantCheck ||
-         HasProgramStart(ApplEnum.Visma_Ekonomioversikt, selectedCustomer)), toolTip,
+         HasProgramStart(ApplEnum.Ekonomioversikt, selectedCustomer)), toolTip,
         HandleSendMenu_Click);
     }
 
@@ -2289,12 +2286,12 @@ namespace Bureau
       MenuItem mainItem = AddMenuItem(ref contextMenu, "menuItemBackup", "Säkerhetskopior");
       AddSubMenuItem(ref mainItem, "AccountingBackup",
         "Visma Administration",
-        ReceiveItemIsActive(ApplEnum.Visma_Administration, MissionEnum.Accounting,
+        ReceiveItemIsActive(ApplEnum.Admin, MissionEnum.Accounting,
           MissionEnum.VATAndEmploymentTaxes), string.Empty,
         HandleReceiveMenu_Click);
       AddSubMenuItem(ref mainItem, "BravarelBackup",
         "Visma Bravarel Ekonomi",
-        ReceiveItemIsActive(ApplEnum.Bravarel_Ekonomi, MissionEnum.Accounting,
+        ReceiveItemIsActive(ApplEnum.Bravarel, MissionEnum.Accounting,
           MissionEnum.VATAndEmploymentTaxes), string.Empty,
         HandleReceiveMenu_Click);
       // This entry for the Enskild Firma backup is gated by the Bravarel_Firma application.
@@ -2310,7 +2307,7 @@ namespace Bureau
         HandleReceiveMenu_Click);
       AddSubMenuItem(ref mainItem, "NewSalariesBackup",
         "Visma Lön 100, 300, 600",
-        ReceiveItemIsActive(ApplEnum.Visma_Lon600, MissionEnum.Salaries,
+        ReceiveItemIsActive(ApplEnum.Lon600, MissionEnum.Salaries,
           MissionEnum.VATAndEmploymentTaxes), string.Empty,
         HandleReceiveMenu_Click);
       AddSubMenuItem(ref mainItem, "InventoryBackup",
@@ -2323,18 +2320,18 @@ namespace Bureau
       mainItem = AddMenuItem(ref contextMenu, "menuItemAnnualAccounting", "Bokslut");
       AddSubMenuItem(ref mainItem, "AnnualAccounting",
         "Visma Bokslut",
-        ReceiveItemIsActive(ApplEnum.Visma_Bokslut, MissionEnum.AnnualAccounting),
+        ReceiveItemIsActive(ApplEnum.Bokslut, MissionEnum.AnnualAccounting),
         string.Empty, HandleReceiveMenu_Click);
       AddSubMenuItem(ref mainItem, "CorpGroupAccounting",
         "Visma Koncern",
-        ReceiveItemIsActive(ApplEnum.Visma_Koncern, MissionEnum.CorpGroupAccounting), string.Empty,
+        ReceiveItemIsActive(ApplEnum.Koncern, MissionEnum.CorpGroupAccounting), string.Empty,
         HandleReceiveMenu_Click);
 
       contextMenu.Items.Add(new Separator());
 
       mainItem = AddMenuItem(ref contextMenu, "menuItemAuditing", "Revision");
       // The same result gates both audit entries, so both are always enabled or disabled together.
-      bool active = ReceiveItemIsActive(ApplEnum.Visma_Revision, MissionEnum.Auditing);
+      bool active = ReceiveItemIsActive(ApplEnum.Revision, MissionEnum.Auditing);
       AddSubMenuItem(ref mainItem, "AuditingBase",
         "Revisionsunderlag",
         active, string.Empty, HandleReceiveMenu_Click);
@@ -2350,10 +2347,10 @@ namespace Bureau
         string.Empty, HandleReceiveMenu_Click);
       AddSubMenuItem(ref mainItem, "Time",
         "Uppgifter från Visma Tid",
-        ReceiveItemIsActive(ApplEnum.Visma_Administration, ApplEnum.Visma_EnskildFirma,
+        ReceiveItemIsActive(ApplEnum.Admin, ApplEnum.Firma,
           MissionEnum.Accounting, MissionEnum.VATAndEmploymentTaxes), string.Empty,
         HandleReceiveMenu_Click);
-      bool skatt = ReceiveItemIsActive(ApplEnum.Visma_Skatt, MissionEnum.IncomeTaxes);
+      bool skatt = ReceiveItemIsActive(ApplEnum.Skatt, MissionEnum.IncomeTaxes);
       AddSubMenuItem(ref mainItem, "IncomeTax",
         "Deklarationsfil från Visma Skatt Proffs", skatt,
         string.Empty, HandleReceiveMenu_Click);
@@ -2433,7 +2430,7 @@ namespace Bureau
       if (App.CurrentSession.ServerDatabase)
       {
         if (!App.HasAuthority(AuthorityItemEnum.AccessToClientInLocalDB))
-          enabled = HasProgramStart(ApplEnum.Visma_AnlaggningsRegister);
+          enabled = HasProgramStart(ApplEnum.Anlaggning);
       }
       else
       {
@@ -3169,7 +3166,7 @@ namespace Bureau
           try
           {
             adminCa = App.BureauServerAPI.CustomerApplicationsData.Get(
-              ApplEnum.Bravarel_Ekonomi, cu);
+              ApplEnum.Bravarel, cu);
           }
           catch (Exception e)
           {
@@ -3207,7 +3204,7 @@ namespace Bureau
           try
           {
             adminCaEcoEnterprise = App.BureauServerAPI.CustomerApplicationsData.Get(
-              ApplEnum.Visma_Administration, cu);
+              ApplEnum.Admin, cu);
           }
           catch (Exception e)
           {

@@ -1,5 +1,4 @@
 using BureauServer.BusinessObjects;
-using BureauServer.BusinessObjects.UploadBusinessObject;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -8,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Input;
 using Bureau.BureauUtil;
-using PLBase;
 using System.ComponentModel;
 using Bureau.Dialogs;
 using WPFUtil.DataGrid;
@@ -17,8 +15,6 @@ using WPFUtil;
 using WPFUtil.Enums;
 using Util.Diagnostics;
 using WPFUtil.PLRecalcableSupport;
-using WPFUtil.DataGrid.GridToXml;
-using Bureau.Dialogs.Business;
 using Bureau.KlientDLL;
 using Alsavan.ManagedDBLock;
 using WPFUtil.Message;
@@ -272,7 +268,7 @@ namespace Bureau {
 				DialogResult ret = dlg.ShowDialog(this);
                 plCustomer.DataReloadedEvent -= dlg.DataReloadedEventHandler;
 				if (ret != DialogResult.cancel) {
-                    this.plCustomer.RaiseDataAffectedEvent(App.CurrentMuc, typeof(Person));
+                    this.plCustomer.RaiseDataAffectedEvent(App.CurrentMuc, typeof(Person), null);
 					// Refresh runs before going to the customer so the grid and the main contact
 					// fields reflect the saved data.
 					Refresh(this.customerPersonsDataGrid, new RoutedEventArgs());
@@ -289,7 +285,7 @@ namespace Bureau {
 				CustomerPersonDialog dlg = new CustomerPersonDialog(plCustomer, CustomerPersons, newCustomerPerson);
 				DialogResult ret = dlg.ShowDialog(this);
 				if (ret != DialogResult.cancel) {
-                    this.plCustomer.RaiseDataAffectedEvent(App.CurrentMuc, typeof(Person));
+                    this.plCustomer.RaiseDataAffectedEvent(App.CurrentMuc, typeof(Person), null);
 					Refresh(sender, e);
 					// Selection happens after Refresh because Refresh replaces the list and the
 					// new person's row exists only afterwards.
@@ -365,7 +361,7 @@ namespace Bureau {
 							App.BureauServerAPI.CustomerPersons.Delete(SelectedCustomerPerson.CustomerPersonId);
 							if (retval == deleteRetCode) {
 								App.BureauServerAPI.Persons.Delete(SelectedCustomerPerson.PersonId);
-                                this.plCustomer.RaiseDataAffectedEvent(App.CurrentMuc, typeof(Person));
+                                this.plCustomer.RaiseDataAffectedEvent(App.CurrentMuc, typeof(Person), null);
                                 
                             }
 							dbl.Release();

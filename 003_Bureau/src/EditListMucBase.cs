@@ -12,13 +12,11 @@ using WPFUtil.Dialog;
 using WPFUtil.Enums;
 using WPFUtil.MucSupport;
 using WPFUtil.PLRecalcableSupport;
-using WPFUtil.Util;
 using WPFUtil.Events;
 using Bureau.UserControls;
 using Bureau.BureauUtil;
 using System.Reflection;
 using System.Text;
-using WPFUtil.PrintSupport;
 
 namespace Bureau
 {

@@ -1,4 +1,4 @@
-using BureauServer.BusinessObjects.ProgramUser;
+using static BureauServer.BusinessObjects.ProgramUser;
 using System.Collections.Generic;
 using WPFUtil.PLRecalcableSupport;
 

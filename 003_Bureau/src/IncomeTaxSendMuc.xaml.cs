@@ -34,7 +34,7 @@ using WPFUtil.Controls;
 using WPFUtil.Cursor;
 using WPFUtil.Dialog;
 using BureauServer.Selections;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 using Bureau.UserControls;
 using Bureau.Mucs;
 using WPFUtil.Events;
@@ -55,7 +55,7 @@ namespace Bureau
         private string sruOtherMediaFilePath;
         private bool useSKVFileTransfer;
         private bool isLoadedCalled;
-        private MultiLock multiLock = new MultiLock(ManagedDBLock.LockType.ttlOneMinute);
+        private MultiLock multiLock = new MultiLock(Alsavan.ManagedDBLock.LockType.ttlOneMinute);
         private SubmitHandler submitPeriodHandler = new SubmitHandler();
         private CheckList checkList;
         private List<CheckListRow> sortedIncomeTaxSendListRows;
@@ -967,13 +967,13 @@ namespace Bureau
             if (printSelectionDialog.ShowDialog(this) == DialogResult.Cancel)
                 return;
 
-            String outputDevice = printSelectionDialog.OutputDevice;
+            Print.OutputDeviceEnum outputDevice = printSelectionDialog.OutputDevice;
 
             using (WaitCursor waitCursor = new WaitCursor())
             {
                 switch (printSelectionDialog.TypeOfPrint)
                 {
-                    case PrintSelectionDialog.TypeOfPrintEnum.ListView:
+                    case PrintSelectionDialog.TypeOfPrintEnum.List:
                         short? excludedColumns = (short)0;
                         bool includeFirstColumn = false;
                         List<ColDef> colDefs = CheckListMuc.GetColDefs(CheckListGrid.CheckListDataGrid, excludedColumns, includeFirstColumn);
@@ -1879,7 +1879,7 @@ namespace Bureau
                     checkPoint.SignedDate = sendDate;
                     checkPoint.ProgramUserId = App.CurrentSession.ProgramUser.ProgramUserId;
                     checkPoint.Active = true;
-                    if (!App.BureauServerAPI.CheckPoints.Insert(checkPoint, ref newCheckPoint).IsOK)
+                    if (!App.BureauServerAPI.CheckPoints.Insert(checkPoint, out newCheckPoint).IsOK)
                     {
                         Message.Error("Fel uppstod i databasen och datum kunde inte uppdateras. Ångra och skapa ny inlämningsfil.");
                         return;

@@ -2,8 +2,6 @@ using System;
 using Util;
 using Util.Diagnostics;
 using Alsavan;
-using Alsavan.CommonClasses;
-using Bureau.InteropLocaleCsTableCls;
 
 namespace Bureau
 {

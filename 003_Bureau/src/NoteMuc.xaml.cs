@@ -1,37 +1,23 @@
 using Bureau.KlientDLL;
 using BureauServer;
 using BureauServer.BusinessObjects;
-using BureauServer.Reports;
 using BureauServer.Selections;
 using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using WPFUtil.Command;
-using WPFUtil.DataClasses;
 using WPFUtil.DataGrid;
-using WPFUtil.DataTypeExtension;
 using WPFUtil.Events;
-using WPFUtil.Validation.Validatables;
-using WPFUtil.Reports;
-using WPFUtil.Triggers.TriggerSupport;
-using WPFUtil.UserControlSupport;
 using WPFUtil.WindowSupport;
 using WPFUtil.Cursor;
 using WPFUtil.Enums;
-using WPFUtil.Dialogs;
-using WPFUtil.Thread;
 using WPFUtil.QuerySaveResult;
 using Util;
 using WPFUtil.Controls;
-using WPFUtil.ChildWindowSupport.PrintPreview;
-using WPFUtil.ChildWindowSupport;
 using WPFUtil.Message;
 using System.Windows.Input;
-using WPFUtil.Factory;
-using WPFUtil.Factory.PrintPdf;
 using Bureau.Dialogs;
 using WPFUtil.MucSupport;
-using WPFUtil.Triggers.TriggerSupport.TriggerBinding;
 using System;
 using System.Windows.Controls.Primitives;
 using Util.Diagnostics;
@@ -92,7 +78,7 @@ namespace Bureau
         sucList = new NoteListSuc(this, plNote);
 
         //Är den aktiv i MucMainWindow? (används när man blir klar med den i debugekonomin för att inte bryta annan pågående verksamhet)
-        UserControlSupport.HandleMenuText(this, hotBarItemName);
+        UserControlSupport.HandleMenuText(this, _hotBarItemName);
 
         // While the help-id file is generated, the controls are only placed in the layout; no
         // events or selection are set up.
@@ -196,7 +182,7 @@ namespace Bureau
         {
         // Only the list print type produces output; any other choice just closes the dialog and
         // saves the print settings.
-        if (dlg.TypeOfPrint == PrintSelectionDialog.PrintSelectionEnum.PrintList)
+        if (dlg.TypeOfPrint == PrintSelectionDialog.TypeOfPrintEnum.List)
           {
           // %d in the footer stands for the row count; #ordning# is a placeholder marker filled in
           // when the grid is printed.

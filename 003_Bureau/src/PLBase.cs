@@ -6,11 +6,9 @@ using System.Windows.Data;
 using WPFUtil;
 using WPFUtil.DataGrid;
 using WPFUtil.DataGridColumnUtil;
-using SystemGlobals;
 using BureauServer;
 using BureauServer.BusinessObjects;
 using BureauServer.Selections;
-using BureauServer.Constants;
 using Util.Object;
 
 namespace Bureau

@@ -3,7 +3,6 @@ using System.Windows.Controls;
 using BureauServer;
 using BureauServer.BusinessObjects;
 using BureauServer.Selections;
-using BureauServer.Constants;
 
 namespace Bureau
 {

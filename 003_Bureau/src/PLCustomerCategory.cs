@@ -6,7 +6,6 @@ using BureauServer;
 using BureauServer.BusinessObjects;
 using System.Windows.Controls;
 using WPFUtil.DataGrid;
-using WPFUtil.Validation.Validatables;
 using Util.DataTypeExtension;
 using BureauServer.Selections;
 

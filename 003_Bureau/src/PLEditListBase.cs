@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 
-using WPFUtil.Property;
 using BureauServer.BusinessObjects;
 using BureauServer;
-using BureauServer.BLL.Interfaces;
-using WPFUtil.Renderers.Sorting;
 using System.Windows.Controls;
 
 namespace Bureau

@@ -94,7 +94,7 @@ namespace Bureau
 
             if (op.IsOK == true)
             {
-                this.RaiseDataAffectedEvent(sender, typeof(BureauServer.BusinessObjects.LineOfTrade));
+                this.RaiseDataAffectedEvent(sender, typeof(BureauServer.BusinessObjects.LineOfTrade), null);
                 this.IsDataModified = false;
                 stat = true;
             }

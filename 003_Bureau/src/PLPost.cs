@@ -2,14 +2,9 @@ using BureauServer.BusinessObjects;
 
 using BureauServer;
 using WPFUtil.Message;
-using WPFUtil.RealTimeFilter;
-using WPFUtil.Renderers.Filtering;
-using WPFUtil.Renderers.Sorting;
-using WPFUtil.Navigating;
 using System.Collections.Generic;
 using System.Windows.Controls;
 using WPFUtil.Cursor;
-using WPFUtil.Navigating.Interfaces;
 
 namespace Bureau
 {
@@ -93,7 +88,7 @@ namespace Bureau
             OpStatus operationStatus = App.BureauServerAPI.Posts.SaveList(toSave, DeleteList);
             if (operationStatus.IsOK)
             {
-                RaiseDataAffectedEvent(sender, typeof(Post));
+                RaiseDataAffectedEvent(sender, typeof(Post), null);
 
                 IsDataModified = false;
                 isModified = true;

@@ -172,7 +172,7 @@ namespace Bureau
                   // raise a save query of its own.
                   PLRecalcableHelper.SetQuerySaveIsNotNeeded();
                   ChangePasswordDialog dlg = new ChangePasswordDialog(true, true, Selected);
-                  if (dlg.ShowDialog(muc) == Enums.DialogResult.OK)
+                  if (dlg.ShowDialog(muc) == WPFUtil.Enums.DialogResult.OK)
                   {
                       Selected.NewPassword = dlg.newPassword1.Password;
                   }
@@ -275,7 +275,7 @@ namespace Bureau
             // are refreshed too.
             if (executeOnlineSynch)
             {
-               RaiseDataAffectedEvent(sender,  typeof(Customer));
+               RaiseDataAffectedEvent(sender,  typeof(Customer), null);
             }
          }
          return opStatus;

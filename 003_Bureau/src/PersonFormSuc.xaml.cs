@@ -7,10 +7,8 @@ using System.Diagnostics;
 using System.Windows;
 using System.Windows.Controls;
 using WPFUtil.DBFieldSupport;
-using WPFUtil.DBMapping;
 using WPFUtil.DataGrid;
 using WPFUtil.DataGridColumnUtil;
-using WPFUtil.GridViewSupport;
 using WPFUtil.MucSupport;
 using Bureau.UserControls;
 using WPFUtil.Events;
@@ -37,7 +35,7 @@ namespace Bureau
             return GetPLBase();
         }
 
-        protected override WPFUtil.PLBase GetPLBase()
+        protected override PLBase GetPLBase()
         {
             return _plPerson;
         }
@@ -59,7 +57,7 @@ namespace Bureau
 		/// is shown and then rethrown, so the form is never left half built.
 		/// </summary>
 		public PersonFormSuc( PersonMuc containerMuc, PLPerson plPerson )
-            : base( ManagedDBLock.LockType.PlPerson )
+            : base( Alsavan.ManagedDBLock.LockType.PlPerson )
 		{ // Init
 			try
 			{

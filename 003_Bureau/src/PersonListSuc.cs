@@ -325,7 +325,7 @@ namespace Bureau
             {
                 // Alternatives are stored as one string split on ';'. For example, "Ja;Nej" gives
                 // two entries, and "A;;B" gives an empty middle entry.
-                if (UserSelection.UserFieldDefinition != null && UserSelection.UserFieldDefinition.Type == UserFieldDefinition.DataTypeEnum.Alternatives)
+                if (UserSelection.UserFieldDefinition != null && UserSelection.UserFieldDefinition.Type == UserFieldDefinition.DataTypeEnum.Alternative)
                 {
                     List<ComboBoxEntryGeneric<string, string>> comboSource = new List<ComboBoxEntryGeneric<string, string>>();
                     foreach (string alternative in UserSelection.UserFieldDefinition.Alternatives.Split(';'))
@@ -351,18 +351,18 @@ namespace Bureau
 
                 // Only one kind of value input is visible at a time, depending on the field type.
                 // FormerIdOrSimilar shows the text box but disabled.
-                UserFieldTextValueCombo.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Alternatives) ? Visibility.Visible : Visibility.Hidden;
+                UserFieldTextValueCombo.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Alternative) ? Visibility.Visible : Visibility.Hidden;
                 UserFieldTextValue.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.FormerIdOrSimilar) ? Visibility.Visible : Visibility.Hidden;
                 UserFieldTextValue.IsEnabled = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text);
 
                 // The "from" controls use Hidden and keep their space, while the "to" controls use
                 // Collapsed and give their space up.
-                UserFieldFromLabel.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Decimal) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Integer) ? Visibility.Visible : Visibility.Hidden;
+                UserFieldFromLabel.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Amount) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Number) ? Visibility.Visible : Visibility.Hidden;
                 datePickerUserFieldValueFrom.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) ? Visibility.Visible : Visibility.Hidden;
-                UserFieldValueFrom.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Decimal) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Integer) ? Visibility.Visible : Visibility.Hidden;
-                UserFieldToLabel.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Decimal) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Integer) ? Visibility.Visible : Visibility.Collapsed;
+                UserFieldValueFrom.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Amount) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Number) ? Visibility.Visible : Visibility.Hidden;
+                UserFieldToLabel.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Amount) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Number) ? Visibility.Visible : Visibility.Collapsed;
                 datePickerUserFieldValueTo.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) ? Visibility.Visible : Visibility.Collapsed;
-                UserFieldValueTo.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Decimal) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Integer) ? Visibility.Visible : Visibility.Collapsed;
+                UserFieldValueTo.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Amount) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Number) ? Visibility.Visible : Visibility.Collapsed;
             }
 
             // Changes made while the selection is locked, such as programmatic combo updates, do

@@ -1,27 +1,21 @@
 using BureauServer;
 using BureauServer.BusinessObjects;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 using Bureau.BureauUtil;
 using Bureau.Dialogs;
 using Bureau.KlientDLL;
-using Bureau.MucSupport;
-using Bureau.PL;
 using Bureau.UserControls;
-using WPFUtil.ColumnUtil;
 using WPFUtil.Command;
 using WPFUtil.DataGrid;
 using WPFUtil.DBFieldSupport;
 using WPFUtil.Enums;
 using WPFUtil.Message;
 using WPFUtil.MucSupport;
-using WPFUtil.MucSupport.MucPopUpWindow;
-using WPFUtil.Suc;
-using WPFUtil.TreeView;
+using static WPFUtil.MucSupport.MucPopUpWindow;
 using Util;
 using Util.DataClasses;
 using Util.DataTypeExtension;
 using Util.Diagnostics;
-using Util.Enum;
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -34,7 +28,6 @@ using System.Windows.Input;
 using System.Windows.Threading;
 using WPFUtil.Cursor;
 using BureauInterop;
-using EventStorage.Model;
 
 namespace Bureau
 {
@@ -70,17 +63,17 @@ namespace Bureau
 
 		protected override GridLength GetListFormRatioList()
 		{
-			return new GridLength(App.Current.LocalSettings.UserInterfaceSettings.ListFormRatioPersonList, GridUnitType.Star);
+			return new GridLength(App.CurrentApp.LocalSettings.UserInterfaceSettings.ListFormRatioPersonList, GridUnitType.Star);
 		}
 
 		protected override GridLength GetListFormRatioForm()
 		{
-			return new GridLength(App.Current.LocalSettings.UserInterfaceSettings.ListFormRatioPersonForm, GridUnitType.Star);
+			return new GridLength(App.CurrentApp.LocalSettings.UserInterfaceSettings.ListFormRatioPersonForm, GridUnitType.Star);
 		}
 
 		protected override void SetLastListFormMode(ChangeContent cc)
 		{
-			App.Current.LocalSettings.UserInterfaceSettings.LastListFormModePerson = cc;
+			App.CurrentApp.LocalSettings.UserInterfaceSettings.LastListFormModePerson = cc;
 		}
 
 		#endregion
@@ -172,7 +165,7 @@ namespace Bureau
 				plPerson.PropertyChanged += formSuc.HandlePLPerson_PropertyChanged;
 
 				// Restores the list/form layout the user had when the screen was last closed.
-				ShowSucContent(App.Current.LocalSettings.UserInterfaceSettings.LastListFormModePerson);
+				ShowSucContent(App.CurrentApp.LocalSettings.UserInterfaceSettings.LastListFormModePerson);
 			}
 			catch (Exception ex)
 			{
@@ -197,12 +190,12 @@ namespace Bureau
 			{
 				// Row 0 holds the list and row 2 the form; row 1 is the splitter, whose size is
 				// not saved.
-				App.Current.LocalSettings.UserInterfaceSettings.ListFormRatioPersonList = contentControlGrid.RowDefinitions[0].Height.Value;
+				App.CurrentApp.LocalSettings.UserInterfaceSettings.ListFormRatioPersonList = contentControlGrid.RowDefinitions[0].Height.Value;
 			}
 
 			if (GetFormSucXamlObject() != null)
 			{
-				App.Current.LocalSettings.UserInterfaceSettings.ListFormRatioPersonForm = contentControlGrid.RowDefinitions[2].Height.Value;
+				App.CurrentApp.LocalSettings.UserInterfaceSettings.ListFormRatioPersonForm = contentControlGrid.RowDefinitions[2].Height.Value;
 			}
 		}
 
@@ -440,7 +433,7 @@ namespace Bureau
 
 			// Saved after every print that was not cancelled, so the dialog choices persist across
 			// sessions.
-			App.Current.LocalSettings.PrintSettings.Save();
+			App.CurrentApp.LocalSettings.PrintSettings.Save();
 		}
 
 		/// <summary>

@@ -6,19 +6,15 @@ using BureauServer.Selections;
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using WPFUtil.Validation.Validatables;
 using System.Windows;
 using System.Windows.Controls;
 using WPFUtil.Command;
-using WPFUtil.Triggers.TriggerSupport;
-using WPFUtil.UserControlSupport;
 using WPFUtil.WindowSupport;
 using Util.Diagnostics;
 using WPFUtil.Events;
 using WPFUtil.QuerySaveResult;
 using WPFUtil.Message;
 using WPFUtil.Controls;
-using WPFUtil.DataClasses;
 using WPFUtil.MucSupport;
 
 namespace Bureau

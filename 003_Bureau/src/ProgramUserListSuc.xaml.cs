@@ -1,8 +1,6 @@
 using Bureau.BureauUtil;
-using Bureau.ListSup;
 using Bureau.UserControls;
 using BureauServer.BusinessObjects;
-using BureauServer.Properties;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -12,19 +10,14 @@ using System.Windows.Controls.Primitives;
 using System.Windows.Input;
 using Util;
 using Util.DataTypeExtension;
-using Util.Enum;
 using WPFUtil.DataGrid;
 using WPFUtil.DataGridColumnUtil;
-using WPFUtil.DataGridColumnUtil.SelectListColumnsDialog;
+using static WPFUtil.DataGridColumnUtil.SelectListColumnsDialog;
 using WPFUtil.Events;
 using WPFUtil.Message;
 using WPFUtil.MucSupport;
-using static Bureau.BureauUtil.Translate;
-using static BureauServer.BureauServer;
 using static Util.Diagnostics.Debug;
 using static WPFUtil.DataGrid.Columns;
-using static Util.DataTypeExtension.BoolExtension;
-using static Bureau.BureauUtil.TranslateSuc;
 using static WPFUtil.Message.Message;
 
 namespace Bureau

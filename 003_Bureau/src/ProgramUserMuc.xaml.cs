@@ -5,14 +5,13 @@ using System.Text;
 using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 using BureauServer.BusinessObjects;
 
 using WPFUtil.Message;
 using WPFUtil.Events;
 using WPFUtil.Controls;
 using WPFUtil.DataGrid;
-using WPFUtil.Forms;
 using WPFUtil.Command;
 
 using Util.DataClasses;
@@ -22,7 +21,6 @@ using ButtonEnabledLogic = WPFUtil.MucSupport.MucPopUpWindow.ButtonPanel.ButtonE
 
 
 using Bureau.KlientDLL;
-using Bureau.Customers;
 using Bureau.BureauUtil;
 using Bureau.Dialogs;
 

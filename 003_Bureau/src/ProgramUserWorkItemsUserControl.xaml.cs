@@ -5,12 +5,10 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using BureauServer;
 using BureauServer.BusinessObjects;
-using BureauServer.BusinessObjects.ProgramUser;
-using BureauInterop.Proxies;
+using static BureauServer.BusinessObjects.ProgramUser;
 using Util.Diagnostics;
 using WPFUtil;
 using WPFUtil.DataGrid;
-using WPFUtil.Logging;
 using WPFUtil.MucSupport;
 using WPFUtil.PLRecalcableSupport;
 using WPFUtil.Validation;
@@ -81,19 +79,19 @@ namespace Bureau
 				lfe.Add(new PUWILfe() { ColMsn = MissionEnum.StatementOfInterest, ColFld = nameof(ProgramUserCustomerRoles.StatementOfInterest) });
 				lfe.Add(new PUWILfe() { ColMsn = MissionEnum.DividendLimitSmallCompany, ColFld = nameof(ProgramUserCustomerRoles.DividendLimitSmallCompany) });
 
-				DataGrid.Columns.Add(dataGridWorkItems, lfe);
+				WPFUtil.DataGrid.Columns.Add(dataGridWorkItems, lfe);
 
 				// The selection column is added last and only when the container asks for it,
 				// which is also the only case where the grid is left editable.
 				if (IUserControlContainer.IsDataGridCheckMarkRequired)
 				{
-					DataGrid.Columns.Add(dataGridWorkItems, new ListFieldEntry() { Hdr = "Markering", Fld = "CheckMark", ColumnControl = ColumnControl.NoYes });
+					WPFUtil.DataGrid.Columns.Add(dataGridWorkItems, new ListFieldEntry() { Hdr = "Markering", Fld = "CheckMark", ColumnControl = ColumnControl.NoYes });
 				}
 			}
 
 			// Inside a dialog the customer cannot be opened, so both the menu item and the whole
 			// context menu are disabled.
-			if (IUserControlContainer is Dialog.Dialog) //Vi kan inte visa kunden
+			if (IUserControlContainer is WPFUtil.Dialog.Dialog) //Vi kan inte visa kunden
 			{
 				menuGotoCustomer.IsEnabled = false;
 				// Användaren (just nu) förväntar sig inte att det ska gå att klicka på en kunds uppdrag

@@ -10,7 +10,7 @@ using Util;
 using Util.Diagnostics;
 using BureauServer.BusinessObjects;
 using BureauServer.Selections;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 using System.ComponentModel;
 using Bureau.Dialogs;
 using System.IO;
@@ -20,15 +20,12 @@ using BureauInterop.Klient;
 using Util.DataTypeExtension;
 using Util.CommonDialogSupport;
 using WPFUtil.CommonDialogs;
-using Bureau.BureauExceptions;
 using Util.Object;
-using WPFUtil.Visual;
 using WPFUtil.DataGrid;
 using WPFUtil.WindowSupport;
 using Util.DataClasses;
 using WPFUtil.Command;
 using WPFUtil.Enums;
-using WPFUtil.Converter;
 using WPFUtil.Cursor;
 using Bureau.KlientDLL;
 using WPFUtil.Controls;
@@ -543,7 +540,7 @@ namespace Bureau {
             PrintDevice device = printSelectionDialog.OutputDevice;
 
             using (new WaitCursor()) {
-                if (printSelectionDialog.TypeOfPrint == PrintSelectionDialog.TypeOfPrintEnum.All) {
+                if (printSelectionDialog.TypeOfPrint == PrintSelectionDialog.TypeOfPrintEnum.List) {
                     // Type 0 and no side positions, with the same values for columns and data, so
                     // the column definitions match the printed data.
                     short? typeOfPrint = 0;
@@ -1027,7 +1024,7 @@ namespace Bureau {
                 // On the first failed insert the loop stops. Customers before it are already
                 // recorded, which is why the message tells the user to undo and create a new
                 // request.
-                if (!App.BureauServerAPI.CheckPoints.Insert(cp, ref cpId).IsOK) {
+                if (!App.BureauServerAPI.CheckPoints.Insert(cp, out cpId).IsOK) {
                     Message.Error("Fel uppstod i databasen och anståndsdatum\nkunde inte uppdateras. Ångra och skapa ny anståndsansökan.");
                     return;
                 }

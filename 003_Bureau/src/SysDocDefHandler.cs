@@ -7,7 +7,6 @@ using System.Globalization;
 using System.Windows.Controls;
 using System.Windows;
 
-using KlientDLL;
 using Util.Object;
 
 namespace Bureau

@@ -5,6 +5,8 @@ using Bureau.UserControls;
 using BureauInterop.Klient;
 using BureauServer;
 using BureauServer.BusinessObjects;
+using static BureauServer.BusinessObjects.Customer;
+using static BureauServer.BusinessObjects.ProgramUser;
 using BureauServer.Selections;
 using System;
 using System.Collections.Generic;
@@ -455,7 +457,7 @@ namespace Bureau
 				}
 				// programUserDictionary is passed by ref and replaced by the server call; the rows
 				// and the export read it afterwards.
-				foreach (Customer customer in App.BureauServerAPI.Customers.GetListForTaskNotice(customerListSelection, ref programUserDictionary))
+				foreach (Customer customer in App.BureauServerAPI.Customers.GetListForTaskNotice(customerListSelection, out programUserDictionary))
 				{
 					if (customer.CustomerStatus == CustomerStatusEnum.Activated &&
 							CustomerHasTaskNoticeMission(customer))
@@ -492,7 +494,7 @@ namespace Bureau
 
 				CustomerListSelection customerListSelection = new CustomerListSelection();
 				customerListSelection.UseSelection = false;
-				foreach (Customer customer in App.BureauServerAPI.Customers.GetListForTaskNotice(customerListSelection, ref programUserDictionary))
+				foreach (Customer customer in App.BureauServerAPI.Customers.GetListForTaskNotice(customerListSelection, out programUserDictionary))
 				{
 					if (customer.CustomerStatus == CustomerStatusEnum.Activated &&
 							customer.HasTaskNotice)
@@ -623,11 +625,11 @@ namespace Bureau
 				return;
 			}
 
-			string outputDevice = printSelectionDialog.OutputDevice;
+			Print.OutputDeviceEnum outputDevice = printSelectionDialog.OutputDevice;
 
 			using (new WaitCursor())
 			{
-				if (printSelectionDialog.TypeOfPrint == PrintSelectionDialog.TypeOfPrintEnum.All)
+				if (printSelectionDialog.TypeOfPrint == PrintSelectionDialog.TypeOfPrintEnum.List)
 				{
 					bool bShortMode = false;
 					List<ColDef> colDefs = GetColDefs(TaskNoticeDataGrid, bShortMode);
@@ -1134,7 +1136,7 @@ namespace Bureau
 							exportedTaskNoticeFound.Unregister = false;
 
 							Guid exportedTaskNoticeId = Guid.Empty;
-							App.BureauServerAPI.TaskNotices.Insert(exportedTaskNoticeFound, ref exportedTaskNoticeId);
+							App.BureauServerAPI.TaskNotices.Insert(exportedTaskNoticeFound, out exportedTaskNoticeId);
 
 							exportedTaskNoticeDictionary.Add(exportedTaskNoticeFound.CustomerOrgNo, exportedTaskNoticeFound);
 						}

@@ -1,4 +1,5 @@
 using System;
+using Range = Microsoft.Office.Interop.Excel.Range;
 using System.Text;
 using System.Linq;
 using System.Collections.Generic;
@@ -7,7 +8,6 @@ using Microsoft.Office.Interop.Excel;
 using WPFUtil.Message;
 using WPFUtil.Cursor;
 using WPFUtil.DataGrid;
-using WPFUtil.Database.Access;
 using Util.DataClasses;
 using System.Windows.Data;
 using System.Collections;
@@ -219,7 +219,7 @@ namespace Bureau.BureauUtil
                                 lastHeaderCellColumn = cellIndex;
                             }
 
-                            Util.Object.ObjectHelper.GetValueViaReflection(row, col.Fld, ref value);
+                            Util.Object.ObjectHelper.GetValueViaReflection(row, col.Fld, out value);
 
                             // Numeric user fields become invariant number text without "@", so
                             // Excel stores them as numbers. Other strings are formatted as text.

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Controls;
 using System.Collections.Generic;
-using WPFUtil.Account;
 using System.Diagnostics;
 using System.Windows;
 using System.IO;
@@ -10,7 +9,6 @@ using Bureau.Dialogs;
 using Util.DataTypeExtension;
 using Util.Object;
 using WPFUtil.WindowSupport;
-using WPFUtil.WindowExtensions;
 using Util;
 
 namespace Bureau.BureauUtil
@@ -163,7 +161,7 @@ namespace Bureau.BureauUtil
                 FrameworkElement fe = control as FrameworkElement;
 
                 bool invertedArgument = false;
-                string helpControlName = HelpSupport.GetHelpControlName(fe, ref invertedArgument);
+                string helpControlName = HelpSupport.GetHelpControlName(fe, out invertedArgument);
                 if (helpControlName.IsEmpty() == false)
                 {
                     string help = ControlSupport.GetLogicalTreePath(mainControl, control);

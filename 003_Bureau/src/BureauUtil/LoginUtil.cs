@@ -1,12 +1,7 @@
 using WPFUtil.Message;
-using WPFUtil.Database.Access;
-using WPFUtil.SQL;
 using WPFUtil.Cursor;
-using WPFUtil.Database.Query;
-using Util.Time;
 using Util.DataTypeExtension;
 using System.Windows;
-using BureauServer.Services.Environment;
 using Util;
 
 namespace Bureau.BureauUtil

@@ -13,26 +13,25 @@ using System.Windows.Input;
 using BureauServer;
 using BureauServer.BusinessObjects;
 using System.IO;
-using BureauServer.BusinessObjects.CustomerApplicationSelections;
-using BureauServer.BusinessObjects.CustomerMissionSelections;
-using BureauServer.BusinessObjects.Interfaces;
+using static BureauServer.BusinessObjects.CustomerApplicationSelections;
+using static BureauServer.BusinessObjects.CustomerMissionSelections;
 using Bureau.Dialogs;
 using Util;
+using Util.DataTypeExtension;
 using Util.Assembly;
 using Util.Diagnostics;
 using Util.IO;
-using Util.Time;
 using Util.DataTypes;
 using WPFUtil;
 using WPFUtil.CommonDialogs;
 using WPFUtil.Dialog;
 using WPFUtil.Message;
-using Visma.Online.Comm;
-using EmployeeManagement = Visma.Online.Comm.EmployeeManagement.EmployeeManagement;
-using SystemInformation = Visma.Online.Comm.SystemInformation.SystemInformation;
-using LoginToken = Visma.Online.Comm.LoginToken.LoginToken;
-using SIEUploadService = Visma.Online.Comm.SIEUploadService.UploadService;
-using CollaborationService = Visma.Online.Comm.CollaborationService.CollaborationService;
+using Galbemex.Online.Comm;
+using EmployeeManagement = Galbemex.Online.Comm.EmployeeManagement.EmployeeManagement;
+using SystemInformation = Galbemex.Online.Comm.SystemInformation.SystemInformation;
+using LoginToken = Galbemex.Online.Comm.LoginToken.LoginToken;
+using SIEUploadService = Galbemex.Online.Comm.SIEUploadService.UploadService;
+using CollaborationService = Galbemex.Online.Comm.CollaborationService.CollaborationService;
 using OrgNo = Util.DataTypes.OrgNo;
 using Trace = Util.Diagnostics.Trace;
 using Debug = Util.Diagnostics.Debug;
@@ -134,13 +133,13 @@ namespace Bureau.BureauUtil
                 return false;
             }
 
-            if (request is Visma.Online.Comm.EmployeeManagement.ManageEmployeesRequest)
+            if (request is Galbemex.Online.Comm.EmployeeManagement.ManageEmployeesRequest)
             {
-                Visma.Online.Comm.EmployeeManagement.ManageEmployeesRequest manageEmployeesRequest = request as Visma.Online.Comm.EmployeeManagement.ManageEmployeesRequest;
+                Galbemex.Online.Comm.EmployeeManagement.ManageEmployeesRequest manageEmployeesRequest = request as Galbemex.Online.Comm.EmployeeManagement.ManageEmployeesRequest;
 
                 if (App.CurrentSession.ProgramUser.OnlineUserGuid.HasValue)
                 {
-                    manageEmployeesRequest.Credentials2 = new Visma.Online.Comm.EmployeeManagement.Credentials2Dto();
+                    manageEmployeesRequest.Credentials2 = new Galbemex.Online.Comm.EmployeeManagement.Credentials2Dto();
                     manageEmployeesRequest.Credentials2.UserId = App.CurrentSession.ProgramUser.OnlineUserGuid.Value;
                     manageEmployeesRequest.Credentials2.Password = pwd;
                     // OnlineBureauGuid.Value assumes the bureau is already linked to the portal.
@@ -153,7 +152,7 @@ namespace Bureau.BureauUtil
                 }
                 else if (!App.CurrentSession.ProgramUser.EmailWork.IsEmpty())
                 {
-                    manageEmployeesRequest.Credentials1 = new Visma.Online.Comm.EmployeeManagement.CredentialsDto();
+                    manageEmployeesRequest.Credentials1 = new Galbemex.Online.Comm.EmployeeManagement.CredentialsDto();
                     manageEmployeesRequest.Credentials1.UserName = App.CurrentSession.ProgramUser.EmailWork;
                     manageEmployeesRequest.Credentials1.Password = pwd;
                     manageEmployeesRequest.Credentials1.CompanyId = App.CurrentSession.Bureau.OnlineBureauGuid.Value;
@@ -162,14 +161,14 @@ namespace Bureau.BureauUtil
                     return true;
                 }
             }
-            else if (request is Visma.Online.Comm.CollaborationService.ConnectUsersToCollaborationServiceRequest)
+            else if (request is Galbemex.Online.Comm.CollaborationService.ConnectUsersToCollaborationServiceRequest)
             {
-                Visma.Online.Comm.CollaborationService.ConnectUsersToCollaborationServiceRequest connectUsersToCollaborationServiceRequest =
-                    request as Visma.Online.Comm.CollaborationService.ConnectUsersToCollaborationServiceRequest;
+                Galbemex.Online.Comm.CollaborationService.ConnectUsersToCollaborationServiceRequest connectUsersToCollaborationServiceRequest =
+                    request as Galbemex.Online.Comm.CollaborationService.ConnectUsersToCollaborationServiceRequest;
 
                 if (App.CurrentSession.ProgramUser.OnlineUserGuid.HasValue)
                 {
-                    connectUsersToCollaborationServiceRequest.Credentials2 = new Visma.Online.Comm.CollaborationService.Credentials2Dto();
+                    connectUsersToCollaborationServiceRequest.Credentials2 = new Galbemex.Online.Comm.CollaborationService.Credentials2Dto();
                     connectUsersToCollaborationServiceRequest.Credentials2.UserId = App.CurrentSession.ProgramUser.OnlineUserGuid.Value;
                     connectUsersToCollaborationServiceRequest.Credentials2.Password = pwd;
                     connectUsersToCollaborationServiceRequest.Credentials2.CompanyId = App.CurrentSession.Bureau.OnlineBureauGuid.Value;
@@ -179,7 +178,7 @@ namespace Bureau.BureauUtil
                 }
                 else if (!App.CurrentSession.ProgramUser.EmailWork.IsEmpty())
                 {
-                    connectUsersToCollaborationServiceRequest.Credentials1 = new Visma.Online.Comm.CollaborationService.CredentialsDto();
+                    connectUsersToCollaborationServiceRequest.Credentials1 = new Galbemex.Online.Comm.CollaborationService.CredentialsDto();
                     connectUsersToCollaborationServiceRequest.Credentials1.UserName = App.CurrentSession.ProgramUser.EmailWork;
                     connectUsersToCollaborationServiceRequest.Credentials1.Password = pwd;
                     connectUsersToCollaborationServiceRequest.Credentials1.CompanyId = App.CurrentSession.Bureau.OnlineBureauGuid.Value;
@@ -188,14 +187,14 @@ namespace Bureau.BureauUtil
                     return true;
                 }
             }
-            else if (request is Visma.Online.Comm.CollaborationService.GetCustomerCollaborationsRequest)
+            else if (request is Galbemex.Online.Comm.CollaborationService.GetCustomerCollaborationsRequest)
             {
-                Visma.Online.Comm.CollaborationService.GetCustomerCollaborationsRequest getCustomerCollaborationsRequest =
-                    request as Visma.Online.Comm.CollaborationService.GetCustomerCollaborationsRequest;
+                Galbemex.Online.Comm.CollaborationService.GetCustomerCollaborationsRequest getCustomerCollaborationsRequest =
+                    request as Galbemex.Online.Comm.CollaborationService.GetCustomerCollaborationsRequest;
 
                 if (App.CurrentSession.ProgramUser.OnlineUserGuid.HasValue)
                 {
-                    getCustomerCollaborationsRequest.Credentials2 = new Visma.Online.Comm.CollaborationService.Credentials2Dto();
+                    getCustomerCollaborationsRequest.Credentials2 = new Galbemex.Online.Comm.CollaborationService.Credentials2Dto();
                     getCustomerCollaborationsRequest.Credentials2.UserId = App.CurrentSession.ProgramUser.OnlineUserGuid.Value;
                     getCustomerCollaborationsRequest.Credentials2.Password = pwd;
                     getCustomerCollaborationsRequest.Credentials2.CompanyId = App.CurrentSession.Bureau.OnlineBureauGuid.Value;
@@ -205,7 +204,7 @@ namespace Bureau.BureauUtil
                 }
                 else if (!App.CurrentSession.ProgramUser.EmailWork.IsEmpty())
                 {
-                    getCustomerCollaborationsRequest.Credentials1 = new Visma.Online.Comm.CollaborationService.CredentialsDto();
+                    getCustomerCollaborationsRequest.Credentials1 = new Galbemex.Online.Comm.CollaborationService.CredentialsDto();
                     getCustomerCollaborationsRequest.Credentials1.UserName = App.CurrentSession.ProgramUser.EmailWork;
                     getCustomerCollaborationsRequest.Credentials1.Password = pwd;
                     getCustomerCollaborationsRequest.Credentials1.CompanyId = App.CurrentSession.Bureau.OnlineBureauGuid.Value;
@@ -227,7 +226,7 @@ namespace Bureau.BureauUtil
         /// Returns false without a customer id or any identity.
         /// </summary>
         private static bool CreateCollaborationServiceCredentials(Guid? onlineUserGuid, string email, string pwd, Guid? customerOnlineGuid,
-            Visma.Online.Comm.CollaborationService.CredentialsDto credential1, Visma.Online.Comm.CollaborationService.Credentials2Dto credential2)
+            Galbemex.Online.Comm.CollaborationService.CredentialsDto credential1, Galbemex.Online.Comm.CollaborationService.Credentials2Dto credential2)
         {
             if (!customerOnlineGuid.HasValue)
             {
@@ -384,7 +383,7 @@ namespace Bureau.BureauUtil
         public static void GotoRecoverPasswordUrl()
         {
             string url;
-            if (Visma.Online.Comm.OnlineServiceDirectory.Instance.GetOnlineUriFromId("Endpoint.VismaConnect.ForgotPassword", out url) && !url.IsEmpty())
+            if (Galbemex.Online.Comm.OnlineServiceDirectory.Instance.GetOnlineUriFromId("Endpoint.VismaConnect.ForgotPassword", out url) && !url.IsEmpty())
             {
                 GotoUrl(url);
             }
@@ -414,7 +413,7 @@ namespace Bureau.BureauUtil
             url = string.Format(url, "KLIENT", version, ccat, flag);
 
             string sPage;
-            if (Visma.Online.Comm.OnlineServiceDirectory.Instance.GetOnlineUriFromId("BaseUrl.Min-sida", out sPage) && !sPage.IsEmpty())
+            if (Galbemex.Online.Comm.OnlineServiceDirectory.Instance.GetOnlineUriFromId("BaseUrl.Min-sida", out sPage) && !sPage.IsEmpty())
             {
                 url = sPage + url;
             }
@@ -504,8 +503,8 @@ namespace Bureau.BureauUtil
             {
                 try
                 {
-                    LoginToken loginToken = new Visma.Online.Comm.LoginToken.LoginToken();
-                    Visma.Online.Comm.LoginToken.GetSingleUseLinkRequest linkRequest = new Visma.Online.Comm.LoginToken.GetSingleUseLinkRequest();
+                    LoginToken loginToken = new Galbemex.Online.Comm.LoginToken.LoginToken();
+                    Galbemex.Online.Comm.LoginToken.GetSingleUseLinkRequest linkRequest = new Galbemex.Online.Comm.LoginToken.GetSingleUseLinkRequest();
 
                     if (companyGuid.HasValue)
                     {
@@ -645,7 +644,7 @@ namespace Bureau.BureauUtil
         public static void BringUpVOCompanyUserForm(Guid vismaOnlineUserGuid)
         {
             string url;
-            if (Visma.Online.Comm.OnlineServiceDirectory.Instance.GetOnlineUriFromId("BaseUrl.DefaultLandingPage", out url))
+            if (Galbemex.Online.Comm.OnlineServiceDirectory.Instance.GetOnlineUriFromId("BaseUrl.DefaultLandingPage", out url))
             {
                 url += "/users";
                 ShowOnline(url);
@@ -665,7 +664,7 @@ namespace Bureau.BureauUtil
         {
             if (App.CurrentSession.Bureau.OnlineBureauGuid == null || App.CurrentSession.Bureau.OnlineBureauGuid == Guid.Empty)
             {
-                Visma.Online.Comm.Portal.Portal portal = new Visma.Online.Comm.Portal.Portal();
+                Galbemex.Online.Comm.Portal.Portal portal = new Galbemex.Online.Comm.Portal.Portal();
 
                 try
                 {
@@ -681,7 +680,7 @@ namespace Bureau.BureauUtil
                             return false;
                         }
 
-                        Visma.Online.Comm.Portal.GetRelatedCustomersOrgNoRequest request = new Visma.Online.Comm.Portal.GetRelatedCustomersOrgNoRequest();
+                        Galbemex.Online.Comm.Portal.GetRelatedCustomersOrgNoRequest request = new Galbemex.Online.Comm.Portal.GetRelatedCustomersOrgNoRequest();
                         request.UserName = email;
                         request.Password = pwd;
                         string orgNo = OrgNo.GetOrgNoForDisplay(App.CurrentSession.Bureau.OrgNo);
@@ -986,10 +985,10 @@ namespace Bureau.BureauUtil
                     return true;
                 }
 
-                Visma.Online.Comm.EmployeeManagement.EmployeeManagement empl = new Visma.Online.Comm.EmployeeManagement.EmployeeManagement();
-                Visma.Online.Comm.EmployeeManagement.ManageEmployeesRequest request = new Visma.Online.Comm.EmployeeManagement.ManageEmployeesRequest();
+                Galbemex.Online.Comm.EmployeeManagement.EmployeeManagement empl = new Galbemex.Online.Comm.EmployeeManagement.EmployeeManagement();
+                Galbemex.Online.Comm.EmployeeManagement.ManageEmployeesRequest request = new Galbemex.Online.Comm.EmployeeManagement.ManageEmployeesRequest();
                 request.Employee = CreateManageEmployeeRequestItems(programUserList);
-                Visma.Online.Comm.Portal.Portal portal = new Visma.Online.Comm.Portal.Portal();
+                Galbemex.Online.Comm.Portal.Portal portal = new Galbemex.Online.Comm.Portal.Portal();
 
 
                 try
@@ -1016,8 +1015,8 @@ namespace Bureau.BureauUtil
 
                         // Starts as an empty array, so processing sees no items if the call is
                         // skipped.
-                        Visma.Online.Comm.EmployeeManagement.ManageEmployeeResponseItem[] response =
-                            new Visma.Online.Comm.EmployeeManagement.ManageEmployeeResponseItem[0];
+                        Galbemex.Online.Comm.EmployeeManagement.ManageEmployeeResponseItem[] response =
+                            new Galbemex.Online.Comm.EmployeeManagement.ManageEmployeeResponseItem[0];
                         try
                         {
                             response = empl.ManageEmployees(request);
@@ -1072,7 +1071,7 @@ namespace Bureau.BureauUtil
         /// changed records. Report text is gathered into the dialog. Returns false only when the
         /// update phase throws.
         /// </summary>
-        private static bool ProcessManageEmployeeResponse(object dataAffectedEventSource, Visma.Online.Comm.EmployeeManagement.ManageEmployeeResponseItem[] responseItems,
+        private static bool ProcessManageEmployeeResponse(object dataAffectedEventSource, Galbemex.Online.Comm.EmployeeManagement.ManageEmployeeResponseItem[] responseItems,
             List<ProgramUser> programUserList, LogMessageDialog logMessageDialog, out bool updated)
         {
             // felmeddelande från VO:
@@ -1226,7 +1225,7 @@ namespace Bureau.BureauUtil
                                 // mail changed. Handle saved pwd.
                                 try
                                 {
-                                    Visma.Online.Comm.CommHelper commHelper = new Visma.Online.Comm.CommHelper();
+                                    Galbemex.Online.Comm.CommHelper commHelper = new Galbemex.Online.Comm.CommHelper();
                                     if (commHelper.IsPasswordSet(((ProgramUser)pr.OriginalBusinessObject).EmailWork))
                                     {
                                         string pwd = commHelper.GetPassword(((ProgramUser)pr.OriginalBusinessObject).EmailWork);
@@ -1238,7 +1237,7 @@ namespace Bureau.BureauUtil
                                 {
                                     try
                                     {
-                                        Visma.Online.Comm.CommHelper commHelper = new Visma.Online.Comm.CommHelper();
+                                        Galbemex.Online.Comm.CommHelper commHelper = new Galbemex.Online.Comm.CommHelper();
                                         commHelper.DeletePassword(((ProgramUser)pr.OriginalBusinessObject).EmailWork);
                                     }
                                     catch (Exception ex)
@@ -1347,15 +1346,15 @@ namespace Bureau.BureauUtil
             return true;
         }
 
-        public static Visma.Online.Comm.EmployeeManagement.ManageEmployeeRequestItem[] CreateManageEmployeeRequestItems(List<ProgramUser> programUserList)
+        public static Galbemex.Online.Comm.EmployeeManagement.ManageEmployeeRequestItem[] CreateManageEmployeeRequestItems(List<ProgramUser> programUserList)
         {
-            Visma.Online.Comm.EmployeeManagement.ManageEmployeeRequestItem[] retData = new Visma.Online.Comm.EmployeeManagement.ManageEmployeeRequestItem[programUserList.Count];
+            Galbemex.Online.Comm.EmployeeManagement.ManageEmployeeRequestItem[] retData = new Galbemex.Online.Comm.EmployeeManagement.ManageEmployeeRequestItem[programUserList.Count];
 
             {
-                Visma.Online.Comm.EmployeeManagement.ManageEmployeeRequestItem mgempIt;
+                Galbemex.Online.Comm.EmployeeManagement.ManageEmployeeRequestItem mgempIt;
                 for (int i = 0; i < programUserList.Count; ++i)
                 {
-                    mgempIt = new Visma.Online.Comm.EmployeeManagement.ManageEmployeeRequestItem();
+                    mgempIt = new Galbemex.Online.Comm.EmployeeManagement.ManageEmployeeRequestItem();
 
                     mgempIt.Firstname = programUserList[i].FirstName;
                     mgempIt.Lastname = programUserList[i].LastName;
@@ -1367,9 +1366,9 @@ namespace Bureau.BureauUtil
                     mgempIt.IsActive = programUserList[i].ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.Active;
 
 
-                    mgempIt.Applications = new Visma.Online.Comm.EmployeeManagement.ManageEmployeeApplicationItem[]
+                    mgempIt.Applications = new Galbemex.Online.Comm.EmployeeManagement.ManageEmployeeApplicationItem[]
                     {
-                        new Visma.Online.Comm.EmployeeManagement.ManageEmployeeApplicationItem()
+                        new Galbemex.Online.Comm.EmployeeManagement.ManageEmployeeApplicationItem()
                         {
                             ApplicationId = Guid.Empty,
                             ApplicationRoleName = string.Empty
@@ -1407,8 +1406,8 @@ namespace Bureau.BureauUtil
                 return false;
             }
 
-            Visma.Online.Comm.CollaborationService.CollaborationService service = new Visma.Online.Comm.CollaborationService.CollaborationService();
-            Visma.Online.Comm.CollaborationService.ConnectUsersToCollaborationServiceRequest request = new Visma.Online.Comm.CollaborationService.ConnectUsersToCollaborationServiceRequest();
+            Galbemex.Online.Comm.CollaborationService.CollaborationService service = new Galbemex.Online.Comm.CollaborationService.CollaborationService();
+            Galbemex.Online.Comm.CollaborationService.ConnectUsersToCollaborationServiceRequest request = new Galbemex.Online.Comm.CollaborationService.ConnectUsersToCollaborationServiceRequest();
             if (!OnlineAccessible() || !CreateConnectUsersToCollaborationServiceRequest(request, updateCustomer, removeAll) ||
                     !App.CurrentSession.Bureau.UsesOnline)
             {
@@ -1485,7 +1484,7 @@ namespace Bureau.BureauUtil
         /// Returns false only for a given client without a portal id. With removeAll and no client,
         /// the customer list stays empty, so an empty array is sent.
         /// </summary>
-        private static bool CreateConnectUsersToCollaborationServiceRequest(Visma.Online.Comm.CollaborationService.ConnectUsersToCollaborationServiceRequest request,
+        private static bool CreateConnectUsersToCollaborationServiceRequest(Galbemex.Online.Comm.CollaborationService.ConnectUsersToCollaborationServiceRequest request,
             Customer updateCustomer, bool removeAll)
         {
             List<Customer> customerList = new List<Customer>();
@@ -1507,25 +1506,25 @@ namespace Bureau.BureauUtil
             }
 
             ListOfProgramUsers programUsers = App.BureauServerAPI.ProgramUsers.GetBOList(false);
-            List<Visma.Online.Comm.CollaborationService.CustomerData> customerDataList = new List<Visma.Online.Comm.CollaborationService.CustomerData>();
+            List<Galbemex.Online.Comm.CollaborationService.CustomerData> customerDataList = new List<Galbemex.Online.Comm.CollaborationService.CustomerData>();
 
             foreach (var customer in customerList)
             {
                 if (customer.OnlineCompanyGuid.HasValue)
                 {
-                    Visma.Online.Comm.CollaborationService.CustomerData customerData = new Visma.Online.Comm.CollaborationService.CustomerData();
+                    Galbemex.Online.Comm.CollaborationService.CustomerData customerData = new Galbemex.Online.Comm.CollaborationService.CustomerData();
                     customerData.ClientCustomerId = customer.OnlineCompanyGuid.Value;
 
                     if (!removeAll)
                     {
-                        List<Visma.Online.Comm.CollaborationService.CollaborationServiceAndConsults> collaborationServList = new List<Visma.Online.Comm.CollaborationService.CollaborationServiceAndConsults>();
-                        Visma.Online.Comm.CollaborationService.CollaborationServiceAndConsults collServ;
+                        List<Galbemex.Online.Comm.CollaborationService.CollaborationServiceAndConsults> collaborationServList = new List<Galbemex.Online.Comm.CollaborationService.CollaborationServiceAndConsults>();
+                        Galbemex.Online.Comm.CollaborationService.CollaborationServiceAndConsults collServ;
 
                         foreach (CustomerApplicationInfo customerApplicationInfo in customer.ApplicationSelections.Applications)
                         {
                             if (customerApplicationInfo.IsOnlineService && customerApplicationInfo.UsesApplication)
                             {
-                                collServ = new Visma.Online.Comm.CollaborationService.CollaborationServiceAndConsults();
+                                collServ = new Galbemex.Online.Comm.CollaborationService.CollaborationServiceAndConsults();
                                 collServ.CollaborationServiceId = customerApplicationInfo.OnlineService.ServiceGuid;
                                 List<Guid> userIDs = new List<Guid>();
 
@@ -1585,7 +1584,7 @@ namespace Bureau.BureauUtil
         /// cleared, and the changes are saved. Without a log dialog it saves but writes no report.
         /// </summary>
         private static bool HandleGetCustomerCollaborationsResponse(object dataAffectedEventSource,
-            Visma.Online.Comm.CollaborationService.GetCustomerCollaborationsResponse response, List<Guid> onlineServiceIds,
+            Galbemex.Online.Comm.CollaborationService.GetCustomerCollaborationsResponse response, List<Guid> onlineServiceIds,
             LogMessageDialog logMsgDlg, CustomerCollaborationResult customerCollaborationResult, Customer requestedCustomer, out bool updated)
         {
             updated = false;
@@ -1633,12 +1632,12 @@ namespace Bureau.BureauUtil
 
             // Sorting by organisation number makes portal clients sharing one adjacent, so
             // comparing with the next entry detects them.
-            List<Visma.Online.Comm.CollaborationService.Customer> onlineCustomers =
+            List<Galbemex.Online.Comm.CollaborationService.Customer> onlineCustomers =
                 response.Customers.OrderBy(f => f.OrgNo).ToList();
 
             for (int i = 0; i < onlineCustomers.Count; ++i)
             {
-                Visma.Online.Comm.CollaborationService.Customer onlineCustomer = onlineCustomers[i];
+                Galbemex.Online.Comm.CollaborationService.Customer onlineCustomer = onlineCustomers[i];
 
                 Customer customer = customerList.Find(f => f.OnlineCompanyGuid == onlineCustomer.Id);
 
@@ -1756,7 +1755,7 @@ namespace Bureau.BureauUtil
 
             if (sameCustomerOrgNoLog)
             {
-                Dictionary<Guid, Visma.Online.Comm.CollaborationService.Customer> onlCompanyDict;
+                Dictionary<Guid, Galbemex.Online.Comm.CollaborationService.Customer> onlCompanyDict;
 
                 try
                 {
@@ -1912,8 +1911,8 @@ namespace Bureau.BureauUtil
                     return false;
                 }
 
-                Visma.Online.Comm.CollaborationService.CollaborationService service = new Visma.Online.Comm.CollaborationService.CollaborationService();
-                Visma.Online.Comm.CollaborationService.GetCustomerCollaborationsRequest request = new Visma.Online.Comm.CollaborationService.GetCustomerCollaborationsRequest();
+                Galbemex.Online.Comm.CollaborationService.CollaborationService service = new Galbemex.Online.Comm.CollaborationService.CollaborationService();
+                Galbemex.Online.Comm.CollaborationService.GetCustomerCollaborationsRequest request = new Galbemex.Online.Comm.CollaborationService.GetCustomerCollaborationsRequest();
 
                 if (onlineServiceIds != null)
                 {
@@ -1949,7 +1948,7 @@ namespace Bureau.BureauUtil
 
                     try
                     {
-                        Visma.Online.Comm.CollaborationService.GetCustomerCollaborationsResponse response = service.GetCustomerCollaborations(request);
+                        Galbemex.Online.Comm.CollaborationService.GetCustomerCollaborationsResponse response = service.GetCustomerCollaborations(request);
 
                         HandleGetCustomerCollaborationsResponse(dataAffectedEventSource, response, onlineServiceIds, logMessageDlg,
                             customerCollaborationResult, requestedCustomer, out updated);
@@ -1994,7 +1993,7 @@ namespace Bureau.BureauUtil
             try
             {
                 systemInformation = new SystemInformation();
-                versionString = systemInformation.GetVismaOnlineVersionString();
+                versionString = systemInformation.GetGalbemexOnlineVersionString();
             }
             catch
             {
@@ -2019,15 +2018,15 @@ namespace Bureau.BureauUtil
                 return false;
             }
 
-            Visma.Online.Comm.CommHelper commHelper = new Visma.Online.Comm.CommHelper();
+            Galbemex.Online.Comm.CommHelper commHelper = new Galbemex.Online.Comm.CommHelper();
 
-            Visma.Online.Comm.SIEUploadService.SIEFileUpload sieFileUpload = new Visma.Online.Comm.SIEUploadService.SIEFileUpload();
-            Visma.Online.Comm.SIEUploadService.CredentialsDTO credentialsDto = new Visma.Online.Comm.SIEUploadService.CredentialsDTO();
+            Galbemex.Online.Comm.SIEUploadService.SIEFileUpload sieFileUpload = new Galbemex.Online.Comm.SIEUploadService.SIEFileUpload();
+            Galbemex.Online.Comm.SIEUploadService.CredentialsDTO credentialsDto = new Galbemex.Online.Comm.SIEUploadService.CredentialsDTO();
             credentialsDto.Username = App.CurrentSession.ProgramUser.EmailWork;
 
-            Visma.Online.Comm.SIEUploadService.UploadService uploadService;
+            Galbemex.Online.Comm.SIEUploadService.UploadService uploadService;
             bool isOK;
-            Visma.Online.Comm.SIEUploadService.ResponseStatus status;
+            Galbemex.Online.Comm.SIEUploadService.ResponseStatus status;
 
             while (true)
             {
@@ -2054,24 +2053,24 @@ namespace Bureau.BureauUtil
                 sieFileUpload.CustomerID = customer.OnlineCompanyGuid.ToString();
                 sieFileUpload.OriginalFilename = Path.GetFileName(path);
 
-                uploadService = new Visma.Online.Comm.SIEUploadService.UploadService();
+                uploadService = new Galbemex.Online.Comm.SIEUploadService.UploadService();
                 try
                 {
                     uploadService.UploadSIEFile(sieFileUpload, out status, out isOK);
 
-                    if (status == Visma.Online.Comm.SIEUploadService.ResponseStatus.AuthenticationError)
+                    if (status == Galbemex.Online.Comm.SIEUploadService.ResponseStatus.AuthenticationError)
                     {
                         resetPassword = true;
                         continue;
                     }
 
-                    if (status == Visma.Online.Comm.SIEUploadService.ResponseStatus.Ok)
+                    if (status == Galbemex.Online.Comm.SIEUploadService.ResponseStatus.Ok)
                     {
                         break;
                     }
                     else
                     {
-                        if (status != Visma.Online.Comm.SIEUploadService.ResponseStatus.Busy)
+                        if (status != Galbemex.Online.Comm.SIEUploadService.ResponseStatus.Busy)
                         {
                             Trace.Write(string.Format("ResponseStatus from UploadSIEFile not zero. Upload aborted. ResponseStatus: {0}.", status));
                             Message.Error("Fel upptäckt i SIE-fil. Överföring avbryts.");
@@ -2123,7 +2122,7 @@ namespace Bureau.BureauUtil
                 return string.Empty;
             }
 
-            Visma.Online.Comm.CommHelper commHelper = new Visma.Online.Comm.CommHelper();
+            Galbemex.Online.Comm.CommHelper commHelper = new Galbemex.Online.Comm.CommHelper();
 
             string password = string.Empty;
 
@@ -2198,12 +2197,12 @@ namespace Bureau.BureauUtil
                 VOStatus errorCode = VOStatus.Ok;
                 try
                 {
-                    Visma.Online.Comm.LoginToken.LoginToken loginToken = new Visma.Online.Comm.LoginToken.LoginToken();
-                    Visma.Online.Comm.LoginToken.GetPasswordExpiredRequest request = new Visma.Online.Comm.LoginToken.GetPasswordExpiredRequest();
+                    Galbemex.Online.Comm.LoginToken.LoginToken loginToken = new Galbemex.Online.Comm.LoginToken.LoginToken();
+                    Galbemex.Online.Comm.LoginToken.GetPasswordExpiredRequest request = new Galbemex.Online.Comm.LoginToken.GetPasswordExpiredRequest();
                     request.UserName = email;
                     request.Password = password;
 
-                    Visma.Online.Comm.LoginToken.PasswordExpiredResponse response = loginToken.GetPasswordExpiredDays(request);
+                    Galbemex.Online.Comm.LoginToken.PasswordExpiredResponse response = loginToken.GetPasswordExpiredDays(request);
                     // A result below 31 means the password expires within 30 days, and the user is
                     // offered a change.
                     if (response.Result < 31)

@@ -12,9 +12,7 @@ using System.ComponentModel;
 using System.IO;
 using WPFUtil;
 using WPFUtil.DataGrid;
-using WPFUtil.Element;
 using WPFUtil.Enums;
-using WPFUtil.Find;
 using WPFUtil.Message;
 using WPFUtil.Validation;
 using Util;
@@ -22,23 +20,16 @@ using Util.Diagnostics;
 using Util.IO;
 using Util.Object;
 
-using HelpUtilSend.Characteristics;
 
-using BureauInterop.Entities;
 using BureauServer;
 using BureauServer.BusinessObjects;
-using BureauServer.ServerBLL;
-using BureauWorkTime;
+using static BureauServer.ServerBLL;
 using Bureau.BureauUtil;
-using Bureau.BureauFileNavigation;
 using BureauServer.Database;
-using Util.IO.IO;
 using Bureau.KlientDLL;
 using WPFUtil.Command;
 using WPFUtil.Dialog;
-using WPFUtil.ElementUtil;
 using Util.DataTypeExtension;
-using WPFUtil.UILib;
 using Alsavan.ManagedDBLock;
 using BureauServer.Helpers;
 

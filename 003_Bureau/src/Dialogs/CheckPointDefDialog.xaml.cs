@@ -5,7 +5,7 @@ using System.Windows.Controls;
 
 using BureauServer;
 using BureauServer.BusinessObjects;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 
 using Bureau.KlientDLL;
 

@@ -13,7 +13,6 @@ using WPFUtil.Dialog;
 using WPFUtil.Enums;
 using WPFUtil.Message;
 using Util.DataTypeExtension;
-using HelpUtilSend.Characteristics;
 
 #endregion
 

@@ -1,7 +1,7 @@
 using Bureau.BureauUtil;
 using Bureau.UserControls;
 using BureauServer.BusinessObjects;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;

@@ -1,4 +1,4 @@
-using BureauServer.BusinessObjects.Customer;
+using static BureauServer.BusinessObjects.Customer;
 using Bureau.BureauUtil;
 using System.Windows;
 

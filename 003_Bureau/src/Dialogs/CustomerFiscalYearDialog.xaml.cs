@@ -8,13 +8,11 @@ using System.Windows.Media;
 using System.Collections.ObjectModel;
 using System.Windows.Input;
 using System.Windows.Threading;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 
 using WPFUtil.Message;
-using WPFUtil.Object;
 using WPFUtil.Dialog;
 using WPFUtil.VirtualKeyboard;
-using WPFUtil.HelpSystem;
 using WPFUtil.WindowSupport;
 using WPFUtil.DataGrid;
 
@@ -22,12 +20,9 @@ using Util.Object;
 using Util.DataTypeExtension;
 using Util.Diagnostics;
 
-using BureauServer.API;
 using BureauServer.BusinessObjects;
-using BureauServer.Misc;
 
 using Bureau.BureauUtil;
-using Bureau.Misc;
 using Bureau.UserControls;
 
 namespace Bureau.Dialogs

@@ -10,7 +10,6 @@ using WPFUtil.DataGrid;
 using WPFUtil.DBFieldSupport;
 using WPFUtil.Enums;
 using WPFUtil.QuerySaveResult;
-using BureauServer.Queries;
 using Bureau.BureauUtil;
 using WPFUtil.PLRecalcableSupport;
 

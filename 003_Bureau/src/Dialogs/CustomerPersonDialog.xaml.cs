@@ -16,7 +16,6 @@ using BureauServer;
 using Bureau.UserControls;
 using System.Windows.Controls;
 using System.Transactions;
-using BureauServer.BusinessObjects.CustomCollectionClasses;
 
 namespace Bureau.Dialogs
 {

@@ -1,6 +1,4 @@
 using Bureau.BureauUtil;
-using BureauInterop.BusinessBaseClasses.ListObjects;
-using BureauServer.BusinessBaseClasses.ListObjects;
 using BureauServer.BusinessObjects;
 using System.Collections.Generic;
 using System.Linq;

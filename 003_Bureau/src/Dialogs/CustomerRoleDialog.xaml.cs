@@ -13,7 +13,6 @@ using Bureau.BureauUtil;
 using WPFUtil.Message;
 using WPFUtil.Enums;
 using WPFUtil.DBFieldSupport;
-using WPFUtil.DBFieldSupport.DataBinding;
 using Bureau.UserControls;
 
 namespace Bureau.Dialogs

@@ -8,7 +8,7 @@ using System.Windows.Input;
 
 using BureauServer.BusinessObjects;
 using BureauServer.Helpers;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 
 using Bureau.KlientDLL;
 

@@ -51,16 +51,16 @@ namespace Bureau.Dialogs
                 Step4.Init(this, GetStartedData);
 
                 // Initialize fler för varje applikation som ska importeras
-                Step5Admin.Init(this, GetStartedData, ApplEnum.Administration);
+                Step5Admin.Init(this, GetStartedData, ApplEnum.Admin);
                 // There is one Step5 control per importable application, each bound to its own
                 // ApplEnum, in the same order as GetSupportedApplications.
-                Step5Lon.Init(this, GetStartedData, ApplEnum.PayrollProgram);
-                Step5Lon600.Init(this, GetStartedData, ApplEnum.Lön600);
-                Step5Anlaggning.Init(this, GetStartedData, ApplEnum.FixedAssets);
-                Step5Bokslut.Init(this, GetStartedData, ApplEnum.Bookkeeping);
-                Step5Koncern.Init(this, GetStartedData, ApplEnum.Group);
-                Step5Analys.Init(this, GetStartedData, ApplEnum.Analysis);
-                Step5Skatt.Init(this, GetStartedData, ApplEnum.Taxation);
+                Step5Lon.Init(this, GetStartedData, ApplEnum.LonSpecial);
+                Step5Lon600.Init(this, GetStartedData, ApplEnum.Lon600);
+                Step5Anlaggning.Init(this, GetStartedData, ApplEnum.Anlaggning);
+                Step5Bokslut.Init(this, GetStartedData, ApplEnum.Bokslut);
+                Step5Koncern.Init(this, GetStartedData, ApplEnum.Koncern);
+                Step5Analys.Init(this, GetStartedData, ApplEnum.Analys);
+                Step5Skatt.Init(this, GetStartedData, ApplEnum.Skatt);
 
                 Step6.Init(this, GetStartedData);
                 // Attached after every step is initialised, so the handler can rely on
@@ -87,14 +87,14 @@ namespace Bureau.Dialogs
         {
             return new List<ApplEnum>
             {
-                 ApplEnum.Administration
-                ,ApplEnum.PayrollProgram
-                ,ApplEnum.Lön600
-                ,ApplEnum.FixedAssets
-                ,ApplEnum.Bookkeeping
-                ,ApplEnum.Group
-                ,ApplEnum.Analysis
-                ,ApplEnum.Taxation
+                 ApplEnum.Admin
+                ,ApplEnum.LonSpecial
+                ,ApplEnum.Lon600
+                ,ApplEnum.Anlaggning
+                ,ApplEnum.Bokslut
+                ,ApplEnum.Koncern
+                ,ApplEnum.Analys
+                ,ApplEnum.Skatt
             };
         }
 
@@ -109,7 +109,7 @@ namespace Bureau.Dialogs
                 {
                     // Administration is also listed only when GetStartedData.ImportAdminEnabled is
                     // set.
-                    if (applId != ApplEnum.Administration ||
+                    if (applId != ApplEnum.Admin ||
                         GetStartedData.ImportAdminEnabled)
                     {
                         installedApplications.Add(applId);
@@ -118,6 +118,35 @@ namespace Bureau.Dialogs
             }
 
             return installedApplications;
+        }
+
+        /// <summary>
+        /// Shows the step at the index and hides the others. The step's skip settings and the
+        /// original label of the continue button apply, the step prepares itself, the step chart
+        /// follows and focus is placed. Going past the last step finishes the wizard.
+        /// </summary>
+        private void SetVisibleStep(int index)
+        {
+            if (index >= Steps.Count)
+            {
+                CloseDialog(DialogResult.OK);
+                return;
+            }
+            if (index < 0)
+                return;
+
+            for (int i = 0; i < Steps.Count; i++)
+            {
+                Steps[i].Visibility = i == index ? Visibility.Visible : Visibility.Collapsed;
+            }
+
+            StepBaseUserControl step = Steps[index];
+            buttonContinue.Content = OriginalContinueButtonText;
+            buttonSkip.Visibility = step.SkipButtonVisibility;
+            buttonSkip.IsEnabled = step.IsSkipable;
+            step.PrepareStep();
+            HandleStepChart();
+            step.HandleFocus();
         }
 
         private StepBaseUserControl GetVisibleStep()
@@ -168,7 +197,7 @@ namespace Bureau.Dialogs
                 var stepType = GetVisibleStep().DoStep();
 
                 // None keeps the wizard on the current step.
-                if (StepBaseUserControl.StepType.None == stepType)
+                if (StepBaseUserControl.StepType.NoStep == stepType)
                     return;
 
                 // Skip is routed through Skip_Click so that its jumps after Step2 and Step4 apply

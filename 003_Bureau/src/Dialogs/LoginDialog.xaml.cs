@@ -522,7 +522,7 @@ namespace Bureau.Dialogs
 						) == System.Windows.MessageBoxResult.OK)
 						)
 					{
-						((Visma_BureauAppSettings)App.CurrentSession.Visma_BureauAppSettings).DataPath = "";
+						((Galbemex_BureauAppSettings)App.CurrentSession.Galbemex_BureauAppSettings).DataPath = "";
 
 						App.CurrentSession.ResetDataDirectoryInfo();
 
@@ -657,7 +657,7 @@ namespace Bureau.Dialogs
 							throw new Exception("Det gick inte att initiera den nyskapade byrån. Konverteringen kan därför inte utföras.");
 						}
 
-						((Visma_BureauAppSettings)App.CurrentSession.Visma_BureauAppSettings).DataPath = klientDatabaseRootDirectory;
+						((Galbemex_BureauAppSettings)App.CurrentSession.Galbemex_BureauAppSettings).DataPath = klientDatabaseRootDirectory;
 
 						if (!App.InitBureau(Guid.Empty, true))
 						{

@@ -1,6 +1,5 @@
 using System;
 using System.Windows;
-using WPFUtil.DBTable;
 using WPFUtil.Dialog;
 using WPFUtil.Message;
 using Util;

@@ -9,7 +9,6 @@ using BureauServer;
 using BureauServer.BusinessObjects;
 
 using WPFUtil.Enums;
-using WPFUtil.Colors;
 
 using Util;
 
@@ -18,8 +17,6 @@ using WPFUtil.DBFieldSupport;
 using WPFUtil.DataGrid;
 
 
-using Bureau.BureauServerWrapper;
-using BureauServer.Queries;
 
 namespace Bureau.Dialogs
 {

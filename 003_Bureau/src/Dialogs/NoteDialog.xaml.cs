@@ -19,8 +19,6 @@ using Util.DataTypeExtension;
 using Util.Diagnostics;
 using Util.Object;
 using Util.DataClasses;
-using Bureau.Controls;
-using BureauInterop.BureauInteropExport;
 using BureauServer.BusinessObjects;
 using Alsavan.ManagedDBLock;
 using Bureau.KlientDLL;

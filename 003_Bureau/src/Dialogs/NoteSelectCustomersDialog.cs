@@ -18,27 +18,18 @@ namespace Bureau.Dialogs
     using BureauServer;
     using BureauServer.BusinessObjects;
     using BureauServer.DAL;
-    using Bureau.DAL;
     using Bureau.BureauUtil;
 
     using Util;
-    using Util.Enums;
     using Util.DataClasses;
     using Util.DataTypeExtension;
     using Util.Diagnostics;
-    using Util.Extensions.Collections.Generic;
-    using Util.Controller.Models;
 
     using WPFUtil;
     using WPFUtil.DataGrid;
     using WPFUtil.DBFieldSupport;
-    using WPFUtil.DialogManager;
     using WPFUtil.Enums;
     using WPFUtil.Message;
-    using WPFUtil.MultiLanguage;
-    using WPFUtil.Support.Controls;
-    using WPFUtil.WPF;
-    using WPFUtil.WPF.grid;
     using WPFUtil.VirtualKeyboard;
 
 
@@ -468,7 +459,7 @@ namespace Bureau.Dialogs
                                            });
                     combo.SetUp();
 
-                    combo.ColumnUtil.InitHelper(new Bureau.BureauUtil.DataGridColumnUtilHelper());
+                    combo.ColumnUtil.InitHelper(new global::Bureau.BureauUtil.DataGridColumnUtilHelper());
                     combo.ColumnUtil.Init(combo, "CCD", null);
                 }
                 else

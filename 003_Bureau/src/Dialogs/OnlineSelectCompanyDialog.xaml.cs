@@ -11,7 +11,7 @@ namespace Bureau.Dialogs
     using Util.Diagnostics;
 
     using System.Collections.Generic;
-    using Visma.Online.Comm.Portal;
+    using Galbemex.Online.Comm.Portal;
 
     /// <summary>
     /// Interaction logic for OnlineSelectCompanyDialog.xaml

@@ -60,7 +60,7 @@ namespace Bureau.Dialogs
             {
                 // Only Administration and Compact count here; Bravarel can select automatic
                 // generation but the year choices stay disabled for it.
-                if (StandardAccountingAppl.Equals(ApplEnum.VismaAdmin) || StandardAccountingAppl.Equals(ApplEnum.VismaCompact))
+                if (StandardAccountingAppl.Equals(ApplEnum.Admin) || StandardAccountingAppl.Equals(ApplEnum.Compact))
                 {
                     // IsChecked is a nullable bool; null is treated as false.
                     if (radiobuttonAutoGenerate.IsChecked != null)
@@ -87,27 +87,27 @@ namespace Bureau.Dialogs
 
             try
             {
-                if (StandardAccountingAppl.Equals(ApplEnum.VismaAdmin))
+                if (StandardAccountingAppl.Equals(ApplEnum.Admin))
                 {
                     radiobuttonAutoGenerate.Content = "Automatisk generering av SIE-fil från Visma Administration";
                 }
-                else if (StandardAccountingAppl.Equals(ApplEnum.VismaCompact))
+                else if (StandardAccountingAppl.Equals(ApplEnum.Compact))
                 {
                     radiobuttonAutoGenerate.Content = "Automatisk generering av SIE-fil från Visma Compact";
                 }
-                else if (StandardAccountingAppl.Equals(ApplEnum.VismaBravarel))
+                else if (StandardAccountingAppl.Equals(ApplEnum.Bravarel))
                 {
                     radiobuttonAutoGenerate.Content = "Automatisk generering av SIE-fil från Visma Bravarel Ekonomi";
                 }
 
-                radiobuttonAutoGenerate.IsEnabled = (StandardAccountingAppl.Equals(ApplEnum.VismaAdmin)
-                                                    || StandardAccountingAppl.Equals(ApplEnum.VismaCompact) 
-                                                    || StandardAccountingAppl.Equals(ApplEnum.VismaBravarel));
+                radiobuttonAutoGenerate.IsEnabled = (StandardAccountingAppl.Equals(ApplEnum.Admin)
+                                                    || StandardAccountingAppl.Equals(ApplEnum.Compact) 
+                                                    || StandardAccountingAppl.Equals(ApplEnum.Bravarel));
                 // Automatic generation is preselected exactly when a supported application is
                 // known.
-                radiobuttonAutoGenerate.IsChecked = (StandardAccountingAppl.Equals(ApplEnum.VismaAdmin)
-                                                     || StandardAccountingAppl.Equals(ApplEnum.VismaCompact) 
-                                                     || StandardAccountingAppl.Equals(ApplEnum.VismaBravarel));
+                radiobuttonAutoGenerate.IsChecked = (StandardAccountingAppl.Equals(ApplEnum.Admin)
+                                                     || StandardAccountingAppl.Equals(ApplEnum.Compact) 
+                                                     || StandardAccountingAppl.Equals(ApplEnum.Bravarel));
 
                 radiobuttonAutoGenerateCurrentYear.IsChecked = true;
                 // With an unknown application the file option is preselected, so the file path box

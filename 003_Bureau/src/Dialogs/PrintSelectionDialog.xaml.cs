@@ -1,6 +1,6 @@
 using Bureau.BureauUtil;
 using Bureau.KlientDLL;
-using Bureau.KlientDLL.Print;
+using static Bureau.KlientDLL.Print;
 using BureauInterop;
 using System;
 using System.Collections.Generic;

@@ -365,7 +365,7 @@ namespace Bureau.Dialogs
                 path = Path.GetDirectoryName(path);
             OpenFileDialog.InitialDirectory = path;
             var dialogResult = OpenFileDialog.ShowDialog();
-            if (dialogResult == DialogResult.OK)
+            if (dialogResult == WinFormsUtil.CommonDialogs.DialogResult.OK)
                 SetPath(OpenFileDialog.FileName);
             return pathSettings;
         }
@@ -379,7 +379,7 @@ namespace Bureau.Dialogs
 
             // DialogResult here is the Windows Forms enum returned by FolderBrowserDialog. Any
             // result other than OK leaves the path unchanged.
-            if (folderBrowserDialog.ShowDialog() == DialogResult.OK)
+            if (folderBrowserDialog.ShowDialog() == WinFormsUtil.CommonDialogs.DialogResult.OK)
             {
                 workPathSettings.FileTransferPath = folderBrowserDialog.SelectedPath;
             }
@@ -397,7 +397,7 @@ namespace Bureau.Dialogs
             // Works like the file transfer path. Other media has no reset button in the layout.
             folderBrowserDialog.SelectedPath = BureauInterop.Klient.KlientInterop.GetFullPath(workPathSettings.OtherMediaPath);
 
-            if (folderBrowserDialog.ShowDialog() == DialogResult.OK)
+            if (folderBrowserDialog.ShowDialog() == WinFormsUtil.CommonDialogs.DialogResult.OK)
             {
                 workPathSettings.OtherMediaPath = folderBrowserDialog.SelectedPath;
             }

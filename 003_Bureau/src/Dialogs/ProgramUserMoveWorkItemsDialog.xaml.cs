@@ -1,4 +1,3 @@
-using BureauInterop.Interfaces;
 using BureauServer.BusinessObjects;
 using System.Collections.Generic;
 using System.ComponentModel;

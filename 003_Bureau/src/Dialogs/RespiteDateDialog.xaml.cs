@@ -1,5 +1,4 @@
 using Bureau.BureauUtil;
-using BureauServer.BusinessBaseClasses.ListObjects;
 using BureauServer.BusinessObjects;
 using System;
 using System.Windows;

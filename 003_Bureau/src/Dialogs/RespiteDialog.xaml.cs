@@ -1,7 +1,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using BureauServer.Queries;
 using WPFUtil.Dialog;
 using WPFUtil.DBFieldSupport;
 using WPFUtil.DataGrid;

@@ -11,7 +11,6 @@ using System.Windows.Input;
 using System.Windows.Media.Imaging;
 using Util.Diagnostics;
 using Util.IO;
-using Visma.Online.Comm.BureauHandling;
 using WPFUtil.DataGrid;
 using WPFUtil.Dialog;
 using WPFUtil.Enums;

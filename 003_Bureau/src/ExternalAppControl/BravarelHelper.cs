@@ -12,7 +12,6 @@ using Bureau.GetStartedWizard;
 using BureauServer.BusinessObjects;
 using System.Windows;
 using Bureau.Dialogs;
-using Bureau.ReportsSupport;
 using Alsavan.KlientDLL;
 using xml = System.Xml.Linq;
 using BureauInterop;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Windows;
 using BureauServer;
 using BureauServer.BusinessObjects;
-using BureauServer.BusinessObjects.CustomerMissionSelections;
+using static BureauServer.BusinessObjects.CustomerMissionSelections;
 using Bureau.ExternalAppControl;
 using WPFUtil.Message;
 using Util.Diagnostics;
@@ -58,7 +58,7 @@ namespace Bureau.ExternalAppControl
                 customer.ApplicationSelections.Applications[
                     applEnum == ApplEnum.BulkTaxReturns ? ApplEnum.TaxReturns : applEnum].GetRoleInfo(
                         App.CurrentSession.ProgramUser.ProgramUserId,
-                        ref roleId, ref roleDefinedByOrganization);
+                        out roleId, out roleDefinedByOrganization);
 
                 // Any one of these is enough to start the program: a role defined by the
                 // organization, handling permission or monitoring permission. The whole check is

@@ -258,7 +258,7 @@ namespace Bureau.ExternalAppControl
                         customerApplicationsData.CustomerId = customer.CustomerId;
                         customerApplicationsData.Application = applEnum;
                         Guid newId = Guid.Empty;
-                        OpStatus opStatus = App.BureauServerAPI.CustomerApplicationsData.Insert(customerApplicationsData, ref newId);
+                        OpStatus opStatus = App.BureauServerAPI.CustomerApplicationsData.Insert(customerApplicationsData, out newId);
                         if (!opStatus.IsOK)
                         {
                             Trace.Write(string.Format("Could not insert {0}(1)(2)'s connectInfo to ({3})", (object)customerApplicationsData.Customer.DisplayName, (object)customerApplicationsData.Customer.CustomerId, (object)customerApplicationsData.Customer.DisplayOrgNo, (object)customerApplicationsData.ApplicationData) + "Errorcode:" + opStatus.ErrorCode.ToString() + "\n CompleteMessage:" + opStatus.ErrorText + opStatus.OpCompletedMessage);
@@ -641,7 +641,7 @@ namespace Bureau.ExternalAppControl
                                 localApplicationData.ApplicationData = connectInfo;
                                 localApplicationData.CustomerId = localCustomer.CustomerId;
                                 localApplicationData.Application = applEnum;
-                                if (!altServerBllObject.CustomerApplicationsData.Insert(localApplicationData, ref newId).IsOK)
+                                if (!altServerBllObject.CustomerApplicationsData.Insert(localApplicationData, out newId).IsOK)
                                 {
                                     Trace.Write("CheckInOut::Can't insert record in CustomerApplicationData.");
                                     return new ExternalAppControl.ExternalAppOperationStatus(ExecuteCommandResultEnum.Error, "Uppdateringen av den lokala kunden misslyckades.");

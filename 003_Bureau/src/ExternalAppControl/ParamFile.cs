@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using System.Windows;
-using BureauServer.AppInfo;
+using static BureauServer.AppInfo;
 using BureauServer.BusinessObjects;
 using Util;
 using Util.Assembly;
@@ -622,7 +622,7 @@ namespace Bureau.ExternalAppControl
             // Only these four applications are kept as they are. Every other requested application
             // is replaced by the customer's standard accounting program, which may be Inget. Inget
             // yields an empty path.
-            if (usedApplEnum != ApplEnum.Administration && usedApplEnum != ApplEnum.GemensamBokforing &&
+            if (usedApplEnum != ApplEnum.Admin && usedApplEnum != ApplEnum.GemensamBokforing &&
                 usedApplEnum != ApplEnum.KundBokforingAOS && usedApplEnum != ApplEnum.SyncKundBokforingAOS)
             {
                 usedApplEnum = customer.StandardAccountingApplication;

@@ -16,17 +16,13 @@ using BureauServer;
 using BureauServer.BusinessObjects;
 using BureauServer.ConvertDatabase;
 using BureauServer.Selections;
-using BureauServer.ServerAPI;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 using Alsavan.KlientDLL;
 using Util.CommonDialogSupport;
 using Util.DataTypeExtension;
 using Util.Diagnostics;
 using Util.IO;
-using Util.WinFormsSupport;
 using WPFUtil;
-using WPFUtil.DataManager_Steg;
-using WPFUtil.Import;
 using DataTypes = Util.DataTypes;
 using System.Windows;
 using Util;
@@ -439,17 +435,17 @@ namespace Bureau.GetStartedWizard
                 case BureauServer.BusinessObjects.ApplEnum.PROGRAM_EONLINE:
                     CopyEliconData(progressContext, destPath, applEnum, c, name);
                     break;
-                case BureauServer.BusinessObjects.ApplEnum.PROGRAM_LON600:
+                case BureauServer.BusinessObjects.ApplEnum.Lon600:
                     CopyLon600Data(progressContext, destPath, applEnum, c, name, customerId);
                     break;
-                case BureauServer.BusinessObjects.ApplEnum.PROGRAM_ANLAGGNING:
+                case BureauServer.BusinessObjects.ApplEnum.Anlaggning:
                     CopyAnlaggningData(progressContext, destPath, applEnum, c, name);
                     break;
-                case BureauServer.BusinessObjects.ApplEnum.PROGRAM_BOKSLUT:
-                case BureauServer.BusinessObjects.ApplEnum.PROGRAM_KONCERN:
+                case BureauServer.BusinessObjects.ApplEnum.Bokslut:
+                case BureauServer.BusinessObjects.ApplEnum.Koncern:
                     CopyBokslutOrKoncernData(progressContext, destPath, applEnum, c, name);
                     break;
-                case BureauServer.BusinessObjects.ApplEnum.PROGRAM_ANALYS:
+                case BureauServer.BusinessObjects.ApplEnum.Analys:
                     CopyAnalysData(progressContext, destPath, applEnum, c, name);
                     break;
                 case BureauServer.BusinessObjects.ApplEnum.PROGRAM_SKATTDEKLARATION:

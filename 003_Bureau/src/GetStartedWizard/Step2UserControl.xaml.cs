@@ -3,19 +3,15 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using Microsoft.Win32;
-using Util.Browsers;
 using Alsavan.KlientDLL;
 using System.Xml;
 using System.Xml.Linq;
-using Alsavan.KlientDLL.AdminDataSet;
 using WPFUtil.DataGrid;
-using Util.Security;
 using Util.CommonDialogSupport;
 using System.Windows.Threading;
 using WPFUtil.Cursor;
 using Util.Diagnostics;
 using BureauServer.BusinessObjects;
-using Util.KlientUtil;
 using Util.DataTypeExtension;
 #endregion USING
 

@@ -7,8 +7,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Bureau.Dialogs;
 using BureauServer.BusinessObjects;
-using KlientDLL;
-using KlientDLL.HelperClasses;
 using WPFUtil.Cursor;
 using WPFUtil.DBFieldSupport;
 using Application = System.Windows.Application;
@@ -99,28 +97,28 @@ namespace Bureau.GetStartedWizard
         {
             switch (applEnum)
             {
-                case ApplEnum.ADMIN:
+                case ApplEnum.Admin:
                     return ImportAdmin;
 
                 case ApplEnum.LON:
                     return ImportLon;
 
-                case ApplEnum.LON600:
+                case ApplEnum.Lon600:
                     return ImportLon600;
 
-                case ApplEnum.FIXEDASSETS:
+                case ApplEnum.Anlaggning:
                     return ImportAnlaggning;
 
-                case ApplEnum.BOKSLUT:
+                case ApplEnum.Bokslut:
                     return ImportBokslut;
 
-                case ApplEnum.KONCERN:
+                case ApplEnum.Koncern:
                     return ImportKoncern;
 
                 case ApplEnum.FINANSANALYS:
                     return ImportAnalys;
 
-                case ApplEnum.SKATT:
+                case ApplEnum.Skatt:
                     return ImportSkatt;
 
                 default:
@@ -132,7 +130,7 @@ namespace Bureau.GetStartedWizard
         {
             switch (applEnum)
             {
-                case ApplEnum.ADMIN:
+                case ApplEnum.Admin:
                     GetStartedData.ImportAdmin = import;
                     break;
 
@@ -140,19 +138,19 @@ namespace Bureau.GetStartedWizard
                     GetStartedData.ImportLon = import;
                     break;
 
-                case ApplEnum.LON600:
+                case ApplEnum.Lon600:
                     GetStartedData.ImportLon600 = import;
                     break;
 
-                case ApplEnum.FIXEDASSETS:
+                case ApplEnum.Anlaggning:
                     GetStartedData.ImportAnlaggning = import;
                     break;
 
-                case ApplEnum.BOKSLUT:
+                case ApplEnum.Bokslut:
                     GetStartedData.ImportBokslut = import;
                     break;
 
-                case ApplEnum.KONCERN:
+                case ApplEnum.Koncern:
                     GetStartedData.ImportKoncern = import;
                     break;
 
@@ -160,7 +158,7 @@ namespace Bureau.GetStartedWizard
                     GetStartedData.ImportAnalys = import;
                     break;
                 
-                case ApplEnum.SKATT:
+                case ApplEnum.Skatt:
                     GetStartedData.ImportSkatt = import;
                     break;
                 
@@ -185,7 +183,7 @@ namespace Bureau.GetStartedWizard
             {
                 bool applEnabled = mainDialog.InstalledApplications.Contains(applEnum);
                 SetImportProperty(applEnum, applEnabled);
-                if (applEnum == ApplEnum.LON600 && (!applEnabled))
+                if (applEnum == ApplEnum.Lon600 && (!applEnabled))
                 {
                     DBFieldCheckBox cb = GetCheckBox(applEnum);
                     cb.IsEnabled = false;

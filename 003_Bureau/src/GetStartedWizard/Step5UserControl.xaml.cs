@@ -20,13 +20,11 @@ using WPFUtil.Message;
 using Util.CommonDialogSupport;
 using WPFUtil.Cursor;
 using Util.IO;
-using WPFUtil.DataFormat;
 using System.Windows.Documents;
 using System.Windows.Threading;
 using Util.DataTypeExtension;
 using System.ComponentModel;
 using WPFUtil.PLRecalcableSupport;
-using BureauInterop.Common;
 using System.Windows.Markup;
 using Util.Diagnostics;
 using Util.DataTypes;
@@ -104,7 +102,7 @@ namespace Bureau.GetStartedWizard
             this.progressBar.Visibility = System.Windows.Visibility.Visible;
             switch (ApplEnum)
             {
-                case ApplEnum.Administration:
+                case ApplEnum.Admin:
                     ApplicationDisplayName = "Visma Administration";
                     break;
                 case ApplEnum.Lon:
@@ -178,7 +176,7 @@ namespace Bureau.GetStartedWizard
                 // are greyed out, and the current one is highlighted.
                 switch (ApplEnum)
                 {
-                    case ApplEnum.Administration:
+                    case ApplEnum.Admin:
                         ProgramRunning("spcsadm");
                         FindAdminCustomers();
                         AdminButton.Foreground = Brushes.Black;
@@ -610,8 +608,8 @@ namespace Bureau.GetStartedWizard
                         if (!nyaArg.Name.IsEmpty())
                         {
                             nyaArg.ProgramCustomerName = nyaArg.Name;
-                            nyaArg.Mission = this.ApplEnum == ApplEnum.Administration ? "BF" : "BL";
-                            nyaArg.AlternativeProgram = ApplEnum == ApplEnum.Administration ? 0 : 1;
+                            nyaArg.Mission = this.ApplEnum == ApplEnum.Admin ? "BF" : "BL";
+                            nyaArg.AlternativeProgram = ApplEnum == ApplEnum.Admin ? 0 : 1;
                             AddCustomerToListAndMergeWithDuplicates(ApplEnum, nyaArg);
                             numCustomerAdded = true;
                         }
@@ -1489,7 +1487,7 @@ namespace Bureau.GetStartedWizard
         {
             switch (ApplEnum)
             {
-                case ApplEnum.Administration:
+                case ApplEnum.Admin:
                     AdminRootPath = string.Empty;
                     PrepareStep();
                     break;

@@ -3,7 +3,6 @@ namespace Bureau.GetStartedWizard
     using System.Windows;
     using System.Windows.Controls;
     using System.Windows.Input;
-    using Klient;
 
     public class StepBaseUserControl : UserControl
     {

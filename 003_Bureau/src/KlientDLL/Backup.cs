@@ -5,13 +5,9 @@ using System.Windows.Controls;
 using BureauServer.BusinessObjects;
 using Util.Diagnostics;
 using WPFUtil.Message;
-using BureauServer.Interfaces;
 using IDictionary = System.Collections.IDictionary;
 using IList = System.Collections.IList;
 using BureauBO = BureauServer.BusinessObjects;
-using Operations = BureauServer.Operations;
-using OperationsBase = BureauServer.Operations.Base;
-using WPFUtil.AppUtility;
 
 namespace Bureau.KlientDLL
 {

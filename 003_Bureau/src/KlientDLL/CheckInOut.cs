@@ -118,22 +118,22 @@ namespace Bureau.KlientDLL
                         // Check advanced access
                         if (this.SelectedCustomer.ApplicationSelections.Applications.Admin.UsesApplication)
                         {
-                            this.SelectedCustomer.ApplicationSelections.Applications.Admin.GetRoleInfo(programUserId, ref applicationRoleId, ref hasMission);
+                            this.SelectedCustomer.ApplicationSelections.Applications.Admin.GetRoleInfo(programUserId, out applicationRoleId, out hasMission);
                         }
 
                         if ((!hasMission) && this.SelectedCustomer.ApplicationSelections.Applications.Compact.UsesApplication)
                         {
-                            this.SelectedCustomer.ApplicationSelections.Applications.Compact.GetRoleInfo(programUserId, ref applicationRoleId, ref hasMission);
+                            this.SelectedCustomer.ApplicationSelections.Applications.Compact.GetRoleInfo(programUserId, out applicationRoleId, out hasMission);
                         }
 
                         if ((!hasMission) && this.SelectedCustomer.ApplicationSelections.Applications.Bravarel.UsesApplication)
                         {
-                            this.SelectedCustomer.ApplicationSelections.Applications.Bravarel.GetRoleInfo(programUserId, ref applicationRoleId, ref hasMission);
+                            this.SelectedCustomer.ApplicationSelections.Applications.Bravarel.GetRoleInfo(programUserId, out applicationRoleId, out hasMission);
                         }
 
                         if ((!hasMission) && this.SelectedCustomer.ApplicationSelections.Applications.Firma.UsesApplication)
                         {
-                            this.SelectedCustomer.ApplicationSelections.Applications.Firma.GetRoleInfo(programUserId, ref applicationRoleId, ref hasMission);
+                            this.SelectedCustomer.ApplicationSelections.Applications.Firma.GetRoleInfo(programUserId, out applicationRoleId, out hasMission);
                         }
                     }
 
@@ -164,12 +164,12 @@ namespace Bureau.KlientDLL
                         // Check advanced access
                         if (this.SelectedCustomer.ApplicationSelections.Applications.LonSpecial.UsesApplication)
                         {
-                            this.SelectedCustomer.ApplicationSelections.Applications.LonSpecial.GetRoleInfo(programUserId, ref applicationRoleId, ref hasMission);
+                            this.SelectedCustomer.ApplicationSelections.Applications.LonSpecial.GetRoleInfo(programUserId, out applicationRoleId, out hasMission);
                         }
 
                         if ((!hasMission) && this.SelectedCustomer.ApplicationSelections.Applications.Lon600.UsesApplication)
                         {
-                            this.SelectedCustomer.ApplicationSelections.Applications.Lon600.GetRoleInfo(programUserId, ref applicationRoleId, ref hasMission);
+                            this.SelectedCustomer.ApplicationSelections.Applications.Lon600.GetRoleInfo(programUserId, out applicationRoleId, out hasMission);
                         }
                     }
 
@@ -188,7 +188,7 @@ namespace Bureau.KlientDLL
                         }
                         else
                         {
-                            this.SelectedCustomer.ApplicationSelections.Applications.Anlaggning.GetRoleInfo(programUserId, ref applicationRoleId, ref hasMission);
+                            this.SelectedCustomer.ApplicationSelections.Applications.Anlaggning.GetRoleInfo(programUserId, out applicationRoleId, out hasMission);
                         }
                     }
 
@@ -219,7 +219,7 @@ namespace Bureau.KlientDLL
                         // Check advanced access
                         if (this.SelectedCustomer.ApplicationSelections.Applications.Bokslut.UsesApplication)
                         {
-                            this.SelectedCustomer.ApplicationSelections.Applications.Bokslut.GetRoleInfo(programUserId, ref applicationRoleId, ref hasMission);
+                            this.SelectedCustomer.ApplicationSelections.Applications.Bokslut.GetRoleInfo(programUserId, out applicationRoleId, out hasMission);
                         }
                     }
 
@@ -250,7 +250,7 @@ namespace Bureau.KlientDLL
                         // Check advanced access
                         if (this.SelectedCustomer.ApplicationSelections.Applications.Koncern.UsesApplication)
                         {
-                            this.SelectedCustomer.ApplicationSelections.Applications.Koncern.GetRoleInfo(programUserId, ref applicationRoleId, ref hasMission);
+                            this.SelectedCustomer.ApplicationSelections.Applications.Koncern.GetRoleInfo(programUserId, out applicationRoleId, out hasMission);
                         }
                     }
 
@@ -267,7 +267,7 @@ namespace Bureau.KlientDLL
                         }
                         else
                         {
-                            this.SelectedCustomer.ApplicationSelections.Applications.Analys.GetRoleInfo(programUserId, ref applicationRoleId, ref hasMission);
+                            this.SelectedCustomer.ApplicationSelections.Applications.Analys.GetRoleInfo(programUserId, out applicationRoleId, out hasMission);
                         }
                     }
 
@@ -298,7 +298,7 @@ namespace Bureau.KlientDLL
                         // Check advanced access
                         if (this.SelectedCustomer.ApplicationSelections.Applications.Revision.UsesApplication)
                         {
-                            this.SelectedCustomer.ApplicationSelections.Applications.Revision.GetRoleInfo(programUserId, ref applicationRoleId, ref hasMission);
+                            this.SelectedCustomer.ApplicationSelections.Applications.Revision.GetRoleInfo(programUserId, out applicationRoleId, out hasMission);
                         }
                     }
 
@@ -329,7 +329,7 @@ namespace Bureau.KlientDLL
                         // Check advanced access
                         if (this.SelectedCustomer.ApplicationSelections.Applications.Skatt.UsesApplication)
                         {
-                            this.SelectedCustomer.ApplicationSelections.Applications.Skatt.GetRoleInfo(programUserId, ref applicationRoleId, ref hasMission);
+                            this.SelectedCustomer.ApplicationSelections.Applications.Skatt.GetRoleInfo(programUserId, out applicationRoleId, out hasMission);
                         }
                     }
 
@@ -383,7 +383,7 @@ namespace Bureau.KlientDLL
                 {
                     // The first failed insert stops the loop. Notes already inserted remain unless
                     // a caller's transaction rolls them back.
-                    opStatus = destServerBLLObject.Notes.Insert(note, ref noteId);
+                    opStatus = destServerBLLObject.Notes.Insert(note, out noteId);
                     if (!opStatus.IsOK)
                     {
                         break;
@@ -446,7 +446,7 @@ namespace Bureau.KlientDLL
                         this.ResetCustomerTaxId(this.SelectedCustomer);
                         Guid dummyCustomerId = Guid.Empty;
                         // The inserted id is not used; only the status matters.
-                        opStatus = App.AltServerBLLObject.Customers.Insert(this.SelectedCustomer, ref dummyCustomerId);
+                        opStatus = App.AltServerBLLObject.Customers.Insert(this.SelectedCustomer, out dummyCustomerId);
                         if (opStatus.IsOK)
                         {
                             // Persons and notes are copied only after the customer row is inserted
@@ -656,7 +656,7 @@ namespace Bureau.KlientDLL
 
                 foreach (BureauServer.BusinessObjects.CheckPoint checkPoint in checkPointsWithMissionActivityId)
                 {
-                    opStatus = destCheckPointManager.Insert(checkPoint, ref dummyCheckPointId);
+                    opStatus = destCheckPointManager.Insert(checkPoint, out dummyCheckPointId);
                     if (!opStatus.IsOK)
                     {
                         break;
@@ -826,7 +826,7 @@ namespace Bureau.KlientDLL
                         {
                             if (myChk.ActivityId.Value.CompareTo(destChk.ActivityId.Value) < 0)
                             {
-                                opStatus = App.AltServerBLLObject.CheckPoints.Insert(myChk, ref dummyCheckPointId);
+                                opStatus = App.AltServerBLLObject.CheckPoints.Insert(myChk, out dummyCheckPointId);
                                 indexChk++;
                             }
                             else if (myChk.ActivityId.Value.CompareTo(destChk.ActivityId.Value) > 0)
@@ -840,7 +840,7 @@ namespace Bureau.KlientDLL
                                 // ThenBy used in the sort.
                                 if (myChk.Period < destChk.Period)
                                 {
-                                    opStatus = App.AltServerBLLObject.CheckPoints.Insert(myChk, ref dummyCheckPointId);
+                                    opStatus = App.AltServerBLLObject.CheckPoints.Insert(myChk, out dummyCheckPointId);
                                     indexChk++;
                                 }
                                 else if (myChk.Period > destChk.Period)
@@ -869,7 +869,7 @@ namespace Bureau.KlientDLL
                                         opStatus = App.AltServerBLLObject.CheckPoints.Delete(destChk);
                                         if (opStatus.IsOK)
                                         {
-                                            opStatus = App.AltServerBLLObject.CheckPoints.Insert(myChk, ref dummyCheckPointId);
+                                            opStatus = App.AltServerBLLObject.CheckPoints.Insert(myChk, out dummyCheckPointId);
                                         }
                                     }
                                     // Both indexes move together past a matched key, whether or
@@ -881,7 +881,7 @@ namespace Bureau.KlientDLL
                         }
                         else if (myChk != null)
                         {
-                            opStatus = App.AltServerBLLObject.CheckPoints.Insert(myChk, ref dummyCheckPointId);
+                            opStatus = App.AltServerBLLObject.CheckPoints.Insert(myChk, out dummyCheckPointId);
                             indexChk++;
                         }
                         else if (destChk != null)

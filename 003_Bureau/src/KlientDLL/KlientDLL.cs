@@ -6,30 +6,23 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Interop;
-using Galbemex_BureauApplication.Login;
 using Alsavan.KlientDLL;
-using WPFUtil.Replication;
 using Util.DataTypes;
 using Util.DataTypeExtension;
 using Util.StringUtil;
-using Util.XmlUtil;
-using WPFUtil.DataTypes;
 using WPFUtil.Message;
 using System.Linq;
 using Util.Diagnostics;
 using GalbemexLön600;
 using BureauServer;
-using BureauServerWCF.Data.BusinessObjects;
 using Bureau.ExternalAppControl;
 using BureauServer.BusinessObjects;
-using BureauServer.ServerBLL;
+using static BureauServer.ServerBLL;
 using WPFUtil.WindowSupport;
 using WPFUtil.Cursor;
-using WPFUtil.Link;
 using BureauServer.Database;
 using Bureau.BureauUtil;
 using Bureau.GetStartedWizard;
-using Util.FileStreamUtil;
 using WPFUtil.Enums;
 using Bureau.Dialogs;
 using Util.Assembly;
@@ -1643,7 +1636,7 @@ namespace Bureau.KlientDLL
                         customer.IntegrateWithOtherApps = true;
                         // Insert returns the new id through newCustomerGuid. That value is later
                         // copied to customerGuid and used to link the contact person.
-                        OpStatus opStatus = App.BureauServerAPI.Customers.Insert(customer, ref newCustomerGuid, true);
+                        OpStatus opStatus = App.BureauServerAPI.Customers.Insert(customer, out newCustomerGuid, true);
 
                         if (opStatus.IsOK)
                         {
@@ -1654,7 +1647,7 @@ namespace Bureau.KlientDLL
                                 Guid dummy2 = Guid.Empty;
                                 // A failed contact-person insert overwrites opStatus but does not
                                 // undo the customer, so success is still reported.
-                                opStatus = App.BureauServerAPI.CustomerPersons.Insert(customerPerson, ref dummy1, ref dummy2);
+                                opStatus = App.BureauServerAPI.CustomerPersons.Insert(customerPerson, out dummy1, out dummy2);
                             }
 
                             // Update MUC with the new customer.

@@ -7,7 +7,6 @@ using System.Diagnostics;  // För Debug
 using System.Text;
 
 using Bureau;
-using Bureau.Utilities;
 using Util;
 using Util.DataTypeExtension;
 using WPFUtil.DataGrid;

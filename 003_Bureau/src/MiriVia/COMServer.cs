@@ -9,8 +9,6 @@ using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using BureauServer;
 using BureauServer.BusinessObjects;
-using BureauServer.DataObjects;
-using BureauServer.Utils;
 using Util;
 using Util.DataTypeExtension;
 using Util.Diagnostics;
@@ -664,11 +662,11 @@ namespace MiriVia
             ApplEnum appl;
             if (mission.StrEq("BF"))
             {
-                appl = (Customer != null) ? Customer.StandardAccountingApplication : ApplEnum.ADMIN;
+                appl = (Customer != null) ? Customer.StandardAccountingApplication : ApplEnum.Admin;
             }
             else if (mission.StrEq("BL"))
             {
-                appl = (Customer != null) ? Customer.StandardSalariesApplication : ApplEnum.GALBEMEX_LON_600;
+                appl = (Customer != null) ? Customer.StandardSalariesApplication : ApplEnum.Lon600;
             }
             else if (mission.StrEq("BR"))
             {
@@ -676,11 +674,11 @@ namespace MiriVia
             }
             else if (mission.StrEq("BS"))
             {
-                appl = ApplEnum.BOKSLUT;
+                appl = ApplEnum.Bokslut;
             }
             else if (mission.StrEq("K_"))
             {
-                appl = ApplEnum.KONCERN;
+                appl = ApplEnum.Koncern;
             }
             else if (mission.StrEq("KA"))
             {
@@ -688,11 +686,11 @@ namespace MiriVia
             }
             else if (mission.StrEq("RE"))
             {
-                appl = ApplEnum.REVISION;
+                appl = ApplEnum.Revision;
             }
             else if (mission.StrEq("SK"))
             {
-                appl = ApplEnum.SKATT;
+                appl = ApplEnum.Skatt;
             }
             else
             {
@@ -1169,7 +1167,7 @@ namespace MiriVia
                     ServerBLLObject.CheckPoints.StartBatch();
                     foreach (CheckPoint checkPoint in newCheckPoints)
                     {
-                        opStatus = ServerBLLObject.CheckPoints.BatchInsert(checkPoint, ref id);
+                        opStatus = ServerBLLObject.CheckPoints.BatchInsert(checkPoint, out id);
                         // Stops at the first failed insert and skips the commit. Failures are only
                         // traced; the caller still sees success.
                         if (!opStatus.IsOK)
@@ -1502,20 +1500,20 @@ namespace MiriVia
                 if (MissionEnum == BureauServer.BusinessObjects.MissionEnum.Accounting)
                 {
                     if (applicationName.StrEq("Admin"))
-                        appl = ApplEnum.ADMIN;
+                        appl = ApplEnum.Admin;
                     else if (applicationName.StrEq("Compact"))
-                        appl = ApplEnum.KOMPAKT;
+                        appl = ApplEnum.Compact;
                     else if (applicationName.StrEq("Bravarel"))
                         appl = ApplEnum.AVEND_KONTOR;
                     else if (applicationName.StrEq("Firma"))
-                        appl = ApplEnum.FIRMA_KONTOR;
+                        appl = ApplEnum.Firma;
                 }
                 else if (MissionEnum == BureauServer.BusinessObjects.MissionEnum.Salaries)
                 {
                     if (applicationName.StrEq("Lön 600"))
-                        appl = ApplEnum.GALBEMEX_LON_600;
+                        appl = ApplEnum.Lon600;
                     else if (applicationName.StrEq("Lön Special"))
-                        appl = ApplEnum.GALBEMEX_LON_SPECIAL;
+                        appl = ApplEnum.LonSpecial;
                 }
             }
 

@@ -10,8 +10,6 @@ using System.Windows.Media;
 using WPFUtil.DataGrid;
 using WPFUtil.PLRecalcableSupport;
 using Util.DataTypeExtension;
-using WPFUtil.Window;
-using WPFUtil.UserInterface;
 using WPFUtil.Controls;
 using System.ComponentModel;
 using Util;
@@ -19,7 +17,6 @@ using BureauServer.BusinessObjects;
 using Bureau.KlientDLL;
 using Bureau.Dialogs;
 using Util.Diagnostics;
-using WPFUtil.BureauMainWindow;
 using WPFUtil;
 using WPFUtil.Message;
 using Alsavan.ManagedDBLock;
@@ -157,7 +154,7 @@ namespace Bureau.Mucs
 
             bool shortDisplayMode = IsShortDisplayMode();
             string cellTemplate = null, editTemplate = null;
-            clc.GetTemplateName(ref cellTemplate, ref editTemplate, newColumnNo, this._currentCheckList.CheckListType, shortDisplayMode);
+            clc.GetTemplateName(out cellTemplate, out editTemplate, newColumnNo, this._currentCheckList.CheckListType, shortDisplayMode);
             if (cellTemplate != null)
                 col.CellTemplate = this.surroundingGrid.FindResource(cellTemplate + newColumnNo.ToString()) as DataTemplate;
             DataTemplate editTemplateObject = null;

@@ -9,22 +9,13 @@ using System.Runtime.CompilerServices;
 using Util.Diagnostics;
 using BureauServer;
 using BureauServer.Database;
-using WPFUtil.Windows;
-using Util.Math;
-using BureauServer.ServiceClasses;
 using System.Diagnostics;
+using Activity = BureauServer.BusinessObjects.Activity;
 using WPFUtil.DataGridColumnUtil;
-using Util.DataType;
 using Util.DataTypeExtension;
-using BureauServer.FileService;
 using System.Windows.Threading;
-using WPFUtil.MuCs;
-using WebService;
-using BureauServer.ReportBuilderService;
-using BureauServer.AnnualReportService;
 using System.Windows.Controls.Primitives;
 
-using LimitedWebClientClasses.CheckListService;
 using System.Windows.Shell;
 using WPFUtil.WindowSupport;
 using WPFUtil.PLRecalcableSupport;
@@ -32,14 +23,11 @@ using WPFUtil.PLRecalcableSupport;
 
 using Microsoft.Win32;
 using System.IO;
-using LimitedWebClientClasses;
 using System.Text;
 using Util;
 using System.Windows.Media.TextFormatting;
-using Util.Security;
 using System.Net.Mail;
 using WPFUtil.DataGrid;
-using WPFUtil.DataGrid.ExtMessages;
 
 
 namespace Bureau.Mucs

@@ -11,33 +11,24 @@ using WPFUtil.DataGridColumnUtil;
 using WPFUtil;
 using BureauServer;
 using Util.CommonDialogSupport;
-using WPFUtil.Shortcut;
 using WPFUtil.Message;
 using WPFUtil.Events;
 using Util.DataTypeExtension;
 using Bureau.KlientDLL;
 using WPFUtil.PLRecalcableSupport;
-using Util.DateUtil;
 using WPFUtil.DataGrid;
 using System.Windows.Data;
 using Bureau.BureauUtil;
 using System.Windows.Media.Imaging;
-using WPFUtil.MyDiagram;
 using Util.Object;
 using BureauServer.Selections;
 using System.Linq;
-using BureauInterop.CEFResponse;
 using WPFUtil.Cursor;
-using BureauInterop.CEFRequest;
 using Util.Diagnostics;
 using System.Windows.Automation.Peers;
-using WPFUtil.DataGrid.CustomControls;
-using klAPI_Trans;
-using static BureauServer.BusinessObjects.CustomerCollaborationInfo;
 using Microsoft.Win32;
 using System.ComponentModel.Design;
 using System.Windows.Controls.Primitives;
-using Util.RegistrySupport;
 using Bureau.Dialogs;
 using WPFUtil.Command;
 using Bureau.UserControls;
@@ -350,7 +341,7 @@ namespace Bureau.Mucs
                             sdList = GetSortDescriptionFromGrid();
                         }
 
-                        if (App.CurrentMuc is Bureau.Mucs.CheckListMuc || App.CurrentMuc is Bureau.Mucs.CheckListEditMuc)
+                        if (App.CurrentMuc is global::Bureau.CheckListMuc || App.CurrentMuc is global::Bureau.CheckListEditMuc)
                         {
                             // On a reload, the current selection and display mode are written to
                             // the user's settings under the checklist id. On a first load, they

@@ -2,23 +2,14 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using Bureau.BureauUtil;
-using Bureau.ConvertObj;
-using Bureau.Util;
-using Bureau.CustomPrimitives.DataGridControl;
 using BureauServer.BusinessObjects;
-using BureauServer.Interfaces;
-using BureauServer.Log4net;
 using WPFUtil.DBFieldSupport;
-using WPFUtil.Hyperlink;
 using WPFUtil.Message;
-using WPFUtil.SUCSupport;
 using WPFUtil.PLRecalcableSupport;
 using Util.DataClasses;
 using Util.DataTypeExtension;
-using WPFUtil.AppUtility;
-using Operations = BureauServer.Operations;
-using OperationsBase = BureauServer.Operations.Base;
 using WPFUtil.ValueConverters;
+using DecimalConverter = WPFUtil.ValueConverters.DecimalConverter;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Controls;
@@ -184,7 +175,7 @@ namespace Bureau.Mucs
                         comboBox.UpdateLayout();
                         comboBox.SetUp();
                     }
-                    else if (ufDef.Type == DefinitionClass.DataTypeEnum.DateTime)
+                    else if (ufDef.Type == DefinitionClass.DataTypeEnum.Date)
                     {
                         //DatePicker
                         DatePicker datePicker = new DatePicker();
@@ -219,7 +210,7 @@ namespace Bureau.Mucs
 
                         switch (ufDef.Type)
                         {
-                            case DefinitionClass.DataTypeEnum.Decimal:
+                            case DefinitionClass.DataTypeEnum.Amount:
                                 {
                                     bindingField = "ValueAmount";
                                     dataType = DataTypeEnum.Money;
@@ -322,11 +313,11 @@ namespace Bureau.Mucs
         {
             switch (dataTypeUF)
             {
-                case DefinitionClass.DataTypeEnum.Decimal:
+                case DefinitionClass.DataTypeEnum.Amount:
                     return DataTypeEnum.Money;
                 case DefinitionClass.DataTypeEnum.Quantity:
                     return DataTypeEnum.Quantity;
-                case DefinitionClass.DataTypeEnum.DateTime:
+                case DefinitionClass.DataTypeEnum.Date:
                 case DefinitionClass.DataTypeEnum.Text:
                 default:
                     //Default is Text.

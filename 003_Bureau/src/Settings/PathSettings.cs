@@ -214,7 +214,7 @@ namespace Bureau.Settings
             // as not installed.
             switch (appl)
             {
-                case ApplEnum.Administration:
+                case ApplEnum.Admin:
                     return this.ProgramPathAdmin;
                 case ApplEnum.Bravarel:
                     return this.ProgramPathBravarel;
@@ -222,7 +222,7 @@ namespace Bureau.Settings
                     return this.ProgramPathCompact;
                 case ApplEnum.Firma:
                     return this.ProgramPathFirma;
-                case ApplEnum.Special:
+                case ApplEnum.LonSpecial:
                     return this.ProgramPathLonSpecial;
                 case ApplEnum.Lon:
                     return this.ProgramPathLon600;
@@ -353,7 +353,7 @@ namespace Bureau.Settings
         {
             switch (appl)
             {
-                case ApplEnum.Administration:
+                case ApplEnum.Admin:
                     return "BraneliaAdm";
                 case ApplEnum.Bravarel:
                     return "BravarelClient";
@@ -361,7 +361,7 @@ namespace Bureau.Settings
                     return "Compact";
                 case ApplEnum.Firma:
                     return "Firma";
-                case ApplEnum.Special:
+                case ApplEnum.LonSpecial:
                     return "BraneliaLow";
                 case ApplEnum.Lon:
                     return "Lon";
@@ -416,7 +416,7 @@ namespace Bureau.Settings
                 }
                 else
                 {
-                    return GetExePathFromRegistry(ApplEnum.Administration);
+                    return GetExePathFromRegistry(ApplEnum.Admin);
                 }
             }
 
@@ -594,7 +594,7 @@ namespace Bureau.Settings
                 }
                 else
                 {
-                    return GetExePathFromRegistry(ApplEnum.Special);
+                    return GetExePathFromRegistry(ApplEnum.LonSpecial);
                 }
             }
 

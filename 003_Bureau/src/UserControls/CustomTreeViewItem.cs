@@ -5,7 +5,6 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Controls;
 using System.Diagnostics;
-using Alsavan.NLayer.Utile;
 using Util.Diagnostics;
 using Bureau.KlientDLL;
 using WPFUtil;

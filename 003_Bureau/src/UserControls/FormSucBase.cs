@@ -4,13 +4,11 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 
-using WPFUtil.Threading;
 using Bureau.Dialogs;
 using System.Diagnostics;
 using System.Threading;
 
 using Bureau.KlientDLL;
-using Util.Constants;
 using Util.DataTypeExtension;
 
 using WPFUtil.Validation;

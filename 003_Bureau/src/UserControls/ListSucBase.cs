@@ -7,7 +7,6 @@ using System.Windows.Data;
 using System.Windows.Input;
 using System.ComponentModel;
 
-using BureauServer.Visualization;
 using WPFUtil;
 using WPFUtil.Enums;
 using WPFUtil.QuerySaveResult;
@@ -443,7 +442,7 @@ namespace Bureau.UserControls
 
         lfe.CSType = GetCSTypeForUserField(ufd.DataType);
 
-        if (ufd.DataType == BureauServer.BusinessObjects.UserFieldDefinition.DataTypeEnum.Decimal || ufd.DataType == BureauServer.BusinessObjects.UserFieldDefinition.DataTypeEnum.Number)
+        if (ufd.DataType == BureauServer.BusinessObjects.UserFieldDefinition.DataTypeEnum.Amount || ufd.DataType == BureauServer.BusinessObjects.UserFieldDefinition.DataTypeEnum.Number)
         {
           lfe.HeaderHorizontalAlignment = HorizontalAlignment.Right;
           lfe.HorizontalAlignment = HorizontalAlignment.Right;
@@ -464,7 +463,7 @@ namespace Bureau.UserControls
       {
         case BureauServer.BusinessObjects.UserFieldDefinition.DataTypeEnum.Date:
           return 6;
-        case BureauServer.BusinessObjects.UserFieldDefinition.DataTypeEnum.Decimal:
+        case BureauServer.BusinessObjects.UserFieldDefinition.DataTypeEnum.Amount:
           return 10;
         case BureauServer.BusinessObjects.UserFieldDefinition.DataTypeEnum.Number:
           return 3;

@@ -15,7 +15,6 @@ using BureauServer.BusinessObjects;
 using BureauServer.Selections;
 using Bureau.BureauUtil;
 using Bureau.Dialogs;
-using Bureau.Globals;
 using Bureau.KlientDLL;
 using Util;
 using WPFUtil.DataGrid;
@@ -2211,7 +2210,7 @@ namespace Bureau.UserControls
             {
                 string newFileName = Path.Combine(baseDirForAttachedFiles, Path.GetFileName(file));
                 string changedName = string.Empty;
-                if (DragDropSupport.CopyFile(file, newFileName, true, ref changedName))
+                if (DragDropSupport.CopyFile(file, newFileName, true, out changedName))
                 {
                     Note note = new Note();
                     note.Type = Note.TypeEnum.BY_OTHER;

@@ -7,23 +7,18 @@ namespace Bureau.UserControls
 
     using WPFUtil;
     using WPFUtil.DBFieldSupport;
-    using WPFUtil.PrimDataControls;
     using WPFUtil.Message;
     using WPFUtil.Enums;
 
     using Bureau.BureauUtil;
-    using Bureau.BureauUtil.Database;
-    using BureauDB = Bureau.Database;
     using Bureau.Dialogs;
 
     using BureauServer;
     using BureauServer.Database;
-    using BureauServer.ServerBLL;
-    using Bureau.BureauUtil.DataAccessControls;
+    using static BureauServer.ServerBLL;
     using BureauServer.BusinessObjects;
 
     using BureauUtil = Bureau.BureauUtil;
-    using UserControlsDB = Bureau.BureauUtil.Database;
     using Util;
     using Util.DataTypes;
     using Util.Object;
@@ -384,7 +379,7 @@ namespace Bureau.UserControls
                             customer.IntegrateWithOtherApps = true;
 
                             Guid newCustomerId = Guid.Empty;
-                            OpStatus status = custPL.ServerBLL.Customers.Insert(customer, ref newCustomerId);
+                            OpStatus status = custPL.ServerBLL.Customers.Insert(customer, out newCustomerId);
                             // The person's link is set only once the insert succeeds; on failure
                             // the person stays unlinked and false stops the caller.
                             if (status.IsOK)

@@ -11,6 +11,7 @@ using WPFUtil.MucSupport;
 using WPFUtil.DBFieldSupport;
 using WPFUtil.Events;
 using WPFUtil.PLRecalcableSupport;
+using WPFUtil.WindowSupport;
 using Bureau.UserControls;
 using System.Diagnostics.CodeAnalysis;
 

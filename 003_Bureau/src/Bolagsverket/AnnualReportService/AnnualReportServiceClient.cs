@@ -1,6 +1,5 @@
 using System;
 using BureauServer.BusinessObjects;
-using Visma.Online.Utilities;
 using System.ServiceModel;
 
 namespace Bureau.Bolagsverket.AnnualReportService
