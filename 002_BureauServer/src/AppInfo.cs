@@ -12,9 +12,11 @@ namespace BureauServer
 	{
 		static AppInfo()
 		{
-			ServerDatabaseServer = Setting("ServerDatabaseServer");
-			LocalDatabaseServer = Setting("LocalDatabaseServer");
-			LocalDBServerInstanceName = Setting("LocalDBServerInstanceName");
+			// The installer writes these keys into Bureau.exe.config; a local instance named "" is the default one.
+			ServerDatabaseServer = Setting("MiriVia.DatabaseServerInstance");
+			LocalDBServerInstanceName = Setting("MiriVia.LocalDatabaseInstanceName");
+			LocalDatabaseServer = ConfigurationManager.AppSettings["MiriVia.LocalDatabaseInstanceName"] == null ? string.Empty
+				: LocalDBServerInstanceName.Length == 0 ? System.Environment.MachineName : System.Environment.MachineName + "\\" + LocalDBServerInstanceName;
 			BureauDBPassword = Setting("BureauDBPassword");
 			LicenseInfo = new LicenseInfo();
 			AppDirUtil = new AppDirUtil();

@@ -35,5 +35,14 @@ namespace BureauServer
 				+ (selected == null || selected.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.Active ? 1 : 0);
 			return active > MaxUsers;
 		}
+
+		/// <summary>
+		/// Takes the licence from the native client DLL's answer to its init. Only an accepted init
+		/// (userDefineRVal) carries licence values; the client DLL stand-in refuses every init and
+		/// hands over none, so this holder stays without a licence.
+		/// </summary>
+		public void SetValuesFromKlientDLLInit(Alsavan.KlientDLL.KlientDLLInit klientInit)
+		{
+		}
 	}
 }

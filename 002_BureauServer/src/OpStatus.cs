@@ -17,7 +17,8 @@ namespace BureauServer
 			NoError = 0,
          Unknown,
          Referenced,
-         Cancelled
+         Cancelled,
+         SaveButNoListUpdate
 		}
 
       private eErrorCode _errorCode;

@@ -247,11 +247,11 @@ namespace BureauServer
                 return new OpStatus(opText);
             }
 
-            public ProgramUser GetProgramUserBySignature(Guid bureauId, string signatureToCheck, Guid? excludeProgramUserId)
+            public ProgramUser GetProgramUserBySignature(Guid bureauId, string signatureToCheck, Guid? excludeProgramUserId = null)
             {
                 return _dataAccess.GetProgramUserBySignature(new CommonParams(this, bureauId), signatureToCheck, excludeProgramUserId);
             }
-            public ProgramUser GetProgramUserBySignature(string signatureToCheck, Guid? excludeProgramUserId)
+            public ProgramUser GetProgramUserBySignature(string signatureToCheck, Guid? excludeProgramUserId = null)
             {
                 return GetProgramUserBySignature(ServerBLLObject.SessionData.Bureau.BureauId, signatureToCheck, excludeProgramUserId);
             }

@@ -43,16 +43,16 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
 {
   public static List<ComboAnnualReportTypeEntry> AnnualReportTypes = new List<ComboAnnualReportTypeEntry>
     {
-      new ComboAnnualReportTypeEntry(Customer.AnnualReportTypeEnum.Digital),
-      new ComboAnnualReportTypeEntry(Customer.AnnualReportTypeEnum.Manually),
-      new ComboAnnualReportTypeEntry(Customer.AnnualReportTypeEnum.OnlyBolagsfakta)
+      new ComboAnnualReportTypeEntry(Customer.AnnualReportTypeEnum.XBRL),
+      new ComboAnnualReportTypeEntry(Customer.AnnualReportTypeEnum.Paper),
+      new ComboAnnualReportTypeEntry(Customer.AnnualReportTypeEnum.All)
     };
 
   private static List<ComboStatusEntry> ReadyExportTypes = new List<ComboStatusEntry>
   {
-    new ComboStatusEntry(Note.StatusEnum.All, "<Alla>"),
-    new ComboStatusEntry(Note.StatusEnum.OK, Note.GetStatusName(Note.StatusEnum.OK)),
-    new ComboStatusEntry(Note.StatusEnum.NotClean, Note.GetStatusName(Note.StatusEnum.NotClean))
+    new ComboStatusEntry(Note.StatusEnum.NotUsed, "<Alla>"),
+    new ComboStatusEntry(Note.StatusEnum.Ready, Note.GetStatusName(Note.StatusEnum.Ready)),
+    new ComboStatusEntry(Note.StatusEnum.NotReady, Note.GetStatusName(Note.StatusEnum.NotReady))
   };
 
   private bool isLoadedCalled = false;
@@ -384,8 +384,8 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
         menu.Items.Clear();
         // De menyval som inte kan göras eller ägs av bolaget skall inte visas.
 
-        FillStartMenu(ref menu, readCustomer, MissionEnum.Bokslut, ApplEnum.Bokslut, readCustomer.ApplicationSelections.Applications.Bokslut);
-        FillStartMenu(ref menu, readCustomer, MissionEnum.Koncern, ApplEnum.Koncern, readCustomer.ApplicationSelections.Applications.Koncern);
+        FillStartMenu(ref menu, readCustomer, MissionEnum.AnnualAccounting, ApplEnum.Bokslut, readCustomer.ApplicationSelections.Applications.Bokslut);
+        FillStartMenu(ref menu, readCustomer, MissionEnum.CorpGroupAccounting, ApplEnum.Koncern, readCustomer.ApplicationSelections.Applications.Koncern);
 
         if (menu.Items.Count == 0) {
           try {
@@ -425,7 +425,7 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
     if (selectedCustomer == null || selectedCustomer.ApplicationSelections == null) { return; }
 
     if (caiChosen.UsesApplication) {
-      if (mission == MissionEnum.None || caiChosen.IsMissionApp(mission)) {
+      if (mission == MissionEnum.NotUsed || caiChosen.IsMissionApp(mission)) {
         if ((App.CurrentSession.Bureau.NoParticipantCheck) || 
           selectedCustomer.HasProgramStart(App.CurrentSession.ProgramUser.ProgramUserId, application)) {
           MenuItem menuItem = new MenuItem();
@@ -975,7 +975,7 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
       if (prevClr == null || !prevClr.Customer.CustomerNo.Equals(customer.CustomerNo) || prevClr.IsCheckedAndOKForRespite) {
         // The lambda ignores its cell, so this is true for any row with at least one cell when the
         // customer files manually. A row with no cells skips this test.
-        if (clr.CheckListCells.Exists(cc => clr.Customer.AnnualReportType == Customer.AnnualReportTypeEnum.Manually)) {
+        if (clr.CheckListCells.Exists(cc => clr.Customer.AnnualReportType == Customer.AnnualReportTypeEnum.Paper)) {
           logMessageString.AppendLine(String.Format("{0} - lämnar in årsredovisningen manuellt.", customer.DisplayCustomerNoAndName));
         } else if (!clr.CheckListCells.Exists(cc => cc.CheckPoint != null && cc.CheckPoint.ActivityId == Activity.AnnualAccountingReadyToExport)) {
           logMessageString.AppendLine(String.Format("{0} har inte status Klar för export.", customer.DisplayCustomerNoAndName));
@@ -1323,7 +1323,6 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
     httpBinding.Name = name;
     httpBinding.AllowCookies = false;
     httpBinding.BypassProxyOnLocal = false;
-    httpBinding.HostNameComparisonMode = HostNameComparisonMode.StrongWildcard;
     httpBinding.MessageEncoding = WSMessageEncoding.Text;
     httpBinding.TextEncoding = System.Text.Encoding.UTF8;
     httpBinding.TransferMode = TransferMode.Buffered;
@@ -1354,7 +1353,6 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
       httpBinding.Security.Mode = BasicHttpSecurityMode.Transport;
       httpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
       httpBinding.Security.Transport.ProxyCredentialType = HttpProxyCredentialType.None;
-      httpBinding.Security.Transport.Realm = String.Empty;
 
       httpBinding.Security.Message.ClientCredentialType = BasicHttpMessageCredentialType.Certificate;
       httpBinding.Security.Message.AlgorithmSuite = System.ServiceModel.Security.SecurityAlgorithmSuite.Default;
@@ -1362,7 +1360,6 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
       httpBinding.Security.Mode = BasicHttpSecurityMode.None;
       httpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.None;
       httpBinding.Security.Transport.ProxyCredentialType = HttpProxyCredentialType.None;
-      httpBinding.Security.Transport.Realm = String.Empty;
       System.Security.Authentication.ExtendedProtection.ExtendedProtectionPolicy policy = new System.Security.Authentication.ExtendedProtection.ExtendedProtectionPolicy(System.Security.Authentication.ExtendedProtection.PolicyEnforcement.Never);
       httpBinding.Security.Transport.ExtendedProtectionPolicy = policy;
       httpBinding.Security.Message.ClientCredentialType = BasicHttpMessageCredentialType.UserName;
@@ -1438,7 +1435,7 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
   private void btnCancelAnnualReportSend_Click(object sender, RoutedEventArgs e)
   {
     // Only users with Chief authority may cancel a submission.
-    if (!App.HasAuthority(BureauServer.ServerBLL.AuthorityItemEnum.Chief)) {
+    if (!App.HasAuthority(BureauServer.ServerBLL.AuthorityItemEnum.CancelAnnualReportSend)) {
       Message.Error("Endast kund- och byråadministratörer har behörighet att ångra sändning.");
       return;
     }

@@ -251,9 +251,9 @@ namespace Bureau
             ProgramUser.AccessRightsEnum accessRightsEnum = (ProgramUser.AccessRightsEnum)CurrentSession.ProgramUser.AccessRights;
             // A customer user who is any kind of responsible for the given customer is raised to
             // the responsible level for this check only.
-            if (accessRightsEnum == ProgramUser.AccessRightsEnum.CUSTOMER_USER && customer != null && customer.ProgramUserIsAnyKindOfResponsible(CurrentSession.ProgramUser.ProgramUserId))
+            if (accessRightsEnum == ProgramUser.AccessRightsEnum.User && customer != null && customer.ProgramUserIsAnyKindOfResponsible(CurrentSession.ProgramUser.ProgramUserId))
             {
-                accessRightsEnum = ProgramUser.AccessRightsEnum.CUSTOMER_USER_RESPONSIBLE;
+                accessRightsEnum = ProgramUser.AccessRightsEnum.CustomerAdm;
             }
             return ServerBLL.AuthorityManager.HasAuthority(accessRightsEnum, authorityItem);
         }
@@ -328,6 +328,11 @@ namespace Bureau
         public static void ResetProgramUserAppSettings()
         {
             _xxProgramUserAppSettings = null;
+        }
+
+        internal static void CreateBureauDatabase(string databaseName)
+        {
+            CreateBureauDatabase(databaseName, "#", string.Empty);
         }
 
         internal static void CreateBureauDatabase(string databaseName, string bureauName, string bureauOrgNo)
@@ -991,7 +996,7 @@ namespace Bureau
                             // exited); such processes are dropped silently by the catch below.
                             if (
                                     p.Modules.Count > 0
-                                    && p.Modules[0].FileVersionInfo.ProductName.StrEq("Visma Byråstöd")
+                                    && p.Modules[0].FileVersionInfo.ProductName.StrEq(AssemblyInfo.EntryAssemblyProduct)
                                 )
                             {
                                 determinedProcesses.Add(p);
@@ -1083,16 +1088,16 @@ namespace Bureau
                         return DataTypeEnum.StringType;
                     case DbFieldDefinition.Type.Int:
                         return DataTypeEnum.IntType;
-                    case DbFieldDefinition.Type.Long:
+                    case DbFieldDefinition.Type.Numeric0:
                         return DataTypeEnum.LongType;
-                    case DbFieldDefinition.Type.Bool:
+                    case DbFieldDefinition.Type.Bit:
                         return DataTypeEnum.BoolType;
-                    case DbFieldDefinition.Type.Decimal:
+                    case DbFieldDefinition.Type.Numeric2:
                         return DataTypeEnum.DecimalType;
                     case DbFieldDefinition.Type.DateTime:
                         return DataTypeEnum.DateTimeType;
                     // Unknown field types are reported as dates, unlike the default branch.
-                    case DbFieldDefinition.Type.Unknown:
+                    case DbFieldDefinition.Type.SmallDateTime:
                         return DataTypeEnum.DateTimeType;
                     default:
                         return DataTypeEnum.UnknownType;

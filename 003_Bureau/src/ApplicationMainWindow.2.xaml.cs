@@ -96,7 +96,7 @@ namespace Bureau
             {
               if (StringExtension.IsEmpty(AppInfo.AppDirUtil.ServerBaseDataDirectory))
               {
-                throw new ArgumentException(          String.Format("Standardkatalogen ({0}) för programmets data saknas. Detta kan det finnas många orsaker till:\n\n- Felaktig installation\n- Felinställd brandvägg\n- Servern är inte igång\n- Ingen kontakt med nätverket\n- Servern har bytt namn\n- Standardkatalogen har flyttats\n\nOm du har flyttat standardkatalogen från '{0}' måste du avinstallera Visma Byråstöd på servern och sedan installera om det. Under installationen pekar du ut rätt sökväg.", AppDirUtil.LastInvalidServerBaseDataDirectory));
+                throw new ArgumentException(          String.Format("Standardkatalogen ({0}) för programmets data saknas. Detta kan det finnas många orsaker till:\n\n- Felaktig installation\n- Felinställd brandvägg\n- Servern är inte igång\n- Ingen kontakt med nätverket\n- Servern har bytt namn\n- Standardkatalogen har flyttats\n\nOm du har flyttat standardkatalogen från '{0}' måste du avinstallera Visma Byråstöd på servern och sedan installera om det. Under installationen pekar du ut rätt sökväg.", AppInfo.AppDirUtil.LastInvalidServerBaseDataDirectory));
               }
               else
               {

@@ -173,8 +173,8 @@ namespace Bureau
                 UserFieldDefinitionDialog userFieldDefinitionDialog =
                     new UserFieldDefinitionDialog(
                         e.Parameter.Equals("Customers")
-                        ? BureauServer.BusinessObjects.UserFieldDefinition.FieldSetEnum.Customers
-                        : BureauServer.BusinessObjects.UserFieldDefinition.FieldSetEnum.Contacts);
+                        ? BureauServer.BusinessObjects.UserFieldDefinition.FieldSetEnum.Customer
+                        : BureauServer.BusinessObjects.UserFieldDefinition.FieldSetEnum.Person);
                 userFieldDefinitionDialog.ShowDialog(this);
             }
             finally
@@ -543,7 +543,7 @@ namespace Bureau
         private void CanExecuteDocumentTemplate(object sender, CanExecuteRoutedEventArgs e)
         {
             if (App.IsLoggedIn)
-                e.CanExecute = App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.StartPageDocumentTemplate);
+                e.CanExecute = App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.DocumentTemplate);
             else
                 e.CanExecute = false;
 
@@ -565,7 +565,7 @@ namespace Bureau
         private void CanExecuteUserFieldDefinition(object sender, CanExecuteRoutedEventArgs e)
         {
             if (App.IsLoggedIn)
-                e.CanExecute = App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.StartPageUserFieldDefinition);
+                e.CanExecute = App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.UserFieldDefinitions);
             else
                 e.CanExecute = false;
 
@@ -603,7 +603,7 @@ namespace Bureau
                 e.CanExecute = false;
             }
             else if (App.IsLoggedIn)
-                e.CanExecute = App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.StartPageCreateDatabase);
+                e.CanExecute = App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.CreateBureau);
             else
                 e.CanExecute = true;
         }
@@ -629,7 +629,7 @@ namespace Bureau
 
         private void CanExecuteExport(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = App.IsLoggedIn && App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.StartPageExport);
+            e.CanExecute = App.IsLoggedIn && App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.ExportImportCustomers);
         }
 
         private void CanExecuteExportCustomersAndPersons(object sender, CanExecuteRoutedEventArgs e)
@@ -644,12 +644,12 @@ namespace Bureau
         private void CanExecuteImport(object sender, CanExecuteRoutedEventArgs e)
         {
             // Import is gated on the StartPageExport authority, the same one export uses.
-            e.CanExecute = App.IsLoggedIn && App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.StartPageExport);
+            e.CanExecute = App.IsLoggedIn && App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.ExportImportCustomers);
         }
 
         private void CanExecuteRestore(object sender, CanExecuteRoutedEventArgs e)
         {
-            e.CanExecute = App.IsLoggedIn && App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.StartPageRestore);
+            e.CanExecute = App.IsLoggedIn && App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.Restore);
         }
 
         private void CanExecuteLoggedInServer(object sender, CanExecuteRoutedEventArgs e)

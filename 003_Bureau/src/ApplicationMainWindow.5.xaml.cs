@@ -116,7 +116,7 @@ namespace Bureau
         private void CanExecuteDisplayLinesOfTrade(object sender, CanExecuteRoutedEventArgs e)
         {
             e.CanExecute = App.IsLoggedIn && App.CurrentSession.ServerDatabase &&
-                App.HasAuthority(AuthorityItemEnum.LineOfTradeMaintenance);
+                App.HasAuthority(AuthorityItemEnum.ShowLinesOfTrade);
         }
 
         #endregion // DisplayLinesOfTrade
@@ -145,7 +145,7 @@ namespace Bureau
         private void CanExecuteDisplayCustomerCategory(object sender, CanExecuteRoutedEventArgs e)
         {
             e.CanExecute = App.IsLoggedIn && App.CurrentSession.ServerDatabase &&
-                App.HasAuthority(AuthorityItemEnum.CustomerCategoryMaintenance);
+                App.HasAuthority(AuthorityItemEnum.ShowCustomerCategory);
         }
 
         #endregion // DisplayCustomerCategory
@@ -168,7 +168,7 @@ namespace Bureau
         private void CanExecuteDisplayPosts(object sender, CanExecuteRoutedEventArgs e)
         {
             e.CanExecute = App.IsLoggedIn && App.CurrentSession.ServerDatabase &&
-                App.HasAuthority(AuthorityItemEnum.PostMaintenance);
+                App.HasAuthority(AuthorityItemEnum.ShowPosts);
         }
 
         public static object OpenPostsDialog()
@@ -189,14 +189,14 @@ namespace Bureau
             OnlineSynchronizeDialog osd = new OnlineSynchronizeDialog();
             if (osd.ShowDialog(Application.Current.MainWindow) == WPFUtil.Enums.DialogResult.OK)
             {
-                if (App.CurrentSession.OnlineStatus == OnlineAccessStatus.Missing)
+                if (App.CurrentSession.OnlineStatus == OnlineAccessStatus.InAccessible)
                 {
                     Message.Error("Kontakten med Vismas internettjänster är bruten. Synkroniseringen kunde därför inte genomföras. Du kommer att få ett meddelande när kontakt med Vismas internettjänster är upprättad igen.");
                     return;
                 }
 
                 if (OnlineUtil.HandleSynchronize())
-                    if (App.CurrentSession.OnlineStatus == OnlineAccessStatus.Missing)
+                    if (App.CurrentSession.OnlineStatus == OnlineAccessStatus.InAccessible)
                         Message.Error("Förlorade kontakten med Vismas internettjänster. Synkroniseringen kunde ej slutföras.");
                     else
                         Message.Info("Synkronisering är klar.");
@@ -286,7 +286,7 @@ namespace Bureau
                         };
                         if (osath.ShowDialog(Application.Current.MainWindow) == WPFUtil.Enums.DialogResult.OK)
                         {
-                            OpStatus opStatus = new OpStatus(OpStatus.eErrorCode.TxtBureauError, String.Format(
+                            OpStatus opStatus = new OpStatus(OpStatus.eErrorCode.Unknown, String.Format(
                                 "Borttagning av {0} koppling till Vismas internettjänster misslyckades.", invokeInText));
 
                             if (customer != null)
@@ -318,7 +318,7 @@ namespace Bureau
                                     e.ToString();
                                 }
                             else if (programUser != null)
-                                if (programUser.ProgramUserStatus != ProgramUser.ProgramUserStatusEnum.Inactive ||
+                                if (programUser.ProgramUserStatus != ProgramUser.ProgramUserStatusEnum.InActive ||
                                     programUser.OnlineInactiveSyncPending)
                                 {
                                     // The logged-in employee's own link cannot be removed, since
@@ -342,7 +342,7 @@ namespace Bureau
                                     // values are restored afterwards whether or not that succeeds.
                                     ProgramUser.ProgramUserStatusEnum status = programUser.ProgramUserStatus;
                                     bool inactiveSyncPending = programUser.OnlineInactiveSyncPending;
-                                    programUser.ProgramUserStatus = ProgramUser.ProgramUserStatusEnum.Inactive;
+                                    programUser.ProgramUserStatus = ProgramUser.ProgramUserStatusEnum.InActive;
                                     programUser.OnlineInactiveSyncPending = true;
                                     if (!OnlineUtil.ManageEmployees(Application.Current.MainWindow, programUser, true))
                                     {
@@ -350,7 +350,7 @@ namespace Bureau
                                         programUser.OriginalBusinessObject = null;
                                         programUser.ProgramUserStatus = status;
                                         programUser.OnlineInactiveSyncPending = inactiveSyncPending;
-                                        opStatus = new OpStatus(OpStatus.eErrorCode.OnlineError, "Synkningen med Vismas internettjänster misslyckades");
+                                        opStatus = new OpStatus(OpStatus.eErrorCode.Unknown, "Synkningen med Vismas internettjänster misslyckades");
                                     }
                                     else
                                     {
@@ -404,7 +404,7 @@ namespace Bureau
             // the same as ||.
             e.CanExecute = App.IsLoggedIn && App.CurrentSession.Bureau.UsesOnline &&
                 App.CurrentSession.ServerDatabase && (customerEnabled | programUserEnabled) &&
-                App.HasAuthority(AuthorityItemEnum.CanResetVismaOnlineGuid);
+                App.HasAuthority(AuthorityItemEnum.AdvancedGalbemexOnline);
         }
 
         #endregion // ResetVismaOnlineGuid
@@ -470,7 +470,7 @@ namespace Bureau
 
                 // The time database name is passed as the only command-line argument to the
                 // external program.
-                string path = (System.Windows.Application.Current as App).LocalSettings.PathSettings.GetProgramPath(ApplEnum.VismaTimeSE);
+                string path = (System.Windows.Application.Current as App).LocalSettings.PathSettings.GetProgramPath(ApplEnum.Tid);
                 string arguments = App.CurrentSession.Bureau.DatabaseNameTime;
                 Process.Start(path, arguments);
             }
@@ -488,7 +488,7 @@ namespace Bureau
                 // changed during the session is therefore only picked up by Execute, not by this
                 // enable test.
                 if (isVismaTimeInstalled == null)
-                    isVismaTimeInstalled = ((System.Windows.Application.Current) as App).LocalSettings.PathSettings.GetProgramPath(ApplEnum.VismaTimeSE).IsEmpty() == false;
+                    isVismaTimeInstalled = ((System.Windows.Application.Current) as App).LocalSettings.PathSettings.GetProgramPath(ApplEnum.Tid).IsEmpty() == false;
 
                 e.CanExecute = isVismaTimeInstalled.Value && App.IsLoggedIn && CanStartVismaTime();
             }
@@ -720,7 +720,7 @@ namespace Bureau
                                 // Only an equal or upgradeable database version allows the
                                 // automatic training login. Any other version falls back to the
                                 // login dialog.
-                                if (dbVersion == DBVersionEnum.Equal || dbVersion == DBVersionEnum.Upgradeable)
+                                if (dbVersion == DBVersionEnum.Current || dbVersion == DBVersionEnum.Updateable)
                                 {
                                     String loginSignature = DatabaseInfoHelper.GetTrainingSignature();
                                     ProgramUser programUser = App.BureauServerAPI.ProgramUsers.GetProgramUserBySignature(bureau.BureauId, loginSignature, null);

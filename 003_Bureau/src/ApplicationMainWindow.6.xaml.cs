@@ -102,7 +102,7 @@ namespace Bureau
                                 new XElement("No", customer.CustomerNo),
                                 new XElement("OrgNo", OrgNo.GetOrgNoForDisplay(customer.OrgNo)),
                                 new XElement("Name", customer.DisplayName),
-                                new XElement("Active", customer.CustomerStatus == CustomerStatus.eCustomerStatusActive),
+                                new XElement("Active", customer.CustomerStatus == Customer.CustomerStatusEnum.Active),
                                 new XElement("DataPath", App.CurrentSession.DataDirectoryInfo.GetCustomerDirectory(customer.CustomerNo)),
                                 new XElement("SalaryDBName", string.Format("KHLON_{0}_{1}", customer.CustomerId.ToString().Replace('-', '_'), App.CurrentSession.DatabaseName))
                             );
@@ -441,7 +441,7 @@ namespace Bureau
         /// The wizard is offered only to logged-in users on the server database who hold the
         /// BureauRecordRecords authority.
         /// </summary>
-        bool IsExecuteGetStartedWizardAllowed { get { return App.IsLoggedIn && App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.BureauRecordRecords); } }
+        bool IsExecuteGetStartedWizardAllowed { get { return App.IsLoggedIn && App.CurrentSession.ServerDatabase && App.HasAuthority(ServerBLL.AuthorityItemEnum.GetStartedWizard); } }
 
         void CanExecuteGetStartedWizard(object sender, CanExecuteRoutedEventArgs e)
         {

@@ -97,8 +97,8 @@ namespace Bureau
                     {
                         BureauServer.ServerBLL.DBVersionEnum dbVersion = App.BureauServerAPI.CheckDBVersion(bureau.BureauId);
                         bool dbOK =                            
-                            (dbVersion == BureauServer.ServerBLL.DBVersionEnum.OK) ||
-                            (dbVersion == BureauServer.ServerBLL.DBVersionEnum.OldButAllowed);
+                            (dbVersion == BureauServer.ServerBLL.DBVersionEnum.Current) ||
+                            (dbVersion == BureauServer.ServerBLL.DBVersionEnum.Updateable);
                         if (dbOK)
                         {
                             ProgramUser programUser = App.BureauServerAPI.ProgramUsers.GetProgramUserByWindowsUserName(bureau.BureauId, username, null);
@@ -354,7 +354,7 @@ namespace Bureau
                         // Only text user fields become columns; each data row below applies the
                         // same filter, so header and data line up only if a customer's user fields
                         // follow the same order as the definitions.
-                        if ((ufd.DataType == UserFieldDefinition.UserFieldDataTypeEnum.Text))
+                        if ((ufd.DataType == UserFieldDefinition.DataTypeEnum.Text))
                         {
                             customerFieldNames.Append("\tKund");
                             fieldNames.Append("\t");
@@ -372,7 +372,7 @@ namespace Bureau
                     //Användardefinierade fält av typen text för kontakter
                     foreach (UserFieldDefinition ufd in App.BureauServerAPI.SessionData.PersonUserFieldDefinitionHandler.UserFieldDefinitions)
                     {
-                        if ((ufd.DataType == UserFieldDefinition.UserFieldDataTypeEnum.Text))
+                        if ((ufd.DataType == UserFieldDefinition.DataTypeEnum.Text))
                         {
                             // Each contact text field adds one more tab to the padding written for
                             // customers without contacts, so those rows have as many columns as a
@@ -480,7 +480,7 @@ namespace Bureau
                             //Användardefinierade fält av typen text för kunder
                             foreach (UserField ufd in customer.UserFields)
                             {
-                                if (ufd.Definition.DataType == UserFieldDefinition.UserFieldDataTypeEnum.Text)
+                                if (ufd.Definition.DataType == UserFieldDefinition.DataTypeEnum.Text)
                                 {
                                     customerRow.Append("\t");
                                     customerRow.Append(ufd.DisplayValue);
@@ -550,7 +550,7 @@ namespace Bureau
                                     //Användardefinierade fält av typen text för kontakter
                                     foreach (UserField ufd in cp.UserFields)
                                     {
-                                        if (ufd.Definition.DataType == UserFieldDefinition.UserFieldDataTypeEnum.Text)
+                                        if (ufd.Definition.DataType == UserFieldDefinition.DataTypeEnum.Text)
                                         {
                                             contactRow.Append("\t");
                                             contactRow.Append(ufd.DisplayValue);
@@ -749,15 +749,15 @@ namespace Bureau
             switch (customerType)
             {
 
-                case Customer.CustomerTypeEnum.JointStockCompany:
+                case Customer.CustomerTypeEnum.AB:
                     return "JointStockCompany";
-                case Customer.CustomerTypeEnum.PartnershipCompany:
+                case Customer.CustomerTypeEnum.HB:
                     return "Partnership";
-                case Customer.CustomerTypeEnum.Foundation:
+                case Customer.CustomerTypeEnum.Stiftelse:
                     return "Foundation";
-                case Customer.CustomerTypeEnum.OneMan:
+                case Customer.CustomerTypeEnum.EnskildFirma:
                     return "Trader";
-                case Customer.CustomerTypeEnum.Person:
+                case Customer.CustomerTypeEnum.Privatperson:
                     return "Person";
                 default:
                     // Customer types without a mapping export as an empty string, which the

@@ -553,7 +553,7 @@ namespace Bureau {
 							Customer customer = App.BureauServerAPI.Customers.Get(entry.CustomerId.Value);
 							string attachmentsDirectory = App.CurrentSession.DataDirectoryInfo.BureauCustomerDirectory(customer.CustomerNo, "Attachments");
 							Note note = new Note();
-							note.Type = Note.TypeEnum.Email;
+							note.Type = Note.TypeEnum.Mail;
 							note.Date = entry.Date;
 							note.Sender = entry.Sender;
 							note.Receiver = entry.Receiver;

@@ -80,15 +80,15 @@ namespace Bureau
 
         protected List<ComboInfoListTypeEntry> CheckListTypesAll = new List<ComboInfoListTypeEntry>()
         {
-            new ComboInfoListTypeEntry(CheckList.CheckListTypeEnum.Swedish, CheckList.GetCheckListTypeName(CheckList.CheckListTypeEnum.Swedish)),
-            new ComboInfoListTypeEntry(CheckList.CheckListTypeEnum.Common, CheckList.GetCheckListTypeName(CheckList.CheckListTypeEnum.Common)),
+            new ComboInfoListTypeEntry(CheckList.CheckListTypeEnum.Standard, CheckList.GetCheckListTypeName(CheckList.CheckListTypeEnum.Standard)),
+            new ComboInfoListTypeEntry(CheckList.CheckListTypeEnum.NonPrivate, CheckList.GetCheckListTypeName(CheckList.CheckListTypeEnum.NonPrivate)),
             new ComboInfoListTypeEntry(CheckList.CheckListTypeEnum.Private, CheckList.GetCheckListTypeName(CheckList.CheckListTypeEnum.Private)),
-            new ComboInfoListTypeEntry(CheckList.CheckListTypeEnum.International, CheckList.GetCheckListTypeName(CheckList.CheckListTypeEnum.International))
+            new ComboInfoListTypeEntry(CheckList.CheckListTypeEnum.Internal, CheckList.GetCheckListTypeName(CheckList.CheckListTypeEnum.Internal))
         };
 
         protected List<ComboInfoListTypeEntry> CheckListTypesChangable = new List<ComboInfoListTypeEntry>()
         {
-            new ComboInfoListTypeEntry(CheckList.CheckListTypeEnum.Common, CheckList.GetCheckListTypeName(CheckList.CheckListTypeEnum.Common)),
+            new ComboInfoListTypeEntry(CheckList.CheckListTypeEnum.NonPrivate, CheckList.GetCheckListTypeName(CheckList.CheckListTypeEnum.NonPrivate)),
             new ComboInfoListTypeEntry(CheckList.CheckListTypeEnum.Private, CheckList.GetCheckListTypeName(CheckList.CheckListTypeEnum.Private))
         };
 
@@ -125,7 +125,7 @@ namespace Bureau
                 SurroundingGrid.DataContext = plCheckList;
                 this.DBFieldDataContextSubPath = "Selected.";
 
-                this.DBFieldTableId = RegisteredTableId.CheckList;
+                this.DBFieldTableId = (short)BureauServer.Database.DatabaseDefinition.TableId.CheckLists;
 
                 this.CheckListGrid.checkListEditFormSuc = this;
 
@@ -170,10 +170,10 @@ namespace Bureau
                 BorderThickness = new Thickness(0);
 
             // Without advanced planning rights, the type is fixed. A new list defaults to Common.
-            if (!App.HasAuthority(AuthorityItemEnum.AdvancedPlanning))
+            if (!App.HasAuthority(AuthorityItemEnum.CanWorkNonPrivateList))
             {
                 if (plCheckList.Selected.IsNew)
-                    CheckListType.SelectedValue = (short)CheckList.CheckListTypeEnum.Common;
+                    CheckListType.SelectedValue = (short)CheckList.CheckListTypeEnum.NonPrivate;
                 CheckListType.IsEnabled = false;
             }
 
@@ -251,8 +251,8 @@ namespace Bureau
         public override bool PLQueryChange(object sender, RoutedEventArgs e)
         {
             if (CheckListType.SelectedValue != null && 
-                ((CheckList.CheckListTypeEnum)CheckListType.SelectedValue == CheckList.CheckListTypeEnum.Swedish || 
-                    (CheckList.CheckListTypeEnum)CheckListType.SelectedValue == CheckList.CheckListTypeEnum.International))
+                ((CheckList.CheckListTypeEnum)CheckListType.SelectedValue == CheckList.CheckListTypeEnum.Standard || 
+                    (CheckList.CheckListTypeEnum)CheckListType.SelectedValue == CheckList.CheckListTypeEnum.Internal))
             {
                 if (App.CurrentSession.IsLoggedInAsAdmin)
                 {
@@ -564,9 +564,9 @@ namespace Bureau
                         // assignment already has a checked activity.
                         if (column.Mission.IsCompanyInfo)
                         {
-                            if (column.ColumnType == Column.ColumnTypeEnum.FiscalStartMonth ||
-                                column.ColumnType == Column.ColumnTypeEnum.FiscalStartDate ||
-                                column.ColumnType == Column.ColumnTypeEnum.FiscalEndDate)
+                            if (column.ColumnType == CheckListColumn.ColumnTypeEnum.FiscalYear ||
+                                column.ColumnType == CheckListColumn.ColumnTypeEnum.FiscalYear ||
+                                column.ColumnType == CheckListColumn.ColumnTypeEnum.FiscalYearEndDate)
                             {
                                 foreach (MissionColumnTreeData.Mission mission in this.Missions)
                                 {
@@ -594,9 +594,9 @@ namespace Bureau
                                     {
                                         if (col.IsChecked)
                                         {
-                                            if (col.ColumnType == Column.ColumnTypeEnum.FiscalStartMonth ||
-                                                col.ColumnType == Column.ColumnTypeEnum.FiscalStartDate ||
-                                                col.ColumnType == Column.ColumnTypeEnum.FiscalEndDate)
+                                            if (col.ColumnType == CheckListColumn.ColumnTypeEnum.FiscalYear ||
+                                                col.ColumnType == CheckListColumn.ColumnTypeEnum.FiscalYear ||
+                                                col.ColumnType == CheckListColumn.ColumnTypeEnum.FiscalYearEndDate)
                                             {
                                                 Message.Error("Det är inte möjligt att kombinera detta uppdrag med räkenskapår mm under företagsuppgifter.");
                                                 column.IsChecked = false;
@@ -756,7 +756,7 @@ namespace Bureau
         /// </summary>
         private void EnableTreeViewItems()
         {
-            MissionEnum selectedMission = MissionEnum.None;
+            MissionEnum selectedMission = MissionEnum.NotUsed;
 
             foreach (MissionColumnTreeData.Mission mission in this.Missions)
             {
@@ -790,7 +790,7 @@ namespace Bureau
 
         private void btnCreateCheckPoint_Click(object sender, RoutedEventArgs e)
         {
-            if (App.HasAuthority(AuthorityItemEnum.AddColumnInPlanningActivityCheck) == false)
+            if (App.HasAuthority(AuthorityItemEnum.CreateUpdateDeleteNewCheckListColumn) == false)
             {
                 Message.Error("Behörighet saknas för att skapa ny kolumn.");
                 return;
@@ -857,7 +857,7 @@ namespace Bureau
 
         private void btnChangeDeleteCheckPoint_Click(object sender, RoutedEventArgs e)
         {
-            if (App.HasAuthority(AuthorityItemEnum.AddColumnInPlanningActivityCheck) == false)
+            if (App.HasAuthority(AuthorityItemEnum.CreateUpdateDeleteNewCheckListColumn) == false)
             {
                 Message.Error("Behörighet saknas för att ändra/ta bort kolumn.");
                 return;

@@ -386,14 +386,14 @@ namespace Bureau
                 col.ColumnNo = 0;
                 newChecklist.CheckListColumns.Add(col);
                 col = new CheckListColumn();
-                col.ColumnType = (short)CheckListColumn.ColumnTypeEnum.Blocked;
-                col.ColumnWidth = CheckListColumn.GetDefaultWidth(CheckListColumn.ColumnTypeEnum.Blocked);
+                col.ColumnType = (short)CheckListColumn.ColumnTypeEnum.CustomerNo;
+                col.ColumnWidth = CheckListColumn.GetDefaultWidth(CheckListColumn.ColumnTypeEnum.CustomerNo);
                 col.ColumnNo = 1;
                 newChecklist.CheckListColumns.Add(col);
                 col = new CheckListColumn();
-                col.ColumnType = (short)CheckListColumn.ColumnTypeEnum.Archived;
+                col.ColumnType = (short)CheckListColumn.ColumnTypeEnum.CustomerName;
                 col.ColumnNo = 2;
-                col.ColumnWidth = CheckListColumn.GetDefaultWidth(CheckListColumn.ColumnTypeEnum.Archived);
+                col.ColumnWidth = CheckListColumn.GetDefaultWidth(CheckListColumn.ColumnTypeEnum.CustomerName);
                 newChecklist.CheckListColumns.Add(col);
 
             }
@@ -412,7 +412,7 @@ namespace Bureau
                 // Types 10 and 0 are not kept on a copy; the copy becomes Fixed.
                 if (newChecklist.CheckListType == 10 || newChecklist.CheckListType == 0)
                 {
-                    newChecklist.CheckListType = (short)BureauServer.BusinessObjects.CheckList.CheckListTypeEnum.Fixed;
+                    newChecklist.CheckListType = (short)BureauServer.BusinessObjects.CheckList.CheckListTypeEnum.Private;
                 }
 
                 // Saved widths are copied to the new id first so the restore below shows the

@@ -39,12 +39,12 @@ namespace Bureau
     {
         private static List<ComboDeliveryTypesEntry> deliveryTypes = new List<ComboDeliveryTypesEntry>
         {
-            new ComboDeliveryTypesEntry(CheckListSelection.DeliveryTypesEnum.NoChoice), // Först i listan ska vara detta värde
-            new ComboDeliveryTypesEntry(CheckListSelection.DeliveryTypesEnum.CustomerProcessed),
-            new ComboDeliveryTypesEntry(CheckListSelection.DeliveryTypesEnum.HandInTaxHowToSignAbsolute),
-            new ComboDeliveryTypesEntry(CheckListSelection.DeliveryTypesEnum.HandInTaxHowToSignAnnualReport),
-            new ComboDeliveryTypesEntry(CheckListSelection.DeliveryTypesEnum.HandInTaxHowToSignSTI),
-            new ComboDeliveryTypesEntry(CheckListSelection.DeliveryTypesEnum.HandInTaxHowToSign),
+            new ComboDeliveryTypesEntry(CheckListSelection.DeliveryTypesEnum.All), // Först i listan ska vara detta värde
+            new ComboDeliveryTypesEntry(CheckListSelection.DeliveryTypesEnum.SKD_Paper_Customer),
+            new ComboDeliveryTypesEntry(CheckListSelection.DeliveryTypesEnum.SKD_Paper_Byra),
+            new ComboDeliveryTypesEntry(CheckListSelection.DeliveryTypesEnum.eSKD_Customer),
+            new ComboDeliveryTypesEntry(CheckListSelection.DeliveryTypesEnum.eSKD_Byra),
+            new ComboDeliveryTypesEntry(CheckListSelection.DeliveryTypesEnum.Not_Selected),
         };
         private class ComboDeliveryTypesEntry : ComboInfoShortTextEntry
         {
@@ -61,9 +61,9 @@ namespace Bureau
 
         public static List<ComboSubmitIncomeTaxesEntry> SubmitIncomeTaxesTypes = new List<ComboSubmitIncomeTaxesEntry>
         {
-            new ComboSubmitIncomeTaxesEntry(CheckListSelection.SubmitIncomeTaxesEnum.NoChoice), // Först i listan ska vara detta värde
-            new ComboSubmitIncomeTaxesEntry(CheckListSelection.SubmitIncomeTaxesEnum.IncomeTaxesSTIAndSE),
-            new ComboSubmitIncomeTaxesEntry(CheckListSelection.SubmitIncomeTaxesEnum.IncomeTaxesSTIAndNE),
+            new ComboSubmitIncomeTaxesEntry(CheckListSelection.SubmitIncomeTaxesEnum.All), // Först i listan ska vara detta värde
+            new ComboSubmitIncomeTaxesEntry(CheckListSelection.SubmitIncomeTaxesEnum.SRUFile),
+            new ComboSubmitIncomeTaxesEntry(CheckListSelection.SubmitIncomeTaxesEnum.Paper),
         };
         public class ComboSubmitIncomeTaxesEntry : ComboInfoShortTextEntry
         {
@@ -80,12 +80,12 @@ namespace Bureau
 
         public static List<ComboIncomeTaxRespiteEntry> IncomeTaxRespiteTypes = new List<ComboIncomeTaxRespiteEntry>
         {
-            new ComboIncomeTaxRespiteEntry(CheckListSelection.IncomeTaxRespiteEnum.NoChoice), // Först i listan ska vara detta värde
-            new ComboIncomeTaxRespiteEntry(CheckListSelection.IncomeTaxRespiteEnum.AllWithoutAddition),
-            new ComboIncomeTaxRespiteEntry(CheckListSelection.IncomeTaxRespiteEnum.AllWithAddition),
-            new ComboIncomeTaxRespiteEntry(CheckListSelection.IncomeTaxRespiteEnum.WeatherIIAndIIIWithoutAddition),
-            new ComboIncomeTaxRespiteEntry(CheckListSelection.IncomeTaxRespiteEnum.WeatherIIAndIIIWithAddition),
-            new ComboIncomeTaxRespiteEntry(CheckListSelection.IncomeTaxRespiteEnum.SignIII)
+            new ComboIncomeTaxRespiteEntry(CheckListSelection.IncomeTaxRespiteEnum.All), // Först i listan ska vara detta värde
+            new ComboIncomeTaxRespiteEntry(CheckListSelection.IncomeTaxRespiteEnum.ManualSignature),
+            new ComboIncomeTaxRespiteEntry(CheckListSelection.IncomeTaxRespiteEnum.ElectronicSignature),
+            new ComboIncomeTaxRespiteEntry(CheckListSelection.IncomeTaxRespiteEnum.Byra),
+            new ComboIncomeTaxRespiteEntry(CheckListSelection.IncomeTaxRespiteEnum.Individual),
+            new ComboIncomeTaxRespiteEntry(CheckListSelection.IncomeTaxRespiteEnum.No)
         };
         public class ComboIncomeTaxRespiteEntry : ComboInfoShortTextEntry
         {
@@ -209,12 +209,12 @@ namespace Bureau
 
         public List<NoteUserControl.ComboReadyLatestEntry> readyLatestTypes = new List<NoteUserControl.ComboReadyLatestEntry>()
         {
-            new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.ORIGINAL),
-            new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.READY),
-            new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.LATEST),
-            new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.READYORLATEST),
-            new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.INPROGRESS),
-            new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.SELFDEFINED),
+            new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.None),
+            new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.Today),
+            new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.OneWeek),
+            new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.TwoWeek),
+            new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.OneMonth),
+            new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.Other),
         };
 
         public CheckListFormSuc(CheckListMuc containerMuc, PLCheckList plCheckList) : base(db.LockType.GlobalReadLock)
@@ -331,10 +331,10 @@ namespace Bureau
 
             UserSelection.LockSelectionUpdate = true;
 
-            ProgramUser.AccessRightsEnum ProgramUserAccessRights = ProgramUser.AccessRightsEnum.AccessRightLevel120; // Skapa en bokförings/redovisningskonsult som default, detta törs göras om ProgramUser är null
+            ProgramUser.AccessRightsEnum ProgramUserAccessRights = ProgramUser.AccessRightsEnum.User; // Skapa en bokförings/redovisningskonsult som default, detta törs göras om ProgramUser är null
             if (App.CurrentSession.ProgramUser != null)
                 ProgramUserAccessRights = (ProgramUser.AccessRightsEnum)App.CurrentSession.ProgramUser.AccessRights;
-            if (ProgramUserAccessRights.Equals(ProgramUser.AccessRightsEnum.AccessRightLevel120))
+            if (ProgramUserAccessRights.Equals(ProgramUser.AccessRightsEnum.User))
             {
                 rbUseSelection.Visibility = Visibility.Collapsed;
                 rbNotUseSelection.Visibility = Visibility.Collapsed;
@@ -784,9 +784,9 @@ namespace Bureau
             // MaxYearRegistered itself.
             DateTime dtTo = new DateTime(MaxYearRegistered, 12, 1);
 
-            bool tax = plCheckList.Selected.CheckListColumns.Exists(f => f.MissionCode == MissionEnum.IncomeReporting);
-            bool incomeyear = plCheckList.Selected.CheckListColumns.Exists(f => f.MissionCode == MissionEnum.IncomeYearQ1 || f.MissionCode == MissionEnum.IncomeYearQ2 || f.MissionCode == MissionEnum.IncomeYearQ3 || f.MissionCode == MissionEnum.IncomeYearQ4 || f.MissionCode == MissionEnum.IncomeDeclaration);
-            bool calendaryear = plCheckList.Selected.CheckListColumns.Exists(f => f.MissionCode == MissionEnum.CalendarYear);
+            bool tax = plCheckList.Selected.CheckListColumns.Exists(f => f.MissionCode == MissionEnum.IncomeTaxes);
+            bool incomeyear = plCheckList.Selected.CheckListColumns.Exists(f => f.MissionCode == MissionEnum.StatementOfIncome || f.MissionCode == MissionEnum.StatementOfRevenue || f.MissionCode == MissionEnum.StatementOfInterest || f.MissionCode == MissionEnum.DividendLimitSmallCompany || f.MissionCode == MissionEnum.IncomeTaxes);
+            bool calendaryear = plCheckList.Selected.CheckListColumns.Exists(f => f.MissionCode == MissionEnum.ContractInsurance);
 
             if (tax)
             {
@@ -834,8 +834,8 @@ namespace Bureau
             int DateExist = from.Year - 1;
 
             // The year header names the mission only when exactly one of the three monthly
-            // missions is present; with a mix it stays MissionEnum.Non.
-            MissionEnum withinHeaderMissionCode = MissionEnum.Non;
+            // missions is present; with a mix it stays MissionEnum.NotUsed.
+            MissionEnum withinHeaderMissionCode = MissionEnum.NotUsed;
             if (_accounting && !_salaries && !_vatAndEmploymentTaxes)
                 withinHeaderMissionCode = MissionEnum.Accounting;
             else if (_salaries && !_accounting && !_vatAndEmploymentTaxes)
@@ -1040,7 +1040,7 @@ namespace Bureau
             if (plCheckList.Selected == null)
                 return new List<ComboBoxEntry>();
 
-            MissionEnum mission = MissionEnum.Non;
+            MissionEnum mission = MissionEnum.NotUsed;
             List<ComboBoxEntry> list = new List<ComboBoxEntry>();
             foreach (CheckListColumn c in plCheckList.Selected.CheckListColumns)
             {
@@ -1053,7 +1053,7 @@ namespace Bureau
                     mission = c.MissionCode;
                 }
             }
-            list.Insert(0, new ComboBoxEntry() { Id = MissionEnum.Non, Text = "<Alla>" });
+            list.Insert(0, new ComboBoxEntry() { Id = MissionEnum.NotUsed, Text = "<Alla>" });
 
             return list;
         }
@@ -1062,7 +1062,7 @@ namespace Bureau
         /// Rebuilds the mission choices while keeping the earlier choice when it still exists. With
         /// only "&lt;Alla&gt;" that entry is selected and the combo disabled; with one mission that
         /// mission is forced; otherwise a mission that has disappeared falls back to "&lt;Alla&gt;"
-        /// and MissionEnum.Non.
+        /// and MissionEnum.NotUsed.
         /// </summary>
         private void UpdateCombosMission()
         {
@@ -1090,7 +1090,7 @@ namespace Bureau
                     missionCodeCombo.SelectedIndex = 1;
                     return;
                 }
-                else if (prevMissionCode == MissionEnum.Non)
+                else if (prevMissionCode == MissionEnum.NotUsed)
                 {
                     missionCodeCombo.SelectedIndex = 0;
                     return;
@@ -1109,7 +1109,7 @@ namespace Bureau
                 }
                 if (!found)
                 {
-                    UserSelection.MissionCode = MissionEnum.Non;
+                    UserSelection.MissionCode = MissionEnum.NotUsed;
                     missionCodeCombo.SelectedIndex = 0;
                 }
             }
@@ -1188,7 +1188,7 @@ namespace Bureau
             TypeDeliveryCombo.IsEnabled = hasHandInTax;
             TypeDeliveryText.IsEnabled = hasHandInTax;
 
-            bool hasIncomeTax = HasMission(MissionEnum.IncomeReporting);
+            bool hasIncomeTax = HasMission(MissionEnum.IncomeTaxes);
             if (!hasIncomeTax)
             {
                 IncomeTaxRespiteCombo.SelectedIndex = 0;
@@ -1630,7 +1630,7 @@ namespace Bureau
                 }
 
                 UserFieldTextValueCombo.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) ? Visibility.Visible : Visibility.Hidden;
-                UserFieldTextValue.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.All) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text) ? Visibility.Visible : Visibility.Hidden;
+                UserFieldTextValue.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.NotSelected) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text) ? Visibility.Visible : Visibility.Hidden;
 
                 UserFieldTextValue.IsEnabled = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text);
 
@@ -1677,7 +1677,7 @@ namespace Bureau
 
         private void HandleChangedReadyLatestCombo()
         {
-            if (UserSelection.ReadyLatest == (short)ReadyLatestEnum.SELFDEFINED)
+            if (UserSelection.ReadyLatest == (short)ReadyLatestEnum.Other)
                 HandleSelectedOtherPeriodInCombo();
         }
 
@@ -1792,10 +1792,10 @@ namespace Bureau
 
             // Six entries means the PERIOD row has not been added yet.
             if (list.Count == 6)
-                list.Insert(5, new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.PERIOD)); // Lägg in en rad för perioden i 6-raders combo innan "Egen selektering"
+                list.Insert(5, new NoteUserControl.ComboReadyLatestEntry(ReadyLatestEnum.OtherSelected)); // Lägg in en rad för perioden i 6-raders combo innan "Egen selektering"
 
             NoteUserControl.ComboReadyLatestEntry crle;
-            crle = list.Where(p => p.Code == (short)ReadyLatestEnum.PERIOD).First(); // Raden med den valda perioden
+            crle = list.Where(p => p.Code == (short)ReadyLatestEnum.OtherSelected).First(); // Raden med den valda perioden
             if (crle == null)
                 return;
 

@@ -663,7 +663,7 @@ namespace Bureau
         string confirmationText = string.Empty;
         // Group lists are shared, so the confirmation warns that deleting affects everyone who
         // uses them.
-        if (plCheckList.Selected.CheckListType == (short) CheckListType.Group) // group checklist
+        if (plCheckList.Selected.CheckListType == (short) CheckList.CheckListTypeEnum.NonPrivate) // group checklist
           confirmationText =
             string.Format(
               "Bevakningslistan är gemensam och om den tas bort påverkas alla som använder den.\r\nVill du ta bort bevakningslistan {0}?", (plCheckList.Selected).CheckListName);

@@ -59,7 +59,7 @@ namespace Bureau
         {
             // Input length limits come from the table definition, so the grid's text boxes cannot
             // take more than the column stores.
-            DbTableDefinition d = DatabaseDefinition.GetDbTableDefinition(DatabaseDefinition.TableId.CustomerCategory);
+            DbTableDefinition d = DatabaseDefinition.GetDbTableDefinition(DatabaseDefinition.TableId.CustomerCategories);
 
             // Fld values are property names on CustomerCategory and are bound by name. Renaming a
             // property means changing the string here too.

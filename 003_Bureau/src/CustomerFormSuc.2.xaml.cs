@@ -34,32 +34,32 @@ namespace Bureau
 		private FileSystemWatcher fileSystemWatcher = new FileSystemWatcher();
 		protected List<CustomerTypeEntry> customerTypes = new List<CustomerTypeEntry>()
 		{
-			new CustomerTypeEntry(CustomerTypeEnum.AktieBolag, "Aktiebolag/ek.för"),
-			new CustomerTypeEntry(CustomerTypeEnum.IdellForening, "Ideell förening/Stiftelse"),
-			new CustomerTypeEntry(CustomerTypeEnum.Handelsbolag, "Handels-/Kommanditbolag"),
-			new CustomerTypeEntry(CustomerTypeEnum.EnmanFamilj, "Enskild firma"),
-			new CustomerTypeEntry(CustomerTypeEnum.Foretagare, "Privatperson")
+			new CustomerTypeEntry(CustomerTypeEnum.AB, "Aktiebolag/ek.för"),
+			new CustomerTypeEntry(CustomerTypeEnum.Stiftelse, "Ideell förening/Stiftelse"),
+			new CustomerTypeEntry(CustomerTypeEnum.HB, "Handels-/Kommanditbolag"),
+			new CustomerTypeEntry(CustomerTypeEnum.EnskildFirma, "Enskild firma"),
+			new CustomerTypeEntry(CustomerTypeEnum.Privatperson, "Privatperson")
 		};
 		protected List<CustomerStatusEntry> customerStatuses = new List<CustomerStatusEntry>()
 		{
-			new CustomerStatusEntry(CustomerStatusEnum.Aktiv,     "Aktiv"),
-			new CustomerStatusEntry(CustomerStatusEnum.Passiv,    "Inaktiv"),
-			new CustomerStatusEntry(CustomerStatusEnum.Presumtiv, "Presumtiv"),
-			new CustomerStatusEntry(CustomerStatusEnum.Intresse,  "Intressent")
+			new CustomerStatusEntry(CustomerStatusEnum.Active,     "Aktiv"),
+			new CustomerStatusEntry(CustomerStatusEnum.NotActive,    "Inaktiv"),
+			new CustomerStatusEntry(CustomerStatusEnum.Prospect, "Presumtiv"),
+			new CustomerStatusEntry(CustomerStatusEnum.Stakeholder,  "Intressent")
 		};
 		protected List<VATPeriodEntry> vATPeriods = new List<VATPeriodEntry>()
 		{
-			new VATPeriodEntry(VATPeriodEnum.Unknown,              "Ej aktuellt"),
-			new VATPeriodEntry(VATPeriodEnum.OneMonthAftPdNonRed,  "1 månad efter redovisad period"),
-			new VATPeriodEntry(VATPeriodEnum.TwoMonthsAftPdNonRed, "2 månader efter redovisad period"),
-			new VATPeriodEntry(VATPeriodEnum.Quarterly,            "Kvartalsmoms"),
-			new VATPeriodEntry(VATPeriodEnum.Annual,               "Årsmoms")
+			new VATPeriodEntry(VATPeriodEnum.NotUsed,              "Ej aktuellt"),
+			new VATPeriodEntry(VATPeriodEnum.OneMonth,  "1 månad efter redovisad period"),
+			new VATPeriodEntry(VATPeriodEnum.TwoMonths, "2 månader efter redovisad period"),
+			new VATPeriodEntry(VATPeriodEnum.Quarter,            "Kvartalsmoms"),
+			new VATPeriodEntry(VATPeriodEnum.Year,               "Årsmoms")
 		};
 		protected List<PeriodicSummaryEntry> periodicSummaryPeriods = new List<PeriodicSummaryEntry>()
 		{
-			new PeriodicSummaryEntry(PeriodicSummaryPeriodEnum.Unspecified, "Ej aktuellt"),
-			new PeriodicSummaryEntry(PeriodicSummaryPeriodEnum.Monthly,     Customer.GetPeriodicSummaryPeriodName(PeriodicSummaryPeriodEnum.Monthly)),
-			new PeriodicSummaryEntry(PeriodicSummaryPeriodEnum.Quarterly,   Customer.GetPeriodicSummaryPeriodName(PeriodicSummaryPeriodEnum.Quarterly))
+			new PeriodicSummaryEntry(PeriodicSummaryPeriodEnum.NotUsed, "Ej aktuellt"),
+			new PeriodicSummaryEntry(PeriodicSummaryPeriodEnum.Month,     Customer.GetPeriodicSummaryPeriodName(PeriodicSummaryPeriodEnum.Month)),
+			new PeriodicSummaryEntry(PeriodicSummaryPeriodEnum.Quarter,   Customer.GetPeriodicSummaryPeriodName(PeriodicSummaryPeriodEnum.Quarter))
 		};
 
 		string dropDir = string.Empty;
@@ -172,14 +172,14 @@ namespace Bureau
 														new WPFUtil.DataGrid.ListFieldEntry{ Hdr = "Beskrivning", Fld = "Description" }});
                 // The edit button is offered only against a server database and with category
                 // authority; otherwise the combo stays select-only.
-                if (App.CurrentSession.ServerDatabase && App.HasAuthority(AuthorityItemEnum.KN_CUSTOM_HAVE))
+                if (App.CurrentSession.ServerDatabase && App.HasAuthority(AuthorityItemEnum.ShowCustomerCategory))
                     this.CustomerCategory.InitButton("Ny/ändra...", this.customerCategory_ComboDialogClick);
 
                 this.LineOfTrade.InitCombo(
                    () => this.plCustomer.ServerBLL.LinesOfTrade.GetSelList()
                    , "LineOfTradeName"
                    , "LineOfTradeId");
-                if (App.CurrentSession.ServerDatabase && App.HasAuthority(AuthorityItemEnum.KN_LINEOFTRADE_HAVE))
+                if (App.CurrentSession.ServerDatabase && App.HasAuthority(AuthorityItemEnum.ShowLinesOfTrade))
                     this.LineOfTrade.InitButton("Ny/ändra...", this.lineOfTrade_ComboDialogClick);
 
                 this.CustomerResp.ResetDisplyLimitation();

@@ -225,7 +225,7 @@ namespace Bureau
 				// still be tied to the mission.
 				if ((sender as DBFieldCheckBox).IsChecked.Value)
 				{
-					if (!App.HasAuthority(AuthorityItemEnum.AccessProduction, plCustomer.Selected))
+					if (!App.HasAuthority(AuthorityItemEnum.UpdateCustomerMissionStart, plCustomer.Selected))
 						return false;
 					if ((customerMissionsUC.IsAccountingMission(sender) && (plCustomer.Selected.ApplicationSelections.Applications.Tegner.UsesApplication || 
 																				plCustomer.Selected.ApplicationSelections.Applications.Ekonomioversikt.UsesApplication)) ||
@@ -285,7 +285,7 @@ namespace Bureau
                         {
                             if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)120) && 
                                 !App.CurrentSession.Bureau.NoParticipantCheck && 
-                                !CustomerMuc.ParticipateOrHasMissionForCustomer(MissionEnum.All, plCustomer.Selected))
+                                !CustomerMuc.ParticipateOrHasMissionForCustomer(MissionEnum.NotUsed, plCustomer.Selected))
                             {
                                 Message.Info("För att få ändra värdet måste du delta i något av kundens uppdrag.");
                                 return false;
@@ -294,7 +294,7 @@ namespace Bureau
                         }
                         else
 					    {
-                            bool hasAccessProduction = App.HasAuthority(AuthorityItemEnum.AccessProduction, plCustomer.Selected);
+                            bool hasAccessProduction = App.HasAuthority(AuthorityItemEnum.UpdateCustomerMissionStart, plCustomer.Selected);
                             var pw = WindowSupport.GetActiveWindow();
 						    // The message is not shown while the role or application dialog is the
 						    // active window, but access is still refused there.
@@ -377,42 +377,42 @@ namespace Bureau
 				// individual.
 				if (_plCustomer.Selected.isNaturalPerson)
 				{
-					if (_plCustomer.Selected.RespiteType == Customer.RespiteTypeEnum.ApprovedByOther || _plCustomer.Selected.RespiteType == Customer.RespiteTypeEnum.RespiteByOther)
+					if (_plCustomer.Selected.RespiteType == Customer.RespiteTypeEnum.ElectronicSignature || _plCustomer.Selected.RespiteType == Customer.RespiteTypeEnum.ManualSignature)
 					{
 						if (App.CurrentSession.Bureau.DefaultCollectiveRespite)
 						{
-							plCustomer.Selected.RespiteType = Customer.RespiteTypeEnum.CollectiveByBureau;
+							plCustomer.Selected.RespiteType = Customer.RespiteTypeEnum.BureauRespite;
 						}
 						else
 						{
-							plCustomer.Selected.RespiteType = Customer.RespiteTypeEnum.Individual;
+							plCustomer.Selected.RespiteType = Customer.RespiteTypeEnum.IndividualRespite;
 						}
 					}
 				}
 				// Non-natural persons are always forced to RespiteByOther, unless they already
 				// have one of the two by-other types.
-				if (!_plCustomer.Selected.isNaturalPerson && _plCustomer.Selected.RespiteType != Customer.RespiteTypeEnum.ApprovedByOther && _plCustomer.Selected.RespiteType != Customer.RespiteTypeEnum.RespiteByOther)
+				if (!_plCustomer.Selected.isNaturalPerson && _plCustomer.Selected.RespiteType != Customer.RespiteTypeEnum.ElectronicSignature && _plCustomer.Selected.RespiteType != Customer.RespiteTypeEnum.ManualSignature)
 				{
-					plCustomer.Selected.RespiteType = Customer.RespiteTypeEnum.RespiteByOther;
+					plCustomer.Selected.RespiteType = Customer.RespiteTypeEnum.ManualSignature;
 				}
 
 				// Any RSV media other than the two allowed values is replaced by the bureau
 				// default.
-				if (plCustomer.Selected.RSVMedia != BureauServer.BusinessObjects.Customer.RSVMediaEnum.FullTax && plCustomer.Selected.RSVMedia != BureauServer.BusinessObjects.Customer.RSVMediaEnum.EmployerActivatedOnly)
+				if (plCustomer.Selected.RSVMedia != BureauServer.BusinessObjects.Customer.RSVMediaEnum.SRU && plCustomer.Selected.RSVMedia != BureauServer.BusinessObjects.Customer.RSVMediaEnum.PaperForm)
 				{
 					if (App.CurrentSession.Bureau.DefaultTaxOnADB)
 					{
-						plCustomer.Selected.RSVMedia = BureauServer.BusinessObjects.Customer.RSVMediaEnum.FullTax;
+						plCustomer.Selected.RSVMedia = BureauServer.BusinessObjects.Customer.RSVMediaEnum.SRU;
 					}
 					else
 					{
-						plCustomer.Selected.RSVMedia = BureauServer.BusinessObjects.Customer.RSVMediaEnum.EmployerActivatedOnly;
+						plCustomer.Selected.RSVMedia = BureauServer.BusinessObjects.Customer.RSVMediaEnum.PaperForm;
 					}
 				}
 			}
 
 			// Row "Skattedeklaration av", Combo skdProgramUser
-			customerMissionsUC.skdProgramUser.IsEnabled = plCustomer.Selected != null && plCustomer.Selected.MissionSelections != null && plCustomer.Selected.MissionSelections.VATAndEmploymentTaxes.HasMission && plCustomer.Selected.SkdType == CustomerMuc.SKDTypeEnum.SKD_Bureau;
+			customerMissionsUC.skdProgramUser.IsEnabled = plCustomer.Selected != null && plCustomer.Selected.MissionSelections != null && plCustomer.Selected.MissionSelections.VATAndEmploymentTaxes.HasMission && plCustomer.Selected.SkdType == Customer.SkdTypeEnum.eSKDBureau;
 			customerMissionsUC.skdProgramUserText.IsEnabled = customerMissionsUC.skdProgramUser.IsEnabled;
 			// Row "Digital skattedeklaration (SKV, Skatteverket)"
 			customerMissionsUC.skdType.IsEnabled = plCustomer.Selected != null && !plCustomer.Selected.IsPrivatperson && plCustomer.Selected.MissionSelections.VATAndEmploymentTaxes.HasMission;
@@ -725,12 +725,12 @@ namespace Bureau
             bool isCivilStatusWidow = false;
             if (customer != null)
             {
-                isCorporation = customer.CustomerType == Customer.CustomerTypeEnum.Rorelsedrivande;
-                isAssociation = (customer.CustomerType == Customer.CustomerTypeEnum.Annan);
-                isPrivateParticipant = customer.CustomerType == Customer.CustomerTypeEnum.Delägare;
+                isCorporation = customer.CustomerType == Customer.CustomerTypeEnum.AB;
+                isAssociation = (customer.CustomerType == Customer.CustomerTypeEnum.Stiftelse);
+                isPrivateParticipant = customer.CustomerType == Customer.CustomerTypeEnum.EnskildFirma;
                 isPrivatePerson = (customer.CustomerType == Customer.CustomerTypeEnum.Privatperson);
-                isSingle = (customer.CivilStatus == Customer.CivilStatusEnum.Ogift);
-                isCivilStatusWidow = (customer.CivilStatus == Customer.CivilStatusEnum.Arvsförmånstagare);
+                isSingle = (customer.CivilStatus == Customer.CivilStatusEnum.Unmarried);
+                isCivilStatusWidow = (customer.CivilStatus == Customer.CivilStatusEnum.DecedentEstate);
 
             }
 
@@ -768,19 +768,19 @@ namespace Bureau
                 // isPrivateParticipant are false when no customer is selected.
                 switch ((int)plCustomer.Selected.CivilStatus)
                 {
-                    case (int)Customer.CivilStatusEnum.Maka:
-                    case (int)Customer.CivilStatusEnum.Sambo:
+                    case (int)Customer.CivilStatusEnum.Cohabitation:
+                    case (int)Customer.CivilStatusEnum.CohabitationWithChild:
                         SpousePNoLabel.Content = "Sambos personnr:";
                         break;
-                    case (int)Customer.CivilStatusEnum.Make:
+                    case (int)Customer.CivilStatusEnum.Married:
                         SpousePNoLabel.Content = "Make/makas personnr:";
                         break;
-                    case (int)Customer.CivilStatusEnum.Include:
+                    case (int)Customer.CivilStatusEnum.Partnership:
                         SpousePNoLabel.Content = "Partners personnr:";
                         break;
                     // The None status hides the spouse box but keeps its space, using Hidden
                     // instead of Collapsed.
-                    case (int)Customer.CivilStatusEnum.None:
+                    case (int)Customer.CivilStatusEnum.NotUsed:
                         SpousePNoLabel.Content = "";
                         SpousePNo.Visibility = Visibility.Hidden;
                         break;

@@ -280,7 +280,7 @@ namespace Bureau
     }
 
     /// <summary>
-    /// The button names must match the XAML names exactly; an unknown name gives ApplEnum.None.
+    /// The button names must match the XAML names exactly; an unknown name gives ApplEnum.Unknown.
     /// </summary>
     private ApplEnum GetApplicationCodeFromBtnName(string applicationBtnName)
     {
@@ -293,7 +293,7 @@ namespace Bureau
         case "compactBtn":
           return ApplEnum.Compact;
         case "firmaBtn":
-          return ApplEnum.KlientVismaOnline;
+          return ApplEnum.Firma;
         case "lon600Btn":
           return ApplEnum.Lon600;
         case "lonSpecialBtn":
@@ -329,7 +329,7 @@ namespace Bureau
         case "autoInvoiceBtn":
           return ApplEnum.AutoInvoice;
         default:
-          return ApplEnum.None;
+          return ApplEnum.Unknown;
       }
     }
 

@@ -67,12 +67,12 @@ namespace Bureau
     /// </summary>
     public static List<CivilStatusEntry> civilStatuses = new List<CivilStatusEntry>()
       {
-        new CivilStatusEntry(CivilStatusEnum.NE, "Ensamstående"),
-        new CivilStatusEntry(CivilStatusEnum.GI, "Gift"),
-        new CivilStatusEntry(CivilStatusEnum.SU, "Sambo utan gemensamma barn"),
-        new CivilStatusEntry(CivilStatusEnum.SM, "Sambo med gemensamma barn"),
-        new CivilStatusEntry(CivilStatusEnum.RP, "Registrerat partnerskap"),
-        new CivilStatusEntry(CivilStatusEnum.DO, "Dödsbo")
+        new CivilStatusEntry(CivilStatusEnum.Unmarried, "Ensamstående"),
+        new CivilStatusEntry(CivilStatusEnum.Married, "Gift"),
+        new CivilStatusEntry(CivilStatusEnum.Cohabitation, "Sambo utan gemensamma barn"),
+        new CivilStatusEntry(CivilStatusEnum.CohabitationWithChild, "Sambo med gemensamma barn"),
+        new CivilStatusEntry(CivilStatusEnum.Partnership, "Registrerat partnerskap"),
+        new CivilStatusEntry(CivilStatusEnum.DecedentEstate, "Dödsbo")
       };
 
 

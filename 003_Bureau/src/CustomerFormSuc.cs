@@ -297,7 +297,7 @@ namespace Bureau
 				if(plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Admin].UsesApplication
 					== false && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Compact].UsesApplication
 					== false && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Bravarel].UsesApplication
-                    == false && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Ekonomisystem].UsesApplication
+                    == false && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Firma].UsesApplication
                     == false)
 				{
                     plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Admin].UsesApplication
@@ -309,9 +309,9 @@ namespace Bureau
                     plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Compact].UsesApplication
 						= plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Compact].IsMissionApp(mission)
                         && settings.IsApplicationInstalled(ApplEnum.Compact);
-                    plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Ekonomisystem].UsesApplication
-                        = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Ekonomisystem].IsMissionApp(mission)
-                        && settings.IsApplicationInstalled(ApplEnum.Ekonomisystem);
+                    plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Firma].UsesApplication
+                        = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Firma].IsMissionApp(mission)
+                        && settings.IsApplicationInstalled(ApplEnum.Firma);
 
                     // If no application is both a mission app and installed, Admin is switched on
                     // as long as it belongs to the mission, even when it is not installed. That
@@ -319,7 +319,7 @@ namespace Bureau
                     if (plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Admin].UsesApplication == false
 						&& plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Compact].UsesApplication == false
                         && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Bravarel].UsesApplication == false
-                        && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Ekonomisystem].UsesApplication == false)
+                        && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Firma].UsesApplication == false)
 					{
                         plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Admin].UsesApplication
                             = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Admin].IsMissionApp(mission);
@@ -339,28 +339,28 @@ namespace Bureau
 					{
                         plCustomer.Selected.StandardAccountingApplication = ApplEnum.Compact;
                     }
-                    else if (plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Ekonomisystem].UsesApplication)
+                    else if (plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Firma].UsesApplication)
                     {
-                        plCustomer.Selected.StandardAccountingApplication = ApplEnum.Ekonomisystem;
+                        plCustomer.Selected.StandardAccountingApplication = ApplEnum.Firma;
                     }
 				}
 				// The salaries applications follow the same pattern: they are filled in only when
 				// neither is in use, Lon600 is the fallback, and Lon600 takes precedence over
 				// Salary.
 				if(plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Lon600].UsesApplication
-					== false && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Salary].UsesApplication
+					== false && plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.LonSpecial].UsesApplication
 					== false)
 				{
 					plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Lon600].UsesApplication
 						= plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Lon600].IsMissionApp(mission)
                         && settings.IsApplicationInstalled(ApplEnum.Lon600);
 
-                    plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Salary].UsesApplication
-                        = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Salary].IsMissionApp(mission)
-                        && settings.IsApplicationInstalled(ApplEnum.Salary);
+                    plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.LonSpecial].UsesApplication
+                        = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.LonSpecial].IsMissionApp(mission)
+                        && settings.IsApplicationInstalled(ApplEnum.LonSpecial);
 
                     if (plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Lon600].UsesApplication == false
-						&& plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Salary].UsesApplication == false)
+						&& plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.LonSpecial].UsesApplication == false)
 					{
                         plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Lon600].UsesApplication
 							= plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Lon600].IsMissionApp(mission);
@@ -369,22 +369,22 @@ namespace Bureau
 					{
                         plCustomer.Selected.StandardSalariesApplication = ApplEnum.Lon600;
 					}
-                    else if (plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Salary].UsesApplication)
+                    else if (plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.LonSpecial].UsesApplication)
                     {
-                        plCustomer.Selected.StandardSalariesApplication = ApplEnum.Salary;
+                        plCustomer.Selected.StandardSalariesApplication = ApplEnum.LonSpecial;
                     }
                 }
                 // These single applications are only ever switched on here, never off. Switching
                 // them off is handled when a mission is cleared.
-                plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.AccountsPayableI].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.AccountsPayableI].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.AccountsPayableI].IsMissionApp(mission);
+                plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Bokslut].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Bokslut].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Bokslut].IsMissionApp(mission);
 
-                plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.ElectronicSigningF].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.ElectronicSigningF].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.ElectronicSigningF].IsMissionApp(mission);
+                plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Koncern].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Koncern].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Koncern].IsMissionApp(mission);
 
 				plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Revision].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Revision].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Revision].IsMissionApp(mission);
-				plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.IncomeTax].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.IncomeTax].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.IncomeTax].IsMissionApp(mission);
+				plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Skatt].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Skatt].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Skatt].IsMissionApp(mission);
 
-				plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Leasing].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Leasing].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Leasing].IsMissionApp(mission);
-                plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.FlowPartner].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.FlowPartner].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.FlowPartner].IsMissionApp(mission);
+				plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Anlaggning].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Anlaggning].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Anlaggning].IsMissionApp(mission);
+                plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Analys].UsesApplication = plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Analys].UsesApplication || plCustomer.Selected.ApplicationSelections.Applications[ApplEnum.Analys].IsMissionApp(mission);
 
 			}
 		}
@@ -414,29 +414,29 @@ namespace Bureau
 					where = ApplEnum.Admin;
 					where1 = ApplEnum.Compact;
                     where2 = ApplEnum.Bravarel;
-                    where3 = ApplEnum.Ekonomisystem;
+                    where3 = ApplEnum.Firma;
                     where4 = (ApplEnum)(-1);
                     // When the mission is cleared, the standard application is reset to None, in
                     // addition to switching off the applications.
-                    plCustomer.Selected.StandardAccountingApplication = ApplEnum.None;
+                    plCustomer.Selected.StandardAccountingApplication = ApplEnum.Unknown;
 					break;
 				case "salariesHasMission":
 					where = ApplEnum.Lon600;
-					where1 = ApplEnum.Salary;
+					where1 = ApplEnum.LonSpecial;
                     where2 = (ApplEnum)(-1);
                     where3 = (ApplEnum)(-1);
                     where4 = (ApplEnum)(-1);
-                    plCustomer.Selected.StandardSalariesApplication = ApplEnum.None;
+                    plCustomer.Selected.StandardSalariesApplication = ApplEnum.Unknown;
 					break;
 				case "annualAccountingHasMission":
-					where = ApplEnum.AccountsPayableI;
+					where = ApplEnum.Bokslut;
                     where1 = (ApplEnum)(-1);
                     where2 = (ApplEnum)(-1);
                     where3 = (ApplEnum)(-1);
                     where4 = (ApplEnum)(-1);
                     break;
 				case "corpGroupAccountingHasMission":
-					where = ApplEnum.ElectronicSigningF;
+					where = ApplEnum.Koncern;
                     where1 = (ApplEnum)(-1);
                     where2 = (ApplEnum)(-1);
                     where3 = (ApplEnum)(-1);
@@ -450,7 +450,7 @@ namespace Bureau
                     where4 = (ApplEnum)(-1);
                     break;
 				case "incomeTaxesHasMission":
-					where = ApplEnum.IncomeTax;
+					where = ApplEnum.Skatt;
 					where1 = (ApplEnum)(-1);
                     where2 = (ApplEnum)(-1);
                     where3 = (ApplEnum)(-1);
@@ -495,9 +495,9 @@ namespace Bureau
             rbAdmin.IsEnabled = apps.Applications[ApplEnum.Admin].UsesApplication;
             rbBravarel.IsEnabled = apps.Applications[ApplEnum.Bravarel].UsesApplication;
             rbCompact.IsEnabled = apps.Applications[ApplEnum.Compact].UsesApplication;
-            rbFirma.IsEnabled = apps.Applications[ApplEnum.Ekonomisystem].UsesApplication;
+            rbFirma.IsEnabled = apps.Applications[ApplEnum.Firma].UsesApplication;
             rbLon600.IsEnabled = apps.Applications[ApplEnum.Lon600].UsesApplication;
-            rbLonSpecial.IsEnabled = apps.Applications[ApplEnum.Salary].UsesApplication;
+            rbLonSpecial.IsEnabled = apps.Applications[ApplEnum.LonSpecial].UsesApplication;
 		}
 
 		private void InitNotesTab()

@@ -75,7 +75,7 @@ namespace Bureau {
         /// </summary>
         public static List<Util.DataClasses.ComboBoxEntry> GetCachedComboSelectionProgramUserMemberFARSRF() {
             List<Util.DataClasses.ComboBoxEntry> SelList = (from p in GetCachedListOfProgramUsers()
-                                                            where p.InterbranchAssociation != BureauServer.BusinessObjects.ProgramUser.InterbranchAssociationTypeEnum.None
+                                                            where p.InterbranchAssociation != (short)BureauServer.BusinessObjects.ProgramUser.InterbranchAssociationEnum.No
                                                             select new Util.DataClasses.ComboBoxEntry() { Id = p.ProgramUserId, Text = p.DisplayName }).ToList();
             SelList.Insert(0, new Util.DataClasses.ComboBoxEntry() { Id = null, Text = "<Alla>" });
             return SelList;
@@ -163,8 +163,8 @@ namespace Bureau {
         public static List<ProgramUserRolesSelectionEntry> programUserRole = new List<ProgramUserRolesSelectionEntry>() { 
             new ProgramUserRolesSelectionEntry(  (short)0, "<Alla roller>" ), 
             new ProgramUserRolesSelectionEntry(  (short)2, "Kundansvarig" ), 
-            new ProgramUserRolesSelectionEntry(  ProgramUser.ExtRoleTypeEnum.MissionResponsible, "Uppdragsansvarig" ), 
-            new ProgramUserRolesSelectionEntry(  ProgramUser.ExtRoleTypeEnum.Participates, "Deltar" )};
+            new ProgramUserRolesSelectionEntry(  ProgramUser.ExtRoleTypeEnum.Responsible, "Uppdragsansvarig" ), 
+            new ProgramUserRolesSelectionEntry(  ProgramUser.ExtRoleTypeEnum.Participant, "Deltar" )};
          #endregion
 
         #region CustomerTypesSelectionEntry class
@@ -180,11 +180,11 @@ namespace Bureau {
          public static List<CustomerTypesSelectionEntry> customerTypes = new List<CustomerTypesSelectionEntry>() { 
             new CustomerTypesSelectionEntry(  (short)0, "<Alla>" ), 
             new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.AB, "Aktiebolag/Ek. för." ), 
-            new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.Foundation, "Ideella föreningar/Stiftelser" ), 
-            new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.PartnershipCompany, "Handels-/Kommanditbolag" ), 
-            new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.Self_Employed, "Enskilda firmor" ), 
-            new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.PrivatePerson, "Privatpersoner" ), 
-            new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.Enterprise, "Företag" )};
+            new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.Stiftelse, "Ideella föreningar/Stiftelser" ), 
+            new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.HB, "Handels-/Kommanditbolag" ), 
+            new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.EnskildFirma, "Enskilda firmor" ), 
+            new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.Privatperson, "Privatpersoner" ), 
+            new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.Foretag, "Företag" )};
 
  #endregion
 
@@ -202,9 +202,9 @@ namespace Bureau {
         protected List<CustomerStatusSelectionEntry> customerStatuses = new List<CustomerStatusSelectionEntry>() { 
             new CustomerStatusSelectionEntry(  (short)0, "<Alla>" ), 
             new CustomerStatusSelectionEntry(  Customer.CustomerStatusEnum.Active, "Aktiva" ), 
-            new CustomerStatusSelectionEntry(  Customer.CustomerStatusEnum.Inactive, "Inaktiva" ), 
-            new CustomerStatusSelectionEntry(  Customer.CustomerStatusEnum.Presumptive, "Presumtiva" ), 
-            new CustomerStatusSelectionEntry(  Customer.CustomerStatusEnum.Prospect, "Intressenter" )};
+            new CustomerStatusSelectionEntry(  Customer.CustomerStatusEnum.NotActive, "Inaktiva" ), 
+            new CustomerStatusSelectionEntry(  Customer.CustomerStatusEnum.Prospect, "Presumtiva" ), 
+            new CustomerStatusSelectionEntry(  Customer.CustomerStatusEnum.Stakeholder, "Intressenter" )};
 #endregion
 
         #region MissionSelectionEntry class
@@ -213,10 +213,10 @@ namespace Bureau {
         }
 
         /// <summary>
-        /// MissionEnum.None stands for "&lt;Alla&gt;", meaning no mission filter.
+        /// MissionEnum.NotUsed stands for "&lt;Alla&gt;", meaning no mission filter.
         /// </summary>
         public static List<MissionSelectionEntry> missionTypes = new List<MissionSelectionEntry>() { 
-            new MissionSelectionEntry(  MissionEnum.None, "<Alla>" ), 
+            new MissionSelectionEntry(  MissionEnum.NotUsed, "<Alla>" ), 
             new MissionSelectionEntry(  MissionEnum.Accounting, "Redovisning" ), 
             new MissionSelectionEntry(  MissionEnum.Salaries, "Lönehantering" )   ,                         
             new MissionSelectionEntry(  MissionEnum.VATAndEmploymentTaxes  , "Skattedeklaration" ),
@@ -531,16 +531,16 @@ namespace Bureau {
             Customer cust = customerDataGrid.GetMouseRowItem() as Customer;
             // Parents whose state is Always cannot be collapsed or expanded by clicking. Clicks on
             // non-parent rows or rows without a GroupParent are ignored.
-            if(cust != null && cust.IsGroupParent && cust.GroupParent != null && cust.IsGroupParentExpanded != Customer.GroupParentExpanded.Always) {
+            if(cust != null && cust.IsGroupParent && cust.GroupParent != null && cust.IsGroupParentExpanded != Customer.GroupParentExpanded.ExpandedFrozen) {
                 // ExpandedCustomers and IsGroupParentExpanded are switched together. FilterList
                 // reads the set and the image reads the state, so they must never differ.
                 if(ExpandedCustomers.Contains(cust.CustomerId)) {
                     ExpandedCustomers.Remove(cust.CustomerId);
-                    cust.IsGroupParentExpanded = Customer.GroupParentExpanded.Default;
+                    cust.IsGroupParentExpanded = Customer.GroupParentExpanded.Collapsed;
                 }
                 else {
                     ExpandedCustomers.Add(cust.CustomerId);
-                    cust.IsGroupParentExpanded = Customer.GroupParentExpanded.Expanded;
+                    cust.IsGroupParentExpanded = Customer.GroupParentExpanded.ExpandedDynamic;
                 }
                 // Sorting and filtering have to be reapplied so the members of the toggled group
                 // appear or disappear in place.
@@ -628,7 +628,7 @@ namespace Bureau {
             if(e.PropertyName.Equals("UserFieldDefinitionId")) {
                 // List-type user fields get their alternatives from the Alternatives string split
                 // on ';'. For example, "A;B;;C" gives four entries, one of them empty.
-                if(this.UserSelection.UserFieldDefinition != null && this.UserSelection.UserFieldDefinition.Type == UserFieldDefinition.DataTypeEnum.List) {
+                if(this.UserSelection.UserFieldDefinition != null && this.UserSelection.UserFieldDefinition.Type == UserFieldDefinition.DataTypeEnum.Alternative) {
                     List<Util.DataClasses.ComboBoxEntryGeneric<string, string>> list = new List<Util.DataClasses.ComboBoxEntryGeneric<string, string>>();
                     foreach(string alternative in this.UserSelection.UserFieldDefinition.Alternatives.Split(';')) {
                         list.Add(new Util.DataClasses.ComboBoxEntryGeneric<string, string>(alternative, alternative));
@@ -653,8 +653,8 @@ namespace Bureau {
                 // Only the input that matches the chosen user field type is shown. Text and
                 // undefined share one textbox, which is editable only for Text, and Date, Decimal
                 // and Integer get a from–to range.
-                UserFieldTextValueCombo.Visibility = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.List) ? Visibility.Visible : Visibility.Hidden;
-                UserFieldTextValue.Visibility = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Undefined) || this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text) ? Visibility.Visible : Visibility.Hidden;
+                UserFieldTextValueCombo.Visibility = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Alternative) ? Visibility.Visible : Visibility.Hidden;
+                UserFieldTextValue.Visibility = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.NotSelected) || this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text) ? Visibility.Visible : Visibility.Hidden;
                 UserFieldTextValue.IsEnabled = this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text);
                 UserFieldFromLabel.Visibility =
                     this.UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Date) ||
@@ -681,7 +681,7 @@ namespace Bureau {
                     // button to "no selection". The radio button's own change is left out so the
                     // user's choice is not overwritten.
                     if(!UserSelection.UseSelection && !e.PropertyName.Equals("UseSelectionRB"))
-                        UserSelection.UseSelectionRB = CustomerListSelection.RBUseSelection.RBUseNoSelection;
+                        UserSelection.UseSelectionRB = CustomerListSelection.RBUseSelection.NoSelection;
 
                     if(e.PropertyName.Equals("ProgramUser")) {
                         HandleProgramUserRole();
@@ -958,7 +958,7 @@ private bool isLoadedCalled = false;
                 // its parent in ExpandedCustomers, or has a parent whose state is Always. Rows
                 // with a null GroupParent are always hidden here, even ungrouped ones. In
                 // ungrouped mode every row passes.
-                return cust != null && cust.GroupParent != null && (cust.IsGroupParent || !cust.IsGroupMember || ExpandedCustomers.Contains(cust.GroupParent.CustomerId) || cust.GroupParent.IsGroupParentExpanded == Customer.GroupParentExpanded.Always);
+                return cust != null && cust.GroupParent != null && (cust.IsGroupParent || !cust.IsGroupMember || ExpandedCustomers.Contains(cust.GroupParent.CustomerId) || cust.GroupParent.IsGroupParentExpanded == Customer.GroupParentExpanded.ExpandedFrozen);
             }
             else {
                 return true;
@@ -972,12 +972,12 @@ private bool isLoadedCalled = false;
                     // This only expands the parent when it is not already expanded and its state
                     // is not Always. A second call for the same customer therefore does not
                     // refresh again.
-                    if(!ExpandedCustomers.Contains(cust.GroupParentCustomerId.Value) && cust.GroupParent.IsGroupParentExpanded != Customer.GroupParentExpanded.Always) {
+                    if(!ExpandedCustomers.Contains(cust.GroupParentCustomerId.Value) && cust.GroupParent.IsGroupParentExpanded != Customer.GroupParentExpanded.ExpandedFrozen) {
                         ExpandedCustomers.Add(cust.GroupParentCustomerId.Value);
                         // The parent row in the list gets the Expanded state so its image matches
                         // membership in ExpandedCustomers. The parent is looked up by id, not
                         // through cust.GroupParent.
-                        plCustomer.CustomerList[plCustomer.GetBOIndexFromUniqueId(cust.GroupParentCustomerId)].IsGroupParentExpanded = Customer.GroupParentExpanded.Expanded;
+                        plCustomer.CustomerList[plCustomer.GetBOIndexFromUniqueId(cust.GroupParentCustomerId)].IsGroupParentExpanded = Customer.GroupParentExpanded.ExpandedDynamic;
                         this.RefreshView(); // Resort everything.
                     }
                 }

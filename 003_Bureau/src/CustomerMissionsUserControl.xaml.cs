@@ -101,20 +101,20 @@ namespace Bureau
         /// </summary>
         protected List<SkdTypeEntry> skdTypes = new List<SkdTypeEntry>() 
         {
-            new SkdTypeEntry(Customer.SkdTypeEnum.AccrualAccounting, Customer.GetSkdTypeName(Customer.SkdTypeEnum.AccrualAccounting)),
-            new SkdTypeEntry(Customer.SkdTypeEnum.CashAccountingExcludingFakurerMM, Customer.GetSkdTypeName(Customer.SkdTypeEnum.CashAccountingExcludingFakurerMM)),            
-            new SkdTypeEntry(Customer.SkdTypeEnum.CashAccountingIncludingFakturarMM, Customer.GetSkdTypeName(Customer.SkdTypeEnum.CashAccountingIncludingFakturarMM)),
-            new SkdTypeEntry(Customer.SkdTypeEnum.NoCashAccountingNoSkdTaxation, Customer.GetSkdTypeName(Customer.SkdTypeEnum.NoCashAccountingNoSkdTaxation)),
+            new SkdTypeEntry(Customer.SkdTypeEnum.PaperCustomer, Customer.GetSkdTypeName(Customer.SkdTypeEnum.PaperCustomer)),
+            new SkdTypeEntry(Customer.SkdTypeEnum.eSKDCustomer, Customer.GetSkdTypeName(Customer.SkdTypeEnum.eSKDCustomer)),            
+            new SkdTypeEntry(Customer.SkdTypeEnum.eSKDBureau, Customer.GetSkdTypeName(Customer.SkdTypeEnum.eSKDBureau)),
+            new SkdTypeEntry(Customer.SkdTypeEnum.PaperBureau, Customer.GetSkdTypeName(Customer.SkdTypeEnum.PaperBureau)),
             new SkdTypeEntry((Customer.SkdTypeEnum)0, Customer.GetSkdTypeName((Customer.SkdTypeEnum)0))
         };
 
         protected List<PeriodicSummaryTypeEntry> PeriodicSummaryTypes = new List<PeriodicSummaryTypeEntry>()
         {
             new PeriodicSummaryTypeEntry((Customer.PeriodicSummaryTypeEnum)0, Customer.GetPeriodicSummaryTypeName((Customer.PeriodicSummaryTypeEnum)0)),
-            new PeriodicSummaryTypeEntry(Customer.PeriodicSummaryTypeEnum.NoPeriodicSummary, Customer.GetPeriodicSummaryTypeName(Customer.PeriodicSummaryTypeEnum.NoPeriodicSummary)),
-            new PeriodicSummaryTypeEntry(Customer.PeriodicSummaryTypeEnum.PeriodicSalesSummaryEu, Customer.GetPeriodicSummaryTypeName(Customer.PeriodicSummaryTypeEnum.PeriodicSalesSummaryEu)),
-            new PeriodicSummaryTypeEntry(Customer.PeriodicSummaryTypeEnum.PeriodicStatement, Customer.GetPeriodicSummaryTypeName(Customer.PeriodicSummaryTypeEnum.PeriodicStatement)),
-            new PeriodicSummaryTypeEntry(Customer.PeriodicSummaryTypeEnum.EmployerDeclarations, Customer.GetPeriodicSummaryTypeName(Customer.PeriodicSummaryTypeEnum.EmployerDeclarations))
+            new PeriodicSummaryTypeEntry(Customer.PeriodicSummaryTypeEnum.eBureau, Customer.GetPeriodicSummaryTypeName(Customer.PeriodicSummaryTypeEnum.eBureau)),
+            new PeriodicSummaryTypeEntry(Customer.PeriodicSummaryTypeEnum.PaperBureau, Customer.GetPeriodicSummaryTypeName(Customer.PeriodicSummaryTypeEnum.PaperBureau)),
+            new PeriodicSummaryTypeEntry(Customer.PeriodicSummaryTypeEnum.eCustomer, Customer.GetPeriodicSummaryTypeName(Customer.PeriodicSummaryTypeEnum.eCustomer)),
+            new PeriodicSummaryTypeEntry(Customer.PeriodicSummaryTypeEnum.PaperCustomer, Customer.GetPeriodicSummaryTypeName(Customer.PeriodicSummaryTypeEnum.PaperCustomer))
         };
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
@@ -159,25 +159,25 @@ namespace Bureau
         }
         /// <summary>
         /// The mapping is keyed on x:Name. Renaming a description box in XAML silently yields
-        /// MissionEnum.Undefined.
+        /// MissionEnum.NotUsed.
         /// </summary>
         protected MissionEnum GetMissionCodeFromTextBox(TextBox textBox)
         {
             switch (textBox.Name)
             {
-                case "accountingDescription": return MissionEnum.RedovisningBokslut;
-                case "salariesDescription": return MissionEnum.Loner;
-                case "vATAndEmploymentTaxesDescription": return MissionEnum.MomsArbetsgivardeklaration;
-                case "annualAccountingDescription": return MissionEnum.RedovisningAnnons;
-                case "corpGroupAccountingDescription": return MissionEnum.RedovisningKoncern;
-                case "auditingDescription": return MissionEnum.Revision;
-                case "incomeTaxesDescription": return MissionEnum.InkomstDeklaration;
-                case "statementOfIncomeDescription": return MissionEnum.ResultatDeklaration;
-                case "contractInsuranceDescription": return MissionEnum.AvtalForsakring;
-                case "statementOfRevenueDescription": return MissionEnum.InkomstUppgiftLonPens;
-                case "statementOfInterestDescription": return MissionEnum.Rantefaktura;
-                case "dividendLimitSmallCompanyDescription": return MissionEnum.Gransvardesrakning;
-                default: return MissionEnum.Undefined;
+                case "accountingDescription": return MissionEnum.Accounting;
+                case "salariesDescription": return MissionEnum.Salaries;
+                case "vATAndEmploymentTaxesDescription": return MissionEnum.VATAndEmploymentTaxes;
+                case "annualAccountingDescription": return MissionEnum.AnnualAccounting;
+                case "corpGroupAccountingDescription": return MissionEnum.CorpGroupAccounting;
+                case "auditingDescription": return MissionEnum.Auditing;
+                case "incomeTaxesDescription": return MissionEnum.IncomeTaxes;
+                case "statementOfIncomeDescription": return MissionEnum.StatementOfIncome;
+                case "contractInsuranceDescription": return MissionEnum.ContractInsurance;
+                case "statementOfRevenueDescription": return MissionEnum.StatementOfRevenue;
+                case "statementOfInterestDescription": return MissionEnum.StatementOfInterest;
+                case "dividendLimitSmallCompanyDescription": return MissionEnum.DividendLimitSmallCompany;
+                default: return MissionEnum.NotUsed;
             }
         }
 

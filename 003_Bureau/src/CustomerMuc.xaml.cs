@@ -353,7 +353,7 @@ namespace Bureau
     public static void AddStartMenuItem(MenuBase menu, ApplEnum applicationCode, Customer customer,
       bool isEnabled)
     {
-      if (applicationCode == ApplEnum.TimeClock)
+      if (applicationCode == ApplEnum.ResaStampla)
       {
         var item = new MenuItem();
         item.Name = "programStartTimeClock";
@@ -383,7 +383,7 @@ namespace Bureau
 
         return;
       }
-      else if (applicationCode == ApplEnum.OrangeBureau)
+      else if (applicationCode == ApplEnum.Webbfaktura)
       {
         var item3 = new MenuItem();
         item3.Name = "programStartOrangeBureau";
@@ -424,7 +424,7 @@ namespace Bureau
       if (applicationCode == ApplEnum.Skatt
           && isEnabled)
       {
-        AddStartMenuItem(menu, ApplEnum.Visma_SkattPrivat, customer,
+        AddStartMenuItem(menu, ApplEnum.SkattPrivat, customer,
           isEnabled);
       }
     }
@@ -449,7 +449,7 @@ namespace Bureau
       item.Click += HandleInviteToVismaOnlineMenu_Click;
       item.IsEnabled = App.CurrentSession.Bureau.UsesOnline &&
                        (App.HasAuthority(AuthorityItemEnum
-                                           .ActivateVismaOnlineCollaborations)
+                                           .FullInviteRightToOnline)
                         ||
                         App.CurrentSession.Bureau.NoParticipantCheck ||
                         ParticipateOrHasMissionForCustomer(customer));
@@ -503,7 +503,7 @@ namespace Bureau
           ApplEnum applCode;
           // Private tax shares the settings of Visma_Skatt, so its application info is looked up
           // under Visma_Skatt, while the program is still started with the original code.
-          if (startMenuData.ApplicationCode == ApplEnum.Visma_SkattPrivat)
+          if (startMenuData.ApplicationCode == ApplEnum.SkattPrivat)
           {
             applCode = ApplEnum.Skatt;
           }
@@ -519,7 +519,7 @@ namespace Bureau
             if (startMenuData.Customer.OnlineCompanyGuid != null)
             {
               bool showOldWay = true;
-              if (applInfo.Application == ApplEnum.TimeClock)
+              if (applInfo.Application == ApplEnum.ResaStampla)
               {
                 string onlineUri;
                 // Both the TimeClock and travel items have the TimeClock code. The item Name picks
@@ -536,7 +536,7 @@ namespace Bureau
                 OnlineUtil.ShowOnline(onlineUri, startMenuData.Customer.OnlineCompanyGuid);
                 showOldWay = false;
               }
-              else if (applInfo.Application == ApplEnum.OrangeBureau)
+              else if (applInfo.Application == ApplEnum.Webbfaktura)
               {
                 // Only the customer-side OrangeBureau item is handled here. The bureau status item
                 // falls through to the RelativeUrl route below.
@@ -567,8 +567,8 @@ namespace Bureau
                       ? string.Empty
                       : startMenuData.Customer.OnlineCompanyGuid.Value.ToString());
                   OnlineUtil.ShowOnline(url,
-                    applInfo.Application != ApplEnum.OnlineBureau &&
-                    applInfo.Application != ApplEnum.OrangeBureau
+                    applInfo.Application != ApplEnum.Kundfaktura &&
+                    applInfo.Application != ApplEnum.Webbfaktura
                       ? (Guid?)startMenuData.Customer.OnlineCompanyGuid
                       : null);
                 }
@@ -717,12 +717,12 @@ namespace Bureau
 
     public static void FillStartMenu(ref ContextMenu contextMenu, Customer selectedCustomer)
     {
-      FillStartMenu(ref contextMenu, selectedCustomer, MissionEnum.None);
+      FillStartMenu(ref contextMenu, selectedCustomer, MissionEnum.NotUsed);
     }
 
     public static void FillStartMenuWithoutClearing(ref ContextMenu contextMenu, Customer selectedCustomer)
     {
-      FillStartMenuWithoutClearing(contextMenu, selectedCustomer, MissionEnum.None, new Menu());
+      FillStartMenuWithoutClearing(contextMenu, selectedCustomer, MissionEnum.NotUsed, new Menu());
     }
 
 
@@ -769,11 +769,11 @@ namespace Bureau
         case ApplEnum.Admin:
         case ApplEnum.Firma:
         case ApplEnum.Bravarel:
-        case ApplEnum.Bravarel_Firma:
+        case ApplEnum.Compact:
           missionID = Mission.AccountingId;
           break;
         case ApplEnum.Lon600:
-        case ApplEnum.Visma_Lon300:
+        case ApplEnum.LonSpecial:
           missionID = Mission.SalariesId;
           break;
         case ApplEnum.Bokslut:
@@ -799,7 +799,7 @@ namespace Bureau
     }
 
     /// <summary>
-    /// Maps a mission to its id. MissionEnum.None and unlisted values give Guid.Empty. In
+    /// Maps a mission to its id. MissionEnum.NotUsed and unlisted values give Guid.Empty. In
     /// HasProgramUserCheckedOutItems that then matches only check-outs whose MissionId is also
     /// empty.
     /// </summary>
@@ -860,7 +860,7 @@ namespace Bureau
     /// <summary>
     /// Builds the start menu in two passes. The first pass covers the installed Visma programs,
     /// with the non-standard accounting and payroll variants moved into a submenu. The second pass
-    /// covers the online services. Menu order follows CustomerApplicationInfo.VismaApplications and
+    /// covers the online services. Menu order follows CustomerApplicationInfo.GalbemexApplications and
     /// then the customer's application list.
     /// </summary>
     private static void FillStartMenuWithoutClearing(ContextMenu contextMenu,
@@ -871,7 +871,7 @@ namespace Bureau
 
       var appInfos = selectedCustomer.ApplicationSelections.Applications;
 
-      foreach (var vismaApplication in CustomerApplicationInfo.VismaApplications)
+      foreach (var vismaApplication in CustomerApplicationInfo.GalbemexApplications)
       {
         var applInfo = selectedCustomer.ApplicationSelections.Applications[vismaApplication.ApplicationCode];
 
@@ -881,7 +881,7 @@ namespace Bureau
         if (!applInfo.UsesApplication)
           continue;
 
-        if (mission != MissionEnum.None && !applInfo.IsMissionApp(mission))
+        if (mission != MissionEnum.NotUsed && !applInfo.IsMissionApp(mission))
           continue;
 
         if (!App.CurrentSession.Bureau.NoParticipantCheck &&
@@ -891,7 +891,7 @@ namespace Bureau
         if (applInfo.Application.Equals(ApplEnum.Admin) ||
             applInfo.Application.Equals(ApplEnum.Firma) ||
             applInfo.Application.Equals(ApplEnum.Bravarel) ||
-            applInfo.Application.Equals(ApplEnum.Bravarel_Firma))
+            applInfo.Application.Equals(ApplEnum.Compact))
         {
           // Only the customer's standard accounting program goes in the top menu. The other
           // accounting variants go under "Alternativa program".
@@ -908,7 +908,7 @@ namespace Bureau
           }
         }
         else if (applInfo.Application.Equals(ApplEnum.Lon600) ||
-                 applInfo.Application.Equals(ApplEnum.Visma_Lon300))
+                 applInfo.Application.Equals(ApplEnum.LonSpecial))
         {
           if (applInfo.Application.Equals(
                 selectedCustomer.StandardSalariesApplication))
@@ -936,7 +936,7 @@ namespace Bureau
         if (!applInfo.UsesApplication)
           continue;
 
-        if (mission != MissionEnum.None && !applInfo.IsMissionApp(mission))
+        if (mission != MissionEnum.NotUsed && !applInfo.IsMissionApp(mission))
           continue;
 
         if (!App.CurrentSession.Bureau.NoParticipantCheck &&
@@ -1073,18 +1073,18 @@ namespace Bureau
           {
             // Every early return in the switch first restores the normal API, so the session keeps
             // working against the server.
-            case DBVersionEnum.ResetTablesNeeded:
+            case DBVersionEnum.NotSupported:
               Message.Error("Den utcheckade byrån är antingen skadad eller skapad med en så tidig betaversion att den inte längre går att använda.");
               App.SetBureauServerAPI(true);
               return;
 
-            case DBVersionEnum.TablesNeedsUpdating:
-            case DBVersionEnum.TableConvertingsNeeded:
+            case DBVersionEnum.Updateable:
+            case DBVersionEnum.NotFullySupported:
               // Check if update of local database and update if needed
               App.BureauServerAPI.UpdateDatabaseTables(App.CurrentSession.DatabaseName);
               break;
 
-            case DBVersionEnum.ClientNeedsUpdating:
+            case DBVersionEnum.Newer:
               Message.Error("Den utcheckade byråns databas har uppdaterats till en senare version. Du måste installera en nyare version av programmet för att kunna logga in i byrån.");
               App.SetBureauServerAPI(true);
               return;
@@ -1178,7 +1178,7 @@ namespace Bureau
 
         // Check that the version of the local database is the same as the version in the server database
 
-        if (App.AltServerBLLObject.CheckDBVersion(bureauId) != DBVersionEnum.IsEqual)
+        if (App.AltServerBLLObject.CheckDBVersion(bureauId) != DBVersionEnum.Current)
         {
           Message.Error("Den utcheckade byrån och byrån på servern har olika versionsdatum. Prova att logga in på servern.");
           App.SetBureauServerAPI(true);
@@ -1288,7 +1288,7 @@ namespace Bureau
 
       // Check that the version of the local database is the same as the version in the server database
 
-      if (App.AltServerBLLObject.CheckDBVersion(bureauId) != DBVersionEnum.IsEqual)
+      if (App.AltServerBLLObject.CheckDBVersion(bureauId) != DBVersionEnum.Current)
       {
         Message.Error("Den utcheckade byrån och byrån på servern har olika versionsdatum. Prova att logga in på servern.");
         App.SetBureauServerAPI(true);
@@ -1382,7 +1382,7 @@ namespace Bureau
 
     protected override void HandleCopyCanExecute(object sender, CanExecuteRoutedEventArgs e)
     {
-      if (!App.HasAuthority(AuthorityItemEnum.CreateCustomer))
+      if (!App.HasAuthority(AuthorityItemEnum.NewCustomer))
       {
         e.CanExecute = false;
         return;
@@ -1392,7 +1392,7 @@ namespace Bureau
 
     protected override void HandleNewCanExecute(object sender, CanExecuteRoutedEventArgs e)
     {
-      if (!App.HasAuthority(AuthorityItemEnum.CreateCustomer))
+      if (!App.HasAuthority(AuthorityItemEnum.NewCustomer))
       {
         e.CanExecute = false;
         return;
@@ -1419,7 +1419,7 @@ namespace Bureau
     private void HandleRestoreCheckOutCanExecute(object sender, CanExecuteRoutedEventArgs e)
     {
       e.CanExecute = App.CheckOutPossible && plCustomer.Selected != null &&
-                     App.HasAuthority(AuthorityItemEnum.RestoreCheckout);
+                     App.HasAuthority(AuthorityItemEnum.RestoreCheckOut);
     }
 
     private void HandleUpdateCheckOutCanExecute(object sender, CanExecuteRoutedEventArgs e)
@@ -2297,12 +2297,12 @@ namespace Bureau
       // This entry for the Enskild Firma backup is gated by the Bravarel_Firma application.
       AddSubMenuItem(ref mainItem, "FirmaBackup", 
         "Visma Enskild Firma",
-        ReceiveItemIsActive(ApplEnum.Bravarel_Firma, MissionEnum.Accounting,
+        ReceiveItemIsActive(ApplEnum.Firma, MissionEnum.Accounting,
           MissionEnum.VATAndEmploymentTaxes), string.Empty,
         HandleReceiveMenu_Click);
       AddSubMenuItem(ref mainItem, "OldSalariesBackup",
         "Visma Lön Special",
-        ReceiveItemIsActive(ApplEnum.Visma_Lon300, MissionEnum.Salaries,
+        ReceiveItemIsActive(ApplEnum.LonSpecial, MissionEnum.Salaries,
           MissionEnum.VATAndEmploymentTaxes), string.Empty,
         HandleReceiveMenu_Click);
       AddSubMenuItem(ref mainItem, "NewSalariesBackup",
@@ -2356,7 +2356,7 @@ namespace Bureau
         string.Empty, HandleReceiveMenu_Click);
       // SRU import also needs the tax mission gate and its own authority.
       AddSubMenuItem(ref mainItem, "SRU", "SRU-fil från skatteprogram",
-        skatt && App.HasAuthority(AuthorityItemEnum.AccessToSruImport), string.Empty,
+        skatt && App.HasAuthority(AuthorityItemEnum.CanReceiveSRU), string.Empty,
         HandleReceiveMenu_Click);
     }
 
@@ -2370,7 +2370,7 @@ namespace Bureau
       bool enabled = true;
       if (App.CurrentSession.ServerDatabase)
       {
-        if (!App.HasAuthority(AuthorityItemEnum.AccessToClientInLocalDB))
+        if (!App.HasAuthority(AuthorityItemEnum.CanReceiveItems))
           enabled = App.CurrentSession.Bureau.NoParticipantCheck || HasProgramStart(application) ||
                     ParticipateOrHasMissionForCustomer(mission);
       }
@@ -2388,7 +2388,7 @@ namespace Bureau
       bool enabled = true;
       if (App.CurrentSession.ServerDatabase)
       {
-        if (!App.HasAuthority(AuthorityItemEnum.AccessToClientInLocalDB))
+        if (!App.HasAuthority(AuthorityItemEnum.CanReceiveItems))
           enabled = App.CurrentSession.Bureau.NoParticipantCheck || HasProgramStart(application) ||
                     ParticipateOrHasMissionForCustomer(mission1) ||
                     ParticipateOrHasMissionForCustomer(mission2);
@@ -2408,7 +2408,7 @@ namespace Bureau
       bool enabled = true;
       if (App.CurrentSession.ServerDatabase)
       {
-        if (!App.HasAuthority(AuthorityItemEnum.AccessToClientInLocalDB))
+        if (!App.HasAuthority(AuthorityItemEnum.CanReceiveItems))
           enabled = App.CurrentSession.Bureau.NoParticipantCheck ||
                     HasProgramStart(application1) ||
                     HasProgramStart(application2) ||
@@ -2429,7 +2429,7 @@ namespace Bureau
       bool enabled = true;
       if (App.CurrentSession.ServerDatabase)
       {
-        if (!App.HasAuthority(AuthorityItemEnum.AccessToClientInLocalDB))
+        if (!App.HasAuthority(AuthorityItemEnum.CanReceiveItems))
           enabled = HasProgramStart(ApplEnum.Anlaggning);
       }
       else
@@ -2636,7 +2636,7 @@ namespace Bureau
         return;
       }
 
-      var customerPersons =
+      List<CustomerPerson> customerPersons =
         App.BureauServerAPI.CustomerPersons
           .GetCustomerPersonsFromCustomerId(c.CustomerId);
 
@@ -2663,17 +2663,17 @@ namespace Bureau
         else if (sendTo == SendToGroupDialog.SendToEnum.BoardMembers)
         {
           customerPersons = customerPersons.FindAll(p =>
-            p.Post == CustomerPerson.PostEnum.CommissionMember
-            || p.Post == CustomerPerson.PostEnum.CommissionChairman
-            || p.Post == CustomerPerson.PostEnum.CommissionAndAuditorChairman
-            || p.Post == CustomerPerson.PostEnum.CommissionVice);
+            p.Post == CustomerPerson.PostEnum.BoardMember
+            || p.Post == CustomerPerson.PostEnum.ChairMan
+            || p.Post == CustomerPerson.PostEnum.EmployeeRepresentative
+            || p.Post == CustomerPerson.PostEnum.DeputyBoardMember);
         }
         else if (sendTo == SendToGroupDialog.SendToEnum.Auditors)
         {
           customerPersons = customerPersons.FindAll(p =>
-            p.Post == CustomerPerson.PostEnum.AuditorChairman
-            || p.Post == CustomerPerson.PostEnum.AuditorVice
-            || p.Post == CustomerPerson.PostEnum.Auditor);
+            p.Post == CustomerPerson.PostEnum.AuthorizedAuditor
+            || p.Post == CustomerPerson.PostEnum.DeputyAuditor
+            || p.Post == CustomerPerson.PostEnum.ApprovedAuditor);
         }
       }
 
@@ -2832,7 +2832,7 @@ namespace Bureau
       }
       else
       {
-        var customerPersons =
+        List<CustomerPerson> customerPersons =
           App.BureauServerAPI.CustomerPersons
             .GetCustomerPersonsFromCustomerId(c.CustomerId);
 
@@ -2850,17 +2850,17 @@ namespace Bureau
           if (sendTo == PrintSelectionDialog.SendToEnum.BoardMembers)
           {
             customerPersons = customerPersons.FindAll(p =>
-              p.Post == CustomerPerson.PostEnum.CommissionMember
-              || p.Post == CustomerPerson.PostEnum.CommissionChairman
-              || p.Post == CustomerPerson.PostEnum.CommissionAndAuditorChairman
-              || p.Post == CustomerPerson.PostEnum.CommissionVice);
+              p.Post == CustomerPerson.PostEnum.BoardMember
+              || p.Post == CustomerPerson.PostEnum.ChairMan
+              || p.Post == CustomerPerson.PostEnum.EmployeeRepresentative
+              || p.Post == CustomerPerson.PostEnum.DeputyBoardMember);
           }
           else if (sendTo == PrintSelectionDialog.SendToEnum.Auditors)
           {
             customerPersons = customerPersons.FindAll(p =>
-              p.Post == CustomerPerson.PostEnum.AuditorChairman
-              || p.Post == CustomerPerson.PostEnum.Auditor
-              || p.Post == CustomerPerson.PostEnum.AuditorVice);
+              p.Post == CustomerPerson.PostEnum.AuthorizedAuditor
+              || p.Post == CustomerPerson.PostEnum.ApprovedAuditor
+              || p.Post == CustomerPerson.PostEnum.DeputyAuditor);
           }
         }
 
@@ -3020,8 +3020,8 @@ namespace Bureau
         int fyMonth = 12;
         int fyDay = 31;
 
-        if (dlg.CustomerType != Customer.CustomerTypeEnum.PrivatePerson
-            && dlg.CustomerType != Customer.CustomerTypeEnum.SoleTrader)
+        if (dlg.CustomerType != Customer.CustomerTypeEnum.Privatperson
+            && dlg.CustomerType != Customer.CustomerTypeEnum.EnskildFirma)
         {
           if (dlg.fy0430RadioButton.IsChecked.Equals(true))
           {
@@ -4057,15 +4057,15 @@ namespace Bureau
 
         switch (customer.CustomerType)
         {
-          case Customer.CustomerTypeEnum.PrivatePerson:
-          case Customer.CustomerTypeEnum.SoleTrader:
+          case Customer.CustomerTypeEnum.Privatperson:
+          case Customer.CustomerTypeEnum.EnskildFirma:
             PrintBasicInfoCustomerInformationPrivatpersonEnskildFirma(customer, 0, 28, 55, 77);
 
             break;
 
           case Customer.CustomerTypeEnum.HB:
           case Customer.CustomerTypeEnum.AB:
-          case Customer.CustomerTypeEnum.Foundation: /* stiftelse */
+          case Customer.CustomerTypeEnum.Stiftelse: /* stiftelse */
             PrintBasicInfoCustomerInformationABHBStift(customer, 0, 28, 55, 77);
 
             break;

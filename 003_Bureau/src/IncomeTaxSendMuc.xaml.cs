@@ -67,9 +67,9 @@ namespace Bureau
             }
         }
         private static List<IncomeTaxSendMuc.ComboStatusEntry> ReadyExportTypes = new List<IncomeTaxSendMuc.ComboStatusEntry>() {
-      new IncomeTaxSendMuc.ComboStatusEntry(Note.StatusEnum.Unspecified, "<Alla>"),
-      new IncomeTaxSendMuc.ComboStatusEntry(Note.StatusEnum.ReadyForExport, Note.GetStatusName(Note.StatusEnum.ReadyForExport)),
-      new IncomeTaxSendMuc.ComboStatusEntry(Note.StatusEnum.Reserved, Note.GetStatusName(Note.StatusEnum.Reserved))
+      new IncomeTaxSendMuc.ComboStatusEntry(Note.StatusEnum.NotUsed, "<Alla>"),
+      new IncomeTaxSendMuc.ComboStatusEntry(Note.StatusEnum.Ready, Note.GetStatusName(Note.StatusEnum.Ready)),
+      new IncomeTaxSendMuc.ComboStatusEntry(Note.StatusEnum.NotReady, Note.GetStatusName(Note.StatusEnum.NotReady))
     };
         private List<FileCopyingInfo> filesToCopy;
 
@@ -95,7 +95,7 @@ namespace Bureau
 
                 // Customers are given a default delivery media before any list is read. The bureau
                 // setting decides whether this is logged-in ADB or form.
-                App.BureauServerAPI.Customers.CheckAndUpdateRSVMedia(App.CurrentSession.Bureau.DefaultTaxOnADB ? Customer.RSVMediaEnum.efterLoggaInADB : Customer.RSVMediaEnum.blankett);
+                App.BureauServerAPI.Customers.CheckAndUpdateRSVMedia(App.CurrentSession.Bureau.DefaultTaxOnADB ? Customer.RSVMediaEnum.SRU : Customer.RSVMediaEnum.PaperForm);
                 sruFileDocument = "Blanketter.sru";
                 sruFileInfoDocument = "Info.sru";
                 btnCreateIncomeTaxSend.ToolTip = null;
@@ -467,10 +467,10 @@ namespace Bureau
             this.ProgramUserCombo.AllowEmpty = false;
             bool lockSelectionUpdate = this.UserSelection.LockSelectionUpdate;
             this.UserSelection.LockSelectionUpdate = true;
-            ProgramUser.AccessRightsEnum accessRightsEnum = ProgramUser.AccessRightsEnum.Bokförare;
+            ProgramUser.AccessRightsEnum accessRightsEnum = ProgramUser.AccessRightsEnum.User;
             if (App.CurrentSession.ProgramUser != null)
                 accessRightsEnum = (ProgramUser.AccessRightsEnum)App.CurrentSession.ProgramUser.AccessRights;
-            if (accessRightsEnum.Equals((object)ProgramUser.AccessRightsEnum.Bokförare))
+            if (accessRightsEnum.Equals((object)ProgramUser.AccessRightsEnum.User))
             {
                 this.rbUseSelection.Visibility = Visibility.Collapsed;
                 this.rbNotUseSelection.Visibility = Visibility.Collapsed;
@@ -598,11 +598,11 @@ namespace Bureau
 
             Customer selectedCustomerComplete = selectedCustomer;
 
-            CustomerApplicationSelections.ApplicationInfo[] ai = selectedCustomerComplete.ApplicationSelections.Applications;
+            CustomerApplicationSelections.ListOfCustomerApplicationInfo ai = selectedCustomerComplete.ApplicationSelections.Applications;
 
             if (caiChosen.UsesApplication)
             {
-                if ((mission == MissionEnum.Unspecified || caiChosen.IsMissionApp(mission)))
+                if ((mission == MissionEnum.NotUsed || caiChosen.IsMissionApp(mission)))
                 {
                     if ((App.CurrentSession.Bureau.NoParticipantCheck || selectedCustomer.HasProgramStart(App.CurrentSession.ProgramUser.ProgramUserId, application)))
                     {
@@ -1344,7 +1344,7 @@ namespace Bureau
 
                 // Only customers whose delivery media is logged-in ADB or form are kept. Any other
                 // media is dropped silently and does not appear in the counts or the log.
-                this.sortedIncomeTaxSendListRows = this.sortedIncomeTaxSendListRows.FindAll(clr => { return (clr.Customer.RSVMedia == Customer.RSVMediaEnum.efterLoggaInADB || clr.Customer.RSVMedia == Customer.RSVMediaEnum.blankett); });
+                this.sortedIncomeTaxSendListRows = this.sortedIncomeTaxSendListRows.FindAll(clr => { return (clr.Customer.RSVMedia == Customer.RSVMediaEnum.SRU || clr.Customer.RSVMedia == Customer.RSVMediaEnum.PaperForm); });
                 // Sorting by OrgNo puts duplicates next to each other. The duplicate check below
                 // only compares a row with the row just before it, so it depends on this order.
                 sortedIncomeTaxSendListRows.Sort(CompareByOrgNo);
@@ -1378,7 +1378,7 @@ namespace Bureau
 
                 // The lambda ignores its cell. It is true for a form customer as soon as the row
                 // has any cell, so form customers are always logged and never sent in the file.
-                if (clr.CheckListCells.Exists(cc => { return clr.Customer.RSVMedia == Customer.RSVMediaEnum.blankett; }))
+                if (clr.CheckListCells.Exists(cc => { return clr.Customer.RSVMedia == Customer.RSVMediaEnum.PaperForm; }))
                 {
                     log.Append(string.Format("{0}  - lämnar in deklaration på blankett." + "\n", checkedCustomer.DisplayCustomerNoAndName));
                 }
@@ -1567,7 +1567,7 @@ namespace Bureau
         /// </summary>
         private bool SRUFileCustomerExists(Customer customer, StringBuilder logString, StringBuilder logStringOK, string tmpSruDir)
         {
-            string srcDir = App.CurrentSession.DataDirectoryInfo.GetApplicationBaseDirectory(customer.CustomerNo, ApplEnum.SKV);
+            string srcDir = App.CurrentSession.DataDirectoryInfo.GetApplicationBaseDirectory(customer.CustomerNo, ApplEnum.Skatt);
             string orgNoForSave = customer.IsPrivatperson ? OrgNo.GetPersonalNoForSave(customer.OrgNo) : OrgNo.GetOrgNoForSave(customer.OrgNo);
             // The file names are built from the save form of the number: characters 2–7, a dot,
             // then characters 8–10. For a save form "abcdefghijkl" this gives S_cdefgh.ijk, with
@@ -1910,7 +1910,7 @@ namespace Bureau
         /// </summary>
         private void btnCancelIncomeTaxSend_Click(object sender, RoutedEventArgs e)
         {
-            if (!App.HasAuthority(AuthorityItemEnum.ROLE_BUREAU))
+            if (!App.HasAuthority(AuthorityItemEnum.CancelIncomeTaxSend))
             {
                 Message.Error("Endast kund- och byråadministratörer har behörighet att ångra sändning.");
                 return;
@@ -2220,7 +2220,7 @@ namespace Bureau
                     if (!UserSelection.UseSelection)
                     {
                         if(!e.PropertyName.Equals("UseSelectionRB"))
-                            UserSelection.UseSelectionRB = CheckListSelection.RBUseSelection.Och;
+                            UserSelection.UseSelectionRB = CheckListSelection.RBUseSelection.NoSelection;
                     }
                     if (e.PropertyName.Equals("ProgramUser") )
                     {

@@ -60,7 +60,7 @@ namespace Bureau
         {
             // Input length limits come from the table definition, so the grid's text box cannot
             // take more than the column stores.
-            DbTableDefinition d = DatabaseDefinition.GetDbTableDefinition(DatabaseDefinition.TableId.LineOfTrade);
+            DbTableDefinition d = DatabaseDefinition.GetDbTableDefinition(DatabaseDefinition.TableId.LinesOfTrade);
 
             // Fld values are property names on LineOfTrade and are bound by name. Renaming a
             // property means changing the string here too.

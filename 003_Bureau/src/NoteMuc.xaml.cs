@@ -111,7 +111,7 @@ namespace Bureau
         // Whatever was loaded, the list is always narrowed to open notes of the logged-in user.
         plNote.CustomerNotesSelection.UseSelection = true;
         plNote.CustomerNotesSelection.ProgramUser = App.BureauServerAPI.SessionData.ProgramUser.ProgramUserId;
-        plNote.CustomerNotesSelection.Status = (short) StatusFilterEnum.Open;
+        plNote.CustomerNotesSelection.Status = CustomerNotesSelection.eStatus.Open;
 
         //Om det blir "Please drag a column header here to group by that column" i Anteckningar så kan det tex bero på att nya variabler i BO i mina egna Suc:ar varit felnamngivna
         if (listSuc != null && listSuc.ListDataGrid != null)

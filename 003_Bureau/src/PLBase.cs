@@ -423,7 +423,7 @@ namespace Bureau
 
         public virtual OpStatus DeleteBusinessObjectFromDBCallBack(ContentControl sender, Guid UniqueId)
         {
-            return new OpStatus(OpStatus.eErrorCode.ErrorOther, "#error N.Y.I", string.Empty);
+            return new OpStatus(OpStatus.eErrorCode.Unknown, "#error N.Y.I", string.Empty);
         }
 
         /// <summary>
@@ -512,7 +512,7 @@ namespace Bureau
         {
             newUniqueId = Guid.Empty;
 
-            return new OpStatus(OpStatus.eErrorCode.ErrorOther, "#error N.Y.I", string.Empty);
+            return new OpStatus(OpStatus.eErrorCode.Unknown, "#error N.Y.I", string.Empty);
         }
 
         /// <summary>
@@ -525,18 +525,18 @@ namespace Bureau
         {
             newUniqueId = Guid.Empty;
 
-            return new OpStatus(OpStatus.eErrorCode.ErrorOther, "#error N.Y.I", string.Empty);
+            return new OpStatus(OpStatus.eErrorCode.Unknown, "#error N.Y.I", string.Empty);
         }
 
         protected virtual OpStatus UpdateInDBCallBack(ContentControl sender, BusinessObject businessObject, int index)
         {
-            return new OpStatus(OpStatus.eErrorCode.ErrorOther, "#error N.Y.I", string.Empty);
+            return new OpStatus(OpStatus.eErrorCode.Unknown, "#error N.Y.I", string.Empty);
         }
 
 
         protected virtual OpStatus UpdateSelectedInDBCallBack(ContentControl sender)
         {
-            return new OpStatus(OpStatus.eErrorCode.ErrorOther, "#error N.Y.I", string.Empty);
+            return new OpStatus(OpStatus.eErrorCode.Unknown, "#error N.Y.I", string.Empty);
         }
 
         public void RefreshAll()
@@ -743,7 +743,7 @@ namespace Bureau
             if ((ix < 0) ||
                 (ix >= BusinessObjectList.Count))
             {
-                return new OpStatus(OpStatus.eErrorCode.ErrorOther, "Hittar inte post att ta bort.");
+                return new OpStatus(OpStatus.eErrorCode.Unknown, "Hittar inte post att ta bort.");
             }
 
             BusinessObject businessObject = BusinessObjectList.GetAt(ix);
@@ -759,7 +759,7 @@ namespace Bureau
             string errorMessage ;
             if (!businessObject.ValidateBeforeDelete(serverBLL, out errorMessage))
             {
-                status = new OpStatus(OpStatus.eErrorCode.ErrorOther, errorMessage);
+                status = new OpStatus(OpStatus.eErrorCode.Unknown, errorMessage);
             }
             else
             {
@@ -912,7 +912,7 @@ namespace Bureau
             }
             catch (Exception ex)
             {
-                status = new OpStatus(OpStatus.eErrorCode.ErrorOther, "Ändringarna gick inte att spara",
+                status = new OpStatus(OpStatus.eErrorCode.Unknown, "Ändringarna gick inte att spara",
                                             "Exception in CommitChangesOrNewRecord: " + ex.ToString());
             }
 

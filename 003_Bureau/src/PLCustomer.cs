@@ -204,7 +204,7 @@ namespace Bureau
 
 							// Gör den hittade förälder till GroupParent, så vi syns i Grid:en
 							groupParent.IsGroupParent = true;
-							groupParent.IsGroupParentExpanded = Customer.GroupParentExpanded.Yes;
+							groupParent.IsGroupParentExpanded = Customer.GroupParentExpanded.ExpandedFrozen;
 						}
 						else
 						{
@@ -310,7 +310,7 @@ namespace Bureau
 							groupParent.IsGroupParent = true;
 							// A parent found in the list is marked as parent and expanded, so its
 							// members show under it.
-							groupParent.IsGroupParentExpanded = Customer.GroupParentExpanded.Yes;
+							groupParent.IsGroupParentExpanded = Customer.GroupParentExpanded.ExpandedFrozen;
 						}
 						else
 						{
@@ -434,8 +434,8 @@ namespace Bureau
 			// Without a VAT and employment tax mission the SKD type is forced to NoSkd, and
 			// because of that the SKD program user is cleared below as well.
 			if (Selected.MissionSelections.VATAndEmploymentTaxes.HasMission == false)
-				Selected.SkdType = Customer.SkdTypeEnum.NoSkd;
-			if (Selected.SkdType != Customer.SkdTypeEnum.Fixed)
+				Selected.SkdType = Customer.SkdTypeEnum.NotUsed;
+			if (Selected.SkdType != Customer.SkdTypeEnum.eSKDBureau)
 				Selected.SkdProgramUserId = null;
 			// An unmarried customer keeps no spouse personal number.
 			if (Selected.CivilStatus == Customer.CivilStatusEnum.Unmarried)

@@ -195,9 +195,9 @@ namespace Bureau
       {
           Selected.Validate(App.BureauServerAPI);
           // Inactive users may have no work e-mail; every other status requires one.
-          if (Selected.EmailWork.IsEmpty() && Selected.ProgramUserStatus!= BureauServer.BusinessObjects.ProgramUser.ProgramUserStatusEnum.Inactive)
+          if (Selected.EmailWork.IsEmpty() && Selected.ProgramUserStatus!= BureauServer.BusinessObjects.ProgramUser.ProgramUserStatusEnum.InActive)
           {
-              Selected.AddErrorDescription(ProgramUser.Fld.EmailWork, "E-postadress saknas.");
+              Selected.AddErrorDescription("EmailWork", "E-postadress saknas.");
           }
           else
           {
@@ -205,7 +205,7 @@ namespace Bureau
               {
                 if (!Selected.EmailWork.IsValidEmail())
                 {
-                    Selected.AddErrorDescription(ProgramUser.Fld.EmailWork, (String.Format("E-postadressen {0} är ofullständig eller inte giltig.", Selected.EmailWork)));
+                    Selected.AddErrorDescription("EmailWork", (String.Format("E-postadressen {0} är ofullständig eller inte giltig.", Selected.EmailWork)));
                 }
                 // Uniqueness is checked only for active users or users linked online, so two
                 // inactive users may share an address.
@@ -213,7 +213,7 @@ namespace Bureau
                 {
                     if (App.BureauServerAPI.ProgramUsers.IsEmailWorkUsed(Selected.EmailWork, Selected.ProgramUserId))
                     {
-                        Selected.AddErrorDescription(ProgramUser.Fld.EmailWork, (String.Format("E-postadressen {0} är redan angiven för en annan medarbetare. Två medarbetare kan inte ha samma e-postadress.", Selected.EmailWork)));
+                        Selected.AddErrorDescription("EmailWork", (String.Format("E-postadressen {0} är redan angiven för en annan medarbetare. Två medarbetare kan inte ha samma e-postadress.", Selected.EmailWork)));
                     }
                 }
               }
@@ -232,7 +232,7 @@ namespace Bureau
           {
              // Validation is repeated here because the object saved can differ from Selected; on
              // error no row is inserted and the id is empty.
-             opStatus = new OpStatus(OpStatus.eErrorCode.BusinessObjectError, "Fel vid skapa medarbetare:\r\n" + updatedBO.GetErrorTexts());
+             opStatus = new OpStatus(OpStatus.eErrorCode.Unknown, "Fel vid skapa medarbetare:\r\n" + updatedBO.GetErrorTexts());
              newUniqueId = Guid.Empty;
           }
           else
@@ -256,12 +256,12 @@ namespace Bureau
 	      ProgramUser originalBO = updatedBO.OriginalBusinessObject as ProgramUser;
          // Read before saving, from the snapshot made by CloneSelected; originalBO must exist or
          // this line throws.
-         bool executeOnlineSynch = updatedBO.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.Inactive && originalBO.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.Active;
+         bool executeOnlineSynch = updatedBO.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.InActive && originalBO.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.Active;
          updatedBO.Validate(App.BureauServerAPI);
          OpStatus opStatus;
          if(updatedBO.HasError)
          {
-            opStatus = new OpStatus(OpStatus.eErrorCode.BusinessObjectError, "Fel vid spara medarbetare:\r\n" + updatedBO.GetErrorTexts(), String.Empty);
+            opStatus = new OpStatus(OpStatus.eErrorCode.Unknown, "Fel vid spara medarbetare:\r\n" + updatedBO.GetErrorTexts(), String.Empty);
          }
          else
          {
@@ -297,7 +297,7 @@ namespace Bureau
             {
                if (pu.OnlineUserGuid != null)
                {
-                  return new OpStatus(OpStatus.eErrorCode.Failed,
+                  return new OpStatus(OpStatus.eErrorCode.Unknown,
                      "Det gick inte att ta bort medarbetaren.\n\n" +
                      "Försök igen när ni återfått kontakten med Vismas internettjänster,\n" +
                      "eller sätt medarbetaren till Inaktiv.");

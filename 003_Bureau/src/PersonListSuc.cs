@@ -122,21 +122,21 @@ namespace Bureau
                 List<ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>> comboSource = new List<ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>>() {
                     new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.All, "<Alla>"), 
                     new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.MainContact, "Huvudkontakt"), 
-                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.VD, "VD"), 
-                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.ViceVD, "Vice VD"),
-                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.ResponsibleForEconomy, "Ekonomiansvarig"),
-                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.SigningAuthority, "Firmatecknare"),
-                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.CoOwner, "Ägare/delägare"),
-                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.Director, "Styrelseordförande"),
+                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.CEO, "VD"), 
+                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.ViceCEO, "Vice VD"),
+                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.FinanceManager, "Ekonomiansvarig"),
+                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.Authorized2Sign, "Firmatecknare"),
+                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.CompanyOwner, "Ägare/delägare"),
+                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.ChairMan, "Styrelseordförande"),
                     new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.BoardMember, "Styrelseledamot"),  
-                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.DeputyBoardmember, "Styrelsesuppleant"),  
-                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.WorkerRepresentative, "Arbetstagarrepresentant"),  
+                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.DeputyBoardMember, "Styrelsesuppleant"),  
+                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.EmployeeRepresentative, "Arbetstagarrepresentant"),  
                     new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.AuthorizedAuditor, "Auktoriserad revisor"),  
-                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.RegisteredAuditor, "Godkänd revisor"),  
-                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.AssistantAuditor, "Revisorssuppleant"),
-                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.AccountingConsultant, "Redovisningskonsult"),  
+                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.ApprovedAuditor, "Godkänd revisor"),  
+                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.DeputyAuditor, "Revisorssuppleant"),
+                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.AccountAuditor, "Redovisningskonsult"),  
                     new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.Board, "Styrelse"),  
-                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.Auditor, "Revisorer")
+                    new ComboBoxEntryGeneric<PersonListSelection.RoleEnum, string>(PersonListSelection.RoleEnum.Auditors, "Revisorer")
                     };
                 RoleCombo.ItemsSource = comboSource;
                 RoleCombo.DisplayMemberPath = "Text";
@@ -145,8 +145,8 @@ namespace Bureau
 
                 List<ComboBoxEntryGeneric<PersonListSelection.IncomeTaxEnum, string>> incomeTaxComboSource = new List<ComboBoxEntryGeneric<PersonListSelection.IncomeTaxEnum, string>>() {
                     new ComboBoxEntryGeneric<PersonListSelection.IncomeTaxEnum, string>(PersonListSelection.IncomeTaxEnum.All, "<Alla>"), 
-                    new ComboBoxEntryGeneric<PersonListSelection.IncomeTaxEnum, string>(PersonListSelection.IncomeTaxEnum.True, "Ja"), 
-                    new ComboBoxEntryGeneric<PersonListSelection.IncomeTaxEnum, string>(PersonListSelection.IncomeTaxEnum.False, "Nej")
+                    new ComboBoxEntryGeneric<PersonListSelection.IncomeTaxEnum, string>(PersonListSelection.IncomeTaxEnum.Checked, "Ja"), 
+                    new ComboBoxEntryGeneric<PersonListSelection.IncomeTaxEnum, string>(PersonListSelection.IncomeTaxEnum.NotChecked, "Nej")
                     };
                 incomeTaxCombo.ItemsSource = incomeTaxComboSource;
                 incomeTaxCombo.DisplayMemberPath = "Text";
@@ -352,7 +352,7 @@ namespace Bureau
                 // Only one kind of value input is visible at a time, depending on the field type.
                 // FormerIdOrSimilar shows the text box but disabled.
                 UserFieldTextValueCombo.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Alternative) ? Visibility.Visible : Visibility.Hidden;
-                UserFieldTextValue.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.FormerIdOrSimilar) ? Visibility.Visible : Visibility.Hidden;
+                UserFieldTextValue.Visibility = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text) || UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.NotSelected) ? Visibility.Visible : Visibility.Hidden;
                 UserFieldTextValue.IsEnabled = UserSelection.IsUserFieldValueControlVisible(UserFieldDefinition.DataTypeEnum.Text);
 
                 // The "from" controls use Hidden and keep their space, while the "to" controls use
@@ -378,7 +378,7 @@ namespace Bureau
                     // When the filter is not in use, any change except the radio button itself
                     // sets the radio button to "don't use selection".
                     if (!UserSelection.UseSelection && !e.PropertyName.Equals("UseSelectionRB"))
-                        UserSelection.UseSelectionRB = PersonListSelection.RBUseSelection.RBDontUseSelection;
+                        UserSelection.UseSelectionRB = PersonListSelection.RBUseSelection.NoSelection;
                 }
                 catch
                 {

@@ -388,7 +388,7 @@ namespace Bureau
 							"Antal kontakter: %d",
 							false,
 							string.Empty,
-							dlg.OutputDevice, dlg.PrintPreview, useColorPrinter: true);
+							dlg.OutputDevice, dlg.PrintPreview, true);
 						}
 						break;
 
@@ -525,7 +525,7 @@ namespace Bureau
 		protected override void HandleDeleteCanExecute(object sender, CanExecuteRoutedEventArgs e)
 		{
 			// Person behörighet
-			if (App.HasAuthority(AuthorityItemEnum.Person_Delete) == false)
+			if (App.HasAuthority(AuthorityItemEnum.DeletePerson) == false)
 			{
 				e.CanExecute = false;
 				return;

@@ -59,7 +59,7 @@ namespace Bureau
       {
          // The maximum length of the title column comes from the database table definition, so
          // entry stops at the column size.
-         DatabaseDef.DbTableDefinition tableDef = DatabaseDef.GetDbTableDefinition(DatabaseDef.TableId.Post);
+         DatabaseDef.DbTableDefinition tableDef = DatabaseDef.GetDbTableDefinition(DatabaseDef.TableId.Posts);
 
 
          // Must be filled before InitializeComponent and before the base constructor reads FldList
@@ -68,13 +68,13 @@ namespace Bureau
          {
             new ListFieldEntry()
             {
-               Hdr = "Befattning", Fld = Post.Fld.PostName, Width=new DataGridLength(220),
-               MaxLength=tableDef.GetTextBoxMaxInputLength(Post.Fld.PostName),
+               Hdr = "Befattning", Fld = "PostName", Width=new DataGridLength(220),
+               MaxLength=tableDef.GetTextBoxMaxInputLength("PostName"),
                LoadedEventHandler = DataGridTextBox_Loaded
             },
             new ListFieldEntry()
             {
-               Hdr = "Aktiv", Fld = Post.Fld.Active, ColumnControl=WPFUtil.DataGrid.ColumnControl.DataGridCheckBox, 
+               Hdr = "Aktiv", Fld = "Active", ColumnControl=WPFUtil.DataGrid.ColumnControl.DataGridCheckBox, 
                LoadedEventHandler = DataGridCheckBox_Loaded
             }
          };

@@ -52,28 +52,28 @@ namespace Bureau
 		protected List<AccessRightsEntry> accessRightsTab = new List<AccessRightsEntry>
 		{
 			new AccessRightsEntry(ProgramUser.AccessRightsEnum.User, ProgramUser.GetAccessRightsText(ProgramUser.AccessRightsEnum.User)),
-			new AccessRightsEntry(ProgramUser.AccessRightsEnum.BranchAdmin, ProgramUser.GetAccessRightsText(ProgramUser.AccessRightsEnum.BranchAdmin)),
-			new AccessRightsEntry(ProgramUser.AccessRightsEnum.BranchAdminInCharge, ProgramUser.GetAccessRightsText(ProgramUser.AccessRightsEnum.BranchAdminInCharge))
+			new AccessRightsEntry(ProgramUser.AccessRightsEnum.CustomerAdm, ProgramUser.GetAccessRightsText(ProgramUser.AccessRightsEnum.CustomerAdm)),
+			new AccessRightsEntry(ProgramUser.AccessRightsEnum.BureauAdm, ProgramUser.GetAccessRightsText(ProgramUser.AccessRightsEnum.BureauAdm))
 		};
 		protected List<RevisionEntry> revisionTab = new List<RevisionEntry>
 		{
-			new RevisionEntry(ProgramUser.RevisionEnum.RevisorNotApproved, ProgramUser.GetRevisionText(ProgramUser.RevisionEnum.RevisorNotApproved)),
-			new RevisionEntry(ProgramUser.RevisionEnum.RevisorApproved, ProgramUser.GetRevisionText(ProgramUser.RevisionEnum.RevisorApproved)),
-			new RevisionEntry(ProgramUser.RevisionEnum.ApprovedAuthorizedPublicAccountant, ProgramUser.GetRevisionText(ProgramUser.RevisionEnum.ApprovedAuthorizedPublicAccountant)),
-			new RevisionEntry(ProgramUser.RevisionEnum.ApprovedAuthorizedPublicAccountantInCharge, ProgramUser.GetRevisionText(ProgramUser.RevisionEnum.ApprovedAuthorizedPublicAccountantInCharge))
+			new RevisionEntry(ProgramUser.RevisionEnum.No, ProgramUser.GetRevisionText(ProgramUser.RevisionEnum.No)),
+			new RevisionEntry(ProgramUser.RevisionEnum.Approved, ProgramUser.GetRevisionText(ProgramUser.RevisionEnum.Approved)),
+			new RevisionEntry(ProgramUser.RevisionEnum.Authorized, ProgramUser.GetRevisionText(ProgramUser.RevisionEnum.Authorized)),
+			new RevisionEntry(ProgramUser.RevisionEnum.Accounting, ProgramUser.GetRevisionText(ProgramUser.RevisionEnum.Accounting))
 		};
 		protected List<InterbranchAssociationEntry> interbranchAssociationTab = new List<InterbranchAssociationEntry>{
-            new InterbranchAssociationEntry(ProgramUser.InterbranchAssociationEnum.None, ProgramUser.GetInterbranchAssociationText(ProgramUser.InterbranchAssociationEnum.None)),
-            new InterbranchAssociationEntry(ProgramUser.InterbranchAssociationEnum.BranchConnectionGroupMember, ProgramUser.GetInterbranchAssociationText(ProgramUser.InterbranchAssociationEnum.BranchConnectionGroupMember)),
-            new InterbranchAssociationEntry(ProgramUser.InterbranchAssociationEnum.InformationAdmin, ProgramUser.GetInterbranchAssociationText(ProgramUser.InterbranchAssociationEnum.InformationAdmin))
+            new InterbranchAssociationEntry(ProgramUser.InterbranchAssociationEnum.No, ProgramUser.GetInterbranchAssociationText(ProgramUser.InterbranchAssociationEnum.No)),
+            new InterbranchAssociationEntry(ProgramUser.InterbranchAssociationEnum.FAR, ProgramUser.GetInterbranchAssociationText(ProgramUser.InterbranchAssociationEnum.FAR)),
+            new InterbranchAssociationEntry(ProgramUser.InterbranchAssociationEnum.SRF, ProgramUser.GetInterbranchAssociationText(ProgramUser.InterbranchAssociationEnum.SRF))
         };
 		protected List<ProgramUserStatusEntry> statusTab = new List<ProgramUserStatusEntry>{
             new ProgramUserStatusEntry(ProgramUser.ProgramUserStatusEnum.Active, ProgramUser.GetStatusText(ProgramUser.ProgramUserStatusEnum.Active)),
-            new ProgramUserStatusEntry(ProgramUser.ProgramUserStatusEnum.Inactive, ProgramUser.GetStatusText(ProgramUser.ProgramUserStatusEnum.Inactive))};
+            new ProgramUserStatusEntry(ProgramUser.ProgramUserStatusEnum.InActive, ProgramUser.GetStatusText(ProgramUser.ProgramUserStatusEnum.InActive))};
 			
 		protected List<ProgramUserStatusEntry> statusWithDeleteTab = new List<ProgramUserStatusEntry>{
             new ProgramUserStatusEntry(ProgramUser.ProgramUserStatusEnum.Active, "Aktiv"),
-            new ProgramUserStatusEntry(ProgramUser.ProgramUserStatusEnum.Inactive, "Inaktiv"),
+            new ProgramUserStatusEntry(ProgramUser.ProgramUserStatusEnum.InActive, "Inaktiv"),
 			new ProgramUserStatusEntry(ProgramUser.ProgramUserStatusEnum.Deleted, "Borttagen")};
 		#endregion combotabs
 
@@ -131,7 +131,7 @@ namespace Bureau
 
 				if(App.CurrentSession.ServerDatabase)
 				{
-					if(App.HasAuthority(AuthorityItemEnum.MaintainPosts))
+					if(App.HasAuthority(AuthorityItemEnum.ShowPosts))
 					{
 						postCombo.InitButton("Ny/ändra...", postCombo_ComboDialogClick);
 					}
@@ -328,17 +328,17 @@ namespace Bureau
 			{
 				// Logged in administrator is not allowed to alter other administrators.
 				if(App.CurrentSession.ProgramUser.ProgramUserId != _pLProgramUser.Selected.ProgramUserId &&
-					!App.HasAuthority(AuthorityItemEnum.CanMaintainAdministrators))
+					!App.HasAuthority(AuthorityItemEnum.UpdateOtherProgramUser))
 				{
 					Message.Info("Du saknar behörighet att ändra inställningar för andra medarbetare.");
 					return false;
 				}
-				if(sender.Equals(ProgramUserStatusCombo) && !App.HasAuthority(AuthorityItemEnum.CanChangeSetStatus))
+				if(sender.Equals(ProgramUserStatusCombo) && !App.HasAuthority(AuthorityItemEnum.ChangeProgramUserStatus))
 				{
 					Message.Info("Endast byråadministratör får ändra detta fält.");
 					return false;
 				}
-				if(sender.Equals(accessRightsCombo) && !App.HasAuthority(AuthorityItemEnum.CanChangeStatus))
+				if(sender.Equals(accessRightsCombo) && !App.HasAuthority(AuthorityItemEnum.ChangeOwnaccessRights))
 				{
 					Message.Info("Du saknar behörighet att ändra inställningar för detta fält.");
 					return false;
@@ -391,7 +391,7 @@ namespace Bureau
 			if(sender.Equals(accessRightsCombo))
 			{
 				// Old setting for comparison:
-				if(_pLProgramUser.Selected.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.BranchAdminInCharge))
+				if(_pLProgramUser.Selected.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.BureauAdm))
 				{
 					// Administers for branch may not denie administrator rights on him self
 					if(IsFirstProgramUser || _pLProgramUser.Selected.ProgramUserId.Equals(App.CurrentSession.ProgramUser.ProgramUserId))
@@ -402,7 +402,7 @@ namespace Bureau
 				}
 
 				// Only admins are allowed by non admins to change access rights
-				if(!App.CurrentSession.ProgramUser.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.BranchAdminInCharge))
+				if(!App.CurrentSession.ProgramUser.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.BureauAdm))
 				{
 					Message.Error("Endast byråadministratörer har tillåtelse att ändra behörighet.");
 					return false;
@@ -418,7 +418,7 @@ namespace Bureau
 				// without one.
 				if(_pLProgramUser.Selected.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.Active)
 				{
-					if(_pLProgramUser.Selected.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.BranchAdminInCharge))
+					if(_pLProgramUser.Selected.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.BureauAdm))
 					{
 						// Administers for branch may not denie administrator rights on him self
 						if(IsFirstProgramUser || _pLProgramUser.Selected.ProgramUserId.Equals(App.CurrentSession.ProgramUser.ProgramUserId))
@@ -538,7 +538,7 @@ namespace Bureau
 
 			// The link is shown to anyone allowed to change online settings. It is enabled only
 			// for employees who already have an online account.
-			bool CanChangeOnlineAccount = App.CurrentSession.Bureau.UsesOnline && App.CurrentSession.ProgramUser != null && App.HasAuthority(AuthorityItemEnum.CanChangeOnlineSettings);
+			bool CanChangeOnlineAccount = App.CurrentSession.Bureau.UsesOnline && App.CurrentSession.ProgramUser != null && App.HasAuthority(AuthorityItemEnum.LinkSettingsVO);
 
 			bool hasOnlineUserGuid = CanChangeOnlineAccount && _pLProgramUser.Selected != null && _pLProgramUser.Selected.OnlineUserGuid != null;
 
@@ -615,7 +615,7 @@ namespace Bureau
 						{
 							if(App.CurrentSession.ProgramUser == null || App.CurrentSession.ProgramUser.ProgramUserId != _pLProgramUser.Selected.ProgramUserId)
 							{
-								if(!App.HasAuthority(AuthorityItemEnum.CanChangePasswordOnOthers))
+								if(!App.HasAuthority(AuthorityItemEnum.ChangePasswordOther))
 								{
 									changePasswordButton.IsEnabled = false;
 								}
@@ -655,7 +655,7 @@ namespace Bureau
 			PLRecalcableHelper.SetQuerySaveIsNotNeeded();
 
 			bool changingOtherUser = false;
-			if(App.CurrentSession.ProgramUser != null && _pLProgramUser.Selected.ProgramUserId != App.CurrentSession.ProgramUser.ProgramUserId && App.HasAuthority(AuthorityItemEnum.CanChangePasswordOnOthers))
+			if(App.CurrentSession.ProgramUser != null && _pLProgramUser.Selected.ProgramUserId != App.CurrentSession.ProgramUser.ProgramUserId && App.HasAuthority(AuthorityItemEnum.ChangePasswordOther))
 			{
 				changingOtherUser = true;
 			}

@@ -460,7 +460,7 @@ namespace Bureau
         /// </summary>
         protected override void HandleCopyCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            if (!App.HasAuthority(AuthorityItemEnum.EditProgramUser))
+            if (!App.HasAuthority(AuthorityItemEnum.UpdateOtherProgramUser))
             {
                 e.CanExecute = false;
                 return;
@@ -469,7 +469,7 @@ namespace Bureau
         }
         protected override void HandleNewCanExecute(object sender, CanExecuteRoutedEventArgs e)
         {
-            if (!App.HasAuthority(AuthorityItemEnum.EditProgramUser))
+            if (!App.HasAuthority(AuthorityItemEnum.UpdateOtherProgramUser))
             {
                 e.CanExecute = false;
                 return;
@@ -481,7 +481,7 @@ namespace Bureau
         {
             // Delete is guarded by EditInactiveProgramUser, not EditProgramUser, since a delete
             // may end as inactivation.
-            if (!App.HasAuthority(AuthorityItemEnum.EditInactiveProgramUser))
+            if (!App.HasAuthority(AuthorityItemEnum.UpdateOtherProgramUser))
             {
                 e.CanExecute = false;
                 return;
@@ -521,12 +521,12 @@ namespace Bureau
                 bool fullyDeleted = opStatus.IsOK; // store this information since we then know if we are inactivatiing the user instead.
                 // A failed delete validation means the user is still linked to data in the
                 // program, so inactivation is offered instead; any other failure is only reported.
-                if (opStatus.ErrorCode == BureauServer.OpStatus.eErrorCode.FailedDBValidationForDelete)
+                if (opStatus.ErrorCode == BureauServer.OpStatus.eErrorCode.Referenced)
                 {
                     if (Message.Query(String.Format("{0} går inte att ta bort eftersom den här medarbetaren har kopplingar till funktioner i programmet. Du kan däremot byta status på medarbetaren till \"Inaktiv\".Genom att byta status till \"Inaktiv\" kommer {0} att tas bort på de kunder där den här medarbetaren deltar i uppdrag och/eller har program eller tjänster.\r\n\r\nTips! Om du vill se vilka kunders uppdrag den här medarbetaren deltar i, gå till medarbetaren och välj fliken \"Arbetsuppgifter\".\r\n\r\nVill du sätta statusen \"Inaktiv\" på den här medarbetaren?", pu.DisplayName), MessageBoxButton.YesNo, MessageBoxResult.Yes) == MessageBoxResult.Yes)
                     {
                         pu.PrepareForUpdate();
-                        pu.ProgramUserStatus = ProgramUser.ProgramUserStatusEnum.User_NotActive;
+                        pu.ProgramUserStatus = ProgramUser.ProgramUserStatusEnum.InActive;
 
                         // Spara med kvittens
                         opStatus = this.plProgramUser.CommitChangesOrNewRecord(this, pu, this.plProgramUser.EntityListSelectedIndex, true);
@@ -548,9 +548,9 @@ namespace Bureau
                 {
                     // Set the Online sync status to flag the user for the right type of deletion
                     if (fullyDeleted)
-                        deletedPu.ProgramUserStatus = ProgramUser.ProgramUserStatusEnum.User_Deleted;
+                        deletedPu.ProgramUserStatus = ProgramUser.ProgramUserStatusEnum.Deleted;
                     else
-                        deletedPu.ProgramUserStatus = ProgramUser.ProgramUserStatusEnum.User_NotActive;
+                        deletedPu.ProgramUserStatus = ProgramUser.ProgramUserStatusEnum.InActive;
 
                     // Make sure ManageEmployees can call IsUpdated
                     deletedPu.OriginalBusinessObject = null;

@@ -118,7 +118,7 @@ namespace Bureau
 					// The getter never returns what was set; the setter only writes Hdr from the
 					// mission's short display name, so ColMsn is a write-only way to label the
 					// column.
-					return MissionEnum.Unknown;
+					return MissionEnum.NotUsed;
 				}
 				set {
 					Hdr = Mission.GetDisplayShortName(value);

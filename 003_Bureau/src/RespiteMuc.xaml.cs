@@ -45,7 +45,7 @@ namespace Bureau {
         protected SearchComboHelper searchComboHelper = new SearchComboHelper();
         public static List<CustomerListSuc.CustomerTypesSelectionEntry> customerTypes = new List<CustomerListSuc.CustomerTypesSelectionEntry>
             {   new CustomerListSuc.CustomerTypesSelectionEntry((short) 0, "<Alla>"),
-                new CustomerListSuc.CustomerTypesSelectionEntry(Customer.CustomerTypeEnum.Enskildfirma, "Enskilda firmor"),
+                new CustomerListSuc.CustomerTypesSelectionEntry(Customer.CustomerTypeEnum.EnskildFirma, "Enskilda firmor"),
                 new CustomerListSuc.CustomerTypesSelectionEntry(Customer.CustomerTypeEnum.Privatperson, "Privatpersoner")
             };
 
@@ -325,7 +325,7 @@ namespace Bureau {
             bool OldUseSelectionStatus = UserSelection.LockSelectionUpdate;
             UserSelection.LockSelectionUpdate = true;
 
-            ProgramUser.AccessRightsEnum currUserAccessRights = ProgramUser.AccessRightsEnum.Normaluser;
+            ProgramUser.AccessRightsEnum currUserAccessRights = ProgramUser.AccessRightsEnum.User;
             if (App.CurrentSession.ProgramUser != null)
                 currUserAccessRights = (ProgramUser.AccessRightsEnum)App.CurrentSession.ProgramUser.AccessRights;
 
@@ -333,7 +333,7 @@ namespace Bureau {
             // Normal users can only see their own customers. The selection is forced on with the
             // user fixed to themselves, and the radio buttons and combo are hidden or disabled so
             // this cannot be changed.
-            if (currUserAccessRights.Equals(ProgramUser.AccessRightsEnum.Normaluser)) {
+            if (currUserAccessRights.Equals(ProgramUser.AccessRightsEnum.User)) {
                 rbUseSelection.Visibility = Visibility.Collapsed;
                 rbNotUseSelection.Visibility = Visibility.Collapsed;
 
@@ -537,7 +537,7 @@ namespace Bureau {
             if (printSelectionDialog.ShowDialog(this) == DialogResult.Cancelled)
                 return;
 
-            PrintDevice device = printSelectionDialog.OutputDevice;
+            Print.OutputDeviceEnum device = printSelectionDialog.OutputDevice;
 
             using (new WaitCursor()) {
                 if (printSelectionDialog.TypeOfPrint == PrintSelectionDialog.TypeOfPrintEnum.List) {
@@ -636,7 +636,7 @@ namespace Bureau {
                 return;
 
             // Kontrollera auktorisering
-            if (!App.HasAuthority(AuthorityItemEnum.WithAdministratorialFeatures)) {
+            if (!App.HasAuthority(AuthorityItemEnum.CreateCancelRespite)) {
                 Message.Error("Du måste ha behörighet kundadministratör eller byråadministratör för att skapa byråanstånd.");
                 return;
             }
@@ -810,7 +810,7 @@ namespace Bureau {
             // Only customers set to bureau-seeks-respite are kept. They are sorted by OrgNo so
             // that equal numbers end up next to each other; the duplicate check below only
             // compares with the previous row.
-            sortedRespiteListRows = sortedRespiteListRows.FindAll(clr => clr.Customer.RespiteType == (int)Customer.RespiteTypeEnum.ByraSokerAnstand);
+            sortedRespiteListRows = sortedRespiteListRows.FindAll(clr => clr.Customer.RespiteType == Customer.RespiteTypeEnum.BureauRespite);
             sortedRespiteListRows.Sort(CompareByOrgNo);
             // Customers with a signed respite-claimed checkpoint have already been sent and are
             // left out, so one run does not claim them twice.
@@ -1041,7 +1041,7 @@ namespace Bureau {
         /// Ångra sändningen av byråanstånd.
         /// </summary>
         private void btnCancelRespite_Click(object sender, System.Windows.RoutedEventArgs e) {
-            if (!App.HasAuthority(AuthorityItemEnum.WithAdministratorialFeatures)) {
+            if (!App.HasAuthority(AuthorityItemEnum.CreateCancelRespite)) {
                 Message.Error("Du måste ha behörighet kundadministratör eller byråadministratör för att ångra byråanstånd.");
                 return;
             }
@@ -1227,7 +1227,7 @@ namespace Bureau {
                     // Turning the selection off also sets the radio state to "No", unless the
                     // radio change is what raised this event.
                     if (!UserSelection.UseSelection && !e.PropertyName.Equals("UseSelectionRB"))
-                        UserSelection.UseSelectionRB = SelectionBase.RBUseSelection.No;
+                        UserSelection.UseSelectionRB = SelectionBase.RBUseSelection.NoSelection;
 
                     if (e.PropertyName.Equals("ProgramUser")) {
                         this.HandleProgramUserRole();

@@ -47,7 +47,7 @@ namespace Bureau
 		protected SearchComboHelper searchComboHelper = new SearchComboHelper();
 		public static List<CustomerListSuc.MissionSelectionEntry> missionTypesForTaskNotice = new List<CustomerListSuc.MissionSelectionEntry>()
 		{
-			new CustomerListSuc.MissionSelectionEntry(MissionEnum.All, "<Alla>"),
+			new CustomerListSuc.MissionSelectionEntry(MissionEnum.NotUsed, "<Alla>"),
 			new CustomerListSuc.MissionSelectionEntry(MissionEnum.Accounting, "Redovisning"),
 			new CustomerListSuc.MissionSelectionEntry(MissionEnum.Salaries, "Lönehantering"),
 			new CustomerListSuc.MissionSelectionEntry(MissionEnum.IncomeTaxes, "Deklaration")
@@ -204,7 +204,7 @@ namespace Bureau
 					if (!UserSelection.UseSelection &&
 						!e.PropertyName.Equals("UseSelectionRB"))
 					{
-						UserSelection.UseSelectionRB = TaskNoticeSelection.RBUseSelection.SelectionNotUsed;
+						UserSelection.UseSelectionRB = TaskNoticeSelection.RBUseSelection.NoSelection;
 					}
 
 					if (e.PropertyName.Equals("ProgramUser"))
@@ -459,7 +459,7 @@ namespace Bureau
 				// and the export read it afterwards.
 				foreach (Customer customer in App.BureauServerAPI.Customers.GetListForTaskNotice(customerListSelection, out programUserDictionary))
 				{
-					if (customer.CustomerStatus == CustomerStatusEnum.Activated &&
+					if (customer.CustomerStatus == CustomerStatusEnum.Active &&
 							CustomerHasTaskNoticeMission(customer))
 					{
 						TaskNoticeRow row = new TaskNoticeRow(this, customer, programUserDictionary, DictProgramUserPersNr, ListPersNoNotUnique);
@@ -496,7 +496,7 @@ namespace Bureau
 				customerListSelection.UseSelection = false;
 				foreach (Customer customer in App.BureauServerAPI.Customers.GetListForTaskNotice(customerListSelection, out programUserDictionary))
 				{
-					if (customer.CustomerStatus == CustomerStatusEnum.Activated &&
+					if (customer.CustomerStatus == CustomerStatusEnum.Active &&
 							customer.HasTaskNotice)
 					{
 						TaskNoticeRow row = new TaskNoticeRow(this, customer, programUserDictionary, DictProgramUserPersNr, ListPersNoNotUnique);
@@ -827,7 +827,7 @@ namespace Bureau
 			{
 				return;
 			}
-			if (!App.HasAuthority(ServerBLL.AuthorityItemEnum.Respite_CustomerAdminAndBureauAdmin))
+			if (!App.HasAuthority(ServerBLL.AuthorityItemEnum.CreateCancelRespite))
 			{
 				Message.Error("Du måste ha behörighet kundadministratör eller byråadministratör för att skapa en uppdragssanmälan.");
 				return;
@@ -1807,8 +1807,8 @@ namespace Bureau
 			private bool ProgramUserIsInterbranchAssociation(ProgramUser programUser)
 			{
 				bool isInterbranchAssociation = programUser != null &&
-					(programUser.InterbranchAssociation == InterbranchAssociationEnum.Member ||
-					 programUser.InterbranchAssociation == InterbranchAssociationEnum.MemberUnlicensed);
+					(programUser.InterbranchAssociation == (short)InterbranchAssociationEnum.FAR ||
+					 programUser.InterbranchAssociation == (short)InterbranchAssociationEnum.SRF);
 				if (isInterbranchAssociation)
 				{
 					Guid eM;
@@ -1975,7 +1975,7 @@ namespace Bureau
 				{
 					_isVATReturnsSelected = value;
 					Customer.TaskNoticeVATReturns = value;
-					App.BureauServerAPI.Customers.UpdateTaskNotice(Customer.CustomerId, _isVATReturnsSelected, Customer.TaskNoticeEnum.TaskNoticeVATReturns);
+					App.BureauServerAPI.Customers.UpdateTaskNotice(Customer.CustomerId, _isVATReturnsSelected, Customer.TaskNoticeEnum.VATReturns);
 					taskNoticeMuc.UpdateSentExpiresLabels();
 				}
 			}
@@ -1989,7 +1989,7 @@ namespace Bureau
 				{
 					_isEmployerContributionsSelected = value;
 					Customer.TaskNoticeEmployerContributions = value;
-					App.BureauServerAPI.Customers.UpdateTaskNotice(Customer.CustomerId, _isEmployerContributionsSelected, Customer.TaskNoticeEnum.TaskNoticeEmployerContributions);
+					App.BureauServerAPI.Customers.UpdateTaskNotice(Customer.CustomerId, _isEmployerContributionsSelected, Customer.TaskNoticeEnum.EmployerContributions);
 					taskNoticeMuc.UpdateSentExpiresLabels();
 				}
 			}
@@ -2003,7 +2003,7 @@ namespace Bureau
 				{
 					_isIncomeTaxSelected = value;
 					Customer.TaskNoticeIncomeTax = value;
-					App.BureauServerAPI.Customers.UpdateTaskNotice(Customer.CustomerId, _isIncomeTaxSelected, Customer.TaskNoticeEnum.TaskNoticeIncomeTax);
+					App.BureauServerAPI.Customers.UpdateTaskNotice(Customer.CustomerId, _isIncomeTaxSelected, Customer.TaskNoticeEnum.IncomeTax);
 					taskNoticeMuc.UpdateSentExpiresLabels();
 				}
 			}
@@ -2017,7 +2017,7 @@ namespace Bureau
 				{
 					_isStatementOfIncomeSelected = value;
 					Customer.TaskNoticeStatementOfIncome = value;
-					App.BureauServerAPI.Customers.UpdateTaskNotice(Customer.CustomerId, _isStatementOfIncomeSelected, Customer.TaskNoticeEnum.TaskNoticeStatementOfIncome);
+					App.BureauServerAPI.Customers.UpdateTaskNotice(Customer.CustomerId, _isStatementOfIncomeSelected, Customer.TaskNoticeEnum.StatementOfIncome);
 					taskNoticeMuc.UpdateSentExpiresLabels();
 				}
 			}
@@ -2031,7 +2031,7 @@ namespace Bureau
 				{
 					_isExciseTaxSelected = value;
 					Customer.TaskNoticeExciseTax = value;
-					App.BureauServerAPI.Customers.UpdateTaskNotice(Customer.CustomerId, _isExciseTaxSelected, Customer.TaskNoticeEnum.TaskNoticeExciseTax);
+					App.BureauServerAPI.Customers.UpdateTaskNotice(Customer.CustomerId, _isExciseTaxSelected, Customer.TaskNoticeEnum.ExciseTax);
 					taskNoticeMuc.UpdateSentExpiresLabels();
 				}
 			}
@@ -2045,7 +2045,7 @@ namespace Bureau
 				{
 					_isPeriodicSummarySelected = value;
 					Customer.TaskNoticePeriodicSummary = value;
-					App.BureauServerAPI.Customers.UpdateTaskNotice(Customer.CustomerId, _isPeriodicSummarySelected, Customer.TaskNoticeEnum.TaskNoticePeriodicSummary);
+					App.BureauServerAPI.Customers.UpdateTaskNotice(Customer.CustomerId, _isPeriodicSummarySelected, Customer.TaskNoticeEnum.PeriodicSummary);
 					taskNoticeMuc.UpdateSentExpiresLabels();
 				}
 			}

@@ -217,6 +217,11 @@ namespace WPFUtil.DataGrid
             return String.Empty;
         }
 
+        public static string GetColumnHeaderKey(this System.Windows.Controls.DataGridColumn column)
+        {
+            return WPFUtil.DataGridColumnUtil.DataGridColumnUtil.GetColumnHeaderKey(column);
+        }
+
         /// <summary>
         /// The element itself is tested first. The walk stops with null at a null start or at a
         /// parent that is not a UIElement.

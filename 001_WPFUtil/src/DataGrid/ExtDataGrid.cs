@@ -54,6 +54,28 @@ namespace WPFUtil.DataGrid
     public event MouseButtonEventHandler DataGridCell_PreviewMouseLeftButtonDown;
     public event MouseButtonEventHandler DataGridCell_MouseLeftButtonDown;
 
+    /// <summary>
+    /// Raises the row, cell and column header events above for the ExtDataGrid that holds the
+    /// element (the nearest DataGrid up the visual tree), with the element as sender.
+    /// </summary>
+    static ExtDataGrid()
+    {
+      EventManager.RegisterClassHandler(typeof(DataGridRow), LoadedEvent, new RoutedEventHandler((s, e) => OwnerOf(s)?.OnDataGridRow_Loaded(s, e)));
+      EventManager.RegisterClassHandler(typeof(DataGridRow), PreviewGotKeyboardFocusEvent, new KeyboardFocusChangedEventHandler((s, e) => OwnerOf(s)?.OnDataGridRow_PreviewGotKeyboardFocus(s, e)));
+      EventManager.RegisterClassHandler(typeof(DataGridRow), GotKeyboardFocusEvent, new KeyboardFocusChangedEventHandler((s, e) => OwnerOf(s)?.OnDataGridRow_GotKeyboardFocus(s, e)));
+      EventManager.RegisterClassHandler(typeof(DataGridColumnHeader), LoadedEvent, new RoutedEventHandler((s, e) => OwnerOf(s)?.OnDataGridColumnHeader_Loaded(s, e)));
+      EventManager.RegisterClassHandler(typeof(DataGridCell), LoadedEvent, new RoutedEventHandler((s, e) => OwnerOf(s)?.OnDataGridCell_Loaded(s, e)));
+      EventManager.RegisterClassHandler(typeof(DataGridCell), PreviewKeyDownEvent, new KeyEventHandler((s, e) => OwnerOf(s)?.OnDataGridCell_PreviewKeyDown(s, e)));
+      EventManager.RegisterClassHandler(typeof(DataGridCell), KeyDownEvent, new KeyEventHandler((s, e) => OwnerOf(s)?.OnDataGridCell_KeyDown(s, e)));
+      EventManager.RegisterClassHandler(typeof(DataGridCell), PreviewMouseLeftButtonDownEvent, new MouseButtonEventHandler((s, e) => OwnerOf(s)?.OnDataGridCell_PreviewMouseLeftButtonDown(s, e)));
+      EventManager.RegisterClassHandler(typeof(DataGridCell), MouseLeftButtonDownEvent, new MouseButtonEventHandler((s, e) => OwnerOf(s)?.OnDataGridCell_MouseLeftButtonDown(s, e)));
+    }
+
+    private static ExtDataGrid OwnerOf(object element)
+    {
+      return (element as UIElement).FindVisualParent<System.Windows.Controls.DataGrid>() as ExtDataGrid;
+    }
+
     public void OnDataGridRow_Loaded(object sender, RoutedEventArgs e)
     {
       if (DataGridRow_Loaded != null)

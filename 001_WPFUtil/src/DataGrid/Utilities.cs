@@ -304,7 +304,7 @@ namespace WPFUtil.DataGrid
         /// The result is indexed by DisplayIndex. Only the first column whose SortMemberPath
         /// matches either group-parent name is left out.
         /// </summary>
-        public static List<ColDef> GetColumnDefinitions(System.Windows.Controls.DataGrid dataGrid, bool skipColWithFldNull)
+        public static List<ColDef> GetColumnDefinitions(this System.Windows.Controls.DataGrid dataGrid, bool skipColWithFldNull)
         {
             List<ColDef> ret = new List<ColDef>();
 
@@ -391,7 +391,7 @@ namespace WPFUtil.DataGrid
         /// All rows come from Items in view order, that is sorted and filtered. Selected rows come
         /// in the order of SelectedItems.
         /// </summary>
-        public static string GetItemsAsTabbedString(System.Windows.Controls.DataGrid dataGrid, List<ColDef> colDefs, bool onlySelectedRecord)
+        public static string GetItemsAsTabbedString(this System.Windows.Controls.DataGrid dataGrid, List<ColDef> colDefs, bool onlySelectedRecord = false)
         {
             IEnumerable<object> collection;
             if (onlySelectedRecord)
@@ -409,7 +409,7 @@ namespace WPFUtil.DataGrid
         /// Example: fields "A" and 5 give "A\t5\t\n". A null Fld gives an empty field and a failed
         /// reflection read gives '?'.
         /// </summary>
-        public static string GetIEnumerableAsTabbedString(IEnumerable<object> items, List<ColDef> colDefs)
+        public static string GetIEnumerableAsTabbedString(this IEnumerable<object> items, List<ColDef> colDefs)
         {
             StringBuilder stbResult = new StringBuilder();
 

@@ -292,7 +292,7 @@ namespace WPFUtil.WindowSupport {
 		/// <typeparam name="childItem">The type of the child item.</typeparam>
 		/// <param name="obj">The obj.</param>
 		/// <param name="childName">Name of the child.</param>
-		public static childItem FindVisualChild<childItem>(DependencyObject obj, string childName) where childItem : FrameworkElement {
+		public static childItem FindVisualChild<childItem>(this DependencyObject obj, string childName) where childItem : FrameworkElement {
 			for (int i = 0; i < VisualTreeHelper.GetChildrenCount(obj); i++) {
 				DependencyObject child = VisualTreeHelper.GetChild(obj, i);
 				if (child != null && child is childItem && childName.Equals((child as childItem).Name))

@@ -306,7 +306,7 @@ namespace BureauServer.BusinessObjects
 		/// Default width in pixels. activityType is only read when columnType is Activity; any
 		/// unlisted combination, including unknown activity types, falls back to 110.
 		/// </summary>
-		static public int GetDefaultWidth(ColumnTypeEnum columnType, Activity.ActivityTypeEnum activityType) {
+		static public int GetDefaultWidth(ColumnTypeEnum columnType, Activity.ActivityTypeEnum activityType = Activity.ActivityTypeEnum.None) {
 			switch (columnType) {
 				case ColumnTypeEnum.CustomerNo:						return 60;
 				case ColumnTypeEnum.CustomerName:					return 150;

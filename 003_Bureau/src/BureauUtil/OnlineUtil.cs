@@ -265,7 +265,7 @@ namespace Bureau.BureauUtil
             LogMessageDialog logMessageDlg = new LogMessageDialog();
 
             bool connected = false;
-            if (App.CurrentSession.ProgramUser.AccessRights == BureauServer.BusinessObjects.ProgramUser.BureauAccessRights.BureauAdministrator)
+            if (App.CurrentSession.ProgramUser.AccessRights == (short)BureauServer.BusinessObjects.ProgramUser.AccessRightsEnum.BureauAdm)
             {
                 connected = true;
             }
@@ -1140,7 +1140,7 @@ namespace Bureau.BureauUtil
                                 errorInComming = true;
                                 // An error on an inactive or deleted staff member triggers the
                                 // extra tip at the end of the log.
-                                if (prUser.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.Inactive || prUser.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.Deleted)
+                                if (prUser.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.InActive || prUser.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.Deleted)
                                 {
                                     parseError = true;
                                 }
@@ -1193,7 +1193,7 @@ namespace Bureau.BureauUtil
 
                             // A pending inactivation that got through without errors is cleared,
                             // so the user is not sent again.
-                            if (prUser.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.Inactive && prUser.OnlineInactiveSyncPending && !dontSaveToDB)
+                            if (prUser.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.InActive && prUser.OnlineInactiveSyncPending && !dontSaveToDB)
                             {
                                 prUser.PrepareForUpdate();
                                 prUser.OnlineInactiveSyncPending = false;
@@ -2455,14 +2455,14 @@ namespace Bureau.BureauUtil
 
             switch (App.CurrentSession.OnlineStatus)
             {
-                case OnlineAccessStatus.Online:
+                case OnlineAccessStatus.Accessible:
                     online = true;
                     break;
 
-                case OnlineAccessStatus.Reconnected:
+                case OnlineAccessStatus.Reconnect:
                     Message.Info(string.Format("{0} har återfått kontakten med Vismas internettjänster." +
                         "\r\n\r\nTips! Om du gjort många ändringar i kund- eller medarbetarregistret kan det vara lämpligt att du går in under Kommandomenyn och väljer Synkronisera.", AssemblyInfo.EntryAssemblyProduct));
-                    App.CurrentSession.OnlineStatus = OnlineAccessStatus.Online;
+                    App.CurrentSession.OnlineStatus = OnlineAccessStatus.Accessible;
                     online = true;
                     PLBase.RaiseAppDataAffectedEvent(Application.Current.MainWindow, new AppDataAffectedEventArgs(AppDataAffectedEventArgs.DataAffectedByEnum.OnlineSync,
                         typeof(ProgramUser)));
@@ -2481,7 +2481,7 @@ namespace Bureau.BureauUtil
         /// </summary>
         protected static void OnlineInaccessible()
         {
-            App.CurrentSession.OnlineStatus = OnlineAccessStatus.Offline;
+            App.CurrentSession.OnlineStatus = OnlineAccessStatus.InAccessible;
 
             if (!CheckingAccessToVismaOnline)
             {
@@ -2519,7 +2519,7 @@ namespace Bureau.BureauUtil
                 }
 
                 OnlineUtil.CheckingAccessToVismaOnline = false;
-                App.CurrentSession.OnlineStatus = OnlineAccessStatus.Reconnected;
+                App.CurrentSession.OnlineStatus = OnlineAccessStatus.Reconnect;
             }
         }
     }

@@ -66,7 +66,7 @@ namespace Bureau.Dialogs
 
                 if (!App.IsRunning || HelpUtil.IsDuringGenerateHelpIdFile)
 					return;
-				DBFieldTableId = (short)DBTableObject.DBTableEnum.Bureau;
+				DBFieldTableId = (short)DatabaseDefinition.TableId.Bureaus;
                                 // Edits go to a copy so Cancel leaves App.CurrentSession.Bureau
                                 // untouched; the copy is written back only after a successful
                                 // update in OK_Click.

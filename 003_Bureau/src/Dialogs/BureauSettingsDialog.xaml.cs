@@ -35,7 +35,7 @@ namespace Bureau.Dialogs
 
                 if (!App.IsRunning || HelpUtil.IsDuringGenerateHelpIdFile)
                     return;
-                DBFieldTableId = (short)DBTableObject.DBTableEnum.Bureau;
+                DBFieldTableId = (short)DatabaseDefinition.TableId.Bureaus;
                 BureauWorkCopy = new BureauServer.BusinessObjects.Bureau();
                 ObjectHelper.AssignViaReflection(BureauWorkCopy, App.CurrentSession.Bureau);
                 BureauWorkCopy.PrepareForUpdate();
@@ -71,11 +71,9 @@ namespace Bureau.Dialogs
 
         private void CompanyPathAdmin_Click(object sender, RoutedEventArgs e)
         {
-            WinFormsUtil.CommonDialogs.FolderBrowserDialog dlg = new WinFormsUtil.CommonDialogs.FolderBrowserDialog();
-            dlg.Description = "Välj katalog:";
-            dlg.SelectedPath = BureauWorkCopy.CompanyPathAdmin.IsEmpty() ? GetRegistryKeyAdmin("DefaultCompanyPath") : BureauWorkCopy.CompanyPathAdmin;
-            if (dlg.ShowDialog() == WinFormsUtil.CommonDialogs.DialogResult.OK)
-                BureauWorkCopy.CompanyPathAdmin = dlg.SelectedPath;
+            SelectAdminCompanyDialog dlg = new SelectAdminCompanyDialog(BureauWorkCopy);
+            if (dlg.ShowDialog(this) == DialogResult.OK)
+                BureauWorkCopy.CompanyPathAdmin = dlg.GetSelectedCompanyPathAdmin();
         }
 
         private void OK_Click(object sender, RoutedEventArgs e)

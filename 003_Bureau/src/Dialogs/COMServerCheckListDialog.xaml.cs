@@ -80,17 +80,17 @@ namespace Bureau.Dialogs
             this.customerName.Text = Customer.DisplayName;
 
             this.dueDate.Text = DueDate.ToStringXShortNoSep();
-            // Status is a bit set: each checkbox maps to one CheckList.Status flag, so several
+            // Status is a bit set: each checkbox maps to one COMServer.KlientStatusEnum flag, so several
             // steps can be ticked at once. If Status held only Started and Signed, just those two
             // boxes start checked.
-            this.started.IsChecked = (Status & (int)CheckList.Status.Started) != 0;
-            this.finished.IsChecked = (Status & (int)CheckList.Status.Finished) != 0;
-            this.toCustomer.IsChecked = (Status & (int)CheckList.Status.ToCustomer) != 0;
-            this.signed.IsChecked = (Status & (int)CheckList.Status.Signed) != 0;
-            this.readyToExport.IsChecked = (Status & (int)CheckList.Status.ReadyToExport) != 0;
-            this.exported.IsChecked = (Status & (int)CheckList.Status.Exported) != 0;
-            this.submitted.IsChecked = (Status & (int)CheckList.Status.Submitted) != 0;
-            this.confirmed.IsChecked = (Status & (int)CheckList.Status.Confirmed) != 0;
+            this.started.IsChecked = (Status & (int)MiriVia.COMServer.KlientStatusEnum.StatusStarted) != 0;
+            this.finished.IsChecked = (Status & (int)MiriVia.COMServer.KlientStatusEnum.StatusFinished) != 0;
+            this.toCustomer.IsChecked = (Status & (int)MiriVia.COMServer.KlientStatusEnum.StatusToCustomer) != 0;
+            this.signed.IsChecked = (Status & (int)MiriVia.COMServer.KlientStatusEnum.StatusSigned) != 0;
+            this.readyToExport.IsChecked = (Status & (int)MiriVia.COMServer.KlientStatusEnum.StatusReadyToExport) != 0;
+            this.exported.IsChecked = (Status & (int)MiriVia.COMServer.KlientStatusEnum.StatusExported) != 0;
+            this.submitted.IsChecked = (Status & (int)MiriVia.COMServer.KlientStatusEnum.StatusSubmitted) != 0;
+            this.confirmed.IsChecked = (Status & (int)MiriVia.COMServer.KlientStatusEnum.StatusConfirmed) != 0;
 
             // The income-tax checklist shows one taxation year and the export columns and hides
             // the submitted, confirmed, due date and bureau respite columns. Every other list
@@ -149,14 +149,14 @@ namespace Bureau.Dialogs
             // on OK. A hidden checkbox still adds its flag if it was ticked on load.
             int status = (int) 0;
             // A three-state box with a null value counts the same as unchecked.
-            if (this.started.IsChecked != null) if (this.started.IsChecked == true) status |= (int)CheckList.Status.Started;
-            if (this.finished.IsChecked != null) if (this.finished.IsChecked == true) status |= (int)CheckList.Status.Finished;
-            if (this.toCustomer.IsChecked != null) if (this.toCustomer.IsChecked == true) status |= (int)CheckList.Status.ToCustomer;
-            if (this.signed.IsChecked != null) if (this.signed.IsChecked == true) status |= (int)CheckList.Status.Signed;
-            if (this.readyToExport.IsChecked != null) if (this.readyToExport.IsChecked == true) status |= (int)CheckList.Status.ReadyToExport;
-            if (this.exported.IsChecked != null) if (this.exported.IsChecked == true) status |= (int)CheckList.Status.Exported;
-            if (this.submitted.IsChecked != null) if (this.submitted.IsChecked == true) status |= (int)CheckList.Status.Submitted;
-            if (this.confirmed.IsChecked != null) if (this.confirmed.IsChecked == true) status |= (int)CheckList.Status.Confirmed;
+            if (this.started.IsChecked != null) if (this.started.IsChecked == true) status |= (int)MiriVia.COMServer.KlientStatusEnum.StatusStarted;
+            if (this.finished.IsChecked != null) if (this.finished.IsChecked == true) status |= (int)MiriVia.COMServer.KlientStatusEnum.StatusFinished;
+            if (this.toCustomer.IsChecked != null) if (this.toCustomer.IsChecked == true) status |= (int)MiriVia.COMServer.KlientStatusEnum.StatusToCustomer;
+            if (this.signed.IsChecked != null) if (this.signed.IsChecked == true) status |= (int)MiriVia.COMServer.KlientStatusEnum.StatusSigned;
+            if (this.readyToExport.IsChecked != null) if (this.readyToExport.IsChecked == true) status |= (int)MiriVia.COMServer.KlientStatusEnum.StatusReadyToExport;
+            if (this.exported.IsChecked != null) if (this.exported.IsChecked == true) status |= (int)MiriVia.COMServer.KlientStatusEnum.StatusExported;
+            if (this.submitted.IsChecked != null) if (this.submitted.IsChecked == true) status |= (int)MiriVia.COMServer.KlientStatusEnum.StatusSubmitted;
+            if (this.confirmed.IsChecked != null) if (this.confirmed.IsChecked == true) status |= (int)MiriVia.COMServer.KlientStatusEnum.StatusConfirmed;
             Status = status;
 
             CloseDialog(WPFUtil.Enums.DialogResult.OK);

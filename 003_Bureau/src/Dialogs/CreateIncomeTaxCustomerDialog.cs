@@ -22,7 +22,7 @@ namespace Bureau.Dialogs
 
             this.CustomerNo = customerNo;
             this.DBFieldDataContext = this;
-            this.DBFieldTableId = (short)DBTable.PersonalInfo;
+            this.DBFieldTableId = (short)BureauServer.Database.DatabaseDefinition.TableId.Customers;
 
             this.civilStatus.InitCombo(CustomerFormSuc.civilStatuses, "Text", "Code");
             civilStatus.ColumnUtil.InitHelper(new DataGridColumnUtilHelper());
@@ -77,7 +77,7 @@ namespace Bureau.Dialogs
 
             // OK is allowed only when a civil status other than NONE is picked and the customer
             // number is not empty. This is checked again on every change.
-            this.buttonOK.IsEnabled = this.CivilStatus.Equals(Customer.CivilStatusEnum.NONE) == false && this.customerNo.Text.IsEmpty() == false;
+            this.buttonOK.IsEnabled = this.CivilStatus.Equals(Customer.CivilStatusEnum.NotUsed) == false && this.customerNo.Text.IsEmpty() == false;
         }
     }
 }

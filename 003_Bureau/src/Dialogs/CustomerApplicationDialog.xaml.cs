@@ -235,7 +235,7 @@ namespace Bureau.Dialogs
             List<RoleEntry> roleData = new List<RoleEntry>();
             int rows = 0;
 
-            if (this._selectedApplicationCode != ApplEnum.NONE)
+            if (this._selectedApplicationCode != ApplEnum.Unknown)
 			{
                 SortedList<string, ProgramUser> programUsers = App.BureauServerAPI.ProgramUsers.GetSortedList(false, p => p.Signature);
 
@@ -489,7 +489,7 @@ namespace Bureau.Dialogs
             {
                 
                 // Only a warning; the change is not cancelled.
-                if(App.CurrentSession.ProgramUser.AccessRights.Equals((short)120) && !App.HasAuthority(AuthorityItemEnum.ChangeFormSuc00Payroll00ProgramsProgramsToStartTab, this.Customer) )
+                if(App.CurrentSession.ProgramUser.AccessRights.Equals((short)120) && !App.HasAuthority(AuthorityItemEnum.UpdateCustomerMissionStart, this.Customer) )
                     Message.Info("Du har inte tillräcklig behörighet för att ändra medarbetare på programstart.");
                 
             }

@@ -97,7 +97,7 @@ namespace Bureau.Dialogs
             base.PLChange(sender, e);
             // OK needs a customer type, and for enskild or privat also a civil status other than
             // Invalid.
-            this.buttonOK.IsEnabled = customerType.SelectedIndex >= 0 && (!isEnskOrPrivatSelected || (civilStatus.SelectedIndex >= 0 && (CivilStatusEnum)civilStatus.SelectedValue != CivilStatusEnum.Invalid));
+            this.buttonOK.IsEnabled = customerType.SelectedIndex >= 0 && (!isEnskOrPrivatSelected || (civilStatus.SelectedIndex >= 0 && (CivilStatusEnum)civilStatus.SelectedValue != CivilStatusEnum.NotUsed));
         }
 
         public override void PLRecalc(object sender, System.EventArgs e)

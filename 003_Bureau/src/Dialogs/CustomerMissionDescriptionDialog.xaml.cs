@@ -140,7 +140,7 @@ namespace Bureau.Dialogs {
             //------------------------------------------------------------
             //  Set MaxLength of TextBox Description with AppDatabase
             //------------------------------------------------------------
-            description.MaxLength = AppDatabase.GetTextBoxMaxInputLength((short)Table.Mission, "Description").Value;
+            description.MaxLength = AppDatabase.GetTextBoxMaxInputLength((short)DatabaseDefinition.TableId.CustomerMissions, "Description").Value;
             //------------------------------------------------------------
 
             if (_sourceKeyEvent != null) {

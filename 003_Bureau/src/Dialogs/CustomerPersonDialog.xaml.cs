@@ -78,7 +78,7 @@ namespace Bureau.Dialogs
                     userFieldsUserControl.PLRecalcableHelper = pLRecalcableHelper;
                     userFieldsUserControl.DataContext = this;
 
-                    DBFieldTableId = (short)DBTableId.CustomerPerson;
+                    DBFieldTableId = (short)BureauServer.Database.DatabaseDefinition.TableId.CustomerPersons;
 
                     // Input length limits for share counts and votes.
                     StocksA.MaxLength = 10;
@@ -521,22 +521,22 @@ namespace Bureau.Dialogs
 
             // Only one chairman is allowed; declining the swap resets this person's Post instead
             // of the other's.
-            if (sender == RoleGroups && CustomerPerson.Post == CustomerPerson.PostEnum.Chairman)
+            if (sender == RoleGroups && CustomerPerson.Post == CustomerPerson.PostEnum.ChairMan)
             {
                 foreach (CustomerPerson customerPerson in this.CustomerPersons)
                 {
-                    if (customerPerson.Post == CustomerPerson.PostEnum.Chairman && customerPerson.CustomerPersonId != CustomerPerson.CustomerPersonId)
+                    if (customerPerson.Post == CustomerPerson.PostEnum.ChairMan && customerPerson.CustomerPersonId != CustomerPerson.CustomerPersonId)
                     {
                         if (Message.Query(string.Format("Nuvarande styrelseordförande är {0}. Vill du byta styrelseordförande?", customerPerson.DisplayName),
                             MessageBoxButton.YesNo, MessageBoxResult.Yes) == MessageBoxResult.Yes)
                         {
                             customerPerson.PrepareForUpdate();
-                            customerPerson.Post = CustomerPerson.PostEnum.Undefined;
+                            customerPerson.Post = CustomerPerson.PostEnum.NoPost;
                             customerPerson.IsBusinessObjectModified = true;
                         }
                         else
                         {
-                            CustomerPerson.Post = CustomerPerson.PostEnum.Undefined;
+                            CustomerPerson.Post = CustomerPerson.PostEnum.NoPost;
                         }
                     }
                 }

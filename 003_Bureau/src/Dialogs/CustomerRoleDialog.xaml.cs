@@ -350,7 +350,7 @@ namespace Bureau.Dialogs
             if (this._selectedMissionCode != 0)
             {
                 this.MissionResp.DataContext = this;
-                this.MissionResp.InitCombo(CustomerListSuc.GetCachedListOfProgramUsers(), null, "ProgramUserId", 
+                this.MissionResp.InitCombo(CustomerListSuc.GetCachedListOfProgramUsers(), (string)null, "ProgramUserId", 
                                       new List<ListFieldEntry>() 
                                       {
                                           new ListFieldEntry { Hdr = "Signatur", Fld = "Signature"   },
@@ -570,7 +570,7 @@ namespace Bureau.Dialogs
                 case MissionEnum.VATAndEmploymentTaxes:
                     return this.vATAndEmploymentTaxes_CheckBox;
 
-                case MissionEnum.ReadyMadeSalaries:
+                case MissionEnum.Inventories:
                     return null; // No checkbox for ReadyMadeSlaries
 
                 case MissionEnum.AnnualAccounting:
@@ -579,7 +579,7 @@ namespace Bureau.Dialogs
                 case MissionEnum.CorpGroupAccounting:
                     return this.corpGroupAccounting_CheckBox;
 
-                case MissionEnum.ReadyMadeAccounting:
+                case MissionEnum.Analysis:
                     return null; // No checkbox for ReadyMadeAccounting
 
                 case MissionEnum.Auditing:
@@ -652,7 +652,7 @@ namespace Bureau.Dialogs
 					if (role.ProgramUserId.Equals(this.ResponsibleProgramUserId))
 					{   // Responsible
 						customermissionInfo.Responsible = new CustomerMissionSelections.RoleInfo(role.RoleId, 
-							role.ProgramUserId, role.Signature, role.OnlineUserGuid, ProgramUser.RoleTypeEnum.Manager);
+							role.ProgramUserId, role.Signature, role.OnlineUserGuid, ProgramUser.RoleTypeEnum.Responsible);
 					}
 					else
 					{	// Participant
@@ -691,7 +691,7 @@ namespace Bureau.Dialogs
                         {
                             if (App.CurrentSession.Bureau.DefaultCollectiveRespite)
                             {
-                                this.Customer.RespiteType = Customer.RespiteTypeEnum.PartnershipSharedRespite;
+                                this.Customer.RespiteType = Customer.RespiteTypeEnum.BureauRespite;
                             }
                             else
                             {
@@ -700,11 +700,11 @@ namespace Bureau.Dialogs
 
                             if (App.CurrentSession.Bureau.DefaultTaxOnADB)
                             {
-                                this.Customer.RSVMedia = Customer.RSVMediaEnum.ElectricTaxOnADB;
+                                this.Customer.RSVMedia = Customer.RSVMediaEnum.SRU;
                             }
                             else
                             {
-                                this.Customer.RSVMedia = Customer.RSVMediaEnum.PaperTaxOnADB;
+                                this.Customer.RSVMedia = Customer.RSVMediaEnum.PaperForm;
                             }
                         }
                     }
@@ -809,8 +809,8 @@ namespace Bureau.Dialogs
             if (!doReturnFalse && this.Customer != null && this.Customer.BureauId != Guid.Empty)
             {
                 //check that user has fair access right
-                if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.Bureau)
-                    && !App.HasAuthority(BureauServer.ServerBLL.AuthorityItemEnum.Mission_Role, this.Customer))
+                if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.User)
+                    && !App.HasAuthority(BureauServer.ServerBLL.AuthorityItemEnum.UpdateCustomerMissionStart, this.Customer))
                 {
                     Message.Info("Du har inte tillräcklig behörighet för att ändra medarbetare på uppdrag.");
                 }

@@ -338,7 +338,7 @@ namespace Bureau.Dialogs
         {
             // Authority is checked before the lock, so a user without the right never blocks other
             // users.
-            if (!App.HasAuthority(AuthorityItemEnum.ChangeAccounts))
+            if (!App.HasAuthority(AuthorityItemEnum.DocumentTemplate))
             {
                 Message.Error("Behörighet saknas för att ändra inställningen. Kontakta din Byråadministratör.");
                 return false;

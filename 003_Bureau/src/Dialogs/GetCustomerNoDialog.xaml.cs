@@ -57,7 +57,7 @@ namespace Bureau.Dialogs
             customerNo.Focus();
             // The input limit comes from the database field length of CustomerNo, so longer
             // numbers cannot be typed.
-            customerNo.MaxLength = (int)AppDatabase.GetTextBoxMaxInputLength((short)ClusterIx.CustomerMuc, "CustomerNo");
+            customerNo.MaxLength = (int)AppDatabase.GetTextBoxMaxInputLength((short)DatabaseDefinition.TableId.Customers, "CustomerNo");
 
             //Generate next customerNo
             if (CustomerNo.IsEmpty())

@@ -312,14 +312,14 @@ namespace Bureau.Dialogs
 
 					switch (dbVersion)
 					{
-						case ServerBLL.DBVersionEnum.TooEarlyBetaVersion:
+						case ServerBLL.DBVersionEnum.NotSupported:
 							Message.Error("Byrån är skapad med en så tidig betaversion att den inte längre går att använda.");
 							exitLogin = true;
 							break;
-						case ServerBLL.DBVersionEnum.CurrentBetaVersion:
-						case ServerBLL.DBVersionEnum.CurrentVersion:
-						case ServerBLL.DBVersionEnum.VersionAfterConvert:
-							if (dbVersion == ServerBLL.DBVersionEnum.CurrentBetaVersion)
+						case ServerBLL.DBVersionEnum.NotFullySupported:
+						case ServerBLL.DBVersionEnum.Current:
+						case ServerBLL.DBVersionEnum.Updateable:
+							if (dbVersion == ServerBLL.DBVersionEnum.NotFullySupported)
 							{
 								Message.Warning("Byrån är skapad med en betaversion och konverteringen skapar inte alla index etc som en nyskapad byrå får.\nDu kan logga in i byrån men om du vill fortsätta jobba med byrån bör du ta en säkerhetskopia och sedan skapa en ny byrå utifrån säkerhetskopian.");
 							}
@@ -339,13 +339,13 @@ namespace Bureau.Dialogs
 								}
 								else if (programUser != null)
 								{
-									if ((programUser.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.ActiveProgramuser) &&
+									if ((programUser.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.Active) &&
 										 PasswordHelper.IsEqual(bureau, programUser, password.Password))
 									{
 										// Om man anger rätt signatur (används både för att logga in i databasen och byrå-appen)
 										lockSigsOk = true;
 									}
-									else if (password.Password.IsEmpty() && (programUser.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.ActiveProgramuser) && programUser.WindowsUserName.Equals(Environment.UserName, StringComparison.OrdinalIgnoreCase))
+									else if (password.Password.IsEmpty() && (programUser.ProgramUserStatus == ProgramUser.ProgramUserStatusEnum.Active) && programUser.WindowsUserName.Equals(Environment.UserName, StringComparison.OrdinalIgnoreCase))
 									{
 										// Om man anger rätt windowsanvändare i datorn som man är inloggad i och lämnar tom lösenord framåt signaturen
 										// (används endast för att logga in i byrå-appen och inte för databasen))
@@ -429,7 +429,7 @@ namespace Bureau.Dialogs
 							}
 							break;
 
-						case ServerBLL.DBVersionEnum.DatabaseVersionAfterBureau:
+						case ServerBLL.DBVersionEnum.Newer:
 							Message.Error("Byråns databas har uppdaterats till en senare version. Du måste installera en nyare version av programmet för att kunna logga in i byrån.");
 							exitLogin = true;
 							break;

@@ -168,7 +168,7 @@ namespace Bureau.Dialogs
                 return;
 
             Note note = new Note();
-            note.Type = Note.TypeEnum.InEmail;
+            note.Type = Note.TypeEnum.Mail;
             note.Date = DateTime.Now;
             // Sender reads as "signature - display name" of the logged-in program user.
             note.Sender = App.BureauServerAPI.SessionData.ProgramUser.Signature + " - " + App.BureauServerAPI.SessionData.ProgramUser.DisplayName;

@@ -168,7 +168,7 @@ namespace Bureau.Dialogs
                         this.Title = "Dokumentera korrespondens";
                         if (!this._note.IsCorr)
                         {
-                            this._note.Type = Note.TypeEnum.Tel;
+                            this._note.Type = Note.TypeEnum.SMS;
                         }
 
                         // Reassigned to itself, presumably to raise the setter's side effects.
@@ -228,15 +228,15 @@ namespace Bureau.Dialogs
                     this.comboBoxMission.InitCombo(missions, "Name", "MissionId");
 
                     List<ComboBoxEntryGeneric<Note.StatusEnum, string>> statusTypes = new List<ComboBoxEntryGeneric<Note.StatusEnum, string>>() {
-                    new ComboBoxEntryGeneric<Note.StatusEnum, string>(Note.StatusEnum.Task, Note.GetStatusName(Note.StatusEnum.Task)),
-                    new ComboBoxEntryGeneric<Note.StatusEnum, string>(Note.StatusEnum.Done, Note.GetStatusName(Note.StatusEnum.Done))};
+                    new ComboBoxEntryGeneric<Note.StatusEnum, string>(Note.StatusEnum.NotReady, Note.GetStatusName(Note.StatusEnum.NotReady)),
+                    new ComboBoxEntryGeneric<Note.StatusEnum, string>(Note.StatusEnum.Ready, Note.GetStatusName(Note.StatusEnum.Ready))};
                     this.comboBoxStatus.InitCombo(statusTypes, "Text", "Id");
 
                     // Only relevant types are visible as choices.
                     List<ComboBoxEntryGeneric<Note.TypeEnum, string>> noteTypes = new List<ComboBoxEntryGeneric<Note.TypeEnum, string>>() {
-                        new ComboBoxEntryGeneric<Note.TypeEnum, string>(Note.TypeEnum.Tel, Note.GetTypeName(Note.TypeEnum.Tel)),
-                        new ComboBoxEntryGeneric<Note.TypeEnum, string>(Note.TypeEnum.Email, Note.GetTypeName(Note.TypeEnum.Email)),
-                        new ComboBoxEntryGeneric<Note.TypeEnum, string>(Note.TypeEnum.Letter, Note.GetTypeName(Note.TypeEnum.Letter))
+                        new ComboBoxEntryGeneric<Note.TypeEnum, string>(Note.TypeEnum.SMS, Note.GetTypeName(Note.TypeEnum.SMS)),
+                        new ComboBoxEntryGeneric<Note.TypeEnum, string>(Note.TypeEnum.Mail, Note.GetTypeName(Note.TypeEnum.Mail)),
+                        new ComboBoxEntryGeneric<Note.TypeEnum, string>(Note.TypeEnum.OtherCorr, Note.GetTypeName(Note.TypeEnum.OtherCorr))
                 };
                     this.comboBoxType.InitCombo(noteTypes, "Text", "Id");
                     this.comboBoxType.SelectedValue = this._note.Type;
@@ -451,15 +451,15 @@ namespace Bureau.Dialogs
 
                 switch (typeEnum)
                 {
-                    case Note.TypeEnum.Tel:
+                    case Note.TypeEnum.SMS:
                         displayText = cp.PhoneMobile;
                         key = cp.DisplayName;
                         break;
-                    case Note.TypeEnum.Email:
+                    case Note.TypeEnum.Mail:
                         displayText = cp.Email;
                         key = cp.DisplayName;
                         break;
-                    case Note.TypeEnum.Letter:
+                    case Note.TypeEnum.OtherCorr:
                         displayText = cp.DisplayName;
                         break;
                 }
@@ -502,15 +502,15 @@ namespace Bureau.Dialogs
 
                 switch (typeEnum)
                 {
-                    case Note.TypeEnum.Tel:
+                    case Note.TypeEnum.SMS:
                         displayText = pu.PhoneMobileWork;
                         key = pu.DisplayName;
                         break;
-                    case Note.TypeEnum.Email:
+                    case Note.TypeEnum.Mail:
                         displayText = pu.EmailWork;
                         key = pu.DisplayName;
                         break;
-                    case Note.TypeEnum.Letter:
+                    case Note.TypeEnum.OtherCorr:
                         displayText = pu.Signature;
                         break;
                 }
@@ -537,15 +537,15 @@ namespace Bureau.Dialogs
 
                 switch (typeEnum)
                 {
-                    case Note.TypeEnum.Tel:
+                    case Note.TypeEnum.SMS:
                         displayText = cp.PhoneMobile;
                         key = cp.DisplayName;
                         break;
-                    case Note.TypeEnum.Email:
+                    case Note.TypeEnum.Mail:
                         displayText = cp.Email;
                         key = cp.DisplayName;
                         break;
-                    case Note.TypeEnum.Letter:
+                    case Note.TypeEnum.OtherCorr:
                         displayText = cp.DisplayName;
                         break;
                 }
@@ -574,7 +574,7 @@ namespace Bureau.Dialogs
             this.assignedToProgramUserComboBox.ColumnUtil.Init(this.assignedToProgramUserComboBox, "PUCD");
             this.comboBoxCustomer.ColumnUtil.Init(this.comboBoxCustomer, "CCD");
 
-            this.comboBoxStatus.SelectedValue = this._note.Ready ? Note.StatusEnum.Done : Note.StatusEnum.Task;
+            this.comboBoxStatus.SelectedValue = this._note.Ready ? Note.StatusEnum.Ready : Note.StatusEnum.NotReady;
             this.comboBoxCustomer.SelectedValue = this._note.CustomerId;
             this.comboBoxType.SelectedValue = this._note.Type;
             this.assignedToProgramUserComboBox.SelectedValue = this._note.AssignedToProgramUserId;
@@ -725,7 +725,7 @@ namespace Bureau.Dialogs
                 return (Note.TypeEnum)this.comboBoxType.SelectedValue;
             }
             // Letter is the fallback when nothing valid is selected.
-            return Note.TypeEnum.Letter;
+            return Note.TypeEnum.OtherCorr;
         }
 
         /// <summary>
@@ -827,17 +827,17 @@ namespace Bureau.Dialogs
                 }
                 else
                 {
-                    this._note.Type = Note.TypeEnum.Basic;
+                    this._note.Type = Note.TypeEnum.Note;
                 }
 
                 if (this.comboBoxStatus.SelectedValue == null)
                 {
-                    this.comboBoxStatus.SelectedValue = Note.StatusEnum.Task;
+                    this.comboBoxStatus.SelectedValue = Note.StatusEnum.NotReady;
                 }
 
                 Note.StatusEnum status = (Note.StatusEnum)this.comboBoxStatus.SelectedValue;
 
-                this._note.Ready = (status == Note.StatusEnum.Done);
+                this._note.Ready = (status == Note.StatusEnum.Ready);
 
 
                 if (this.checkBoxCreateReminder.IsChecked == false)
@@ -1377,11 +1377,11 @@ namespace Bureau.Dialogs
                 Note.StatusEnum stat;
                 if (selectedNote.Ready)
                 {
-                    stat = Note.StatusEnum.Done;
+                    stat = Note.StatusEnum.Ready;
                 }
                 else
                 {
-                    stat = Note.StatusEnum.Task;
+                    stat = Note.StatusEnum.NotReady;
                 }
 
                 if (selectedNote.Text != string.Empty)

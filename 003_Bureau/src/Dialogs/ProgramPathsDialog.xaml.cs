@@ -247,9 +247,9 @@ namespace Bureau.Dialogs
                     break;
                 case "buttonProgramPathTid":
                     {
-                        // The Tid row passes ApplEnum.Attest both here and on reset. A change to
+                        // The Tid row passes ApplEnum.Tid both here and on reset. A change to
                         // one of the two calls must be made to the other as well.
-                        HandleExePathButton(ApplEnum.Attest, workPathSettings.ProgramPathTid, s =>
+                        HandleExePathButton(ApplEnum.Tid, workPathSettings.ProgramPathTid, s =>
                         {
                             workPathSettings.UserPathTid = true;
                             workPathSettings.ProgramPathTid = s;
@@ -339,7 +339,7 @@ namespace Bureau.Dialogs
                     break;
 
                 case "buttonResetPathTid":
-                    workPathSettings.ProgramPathTid = PathSettings.GetExePathFromRegistry(ApplEnum.Attest);
+                    workPathSettings.ProgramPathTid = PathSettings.GetExePathFromRegistry(ApplEnum.Tid);
                     workPathSettings.UserPathTid = false;
                     break;
             }

@@ -133,25 +133,25 @@ namespace Bureau.Dialogs
         {
             // A new entry counts as having no earlier role, so only a role the receiver already
             // held can block or combine with the inherited one.
-            ProgramUser.ExtRoleTypeEnum prevDestRoleValue = !bNew && prevDestR.HasValue ? prevDestR.Value : ProgramUser.ExtRoleTypeEnum.NoExtRole;
+            ProgramUser.ExtRoleTypeEnum prevDestRoleValue = !bNew && prevDestR.HasValue ? prevDestR.Value : ProgramUser.ExtRoleTypeEnum.NotUsed;
 
             if (sourceR.HasValue)
             {
-                if (sourceR.Value == ProgramUser.ExtRoleTypeEnum.Read &&
-                    prevDestRoleValue != ProgramUser.ExtRoleTypeEnum.Read)
+                if (sourceR.Value == ProgramUser.ExtRoleTypeEnum.Responsible &&
+                    prevDestRoleValue != ProgramUser.ExtRoleTypeEnum.Responsible)
                 {
                     // A receiver holding ReadAndReassignToBeCheckedBy keeps that part as their own
                     // and gains inherited read, e.g. source Read with receiver
                     // ReadAndReassignToBeCheckedBy gives InheritedReadAndOwnReassignToBeCheckedBy.
-                    return prevDestRoleValue == ProgramUser.ExtRoleTypeEnum.ReadAndReassignToBeCheckedBy ?
-                              ProgramUser.ExtRoleTypeEnum.InheritedReadAndOwnReassignToBeCheckedBy :
-                              ProgramUser.ExtRoleTypeEnum.InheritedRead;
+                    return prevDestRoleValue == ProgramUser.ExtRoleTypeEnum.Participant ?
+                              ProgramUser.ExtRoleTypeEnum.InheritedResponsiblePrevParticipant :
+                              ProgramUser.ExtRoleTypeEnum.InheritedResponsible;
                 }
                 else
-               if (sourceR.Value == ProgramUser.ExtRoleTypeEnum.ReadAndReassignToBeCheckedBy &&
-                    prevDestRoleValue != ProgramUser.ExtRoleTypeEnum.ReadAndReassignToBeCheckedBy)
+               if (sourceR.Value == ProgramUser.ExtRoleTypeEnum.Participant &&
+                    prevDestRoleValue != ProgramUser.ExtRoleTypeEnum.Participant)
                 {
-                    return ProgramUser.ExtRoleTypeEnum.InheritedReadAndReassignToBeCheckedBy;
+                    return ProgramUser.ExtRoleTypeEnum.InheritedParticipant;
                 }
             }
 

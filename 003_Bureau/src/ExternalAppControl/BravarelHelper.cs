@@ -35,7 +35,7 @@ namespace Bureau.ExternalAppControl
             string filePath = string.Empty;
             OpenFileDialog od = new OpenFileDialog();
             string appName = WizardLogMessageHandler.GetApplicationName(app);
-            if (app == ApplEnum.BravarelPraktik)
+            if (app == ApplEnum.Bravarel)
             {
                 od.Filter = "Bravarel säkerhetskopior|*.bak";
                 od.Title = "Öppna Avendobackup";
@@ -150,7 +150,7 @@ namespace Bureau.ExternalAppControl
             arg.CustomerType = OrgNo.IsValidPersonalNo(arg.OrgNo, false) || OrgNo.IsValidSamordningsNo(arg.OrgNo, false) ? "E" : "A";
             arg.MissionDescr = "Bokföring";
             // MonthlyBalance is the only program that gets 0. Every other program gets 1.
-            arg.AlternativeProgram = app == ApplEnum.MonthlyBalance ? 0 : 1;
+            arg.AlternativeProgram = app == ApplEnum.Admin ? 0 : 1;
             // Fields the backup does not supply are set to empty strings, not left null.
             arg.Bankgiro = string.Empty;
             arg.Comment = string.Empty;
@@ -240,7 +240,7 @@ namespace Bureau.ExternalAppControl
             {
                 string filePath = string.Empty;
                 SaveFileDialog fd = new SaveFileDialog();
-                if (app == ApplEnum.BravarelPraktik)
+                if (app == ApplEnum.Bravarel)
                 {
                     fd.Filter = "Bravarel säkerhetskopior|*.bak";
                     fd.Title = "Spara Avendobackup";
@@ -297,7 +297,7 @@ namespace Bureau.ExternalAppControl
             }
             else if (sendEMailResult.Equals(2))
             {
-                string backupSuffix = app == ApplEnum.BravarelPraktik ? ".bak" : ".bck";
+                string backupSuffix = app == ApplEnum.Bravarel ? ".bak" : ".bck";
                 // GetTempPath ends with a directory separator, so plain concatenation gives a
                 // valid path. The name matches the save-to-file default plus the program's
                 // extension.

@@ -42,13 +42,13 @@ namespace Bureau.ExternalAppControl
             // BulkTaxReturns has no role set of its own, so its permissions are read from the
             // TaxReturns application selection.
             List<RoleInfo> requiredRoleTypes = customer.ApplicationSelections.Applications[
-                applEnum == ApplEnum.BulkTaxReturns ? ApplEnum.TaxReturns : applEnum].GetMissionRoles();
+                applEnum == ApplEnum.SkattLastYear ? ApplEnum.Skatt : applEnum].GetMissionRoles();
             bool handlingPermission = requiredRoleTypes.Exists(
                 ri => ri.ProgramUserId == App.CurrentSession.ProgramUser.ProgramUserId && 
-                ri.RoleType == RoleEnum.HandlingPermission);
+                ri.RoleType == ProgramUser.RoleTypeEnum.Responsible);
             bool monitoringPermission = requiredRoleTypes.Exists(
                 ri => ri.ProgramUserId == App.CurrentSession.ProgramUser.ProgramUserId && 
-                ri.RoleType == RoleEnum.MonitoringPermission);
+                ri.RoleType == ProgramUser.RoleTypeEnum.Participant);
 
             // Checks if the user is a participant
             if (!App.CurrentSession.Bureau.NoParticipantCheck)
@@ -56,7 +56,7 @@ namespace Bureau.ExternalAppControl
                 Guid? roleId = null;                // Not used
                 bool roleDefinedByOrganization = false;
                 customer.ApplicationSelections.Applications[
-                    applEnum == ApplEnum.BulkTaxReturns ? ApplEnum.TaxReturns : applEnum].GetRoleInfo(
+                    applEnum == ApplEnum.SkattLastYear ? ApplEnum.Skatt : applEnum].GetRoleInfo(
                         App.CurrentSession.ProgramUser.ProgramUserId,
                         out roleId, out roleDefinedByOrganization);
 
@@ -78,7 +78,7 @@ namespace Bureau.ExternalAppControl
             }
 
             // Checks that GalbemexSkatt will work - tests for duplicate spouse references in different customers
-            if (applEnum == ApplEnum.TaxReturns || applEnum == ApplEnum.BulkTaxReturns)
+            if (applEnum == ApplEnum.Skatt || applEnum == ApplEnum.SkattLastYear)
             {
                 // Several customers share the spouse's personal number. Only those that point back
                 // to this customer are kept. If more than one points back, the tax program cannot
@@ -156,13 +156,13 @@ namespace Bureau.ExternalAppControl
 
                 // The Vision-specific checks apply only to Vision. Other programs go on to the
                 // command result check below.
-                if (applEnum.Equals(ApplEnum.Vision) && !res.IsInstalled)
+                if (applEnum.Equals(ApplEnum.Bravarel) && !res.IsInstalled)
                 {
                     Message.Error("Kan inte starta Galbemex Bravarel Ekonomi eftersom programmet inte är installerat.");
                     return false;
                 }
 
-                if (applEnum.Equals(ApplEnum.Vision) && !res.IsOperationOK)
+                if (applEnum.Equals(ApplEnum.Bravarel) && !res.IsOperationOK)
                 {
                     Trace.WriteRaw("Error in ExecuteProgram operation: ExecuteProgram: " + res.ErrorText);
                     return false;
@@ -198,7 +198,7 @@ namespace Bureau.ExternalAppControl
 
                     // BulkTaxReturns writes a TaxReturns param file. A spouse is passed only when
                     // exactly one candidate is left; zero or several give null.
-                    if (!ParamFile.WriteParamFile(applEnum == ApplEnum.BulkTaxReturns ? ApplEnum.TaxReturns : applEnum,
+                    if (!ParamFile.WriteParamFile(applEnum == ApplEnum.SkattLastYear ? ApplEnum.Skatt : applEnum,
                                                   paramFilesPath.AppendToResult("@PARAM.INI", @"\"),
                                                   paramFileName,
                                                   customer,

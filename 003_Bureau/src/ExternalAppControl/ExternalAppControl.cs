@@ -29,6 +29,14 @@ namespace Bureau.ExternalAppControl
         private static Assembly assembly = null;
 
         /// <summary>
+        /// Writes a failed program start to the trace log with the customer and program it concerned.
+        /// </summary>
+        public static void LogProblem(string message, Exception ex, string details, string customerNo, ApplEnum applEnum)
+        {
+            Trace.ExceptionWrite(string.Format("{0}Appl: {1}. Customer: {2}. {3}", message, applEnum, customerNo, details), ex);
+        }
+
+        /// <summary>
         /// Runs one named plugin method for one program and shows any failure to the user. It never
         /// throws: exceptions become a NotImplemented status. xmlResult is null unless the plugin
         /// returned a Result node.
@@ -500,7 +508,7 @@ namespace Bureau.ExternalAppControl
             string applicationDirectory = App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(customerApplicationData.Customer.CustomerNo, customerApplicationData.Application);
             if (applicationDirectory.IsEmpty())
                 Trace.Write("Empty Path in FileToApplicationData. Customer: " + customerApplicationData.Customer.CustomerNo);
-            if (customerApplicationData.Application == ApplEnum.Bokfora)
+            if (customerApplicationData.Application == ApplEnum.Admin)
             {
                 // Example: customer "1001" gives <BureauDataDirectory>\1001\Bokf\~TMP~Admin~TMP~.
                 oldDataPath = Path.Combine(App.CurrentSession.DataDirectoryInfo.BureauDataDirectory, Path.Combine(customerApplicationData.Customer.CustomerNo, "Bokf\\~TMP~Admin~TMP~"));
@@ -791,7 +799,7 @@ namespace Bureau.ExternalAppControl
         {
             XElement xelement = (XElement)null;
             MissionEnum missionEnum = Mission.ApplEnumToMissionEnum(applEnum, true);
-            if (missionEnum != MissionEnum.Unknown)
+            if (missionEnum != MissionEnum.NotUsed)
             {
                 CustomerMissionSelections.CustomerMissionInfo mission = customer.MissionSelections.GetMissionInfo(missionEnum);
                 if (mission != null && mission.Responsible != null)
@@ -846,7 +854,7 @@ namespace Bureau.ExternalAppControl
                     });
                     // Points to the customer's own Inkomstdeklaration base directory, not the
                     // spouse's.
-                    xelement.Add((object)new XElement((XName)"TaxAppDirectory", (object)App.CurrentSession.DataDirectoryInfo.GetApplicationBaseDirectory(customer.CustomerNo, ApplEnum.Inkomstdeklaration)));
+                    xelement.Add((object)new XElement((XName)"TaxAppDirectory", (object)App.CurrentSession.DataDirectoryInfo.GetApplicationBaseDirectory(customer.CustomerNo, ApplEnum.Skatt)));
                 }
                 else
                     xelement = new XElement((XName)"Spouse", (object)new XElement((XName)"PersonalNo", (object)OrgNo.GetOrgNoForDisplay(customer.SpousePNo)));
@@ -880,8 +888,8 @@ namespace Bureau.ExternalAppControl
                 }
             }
             List<CustomerMissionSelections.RoleInfo> missionRoles = customer.ApplicationSelections.Applications[applEnum].GetMissionRoles();
-            bool isResponsible = missionRoles.Exists((Predicate<CustomerMissionSelections.RoleInfo>)(ri => ri.ProgramUserId == App.CurrentSession.ProgramUser.ProgramUserId && ri.RoleType == RoleType.OrgResponsible));
-            bool isParticipant = missionRoles.Exists((Predicate<CustomerMissionSelections.RoleInfo>)(ri => ri.ProgramUserId == App.CurrentSession.ProgramUser.ProgramUserId && ri.RoleType == RoleType.Participant));
+            bool isResponsible = missionRoles.Exists((Predicate<CustomerMissionSelections.RoleInfo>)(ri => ri.ProgramUserId == App.CurrentSession.ProgramUser.ProgramUserId && ri.RoleType == ProgramUser.RoleTypeEnum.Responsible));
+            bool isParticipant = missionRoles.Exists((Predicate<CustomerMissionSelections.RoleInfo>)(ri => ri.ProgramUserId == App.CurrentSession.ProgramUser.ProgramUserId && ri.RoleType == ProgramUser.RoleTypeEnum.Participant));
             XElement spouseNode = ExternalAppControl.GetSpouseNode(customer, customerFromPersonalNoOrCustomerNo);
             XElement missionInfoNode = ExternalAppControl.GetMissionInfoNode(customer, applEnum, isResponsible, isParticipant);
             return new XElement((XName)"OpenApplication", new object[]

@@ -189,7 +189,7 @@ namespace Bureau.ExternalAppControl
                     return "S";
                 case Customer.CustomerTypeEnum.EnskildFirma:
                     return "E";
-                case Customer.CustomerTypeEnum.PrivatPerson:
+                case Customer.CustomerTypeEnum.Privatperson:
                     return "P";
             }
 
@@ -200,19 +200,19 @@ namespace Bureau.ExternalAppControl
         {
             switch (customer.CivilStatus)
             {
-                case Customer.CivilStatusEnum.Ogift:
+                case Customer.CivilStatusEnum.NotUsed:
                     return "-";
-                case Customer.CivilStatusEnum.Sambo:
+                case Customer.CivilStatusEnum.DecedentEstate:
                     return "D";
-                case Customer.CivilStatusEnum.Frankopplad:
+                case Customer.CivilStatusEnum.Unmarried:
                     return "O";
-                case Customer.CivilStatusEnum.Gift:
+                case Customer.CivilStatusEnum.Married:
                     return "G";
-                case Customer.CivilStatusEnum.Savad:
+                case Customer.CivilStatusEnum.CohabitationWithChild:
                     return "E";
-                case Customer.CivilStatusEnum.Registrerat:
+                case Customer.CivilStatusEnum.Partnership:
                     return "R";
-                case Customer.CivilStatusEnum.Skild:
+                case Customer.CivilStatusEnum.Cohabitation:
                     return "S";
             }
 
@@ -274,10 +274,10 @@ namespace Bureau.ExternalAppControl
         {
             switch (customer.RSVMedia)
             {
-                case Customer.RSVMediaEnum.Ingen: return "";
-                case Customer.RSVMediaEnum.Bankgiro: return "B";
-                case Customer.RSVMediaEnum.Skatteverket: return "S";
-                case Customer.RSVMediaEnum.Enskild: return "E";
+                case Customer.RSVMediaEnum.NotUsed: return "";
+                case Customer.RSVMediaEnum.PaperForm: return "B";
+                case Customer.RSVMediaEnum.SRU: return "S";
+                case Customer.RSVMediaEnum.ELDA: return "E";
             }
 
             return "";
@@ -293,7 +293,7 @@ namespace Bureau.ExternalAppControl
             string info = App.CurrentSession.DatabaseServerInstance + ">" + 
                 App.CurrentSession.DatabaseName + ">" + App.CurrentSession.Bureau.BureauId.ToString();
 
-            ApplEnum usedApplEnum = ApplEnum.Inget;
+            ApplEnum usedApplEnum = ApplEnum.Unknown;
             string accountingExePath = GetAccountingExePath(customer, applEnum, out usedApplEnum);
             info += ">" + accountingExePath;
             return info + ">" + AppDirUtil.ServerBaseDataDirectory;
@@ -310,7 +310,7 @@ namespace Bureau.ExternalAppControl
             // Bokföringsprogram ska inte visa versionen med det gröna Beta-meddelandet.
             string bureauVersion = AssemblyInfo.DisplayEntryAssemblyVersion;
             // For the accounting program only, the " ß" marker is stripped from the version text.
-            if (applEnum == ApplEnum.Bokforing) 
+            if (applEnum == ApplEnum.Admin) 
                 bureauVersion = bureauVersion.Replace(" ß", "");
 
             iniFileWriter.Write("BureauVer", bureauVersion);
@@ -331,13 +331,13 @@ namespace Bureau.ExternalAppControl
 
             // The declaration signing key is written only for non-personal customer types, and
             // only for EC or manual respite.
-            if (customer.CustomerType != Customer.CustomerTypeEnum.PrivatPerson &&
+            if (customer.CustomerType != Customer.CustomerTypeEnum.Privatperson &&
                 customer.CustomerType != Customer.CustomerTypeEnum.EnskildFirma)
             {
-                if (customer.RespiteType == Customer.RespiteTypeEnum.EC ||
-                    customer.RespiteType == Customer.RespiteTypeEnum.Manuell)
+                if (customer.RespiteType == Customer.RespiteTypeEnum.ElectronicSignature ||
+                    customer.RespiteType == Customer.RespiteTypeEnum.ManualSignature)
                 {
-                    iniFileWriter.Write("DeklSign", (customer.RespiteType == Customer.RespiteTypeEnum.EC) ? "E" : "M");
+                    iniFileWriter.Write("DeklSign", (customer.RespiteType == Customer.RespiteTypeEnum.ElectronicSignature) ? "E" : "M");
                 }
             }
 
@@ -429,13 +429,13 @@ namespace Bureau.ExternalAppControl
         {
             switch (vatPeriod)
             {
-                case Customer.VATPeriodEnum.None:
+                case Customer.VATPeriodEnum.NotUsed:
                     return 0;
-                case Customer.VATPeriodEnum.Monthly:
+                case Customer.VATPeriodEnum.OneMonth:
                     return 1;
                 case Customer.VATPeriodEnum.Quarter:
                     return 2;
-                case Customer.VATPeriodEnum.HalfYear:
+                case Customer.VATPeriodEnum.TwoMonths:
                     return 3;
                 case Customer.VATPeriodEnum.Year:
                     return 4;
@@ -504,7 +504,7 @@ namespace Bureau.ExternalAppControl
             // project manager or when the bureau turns off participant checks. Administrator is
             // checked first.
             MissionEnum missionEnum = Mission.ApplEnumToMissionEnum(applEnum, true);
-            if (missionEnum != MissionEnum.None)
+            if (missionEnum != MissionEnum.NotUsed)
             {
                 CustomerMissionSelections.CustomerMissionInfo missionInfo = customer.MissionSelections.GetMissionInfo(missionEnum);
                 if (missionInfo != null)
@@ -575,7 +575,7 @@ namespace Bureau.ExternalAppControl
 
             // DeklTyp is written only when the launched application is the tax declaration
             // program.
-            if (applEnum.Equals(ApplEnum.Deklaration))
+            if (applEnum.Equals(ApplEnum.Skatt))
                 iniFileWriter.Write("DeklTyp", GetRSVMedia(customer));
 
             iniFileWriter.Write("BokslutXBRL", (customer.AnnualReportType == Customer.AnnualReportTypeEnum.XBRL));
@@ -593,7 +593,7 @@ namespace Bureau.ExternalAppControl
                 iniFileWriter.Write("DeklTyp2", GetRSVMedia(spouse));
 
                 // make path...
-                string path = App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(spouse.CustomerNo, ApplEnum.Deklaration);
+                string path = App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(spouse.CustomerNo, ApplEnum.Skatt);
                 // A backslash is appended only to a non-empty path, so a missing directory stays
                 // empty.
                 if (!path.IsEmpty() && !path.EndsWith("\\"))
@@ -622,13 +622,13 @@ namespace Bureau.ExternalAppControl
             // Only these four applications are kept as they are. Every other requested application
             // is replaced by the customer's standard accounting program, which may be Inget. Inget
             // yields an empty path.
-            if (usedApplEnum != ApplEnum.Admin && usedApplEnum != ApplEnum.GemensamBokforing &&
-                usedApplEnum != ApplEnum.KundBokforingAOS && usedApplEnum != ApplEnum.SyncKundBokforingAOS)
+            if (usedApplEnum != ApplEnum.Admin && usedApplEnum != ApplEnum.Compact &&
+                usedApplEnum != ApplEnum.Bravarel && usedApplEnum != ApplEnum.Firma)
             {
                 usedApplEnum = customer.StandardAccountingApplication;
             }
 
-            if (usedApplEnum != ApplEnum.Inget)
+            if (usedApplEnum != ApplEnum.Unknown)
             {
                 // Without a running WPF Application, as in test hosts that use this class, a
                 // placeholder path is used instead of the local settings.
@@ -655,7 +655,7 @@ namespace Bureau.ExternalAppControl
             // The exe and directory are written only when the user may start that program for this
             // customer, or when the bureau skips participant checks. Otherwise both keys are
             // written empty.
-            bool hasAccountingProgramStart = (usedApplEnum != ApplEnum.Inget &&
+            bool hasAccountingProgramStart = (usedApplEnum != ApplEnum.Unknown &&
                 (App.CurrentSession.Bureau.NoParticipantCheck || customer.HasProgramStart(App.CurrentSession.ProgramUser.ProgramUserId, usedApplEnum)));
 
             if (!hasAccountingProgramStart)
@@ -676,7 +676,7 @@ namespace Bureau.ExternalAppControl
             string connectInfo = string.Empty;
             // Connection data is fetched only for KundBokforingAOS. A failure is logged and leaves
             // the key empty, so the file is still written.
-            if (hasAccountingProgramStart && usedApplEnum == ApplEnum.KundBokforingAOS)
+            if (hasAccountingProgramStart && usedApplEnum == ApplEnum.Bravarel)
             {
                 // Get connect string...
                 try
@@ -698,15 +698,15 @@ namespace Bureau.ExternalAppControl
         {
             switch (cp.Post)
             {
-                case CustomerPerson.PostEnum.Inget: return "Inget uppdrag";
-                case CustomerPerson.PostEnum.Ordforande: return "Styrelseordf.";
-                case CustomerPerson.PostEnum.Ledamot: return "Styrelseled.";
-                case CustomerPerson.PostEnum.Suppleant: return "Styrelsesuppleant";
-                case CustomerPerson.PostEnum.Arbetstagarrep: return "Arbetstagarerepr";
-                case CustomerPerson.PostEnum.AuktoriseradRevisor: return "Aukt. rev.";
-                case CustomerPerson.PostEnum.GodkandRevisor: return "Godk. rev.";
-                case CustomerPerson.PostEnum.RevisorSuppleant: return "Rev. supp.";
-                case CustomerPerson.PostEnum.RedovisningsKonsult: return "Redovisningskonsult";
+                case CustomerPerson.PostEnum.NoPost: return "Inget uppdrag";
+                case CustomerPerson.PostEnum.ChairMan: return "Styrelseordf.";
+                case CustomerPerson.PostEnum.BoardMember: return "Styrelseled.";
+                case CustomerPerson.PostEnum.DeputyBoardMember: return "Styrelsesuppleant";
+                case CustomerPerson.PostEnum.EmployeeRepresentative: return "Arbetstagarerepr";
+                case CustomerPerson.PostEnum.AuthorizedAuditor: return "Aukt. rev.";
+                case CustomerPerson.PostEnum.ApprovedAuditor: return "Godk. rev.";
+                case CustomerPerson.PostEnum.DeputyAuditor: return "Rev. supp.";
+                case CustomerPerson.PostEnum.AccountAuditor: return "Redovisningskonsult";
             }
 
             return string.Empty;

@@ -269,7 +269,7 @@ namespace Bureau.GetStartedWizard
             progressContext.UpdateProgress(0d);
             progressContext.UpdateStatus(String.Empty);
 
-            BureauServer.BusinessObjects.ApplEnum currApp = BureauServer.BusinessObjects.ApplEnum.UNDEF;
+            BureauServer.BusinessObjects.ApplEnum currApp = BureauServer.BusinessObjects.ApplEnum.Unknown;
             if (step is Step5UserControl)
                 currApp = ((Step5UserControl)step).ApplEnum;
 
@@ -366,7 +366,7 @@ namespace Bureau.GetStartedWizard
                         progressContext.UpdateStatus(string.Format("Kopierar data för kund {0} - {1} - {2}...", c.CustomerNo, name, c.OrgNo));
                         // For UNDEF, which is the admin import step, only customers are created
                         // and no files are copied.
-                        if(!currApp.Equals(BureauServer.BusinessObjects.ApplEnum.UNDEF))
+                        if(!currApp.Equals(BureauServer.BusinessObjects.ApplEnum.Unknown))
                             CopyData(progressContext, currApp, c, name, customerId);
                     }
                     else
@@ -431,7 +431,7 @@ namespace Bureau.GetStartedWizard
                                                         applEnum);
             switch (applEnum)
             {
-                case BureauServer.BusinessObjects.ApplEnum.PROGRAM_ELEKTRONISK_LON:
+                case BureauServer.BusinessObjects.ApplEnum.LonSpecial:
                 case BureauServer.BusinessObjects.ApplEnum.PROGRAM_EONLINE:
                     CopyEliconData(progressContext, destPath, applEnum, c, name);
                     break;
@@ -448,7 +448,7 @@ namespace Bureau.GetStartedWizard
                 case BureauServer.BusinessObjects.ApplEnum.Analys:
                     CopyAnalysData(progressContext, destPath, applEnum, c, name);
                     break;
-                case BureauServer.BusinessObjects.ApplEnum.PROGRAM_SKATTDEKLARATION:
+                case BureauServer.BusinessObjects.ApplEnum.Skatt:
                     CopySkattData(progressContext, destPath, applEnum, c, name);
                     break;
             }
@@ -1032,7 +1032,7 @@ namespace Bureau.GetStartedWizard
                             // import altogether.
                             if (!closingDown.Name.Contains("Övningsbolaget"))
                             {
-                                closingDown.SetIsDataImported(BureauServer.BusinessObjects.ApplEnum.UNDEF, true);
+                                closingDown.SetIsDataImported(BureauServer.BusinessObjects.ApplEnum.Unknown, true);
                                 Customers.Add(closingDown);
                             }
                             

@@ -260,7 +260,7 @@ namespace Bureau.GetStartedWizard
 			
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new System.Threading.SendOrPostCallback(a => 
 				{
-                    SetLogDetails(ApplEnum.None);
+                    SetLogDetails(ApplEnum.Unknown);
 				}), null);
 			
             Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Background, new System.Threading.SendOrPostCallback(a => 

@@ -100,7 +100,7 @@ namespace Bureau.GetStartedWizard
                 case ApplEnum.Admin:
                     return ImportAdmin;
 
-                case ApplEnum.LON:
+                case ApplEnum.LonSpecial:
                     return ImportLon;
 
                 case ApplEnum.Lon600:
@@ -115,7 +115,7 @@ namespace Bureau.GetStartedWizard
                 case ApplEnum.Koncern:
                     return ImportKoncern;
 
-                case ApplEnum.FINANSANALYS:
+                case ApplEnum.Analys:
                     return ImportAnalys;
 
                 case ApplEnum.Skatt:
@@ -134,7 +134,7 @@ namespace Bureau.GetStartedWizard
                     GetStartedData.ImportAdmin = import;
                     break;
 
-                case ApplEnum.LON:
+                case ApplEnum.LonSpecial:
                     GetStartedData.ImportLon = import;
                     break;
 
@@ -154,7 +154,7 @@ namespace Bureau.GetStartedWizard
                     GetStartedData.ImportKoncern = import;
                     break;
 
-                case ApplEnum.FINANSANALYS:
+                case ApplEnum.Analys:
                     GetStartedData.ImportAnalys = import;
                     break;
                 

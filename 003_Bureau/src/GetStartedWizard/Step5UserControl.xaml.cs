@@ -105,7 +105,7 @@ namespace Bureau.GetStartedWizard
                 case ApplEnum.Admin:
                     ApplicationDisplayName = "Visma Administration";
                     break;
-                case ApplEnum.Lon:
+                case ApplEnum.LonSpecial:
                     ApplicationDisplayName = "Visma Lön Special";
                     break;
                 case ApplEnum.Lon600:
@@ -182,7 +182,7 @@ namespace Bureau.GetStartedWizard
                         AdminButton.Foreground = Brushes.Black;
                         AdminButton.Background = Brushes.LightBlue;
                         break;
-                    case ApplEnum.Lon:
+                    case ApplEnum.LonSpecial:
                         ProgramRunning("SpcsLow");
                         FindLonSpecialCustomers();
                         AdminButton.Foreground = Brushes.Gray;
@@ -1491,7 +1491,7 @@ namespace Bureau.GetStartedWizard
                     AdminRootPath = string.Empty;
                     PrepareStep();
                     break;
-                case ApplEnum.Lon:
+                case ApplEnum.LonSpecial:
                     LonSpecialRootPath = string.Empty;
                     PrepareStep();
                     break;

@@ -30,13 +30,13 @@ namespace Bureau.KlientDLL
         {
             List<string> detailsList = new List<string>();
 
-            MissionEnum missionIndex = MissionEnum.Unknown;
-            ApplEnum applIndex = ApplEnum.NONE;
+            MissionEnum missionIndex = MissionEnum.NotUsed;
+            ApplEnum applIndex = ApplEnum.Unknown;
 
             if (mission == "BL")
             {
-                missionIndex = MissionEnum.AccountingPrim;
-                applIndex = ApplEnum.BL;
+                missionIndex = MissionEnum.Accounting;
+                applIndex = ApplEnum.Firma;
             }
             else
                 return detailsList;
@@ -81,7 +81,7 @@ namespace Bureau.KlientDLL
             {
                 // Online users cannot be reset without a working connection, so the restore is
                 // blocked while access has failed.
-                if (App.CurrentSession.OnlineStatus == BureauServer.OnlineAccessStatus.AccessFailed)
+                if (App.CurrentSession.OnlineStatus == BureauServer.OnlineAccessStatus.InAccessible)
                 {
                     Message.Error(@"Kontakten med Vismas internettjänster är bruten. Kan därför inte återställa säkerhetskopia. Försök igen när kontakten är återupprättad.");
                     return false;

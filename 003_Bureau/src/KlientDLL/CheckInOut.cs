@@ -405,7 +405,7 @@ namespace Bureau.KlientDLL
         public override bool CopyCustomer(eCopyOp op, bool deleteSrc)
         {
             // This starts as an error, so an op matching neither branch returns false.
-            OpStatus opStatus = new OpStatus(OpStatus.eErrorCode.Error, string.Empty);
+            OpStatus opStatus = new OpStatus(OpStatus.eErrorCode.Unknown, string.Empty);
             
             if (op == eCopyOp.CopyToCentral || op == eCopyOp.CopyToCentralWithCheckOut)
             {

@@ -77,40 +77,40 @@ namespace Bureau.KlientDLL
             switch (missionCodeVer46)
             {
                 case "BF":
-                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.LagstadgatBF;
+                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.Accounting;
                     break;
                 case "BL":
-                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.LagstadgatBL;
+                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.Salaries;
                     break;
                 case "XSKD":
-                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.LagstadgatSkD;
+                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.VATAndEmploymentTaxes;
                     break;
                 case "BS":
-                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.LagstadgatBS;
+                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.AnnualAccounting;
                     break;
                 case "K_":
-                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.LagstadgatKU;
+                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.CorpGroupAccounting;
                     break;
                 case "RE":
-                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.LagstadgatRE;
+                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.Auditing;
                     break;
                 case "SK":
-                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.LagstadgatSK;
+                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.IncomeTaxes;
                     break;
                 case "XKU":
-                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.LagstadgatRepKU;
+                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.StatementOfRevenue;
                     break;
                 case "XAVT":
-                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.LagstadgatAVT;
+                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.ContractInsurance;
                     break;
                 case "XUTD":
-                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.LagstadgatUTD;
+                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.DividendLimitSmallCompany;
                     break;
                 case "XINT":
-                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.LagstadgatIntervju;
+                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.StatementOfInterest;
                     break;
                 case "XFAM":
-                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.LagstadgatFAM;
+                    missionCodeVer65 = BureauServer.BusinessObjects.MissionEnum.StatementOfIncome;
                     break;
                 default:
                     // Unknown codes give an empty string rather than an error, so the import can
@@ -143,44 +143,44 @@ namespace Bureau.KlientDLL
             // Programmässigt Guard
             switch ((BureauServer.BusinessObjects.MissionEnum)m.MissionCode)
             {
-                case BureauServer.BusinessObjects.MissionEnum.LagstadgatBF:
-                    applicationId1 = (short)BureauServer.BusinessObjects.ApplEnum.SP_Moms;
-                    applicationId2 = (short)BureauServer.BusinessObjects.ApplEnum.SP_Arbetsgivaravgifter;
+                case BureauServer.BusinessObjects.MissionEnum.Accounting:
+                    applicationId1 = (short)BureauServer.BusinessObjects.ApplEnum.Admin;
+                    applicationId2 = (short)BureauServer.BusinessObjects.ApplEnum.Compact;
                     break;
-                case BureauServer.BusinessObjects.MissionEnum.LagstadgatBL:
-                    applicationId1 = (short)BureauServer.BusinessObjects.ApplEnum.SP_Brev;
-                    applicationId2 = (short)BureauServer.BusinessObjects.ApplEnum.SP_Bokföringsadministration;
+                case BureauServer.BusinessObjects.MissionEnum.Salaries:
+                    applicationId1 = (short)BureauServer.BusinessObjects.ApplEnum.LonSpecial;
+                    applicationId2 = (short)BureauServer.BusinessObjects.ApplEnum.Lon600;
                     break;
-                case BureauServer.BusinessObjects.MissionEnum.LagstadgatSkD:
+                case BureauServer.BusinessObjects.MissionEnum.VATAndEmploymentTaxes:
                     //Ska ej importeras
                     break;
-                case BureauServer.BusinessObjects.MissionEnum.LagstadgatBS:
-                    applicationId1 = (short)BureauServer.BusinessObjects.ApplEnum.SP_Deklaration;
+                case BureauServer.BusinessObjects.MissionEnum.AnnualAccounting:
+                    applicationId1 = (short)BureauServer.BusinessObjects.ApplEnum.Bokslut;
                     break;
-                case BureauServer.BusinessObjects.MissionEnum.LagstadgatKU:
-                    applicationId1 = (short)BureauServer.BusinessObjects.ApplEnum.SP_Kontrolluppgifter;
+                case BureauServer.BusinessObjects.MissionEnum.CorpGroupAccounting:
+                    applicationId1 = (short)BureauServer.BusinessObjects.ApplEnum.Koncern;
                     break;
-                case BureauServer.BusinessObjects.MissionEnum.LagstadgatRE:
-                    applicationId1 = (short)BureauServer.BusinessObjects.ApplEnum.SP_Redovisning;
+                case BureauServer.BusinessObjects.MissionEnum.Auditing:
+                    applicationId1 = (short)BureauServer.BusinessObjects.ApplEnum.Revision;
                     break;
-                case BureauServer.BusinessObjects.MissionEnum.LagstadgatSK: //Endast kund
+                case BureauServer.BusinessObjects.MissionEnum.IncomeTaxes: //Endast kund
                     {
-                        applicationId1 = (short)BureauServer.BusinessObjects.ApplEnum.SP_Skattetabell;
+                        applicationId1 = (short)BureauServer.BusinessObjects.ApplEnum.Skatt;
                         break;
                     }
-                case BureauServer.BusinessObjects.MissionEnum.LagstadgatRepKU: //Endast kund
+                case BureauServer.BusinessObjects.MissionEnum.StatementOfRevenue: //Endast kund
                     //Ska ej importeras
                     break;
-                case BureauServer.BusinessObjects.MissionEnum.LagstadgatAVT: //Endast kund
+                case BureauServer.BusinessObjects.MissionEnum.ContractInsurance: //Endast kund
                     //Ska ej importeras
                     break;
-                case BureauServer.BusinessObjects.MissionEnum.LagstadgatUTD: //Endast kund
+                case BureauServer.BusinessObjects.MissionEnum.DividendLimitSmallCompany: //Endast kund
                     //Ska ej importeras
                     break;
-                case BureauServer.BusinessObjects.MissionEnum.LagstadgatIntervju: //Endast kund
+                case BureauServer.BusinessObjects.MissionEnum.StatementOfInterest: //Endast kund
                     //Ska ej importeras
                     break;
-                case BureauServer.BusinessObjects.MissionEnum.LagstadgatFAM: //Endast kund
+                case BureauServer.BusinessObjects.MissionEnum.StatementOfIncome: //Endast kund
                     //Ska ej importeras
                     break;
                 default:
@@ -324,7 +324,7 @@ namespace Bureau.KlientDLL
                 using (System.IO.Packaging.Package container = System.IO.Packaging.Package.Open(xpsFile, System.IO.FileMode.Create))
                 {
                     System.Windows.Xps.Packaging.XpsDocument xpsDoc = new System.Windows.Xps.Packaging.XpsDocument(container);
-                    System.Windows.Xps.Packaging.XpsDocumentWriter xw = System.Windows.Xps.Packaging.XpsDocument.CreateXpsDocumentWriter(xpsDoc);
+                    System.Windows.Xps.XpsDocumentWriter xw = System.Windows.Xps.Packaging.XpsDocument.CreateXpsDocumentWriter(xpsDoc);
                     xw.Write(fd);
                     xpsDoc.Close();
 

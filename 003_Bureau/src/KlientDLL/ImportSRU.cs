@@ -27,16 +27,16 @@ namespace Bureau.KlientDLL
             Customer cust = customerList[0];
             cust.PrepareForUpdate();
 
-            cust.CustomerStatus = active ? Customer.CustomerStatusEnum.Active : Customer.CustomerStatusEnum.NonActive;
+            cust.CustomerStatus = active ? Customer.CustomerStatusEnum.Active : Customer.CustomerStatusEnum.NotActive;
 
             // Unrecognised civil-status codes fall back to Missing, the same as "-".
-            Customer.CivilStatusEnum civilStatusAppEnum = Customer.CivilStatusEnum.Missing;
+            Customer.CivilStatusEnum civilStatusAppEnum = Customer.CivilStatusEnum.NotUsed;
             if (CivilStatus.Equals("-"))
-                civilStatusAppEnum = Customer.CivilStatusEnum.Missing;
+                civilStatusAppEnum = Customer.CivilStatusEnum.NotUsed;
             else if (CivilStatus.Equals("O"))
-                civilStatusAppEnum = Customer.CivilStatusEnum.Single;
+                civilStatusAppEnum = Customer.CivilStatusEnum.Unmarried;
             else if (CivilStatus.Equals("R"))
-                civilStatusAppEnum = Customer.CivilStatusEnum.RegPartner;
+                civilStatusAppEnum = Customer.CivilStatusEnum.Partnership;
             else if (CivilStatus.Equals("G"))
                 civilStatusAppEnum = Customer.CivilStatusEnum.Married;
             cust.CivilStatus = civilStatusAppEnum;
@@ -48,17 +48,17 @@ namespace Bureau.KlientDLL
                 if (cust.MissionSelections.IncomeTaxes.HasMission == false)
                 {
                     cust.MissionSelections.IncomeTaxes.HasMission = true;
-                    cust.MissionSelections.IncomeTaxes.Responsible = new CustomerMissionSelections.RoleInfo(null, App.CurrentSession.ProgramUser.ProgramUserId, App.CurrentSession.ProgramUser.Signature, App.CurrentSession.ProgramUser.OnlineUserGuid, ProgramUser.RoleTypeEnum.SimpleExpedient);
+                    cust.MissionSelections.IncomeTaxes.Responsible = new CustomerMissionSelections.RoleInfo(null, App.CurrentSession.ProgramUser.ProgramUserId, App.CurrentSession.ProgramUser.Signature, App.CurrentSession.ProgramUser.OnlineUserGuid, ProgramUser.RoleTypeEnum.Responsible);
 
                     // Sole traders and private persons follow the bureau's collective-respite
                     // default. Other customers always get NisagRespite.
                     if (cust.IsEnskildFirmaOrPrivatperson)
-                        cust.RespiteType = App.CurrentSession.Bureau.DefaultCollectiveRespite ? Customer.RespiteTypeEnum.Collective : Customer.RespiteTypeEnum.NotSet;
+                        cust.RespiteType = App.CurrentSession.Bureau.DefaultCollectiveRespite ? Customer.RespiteTypeEnum.BureauRespite : Customer.RespiteTypeEnum.IndividualRespite;
                     else
-                        cust.RespiteType = BureauServer.BusinessObjects.Customer.RespiteTypeEnum.NisagRespite;
-                    cust.RSVMedia = App.CurrentSession.Bureau.DefaultTaxOnADB ? Customer.RSVMediaEnum.BankOverføring : Customer.RSVMediaEnum.Paperform;
+                        cust.RespiteType = BureauServer.BusinessObjects.Customer.RespiteTypeEnum.ManualSignature;
+                    cust.RSVMedia = App.CurrentSession.Bureau.DefaultTaxOnADB ? Customer.RSVMediaEnum.SRU : Customer.RSVMediaEnum.PaperForm;
                     // This assumes SP_Skattetabell is present in Applications.
-                    cust.ApplicationSelections.Applications[ApplEnum.SP_Skattetabell].UsesApplication = true;
+                    cust.ApplicationSelections.Applications[ApplEnum.Skatt].UsesApplication = true;
                 }
             }
             // SpousePNo is overwritten on every update, even when it is empty.

@@ -928,12 +928,12 @@ namespace Bureau.KlientDLL
 
         private bool AuthorizedToCreateCustomer()
         {
-            return App.HasAuthority(AuthorityItemEnum.CreateCustomers);
+            return App.HasAuthority(AuthorityItemEnum.NewCustomer);
         }
 
         private bool AuthorizedToCreateCustomer(Customer customer)
         {
-            return App.HasAuthority(AuthorityItemEnum.CreateCustomers, customer);
+            return App.HasAuthority(AuthorityItemEnum.NewCustomer, customer);
         }
 
         /// <summary>
@@ -947,7 +947,7 @@ namespace Bureau.KlientDLL
                 return true;
             }
 
-            if (App.CurrentSession.ProgramUser.AccessRights == (int)ProgramUser.ProgramUserRightsEnum.Employee)
+            if (App.CurrentSession.ProgramUser.AccessRights == (int)ProgramUser.AccessRightsEnum.User)
             {
                 return false;
             }
@@ -959,7 +959,7 @@ namespace Bureau.KlientDLL
         /// </summary>
         private Customer.CivilStatusEnum CivilStatusFromChar(string oldCivilStatus)
         {
-            Customer.CivilStatusEnum result = Customer.CivilStatusEnum.NoValue;
+            Customer.CivilStatusEnum result = Customer.CivilStatusEnum.NotUsed;
             switch (oldCivilStatus)
             {
                 case "G":
@@ -969,16 +969,16 @@ namespace Bureau.KlientDLL
                     result = Customer.CivilStatusEnum.Unmarried;
                     break;
                 case "B":
-                    result = Customer.CivilStatusEnum.Companion;
+                    result = Customer.CivilStatusEnum.CohabitationWithChild;
                     break;
                 case "U":
-                    result = Customer.CivilStatusEnum.PacSign;
+                    result = Customer.CivilStatusEnum.Partnership;
                     break;
                 case "R":
                     result = Customer.CivilStatusEnum.Cohabitation;
                     break;
                 case "D":
-                    result = Customer.CivilStatusEnum.Divorced;
+                    result = Customer.CivilStatusEnum.DecedentEstate;
                     break;
             }
             return result;
@@ -996,13 +996,13 @@ namespace Bureau.KlientDLL
                     result = Customer.CustomerStatusEnum.Active;
                     break;
                 case "E":
-                    result = Customer.CustomerStatusEnum.Potential;
+                    result = Customer.CustomerStatusEnum.NotActive;
                     break;
                 case "P":
-                    result = Customer.CustomerStatusEnum.Passive;
+                    result = Customer.CustomerStatusEnum.Prospect;
                     break;
                 case "I":
-                    result = Customer.CustomerStatusEnum.Deleted;
+                    result = Customer.CustomerStatusEnum.Stakeholder;
                     break;
             }
             return result;
@@ -1011,17 +1011,17 @@ namespace Bureau.KlientDLL
         private Customer.CustomerTypeEnum CustomerTypeFromChar(string oldCustomerType)
         {
 
-            Customer.CustomerTypeEnum result = Customer.CustomerTypeEnum.AktieBolag;
+            Customer.CustomerTypeEnum result = Customer.CustomerTypeEnum.AB;
             switch (oldCustomerType)
             {
                 case "A":
-                    result = Customer.CustomerTypeEnum.AktieBolag;
+                    result = Customer.CustomerTypeEnum.AB;
                     break;
                 case "S":
-                    result = Customer.CustomerTypeEnum.EkonomiskaForeningen;
+                    result = Customer.CustomerTypeEnum.Stiftelse;
                     break;
                 case "H":
-                    result = Customer.CustomerTypeEnum.HandelsBolag;
+                    result = Customer.CustomerTypeEnum.HB;
                     break;
                 case "E":
                     result = Customer.CustomerTypeEnum.EnskildFirma;
@@ -1040,15 +1040,15 @@ namespace Bureau.KlientDLL
         {
             switch (customerType)
             {
-                case Customer.CustomerTypeEnum.AktieBolag:
+                case Customer.CustomerTypeEnum.AB:
                     return 'A';
                 case Customer.CustomerTypeEnum.EnskildFirma:
                     return 'E';
-                case Customer.CustomerTypeEnum.HandelsBolag:
+                case Customer.CustomerTypeEnum.HB:
                     return 'H';
                 case Customer.CustomerTypeEnum.Privatperson:
                     return 'P';
-                case Customer.CustomerTypeEnum.EkonomiskaForeningen:
+                case Customer.CustomerTypeEnum.Stiftelse:
                     return 'S';
             }
             return 'A';
@@ -1395,7 +1395,7 @@ namespace Bureau.KlientDLL
                     }
 
                     // Civil status.
-                    customer.CivilStatus = Customer.CivilStatusEnum.NoValue;
+                    customer.CivilStatus = Customer.CivilStatusEnum.NotUsed;
                     // Civil status applies to private persons and to a sole proprietorship
                     // (EnskildFirma). Other companies always keep NoValue.
                     if (!isCompany || customer.CustomerType == Customer.CustomerTypeEnum.EnskildFirma)
@@ -1622,16 +1622,16 @@ namespace Bureau.KlientDLL
                         if (customer.IsEnskildFirmaOrPrivatperson)
                         {
                             customer.RespiteType = App.CurrentSession.Bureau.DefaultCollectiveRespite ?
-                                                            Customer.RespiteTypeEnum.CollectiveRespite :
-                                                                Customer.RespiteTypeEnum.NoVAT;
+                                                            Customer.RespiteTypeEnum.BureauRespite :
+                                                                Customer.RespiteTypeEnum.IndividualRespite;
                         }
                         else
                         {
-                            customer.RespiteType = Customer.RespiteTypeEnum.VAT36;
+                            customer.RespiteType = Customer.RespiteTypeEnum.ManualSignature;
                         }
 
                         // Tax media.
-                        customer.RSVMedia = App.CurrentSession.Bureau.DefaultTaxOnADB ? Customer.RSVMediaEnum.OnADB : Customer.RSVMediaEnum.Box32;
+                        customer.RSVMedia = App.CurrentSession.Bureau.DefaultTaxOnADB ? Customer.RSVMediaEnum.SRU : Customer.RSVMediaEnum.PaperForm;
 
                         customer.IntegrateWithOtherApps = true;
                         // Insert returns the new id through newCustomerGuid. That value is later
@@ -1774,19 +1774,19 @@ namespace Bureau.KlientDLL
                             customerToUpdate.MissionSelections.SetMissionFromBackupModule(arg.Mission, programUser);
                             customerToUpdate.ApplicationSelections.SetApplicationFromBackupModule(arg.Mission, arg.AlternativeProgram, programUser);
 
-                            if (arg.Mission.StrEq("SK") && customerToUpdate.RSVMedia == Customer.RSVMediaEnum.Unknown)
+                            if (arg.Mission.StrEq("SK") && customerToUpdate.RSVMedia == Customer.RSVMediaEnum.NotUsed)
                             {
                                 if (customerToUpdate.IsEnskildFirmaOrPrivatperson)
                                 {
                                     customerToUpdate.RespiteType = App.CurrentSession.Bureau.DefaultCollectiveRespite ?
-                                                                        Customer.RespiteTypeEnum.CollectiveRespite :
-                                                                                Customer.RespiteTypeEnum.NoVAT;
+                                                                        Customer.RespiteTypeEnum.BureauRespite :
+                                                                                Customer.RespiteTypeEnum.IndividualRespite;
                                 }
                                 else
                                 {
-                                    customerToUpdate.RespiteType = Customer.RespiteTypeEnum.VAT36;
+                                    customerToUpdate.RespiteType = Customer.RespiteTypeEnum.ManualSignature;
                                 }
-                                customerToUpdate.RSVMedia = App.CurrentSession.Bureau.DefaultTaxOnADB ? Customer.RSVMediaEnum.OnADB : Customer.RSVMediaEnum.Box32;
+                                customerToUpdate.RSVMedia = App.CurrentSession.Bureau.DefaultTaxOnADB ? Customer.RSVMediaEnum.SRU : Customer.RSVMediaEnum.PaperForm;
                             }
                         }
 

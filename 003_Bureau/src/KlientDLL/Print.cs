@@ -393,7 +393,7 @@ namespace Bureau.KlientDLL
 			base.LPNewPage();
 		}
 
-        public void LPSelectFont(string lpFontNamn, FontFamily FontFamily, int height, bool bFet, bool Kursiv, bool Understruken)
+        public void LPSelectFont(string lpFontNamn, FontFamily FontFamily, int height, bool bFet = false, bool Kursiv = false, bool Understruken = false)
 		{
 			base.LPSelectFont(lpFontNamn, (int)FontFamily, height, bFet, Kursiv, Understruken);
 		}
@@ -412,7 +412,7 @@ namespace Bureau.KlientDLL
 			}
 		}
 
-        public string FixEscapeCodes(string str)
+        public static string FixEscapeCodes(string str)
 		{
 			// Every "@" is doubled so the print engine prints it as text; running this twice on
 			// the same string doubles it again.
@@ -420,7 +420,7 @@ namespace Bureau.KlientDLL
 			return tmp;
 		}
 
-		public void LPMLDrawText(string lpszBuf, string szFontName, int FontHeight, int RelLeft, int RelRight, bool bBold, bool bItalic, bool bUnderline)
+		public void LPMLDrawText(string lpszBuf, string szFontName, int FontHeight, int RelLeft, int RelRight, bool bBold = false, bool bItalic = false, bool bUnderline = false)
 		{
 			base.LPMLDrawText(lpszBuf, szFontName, FontHeight, RelLeft, RelRight, bBold, bItalic, bUnderline);
 		}

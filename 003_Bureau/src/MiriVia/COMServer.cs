@@ -173,12 +173,12 @@ namespace MiriVia
 
         /// <summary>
         /// Returns the enum counterpart of GetMissionIdFromMissionString, with the same codes and
-        /// the same allowAll rule. Unknown codes return MissionEnum.None. Keep the two tables in
+        /// the same allowAll rule. Unknown codes return MissionEnum.NotUsed. Keep the two tables in
         /// step.
         /// </summary>
         private BureauServer.BusinessObjects.MissionEnum GetMissionEnumFromMissionString(string mission, bool allowAll)
         {
-            BureauServer.BusinessObjects.MissionEnum missionEnum = BureauServer.BusinessObjects.MissionEnum.None;
+            BureauServer.BusinessObjects.MissionEnum missionEnum = BureauServer.BusinessObjects.MissionEnum.NotUsed;
             switch (mission)
             {
                 case "BS":
@@ -193,7 +193,7 @@ namespace MiriVia
                     missionEnum = BureauServer.BusinessObjects.MissionEnum.IncomeTaxes;
                     break;
             }
-            if (missionEnum == BureauServer.BusinessObjects.MissionEnum.None && allowAll)
+            if (missionEnum == BureauServer.BusinessObjects.MissionEnum.NotUsed && allowAll)
             {
                 switch (mission)
                 {
@@ -655,7 +655,7 @@ namespace MiriVia
         /// <summary>
         /// Translates the mission code into the application whose parameters are written or whose
         /// roles are checked. "BF" and "BL" use the customer's own standard application when a
-        /// customer is loaded, and fixed defaults otherwise. Unknown codes give ApplEnum.NONE.
+        /// customer is loaded, and fixed defaults otherwise. Unknown codes give ApplEnum.Unknown.
         /// </summary>
         private ApplEnum GetApplEnumFromMission(string mission)
         {
@@ -670,7 +670,7 @@ namespace MiriVia
             }
             else if (mission.StrEq("BR"))
             {
-                appl = ApplEnum.GALBEMEX_LAGER_600;
+                appl = ApplEnum.Anlaggning;
             }
             else if (mission.StrEq("BS"))
             {
@@ -682,7 +682,7 @@ namespace MiriVia
             }
             else if (mission.StrEq("KA"))
             {
-                appl = ApplEnum.KUND_ANALYSE;
+                appl = ApplEnum.Analys;
             }
             else if (mission.StrEq("RE"))
             {
@@ -694,7 +694,7 @@ namespace MiriVia
             }
             else
             {
-                appl = ApplEnum.NONE;
+                appl = ApplEnum.Unknown;
             } 
             return appl;
         }
@@ -1504,7 +1504,7 @@ namespace MiriVia
                     else if (applicationName.StrEq("Compact"))
                         appl = ApplEnum.Compact;
                     else if (applicationName.StrEq("Bravarel"))
-                        appl = ApplEnum.AVEND_KONTOR;
+                        appl = ApplEnum.Bravarel;
                     else if (applicationName.StrEq("Firma"))
                         appl = ApplEnum.Firma;
                 }

@@ -140,7 +140,7 @@ namespace Bureau.Mucs
                 return false;
             }
 
-            return checkList.DisplayMode == CheckList.DisplayModeEnum.ShortDisplay;
+            return checkList.DisplayMode == CheckList.DisplayModeEnum.Short;
         }
         private void AddColumn(CheckListColumn clc, int displayIndex)
         {
@@ -589,7 +589,7 @@ namespace Bureau.Mucs
                 // turns this check off.
                 if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)120) &&
                     !App.CurrentSession.Bureau.NoParticipantCheck &&
-                    !  CustomerMuc.ParticipateOrHasMissionForCustomer(MissionEnum.ZIND, _currentMouseCheckListRow.Customer))
+                    !  CustomerMuc.ParticipateOrHasMissionForCustomer(MissionEnum.IncomeTaxes, _currentMouseCheckListRow.Customer))
                 {
                     Message.Info("För att ändra värdet måste du delta i uppdraget deklaration på kunden.");
                     return false;
@@ -856,9 +856,9 @@ namespace Bureau.Mucs
         private void ActivateVATYear_CheckListDataGrid(object sender, RoutedEventArgs e)
         {            
             BureauServer.BusinessObjects.Customer customer = CurrentCheckListRow.Customer;
-            // Sets the customer's VAT period to half-year for this list, then tells the current
+            // Sets the customer's VAT period to annual VAT for this list, then tells the current
             // cell that its customer changed.
-            PLCustomer.SaveChangedVATYear(ref customer, BureauServer.BusinessObjects.Customer.VATPeriodEnum.Half, this._currentCheckList.CheckListId);
+            PLCustomer.SaveChangedVATYear(ref customer, BureauServer.BusinessObjects.Customer.VATPeriodEnum.Year, this._currentCheckList.CheckListId);
             GetCurrentCheckListCell().OncustomerCellChanged();
             
         }

@@ -56,7 +56,7 @@ namespace Bureau.Mucs
                             Customer.RespiteTypeEnum respiteTypeEnum;
                             if (checkListCell.CheckListColumn.IsBureauRespite)
                             {
-                                respiteTypeEnum = Customer.RespiteTypeEnum.BureauRespiteGranted;
+                                respiteTypeEnum = Customer.RespiteTypeEnum.BureauRespite;
                             }
                             else if (checkListCell.CheckListColumn.IsIndividualRespite)
                             {
@@ -95,9 +95,9 @@ namespace Bureau.Mucs
                         this.CheckListMatrix.SaveCell(checkListCell);
                         // Changing this mission's cell affects the reviewer-send cells in the same
                         // row, which are refreshed so they show the new state.
-                        if (checkListCell.CheckListColumn.MissionCode == MissionEnum.FormssändaArslista)
+                        if (checkListCell.CheckListColumn.MissionCode == MissionEnum.IncomeTaxes)
                         {
-                            List<CheckListCell> checkListCells = checkListCell.CheckListRow.CheckListCells.FindAll(cc => cc.CheckListColumn.MissionCode == MissionEnum.RevisorssändaArslista);
+                            List<CheckListCell> checkListCells = checkListCell.CheckListRow.CheckListCells.FindAll(cc => cc.CheckListColumn.MissionCode == MissionEnum.AnnualAccounting);
                             foreach (CheckListCell reviewCheckListCell in checkListCells)
                             {
                                 reviewCheckListCell.OncustomerCellChanged();
@@ -654,15 +654,15 @@ namespace Bureau.Mucs
                         var missionCode = currentCheckListCell.CheckListColumn.MissionCode;
                         // Columns with no mission use the mission of the sending view, so the send
                         // views still get a mission menu.
-                        if (missionCode == MissionEnum.None)
+                        if (missionCode == MissionEnum.NotUsed)
                         {
                             if (isTaxSender)
                             {
-                                missionCode = MissionEnum.FormssändaArslista;
+                                missionCode = MissionEnum.IncomeTaxes;
                             }
                             else if (isOtherReportSender)
                             {
-                                missionCode = MissionEnum.RevisorssändaArslista;
+                                missionCode = MissionEnum.AnnualAccounting;
                             }
                         }
                         CustomerMuc.FillStartMenu(ref missionMenu, customer, missionCode);

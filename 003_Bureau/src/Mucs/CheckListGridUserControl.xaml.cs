@@ -257,12 +257,12 @@ namespace Bureau.Mucs
             bool vatAndEmploymentTaxes, bool onlyNaturalPersonCustomers, bool onlyCompanyCustomers, DateTime fromDate, DateTime toDate)
         {
             CheckListSelection userSelection = new CheckListSelection();
-            ProgramUser.AccessRightsEnum aReg = ProgramUser.AccessRightsEnum.Basic;
+            ProgramUser.AccessRightsEnum aReg = ProgramUser.AccessRightsEnum.User;
             if (App.CurrentSession.ProgramUser != null)
                 aReg = (ProgramUser.AccessRightsEnum)(App.CurrentSession.ProgramUser.AccessRights);
             // Basic users get a selection limited to their own program user id. This reads
             // ProgramUser without the null check made just above.
-            if (aReg.Equals(ProgramUser.AccessRightsEnum.Basic))
+            if (aReg.Equals(ProgramUser.AccessRightsEnum.User))
             {
                 userSelection.UseSelection = true;
                 userSelection.ProgramUserIsActiveSelection = false;
@@ -288,14 +288,14 @@ namespace Bureau.Mucs
         {
             bool? showModeResult = GetCheckListShowMode();
             if (showModeResult != null)
-                _currentCheckList.DisplayMode = showModeResult.Value ? global::BureauServer.BusinessObjects.CheckList.DisplayModeEnum.DatagridShort : global::BureauServer.BusinessObjects.CheckList.DisplayModeEnum.DatagridFull;
+                _currentCheckList.DisplayMode = showModeResult.Value ? global::BureauServer.BusinessObjects.CheckList.DisplayModeEnum.Short : global::BureauServer.BusinessObjects.CheckList.DisplayModeEnum.Standard;
         }
 
         public static void LoadShowMode(CheckList checkList)
         {
             bool? showModeResult = GetCheckListShowMode(checkList);
             if (showModeResult != null)
-                checkList.DisplayMode = showModeResult.Value ? global::BureauServer.BusinessObjects.CheckList.DisplayModeEnum.DatagridShort : global::BureauServer.BusinessObjects.CheckList.DisplayModeEnum.DatagridFull;
+                checkList.DisplayMode = showModeResult.Value ? global::BureauServer.BusinessObjects.CheckList.DisplayModeEnum.Short : global::BureauServer.BusinessObjects.CheckList.DisplayModeEnum.Standard;
         }
 
         public void LoadData(CheckList checkList, bool accountingPeriod, bool accounting, bool salaries,
@@ -350,7 +350,7 @@ namespace Bureau.Mucs
                             {
                                 string currCheckListUnique = GetStoreCheckList(_currentCheckList.CheckListId);
                                 userSelection.Store(App.XxProgramUserAppSettings, currCheckListUnique, App.XxProgramUserAppSettings.GetCheckListSelection(currCheckListUnique));
-                                App.XxProgramUserAppSettings.StoreCheckListShowMode(currCheckListUnique, _currentCheckList.DisplayMode == global::BureauServer.BusinessObjects.CheckList.DisplayModeEnum.DatagridShort);
+                                App.XxProgramUserAppSettings.StoreCheckListShowMode(currCheckListUnique, _currentCheckList.DisplayMode == global::BureauServer.BusinessObjects.CheckList.DisplayModeEnum.Short);
                             }
                             else
                             {
@@ -375,7 +375,7 @@ namespace Bureau.Mucs
                                 // The first error message is shown only if the session was not
                                 // already connected. A failure on a connection that was reported
                                 // as working stays silent unless the reconnect below also fails.
-                                bool firstTry = !App.CurrentSession.OnlineStatus.Equals(CommStatusEnum.SucceededToConnect);
+                                bool firstTry = !App.CurrentSession.OnlineStatus.Equals(OnlineAccessStatus.Accessible);
 
                                 bool needTryReconnect;
                                 if (!OnlineUtil.GetCustomerCollaborations(Application.Current.MainWindow, onlineCollaborationIds, out collabResult, out needTryReconnect))
@@ -682,7 +682,7 @@ namespace Bureau.Mucs
                         // Any parent that gains a member is marked as a group parent and shown
                         // expanded.
                         parent.Customer.IsGroupParent = true;
-                        parent.Customer.IsGroupParentExpanded = Customer.GroupParentExpanded.Yes;
+                        parent.Customer.IsGroupParentExpanded = Customer.GroupParentExpanded.ExpandedFrozen;
                     }
                     else
                     {

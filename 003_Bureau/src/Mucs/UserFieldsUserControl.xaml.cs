@@ -131,7 +131,7 @@ namespace Bureau.Mucs
 
 
 
-                    if (ufDef.Type == DefinitionClass.DataTypeEnum.Dropdown)
+                    if (ufDef.Type == DefinitionClass.DataTypeEnum.Alternative)
                     {
                         //Combobox
                         var comboBox = new DBFieldComboDialog();
@@ -159,6 +159,8 @@ namespace Bureau.Mucs
                         comboBox.DisplayMemberPath = "Text";
                         comboBox.SelectedValuePath = "Text"; 
                         comboBox.ItemsSource = list;
+                        comboBox.PreviewMouseLeftButtonDown += cb_PreviewMouseLeftButtonDown;
+                        comboBox.DropDownOpened += cb_DropDownOpened;
 
                         comboBox.Visibility = Visibility.Visible;
 
@@ -222,7 +224,7 @@ namespace Bureau.Mucs
 
                                     break;
                                 }
-                            case DefinitionClass.DataTypeEnum.Quantity:
+                            case DefinitionClass.DataTypeEnum.Number:
                                 {
                                     bindingField = "ValueNumeric";
                                     dataType = DataTypeEnum.Quantity;
@@ -315,7 +317,7 @@ namespace Bureau.Mucs
             {
                 case DefinitionClass.DataTypeEnum.Amount:
                     return DataTypeEnum.Money;
-                case DefinitionClass.DataTypeEnum.Quantity:
+                case DefinitionClass.DataTypeEnum.Number:
                     return DataTypeEnum.Quantity;
                 case DefinitionClass.DataTypeEnum.Date:
                 case DefinitionClass.DataTypeEnum.Text:

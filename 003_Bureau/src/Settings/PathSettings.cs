@@ -224,7 +224,7 @@ namespace Bureau.Settings
                     return this.ProgramPathFirma;
                 case ApplEnum.LonSpecial:
                     return this.ProgramPathLonSpecial;
-                case ApplEnum.Lon:
+                case ApplEnum.Lon600:
                     return this.ProgramPathLon600;
                 case ApplEnum.Anlaggning:
                     return this.ProgramPathAnlaggning;
@@ -238,7 +238,7 @@ namespace Bureau.Settings
                     return this.ProgramPathRevision;
                 case ApplEnum.Skatt:
                     return this.ProgramPathSkatt;
-                case ApplEnum.SkattAr:
+                case ApplEnum.SkattLastYear:
                     return this.ProgramPathSkattLastYear;
                 case ApplEnum.Tid:
                     return this.ProgramPathTid;
@@ -280,7 +280,7 @@ namespace Bureau.Settings
                     // SkattAr is only reported when the current-year Skatt key for this loop year
                     // resolves to an existing file; then the exe named for the year before is
                     // returned instead, or empty if that one is missing.
-                    if (appl == ApplEnum.SkattAr)
+                    if (appl == ApplEnum.SkattLastYear)
                     {
                         appPath = GetExePathFromRegistryKey(GetExeName(appl, year - 1));
                         if (appPath.IsEmpty() || !File.Exists(appPath))
@@ -363,7 +363,7 @@ namespace Bureau.Settings
                     return "Firma";
                 case ApplEnum.LonSpecial:
                     return "BraneliaLow";
-                case ApplEnum.Lon:
+                case ApplEnum.Lon600:
                     return "Lon";
                 case ApplEnum.Anlaggning:
                     return "Anläggningsregister";
@@ -376,7 +376,7 @@ namespace Bureau.Settings
                 case ApplEnum.Revision:
                     return "BRANELIARevisionPlus";
                 case ApplEnum.Skatt:
-                case ApplEnum.SkattAr:
+                case ApplEnum.SkattLastYear:
                     return string.Format("Skatt{0}", year);
                 case ApplEnum.Tid:
                     return "Tid";
@@ -632,7 +632,7 @@ namespace Bureau.Settings
                 }
                 else
                 {
-                    return GetExePathFromRegistry(ApplEnum.Lon);
+                    return GetExePathFromRegistry(ApplEnum.Lon600);
                 }
             }
 
@@ -898,7 +898,7 @@ namespace Bureau.Settings
                 }
                 else
                 {
-                    return GetExePathFromRegistry(ApplEnum.SkattAr);
+                    return GetExePathFromRegistry(ApplEnum.SkattLastYear);
                 }
             }
 

@@ -106,7 +106,7 @@ namespace Bureau.UserControls
                 // change to UseSelectionRB_2 itself is excluded so it is not overwritten while
                 // being set.
                 if (UserSelection.UseSelection == false && e.PropertyName.Equals("UseSelectionRB_2") == false)
-                    UserSelection.UseSelectionRB_2 = BureauServer.Selections.SelectionBase.RBUseSelection.NotUse;
+                    UserSelection.UseSelectionRB_2 = BureauServer.Selections.SelectionBase.RBUseSelection.NoSelection;
 
                 //Hantera saker via e.PropertyName...
                 if (e.PropertyName.Equals("ReadyLatest"))
@@ -147,7 +147,7 @@ namespace Bureau.UserControls
         /// </summary>
         private void HandleProgramUser()
         {
-            if (UserSelection.Type == (int )Note.SelectTypeEnum.Alla || UserSelection.Type == (int )Note.SelectTypeEnum.Anteckning)
+            if (UserSelection.Type == (int )Note.TypeOfNoteEnum.All || UserSelection.Type == (int )Note.TypeOfNoteEnum.Note)
             {
                 ProgramUserCombo.IsEnabled = true;
                 ProgramUserCombo.ToolTip = null;
@@ -164,7 +164,7 @@ namespace Bureau.UserControls
         /// </summary>
         private void HandleReadyLatest()
         {
-            if (UserSelection.Type == (int )Note.SelectTypeEnum.Alla || UserSelection.Type == (int )Note.SelectTypeEnum.Anteckning)
+            if (UserSelection.Type == (int )Note.TypeOfNoteEnum.All || UserSelection.Type == (int )Note.TypeOfNoteEnum.Note)
             {
                 ReadyLatestCombo.IsEnabled = true;
                 ReadyLatestCombo.ToolTip = null;
@@ -243,12 +243,12 @@ namespace Bureau.UserControls
 
         public static List<ComboTypeEntry> NoteTypes = new List<ComboTypeEntry>
         {
-            new ComboTypeEntry(Note.TypeOfNoteEnum.NotUsed),
+            new ComboTypeEntry(Note.TypeOfNoteEnum.All),
             new ComboTypeEntry(Note.TypeOfNoteEnum.Note),
             new ComboTypeEntry(Note.TypeOfNoteEnum.Email),
             new ComboTypeEntry(Note.TypeOfNoteEnum.SMS),
             new ComboTypeEntry(Note.TypeOfNoteEnum.Other),
-            new ComboTypeEntry(Note.TypeOfNoteEnum.Todo)
+            new ComboTypeEntry(Note.TypeOfNoteEnum.Corr)
         };
 
         public class ComboTypeEntry : ComboInfoShortTextEntry
@@ -264,11 +264,11 @@ namespace Bureau.UserControls
         /// </summary>
         public List<ComboReadyLatestEntry> readyLatestTypes = new List<ComboReadyLatestEntry>
         {
-            new ComboReadyLatestEntry(ReadyLatestEnum.Any),
+            new ComboReadyLatestEntry(ReadyLatestEnum.None),
             new ComboReadyLatestEntry(ReadyLatestEnum.Today),
-            new ComboReadyLatestEntry(ReadyLatestEnum.ThisWeek),
-            new ComboReadyLatestEntry(ReadyLatestEnum.Late),
-            new ComboReadyLatestEntry(ReadyLatestEnum.NoValue),
+            new ComboReadyLatestEntry(ReadyLatestEnum.OneWeek),
+            new ComboReadyLatestEntry(ReadyLatestEnum.TwoWeek),
+            new ComboReadyLatestEntry(ReadyLatestEnum.OneMonth),
             new ComboReadyLatestEntry(ReadyLatestEnum.Other)
         };
 
@@ -287,11 +287,11 @@ namespace Bureau.UserControls
         /// </summary>
         public static List<ComboReadyLatestEntry> readyLatestTypes2 = new List<ComboReadyLatestEntry>
         {
-            new ComboReadyLatestEntry(ReadyLatestEnum.Any),
+            new ComboReadyLatestEntry(ReadyLatestEnum.None),
             new ComboReadyLatestEntry(ReadyLatestEnum.Today),
-            new ComboReadyLatestEntry(ReadyLatestEnum.ThisWeek),
-            new ComboReadyLatestEntry(ReadyLatestEnum.Late),
-            new ComboReadyLatestEntry(ReadyLatestEnum.NoValue),
+            new ComboReadyLatestEntry(ReadyLatestEnum.OneWeek),
+            new ComboReadyLatestEntry(ReadyLatestEnum.TwoWeek),
+            new ComboReadyLatestEntry(ReadyLatestEnum.OneMonth),
             new ComboReadyLatestEntry(ReadyLatestEnum.Other)
         };
 
@@ -300,11 +300,11 @@ namespace Bureau.UserControls
         /// </summary>
         public List<ComboReadyLatestEntry> remindTypes = new List<ComboReadyLatestEntry>
         {
-            new ComboReadyLatestEntry(ReadyLatestEnum.Any),
+            new ComboReadyLatestEntry(ReadyLatestEnum.None),
             new ComboReadyLatestEntry(ReadyLatestEnum.Today),
-            new ComboReadyLatestEntry(ReadyLatestEnum.ThisWeek),
-            new ComboReadyLatestEntry(ReadyLatestEnum.Late),
-            new ComboReadyLatestEntry(ReadyLatestEnum.NoValue),
+            new ComboReadyLatestEntry(ReadyLatestEnum.OneWeek),
+            new ComboReadyLatestEntry(ReadyLatestEnum.TwoWeek),
+            new ComboReadyLatestEntry(ReadyLatestEnum.OneMonth),
             new ComboReadyLatestEntry(ReadyLatestEnum.Other)
         };
 
@@ -314,11 +314,11 @@ namespace Bureau.UserControls
         public List<ComboDateSelectionEntry> dateTypes =
             new List<ComboDateSelectionEntry>
             {
-                new ComboDateSelectionEntry(DateSelectionEnum.Any),
+                new ComboDateSelectionEntry(DateSelectionEnum.None),
                 new ComboDateSelectionEntry(DateSelectionEnum.Today),
-                new ComboDateSelectionEntry(DateSelectionEnum.ThisWeek),
-                new ComboDateSelectionEntry(DateSelectionEnum.ThisMonth),
-                new ComboDateSelectionEntry(DateSelectionEnum.NoValue),
+                new ComboDateSelectionEntry(DateSelectionEnum.LastWeek),
+                new ComboDateSelectionEntry(DateSelectionEnum.Last2Week),
+                new ComboDateSelectionEntry(DateSelectionEnum.LastMonth),
                 new ComboDateSelectionEntry(DateSelectionEnum.Other)
             };
         
@@ -1153,7 +1153,7 @@ namespace Bureau.UserControls
 
             string queryText;
             string caption;
-            if (plNote.SelectedNote.Type == Note.TypeEnum.Ordinary)
+            if (plNote.SelectedNote.Type == Note.TypeEnum.Note)
             {
                 queryText = "Vill du ta bort anteckningen?";
                 caption = "Ta bort anteckning";
@@ -1855,10 +1855,10 @@ namespace Bureau.UserControls
             // only once, just before "Other". Later periods reuse that entry and only change its
             // text.
             if (list.Count == 6)
-                list.Insert(5, new ComboDateSelectionEntry(DateSelectionEnum.Period));
+                list.Insert(5, new ComboDateSelectionEntry(DateSelectionEnum.OtherSelected));
 
             ComboDateSelectionEntry qCombo =
-                list.Where(p => p.Code == (int)DateSelectionEnum.Period).First();
+                list.Where(p => p.Code == (int)DateSelectionEnum.OtherSelected).First();
             if (qCombo == null)
                 return;
 
@@ -1887,10 +1887,10 @@ namespace Bureau.UserControls
                 return;
 
             if (list.Count == 6)
-                list.Insert(5, new ComboReadyLatestEntry(ReadyLatestEnum.Period));
+                list.Insert(5, new ComboReadyLatestEntry(ReadyLatestEnum.OtherSelected));
 
             ComboReadyLatestEntry qCombo =
-                list.Where(p => p.Code == (int)ReadyLatestEnum.Period).First();
+                list.Where(p => p.Code == (int)ReadyLatestEnum.OtherSelected).First();
             if (qCombo == null)
                 return;
 
@@ -2213,7 +2213,7 @@ namespace Bureau.UserControls
                 if (DragDropSupport.CopyFile(file, newFileName, true, out changedName))
                 {
                     Note note = new Note();
-                    note.Type = Note.TypeEnum.BY_OTHER;
+                    note.Type = Note.TypeEnum.OtherCorr;
                     note.Date = DateTime.Now;
                     note.AttachedFile = Path.GetFileName(changedName);
                     note.Text = System.IO.Path.GetFileNameWithoutExtension(changedName);
@@ -2261,7 +2261,7 @@ namespace Bureau.UserControls
                 
                 string destinationFile = _dragDropSupport.SaveOutlookItemToFile(customerDir, obj);
                 Note note = new Note();
-                note.Type = Note.TypeEnum.BY_EMAIL;
+                note.Type = Note.TypeEnum.Mail;
                 note.Date = dtReceived;
 
                 note.Sender = NoteSelectCustomersDialog.GetSender(senderName, senderEmail);

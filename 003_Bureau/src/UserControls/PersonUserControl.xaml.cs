@@ -278,7 +278,7 @@ namespace Bureau.UserControls
                         if (sender != IncomeTax)
                         {
                             Guid tmpGuid;
-                            if (!Person.IncomeTax && BureauServer.ServerBLL.MissionIdFromEnumDictionary.TryGetValue(MissionEnum.IncomeTaxCustomerAdministrationDeclaration, out tmpGuid))
+                            if (!Person.IncomeTax && BureauServer.ServerBLL.MissionIdFromEnumDictionary.TryGetValue(MissionEnum.IncomeTaxes, out tmpGuid))
                             {
                                 Person.IncomeTax = App.BureauServerAPI.CustomerMissions.HasCustomerMission(Person.CustomerTaxId.Value, tmpGuid);
                             }
@@ -354,20 +354,20 @@ namespace Bureau.UserControls
                             
                             customer.MissionSelections.IncomeTaxes.HasMission = true;
                             customer.MissionSelections.IncomeTaxes.Responsible = new CustomerMissionSelections.RoleInfo(null, 
-                                App.CurrentSession.ProgramUser.ProgramUserId, App.CurrentSession.ProgramUser.Signature, App.CurrentSession.ProgramUser.OnlineUserGuid, ProgramUser.RoleTypeEnum.ADB);
+                                App.CurrentSession.ProgramUser.ProgramUserId, App.CurrentSession.ProgramUser.Signature, App.CurrentSession.ProgramUser.OnlineUserGuid, ProgramUser.RoleTypeEnum.Responsible);
 
                             // Private persons and sole traders get the bureau's default collective
                             // or individual respite; other types get firm respite. The same rule
                             // is repeated in the update branch below and both must stay in step.
                             if (customer.IsEnskildFirmaOrPrivatperson)
                                 customer.RespiteType = App.CurrentSession.Bureau.DefaultCollectiveRespite ?
-                                    Customer.RespiteTypeEnum.Kollektivt : Customer.RespiteTypeEnum.Individuellt;
+                                    Customer.RespiteTypeEnum.BureauRespite : Customer.RespiteTypeEnum.IndividualRespite;
                             else
-                                customer.RespiteType = Customer.RespiteTypeEnum.IndividualFirmaRespite;
+                                customer.RespiteType = Customer.RespiteTypeEnum.ManualSignature;
 
-                            customer.RSVMedia = App.CurrentSession.Bureau.DefaultTaxOnADB ? Customer.RSVMediaEnum.RSV : Customer.RSVMediaEnum.Post;
+                            customer.RSVMedia = App.CurrentSession.Bureau.DefaultTaxOnADB ? Customer.RSVMediaEnum.SRU : Customer.RSVMediaEnum.PaperForm;
 
-                            customer.ApplicationSelections.Applications[(ApplEnum)(short)Applications.Application.Privatdeklaration].UsesApplication = true;
+                            customer.ApplicationSelections.Applications[ApplEnum.Skatt].UsesApplication = true;
 
                             // The first fiscal year is the current calendar year, for example 1
                             // January to 31 December of today's year.
@@ -409,15 +409,15 @@ namespace Bureau.UserControls
                             customer.PrepareForUpdate();
                             customer.MissionSelections.IncomeTaxes.HasMission = true;
                             customer.MissionSelections.IncomeTaxes.Responsible = new CustomerMissionSelections.RoleInfo(null, 
-                                App.CurrentSession.ProgramUser.ProgramUserId, App.CurrentSession.ProgramUser.Signature, App.CurrentSession.ProgramUser.OnlineUserGuid, ProgramUser.RoleTypeEnum.ADB);
+                                App.CurrentSession.ProgramUser.ProgramUserId, App.CurrentSession.ProgramUser.Signature, App.CurrentSession.ProgramUser.OnlineUserGuid, ProgramUser.RoleTypeEnum.Responsible);
 
                             if (customer.IsEnskildFirmaOrPrivatperson)
                                 customer.RespiteType = App.CurrentSession.Bureau.DefaultCollectiveRespite ?
-                                    Customer.RespiteTypeEnum.Kollektivt : Customer.RespiteTypeEnum.Individuellt;
+                                    Customer.RespiteTypeEnum.BureauRespite : Customer.RespiteTypeEnum.IndividualRespite;
                             else
-                                customer.RespiteType = Customer.RespiteTypeEnum.IndividualFirmaRespite;
+                                customer.RespiteType = Customer.RespiteTypeEnum.ManualSignature;
 
-                            customer.RSVMedia = App.CurrentSession.Bureau.DefaultTaxOnADB ? Customer.RSVMediaEnum.RSV : Customer.RSVMediaEnum.Post;
+                            customer.RSVMedia = App.CurrentSession.Bureau.DefaultTaxOnADB ? Customer.RSVMediaEnum.SRU : Customer.RSVMediaEnum.PaperForm;
 
                             OpStatus status = custPL.ServerBLL.Customers.Update(customer);
                             if (!status.IsOK)
@@ -453,7 +453,7 @@ namespace Bureau.UserControls
             if (Person != null && Person.IsBusinessObjectModified)
                 return true;
 
-            if (App.HasAuthority(AuthorityItemEnum.Can_Se_And_Change_All_Customers))
+            if (App.HasAuthority(AuthorityItemEnum.IsAllowToChangesPersonConnectedToCustomer))
                 return true;
 
             if (Person == null)
@@ -499,7 +499,7 @@ namespace Bureau.UserControls
                 return false;
 
             // För hittade kontakter (på andra bolag), uppdragsvalet ska vara spärrat i kontaktsökningen, men kolla det här också
-            if (sender == IncomeTax && !App.HasAuthority(AuthorityItemEnum.Can_Create_New_Customer))   
+            if (sender == IncomeTax && !App.HasAuthority(AuthorityItemEnum.NewCustomer))   
             {
                 WPFUtil.Message.Message.Error("Du kan inte markera privatdeklaration eftersom du inte har behörighet att skapa en ny kund.");
                 return false;

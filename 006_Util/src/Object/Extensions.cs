@@ -26,5 +26,13 @@ namespace Util.Object
                 throw new ArgumentException("Uttrycket måste vara en egenskap, t.ex. () => Text.", "propertyExpression");
             return member.Member.Name;
         }
+
+        /// <summary>
+        /// True for a null reference; as an extension it can be called on null.
+        /// </summary>
+        public static bool IsNull(this object obj)
+        {
+            return obj == null;
+        }
     }
 }

@@ -319,7 +319,7 @@ namespace Alsavan.KlientDLL
         {
             switch (appEnum)
             {
-                case BureauServer.BusinessObjects.ApplEnum.AdminHogerInternSaldo:
+                case BureauServer.BusinessObjects.ApplEnum.Admin:
                     return AdminImport;
                 case BureauServer.BusinessObjects.ApplEnum.LonSpecial:
                     return LonSpecialImport;
@@ -327,11 +327,11 @@ namespace Alsavan.KlientDLL
                     return Lon600Import;
                 case BureauServer.BusinessObjects.ApplEnum.Anlaggning:
                     return AnlaggningImport;
-                case BureauServer.BusinessObjects.ApplEnum.BokslutAB:
+                case BureauServer.BusinessObjects.ApplEnum.Bokslut:
                     return BokslutImport;
-                case BureauServer.BusinessObjects.ApplEnum.BokslutKoncern:
+                case BureauServer.BusinessObjects.ApplEnum.Koncern:
                     return KoncernImport;
-                case BureauServer.BusinessObjects.ApplEnum.BokslutAnalysAB:
+                case BureauServer.BusinessObjects.ApplEnum.Analys:
                     return AnalysImport;
                 case BureauServer.BusinessObjects.ApplEnum.Skatt:
                     return SkattImport;
@@ -346,7 +346,7 @@ namespace Alsavan.KlientDLL
         {
             switch (appEnum)
             {
-                case BureauServer.BusinessObjects.ApplEnum.AdminHogerInternSaldo:
+                case BureauServer.BusinessObjects.ApplEnum.Admin:
                     AdminImport = value;
                     break;
                 case BureauServer.BusinessObjects.ApplEnum.LonSpecial:
@@ -358,13 +358,13 @@ namespace Alsavan.KlientDLL
                 case BureauServer.BusinessObjects.ApplEnum.Anlaggning:
                     AnlaggningImport = value;
                     break;
-                case BureauServer.BusinessObjects.ApplEnum.BokslutAB:
+                case BureauServer.BusinessObjects.ApplEnum.Bokslut:
                     BokslutImport = value;
                     break;
-                case BureauServer.BusinessObjects.ApplEnum.BokslutKoncern:
+                case BureauServer.BusinessObjects.ApplEnum.Koncern:
                     KoncernImport = value;
                     break;
-                case BureauServer.BusinessObjects.ApplEnum.BokslutAnalysAB:
+                case BureauServer.BusinessObjects.ApplEnum.Analys:
                     AnalysImport = value;
                     break;
                 case BureauServer.BusinessObjects.ApplEnum.Skatt:

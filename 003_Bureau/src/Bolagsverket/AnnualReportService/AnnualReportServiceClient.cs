@@ -13,21 +13,6 @@ namespace Bureau.Bolagsverket.AnnualReportService
         {
         }
 
-        public AnnualReportServiceClient(string endpointConfigurationName) :
-            base(endpointConfigurationName)
-        {
-        }
-
-        public AnnualReportServiceClient(string endpointConfigurationName, string remoteAddress) :
-            base(endpointConfigurationName, remoteAddress)
-        {
-        }
-
-        public AnnualReportServiceClient(string endpointConfigurationName, System.ServiceModel.EndpointAddress remoteAddress) :
-            base(endpointConfigurationName, remoteAddress)
-        {
-        }
-
         public AnnualReportServiceClient(System.ServiceModel.Channels.Binding binding, System.ServiceModel.EndpointAddress remoteAddress) :
             base(binding, remoteAddress)
         {
