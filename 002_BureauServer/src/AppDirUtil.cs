@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using Microsoft.Win32;
 
 namespace BureauServer
 {
@@ -9,7 +10,8 @@ namespace BureauServer
 	/// </summary>
 	public class AppDirUtil
 	{
-		private string _serverBaseDataDirectory = AppInfo.Setting("ServerBaseDataDirectory");
+		// The installer records the data folder in the registry (ClientDataPath); a setting may name another.
+		private string _serverBaseDataDirectory = AppInfo.Setting("ServerBaseDataDirectory").Length > 0 ? AppInfo.Setting("ServerBaseDataDirectory") : InstalledValue("ClientDataPath");
 		private string _serverAppDataDirectory = AppInfo.Setting("ServerAppDataDirectory");
 
 		public static string ProgramFileDirectory
@@ -69,6 +71,19 @@ namespace BureauServer
 		public string GetRegistryPathAdminCommonFiles()
 		{
 			return string.Empty;
+		}
+
+		private static string InstalledValue(string name)
+		{
+			try
+			{
+				using (RegistryKey key = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32).OpenSubKey(@"SOFTWARE\RenvaFen\Galbemex Bureau"))
+					return key == null ? string.Empty : key.GetValue(name) as string ?? string.Empty;
+			}
+			catch (PlatformNotSupportedException)
+			{
+				return string.Empty; // no registry on this machine
+			}
 		}
 
 		private static string Existing(string directory, Action<string> setInvalid)

@@ -285,7 +285,7 @@ namespace Bureau
                         {
                             if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)120) && 
                                 !App.CurrentSession.Bureau.NoParticipantCheck && 
-                                !CustomerMuc.ParticipateOrHasMissionForCustomer(MissionEnum.NotUsed, plCustomer.Selected))
+                                !CustomerMuc.ParticipateOrHasMissionForCustomer(plCustomer.Selected))
                             {
                                 Message.Info("För att få ändra värdet måste du delta i något av kundens uppdrag.");
                                 return false;
