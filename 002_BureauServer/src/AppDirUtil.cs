@@ -65,8 +65,8 @@ namespace BureauServer
 		}
 
 		/// <summary>
-		/// The administration program's common files, as its installation records them; none is
-		/// installed here.
+		/// The administration program's common files, as its installation records them; no record
+		/// is read, so the path is empty.
 		/// </summary>
 		public string GetRegistryPathAdminCommonFiles()
 		{

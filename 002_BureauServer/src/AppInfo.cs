@@ -6,7 +6,7 @@ namespace BureauServer
 	/// <summary>
 	/// What the application knows about its installation: the database servers, the start options,
 	/// the folders and the licence. Server names and folders come from the application settings
-	/// (appSettings); on this machine they name the SQL Server stand-in's folder.
+	/// (appSettings).
 	/// </summary>
 	public static class AppInfo
 	{

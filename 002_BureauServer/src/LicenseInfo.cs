@@ -37,9 +37,8 @@ namespace BureauServer
 		}
 
 		/// <summary>
-		/// Takes the licence from the native client DLL's answer to its init. Only an accepted init
-		/// (userDefineRVal) carries licence values; the client DLL stand-in refuses every init and
-		/// hands over none, so this holder stays without a licence.
+		/// Takes the licence from the native client DLL's answer to its init. KlientDLLInit carries
+		/// no licence values, so this holder stays without a licence.
 		/// </summary>
 		public void SetValuesFromKlientDLLInit(Alsavan.KlientDLL.KlientDLLInit klientInit)
 		{

@@ -163,9 +163,8 @@ namespace BureauServer
 		}
 
 		/// <summary>
-		/// The Data Source is the server instance the settings name (on the SQL Server stand-in, its
-		/// folder). The sa connection logs in with the Windows account, a bureau connection with the
-		/// bureau database's own login.
+		/// The Data Source is the server instance the settings name. The sa connection logs in with
+		/// the Windows account, a bureau connection with the bureau database's own login.
 		/// </summary>
 		public static string GetSQLConnectionString(bool sa, string databaseName, string databaseServerInstance)
 		{

@@ -20,11 +20,6 @@ namespace ROOT.CIMV2
                 curObj = theObject;
             }
 
-            public string Name
-            {
-                get { return (string)curObj["Name"]; }
-            }
-
             /// <summary>The WMI property Path (renamed as generated wrappers do: Path is the wrapper's own object path).</summary>
             public string Path0
             {

@@ -7,8 +7,6 @@ namespace Microsoft.Office.Interop.Excel
 {
     public enum XlPattern
     {
-        xlPatternAutomatic = -4105,
-        xlPatternNone = -4142,
         xlPatternSolid = 1
     }
 
@@ -29,21 +27,12 @@ namespace Microsoft.Office.Interop.Excel
 
     public class Workbooks
     {
-        private readonly List<Workbook> list = new List<Workbook>();
-
-        public int Count
-        {
-            get { return list.Count; }
-        }
-
         /// <summary>
         /// A new workbook with one empty sheet; the template argument is ignored.
         /// </summary>
         public Workbook Add(object template)
         {
-            Workbook workbook = new Workbook();
-            list.Add(workbook);
-            return workbook;
+            return new Workbook();
         }
     }
 

@@ -16,8 +16,6 @@ namespace Galbemex.Online.Comm.Portal
     public class RelatedCustomer
     {
         public Guid CustomerGuid { get; set; }
-        public string CustomerName { get; set; }
-        public string OrgNo { get; set; }
     }
 
     public class GetRelatedCustomersOrgNoResponse

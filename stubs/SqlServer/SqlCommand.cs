@@ -13,10 +13,6 @@ namespace System.Data.SqlClient
         {
         }
 
-        public SqlCommand(string cmdText) : this(cmdText, null)
-        {
-        }
-
         public SqlCommand(string cmdText, SqlConnection connection)
         {
             CommandText = cmdText;
@@ -68,11 +64,6 @@ namespace System.Data.SqlClient
             TSqlBatch batch = Execute("ExecuteScalar");
             SqlResult first = batch.Results.FirstOrDefault();
             return first != null && first.Rows.Count > 0 && first.Names.Length > 0 ? first.Rows[0][0] : null;
-        }
-
-        public new SqlDataReader ExecuteReader()
-        {
-            return ExecuteReader(CommandBehavior.Default);
         }
 
         public new SqlDataReader ExecuteReader(CommandBehavior behavior)

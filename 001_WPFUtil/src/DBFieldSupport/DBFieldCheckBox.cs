@@ -20,15 +20,6 @@ namespace WPFUtil.DBFieldSupport
 			set { _dbFieldName = value; }
 		}
 
-		/// <summary>
-		/// The XAML name of DBFieldName.
-		/// </summary>
-		public string DBField
-		{
-			get { return DBFieldName; }
-			set { DBFieldName = value; }
-		}
-
 		#region IErrorSupport Members
 
 		public static readonly DependencyProperty HasErrorProperty =

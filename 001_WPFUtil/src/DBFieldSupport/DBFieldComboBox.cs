@@ -32,13 +32,6 @@ namespace WPFUtil.DBFieldSupport
 			set { DBFieldName = value; }
 		}
 
-		private DataTypeEnum _dataType;
-		public DataTypeEnum DataType
-		{
-			get { return _dataType; }
-			set { _dataType = value; }
-		}
-
 		/// <summary>
 		/// When true, a new items source selects its first item.
 		/// </summary>

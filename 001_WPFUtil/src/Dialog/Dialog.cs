@@ -139,14 +139,6 @@ namespace WPFUtil.Dialog
 		}
 
 		/// <summary>
-		/// Shows the dialog over the application's main window.
-		/// </summary>
-		public new DialogResult ShowDialog()
-		{
-			return ShowDialog(null);
-		}
-
-		/// <summary>
 		/// Closes the dialog with the given result.
 		/// </summary>
 		public void CloseDialog(DialogResult dialogResult)
@@ -196,15 +188,6 @@ namespace WPFUtil.Dialog
 		public void Handle_DataGridCell_PreviewMouseLeftButtonDown_SCE(object sender, MouseButtonEventArgs e)
 		{
 			pLRecalcableHelper.Handle_DataGridCell_PreviewMouseLeftButtonDown_SCE(sender, e);
-		}
-
-		/// <summary>
-		/// The maximum input length the application gives for a database field, or null.
-		/// </summary>
-		public int? GetTextBoxMaxInputLength(short dbTableId, string dbFieldName)
-		{
-			IDBFieldApplication app = Application.Current as IDBFieldApplication;
-			return app != null ? app.DBFieldGetTextBoxMaxInputLength(dbTableId, dbFieldName) : null;
 		}
 
 		/// <summary>

@@ -16,12 +16,6 @@ namespace WPFUtil.Events
 		/// </summary>
 		public object Data { get; set; }
 
-		public ExecuteMucActionRoutedEventArgs() : base() { }
-
-		public ExecuteMucActionRoutedEventArgs(RoutedEvent routedEvent) : base(routedEvent) { }
-
-		public ExecuteMucActionRoutedEventArgs(RoutedEvent routedEvent, object source) : base(routedEvent, source) { }
-
 		public ExecuteMucActionRoutedEventArgs(RoutedEvent routedEvent, object source, MainContentAction action) : base(routedEvent, source)
 		{
 			Action = action;

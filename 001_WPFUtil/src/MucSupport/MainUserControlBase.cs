@@ -62,16 +62,6 @@ namespace WPFUtil.MucSupport
 			RaiseEvent(new ExecuteAmwActionRoutedEventArgs(MucExecuteAmwActionEvent, this, action));
 		}
 
-		protected void MucOnRaiseExecuteAmwAction(MainWindowAction action, object data)
-		{
-			RaiseEvent(new ExecuteAmwActionRoutedEventArgs(MucExecuteAmwActionEvent, this, action, data));
-		}
-
-		protected void MucOnRaiseExecuteMucAction(MainContentAction action)
-		{
-			RaiseEvent(new ExecuteMucActionRoutedEventArgs(MucExecuteMucActionEvent, this, action));
-		}
-
 		protected void MucOnRaiseExecuteMucAction(MainContentAction action, object data)
 		{
 			RaiseEvent(new ExecuteMucActionRoutedEventArgs(MucExecuteMucActionEvent, this, action, data));

@@ -8,18 +8,6 @@ namespace WPFUtil.QuerySaveResult;
 /// </summary>
 public class QuerySaveResult
 {
-	/// <summary>
-	/// Undefined comes first and is therefore 0, the default for unset results.
-	/// </summary>
-	public enum SaveState
-	{
-		Undefined,
-		NoSaveNecessary,
-		SaveOk,
-		SaveError,
-		SaveCanceled
-	}
-
 	public QuerySaveResult()
 	{
 	}

@@ -18,13 +18,6 @@ namespace BureauServer.BusinessObjects
 		/// Upper limit used in Validate and in its error message.
 		/// </summary>
 		public const int MaxPostNameLength = 50;
-		/// <summary>
-		/// Property names, for the list columns that bind to them.
-		/// </summary>
-		public static class Fld {
-			public const string PostName = "PostName";
-			public const string Active = "Active";
-		}
 		#endregion
 
 		#region Private members

@@ -34,8 +34,6 @@ namespace Bureau.GetStartedWizard
 
         private readonly List<WizardLogMessage> messages = new List<WizardLogMessage>();
 
-        public IList<WizardLogMessage> Messages { get { return messages; } }
-
         /// <summary>
         /// The name the customer register uses for the application; an empty string for codes it
         /// does not list.

@@ -15,9 +15,7 @@ namespace Util.Mail
     {
         public enum RecipientType
         {
-            To = 1,
-            CC = 2,
-            BCC = 3
+            To = 1
         }
 
         public class Recipient

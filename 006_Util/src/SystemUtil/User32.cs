@@ -11,9 +11,6 @@ namespace Util.SystemUtil
     /// </summary>
     public static class User32
     {
-        /// <summary>ASFW_ANY: every process may set the foreground window.</summary>
-        public const int ASFW_ANY = -1;
-
         [DllImport("user32.dll", SetLastError = true)]
         public static extern bool AllowSetForegroundWindow(int dwProcessId);
 

@@ -44,7 +44,7 @@ namespace Addins.Tests.Installer
         {
             Environment.SetEnvironmentVariable("ADDINS_TEST_ROOT", Root);
             AppPaths.SetValue("Path", "%ADDINS_TEST_ROOT%/install");
-            WriteFile("Bureau.exe.config", ConfigWithServerInstance(@"SRV\GALBEMEX"));
+            WriteFile("Bureau.exe.config", ConfigWithServerInstance(@"SRV\BYRA"));
             GlobalState.Instance.SelectedTask = new InstallTask();
 
             Assert.Equal(InstallDir + @"\", RegistryHelper.GetInstallPath());

@@ -41,6 +41,8 @@ namespace Addins.Tests.Installer
         {
             InstallDir = Path.Combine(Root, "install");
             Directory.CreateDirectory(InstallDir);
+            // The trace log goes under the application data: Root's, not the user's.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Root);
             ClearRegistry();
             AppPaths.SetValue("Path", InstallDir);
             GlobalState.Instance = new GlobalState();
@@ -50,6 +52,7 @@ namespace Addins.Tests.Installer
         public void Dispose()
         {
             ClearRegistry();
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
             Directory.Delete(Root, true);
         }
 

@@ -56,12 +56,12 @@ namespace Addins.Tests.Installer
             BureauKey.SetValue("UseCheckOuts", "0");
             BureauKey.SetValue("ConfigurationRequired", "6.2");
             BureauKey.SetValue("OldMsdeSqlDataRoot", @"C:\MSDE\Data");
-            WriteFile("Original/Server/Bureau.exe.config", ConfigWithServerInstance(@"SRV\GALBEMEX"));
+            WriteFile("Original/Server/Bureau.exe.config", ConfigWithServerInstance(@"SRV\BYRA"));
 
             RepairTask task = Run<RepairTask>();
 
             string config = File.ReadAllText(Path.Combine(InstallDir, "Bureau.exe.config"));
-            Assert.Contains(@"<add key=""MiriVia.DatabaseServerInstance"" value=""SRV\GALBEMEX""/>", config);
+            Assert.Contains(@"<add key=""MiriVia.DatabaseServerInstance"" value=""SRV\BYRA""/>", config);
             Assert.DoesNotContain("MiriVia.LocalDatabaseInstanceName", config);
             Assert.DoesNotContain("MiriVia.CheckUnc", config);
             Assert.Empty(IssueCodes);

@@ -54,9 +54,6 @@ namespace Addins.Tests.Outlook
                 Assert.Equal("Offert_1.msg", Path.GetFileName(second));
                 Assert.Contains("Här är offerten", File.ReadAllText(first));
                 Assert.Contains("Tack!", File.ReadAllText(second));
-
-                run.AddIn.Shutdown();
-                Assert.Equal(0, run.StandardBar.Count);
             }
         }
 

@@ -31,11 +31,15 @@ namespace Addins.Tests.Outlook
 
         public static readonly string DropDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), @"BRANELIA\" + Product + @"\DropCorrNote");
 
+        /// <summary>The drop folder's top folder (MONO_IOMAP turns the backslashes into folders).</summary>
+        private static readonly string DropRoot = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Personal), "BRANELIA");
+
         private static readonly FieldInfo messageText = typeof(MessageBox).GetNestedType("MessageBoxForm", BindingFlags.NonPublic).GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance);
 
         private readonly List<int> bureaus = new List<int>();
         private readonly System.Windows.Forms.Timer closer = new System.Windows.Forms.Timer { Interval = 50 };
-        private string bureauDir;
+        private readonly bool dropRootCreated = !Directory.Exists(DropRoot);
+        private readonly string tempDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bureau-" + Guid.NewGuid().ToString("N"))).FullName;
 
         public readonly ApplicationClass Outlook = new ApplicationClass();
         public readonly COMAddIn AddIn;
@@ -43,6 +47,8 @@ namespace Addins.Tests.Outlook
 
         public OutlookRun()
         {
+            // The trace log goes under the application data: this run's temp folder, not the user's.
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", tempDir);
             // Bureau makes the drop folder when its main window opens.
             Directory.CreateDirectory(DropDir);
             foreach (var file in Directory.GetFiles(DropDir))
@@ -93,10 +99,10 @@ namespace Addins.Tests.Outlook
         /// </summary>
         public void StartBureau()
         {
-            if (bureauDir == null)
+            string exe = Path.Combine(tempDir, "Bureau.exe");
+            if (!File.Exists(exe))
             {
-                bureauDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "bureau-" + Guid.NewGuid().ToString("N"))).FullName;
-                var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Bureau"), AssemblyBuilderAccess.Save, bureauDir);
+                var assembly = AppDomain.CurrentDomain.DefineDynamicAssembly(new AssemblyName("Bureau"), AssemblyBuilderAccess.Save, tempDir);
                 assembly.DefineDynamicModule("Bureau.exe", "Bureau.exe");
                 assembly.DefineVersionInfoResource(Product, "1.0", null, null, null);
                 assembly.Save("Bureau.exe");
@@ -104,7 +110,6 @@ namespace Addins.Tests.Outlook
             // Started through a shell that leaves it behind, and watched through /proc only: Mono
             // keeps the name that it first saw for a process, and names its own children by the
             // file it started (unshare), whatever they exec later.
-            string exe = Path.Combine(bureauDir, "Bureau.exe");
             string script = string.Format("unshare -m sh -c 'mount --bind /bin/sleep {0} && exec {0} 600' </dev/null >/dev/null 2>&1 & echo $!", exe);
             int id = int.Parse(Shell(script));
             bureaus.Add(id);
@@ -141,13 +146,18 @@ namespace Addins.Tests.Outlook
                     Thread.Sleep(50);
                 }
             }
-            if (bureauDir != null)
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", null);
+            Directory.Delete(tempDir, true);
+            if (dropRootCreated && Directory.Exists(DropRoot))
             {
-                Directory.Delete(bureauDir, true);
+                Directory.Delete(DropRoot, true);
             }
-            foreach (var file in Directory.GetFiles(DropDir))
+            else
             {
-                File.Delete(file);
+                foreach (var file in Directory.GetFiles(DropDir))
+                {
+                    File.Delete(file);
+                }
             }
         }
     }

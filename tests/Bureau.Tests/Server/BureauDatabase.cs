@@ -14,7 +14,7 @@ namespace Bureau.Tests.Server
     public class BureauDatabase : IDisposable
     {
         public const string Name = "TestByra";
-        public readonly string Folder = Path.Combine(Path.GetTempPath(), "BureauTests", Guid.NewGuid().ToString("N"));
+        public readonly string Folder = Path.Combine(Path.GetTempPath(), "BureauTests_" + Guid.NewGuid().ToString("N"));
         public readonly ServerBLL Server = new ServerBLL();
         public readonly bool Created;
         /// <summary>A new database has no program users: the first login is made with an empty signature.</summary>

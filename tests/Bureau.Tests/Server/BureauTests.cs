@@ -97,20 +97,20 @@ namespace Bureau.Tests.Server
         }
 
         [Fact]
-        public void AnOlderDatabaseIsUpgradedAndANewerOneRefused()
+        public void AnOlderDatabaseIsUpgradedAndANewerOrTooOldOneRefused()
         {
             Guid bureauId = server.SessionData.Bureau.BureauId;
-            ServerBLL.ExecuteSQL(server.SessionData.SqlConnection, "UPDATE MiriVia_DBInfo SET Value = '2015-06-01' WHERE Label = 'LatestDBUpdateDate'");
-            Assert.Equal(ServerBLL.DBVersionEnum.Updateable, server.CheckDBVersion(bureauId));
-            server.UpdateDatabaseTables(BureauDatabase.Name);
-            Assert.Equal(ServerBLL.DBVersionEnum.Current, server.CheckDBVersion(bureauId));
-
             ServerBLL.ExecuteSQL(server.SessionData.SqlConnection, "UPDATE MiriVia_DBInfo SET Value = '2030-01-01' WHERE Label = 'LatestDBUpdateDate'");
             Assert.Equal(ServerBLL.DBVersionEnum.Newer, server.CheckDBVersion(bureauId));
             Assert.Throws<NotSupportedException>(() => server.UpdateDatabaseTables(BureauDatabase.Name));
             ServerBLL.ExecuteSQL(server.SessionData.SqlConnection, "UPDATE MiriVia_DBInfo SET Value = '2010-01-01' WHERE Label = 'LatestDBUpdateDate'");
             Assert.Equal(ServerBLL.DBVersionEnum.NotSupported, server.CheckDBVersion(bureauId));
             Assert.Throws<NotSupportedException>(() => server.UpdateDatabaseTables(BureauDatabase.Name));
+
+            ServerBLL.ExecuteSQL(server.SessionData.SqlConnection, "UPDATE MiriVia_DBInfo SET Value = '2015-06-01' WHERE Label = 'LatestDBUpdateDate'");
+            Assert.Equal(ServerBLL.DBVersionEnum.Updateable, server.CheckDBVersion(bureauId));
+            server.UpdateDatabaseTables(BureauDatabase.Name);
+            Assert.Equal(ServerBLL.DBVersionEnum.Current, server.CheckDBVersion(bureauId));
         }
     }
 }

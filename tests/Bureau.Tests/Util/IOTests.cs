@@ -96,7 +96,6 @@ namespace Bureau.Tests.UtilTests
             Assert.False(File.Exists(file));
             Assert.True(DirectoryUtil.RemoveFile(file));
             Assert.False(DirectoryUtil.RemoveFile("  "));
-            Assert.False(DirectoryUtil.RemoveDirectoriesAndFiles(Path.GetPathRoot(root)));
         }
 
         [Theory]

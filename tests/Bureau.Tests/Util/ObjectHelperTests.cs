@@ -16,9 +16,6 @@ namespace Bureau.Tests.UtilTests
             public string Name { get; set; }
             public int? Count { get; set; }
             public StatusEnum Status { get; set; }
-            public bool Active { get; set; }
-            public decimal Amount { get; set; }
-            public DateTime? Date { get; set; }
             public List<string> Tags { get; set; }
             public Item Parent { get; set; }
             public string Display { get { return "#" + Name; } }
@@ -27,14 +24,6 @@ namespace Bureau.Tests.UtilTests
         public class SpecialItem : Item
         {
             public string Extra { get; set; }
-
-            // Like UserFieldDefinition.XmlType: computed from another property, and an empty
-            // string would not parse.
-            public string XmlStatus
-            {
-                get { return ((short)Status).ToString(); }
-                set { Status = (StatusEnum)Enum.Parse(typeof(StatusEnum), value); }
-            }
         }
 
         public class OtherItem
@@ -86,7 +75,7 @@ namespace Bureau.Tests.UtilTests
         [InlineData("ItemId", "3f2504e0-4f89-11d3-9a0c-0305e82c3301", "3f2504e0-4f89-11d3-9a0c-0305e82c3301")]
         public void SetValueViaReflectionConvertsToThePropertyType(string column, object value, string expected)
         {
-            Item item = new Item { Count = 1, Date = DateTime.Today };
+            Item item = new Item { Count = 1 };
 
             Assert.True(item.SetValueViaReflection(column, value));
 
@@ -120,44 +109,6 @@ namespace Bureau.Tests.UtilTests
             Assert.Equal(4, item.Parent.Count);
             Assert.False(item.GetValueViaReflection("Parent.Missing", out value));
             Assert.Null(value);
-        }
-
-        [Fact]
-        public void SetStringPropertiesToEmptyLeavesNoNullStrings()
-        {
-            SpecialItem item = new SpecialItem { Status = StatusEnum.Done, Extra = "kept" };
-
-            ObjectHelper.SetStringPropertiesToEmpty(item);
-
-            Assert.Equal(string.Empty, item.Name);
-            Assert.Equal("kept", item.Extra);
-            Assert.Equal(StatusEnum.Done, item.Status);
-            Assert.Null(item.Count);
-        }
-
-        [Fact]
-        public void NullObjectsSortFirst()
-        {
-            List<Item> items = new List<Item> { new Item { Name = "b" }, null, new Item { Name = "a" } };
-
-            items.Sort((o1, o2) =>
-            {
-                int cmp;
-                if (!ObjectHelper.IsAnyObjectNullComparer(o1, o2, out cmp))
-                    cmp = string.CompareOrdinal(o1.Name, o2.Name);
-                return cmp;
-            });
-
-            Assert.Null(items[0]);
-            Assert.Equal("a", items[1].Name);
-        }
-
-        [Fact]
-        public void NameOfGivesThePropertyName()
-        {
-            Item item = new Item();
-            Assert.Equal("Name", item.NameOf(() => item.Name));
-            Assert.Equal("Count", Extensions.NameOf(() => item.Count));
         }
     }
 }

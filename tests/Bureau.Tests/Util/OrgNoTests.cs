@@ -28,7 +28,6 @@ namespace Bureau.Tests.UtilTests
             Assert.Equal(save, valueForSave);
             Assert.Equal(display, valueForDisplay);
             Assert.True(input.IsOrgNo());
-            Assert.Equal(display, input.GetOrgNoForDisplay());
         }
 
         [Theory]

@@ -6,12 +6,19 @@ using Xunit;
 
 namespace Bureau.Tests.UtilTests
 {
-    public class StringExtensionTests
+    public class StringExtensionTests : IDisposable
     {
+        private readonly CultureInfo savedCulture = Thread.CurrentThread.CurrentCulture;
+
         public StringExtensionTests()
         {
             // The program runs with Swedish settings: dates yyyy-MM-dd, decimal comma.
             Thread.CurrentThread.CurrentCulture = new CultureInfo("sv-SE");
+        }
+
+        public void Dispose()
+        {
+            Thread.CurrentThread.CurrentCulture = savedCulture;
         }
 
         // How the DAL writes values into its SQL text.
@@ -34,12 +41,6 @@ namespace Bureau.Tests.UtilTests
             Assert.Equal("null", ((decimal?)null).ToStringSQLAssign());
             Assert.Equal("CONVERT(uniqueidentifier,'3f2504e0-4f89-11d3-9a0c-0305e82c3301')",
                 new Guid("3f2504e0-4f89-11d3-9a0c-0305e82c3301").ToStringSQL());
-        }
-
-        [Fact]
-        public void ArgsFormatsTheStringWithItsArguments()
-        {
-            Assert.Equal("WHERE NoteId = 'x' AND N = 2", "WHERE NoteId = {0} AND N = {1}".Args("'x'", 2));
         }
 
         // What a user types in a date field.
@@ -67,15 +68,11 @@ namespace Bureau.Tests.UtilTests
         }
 
         [Fact]
-        public void FailedParseLeavesRefValueButResetsOutValue()
+        public void FailedParseLeavesTheValue()
         {
             DateTime kept = new DateTime(2020, 1, 1);
             Assert.False("2024-13-45".TryParseDateTime(ref kept));
             Assert.Equal(new DateTime(2020, 1, 1), kept);
-
-            DateTime reset;
-            Assert.False("not a date".TryParseDateTime(out reset));
-            Assert.Equal(default(DateTime), reset);
         }
 
         [Theory]

@@ -15,6 +15,7 @@ namespace Bureau.Tests.UtilTests
     public class TraceTests : IDisposable
     {
         private readonly string savedName = Trace.ApplicationName;
+        private readonly string savedCondition = Trace.TraceCondition;
         private readonly string logFile;
 
         public TraceTests()
@@ -26,6 +27,7 @@ namespace Bureau.Tests.UtilTests
         public void Dispose()
         {
             Trace.ApplicationName = savedName;
+            Trace.TraceCondition = savedCondition;
             File.Delete(logFile);
         }
 

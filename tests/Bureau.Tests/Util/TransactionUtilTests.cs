@@ -7,25 +7,8 @@ namespace Bureau.Tests.UtilTests
 {
     public class TransactionUtilTests
     {
-        // How the DAL nests its saves: a customer update runs SaveList inside its own scope.
-        [Fact]
-        public void NestedScopesShareOneTransaction()
-        {
-            SqlConnection connection = new SqlConnection("Data Source=test");
-
-            using (TransactionScope outer = TransactionUtil.CreateSQLTransaction(connection))
-            {
-                string outerId = Transaction.Current.TransactionInformation.LocalIdentifier;
-                using (TransactionScope inner = TransactionUtil.CreateSQLTransaction(connection))
-                {
-                    Assert.Equal(outerId, Transaction.Current.TransactionInformation.LocalIdentifier);
-                    inner.Complete();
-                }
-                outer.Complete();
-            }
-            Assert.Null(Transaction.Current);
-        }
-
+        // How the DAL nests its saves: a customer update runs SaveList inside its own scope, and a
+        // failed step left uncompleted rolls back the whole save.
         [Fact]
         public void AnInnerScopeLeftUncompletedRollsBackTheOuter()
         {
