@@ -16,7 +16,8 @@ namespace BureauServer.Helpers
 		{
 			string text = string.Format("{0}|{1}|{2}", bureau == null ? Guid.Empty : bureau.BureauId,
 				oldUserId.HasValue ? oldUserId.Value.ToString() : programUserId.ToString(), password ?? string.Empty);
-			encryptedPassword = Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(text)));
+			using (SHA256 sha256 = SHA256.Create())
+				encryptedPassword = Convert.ToBase64String(sha256.ComputeHash(Encoding.UTF8.GetBytes(text)));
 		}
 
 		public static bool IsEqual(Bureau bureau, ProgramUser programUser, string password)

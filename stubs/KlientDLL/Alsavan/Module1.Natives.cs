@@ -17,20 +17,26 @@ internal unsafe partial class Module1
     internal static uint bji;
 
     // CRT and Win32.
-    internal static void* @new(uint size) { return NativeMemory.Alloc(size == 0 ? 1 : size); }
-    internal static void delete(void* p) { NativeMemory.Free(p); }
-    internal static void delete(void* p, uint size) { NativeMemory.Free(p); }
-    internal static void* calloc(uint count, uint size) { return NativeMemory.AllocZeroed(count, size); }
-    internal static void* _recalloc(void* p, uint count, uint size) { return NativeMemory.Realloc(p, (nuint)count * size); }
-    internal static void free(void* p) { NativeMemory.Free(p); }
+    internal static void* @new(uint size) { return (void*)Marshal.AllocHGlobal((int)(size == 0 ? 1 : size)); }
+    internal static void delete(void* p) { Marshal.FreeHGlobal((IntPtr)p); }
+    internal static void delete(void* p, uint size) { Marshal.FreeHGlobal((IntPtr)p); }
+    internal static void* calloc(uint count, uint size) { return AllocZeroed(count * size); }
+    internal static void* _recalloc(void* p, uint count, uint size) { return p == null ? @new(count * size) : (void*)Marshal.ReAllocHGlobal((IntPtr)p, (IntPtr)((long)count * size)); }
+    internal static void free(void* p) { Marshal.FreeHGlobal((IntPtr)p); }
     internal static void* memmove(void* dest, void* src, uint count) { Buffer.MemoryCopy(src, dest, count, count); return dest; }
     internal static void* CoTaskMemAlloc(uint size) { return (void*)Marshal.AllocCoTaskMem((int)size); }
-    private static readonly int* errnoSlot = (int*)NativeMemory.AllocZeroed(sizeof(int));
+    private static void* AllocZeroed(uint size)
+    {
+        byte* p = (byte*)@new(size);
+        for (uint i = 0; i < size; i++) p[i] = 0;
+        return p;
+    }
+    private static readonly int* errnoSlot = (int*)AllocZeroed(sizeof(int));
     internal static int* _errno() { return errnoSlot; }
     internal static void _invalid_parameter_noinfo() { }
     internal static void _invoke_watson(int expression, int function, int file, uint line, uint reserved) { throw new InvalidOperationException("_invoke_watson"); }
     internal static void bzj() { throw new OutOfMemoryException(); }
-    internal static uint GetLastError() { return (uint)Marshal.GetLastPInvokeError(); }
+    internal static uint GetLastError() { return (uint)Marshal.GetLastWin32Error(); }
     internal static int StrCmp(sbyte* a, sbyte* b) { return string.CompareOrdinal(new string(a), new string(b)); }
     // No code page converter: the conversion fails, as the callers check for.
     internal static int WideCharToMultiByte(uint codePage, uint flags, char* src, int srcLength, sbyte* dest, int destSize, sbyte* defaultChar, int* usedDefaultChar) { return 0; }

@@ -1,6 +1,6 @@
 // Stand-in for the native client DLL's interop class (BureauInterop.Klient.KlientInterop): see README, stubs/KlientDLL.
 // Called members only. Nothing of the native DLL is installed here, so each answers as the DLL does then;
-// DeleteDatabase really drops the database on the SQL Server stand-in.
+// DeleteDatabase really drops the database on the SQL Server (the stand-in for net10.0).
 using System;
 using System.Data.SqlClient;
 using Util.DataTypes;
