@@ -1375,9 +1375,65 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
     Submit
   }
 
+  // The filing service's address (Bolagsverket's annual-report service behind the online portal)
+  // and the prefix of its binding settings in Bureau.exe.config, e.g.
+  // "MiriVia.AnnualReportServiceSendTimeout".
+  private const string AnnualReportServiceConfigKeyPrefix = "MiriVia.AnnualReportService";
+  private const string AnnualReportServiceAddressConfigKey = AnnualReportServiceConfigKeyPrefix + "Address";
+
+  /// <summary>
+  /// Calls the annual-report service for the customer's three XBRL documents. Throws when the
+  /// address is missing or the service can't be reached; the callers report that as a
+  /// communication error.
+  /// </summary>
   private AnnualReportServiceResponse CallAnnualReportService(AnnualReportServiceEnum service, Customer customer)
   {
-    return new AnnualReportServiceResponse();
+    string address = ConfigurationManager.AppSettings[AnnualReportServiceAddressConfigKey];
+    if (address.IsEmpty()) {
+      throw new ConfigurationErrorsException(String.Format("The setting {0} (the annual-report service's address) is missing.", AnnualReportServiceAddressConfigKey));
+    }
+    if (!App.CurrentSession.Bureau.OnlineBureauGuid.HasValue) {
+      throw new InvalidOperationException("The bureau is not connected to the online services (no OnlineBureauGuid).");
+    }
+    Guid bureauReference = App.CurrentSession.Bureau.OnlineBureauGuid.Value;
+
+    // The check has found the three documents on disk; a document gone since then throws here.
+    XBRLFiles xbrlFiles = new XBRLFiles(customer);
+    string submissionInformation = File.ReadAllText(xbrlFiles.GetPath(XBRLFiles.InstanceDocumentTypeEnum.SubmissionInformation));
+    string auditReport = File.ReadAllText(xbrlFiles.GetPath(XBRLFiles.InstanceDocumentTypeEnum.AuditReport));
+    string annualReport = File.ReadAllText(xbrlFiles.GetPath(XBRLFiles.InstanceDocumentTypeEnum.AnnualReport));
+
+    Uri uri = new Uri(address);
+    bool useSSL = uri.Scheme == Uri.UriSchemeHttps;
+    AnnualReportServiceCallerInfo callerInfo = new AnnualReportServiceCallerInfo()
+    {
+      UserAgent = GetUserAgent(),
+      Culture = System.Globalization.CultureInfo.CurrentUICulture.Name
+    };
+
+    AnnualReportServiceClient client = new AnnualReportServiceClient(
+      GetHttpBinding(useSSL, "BasicHttpBinding_IAnnualReportService", AnnualReportServiceConfigKeyPrefix), new EndpointAddress(uri));
+    try {
+      switch (service) {
+        case AnnualReportServiceEnum.Check:
+          return client.CheckAnnualReport(callerInfo, bureauReference, customer.CustomerNo, annualReport, auditReport, submissionInformation);
+        case AnnualReportServiceEnum.CreatePDF:
+          return client.CreatePDFPresentation(callerInfo, bureauReference, customer.CustomerNo, annualReport, auditReport, submissionInformation);
+        case AnnualReportServiceEnum.Submit:
+          // checkFirst: the service checks again and submits nothing that fails.
+          return client.SubmitAnnualReport(callerInfo, bureauReference, customer.CustomerNo, annualReport, auditReport, submissionInformation, true);
+        default:
+          throw new ArgumentOutOfRangeException("service", service, null);
+      }
+    }
+    finally {
+      // A faulted channel can't be closed, only aborted.
+      if (client.State == CommunicationState.Faulted) {
+        client.Abort();
+      } else {
+        client.Close();
+      }
+    }
   }
 
   private void OpenDirectory(string sruFilePath)

@@ -452,6 +452,7 @@ namespace TeldaLin.Assist.Addon.Bureau
     <appSettings>		
         <!--Used by Galbemex Bureau-->
         <add key=""MiriVia.DatabaseServerInstance"" value=""{0}""/>{1}{2}
+        <add key=""MiriVia.AnnualReportServiceAddress"" value=""""/>
     </appSettings>
 </configuration>";
 
