@@ -1392,9 +1392,7 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
     if (address.IsEmpty()) {
       throw new ConfigurationErrorsException(String.Format("The setting {0} (the annual-report service's address) is missing.", AnnualReportServiceAddressConfigKey));
     }
-    if (!App.CurrentSession.Bureau.OnlineBureauGuid.HasValue) {
-      throw new InvalidOperationException("The bureau is not connected to the online services (no OnlineBureauGuid).");
-    }
+    // Throws when the bureau isn't connected to the online services.
     Guid bureauReference = App.CurrentSession.Bureau.OnlineBureauGuid.Value;
 
     // The check has found the three documents on disk; a document gone since then throws here.
