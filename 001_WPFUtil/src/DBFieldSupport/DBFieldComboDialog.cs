@@ -253,6 +253,14 @@ namespace WPFUtil.DBFieldSupport
         }
 
 
+        /// <summary>
+        /// The default style (Themes/Generic.xaml) holds the template with the parts SetUp looks up.
+        /// </summary>
+        static DBFieldComboDialog()
+        {
+            DefaultStyleKeyProperty.OverrideMetadata(typeof(DBFieldComboDialog), new FrameworkPropertyMetadata(typeof(DBFieldComboDialog)));
+        }
+
         public DBFieldComboDialog()
         {
             ResetDisplyLimitation();
