@@ -737,7 +737,7 @@ namespace Bureau.UserControls
                                                                 ColumnControl = WPFUtil.DataGrid.ColumnControl.CheckBox,
                                                                 HeaderHorizontalAlignment =
                                                                     System.Windows.HorizontalAlignment.Center,
-                                                                LoadedEventHandler = NoteDataGrid.HandleListBox_CheckBox_Loaded
+                                                                LoadedEventHandler = (RoutedEventHandler)NoteDataGrid.HandleListBox_CheckBox_Loaded + CheckBox_Loaded
                                                             },
                             new WPFUtil.DataGrid.ListFieldEntry()
                                                             {
@@ -853,7 +853,7 @@ namespace Bureau.UserControls
                                 ReadOnly = false,
                                 ColumnControl = WPFUtil.DataGrid.ColumnControl.CheckBox,
                                 HeaderHorizontalAlignment = System.Windows.HorizontalAlignment.Center,
-                                LoadedEventHandler = NoteDataGrid.HandleListBox_CheckBox_Loaded
+                                LoadedEventHandler = (RoutedEventHandler)NoteDataGrid.HandleListBox_CheckBox_Loaded + CheckBox_Loaded
                             },
                             new WPFUtil.DataGrid.ListFieldEntry()
                             {
