@@ -703,7 +703,7 @@ namespace Bureau
                     if (startUpWindow != null)
                         startUpWindow.Show();
                     
-                    if (result != WPFUtil.Enums.DialogResult.Abort)
+                    if (result == WPFUtil.Enums.DialogResult.OK)
                     {
                         if (wdow.OpenTrainingBureau)
                         {

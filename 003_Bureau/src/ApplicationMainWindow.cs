@@ -242,8 +242,8 @@ namespace Bureau
                 WindowSupport.InvalidateWindow(this);
 
                 // Any result other than Canceled creates the database; Ok together with
-                // RestoreOnCreate also restores a backup into it, and Yes then opens the program
-                // user form.
+                // RestoreOnCreate also restores a backup into it, and a database left without a
+                // restore (a plain create) then opens the program user form for its first user.
                 if (result != WPFUtil.Enums.DialogResult.Canceled)
                 {
                     App.SetBureauServerAPI(true);
@@ -307,7 +307,7 @@ namespace Bureau
                     SetTitle();
                     ShowAndEnableMenuItems();
 
-                    if (result == WPFUtil.Enums.DialogResult.Yes)
+                    if (result == WPFUtil.Enums.DialogResult.Ok)
                     {
                         ListFormMucBase.GotoRecord(typeof(ProgramUserMuc), new ActivateMucInfo("FirstLoginNewDb"));
                     }

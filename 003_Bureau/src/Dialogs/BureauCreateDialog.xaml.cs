@@ -63,9 +63,9 @@ namespace Bureau.Dialogs {
 
                 CloseDialog(DialogResult.Ok);
             } else {
-                // Restore is signalled by DialogResult.Yes plus this flag, not Ok.
+                // Restore answers Ok like a plain create; this flag tells the two apart.
                 RestoreOnCreate = true;
-                CloseDialog(DialogResult.Yes);
+                CloseDialog(DialogResult.Ok);
             }
         }
 

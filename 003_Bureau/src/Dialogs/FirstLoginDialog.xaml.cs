@@ -98,6 +98,7 @@ namespace Bureau.Dialogs
         {
             // Cancel clears the server session data so nothing is left over from this first login.
             App.BureauServerAPI.ResetSessionData();
+            this.CloseDialog(DialogResult.Cancel);
         }
     }
 }
