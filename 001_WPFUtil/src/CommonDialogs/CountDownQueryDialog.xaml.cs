@@ -54,6 +54,7 @@ namespace WPFUtil.CommonDialogs {
         private void timer_Tick(object sender, EventArgs e) {
             if (this.CountDownSeconds <= 0) {
                 this.countDownQueryOK.IsEnabled = true;
+                ((DispatcherTimer)sender).Stop();
             } else {
                 this.CountDownSeconds--;
             }
@@ -61,18 +62,14 @@ namespace WPFUtil.CommonDialogs {
         }
 
         private void countDownQueryCancel_Click(object sender, RoutedEventArgs e) {
-            if (this.OldCursor != null) {
-                Mouse.OverrideCursor = this.OldCursor;
-                this.OldCursor = null;
-            }
+            Mouse.OverrideCursor = this.OldCursor;
+            this.OldCursor = null;
             this.CloseDialog(WPFUtil.Enums.DialogResult.Cancel);
         }
 
         private void countDownQueryOK_Click(object sender, RoutedEventArgs e) {
-            if (this.OldCursor != null) {
-                Mouse.OverrideCursor = this.OldCursor;
-                this.OldCursor = null;
-            }
+            Mouse.OverrideCursor = this.OldCursor;
+            this.OldCursor = null;
             this.CloseDialog(WPFUtil.Enums.DialogResult.OK);
         }
     }
