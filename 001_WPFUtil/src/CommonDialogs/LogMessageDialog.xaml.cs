@@ -50,6 +50,7 @@ namespace WPFUtil.CommonDialogs {
         }
 
         System.Windows.Input.Cursor oldCursor;
+        bool cursorOverridden;
 
         public LogMessageDialog() : this(new LogMessage()) {
         }
@@ -94,6 +95,7 @@ namespace WPFUtil.CommonDialogs {
             try {
                 this.oldCursor = Mouse.OverrideCursor;
                 Mouse.OverrideCursor = Cursors.Arrow;
+                this.cursorOverridden = true;
             } catch { }
         }
 
@@ -147,9 +149,10 @@ namespace WPFUtil.CommonDialogs {
         /// window frame also restores the caller's cursor.
         /// </summary>
         private void LogMessageDialog_Closing(object sender, CancelEventArgs e) {
-            if (this.oldCursor != null) {
+            if (this.cursorOverridden) {
                 Mouse.OverrideCursor = this.oldCursor;
                 this.oldCursor = null;
+                this.cursorOverridden = false;
             }
         }
 
