@@ -417,7 +417,7 @@ namespace WPFUtil.DBFieldSupport
                 (Template.FindName("ToggleButton", this) as System.Windows.Controls.Primitives.ToggleButton).Focusable = false;
 
                 comboDialogButton = Template.FindName("extraButton", this) as Button;
-                if (comboDialogButton != null)
+                if (comboDialogButton != null && !_isInitButtonInitializedBefore)
                 {
                     comboDialogButton.Visibility = Visibility.Collapsed;
                 }
@@ -964,7 +964,7 @@ namespace WPFUtil.DBFieldSupport
                 object targetObject;
                 if (item.GetPropertyInfo(lfe.Fld, out pInfo, out targetObject))
                 {
-                    retVal = retVal.AppendToResult(pInfo.GetValue(targetObject, null).ToString(), "\t");
+                    retVal = retVal.AppendToResult(Convert.ToString(pInfo.GetValue(targetObject, null)), "\t");
                 }
             }
             return retVal;
@@ -1185,6 +1185,8 @@ namespace WPFUtil.DBFieldSupport
                 int selectionLength = comboDialogTextBox.SelectionLength;
 
                 IEnumerable fixApplicationItemsSource = null;
+                object fixApplicationSelectedItem = null;
+                bool wasDuringDataGridSelectionChanged = isDuringDataGrid_SelectionChanged;
                 bool useApplicationFix = false;
                 var winApp = Application.Current as IDBFieldApplication;
                 if (winApp != null)
@@ -1198,6 +1200,8 @@ namespace WPFUtil.DBFieldSupport
                 if (useApplicationFix)
                 {
                     fixApplicationItemsSource = ComboDialogDataGrid.ItemsSource;
+                    fixApplicationSelectedItem = ComboDialogDataGrid.SelectedItem;
+                    isDuringDataGrid_SelectionChanged = true;
                     ComboDialogDataGrid.ItemsSource = new List<object>();   // Bug - Fix, because the textbox gets focus when showing/hiding this app triggers a new layout. The fix works, however the grid briefly shows empty
                 }
 
@@ -1206,6 +1210,8 @@ namespace WPFUtil.DBFieldSupport
                 if (useApplicationFix)
                 {
                     ComboDialogDataGrid.ItemsSource = fixApplicationItemsSource;
+                    ComboDialogDataGrid.SelectedItem = fixApplicationSelectedItem;
+                    isDuringDataGrid_SelectionChanged = wasDuringDataGridSelectionChanged;
                 }
 
                 // A reset must not pull focus back into this control, so focus is only reclaimed
