@@ -126,6 +126,8 @@ namespace WPFUtil.DataGrid
 
       f = new FrameworkElementFactory(typeof(TextBlock));
       f.SetBinding(TextBlock.TextProperty, binding);
+      if (loadedEventHandler != null)
+        f.AddHandler(FrameworkElement.LoadedEvent, loadedEventHandler);
       // The foreground is bound to a path on the row, so each row can supply its own brush.
       if (!foregroundBrush.IsEmpty())
       {
@@ -241,6 +243,8 @@ namespace WPFUtil.DataGrid
             Style s = new Style(dgchkb.ElementStyle.TargetType, dgchkb.ElementStyle);
             foreach (Setter sr in dgchkb.ElementStyle.Setters)
               s.Setters.Add(sr);
+            if (lfe.ClickHandler != null)
+              s.Setters.Add(new EventSetter(DataGridControl.MouseLeftButtonDownEvent, lfe.ClickHandler));
             if (lfe.LoadedEventHandler != null)
               s.Setters.Add(new EventSetter(DataGridControl.LoadedEvent, lfe.LoadedEventHandler));
             dgchkb.ElementStyle = s;
