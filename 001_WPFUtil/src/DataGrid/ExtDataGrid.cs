@@ -235,10 +235,11 @@ namespace WPFUtil.DataGrid
           this.SelectedIndex = old;
           SkipSelectionChangedDuringSortDescriptionsAdd = false;
 
-          // CustomSort goes back on the old view, and only when either the old or current value is
+          // CustomSort goes on the new view, and only when either the old or current value is
           // non-null, which avoids a needless set.
-          if (oldItemsSource.CustomSort != null || oldCustomSort != null)
-            oldItemsSource.CustomSort = oldCustomSort;
+          ListCollectionView newView = CollectionViewSource.GetDefaultView(this.ItemsSource) as ListCollectionView;
+          if (newView != null && (newView.CustomSort != null || oldCustomSort != null))
+            newView.CustomSort = oldCustomSort;
 
           // Relies on the column count not changing during the swap; if columns were added,
           // listSortDirections[i] goes out of range.
@@ -804,8 +805,8 @@ namespace WPFUtil.DataGrid
     /// </summary>
     public void SetAutoAdjustLastColumnWidthFillUpDataGrid()
     {
-      // Subscribes to SizeChanged, but AdjustLastColumnWidthFillUpDataGrid removes that handler on
-      // every call, so in effect it runs only once per size change.
+      // Subscribes to SizeChanged; while auto-adjust is on, AdjustLastColumnWidthFillUpDataGrid
+      // keeps that handler, so it runs on every size change.
       autoAdjustLastColumnWidthFillUpDataGrid = true;
       AdjustLastColumnWidthFillUpDataGrid();
 
@@ -843,9 +844,10 @@ namespace WPFUtil.DataGrid
         lastColumn.Width = (DataGridLength)w;
         UpdateLayout();
       }
-      SizeChanged -= new
-        SizeChangedEventHandler(
-          HandleAutoAdjustLastColumnWidthFillUpDataGrid_SizeChanged);
+      if (!autoAdjustLastColumnWidthFillUpDataGrid)
+        SizeChanged -= new
+          SizeChangedEventHandler(
+            HandleAutoAdjustLastColumnWidthFillUpDataGrid_SizeChanged);
     }
 
     /// <summary>
