@@ -122,7 +122,7 @@ namespace WPFUtil.DataGrid
     }
     public bool UpdImmediately
     {
-      get { return _updImmediately = false; }
+      get { return _updImmediately; }
       set { _updImmediately = value; }
     }
     public IValueConverter ValueConverter
