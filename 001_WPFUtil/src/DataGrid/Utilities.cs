@@ -487,6 +487,8 @@ namespace WPFUtil.DataGrid
             List<Guid> reasonList = new List<Guid>();
             foreach (object rowObj in dataGrid.Items)
             {
+                if (rowObj == CollectionView.NewItemPlaceholder)
+                    continue;
                 object o;
                 if (!rowObj.GetValueViaReflection(guidFieldName, out o) || !(o is Guid))
                 {
