@@ -260,7 +260,10 @@ namespace WPFUtil.DataGridColumnUtil
                 {
                     if (selectedList[i] == lfe)
                     {
-                        if (i + offset < 0 || i + offset >= selectedList.Count)
+                        int j = i + offset;
+                        while (j >= 0 && j < selectedList.Count && selectedList[j].IsFixed)
+                            j += offset;
+                        if (j < 0 || j >= selectedList.Count)
                         {
                             // Moving past an edge aborts the whole move without restoring the
                             // selection. The button rules normally keep this from being reached.
@@ -269,8 +272,8 @@ namespace WPFUtil.DataGridColumnUtil
                         else
                         {
                             ListFieldEntry tmp = selectedList[i];
-                            selectedList[i] = selectedList[i + offset];
-                            selectedList[i + offset] = tmp;
+                            selectedList[i] = selectedList[j];
+                            selectedList[j] = tmp;
                             break;
                         }
                     }
