@@ -1307,7 +1307,8 @@ namespace WPFUtil.PLRecalcableSupport
 		}
 
 		/// <summary>
-		/// Searches logical children first and falls back to the combo dialog's own text box.
+		/// Searches logical children first and falls back to the combo dialog's own text box, or
+		/// to a combo box's templated text box.
 		/// </summary>
 		private TextBox FindComboBoxTextBox(FrameworkElement fwe)
 		{
@@ -1329,6 +1330,10 @@ namespace WPFUtil.PLRecalcableSupport
 			if (fwe is DBFieldComboDialog)
 			{
 				return (fwe as DBFieldComboDialog).GetComboDialogTextBox();
+			}
+			if (fwe is ComboBox)
+			{
+				return FindTextBoxInVisualTree(fwe);
 			}
 			return null;
 		}
@@ -1391,8 +1396,9 @@ namespace WPFUtil.PLRecalcableSupport
 
 		#region KEY FIX
 		/// <summary>
-		/// Filters typed keys by the field's data type. Ctrl shortcuts, Back, Insert and Delete
-		/// always pass. Only TextBox senders are filtered; any other sender returns true.
+		/// Filters typed keys by the field's data type. Ctrl shortcuts, Back, Insert, Delete and
+		/// Up, Down, Page Up and Page Down always pass. Only TextBox senders are filtered; any
+		/// other sender returns true.
 		/// </summary>
 		public bool IsKeyValidInput(object sender, KeyEventArgs e)
 		{
@@ -1415,6 +1421,10 @@ namespace WPFUtil.PLRecalcableSupport
 					case Key.Back:
 					case Key.Insert:
 					case Key.Delete:
+					case Key.Up:
+					case Key.Down:
+					case Key.Prior:
+					case Key.Next:
 						return true;
 				}
 				DataTypeEnum dataType = GetDataTypeFromSender(sender);
