@@ -254,6 +254,17 @@ namespace WPFUtil.WindowSupport
 		{
 			createdFileName = string.Empty;
 
+			// check if the new file could be named as the source
+			if (File.Exists(destFileName))
+			{
+				if (bForceFileCreate)
+				{
+					// make unique file name
+					destFileName = GetUniqueFileName(destFileName);
+				}
+				else return false;
+			}
+
 			try
 			{
 				File.Move(sourceFileName, destFileName);
