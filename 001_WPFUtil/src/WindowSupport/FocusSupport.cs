@@ -70,9 +70,12 @@ namespace WPFUtil.WindowSupport
         int loopGuard = 10;
         while( ctrl.IsAncestorOf( Keyboard.FocusedElement as DependencyObject ) && loopGuard-- > 0 )
         {
-          // The cast gives null when the focused element is not a Control, and the next MoveFocus
-          // then throws.
+          // The cast gives null when the focused element is not a Control, and the loop then stops.
           ctrl = Keyboard.FocusedElement as Control;
+          if( ctrl == null )
+          {
+            break;
+          }
           ctrl.MoveFocus( new TraversalRequest( FocusNavigationDirection.Next ) );
         }
       }
@@ -277,8 +280,8 @@ namespace WPFUtil.WindowSupport
     public static void SetFocusToNextTabStop( this Control oriControl )
     {
       FrameworkElement firstCtrl = null;
-      // Repeats MoveFocus until a Focusable FrameworkElement has focus, or focus comes back to the
-      // first element reached, which stops a cycle of non-focusable elements.
+      // Repeats MoveFocus until a Focusable FrameworkElement or any other element has focus, or focus
+      // comes back to the first element reached, which stops a cycle of non-focusable elements.
       while( true )
       {
         // Holding Shift reverses the direction, as with Shift+Tab.
@@ -311,6 +314,10 @@ namespace WPFUtil.WindowSupport
           {
             break;
           }
+        }
+        else
+        {
+          break;
         }
       }
       var e = System.Windows.Input.Keyboard.FocusedElement;
