@@ -243,6 +243,7 @@ namespace WPFUtil.WindowSupport
       HwndSource src = PresentationSource.FromVisual(wnd) as HwndSource;   
       // Throws if the window has no HwndSource yet, so call this after the window is shown or its
       // source is initialized.
+      ModifyWindowExStyleFlags(wnd, WS_EX_CONTEXTHELP, 0);
       src.AddHook(hook);
     }
 
