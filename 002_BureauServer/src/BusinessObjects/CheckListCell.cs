@@ -573,14 +573,14 @@ namespace BureauServer.BusinessObjects
                 {
                     // Ticking stamps today's date and the signature of the logged-in program user;
                     // unticking clears date, signature and notes.
-                    _date = DateTime.Today.ToString();
-                    _signature = ServerBLL.ServerObject.SessionData.ProgramUser.Signature;
+                    Date = DateTime.Today.ToString();
+                    Signature = ServerBLL.ServerObject.SessionData.ProgramUser.Signature;
                 }
                 else
                 {
-                    _date = String.Empty;
-                    _signature = String.Empty;
-                    _noteText = String.Empty;
+                    Date = String.Empty;
+                    Signature = String.Empty;
+                    NoteText = String.Empty;
                 }
                
             }
