@@ -819,6 +819,7 @@ namespace BureauServer.BusinessObjects
                             // In an accounting-period matrix, only Accounting, Salaries and
                             // VAT/employment-tax columns can create check points; any other
                             // mission is refused here.
+                            checkListCell.CheckPoint = null;
                             return false;
                         }
                         // Period is encoded as yyyymm. For example, with a period start of
@@ -863,9 +864,10 @@ namespace BureauServer.BusinessObjects
                     checkListCell.CheckPoint.Period = period;
                     checkListCell.CheckPoint.ActivityId = checkListCell.CheckListColumn.ActivityId;
                     checkListCell.CheckPoint.CustomerId = checkListCell.CheckListRow.CustomerId;
-                    // A new check point is always owned by the signed-in user, even when another
-                    // signature was entered.
-                    checkListCell.CheckPoint.ProgramUserId = ServerBLL.ServerObject.SessionData.ProgramUser.ProgramUserId;
+                    // A new check point without a signature is owned by the signed-in user; an
+                    // entered signature keeps the owner resolved from it.
+                    if (string.IsNullOrEmpty(checkListCell.CheckPoint.Signature))
+                        checkListCell.CheckPoint.ProgramUserId = ServerBLL.ServerObject.SessionData.ProgramUser.ProgramUserId;
 
                     if (!DemoData)
                     {
