@@ -1155,8 +1155,8 @@ namespace BureauServer.BusinessObjects
                 this.EUTrade = false;
             }
             
-            // Email must not be null here, because Trim is called on it directly.
-            this.Email = this.Email.Trim();
+            // A null Email is left as null, otherwise it is trimmed.
+            this.Email = this.Email?.Trim();
 
             // This must run last, after the other adjustments, because it reads
             // ApplicationSelections as it stands at save time.
@@ -1268,7 +1268,7 @@ namespace BureauServer.BusinessObjects
             // 'CustomerNo':
             // no '<', '>', ':', '"', '', '/', '\', '|', '?', '*'
             // no '.' as first or last char
-            if (CustomerNo.IndexOfAny(CustomerNoUnallowedChars.ToCharArray()) != -1)
+            if (CustomerNo != null && CustomerNo.IndexOfAny(CustomerNoUnallowedChars.ToCharArray()) != -1)
                 AddErrorDescription("CustomerNo", "Kundnumret innehåller något av de otillåtna tecknen <>:\"/\\|?*");
 
             if (!CustomerNo.IsEmpty())
