@@ -700,6 +700,12 @@ namespace BureauServer.BusinessObjects
             }
           }
 
+          // A fixed program has no online service to invite to.
+          if (this.IsApplication)
+          {
+            return false;
+          }
+
           if (this.OnlineService.ConnectedApplication != ApplEnum.Unknown)
           {
             // The connected application must itself be marked as used before inviting to its
