@@ -392,15 +392,15 @@ namespace BureauServer.BusinessObjects
 			///
 			/// Ta bort ev inledande och avslutande blanktecken..
 			/// 
-			if (!Email.StrEq(Email.Trim()) || !Email2.StrEq(Email2.Trim()))
+			if ((Email != null && !Email.StrEq(Email.Trim())) || (Email2 != null && !Email2.StrEq(Email2.Trim())))
 			{
 				///
 				/// Clona originaldata så kan det sparas undan och jämföras senare..
 				///
 				PrepareForUpdate();
 				{
-					Email = Email.Trim();
-					Email2 = Email2.Trim();
+					Email = Email == null ? null : Email.Trim();
+					Email2 = Email2 == null ? null : Email2.Trim();
 				}
 			}
 		}
