@@ -878,8 +878,8 @@ namespace BureauServer.BusinessObjects
                 }
             }
 
-            // NewPassword must not be null here, since Length is read without a check.
-            if (NewPassword.Length > MaxPasswordLength)
+            // NewPassword may be null when no new password was entered.
+            if (NewPassword != null && NewPassword.Length > MaxPasswordLength)
             {
                 AddErrorDescription("newPassword", string.Format("Lösenordet får vara max {0} tecken.", MaxPasswordLength));
             }
