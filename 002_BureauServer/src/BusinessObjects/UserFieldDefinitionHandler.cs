@@ -18,7 +18,7 @@ namespace BureauServer.BusinessObjects
         public UserFieldDefinition.FieldSetEnum FieldSet { get; set; }
 
         public UserFieldDefinition GetDefinition(Guid userFieldDefinitionId) {
-            return this.userFieldDefinitions.Find(d => d.UserFieldDefinitionId == userFieldDefinitionId);
+            return this.userFieldDefinitions?.Find(d => d.UserFieldDefinitionId == userFieldDefinitionId);
         }
 
         public UserFieldDefinition GetDefinition(string fieldName) {
