@@ -426,6 +426,8 @@ namespace BureauServer.ConvertDatabase
             }
         }
 
+        private HashSet<Guid> companyCustomerIdHashSet = new HashSet<Guid>();
+
         private Dictionary<int, Guid> personIdDictionary = new Dictionary<int, Guid>();
         private Dictionary<int, Guid> PersonIdDictionary
         {
@@ -1957,7 +1959,7 @@ namespace BureauServer.ConvertDatabase
                     }
 
                     // TaxYear rows have no destination object, so the customer is null and
-                    // ConvertTaxYearFields cannot see the customer type.
+                    // ConvertTaxYearFields looks up the customer type by customer id.
                     CopyConvert(null, row, tableName, extraObjects);
                     foreach (BusinessObject obj in extraObjects)
                     {
@@ -3401,6 +3403,7 @@ namespace BureauServer.ConvertDatabase
             else
             {
                 c.RespiteType = Customer.RespiteTypeEnum.ManualSignature;
+                companyCustomerIdHashSet.Add(c.CustomerId);
             }
             c.RSVMedia = Customer.RSVMediaEnum.SRU;
         }
@@ -4041,7 +4044,7 @@ namespace BureauServer.ConvertDatabase
                 }
                 // Customers that are neither sole traders nor private persons always get manual
                 // signature.
-                if (customer != null && !customer.IsEnskildFirmaOrPrivatperson)
+                if ((customer != null && !customer.IsEnskildFirmaOrPrivatperson) || (customer == null && companyCustomerIdHashSet.Contains(customerIdGuid)))
                 {
                     respiteType = Customer.RespiteTypeEnum.ManualSignature;
                 }
