@@ -249,21 +249,24 @@ namespace BureauServer
 
                         if (opStatus.IsOK)
                         {
-                            opStatus = this.RemoveCustomerDocuments(oldCustomer.CustomerNo);
-
                             //Removed the whole database for the online customer
-                            if (opStatus.IsOK)
-                            {
-                                string onlineCustomerDatabaseName = string.Format("KHLON_{0}_{1}", id.ToString().Replace('-', '_'), ServerBLLObject.SessionData.DatabaseName);
+                            string onlineCustomerDatabaseName = string.Format("KHLON_{0}_{1}", id.ToString().Replace('-', '_'), ServerBLLObject.SessionData.DatabaseName);
 
-                                if (KlientInterop.DeleteDatabase(ServerBLLObject.SessionData.DatabaseServerInstance, onlineCustomerDatabaseName))
+                            if (KlientInterop.DeleteDatabase(ServerBLLObject.SessionData.DatabaseServerInstance, onlineCustomerDatabaseName))
+                            {
+                                opStatus = this.RemoveCustomerDocuments(oldCustomer.CustomerNo);
+
+                                if (opStatus.IsOK)
                                 {
                                     if (ts != null)
                                     {
                                         ts.Complete();
                                     }
                                 }
-
+                            }
+                            else
+                            {
+                                opStatus = new OpStatus(OpStatus.eErrorCode.Unknown, "Det gick inte att ta bort kunden.", "DeleteDatabase");
                             }
                         }
                     }
