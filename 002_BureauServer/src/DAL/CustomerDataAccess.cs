@@ -161,6 +161,10 @@ namespace BureauServer.DAL
                     if (checkOuts != null)
                     {
                         customer.CheckOuts = new List<CheckOut>();
+                        while (checkOutsIndex < checkOuts.Count && string.Compare(checkOuts[checkOutsIndex].CustomerId.ToString(), customer.CustomerId.ToString(), StringComparison.OrdinalIgnoreCase) < 0)
+                        {
+                            checkOutsIndex += 1;
+                        }
                         while (checkOutsIndex < checkOuts.Count && checkOuts[checkOutsIndex].CustomerId == customer.CustomerId)
                         {
                             customer.CheckOuts.Add(checkOuts[checkOutsIndex]);
@@ -188,6 +192,7 @@ namespace BureauServer.DAL
             catch (Exception ex)
             {
                 DataAccessBase.HandleDataAccessException(ex);
+                throw ex;
             }
 
             return customers;
