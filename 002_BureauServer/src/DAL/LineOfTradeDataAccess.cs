@@ -48,7 +48,7 @@ namespace BureauServer.DAL
         }
 
         /// <summary>
-        /// Looks up by name across all bureaus. Empty is returned when nothing matches, and when
+        /// Looks up by name within the bureau of commonParams. Empty is returned when nothing matches, and when
         /// several rows match the one GetDataRow returns is used.
         /// </summary>
         public Guid GetLineOfTradeIdFromLineOfTradeName(CommonParams commonParams, string lineOfTradeName)
@@ -57,7 +57,8 @@ namespace BureauServer.DAL
             {
                 string sql =
                     "SELECT * FROM LinesOfTrade \n" +
-                    "WHERE LineOfTradeName = {0} \n".Args(lineOfTradeName.ToStringSQL());
+                    "WHERE LineOfTradeName = {0} \n".Args(lineOfTradeName.ToStringSQL()) +
+                    " AND BureauId = {0} \n".Args(commonParams.BureauId.ToStringSQL());
 
                 object lineOfTrade = new LineOfTrade();
                 if (!GetDataRow(commonParams.SqlConnection, "LinesOfTrade", sql, ref lineOfTrade))
