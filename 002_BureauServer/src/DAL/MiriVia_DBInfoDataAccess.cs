@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
+using System.Globalization;
 using Util.DataTypeExtension;
 
 using BureauServer.BusinessObjects;
@@ -55,9 +56,11 @@ namespace BureauServer.DAL
       {
         string bureauIdSQL = commonParams.BureauId.ToStringSQL();
         string propNameSQL = propName.ToStringSQL();
-        // A non-string value becomes null before quoting, so only string values are stored as
-        // given.
-        string valueSQL = (value as string).ToStringSQL();
+        // A non-string value is converted to invariant text before quoting; dates use the sortable
+        // ISO form.
+        string valueSQL = (value == null || value is string ? (string)value
+          : value is DateTime ? ((DateTime)value).ToString("s", CultureInfo.InvariantCulture)
+          : Convert.ToString(value, CultureInfo.InvariantCulture)).ToStringSQL();
 
         string whereSql =
           "WHERE \n" +
