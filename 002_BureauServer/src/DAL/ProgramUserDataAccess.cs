@@ -228,7 +228,8 @@ namespace BureauServer.DAL
             // During database conversion the WindowsUserName column may be missing. Before anyone
             // is logged in (ProgramUser null) this is treated as "not found" rather than an error.
             // InnerException must be non-null for this test.
-            if (e.InnerException.ToString().Contains("Invalid column name") &&
+            if (e.InnerException != null &&
+                e.InnerException.ToString().Contains("Invalid column name") &&
                 commonParams.ProgramUser == null)
             {
                // Database conversion in progress
