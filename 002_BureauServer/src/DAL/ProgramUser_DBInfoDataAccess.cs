@@ -43,8 +43,8 @@ namespace BureauServer.DAL
         }
 
         /// <summary>
-        /// Upserts one setting. Only a string value is used, because `as string` turns any other
-        /// type into null before formatting.
+        /// Upserts one setting. A non-string value is stored as its invariant string form; null is
+        /// stored as NULL.
         /// </summary>
         public void InsertSetting(CommonParams commonParams, Guid programUserId, string propName, object value)
         {
@@ -52,7 +52,7 @@ namespace BureauServer.DAL
             {
                 string sqlProgramUserId = programUserId.ToStringSQL();
                 string sqlPropName = propName.ToStringSQL();
-                string sqlValue = (value as string).ToStringSQL();
+                string sqlValue = (value == null ? null : Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture)).ToStringSQL();
                 
                 string where = "WHERE \n" +
                     "ProgramUserId = {0} \n".Args(sqlProgramUserId) +
