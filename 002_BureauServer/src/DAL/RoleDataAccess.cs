@@ -123,12 +123,16 @@ namespace BureauServer.DAL
     }
 
     /// <summary>
-    /// NewRoles is not cleared here, so a second commit without StartBatch sends the same roles
-    /// again.
+    /// NewRoles is emptied after a successful commit, so later inserts start a fresh batch.
     /// </summary>
     public OpStatus CommitBatch(CommonParams commonParams)
     {
-      return CommitBatchInsert(commonParams.SqlConnection, "Roles", NewRoles);
+      OpStatus status = CommitBatchInsert(commonParams.SqlConnection, "Roles", NewRoles);
+      if (status.IsOK)
+      {
+        StartBatch();
+      }
+      return status;
     }
 
     #endregion
