@@ -37,10 +37,10 @@ namespace BureauServer.DAL
           "JOIN UserFieldDefinitions AS UFD ON UF.UserFieldDefinitionId = UFD.UserFieldDefinitionId \n" +
           "WHERE UF.UserFieldDefinitionId = {2} ORDER BY Alternative",
           System.Globalization.CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator.ToStringSQL(),
-          fieldSet.ToString(),
+          (fieldSet == UserFieldDefinition.FieldSetEnum.Customer ? "Customer" : "Person"),
           userFieldDefinitionId.ToStringSQL());
 
-        usedAlternatives = GetDataStrings(commonParams.SqlConnection, fieldSet + "UserFields", sql);
+        usedAlternatives = GetDataStrings(commonParams.SqlConnection, (fieldSet == UserFieldDefinition.FieldSetEnum.Customer ? "Customer" : "Person") + "UserFields", sql);
       }
       catch (Exception e)
       {
