@@ -288,7 +288,7 @@ namespace BureauServer.Database
             string defaultConstraintBeginningOfScript = "DECLARE @TableName nvarchar(50), @ColumnName nvarchar(50), @DefaultName nvarchar(50), @AlterSQL nvarchar(200) \r\n";
             // Finds the default constraint's generated name through the system tables and drops it
             // dynamically. SQL Server refuses to drop a column while a default is bound to it.
-            string defaultConstraintScript = "SET @TableName = N'{0}' \r\nSET @ColumnName = N'{1}' \r\nSELECT @DefaultName = name FROM sysobjects WHERE id = (SELECT cdefault FROM syscolumns WHERE id = object_id(@TableName) AND name = @ColumnName) \r\nSET @AlterSQL = N'ALTER TABLE '+@TableName+N' DROP CONSTRAINT '+@DefaultName \r\nEXECUTE sp_executesql @AlterSQL\r\n";
+            string defaultConstraintScript = "SET @TableName = N'{0}' \r\nSET @ColumnName = N'{1}' \r\nSET @DefaultName = NULL \r\nSELECT @DefaultName = name FROM sysobjects WHERE id = (SELECT cdefault FROM syscolumns WHERE id = object_id(@TableName) AND name = @ColumnName) \r\nIF @DefaultName IS NOT NULL\r\nBEGIN\r\n  SET @AlterSQL = N'ALTER TABLE '+@TableName+N' DROP CONSTRAINT '+@DefaultName \r\n  EXECUTE sp_executesql @AlterSQL\r\nEND\r\n";
             // Drops the check constraint named by the chk{table}_{field} rule used when tables are
             // created, and only if that constraint exists.
             string inlineConstraintScript ="IF EXISTS(SELECT NULL FROM sysobjects WHERE xtype = 'C' AND Name = 'chk{0}_{1}')\r\nBEGIN\r\n  EXECUTE sp_executesql N'ALTER TABLE {0} DROP CONSTRAINT chk{0}_{1}'\r\nEND\r\n";
@@ -585,6 +585,7 @@ namespace BureauServer.Database
             public int? GetTextBoxMaxInputLength()
             {
                 int signAdjustment=1; // Because of the '-' sign which also counts for max input values
+                int numericMaxLen = MaxLen == 0 ? 12 : MaxLen;
 
                 decimal minValue, maxValue;
 
@@ -599,14 +600,14 @@ namespace BureauServer.Database
                         {
                             signAdjustment = 0;
                         }
-                        return signAdjustment+ MaxLen;                        
+                        return signAdjustment+ numericMaxLen;                        
 
                     case Type.Numeric2:
                         if(GetNumericFieldLimits(out minValue, out maxValue) && minValue >= 0)
                         {
                             signAdjustment = 0;
                         }
-                        return signAdjustment + MaxLen + 1 + 2;
+                        return signAdjustment + numericMaxLen + 1 + 2;
 
                     case Type.Numeric6:
                         if(GetNumericFieldLimits(out minValue, out maxValue) && minValue >= 0)
@@ -614,7 +615,7 @@ namespace BureauServer.Database
                             signAdjustment = 0;
                         }
 
-                        return signAdjustment + MaxLen + 1 + 6;       
+                        return signAdjustment + numericMaxLen + 1 + 6;       
 
                     case Type.DateTime:
                     case Type.SmallDateTime:
