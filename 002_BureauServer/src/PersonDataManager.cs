@@ -325,7 +325,7 @@ string.Format("WHERE P.BureauId = {0} \n", ServerBLLObject.SessionData.Bureau.Bu
                     status = _dataAccess.InsertPerson(commParams, newPerson);
 
                     // Save user fields
-                    if (!ServerBLLObject.SessionData.IsDuringConvertDatabase && newPerson.UserFields != null)
+                    if (status.IsOK && !ServerBLLObject.SessionData.IsDuringConvertDatabase && newPerson.UserFields != null)
                     {
                         ServerBLLObject.UserFields.Save(newPerson.UserFields, null,
                             UserFieldDefinition.FieldSetEnum.Person, newUniqueId);
