@@ -248,7 +248,7 @@ namespace BureauServer
                     char[] digits = "0123456789".ToCharArray();
                     // Only all-digit strings shorter than 19 characters are parsed. At most 18
                     // digits always fit in a long, so Int64.Parse cannot overflow there.
-                    IEnumerable<long> lcustomerNos = customerNos.Where(s => s.Trim(digits).Length == 0 && s.Length < 19).Select(s => Int64.Parse(s));
+                    IEnumerable<long> lcustomerNos = customerNos.Where(s => s.Length > 0 && s.Trim(digits).Length == 0 && s.Length < 19).Select(s => Int64.Parse(s));
                     if (lcustomerNos != null && lcustomerNos.Count() > 0)
                     {
                         maxUsedCustomerNo = lcustomerNos.Select(i => i).Max();
