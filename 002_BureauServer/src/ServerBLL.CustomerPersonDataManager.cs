@@ -56,7 +56,7 @@ namespace BureauServer
 
                     // When tr is null no transaction scope was created and nothing needs
                     // completing.
-                    if (tr != null)
+                    if (tr != null && status.IsOK)
                         tr.Complete();
                 }
 
