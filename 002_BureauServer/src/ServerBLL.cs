@@ -352,7 +352,7 @@ namespace BureauServer
 			catch (Exception e)
 			{
 				Trace.ExceptionWrite("IsValidDatabase failed.", e);
-				return false;
+				throw;
 			}
 		}
 
