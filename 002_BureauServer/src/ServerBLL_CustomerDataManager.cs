@@ -393,8 +393,8 @@ AND CP.PersonId = {5} ",
                 catch (Exception ex)
                 {
                     Util.Diagnostics.Debug.ExceptionAlert(ex);
-                    // On error access is granted, not denied.
-                    return true;
+                    // On error access is denied, not granted.
+                    return false;
                 }
             }
 
