@@ -402,7 +402,7 @@ namespace Alsavan.KlientDLL
             {
                 // string.CompareTo is culture-sensitive, so customer numbers sort as text: "10"
                 // comes before "9".
-                return xObj.CustomerNo.CompareTo(yObj.CustomerNo) ;
+                return string.Compare(xObj.CustomerNo, yObj.CustomerNo) ;
             }
             else
             {
