@@ -729,9 +729,10 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
   // Skicka årsredovisningarna
   private void btnCreateAnnualReportSend_Click(object sender, RoutedEventArgs e)
   {
-    // The error is only shown. Execution still continues to locking and sending afterwards.
+    // The error is shown and nothing is locked or sent.
     if (App.CurrentSession.Bureau.OnlineBureauGuid == null) {
       Message.Error("Byrån måste vara ansluten till Vismas internettjänster för att det ska gå att skicka filer till Bolagsverket.");
+      return;
     }
 
     // Lock selected customers
