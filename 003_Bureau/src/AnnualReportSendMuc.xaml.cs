@@ -19,9 +19,12 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
   private static List<ComboBoxEntry> GetCurrentProgramUser()
   {
     // Builds a single-entry list holding only the session's own program user, for users whose
-    // selection is restricted to themselves.
+    // selection is restricted to themselves; the list is empty when there is no session user.
     List<ComboBoxEntry> list = new List<ComboBoxEntry>();
     ProgramUser programUser = App.CurrentSession.ProgramUser;
+    if (programUser == null) {
+      return list;
+    }
     list.Insert(0,
       new ComboBoxEntry()
       {
@@ -58,7 +61,9 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
       ProgramUserCombo.IsEnabled = false;
       TxtProgramUserCombo.IsEnabled = false;
       UserSelection.ProgramUserIsActiveSelection = (Boolean) false;
-      UserSelection.ProgramUser = new Guid?(App.CurrentSession.ProgramUser.ProgramUserId);
+      UserSelection.ProgramUser = App.CurrentSession.ProgramUser != null
+        ? new Guid?(App.CurrentSession.ProgramUser.ProgramUserId)
+        : null;
     }
     else
     {
