@@ -195,7 +195,7 @@ namespace Bureau
         public static void InitAltBureauServerAPI(bool serverDatabase)
         {
             AltServerBLLObject = new BureauServer.ServerBLL();
-            AltServerBLLObject.CreateSessionData(serverDatabase);
+            _altServerBLLObject.CreateSessionData(serverDatabase);
         }
 
         /// <summary>
@@ -205,8 +205,8 @@ namespace Bureau
         public static void InitAltBureauServerAPI(bool serverDatabase, string databaseName)
         {
             InitAltBureauServerAPI(serverDatabase);
-            AltServerBLLObject.SessionData.SetDatabaseName(databaseName);
-            AltServerBLLObject.SessionData.Bureau = AltServerBLLObject.Bureaus.Get(Guid.Empty);
+            _altServerBLLObject.SessionData.SetDatabaseName(databaseName);
+            _altServerBLLObject.SessionData.Bureau = _altServerBLLObject.Bureaus.Get(Guid.Empty);
         }
 
         public static void ExitAltBureauServerAPI()
