@@ -242,7 +242,7 @@ namespace Bureau
                 // leaves room under MaxLength. For example, with MaxLength 10, text length 10 and
                 // selection 2, 8 < 10, so paste is allowed. This checks room only before the
                 // paste, not the length of the pasted text.
-                canExecute = Clipboard.ContainsText() && (tb.MaxLength < 0 || tb.Text.Length - tb.SelectionLength < tb.MaxLength);
+                canExecute = Clipboard.ContainsText() && (tb.MaxLength <= 0 || tb.Text.Length - tb.SelectionLength < tb.MaxLength);
             }
 
             e.CanExecute = canExecute;
