@@ -1054,6 +1054,7 @@ namespace Bureau.BureauUtil
                 }
                 catch (Exception)
                 {
+                    return false;
                 }
 
                 return true;
@@ -2486,6 +2487,7 @@ namespace Bureau.BureauUtil
             if (!CheckingAccessToVismaOnline)
             {
                 Thread accessibilityThread = new Thread(new OnlineAccessibility().CheckOnlineAccessibility);
+                accessibilityThread.IsBackground = true;
 
                 accessibilityThread.Start();
                 CheckingAccessToVismaOnline = true;
