@@ -396,6 +396,10 @@ namespace Bureau
                     {
                         this.CheckListType.ItemsSource = this.CheckListTypesChangable;
                     }
+                    else
+                    {
+                        this.CheckListType.ItemsSource = this.CheckListTypesAll;
+                    }
 
                     CheckListGrid.LoadData(plCheckList.Selected, false, false, false, false, false, false, DateTime.Today, DateTime.Today);
                     rbStandardMode.IsChecked = plCheckList.Selected.DisplayMode == CheckList.DisplayModeEnum.Standard;
