@@ -315,7 +315,8 @@ namespace Bureau
         {
             List<Util.DataClasses.ComboBoxEntry> list = new List<Util.DataClasses.ComboBoxEntry>();
             ProgramUser pu = App.CurrentSession.ProgramUser;
-            list.Insert(0, new Util.DataClasses.ComboBoxEntry() { Id = pu.ProgramUserId, Text = pu.DisplayName });
+            if (pu != null)
+                list.Insert(0, new Util.DataClasses.ComboBoxEntry() { Id = pu.ProgramUserId, Text = pu.DisplayName });
             return list;
         }
 
@@ -343,7 +344,8 @@ namespace Bureau
                 ProgramUserCombo.IsEnabled = false;
                 TxtProgramUserCombo.IsEnabled = false;
                 UserSelection.ProgramUserIsActiveSelection = false;
-                UserSelection.ProgramUser = App.CurrentSession.ProgramUser.ProgramUserId;
+                if (App.CurrentSession.ProgramUser != null)
+                    UserSelection.ProgramUser = App.CurrentSession.ProgramUser.ProgramUserId;
             }
             else
             {
@@ -450,7 +452,7 @@ namespace Bureau
                         // A change without an id refreshes the current checklist; a change with
                         // another id selects that checklist instead. Only the first matching event
                         // is used.
-                        if ((plCheckList.Selected != null && e.AffectedDataId == null) || plCheckList.Selected.CheckListId == e.AffectedDataId)
+                        if (plCheckList.Selected != null && (e.AffectedDataId == null || plCheckList.Selected.CheckListId == e.AffectedDataId))
                             HandlePLCheckList_PropertyChanged(this, new PropertyChangedEventArgs("Selected"));
                         else
                             plCheckList.EntityListSelectedIndex = plCheckList.GetBOIndexFromUniqueId(e.AffectedDataId);
