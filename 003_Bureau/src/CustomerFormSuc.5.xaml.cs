@@ -765,7 +765,9 @@ namespace Bureau
             // The Preferred DropEffect stream's first byte selects the action: 2 moves, 5 copies;
             // any other value leaves the clipboard untouched and pastes nothing. CopyToClipboard
             // writes exactly these two values.
-            int dropEffect = (int)((MemoryStream)iData.GetData("Preferred DropEffect", true)).ReadByte();
+            // Without the drop-effect format the file list is copied.
+            MemoryStream dropEffectStream = iData.GetData("Preferred DropEffect", true) as MemoryStream;
+            int dropEffect = dropEffectStream != null ? dropEffectStream.ReadByte() : 5;
 
 
             switch (dropEffect)
