@@ -738,6 +738,7 @@ namespace Bureau
         {
             var element = Mouse.DirectlyOver as UIElement;
 
+            if (element != null)
             {
                 // A right click on an element that cannot take focus moves focus to the next
                 // element.
