@@ -659,8 +659,8 @@ namespace Bureau
 							// Index 1 puts the calc folder right after the document folder when
 							// both exist. If the document folder is missing, the calc folder still
 							// lands at index 1 whenever the list already holds an item; with an
-							// empty list, Insert(1) throws and the outer catch ends the rebuild.
-							otherSortedDir.Insert(1, kalkCustDir);
+							// empty list, it is inserted at index 0.
+							otherSortedDir.Insert(Math.Min(1, otherSortedDir.Count), kalkCustDir);
 						}
 						foreach (string dir in otherSortedDir)
 						{
