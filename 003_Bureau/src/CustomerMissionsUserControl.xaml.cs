@@ -309,6 +309,12 @@ namespace Bureau
             {
                 if (null != PendingDescriptionHelper && null != PendingDescriptionHelper.Tb)
                 {
+                    if (this.plCustomer == null || this.plCustomer.Selected == null)
+                    {
+                        PendingDescriptionHelper = null;
+                        PLInformNoDataExist();
+                        return;
+                    }
                     PLRecalcableHelper.SetQuerySaveIsNotNeeded();
                     // The dialog is modal. DataReloadedEvent is attached only for as long as it is
                     // shown, so a reload during editing reaches it and a closed dialog is never
