@@ -124,9 +124,12 @@ namespace Bureau.Dialogs
             // nothing.
             if (!(comboMissions.SelectedValue is Guid?)) { return; }
             this.Activity.MissionId = comboMissions.SelectedValue as Guid?;
-            // The new sort key equals the highest existing one in the mission, or 0 if the mission
-            // has no columns yet.
-            this.Activity.SortKey = GetMaxSortKeyFromActivities(Activity.MissionId);
+            // A new column gets a sort key one above the highest existing one in the mission; an
+            // edited column keeps its sort key.
+            if (!IsChangeDialog)
+            {
+                this.Activity.SortKey = GetMaxSortKeyFromActivities(Activity.MissionId) + 1;
+            }
 
             OpStatus status = App.BureauServerAPI.Activities.Save(this.Activity);
             if (!status.IsOK)
