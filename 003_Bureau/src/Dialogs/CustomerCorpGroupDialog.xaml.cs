@@ -142,8 +142,8 @@ namespace Bureau.Dialogs
             // OK is enabled only for rows that have a CustomerId, which leaves out the placeholder
             // mother row.
             buttonOK.IsEnabled = dataGrid.SelectedItem is CustomerStructureEntry && ((CustomerStructureEntry)dataGrid.SelectedItem).CustomerId.HasValue;
-            if (dataGrid.SelectedIndex >= 0)
-                SelectedCustomerId = CustomerList[dataGrid.SelectedIndex].CustomerId;
+            if (dataGrid.SelectedItem is CustomerStructureEntry)
+                SelectedCustomerId = ((CustomerStructureEntry)dataGrid.SelectedItem).CustomerId;
         }
 
         private void OK_Click(object sender, RoutedEventArgs e)
