@@ -372,8 +372,13 @@ namespace Bureau.Dialogs
                         // Existing comment says the server call is made to sync with the finance
                         // system; IntegrateWithOtherApps is set only around this one update.
                         Customer.PrepareForUpdate();         // Vi anropar bara BS för att synka mot ekonomisystemet
-                        PLCustomer.ServerBLL.Customers.Update(Customer);
+                        opStatus = PLCustomer.ServerBLL.Customers.Update(Customer);
                         Customer.IntegrateWithOtherApps = false;
+                        if (!opStatus.IsOK)
+                        {
+                            Message.Error("Det gick inte att spara kunden.");
+                            return;
+                        }
                     }
                     // Complete must come before CloseDialog, otherwise disposing the scope rolls
                     // back every write above.
