@@ -115,7 +115,7 @@ namespace Bureau.Dialogs
         private void dataGrid1_PreviewKeyDown(object sender, KeyEventArgs e)
         {
             // Return confirms the selection the same way as the OK button.
-            if (e.Key == Key.Return)
+            if (e.Key == Key.Return && dataGrid1.SelectedItem != null)
             {
                 OK_Click(sender, e);
             }
