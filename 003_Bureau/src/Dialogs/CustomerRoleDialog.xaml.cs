@@ -364,6 +364,7 @@ namespace Bureau.Dialogs
                     App.BureauServerAPI.ProgramUsers.GetSortedList(false, (ProgramUser p) => { return p.Signature; });
 
                 var customerMissionInfo = GetMissionInfoFromMissionCode(this.workCopy, this._selectedMissionCode);
+                Guid newResponsibleProgramUserId = Guid.Empty;
                 //--
                 foreach (KeyValuePair<string, ProgramUser> programUser in sortedProgramUserList)
                 {
@@ -377,7 +378,7 @@ namespace Bureau.Dialogs
                     // order wins. That is because each one overwrites the previous.
                     if (isResponsible)
                     {
-                        this.ResponsibleProgramUserId = p.ProgramUserId;
+                        newResponsibleProgramUserId = p.ProgramUserId;
                     }
 
                     RoleEntry roleEntry = new RoleEntry(p.ProgramUserId, p.Signature, p.FirstName,
@@ -391,6 +392,8 @@ namespace Bureau.Dialogs
                     newRoleList.Add(roleEntry);
                     index++;
                 }
+                equalData &= newResponsibleProgramUserId.Equals(this.ResponsibleProgramUserId);
+                this.ResponsibleProgramUserId = newResponsibleProgramUserId;
                 //----
             }
             // in case new ProgramUser is added
@@ -671,6 +674,7 @@ namespace Bureau.Dialogs
                     if (missionEntry.Selected && missionEntry.MissionCode != this._selectedMissionCode)
                     {
                         var customerMissionInfo = GetMissionInfoFromMissionCode(this.workCopy, missionEntry.MissionCode);
+                        bool hadMission = customerMissionInfo.HasMission;
                         CustomerMissionSelections.CopyCommonMissionInfo(customermissionInfo, customerMissionInfo);
                         // A mission that was not yet active is switched on by copying staffing to
                         // it. The parent form is then asked to apply its default application
@@ -687,7 +691,7 @@ namespace Bureau.Dialogs
                         // These income-tax defaults are written straight to Customer, not to
                         // workCopy. They take effect even though the mission data is copied over
                         // afterwards.
-                        if (missionEntry.MissionCode.Equals(MissionEnum.IncomeTaxes) && this.workCopy.MissionSelections.IncomeTaxes.HasMission)
+                        if (missionEntry.MissionCode.Equals(MissionEnum.IncomeTaxes) && !hadMission && this.workCopy.MissionSelections.IncomeTaxes.HasMission)
                         {
                             if (App.CurrentSession.Bureau.DefaultCollectiveRespite)
                             {
