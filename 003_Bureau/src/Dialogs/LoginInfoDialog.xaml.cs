@@ -182,6 +182,8 @@ namespace Bureau.Dialogs
                 // Flags are written before the dialog closes with Ok, so the chosen database is
                 // opened with the saved active states.
                 this.SaveBureauActiveFlags(); // Store flags before open for log on to new databasename
+                if (IsDataModified)
+                    return;
             }
 
             this.DatabaseName = bmi.DatabaseName;
@@ -303,14 +305,15 @@ namespace Bureau.Dialogs
             "UPDATE Bureaus SET Active=" + (bmi.Active ? "1" : "0") + ", Name='" + bmi.Name.ProcessSingleQuote() + "' \n" +
             "WHERE Bureaus.BureauId = (SELECT TOP 1 BureauId FROM Bureaus) \n";
 
-        // SQL errors are swallowed, so a failed update leaves the row showing the new values and
-        // IsDataModified is still cleared.
+        // SQL errors are passed on to SaveBureauActiveFlags, which reports them and keeps
+        // IsDataModified set.
         try
         {
             ServerBLL.ExecuteSQL(saConnection, sql);
         }
         catch (SqlException)
         {
+            throw;
         }
 
         this.IsDataModified = false;
@@ -350,6 +353,7 @@ namespace Bureau.Dialogs
         {
           case MessageBoxResult.Yes:
             this.SaveBureauActiveFlags();
+            e.Cancel = this.IsDataModified;
             break;
 
           case MessageBoxResult.No:
@@ -399,14 +403,16 @@ namespace Bureau.Dialogs
             catch (Exception ex)
             {
               Trace.ExceptionWrite("Error in SaveBureauActiveFlags", ex);
+              Message.Error("Fel vid sparande av byråuppgifter. Kontrollera databasuppkoppling.");
+              this.IsDataModified = true;
+              return;
             }
             finally
             {
               ServerBLL.CloseConnection(saConnection);
             }
 
-            // Cleared even when saving threw, so the close query is not repeated after a failed
-            // save.
+            // Cleared after a successful save, so the close query is not repeated.
             this.IsDataModified = false;
         }
     }
@@ -454,7 +460,16 @@ namespace Bureau.Dialogs
                                 App.BureauServerAPI.ResetSessionData();
                                 App.CurrentSession.SetDatabaseName(database.DatabaseName);
 
-                                bureauMoreInfo = App.BureauServerAPI.Bureaus.GetBureauMoreInfo(saConnection, Guid.Empty);
+                                try
+                                {
+                                    bureauMoreInfo = App.BureauServerAPI.Bureaus.GetBureauMoreInfo(saConnection, Guid.Empty);
+                                }
+                                catch (Exception ex)
+                                {
+                                    Trace.ExceptionWrite("Error in GetBureauMoreInfo", ex);
+                                    bureauMoreInfo = null;
+                                }
+
                                 if (bureauMoreInfo == null)
                                 {
                                     Message.Error("Fel vid hämtning av byråuppgifter. Kontrollera databasuppkoppling. Kontrollera också så att alla tidigare skapade byråer har konverterats.");
