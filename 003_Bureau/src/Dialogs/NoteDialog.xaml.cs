@@ -424,8 +424,9 @@ namespace Bureau.Dialogs
                 Debug.ExceptionAlert(exc);
             }
 
-            // Builders can return null entries, for example for a deleted program user. The
-            // comparer would then throw on them.
+            // Builders can return null entries, for example for a deleted program user. They
+            // are removed before sorting, since the comparer would throw on them.
+            senderReceivers.RemoveAll(s => s == null);
             senderReceivers.Sort(CompareSendersReceivers);
 
             return senderReceivers;
@@ -729,8 +730,8 @@ namespace Bureau.Dialogs
         }
 
         /// <summary>
-        /// The old file is deleted before the new one is copied, so a failed copy leaves the note
-        /// with no file. With no new path the text box keeps its value, which PLRecalc has emptied
+        /// The new file is copied before the old one is deleted, so a failed copy leaves the note
+        /// with its old file. With no new path the text box keeps its value, which PLRecalc has emptied
         /// for a removal.
         /// </summary>
         private void HandleChangedAttachedFile()
@@ -747,14 +748,7 @@ namespace Bureau.Dialogs
                     existingFilePath = GetFullAttachFileName(this._note.AttachedFile);
                 }
 
-                this._note.AttachedFile = string.Empty;
                 newFilePath = GetFullAttachFileName(Path.GetFileName(this.AttachedFilePath));
-
-                // Delete the existing attached file
-                if (!existingFilePath!.IsEmpty() && File.Exists(existingFilePath))
-                {
-                    File.Delete(existingFilePath);
-                }
 
                 if (!AttachedFilePath!.IsEmpty() && File.Exists(AttachedFilePath))
                 {
@@ -765,6 +759,13 @@ namespace Bureau.Dialogs
                     this.textBoxAttachedFile.Text = Path.GetFileName(newFilePath);
                 }
 
+                // Delete the existing attached file
+                if (!existingFilePath!.IsEmpty() && File.Exists(existingFilePath))
+                {
+                    File.Delete(existingFilePath);
+                }
+
+                this._note.AttachedFile = string.Empty;
                 this._note.AttachedFile = this.textBoxAttachedFile.Text;
             }
             catch (Exception exc)
