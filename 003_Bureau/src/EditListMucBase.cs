@@ -245,6 +245,8 @@ namespace Bureau
 
         protected override void UndoPendingChanges()
         {
+            this.PLEditListBase.DeleteList.Clear();
+
             foreach (BusinessObject bo in this.pLBase.BusinessObjectList)
             {
                 bo.IsBusinessObjectModified = false;
