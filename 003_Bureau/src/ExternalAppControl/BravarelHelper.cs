@@ -165,8 +165,8 @@ namespace Bureau.ExternalAppControl
             arg.SpousePNo = string.Empty;
             arg.VAT = string.Empty;
 
-            // If CreateCustomer returns false, nothing is restored and the method still returns
-            // true.
+            // If CreateCustomer returns false, nothing is restored and the method returns
+            // false.
             if (ApplicationMainWindow.KlientDLLInstance.CreateCustomer(arg, ref custName, ref newCustomerId, false, false))
             {
                 CustomerApplicationData custAppData = null;
@@ -218,6 +218,10 @@ namespace Bureau.ExternalAppControl
                 }
                 Message.Info(string.Format("Uppgifter i {1} för kunden {0} har tagits emot.", custAppData.Customer.DisplayName, appName));
 
+            }
+            else
+            {
+                return false;
             }
 
             return true;
