@@ -99,9 +99,9 @@ namespace Bureau.ExternalAppControl
             xmlResultNode = (XElement)null;
             try
             {
-                // The assembly is loaded once and kept in the static field for the rest of the
-                // process. Later calls do not reload it from dllFileName.
-                if (ExternalAppControl.assembly == (Assembly)null)
+                // The assembly is kept in the static field and loaded again only when dllFileName
+                // points to a different file than the one already loaded.
+                if (ExternalAppControl.assembly == (Assembly)null || !string.Equals(ExternalAppControl.assembly.Location, Path.GetFullPath(dllFileName), StringComparison.OrdinalIgnoreCase))
                     ExternalAppControl.assembly = Assembly.LoadFrom(dllFileName);
                 // The plugin must expose this exact type name. A missing method is reported as
                 // Error with a message about the dll path or version. A missing type throws on
