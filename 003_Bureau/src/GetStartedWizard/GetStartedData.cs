@@ -635,7 +635,11 @@ namespace Bureau.GetStartedWizard
                     if (GetStartedWizardRestoreLon600Database(AppInfo.ServerDatabaseServer, sourceDbName, ConvertDatabase.CreateNewSalaryDatabaseName(new Guid(customerId), App.CurrentSession.DatabaseName), backupPath))
                     {
                         // The last dir in path contains the Info dir
-                        CopyDirectoryRecursive(progressContext, applEnum, c.Paths[1], destPath);
+                        if (!CopyDirectoryRecursive(progressContext, applEnum, c.Paths[1], destPath))
+                        {
+                            Trace.Write("CopyLon600Data: Copy of Info directory failed.");
+                            LogHandler.AddCopyCustomerDataError(applEnum, c, String.Empty);
+                        }
                     }
                     else
                     {
@@ -893,11 +897,12 @@ namespace Bureau.GetStartedWizard
             if (!c.SpousePNo.IsEmpty())
             {
                 CreateCustomerWizardArg spouse = Customers.Find(s => DataTypes.OrgNo.Equals(c.SpousePNo, s.OrgNo));
-                // Only when the spouse is also selected for import and the storage person code is
-                // 1 are this customer's files handed over to the spouse, and this customer's own
+                // Only when the spouse is also selected for import, comes later in the list, and the
+                // storage person code is 1 are this customer's files handed over to the spouse, and this customer's own
                 // list is cleared. If the spouse is not selected, the files stay here so that they
                 // are not lost.
                 if (spouse != null && spouse.IsChecked &&
+                    Customers.IndexOf(spouse) > Customers.IndexOf(c) &&
                     BureauServer.BusinessObjects.Customer.GetStoragePerson(c.OrgNo, c.SpousePNo) == 1)
                 {
                     // Copy files from spouse customer to the primary customer as the files are stored together.
