@@ -338,7 +338,15 @@ namespace Bureau.GetStartedWizard
             if (openFileDialog.ShowDialog() == WinFormsUtil.CommonDialogs.DialogResult.OK)
             {
                 bool success = false;
-                GetStartedData.XmlDocument = System.Xml.Linq.XDocument.Load(openFileDialog.FileName);
+                try
+                {
+                    GetStartedData.XmlDocument = System.Xml.Linq.XDocument.Load(openFileDialog.FileName);
+                }
+                catch (Exception ex)
+                {
+                    WPFUtil.Message.Message.Error(string.Format("Filen kunde inte läsas: {0}", ex.Message));
+                    return;
+                }
                 if (GetStartedData.CheckXmlDocument())
                 {
                     success = true;
