@@ -193,7 +193,7 @@ namespace Bureau.GetStartedWizard
                     EnableLon600CheckBoxInDebug(ImportLon600);
 #endif
                 }
-                if (applEnabled && ImportAdminEnabled)
+                if (applEnabled && applEnum == ApplEnum.Admin && !ImportAdminEnabled)
                 {
                     SetImportProperty(applEnum, false);
                     GetCheckBox(applEnum).IsEnabled = false;
