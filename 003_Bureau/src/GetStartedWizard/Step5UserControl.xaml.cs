@@ -971,7 +971,7 @@ namespace Bureau.GetStartedWizard
 
             // Each .anl file is one company. A file that can't be read is logged and skipped, and
             // the scan goes on.
-            if (!AnlaggningRootPath.IsEmpty())
+            if (!AnlaggningRootPath.IsEmpty() && Directory.Exists(AnlaggningRootPath))
             {
                 string tableName = "tblFöretag";
                 foreach (string dbPath in Directory.GetFiles(AnlaggningRootPath, "*.anl"))
@@ -1262,7 +1262,7 @@ namespace Bureau.GetStartedWizard
             }
 
 
-            if (!AnalysRootPath.IsEmpty())
+            if (!AnalysRootPath.IsEmpty() && Directory.Exists(AnalysRootPath))
             {
                 string groupName = "Klient";
                 foreach (string klientDataDir in Directory.GetDirectories(AnalysRootPath))
