@@ -453,7 +453,8 @@ namespace Bureau
         {
             List<ComboBoxEntry> programUserComboList = new List<ComboBoxEntry>();
             ProgramUser programUser = App.CurrentSession.ProgramUser;
-            programUserComboList.Insert(0, new ComboBoxEntry() { Id = programUser.ProgramUserId, Text = programUser.DisplayName });
+            if (programUser != null)
+                programUserComboList.Insert(0, new ComboBoxEntry() { Id = programUser.ProgramUserId, Text = programUser.DisplayName });
             return programUserComboList;
         }
         /// <summary>
@@ -479,7 +480,7 @@ namespace Bureau
                 this.ProgramUserCombo.IsEnabled = false;
                 this.TxtProgramUserCombo.IsEnabled = false;
                 this.UserSelection.ProgramUserIsActiveSelection = false;
-                this.UserSelection.ProgramUser = new Guid?(App.CurrentSession.ProgramUser.ProgramUserId);
+                this.UserSelection.ProgramUser = App.CurrentSession.ProgramUser != null ? new Guid?(App.CurrentSession.ProgramUser.ProgramUserId) : null;
             }
             else
             {
@@ -1126,6 +1127,12 @@ namespace Bureau
         /// </summary>
         private void CreateIncomeTaxSend()
         {
+            if (((App)System.Windows.Application.Current).LocalSettings.PathSettings.FileTransferPath == null)
+            {
+                UnLockCustomers();
+                Message.Error("Sökväg för SRU-filer saknas. Var vänlig komplettera dessa uppgifter under Arkiv - Byråunderhåll - Programinställningar.");
+                return;
+            }
             string tmpSruDir = Path.Combine(((App)System.Windows.Application.Current).LocalSettings.PathSettings.FileTransferPath, "SRUTMP");
             bool incomeTaxSendFileSizeExceeded = false;
 
@@ -1364,6 +1371,7 @@ namespace Bureau
             // reason. Two rows with the same number are therefore caught even if the first one was
             // rejected.
             CheckListRow prevCheckListRow = null;
+            int prevFilesToCopyCount = 0;
 
             this.filesToCopy = new List<FileCopyingInfo>();
 
@@ -1406,6 +1414,7 @@ namespace Bureau
                         if (prevCheckListRow.IsCheckedAndOKForRespite == true)
                         {
                             prevCheckListRow.IsCheckedAndOKForRespite = false;
+                            this.filesToCopy.RemoveRange(prevFilesToCopyCount, this.filesToCopy.Count - prevFilesToCopyCount);
                             // This keeps checkedAndCorrectCustomers equal to the number of rows
                             // still flagged OK. The summary uses it, and so does the decision
                             // whether Continue is offered.
@@ -1416,6 +1425,7 @@ namespace Bureau
                     else
                     {
                         // Check if SRU-files exists.
+                        prevFilesToCopyCount = this.filesToCopy.Count;
                         if (SRUFileCustomerExists(clr.Customer, log, logOK, tmpSruDir))
                         {
                             clr.IsCheckedAndOKForRespite = true;
@@ -1867,6 +1877,11 @@ namespace Bureau
             {
                 foreach (CheckListRow sortedCheckPointRow in sortedIncomeTaxSendListRows)
                 {
+                    if (!sortedCheckPointRow.Customer.CurrentFiscalYearEndDate.HasValue)
+                    {
+                        Message.Error(string.Format("{0} saknar aktuellt räkenskapsår och har inte markerats som exporterad.", sortedCheckPointRow.Customer.DisplayCustomerNoAndName));
+                        continue;
+                    }
                     // Save the checkpoint "Exporterad" for the current fiscal year
                     CheckPoint checkPoint = new CheckPoint();
                     checkPoint.ActivityId = Activity.IncomeTaxesExported;
