@@ -317,7 +317,7 @@ namespace Bureau.KlientDLL
                     string result = string.Empty;
                     foreach (FiscalYear fiscalYear in customer.FiscalYears)
                     {
-                        string s = string.Format("{0}-{1}", fiscalYear.StartDate.ToStringISODate().Replace('-', default(char)), fiscalYear.EndDate.ToStringISODate().Replace('-', default(char)));
+                        string s = string.Format("{0}-{1}", fiscalYear.StartDate.ToStringISODate().Replace("-", string.Empty), fiscalYear.EndDate.ToStringISODate().Replace("-", string.Empty));
                         result = result.AppendToResult(s, ";");
                     }
                     return result;
@@ -342,7 +342,7 @@ namespace Bureau.KlientDLL
                     {
                         if ((customer.FiscalYears[i].StartDate <= today) && (today <= customer.FiscalYears[i].EndDate))
                         {
-                            return customer.FiscalYears[i].StartDate.ToStringISODate().Replace('-', default(char));
+                            return customer.FiscalYears[i].StartDate.ToStringISODate().Replace("-", string.Empty);
                         }
                     }
                 }
@@ -362,7 +362,7 @@ namespace Bureau.KlientDLL
                     {
                         if ((customer.FiscalYears[i].StartDate <= today) && (today <= customer.FiscalYears[i].EndDate))
                         {
-                            return customer.FiscalYears[i].EndDate.ToStringISODate().Replace('-', default(char));
+                            return customer.FiscalYears[i].EndDate.ToStringISODate().Replace("-", string.Empty);
                         }
                     }
                 }
