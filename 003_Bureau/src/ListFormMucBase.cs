@@ -1644,9 +1644,10 @@ namespace Bureau
                 if (this.objectsToPrint != null)
                 {
                     bool rv = PrintDataObjects(this.objectsToPrint, printInfo);
-                    // Only the grid field is cleared on this path, so objectsToPrint stays set for
-                    // later PrintData calls.
+                    // The object list field is cleared after printing, so a later single-item print
+                    // on the same helper does not reuse it.
                     this.dataGridToPrint = null;
+                    this.objectsToPrint = null;
                     return rv;
                 }
                 return PrintDataOneItem(this.itemToPrint, printInfo);
