@@ -907,7 +907,7 @@ namespace MiriVia
             {
                 status = (uint)KlientStatusEnum.StatusSigned;
             }
-            else if (activityId.Equals(Activity.IncomeTaxesReadyToExport))
+            else if (activityId.Equals(Activity.AnnualAccountingReadyToExport) || activityId.Equals(Activity.IncomeTaxesReadyToExport))
             {
                 status = (uint)KlientStatusEnum.StatusReadyToExport;
             }
