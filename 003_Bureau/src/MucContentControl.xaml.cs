@@ -95,6 +95,12 @@ namespace Bureau
 
         void SwitchContent(ApplicationMainWindow amw, MainUserControl oldMuc, MainUserControl newMuc)
         {
+            if (oldMuc != null && oldMuc == newMuc)
+            {
+                ActivateMuc(amw, newMuc);
+                return;
+            }
+
             if (oldMuc != null)
             {
                 // If the user cancels saving, the old view stays shown and its menu selection is
@@ -108,9 +114,9 @@ namespace Bureau
                 oldMuc.IsActive = false;
             }
 
-            // newMuc is dereferenced here, so the later null checks on it never run with a null
-            // view.
-            newMuc.ActivateMucInfo = null;
+            // newMuc may be null here, so it is reset only when a view was found or created.
+            if (newMuc != null)
+                newMuc.ActivateMucInfo = null;
 
             MUCcontent.Content = newMuc;
 
@@ -278,6 +284,8 @@ namespace Bureau
         public void CloseActive(ApplicationMainWindow amw)
         {
             MainUserControl muc = GetActiveMuc();
+            if (muc == null)
+                return;
             CloseMuc(amw, muc);
         }
 
@@ -291,7 +299,7 @@ namespace Bureau
         public void CloseAllMucs()
         {
             // Each close can be cancelled by the user; a cancelled close leaves the same view
-            // active, so this loop relies on every query succeeding.
+            // active, so this loop stops when the active view does not change.
             ApplicationMainWindow amw = (ApplicationMainWindow)Application.Current.MainWindow;
 
             if (amw != null)
@@ -300,6 +308,8 @@ namespace Bureau
                 while ((activeMuc = GetActiveMuc()) != null)
                 {
                     CloseActive(amw);
+                    if (GetActiveMuc() == activeMuc)
+                        break;
                 }
             }
         }
