@@ -794,8 +794,8 @@ namespace Bureau.Mucs
                 {
                     CheckListCell cell = (cellInfo.Item as CheckListRow).CheckListCells[GetCLCIndex(cellInfo.Column)];
                     // The old flag is read before DeleteCell, which may change the cell.
-                    // Deactivating saves the cell; activating only clears the edit marker without
-                    // saving.
+                    // Deactivating saves the cell; activating only clears the edit marker, since
+                    // DeleteCell already removed the inactive check point, and releases the list lock.
                     bool wasActiveFlag = cell.Active;
                     if (cell.CheckPoint != null)
                     {
@@ -816,6 +816,7 @@ namespace Bureau.Mucs
                         _lastChangedRow = null;
                         _lastChangedRowIx = -1;
                         _lastChangedColIx = -1;
+                        dbCheckListLock.Release();
                     }
                 }
             }
