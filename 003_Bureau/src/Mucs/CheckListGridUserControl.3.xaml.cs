@@ -35,6 +35,8 @@ namespace Bureau.Mucs
         {
             using (new WaitCursor())
             {
+                try
+                {
                 if (_lastChangedRow != null && this._lastChangedColIx != -1)
                 {
                     BureauServer.BusinessObjects.CheckListRow checkListRow = _lastChangedRow;
@@ -115,10 +117,14 @@ namespace Bureau.Mucs
                     this._lastChangedColIx = -1;
 
                 }
+                }
+                finally
+                {
                  // The lock is released even when no change was pending, so every path that
                  // acquires dbCheckListLock before a save must end here or in
                  // FillCheckListDateTextBox.
                  dbCheckListLock.Release();
+                }
             }
         }
 
