@@ -218,7 +218,7 @@ namespace Bureau.Mucs
                                     dataType = DataTypeEnum.Money;
                                     converter = DecimalConverter.NullableDecimal;
                                     // Amounts bind to ValueAmount with two decimals. Quantities
-                                    // bind to ValueNumeric, and both are parsed in the current UI
+                                    // bind to ValueNumeric, and both are parsed in the current
                                     // culture.
                                     decimals = 2;
 
@@ -261,7 +261,7 @@ namespace Bureau.Mucs
                         {
                             binding.Converter = converter;
                             binding.ConverterParameter = decimals;
-                            binding.ConverterCulture = CultureInfo.CurrentUICulture;
+                            binding.ConverterCulture = CultureInfo.CurrentCulture;
                         }
 
                         textBox.SetBinding(TextBox.TextProperty, binding);
