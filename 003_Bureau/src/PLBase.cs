@@ -672,13 +672,19 @@ namespace Bureau
 
             // Update datasources       
             _isDuringRefreshAllUpdateBusinessObjectListFromDB = true;
-            // The previous status text is restored after the load. If the load throws, the message
-            // and the during-refresh flag stay set.
+            // The previous status text and the during-refresh flag are restored after the load,
+            // also when the load throws.
             string prevStatusBarMessageText = App.SetStatusBarText("Läser in data från databasen.");
-            UpdateBusinessObjectListFromDB();
-            App.SetStatusBarText(prevStatusBarMessageText);
-            _entityListSelectedIndex = -1;
-            _isDuringRefreshAllUpdateBusinessObjectListFromDB = false;
+            try
+            {
+                UpdateBusinessObjectListFromDB();
+            }
+            finally
+            {
+                App.SetStatusBarText(prevStatusBarMessageText);
+                _entityListSelectedIndex = -1;
+                _isDuringRefreshAllUpdateBusinessObjectListFromDB = false;
+            }
         }
 
         /// <summary>
@@ -821,7 +827,11 @@ namespace Bureau
                         // Do not affect Listbox since we're already under listbox;
                         // below
 
-                        CommitChangesOrNewRecord(sender, bo, i, false);
+                        OpStatus status = CommitChangesOrNewRecord(sender, bo, i, false);
+                        if (status == null || !status.IsOK)
+                        {
+                            return "Ändringarna gick inte att spara";
+                        }
                     }
                 }
             }
