@@ -606,6 +606,7 @@ namespace Bureau
 					if(_pLProgramUser.Selected.IsNew)
 					{
 						changePasswordButton.Content = "Ange lösenord...";
+						changePasswordButton.IsEnabled = true;
 					}
 					else
 					{
