@@ -63,7 +63,7 @@ namespace Bureau
 				new ListFieldEntry { Hdr = "Status", Fld = "DisplayProgramUserStatus", PixWidth=60},
 				new ListFieldEntry { Hdr = "Telefon", Fld = "PhoneWork", PixWidth=100},
 				new ListFieldEntry { Hdr = "Mobiltelefon", Fld = "PhoneMobileWork", PixWidth=100},
-				new ListFieldEntry { Hdr = "Telefon hem", Fld = "PhoneWork", PixWidth=100, Visible=false},
+				new ListFieldEntry { Hdr = "Telefon hem", Fld = "PhoneHome", PixWidth=100, Visible=false},
 				new ListFieldEntry { Hdr = "Mobiltelefon privat", Fld = "PhoneMobileHome", PixWidth=100, Visible=false},
 				new ListFieldEntry { Hdr = "E-post", Fld = "EmailWork", PixWidth=200},
 				new ListFieldEntry { Hdr = "Medlemskap", Fld = "DisplayInterbranchAssociation", PixWidth=60, Visible=false},
