@@ -390,6 +390,7 @@ namespace Bureau
                                 break;
                             }
                         }
+                        if (this.listSuc.programUserDataGrid.SelectedItem == null) break;
                         String text = Utilities.GetItemsAsTabbedString(this.formSuc.workItemsUserCtrl.dataGridWorkItems, cdefs);
                         // Casts SelectedItem to ProgramUser three times for the title, so this
                         // print case needs a selected row.
@@ -544,7 +545,7 @@ namespace Bureau
                 }
 
                 // Working in online mode?
-                if (opStatus.IsOK && deletedPu.OnlineUserGuid != null)
+                if ((opStatus.IsOK || opStatus.ErrorCode == BureauServer.OpStatus.eErrorCode.SaveButNoListUpdate) && deletedPu.OnlineUserGuid != null)
                 {
                     // Set the Online sync status to flag the user for the right type of deletion
                     if (fullyDeleted)
