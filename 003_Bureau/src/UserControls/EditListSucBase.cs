@@ -156,11 +156,13 @@ namespace Bureau.UserControls
             LastPreviewLostKeyboardFocusIx = -1;
             if (ListDataGrid != null)
             {
-               // Event handlers are attached again on every Loaded event, so repeated loads add
-               // duplicate handlers.
+               // Event handlers are detached before being attached on every Loaded event, so
+               // repeated loads keep a single handler.
+               ListDataGrid.DataGridCell_PreviewMouseLeftButtonDown -= new MouseButtonEventHandler(DataGridCell_PreviewMouseLeftButtonDown);
                ListDataGrid.DataGridCell_PreviewMouseLeftButtonDown += new MouseButtonEventHandler(DataGridCell_PreviewMouseLeftButtonDown);
             }
 
+            ListDataGrid.ContextMenuOpening -= new ContextMenuEventHandler(ListDataGrid_ContextMenuOpening);
             ListDataGrid.ContextMenuOpening += new ContextMenuEventHandler(ListDataGrid_ContextMenuOpening);
          }
          catch (Exception exp)
