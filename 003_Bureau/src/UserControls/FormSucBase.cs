@@ -464,15 +464,18 @@ namespace Bureau.UserControls
                             // missing column after the refresh refuses the edit.
                             if (ComboBoxDuringDropDownInDataGrid != null)
                             {
-                                WPFUtil.DataGrid.Utilities.SetFocusToGridCell(
-                                  commboBoxDuringDropDownDatagrid,
-                                  commboBoxDuringDropDownDatagridSelectedIndex,
-                                  commboBoxDuringDropDownDatagridDisplayIndex);
-                                commboBoxDuringDropDownDatagrid.SelectedIndex = commboBoxDuringDropDownDatagridSelectedIndex;
-
-                                if (commboBoxDuringDropDownDatagrid.CurrentCell.Column == null || commboBoxDuringDropDownDatagrid.CurrentCell.Column.IsReadOnly)
+                                if (commboBoxDuringDropDownDatagrid != null)
                                 {
-                                    return false;
+                                    WPFUtil.DataGrid.Utilities.SetFocusToGridCell(
+                                      commboBoxDuringDropDownDatagrid,
+                                      commboBoxDuringDropDownDatagridSelectedIndex,
+                                      commboBoxDuringDropDownDatagridDisplayIndex);
+                                    commboBoxDuringDropDownDatagrid.SelectedIndex = commboBoxDuringDropDownDatagridSelectedIndex;
+
+                                    if (commboBoxDuringDropDownDatagrid.CurrentCell.Column == null || commboBoxDuringDropDownDatagrid.CurrentCell.Column.IsReadOnly)
+                                    {
+                                        return false;
+                                    }
                                 }
                                 ComboBoxDuringDropDownInDataGrid.IsDropDownOpen = true;
                             }
