@@ -174,7 +174,7 @@ namespace Bureau.UserControls
           ListDataGrid.ItemsSource = plBase.BusinessObjectList;
           ListCollectionView lcv = (ListCollectionView)CollectionViewSource.GetDefaultView(ListDataGrid.ItemsSource);
 
-          if (plBase.EntityListSelectedIndex >= 0 && plBase.EntityListSelectedIndex < plBase.BusinessObjectList.Count)
+          if (plBase.BusinessObjectList != null && plBase.EntityListSelectedIndex >= 0 && plBase.EntityListSelectedIndex < plBase.BusinessObjectList.Count)
           {
             ListDataGrid.SelectedItem = plBase.BusinessObjectList.GetAt(plBase.EntityListSelectedIndex);
           }
@@ -185,6 +185,9 @@ namespace Bureau.UserControls
 
           // The filter is reapplied after each list replacement because a new ItemsSource gets a
           // new default view. A failing Refresh is reported once and the new list is kept.
+          if (lcv == null)
+            return;
+
           lcv.Filter = new Predicate<object>(FilterList);
           try
           {
