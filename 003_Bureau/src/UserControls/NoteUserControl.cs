@@ -2199,6 +2199,8 @@ namespace Bureau.UserControls
         public void HandleFiles(string[] fileNames)
         {
             Customer customer = Container.GetSelectedCustomer();
+            if (customer == null)
+                return;
 
             string baseDirForAttachedFiles = App.CurrentSession.DataDirectoryInfo.BureauCustomerDirectory(
                 customer.CustomerNo, "Attachments");
