@@ -96,6 +96,8 @@ namespace Bureau
             webView.CoreWebView2.Settings.IsZoomControlEnabled = false;
             webView.CoreWebView2.Settings.AreDevToolsEnabled = false; //Whether the user is allowed to open the WebView2 default DevTools window or not. 
             webView.CoreWebView2.Settings.AreDefaultContextMenusEnabled = true;//context menu (right mouse click) return when you click a link.
+            if (IsLoaded)
+                LoadPage();
         }
 
         private void LoadPage()
@@ -104,6 +106,9 @@ namespace Bureau
             {
                 // Session cookies are cleared before every load, so a refresh also starts a fresh
                 // online session.
+                if (webView.CoreWebView2 == null)
+                    return;
+
                 InternetSetOption(IntPtr.Zero, INTERNET_OPTION_END_BROWSER_SESSION, IntPtr.Zero, 0); //Delete all cookies
 
                 string loadingurl = OnlineUtil.GetMyPageLoadingUrl();
@@ -133,7 +138,15 @@ namespace Bureau
 
             // An empty version string means no WebView2 Runtime was found. Nothing is loaded in
             // that case, and the user gets the error message.
-            string version = Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString();
+            string version;
+            try
+            {
+                version = Microsoft.Web.WebView2.Core.CoreWebView2Environment.GetAvailableBrowserVersionString();
+            }
+            catch (Microsoft.Web.WebView2.Core.WebView2RuntimeNotFoundException)
+            {
+                version = string.Empty;
+            }
 
             if (version.IsEmpty())
             {
