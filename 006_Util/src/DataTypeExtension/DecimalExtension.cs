@@ -60,10 +60,10 @@ namespace Util.DataTypeExtension
             if (dec.HasValue)
             {
                 string format = "N";
-                // Uses the currency decimal separator to find the ",00" to strip from the "N"
+                // Uses the number decimal separator to find the ",00" to strip from the "N"
                 // output, which has two decimals.
                 return dec.Value.ToString(format, CultureInfo.CurrentCulture)
-                    .Replace(CultureInfo.CurrentCulture.NumberFormat.CurrencyDecimalSeparator + "00", "");
+                    .Replace(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator + "00", "");
             }
 
             return string.Empty;
