@@ -279,16 +279,16 @@ namespace Util.DataTypeExtension
                                 }
                             }
 
-                            // A time that already has separators is dropped, since only
-                            // separator-free times are added to collectedObject.
-                            if (!collectedObject.IsEmpty())
-                                collectedObject += " ";
-                            collectedObject += ss[1];
                         }
+
+                        // Times with or without separators are added to collectedObject.
+                        if (!collectedObject.IsEmpty())
+                            collectedObject += " ";
+                        collectedObject += ss[1];
                     }
                 }
                 else
-                    collectedObject = ss[0];
+                    collectedObject = ss.Length == 2 ? ss[0] + " " + ss[1] : ss[0];
             }
             else
                 collectedObject = stringObject;
