@@ -101,6 +101,7 @@ namespace Util.StringUtil
             else
             {
                 zipCodeAndCity = zipCodeAndCity.SubstringSafe(zipCode.Length, zipCodeAndCity.Length - zipCode.Length);
+                zipCode = string.Empty;
             }
 
             city = ExtractZipDigits(zipCodeAndCity, ref zipCode);
