@@ -272,8 +272,8 @@ namespace TeldaLin.Assist.Addon.Bureau
                 * Delete config files
                 */
                 string InstallPath = GlobalState.Instance.SelectedTask.InstallPath;
-                // Read before deletion; a null result skips the client files, but
-                // ServerSupportFileLocalPath below combines it without a null check.
+                // Read before deletion; a null result skips the client files and the
+                // ServerSupportFileLocalPath deletion below, which combines it without a null check.
                 string ClientPath  = PathHelper.ClientInstallPath;
 
 
@@ -291,7 +291,7 @@ namespace TeldaLin.Assist.Addon.Bureau
                 }
 
 
-                if (Type == InstalledType.PCS_Server)
+                if (Type == InstalledType.PCS_Server && !string.IsNullOrEmpty(ClientPath))
                 {
                     FileSystemUtility.DeleteFile(PathHelper.ServerSupportFileLocalPath);
                 }
