@@ -450,9 +450,9 @@ namespace TeldaLin.Assist.Addon.Bureau
         {
             try
             {
-                // Opening writable may create the key as a side effect, which fails without write
-                // rights and then returns false.
-                RegistryKey root = OpenBureauSubKey(true);
+                // Opening may create the key as a side effect; reading the flag needs only
+                // read access.
+                RegistryKey root = OpenBureauSubKey(false);
                 if (root != null)
                 {
                     if (root.GetValue("NoDatabaseBackupFlag") != null)
