@@ -400,7 +400,7 @@ namespace WPFUtil.DataGrid
             }
             else
             {
-                collection = dataGrid.Items.OfType<object>();
+                collection = dataGrid.Items.OfType<object>().Where(o => o != CollectionView.NewItemPlaceholder);
             }
             return GetIEnumerableAsTabbedString(collection, colDefs);
         }
