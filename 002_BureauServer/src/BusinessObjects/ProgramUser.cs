@@ -701,10 +701,8 @@ namespace BureauServer.BusinessObjects
             }
 
             // Ta bort mellanslag, som kan smugit in i dessa via "Kopiera medarbetare".
-            EmailWork = EmailWork.Trim();
-            // Trim is called directly on both e-mail fields, so neither may be null when this
-            // runs.
-            EmailHome = EmailHome.Trim();
+            EmailWork = EmailWork?.Trim();
+            EmailHome = EmailHome?.Trim();
         }
 
         /// <summary>
