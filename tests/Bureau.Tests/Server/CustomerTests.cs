@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using BureauServer;
 using BureauServer.BusinessObjects;
+using BureauServer.DAL;
 using BureauServer.Selections;
 using Xunit;
 
@@ -121,6 +122,37 @@ namespace Bureau.Tests.Server
             OpStatus badNo = server.Customers.Insert(db.NewCompany("30/03", "Snedstreck AB"), out id);
             Assert.False(badNo.IsOK);
             Assert.False(server.Customers.CustomerNoExists(Guid.Empty, "3002"));
+        }
+
+        // A customer row without an e-mail address (NULL) reads back as null.
+        [Fact]
+        public void CustomerWithoutEmailIsSaved()
+        {
+            Customer customer = server.Customers.GetComplete(db.Insert(db.NewCompany("3101", "Utan Post AB")));
+            customer.PrepareForUpdate();
+            customer.Email = null;
+            OpStatus update = server.Customers.Update(customer);
+            Assert.True(update.IsOK, update.ErrorText + update.DebugErrorText);
+        }
+
+        // The check-outs are read for all customers; one of a customer left out of the list is passed by.
+        [Fact]
+        public void CheckOutsAreAttachedPastACustomerLeftOutOfTheList()
+        {
+            Customer prospect = db.NewCompany("3201", "Intressent AB");
+            prospect.CustomerId = new Guid("00000000-0000-0000-0000-000000003201");
+            prospect.CustomerStatus = Customer.CustomerStatusEnum.Prospect;
+            Customer active = db.NewCompany("3202", "Utcheckad AB");
+            active.CustomerId = new Guid("00000000-0000-0000-0000-000000003202");
+            foreach (Guid id in new[] { db.Insert(prospect), db.Insert(active) })
+            {
+                CheckOut checkOut = new CheckOut { CheckOutId = Guid.NewGuid(), CustomerId = id, ProgramUserId = db.AdminId, MissionId = Mission.AccountingId, DateTime = DateTime.Now, CheckedOut = true };
+                Assert.True(new CheckOutDataAccess().InsertRecord(server.SessionData.SqlConnection, "CheckOuts", checkOut).IsOK);
+            }
+
+            CustomerListSelection selection = new CustomerListSelection();
+            selection.CustomerStatus = (short)Customer.CustomerStatusEnum.Active;
+            Assert.Single(server.Customers.GetBOList(selection, null, null).Single(c => c.CustomerId == active.CustomerId).CheckOuts);
         }
     }
 }
