@@ -184,5 +184,34 @@ namespace Bureau.Tests.Server
             Assert.Equal(OpStatus.eErrorCode.Cancelled, server.CheckPoints.DeleteCheckPointsByCustomer(customerId).ErrorCode);
             Assert.Single(server.CheckPoints.GetRekoCheckPointList(customerId));
         }
+
+        // A check point ticked in the check list with another user's signature is stored with that user.
+        [Fact]
+        public void ANewCheckPointKeepsTheSignatureEntered()
+        {
+            Guid otherId;
+            Assert.True(server.ProgramUsers.Insert(db.NewProgramUser("EVA", ProgramUser.AccessRightsEnum.User), out otherId).IsOK);
+            Customer customer = db.NewCompany("6101", "Signatur AB");
+            customer.MissionSelections.Accounting.HasMission = true;
+            customer.MissionSelections.Accounting.Responsible = new CustomerMissionSelections.RoleInfo(null, db.AdminId, "ADM", null, ProgramUser.RoleTypeEnum.Responsible);
+            Guid customerId = db.Insert(customer);
+            CheckList list = server.CheckLists.GetBOList(true).Cast<CheckList>().Select(c => server.CheckLists.Get(c.CheckListId))
+                .First(c => c.CheckListColumns.Any(col => col.IsStatusActivity && col.MissionCode == MissionEnum.Accounting));
+            DateTime month = new DateTime(2024, 3, 1);
+            Func<CheckListMatrix> matrix = () => new CheckListMatrix(list, new CustomerCollaborationResult(), false, true, true, false, false, false, false, month, month.AddMonths(1).AddDays(-1), new BureauServer.Selections.CheckListSelection());
+            // The grid expands the matrix before it shows the cells.
+            Func<CheckListMatrix, CheckListCell> cell = m => m.CheckListRows.Single(r => r.CustomerId == customerId).CheckListCells
+                .First(c => c.CheckListColumn.IsStatusActivity && c.CheckListColumn.MissionCode == MissionEnum.Accounting);
+
+            CheckListMatrix first = matrix();
+            first.Expand();
+            cell(first).Date = "2024-03-05";
+            cell(first).Signature = "EVA";
+            Assert.True(first.SaveCell(cell(first)));
+            Assert.Equal(otherId, cell(first).CheckPoint.ProgramUserId);
+            CheckListMatrix reread = matrix();
+            reread.Expand();
+            Assert.Equal("EVA", cell(reread).Signature);
+        }
     }
 }
