@@ -80,6 +80,30 @@ namespace Bureau.Tests.Server
         }
 
         [Fact]
+        public void ARoleBatchCommittedTwiceSavesEachRoleOnce()
+        {
+            Customer customer = db.NewCompany("8006", "Två Roller AB");
+            customer.MissionSelections.Auditing.HasMission = true;
+            customer.MissionSelections.Auditing.Responsible = new CustomerMissionSelections.RoleInfo(null, db.AdminId, "ADM", null, ProgramUser.RoleTypeEnum.Responsible);
+            Guid id = db.Insert(customer);
+            Guid customerMissionId = server.Customers.GetComplete(id).MissionSelections.Auditing.CustomerMissionId.Value;
+
+            server.Roles.StartBatch();
+            foreach (string signature in new[] { "RO1", "RO2" })
+            {
+                Guid userId, roleId;
+                Assert.True(server.ProgramUsers.Insert(db.NewProgramUser(signature, ProgramUser.AccessRightsEnum.User), out userId).IsOK);
+                Role role = server.Roles.GetNew();
+                role.CustomerMissionId = customerMissionId;
+                role.ProgramUserId = userId;
+                role.RoleType = ProgramUser.RoleTypeEnum.Participant;
+                Assert.True(server.Roles.BatchInsert(role, out roleId).IsOK);
+                Assert.True(server.Roles.CommitBatch().IsOK);
+            }
+            Assert.Equal(2, server.Customers.GetComplete(id).MissionSelections.Auditing.Participants.Count);
+        }
+
+        [Fact]
         public void AMissionNeedsAResponsible()
         {
             Customer customer = db.NewCompany("8002", "Utan Ansvarig AB");
