@@ -567,7 +567,12 @@ namespace BureauServer.DAL
 
         public OpStatus CommitBatch(CommonParams commonParams)
         {
-            return CommitBatchInsert(commonParams.SqlConnection, "CheckPoints", NewCheckPoints);
+            OpStatus status = CommitBatchInsert(commonParams.SqlConnection, "CheckPoints", NewCheckPoints);
+            if (status.IsOK)
+            {
+                StartBatch();
+            }
+            return status;
         }
 
         public bool DeleteCheckPoint(CommonParams commonParams, Guid checkPointId)

@@ -86,7 +86,12 @@ namespace BureauServer.DAL
         public OpStatus CommitBatch(CommonParams commonParams)
         {
             // If nothing was ever queued, NewCustomerCategories is still null when passed on.
-            return CommitBatchInsert(commonParams.SqlConnection, "CustomerCategories", NewCustomerCategories);
+            OpStatus status = CommitBatchInsert(commonParams.SqlConnection, "CustomerCategories", NewCustomerCategories);
+            if (status.IsOK)
+            {
+                StartBatch();
+            }
+            return status;
         }
     }
 }

@@ -93,11 +93,16 @@ namespace BureauServer.DAL
         }
 
         /// <summary>
-        /// Inserts every queued row into CustomerMissions in one call and leaves the list as it is.
+        /// Inserts every queued row into CustomerMissions in one call and empties the list on success.
         /// </summary>
         public OpStatus CommitBatch(CommonParams commonParams)
         {
-            return CommitBatchInsert(commonParams.SqlConnection, "CustomerMissions", NewCustomerMissions);
+            OpStatus status = CommitBatchInsert(commonParams.SqlConnection, "CustomerMissions", NewCustomerMissions);
+            if (status.IsOK)
+            {
+                StartBatch();
+            }
+            return status;
         }
 
         /// <summary>

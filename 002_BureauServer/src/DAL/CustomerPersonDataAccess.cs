@@ -341,7 +341,12 @@ namespace BureauServer.DAL
         /// </summary>
         public OpStatus CommitBatch(CommonParams commonParams)
         {
-            return CommitBatchInsert(commonParams.SqlConnection, "CustomerPersons", NewCustomerPersons);
+            OpStatus status = CommitBatchInsert(commonParams.SqlConnection, "CustomerPersons", NewCustomerPersons);
+            if (status.IsOK)
+            {
+                StartBatch();
+            }
+            return status;
         }
 
         #endregion

@@ -25,7 +25,12 @@ namespace BureauServer.DAL
 
         public OpStatus CommitBatch(CommonParams commonParams)
         {
-            return CommitBatchInsert(commonParams.SqlConnection, "FiscalYears", NewFiscalYears);
+            OpStatus status = CommitBatchInsert(commonParams.SqlConnection, "FiscalYears", NewFiscalYears);
+            if (status.IsOK)
+            {
+                StartBatch();
+            }
+            return status;
         }
 
     }

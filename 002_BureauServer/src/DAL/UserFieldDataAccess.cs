@@ -272,6 +272,7 @@ namespace BureauServer.DAL
         return new OpStatus(OpStatus.eErrorCode.Unknown, "Fel, kan inte spara nya poster.", e.ToString());
       }
 
+      StartBatch();
       return new OpStatus();
     }
 

@@ -146,7 +146,12 @@ namespace BureauServer.DAL
 
     public OpStatus CommitBatch(CommonParams commonParams)
     {
-      return CommitBatchInsert(commonParams.SqlConnection, "UserFieldDefinitions", NewUserFieldDefinitions);
+      OpStatus status = CommitBatchInsert(commonParams.SqlConnection, "UserFieldDefinitions", NewUserFieldDefinitions);
+      if (status.IsOK)
+      {
+        StartBatch();
+      }
+      return status;
     }
 
     #endregion
