@@ -310,7 +310,8 @@ namespace Bureau {
         private static List<ComboBoxEntry> GetCurrentProgramUser() {
             List<ComboBoxEntry> res = new List<ComboBoxEntry>();
             ProgramUser p = App.CurrentSession.ProgramUser;
-            res.Insert(0, new ComboBoxEntry { Id = p.ProgramUserId, Text = p.DisplayName });
+            if (p != null)
+                res.Insert(0, new ComboBoxEntry { Id = p.ProgramUserId, Text = p.DisplayName });
             return res;
         }
 
@@ -341,7 +342,7 @@ namespace Bureau {
                 UserSelection.ListOfProgramUsers = GetCurrentProgramUser();
                 ProgramUserCombo.IsEnabled = false;
                 UserSelection.ProgramUserIsActiveSelection = false;
-                UserSelection.ProgramUser = App.CurrentSession.ProgramUser.ProgramUserId;
+                UserSelection.ProgramUser = App.CurrentSession.ProgramUser?.ProgramUserId;
             } else {
                 UserSelection.ListOfProgramUsers = CustomerListSuc.GetCachedComboSelectionProgramUser();
                 UserSelection.ProgramUserIsActiveSelection = true;
