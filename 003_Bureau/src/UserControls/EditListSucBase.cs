@@ -180,9 +180,13 @@ namespace Bureau.UserControls
       {
          if (sender is TextBox)
          {
+            (sender as TextBox).TextChanged -= new TextChangedEventHandler(DataGridCellTextBox_TextChanged);
             (sender as TextBox).TextChanged += new TextChangedEventHandler(DataGridCellTextBox_TextChanged);
+            (sender as TextBox).PreviewLostKeyboardFocus -= new KeyboardFocusChangedEventHandler(DataGridCellControl_PreviewLostKeyboardFocus);
             (sender as TextBox).PreviewLostKeyboardFocus += new KeyboardFocusChangedEventHandler(DataGridCellControl_PreviewLostKeyboardFocus);
+            (sender as TextBox).ContextMenuOpening -= new ContextMenuEventHandler(tb_ContextMenuOpening);
             (sender as TextBox).ContextMenuOpening += new ContextMenuEventHandler(tb_ContextMenuOpening);
+            (sender as TextBox).ContextMenuClosing -= new ContextMenuEventHandler(tb_ContextMenuClosing);
             (sender as TextBox).ContextMenuClosing += new ContextMenuEventHandler(tb_ContextMenuClosing);
          }
       }
@@ -199,7 +203,9 @@ namespace Bureau.UserControls
       {
          if (sender is CheckBox)
          {
+            (sender as CheckBox).Click -= new RoutedEventHandler(DataGridCheckBox_Click);
             (sender as CheckBox).Click += new RoutedEventHandler(DataGridCheckBox_Click);
+            (sender as CheckBox).PreviewLostKeyboardFocus -= new KeyboardFocusChangedEventHandler(DataGridCellControl_PreviewLostKeyboardFocus);
             (sender as CheckBox).PreviewLostKeyboardFocus += new KeyboardFocusChangedEventHandler(DataGridCellControl_PreviewLostKeyboardFocus);
          }
       }
