@@ -606,9 +606,16 @@ namespace Bureau.Mucs
                     // lock is not released here.
                     if (!this.pLRecalcableHelper.PLQueryChange_Fix(sender, e)) return;
                     checkListCell.Date = System.DateTime.Today.ToStringXShortNoSep();
+                    try
+                    {
                     this.CheckListMatrix.SaveCell(checkListCell);
-                    // Released right after saving, matching the release at the end of SaveCell.
+                    }
+                    finally
+                    {
+                    // Released right after saving, also when the save throws, matching the release
+                    // at the end of SaveCell.
                     dbCheckListLock.Release();
+                    }
                     CheckPointRaiseDataAffectedEvent(typeof(BureauServer.BusinessObjects.CheckListCell), null);
                 }
             }
