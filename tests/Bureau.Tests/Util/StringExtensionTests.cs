@@ -50,6 +50,8 @@ namespace Bureau.Tests.UtilTests
         [InlineData("240315", "2024-03-15 00:00:00")]
         [InlineData("20240315 930", "2024-03-15 09:30:00")]
         [InlineData("20240315 1745", "2024-03-15 17:45:00")]
+        [InlineData("20240315 17:45", "2024-03-15 17:45:00")]
+        [InlineData("2024-03-15 17:45", "2024-03-15 17:45:00")]
         public void TryParseDateTimeReadsTypedDates(string text, string expected)
         {
             DateTime value;
