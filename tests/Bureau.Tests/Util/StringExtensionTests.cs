@@ -60,6 +60,15 @@ namespace Bureau.Tests.UtilTests
         }
 
         [Fact]
+        public void SplitZipCodeAndCityStripsTheCountryPrefix()
+        {
+            string zipCode = null, city = null;
+            Util.StringUtil.StringUtil.SplitZipCodeAndCity("S-11122 Stockholm", ref zipCode, ref city);
+            Assert.Equal("111 22", zipCode);
+            Assert.Equal("Stockholm", city);
+        }
+
+        [Fact]
         public void TryParseDateTimeWithoutYearTakesThisYear()
         {
             DateTime value = DateTime.MinValue;
