@@ -1247,9 +1247,9 @@ namespace Bureau
 
             public override bool PrintData(int printInfo)
             {
-                LPMLDrawText(item.LogMessage.Header, "Arial", 11, 0, 100, true, false, false);
+                LPMLDrawText(FixEscapeCodes(item.LogMessage.Header), "Arial", 11, 0, 100, true, false, false);
                 LPNewLine();
-                LPMLDrawText(item.LogMessage.PrintLog, "Arial", 11, 0, 100, false, false, false);
+                LPMLDrawText(FixEscapeCodes(item.LogMessage.PrintLog), "Arial", 11, 0, 100, false, false, false);
                 return true;
             }
         }
