@@ -1086,7 +1086,7 @@ namespace Bureau.GetStartedWizard
             {
                 char[] digits = "0123456789".ToCharArray();
                 IEnumerable<long> e = from s in customersWithPrefix
-                                      where s.Trim(digits).Length == 0
+                                      where s.Length > 0 && s.Trim(digits).Length == 0
                                       select long.Parse(s);
 
                 if (e != null && e.Count() > 0)
