@@ -1697,6 +1697,7 @@ namespace BureauServer.ConvertDatabase
                 List<BusinessObject> extraObjects;
 
                 ServerBLLObject.FiscalYears.StartBatch();
+                ServerBLLObject.CheckPoints.StartBatch();
                 foreach (NewDataSetFiscalYear row in newDataSet.ItemsFiscalYear)
                 {
                     extraObjects = new List<BusinessObject>();
@@ -1718,10 +1719,6 @@ namespace BureauServer.ConvertDatabase
                     opStatus = ServerBLLObject.FiscalYears.BatchInsert(newObject, out newGuid);
                     if (opStatus.IsOK)
                     {
-                        // A new CheckPoints batch is started for each fiscal year. Whether this
-                        // resets earlier rows is decided by StartBatch, and the commit runs once
-                        // after the loop.
-                        ServerBLLObject.CheckPoints.StartBatch();
                         foreach (BusinessObject obj in extraObjects)
                         {
                             if (obj is CheckPoint)
