@@ -375,16 +375,16 @@ namespace WPFUtil.DataGridColumnUtil
 							if (colWidth.Length != 2)
 								break;
 							var hdr = colWidth[0];
-							int fOund;
+							int found;
 							// Only the first occurrence of a header is applied. Later duplicates
 							// in the stored string are skipped, so the first saved width and
 							// position win.
-							if (!dict.TryGetValue(hdr, out fOund))
+							if (!dict.TryGetValue(hdr, out found))
 							{
 								//remember
 								dict.Add(hdr, 0);
 
-								int wIdth = Convert.ToInt32(colWidth[1]);
+								int width = Convert.ToInt32(colWidth[1]);
 
 								if (canRestoreColumnVisibility)
 								{
@@ -407,8 +407,8 @@ namespace WPFUtil.DataGridColumnUtil
 
 											Columns.Add(this.dataGrid, lfe);
 											// set the width
-											if (wIdth > 2 && wIdth < 1000)
-												this.dataGrid.Columns[this.dataGrid.Columns.Count - 1].Width = wIdth;
+											if (width > 2 && width < 1000)
+												this.dataGrid.Columns[this.dataGrid.Columns.Count - 1].Width = width;
 
 											break;
 										}
@@ -418,20 +418,20 @@ namespace WPFUtil.DataGridColumnUtil
 								{
 									// In this branch a stored width below 30 is raised to 30, so a
 									// column collapsed to 5 is restored at 30.
-									if (wIdth < MINCOLUMNWIDTH)
+									if (width < MINCOLUMNWIDTH)
 									{
-										wIdth = MINCOLUMNWIDTH;
+										width = MINCOLUMNWIDTH;
 									}
 									foreach (DataGridColumn col in dataGrid.Columns)
 									{
 										if (IsHdrEq(col.Header.ToString(), hdr))
 										{
 											columns[ix++] = col;
-											if (wIdth > 2 && wIdth < 1000)
+											if (width > 2 && width < 1000)
 											{
-												if (col.Width != wIdth)
+												if (col.Width != width)
 												{
-													col.Width = wIdth;
+													col.Width = width;
 												}
 												// The loop stops at the first matching column only
 												// when the width is in range. With an out-of-range

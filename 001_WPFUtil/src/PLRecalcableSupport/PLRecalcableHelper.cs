@@ -1720,10 +1720,10 @@ namespace WPFUtil.PLRecalcableSupport
 				}
 				if (isModKey)
 				{
-					bool iListSuc = _plRecalcable.PLIsListSuc();
+					bool isListSuc = _plRecalcable.PLIsListSuc();
 					// In a list view the form is asked to save first, and a cancel blocks the key.
 					// Otherwise the usual change query decides.
-					if (iListSuc && _plRecalcable.PLQuerySave().IsCanceled || (!iListSuc && !PLQueryChangeInternal(sender, e)))
+					if (isListSuc && _plRecalcable.PLQuerySave().IsCanceled || (!isListSuc && !PLQueryChangeInternal(sender, e)))
 					{
 						e.Handled = true;
 						return;
@@ -2367,7 +2367,7 @@ namespace WPFUtil.PLRecalcableSupport
 		{
 			if (sender is DataGrid)
 			{
-				bool isFieldMOdified = false;
+				bool isFieldModified = false;
 				if (_gridEditingElement == null)
 				{
 					return;
@@ -2380,7 +2380,7 @@ namespace WPFUtil.PLRecalcableSupport
 					TextBox tb = e.EditingElement as TextBox;
 					if (tb.Text != null && !tb.Text.Equals(_gridCellText))
 					{
-						isFieldMOdified = true;
+						isFieldModified = true;
 					}
 				}
 				else if (e.EditingElement is ComboBox)
@@ -2388,10 +2388,10 @@ namespace WPFUtil.PLRecalcableSupport
 					ComboBox cb = e.EditingElement as ComboBox;
 					if (cb.Text != null && !cb.Text.Equals(_gridCellText))
 					{
-						isFieldMOdified = true;
+						isFieldModified = true;
 					}
 				}
-				if (isFieldMOdified)
+				if (isFieldModified)
 				{
 					PLRecalcInternal(sender, e);
 				}
