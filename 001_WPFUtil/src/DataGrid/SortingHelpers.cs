@@ -44,16 +44,16 @@ namespace WPFUtil.DataGrid
     public static int FindSortDescription(SortDescriptionCollection sortDescriptions, string sortPropertyName)
     {
       int foundIndex = -1;
-      int sRCII = 0;
+      int index = 0;
 
       foreach (SortDescription sr in sortDescriptions)
       {
         if (sr.PropertyName.StrEq(sortPropertyName))
         {
-          foundIndex = sRCII;
+          foundIndex = index;
           break;
         }
-        sRCII++;
+        index++;
       }
       return foundIndex;
     }
