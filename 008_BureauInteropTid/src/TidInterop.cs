@@ -86,10 +86,10 @@ namespace BureauInterop.Tid
 			object time_comp = null;
 			try
 			{
-				Type date_type = Type.GetTypeFromProgID("SPCSTid.Application");
-				time_comp = Activator.CreateInstance(date_type);
+				Type time_type = Type.GetTypeFromProgID("SPCSTid.Application");
+				time_comp = Activator.CreateInstance(time_type);
 
-				int? result_value = date_type.InvokeMember("Execute",
+				int? result_value = time_type.InvokeMember("Execute",
 						BindingFlags.InvokeMethod,
 						null,
 						time_comp,

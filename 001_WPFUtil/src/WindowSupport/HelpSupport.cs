@@ -66,7 +66,7 @@ namespace WPFUtil.WindowSupport
     /// <param name="searchString">String to search for</param>
     public static void SerchHelp(string searchString)
     {
-      var steamingFileFound = false;
+      var supportShown = false;
       if (BuildHelpSupportUrl == null || BuildHelpSearchUrl == null)
       {
         Message.Message.Error("Hjälpsystemet är inte initierat.");
@@ -88,13 +88,13 @@ namespace WPFUtil.WindowSupport
 
         if (!String.IsNullOrEmpty(url))
         {
-          steamingFileFound = GotoUrl(url);
+          supportShown = GotoUrl(url);
         }
       }
 
       // The info message also appears when the URL builder returns null or empty, not only when
       // offline.
-      if (!steamingFileFound)
+      if (!supportShown)
       {
         Message.Message.Info("Ralverel Support kan inte visas. Det kan bero på att du inte har någon internetuppkoppling.");
       }
