@@ -429,7 +429,7 @@ namespace WPFUtil.DataGrid
                     else
                     {
                         // delay CStype evaluation to actual value if the type is undef and no converter is used
-                        if (colDef.Converter == null && !colDef.CheckBoxCol && colDef.CSType == 1)
+                        if (colDef.Converter == null && !colDef.CheckBoxCol && colDef.CSType == ColDef.CSTypes.Text)
                         {
                             // Writes back into the caller's ColDef, so the change outlasts this
                             // call. The raw value is classified before any conversion. A string
@@ -470,12 +470,12 @@ namespace WPFUtil.DataGrid
         private static int GetCSTypeForValue(object value)
         {
             if (value is DateTime)
-                return 6;
+                return ColDef.CSTypes.Date;
             if (value is int || value is long || value is short || value is byte) // in order to exclude bool Values
-                return 2;
+                return ColDef.CSTypes.Int;
             if (value is decimal || value is double || value is float)
-                return 3;
-            return 1;
+                return ColDef.CSTypes.Numeric;
+            return ColDef.CSTypes.Text;
         }
 
         /// <summary>
