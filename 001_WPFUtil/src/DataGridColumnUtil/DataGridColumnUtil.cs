@@ -309,13 +309,12 @@ namespace WPFUtil.DataGridColumnUtil
 
 		public static string GetColumnHeaderKey(DataGridColumn column)
 		{
-			string s = GetColumnHeaderKey(column.Header.ToString());
-			return s;
+			return GetColumnHeaderKey(column.Header.ToString());
 		}
 
 		public static string GetColumnHeaderKey(string headerText)
 		{
-				return headerText.ToString()
+				return headerText
 						.Replace("\r\n", "_")
 						.Replace(" ", "")
 						.Replace("=", "_").Replace("|", "_");
