@@ -587,7 +587,7 @@ namespace WPFUtil.DBFieldSupport
 
             // Only ICollection<object> supplies a count directly. Any other enumerable is counted
             // by walking it once.
-            var enumerable1 = newItemsSource as ICollection<object>;
+            var itemsCollection = newItemsSource as ICollection<object>;
             if (newItemsSource == null)
             {
                 SetItemsSourcePrivate(newItemsSource);
@@ -595,7 +595,7 @@ namespace WPFUtil.DBFieldSupport
             }
 
             int noOfItems;
-            if (enumerable1 == null)
+            if (itemsCollection == null)
             {
                 noOfItems = 0;
                 // ReSharper disable once UnusedVariable
@@ -606,7 +606,7 @@ namespace WPFUtil.DBFieldSupport
             }
             else
             {
-                noOfItems = enumerable1.Count;
+                noOfItems = itemsCollection.Count;
             }
 
             if (noOfItems > MaxNoOfItemInThisCD)
