@@ -484,7 +484,7 @@ namespace WPFUtil.DataGrid
         /// </summary>
         public static List<Guid> GetItemsSourceGuids(System.Windows.Controls.DataGrid dataGrid, string guidFieldName)
         {
-            List<Guid> reasonList = new List<Guid>();
+            List<Guid> guids = new List<Guid>();
             foreach (object rowObj in dataGrid.Items)
             {
                 if (rowObj == CollectionView.NewItemPlaceholder)
@@ -494,9 +494,9 @@ namespace WPFUtil.DataGrid
                 {
                     return null;
                 }
-                reasonList.Add((Guid)o);
+                guids.Add((Guid)o);
             }
-            return reasonList;
+            return guids;
         }
     }
 }
