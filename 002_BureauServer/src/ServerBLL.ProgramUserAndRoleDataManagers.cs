@@ -33,7 +33,7 @@ namespace BureauServer
                         ProgramUser.ProgramUserCustomerRoles pucr = new ProgramUser.ProgramUserCustomerRoles();
                         pucr.CustomerId = item.CustomerId;
                         pucr.CustomerNo = item.CustomerNo;
-                        pucr.CustomerDisplayName = Customer.GetDisplayName(item.CustomerType == 190, item.CompanyName, item.FirstName, item.LastName);
+                        pucr.CustomerDisplayName = Customer.GetDisplayName(item.CustomerType == (short)Customer.CustomerTypeEnum.Privatperson, item.CompanyName, item.FirstName, item.LastName);
                         pucr.IsResponsible = true;
                         customerRoleDictionary.Add(pucr.CustomerId, pucr);
                     }
@@ -48,7 +48,7 @@ namespace BureauServer
                             pucr = new ProgramUser.ProgramUserCustomerRoles();
                             pucr.CustomerId = item.CustomerId;
                             pucr.CustomerNo = item.CustomerNo;
-                            pucr.CustomerDisplayName = Customer.GetDisplayName(item.CustomerType == 190, item.CompanyName, item.FirstName, item.LastName);
+                            pucr.CustomerDisplayName = Customer.GetDisplayName(item.CustomerType == (short)Customer.CustomerTypeEnum.Privatperson, item.CompanyName, item.FirstName, item.LastName);
                             pucr.IsResponsible = false;
                             customerRoleDictionary.Add(pucr.CustomerId, pucr);
                         }

@@ -44,9 +44,9 @@ namespace BureauServer.BusinessObjects
         {
             get
             {
-                // Type 190 shows "FirstName LastName"; any other type shows CompanyName, which may
+                // A Privatperson shows "FirstName LastName"; any other type shows CompanyName, which may
                 // be null.
-                if (CustomerType == 190)
+                if (CustomerType == (short)Customer.CustomerTypeEnum.Privatperson)
                     return FirstName + " " + LastName;
                 else
                     return CompanyName;
