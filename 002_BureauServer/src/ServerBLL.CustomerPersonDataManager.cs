@@ -170,7 +170,7 @@ namespace BureauServer
 
                 try
                 {
-                    // Handle transactions #486
+                    // Handle transactions
                     using (var tr = Util.Transactions.TransactionUtil.CreateSQLTransaction(new CommonParams(this).SqlConnection))
                     {
                         // StartBatch must come before BatchInsert, because rows are queued until
