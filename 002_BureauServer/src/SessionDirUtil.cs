@@ -407,7 +407,7 @@ namespace BureauServer
       {
          for (int fix = 0; fix < this._rekoSubYearMaps.GetLength(0); fix++)
          {
-            if (((string)fileName).StrEq(this._rekoSubYearMaps[fix].mapName))
+            if (fileName.StrEq(this._rekoSubYearMaps[fix].mapName))
             {
                return fix;
             }
@@ -420,7 +420,7 @@ namespace BureauServer
 		{
 			for (int fix = 0; fix < this._rekoSubMaps.GetLength(0); fix++)
 			{
-				if (((string)fileName).StrEq(this._rekoSubMaps[fix]))
+				if (fileName.StrEq(this._rekoSubMaps[fix]))
 				{
 					return fix;
 				}

@@ -147,7 +147,7 @@ namespace BureauServer.BusinessObjects
                             // Only consecutive repeats are collapsed. Mission columns of the same
                             // code therefore add one entry per adjacent run, not one entry per
                             // code.
-                            if ((short)(prevMission) == (short)MissionEnum.NotUsed || (prevMission != clCol.MissionCode))
+                            if (prevMission == MissionEnum.NotUsed || (prevMission != clCol.MissionCode))
                             {
                                 missionList.Add(clCol.MissionCode);
                                 prevMission = clCol.MissionCode;

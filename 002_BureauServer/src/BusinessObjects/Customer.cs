@@ -2304,7 +2304,7 @@ namespace BureauServer.BusinessObjects
             bool hasTempAccess;
             bool hasPrimaryAccess;
             Guid? roleId;
-            missionInfo.GetRoleInfo((Guid)programUserId, out roleId, out hasPrimaryAccess, out hasTempAccess);
+            missionInfo.GetRoleInfo(programUserId, out roleId, out hasPrimaryAccess, out hasTempAccess);
             // Either primary access or temporary access to the mission is enough.
             return (hasPrimaryAccess | hasTempAccess);
         }
@@ -2314,7 +2314,7 @@ namespace BureauServer.BusinessObjects
             {
                 bool hasProgramStart;
                 Guid? roleId;
-                cai.GetRoleInfo((Guid)programUserId, out roleId, out hasProgramStart, true);
+                cai.GetRoleInfo(programUserId, out roleId, out hasProgramStart, true);
                 if (hasProgramStart)
                     return true;
             }
@@ -2333,7 +2333,7 @@ namespace BureauServer.BusinessObjects
             { 
                 bool hasProgramStart;
                 Guid? roleId;
-                cai.GetRoleInfo((Guid)programUserId, out roleId, out hasProgramStart, IncludeParticipants);
+                cai.GetRoleInfo(programUserId, out roleId, out hasProgramStart, IncludeParticipants);
                 if (hasProgramStart)
                     return true;
             }

@@ -15,7 +15,7 @@ namespace BureauServer.BusinessObjects
             if (index < 0 || index >= this.Count)
                 return null;
             else
-                return this[index] as BusinessObject;
+                return this[index];
         }
 
         public void Add(BusinessObject item)

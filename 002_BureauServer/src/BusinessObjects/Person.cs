@@ -372,7 +372,7 @@ namespace BureauServer.BusinessObjects
 				///
 				/// Redan sparat.
 				/// 
-				return OriginalBusinessObject as BusinessObject;
+				return OriginalBusinessObject;
 			}
 
 			///

@@ -55,7 +55,7 @@ namespace BureauServer.DAL
         public BureauMoreInfo GetBureauMoreInfo(CommonParams commonParams, string bureauDatabaseName)
         {
             // The cast unboxes commonParams.BureauId.
-            return GetBureauMoreInfo(commonParams.SqlConnection, (Guid)commonParams.BureauId, bureauDatabaseName);
+            return GetBureauMoreInfo(commonParams.SqlConnection, commonParams.BureauId, bureauDatabaseName);
         }
         /// <summary>
         /// Get a BureauMoreInfo object that gives more info about a particular bureau in a particular database

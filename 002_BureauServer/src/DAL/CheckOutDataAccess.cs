@@ -125,7 +125,7 @@ string.Format("WHERE CustomerId = {0} \n",
 customerId.ToStringSQL());
                 // ExecuteSQL returns nothing here, so the success message is given even when no
                 // rows were deleted.
-                ServerBLL.ExecuteSQL((SqlConnection)commonParams.SqlConnection, sql);
+                ServerBLL.ExecuteSQL(commonParams.SqlConnection, sql);
                 return new OpStatus("Utcheckningsposter borttagna.");
             }
             catch (Exception exc)

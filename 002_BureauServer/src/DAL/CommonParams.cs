@@ -50,7 +50,7 @@ namespace BureauServer.DAL
                 // queries then match against.
                 if (dataManager.ServerBLLObject.SessionData.Bureau != null)
                 {
-                    BureauId = (Guid)dataManager.ServerBLLObject.SessionData.Bureau.BureauId;
+                    BureauId = dataManager.ServerBLLObject.SessionData.Bureau.BureauId;
                 }
                 ProgramUser = dataManager.ServerBLLObject.SessionData.ProgramUser;
             }

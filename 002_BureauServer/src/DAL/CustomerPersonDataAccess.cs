@@ -131,12 +131,12 @@ namespace BureauServer.DAL
                 return new OpStatus(OpStatus.eErrorCode.Unknown, "Kundkontakten ej förberedd för redigering.");
 
             // Add/update in Persons table.
-            status = UpdateRecord(commonParams.SqlConnection, "Persons", "PersonId", customerPerson.PersonId, (BusinessObject)customerPerson);
+            status = UpdateRecord(commonParams.SqlConnection, "Persons", "PersonId", customerPerson.PersonId, customerPerson);
             // CustomerPersons is updated only when the Persons update succeeded, so a failed
             // person update leaves the link row untouched.
             if (status.IsOK)
                 // Update CustomerPersons table.
-                status = UpdateRecord(commonParams.SqlConnection, "CustomerPersons", "CustomerPersonId", (BusinessObject)customerPerson);
+                status = UpdateRecord(commonParams.SqlConnection, "CustomerPersons", "CustomerPersonId", customerPerson);
             return status;
         }
 
@@ -232,7 +232,7 @@ namespace BureauServer.DAL
                         return status;
 
                     // Update CustomerPersons table.
-                    status = UpdateRecord(commonParams.SqlConnection, "CustomerPersons", "CustomerPersonId", (BusinessObject)np);
+                    status = UpdateRecord(commonParams.SqlConnection, "CustomerPersons", "CustomerPersonId", np);
                     if (!status.IsOK)
                         return status;
                 }

@@ -252,7 +252,7 @@ namespace BureauServer.DAL
 
         public OpStatus UpdateNote(CommonParams commonParams, Note note)
         {
-            OpStatus status = UpdateRecord(commonParams.SqlConnection, "Notes", "NoteId", (BusinessObject)note);
+            OpStatus status = UpdateRecord(commonParams.SqlConnection, "Notes", "NoteId", note);
             if (status.IsOK)
                 status = new OpStatus("Anteckningen har uppdaterats.");
             return status;

@@ -878,7 +878,7 @@ namespace BureauServer.Selections
             if (this.MissionCode == BusinessObjects.MissionEnum.NotUsed)
                 return string.Empty;
 
-            BusinessObjects.MissionEnum mission = (BusinessObjects.MissionEnum)this.MissionCode;
+            BusinessObjects.MissionEnum mission = this.MissionCode;
             string ret = "Uppdrag: ";
             switch (mission)
             {
