@@ -641,9 +641,9 @@ namespace BureauServer
           // data. When such columns are present, the repeated rows per customer are kept as the
           // query returned them.
           if (!(checkListColumns.Exists(f => (f.MissionCode == MissionEnum.IncomeTaxes || f.MissionCode == MissionEnum.AnnualAccounting || f.MissionCode == MissionEnum.CorpGroupAccounting || f.MissionCode == MissionEnum.Auditing)
-          || ((f.ActivityType == (short)0 && f.ColumnType == (Int16)CheckListColumn.ColumnTypeEnum.MissionResponsibleNameFromRolesId)
-          || (f.ActivityType == (short)0 && f.ColumnType == (Int16)CheckListColumn.ColumnTypeEnum.MissionResponsibleReversedCurrentProgramUserIdFlagsLastYearRoles) // Which missions has roles form last year
-          || (f.ActivityType == (short)0 && f.ColumnType == (Int16)CheckListColumn.ColumnTypeEnum.MissionResponsibleReversedCurrentProgramUserIdFlagsCurrentYearRoles)))) // Which missions has roles for the current year
+          || ((f.ActivityType == Activity.ActivityTypeEnum.None && f.ColumnType == (Int16)CheckListColumn.ColumnTypeEnum.MissionResponsibleNameFromRolesId)
+          || (f.ActivityType == Activity.ActivityTypeEnum.None && f.ColumnType == (Int16)CheckListColumn.ColumnTypeEnum.MissionResponsibleReversedCurrentProgramUserIdFlagsLastYearRoles) // Which missions has roles form last year
+          || (f.ActivityType == Activity.ActivityTypeEnum.None && f.ColumnType == (Int16)CheckListColumn.ColumnTypeEnum.MissionResponsibleReversedCurrentProgramUserIdFlagsCurrentYearRoles)))) // Which missions has roles for the current year
           )
           {
             Customer custPrec = null;

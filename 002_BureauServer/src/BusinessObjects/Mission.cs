@@ -179,7 +179,7 @@ namespace BureauServer.BusinessObjects
             return ((IsAccountingSalariesOrVATAndET(missonCode) == false) &&
                     (IsYearPeriod1(missonCode) == false) &&
                     (IsReko(missonCode) == false) &&
-                    ((short)missonCode != 0));
+                    (missonCode != MissionEnum.NotUsed));
         }
 
         public static Boolean IsReko(MissionEnum missonCode)
