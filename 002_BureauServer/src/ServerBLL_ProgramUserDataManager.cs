@@ -51,9 +51,8 @@ namespace BureauServer
             public SortedList<string, ProgramUser> GetSortedList(bool includeInactive, Func<ProgramUser, string> keySelector)
             {
                 SortedList<string, ProgramUser> sortedList = new SortedList<string, ProgramUser>();
-                foreach (ProgramUser iProgU in GetBOList(includeInactive))
+                foreach (ProgramUser programUser in GetBOList(includeInactive))
                 {
-                    ProgramUser programUser = iProgU as ProgramUser;
                     try
                     {
                         sortedList.Add(keySelector.Invoke(programUser), programUser);
