@@ -57,7 +57,7 @@ namespace Bureau
 
         public void FolderItem_DragOver(Object sender, DragEventArgs e)
         {
-            CustomTreeViewItemX stackp = sender as CustomTreeViewItemX;
+            CustomTreeViewItemX folderItem = sender as CustomTreeViewItemX;
             IInputElement over = Mouse.DirectlyOver;
             System.Windows.Controls.TreeViewItem tvItem = null;
 
@@ -75,13 +75,13 @@ namespace Bureau
 
 			// Files are accepted only when the pointer is on this folder item itself, not on a
 			// child item. The highlight is set either way, and the parents' highlight is cleared.
-			if (stackp == tvItem)
+			if (folderItem == tvItem)
             {
                 _dragDropSupport.FilesDragOver(e);
             }
 
-            stackp.Background = System.Windows.Media.Brushes.LightSteelBlue;
-            RemoveBackgroundOnTreeviewItemParents(stackp);
+            folderItem.Background = System.Windows.Media.Brushes.LightSteelBlue;
+            RemoveBackgroundOnTreeviewItemParents(folderItem);
 
         }
 
