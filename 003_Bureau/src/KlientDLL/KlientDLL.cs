@@ -705,7 +705,7 @@ namespace Bureau.KlientDLL
             {
                 // This tracks which applications have already been reported as not installed, so
                 // each one shows its message and has its connectors deleted only once per run.
-                List<ApplEnum> industryBezer = new List<ApplEnum>();
+                List<ApplEnum> reportedNotInstalledApps = new List<ApplEnum>();
                 foreach (Customer customer in customers)
                 {
                     bool GalbemexAdminCompanyInBackupFile = false;
@@ -731,9 +731,9 @@ namespace Bureau.KlientDLL
                                     if (appCompanyInBackupFile)
                                     {
                                         // Inform only for industry debezer.
-                                        if (!industryBezer.Contains(applEnum))
+                                        if (!reportedNotInstalledApps.Contains(applEnum))
                                         {
-                                            industryBezer.Add(applEnum);
+                                            reportedNotInstalledApps.Add(applEnum);
                                             Message.Info(string.Format("Det finns företag skapade med {0} i säkerhetskopian. Dessa kan inte återställas då senaste versionen av {0} inte är installerad på den här datorn.", s));
                                             // Delete company connectors for debezers not installed
                                             foreach (CustomerApplicationData createdbyapp in App.BureauServerAPI.CustomerApplicationsData.GetCustomerApplicationDataList(applEnum))
