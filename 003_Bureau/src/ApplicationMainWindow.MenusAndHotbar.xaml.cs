@@ -730,7 +730,7 @@ namespace Bureau
             MenuCommandSyncVismaOnline.Visibility = enableSync ? Visibility.Visible : Visibility.Collapsed;
             // Resetting the Visma Online id is shown only to users with rights code 140, and only
             // when sync is enabled.
-            MenuCommandResetVismaOnlineGuid.Visibility = enableSync && App.CurrentSession.ProgramUser.AccessRights.Equals((short)140) ? Visibility.Visible : Visibility.Collapsed;
+            MenuCommandResetVismaOnlineGuid.Visibility = enableSync && App.CurrentSession.ProgramUser.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.BureauAdm) ? Visibility.Visible : Visibility.Collapsed;
             SeparatorMenuSyncVO.Visibility = (MenuCommandSyncVismaOnline.Visibility == Visibility.Visible || MenuCommandResetVismaOnlineGuid.Visibility == Visibility.Visible) ? Visibility.Visible : Visibility.Collapsed;
             }
 

@@ -270,7 +270,7 @@ namespace Bureau
 			{
 				// Only a user whose access-rights value equals 120 is restricted below; every
 				// other user falls through to the final return true.
-				if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)120))
+				if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.User))
 				{
 				    if (CustMissionsTabItemIsSelected || CustStartTabItemIsSelected)
 				    {
@@ -283,7 +283,7 @@ namespace Bureau
 						    sender == customerMissionsUC.rbSRU ||
 						    sender == customerMissionsUC.rbPaperForm)    
                         {
-                            if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)120) && 
+                            if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.User) && 
                                 !App.CurrentSession.Bureau.NoParticipantCheck && 
                                 !CustomerMuc.ParticipateOrHasMissionForCustomer(plCustomer.Selected))
                             {

@@ -489,7 +489,7 @@ namespace Bureau.Dialogs
             {
                 
                 // Only a warning; the change is not cancelled.
-                if(App.CurrentSession.ProgramUser.AccessRights.Equals((short)120) && !App.HasAuthority(AuthorityItemEnum.UpdateCustomerMissionStart, this.Customer) )
+                if(App.CurrentSession.ProgramUser.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.User) && !App.HasAuthority(AuthorityItemEnum.UpdateCustomerMissionStart, this.Customer) )
                     Message.Info("Du har inte tillräcklig behörighet för att ändra medarbetare på programstart.");
                 
             }

@@ -587,7 +587,7 @@ namespace Bureau.Mucs
                 // Users with access-rights value 120 may change the respite value only if they
                 // take part in, or have, the ZIND mission for the customer, unless the bureau
                 // turns this check off.
-                if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)120) &&
+                if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.User) &&
                     !App.CurrentSession.Bureau.NoParticipantCheck &&
                     !  CustomerMuc.ParticipateOrHasMissionForCustomer(MissionEnum.IncomeTaxes, _currentMouseCheckListRow.Customer))
                 {

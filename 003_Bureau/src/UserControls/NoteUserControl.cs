@@ -507,7 +507,7 @@ namespace Bureau.UserControls
             if(customer == null || App.BureauServerAPI.SessionData.ProgramUser == null)
                 return true;
 
-            if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)120) == false)
+            if (App.CurrentSession.ProgramUser.AccessRights.Equals((short)ProgramUser.AccessRightsEnum.User) == false)
                 return true;
 
             return customer.UserIsAuthorizedToWorkWithCustomer(App.BureauServerAPI.SessionData.ProgramUser.ProgramUserId, true);
