@@ -603,7 +603,7 @@ namespace Bureau
         CurrentFolder.Content = (object) App.CurrentSession.DataDirectoryInfo.GetCustomerDocumentShowPart(plCustomer.Selected.CustomerNo, directoryName);
         if (directoryName.Equals(string.Empty))
           return;
-        filesGrid.ItemsSource = (System.Collections.IEnumerable) null;
+        filesGrid.ItemsSource = null;
         files.Clear();
         try
         {
@@ -612,9 +612,9 @@ namespace Bureau
             // Hidden and system files are left out of the list, which also keeps the hidden
             // closed-folder marker files out of view.
             if ((System.IO.File.GetAttributes(file) & FileAttributes.Hidden) == 0 && (System.IO.File.GetAttributes(file) & FileAttributes.System) == 0)
-              files.Add(new WPFUtil.IO.FileInfoItem((BitmapSource) DirectoryTreeItemToImageConverter.Instance.Convert((object) new DirectoryTreeInfo(DirectoryTreeItem.File, file), typeof (BitmapSource), (object) null, (CultureInfo) null), file, System.IO.Directory.GetCreationTime(file), System.IO.Directory.GetLastWriteTime(file)));
+              files.Add(new WPFUtil.IO.FileInfoItem((BitmapSource) DirectoryTreeItemToImageConverter.Instance.Convert(new DirectoryTreeInfo(DirectoryTreeItem.File, file), typeof (BitmapSource), null, null), file, System.IO.Directory.GetCreationTime(file), System.IO.Directory.GetLastWriteTime(file)));
           }
-          filesGrid.ItemsSource = (System.Collections.IEnumerable) files;
+          filesGrid.ItemsSource = files;
         }
         catch
         {

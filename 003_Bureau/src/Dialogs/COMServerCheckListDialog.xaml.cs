@@ -147,7 +147,7 @@ namespace Bureau.Dialogs
             
             // Status is rebuilt from the boxes alone, so a flag with no checkbox here is dropped
             // on OK. A hidden checkbox still adds its flag if it was ticked on load.
-            int status = (int) 0;
+            int status = 0;
             // A three-state box with a null value counts the same as unchecked.
             if (this.started.IsChecked != null) if (this.started.IsChecked == true) status |= (int)MiriVia.COMServer.KlientStatusEnum.StatusStarted;
             if (this.finished.IsChecked != null) if (this.finished.IsChecked == true) status |= (int)MiriVia.COMServer.KlientStatusEnum.StatusFinished;

@@ -118,11 +118,11 @@ namespace Bureau.ExternalAppControl
                     string str;
                     // The command is serialized again on every pass, so the credentials written
                     // into xmlCommand at the end of the loop reach the dll on the retry.
-                    object[] parameters = new object[1] { (object)xmlCommand.ToString() };
+                    object[] parameters = new object[1] { xmlCommand.ToString() };
                     try
                     {
                         using (new WaitCursor())
-                            str = (string)method.Invoke((object)null, parameters);
+                            str = (string)method.Invoke(null, parameters);
                     }
                     catch (Exception ex)
                     {
