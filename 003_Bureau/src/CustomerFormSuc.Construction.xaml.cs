@@ -119,7 +119,7 @@ namespace Bureau
 				this.DBFieldDataContextSubPath = "Selected.";
                 // Table id 11 is the key under which database field metadata for this form is
                 // looked up; it must match the table the customer fields belong to.
-                this.DBFieldTableId = (short)11;
+                this.DBFieldTableId = (short)BureauServer.Database.DatabaseDefinition.TableId.Customers;
 
 				// Tab headers bind to the form itself (for selection flags and commands) while
 				// each tab's inner grid binds to plCustomer; swapping these breaks either the

@@ -98,7 +98,7 @@ namespace Bureau
 				// Database-field bindings resolve through the selected person, the same "Selected"
 				// path the user fields are initialised with.
 				DBFieldDataContextSubPath = "Selected.";
-				DBFieldTableId = (short) 17;
+				DBFieldTableId = (short)BureauServer.Database.DatabaseDefinition.TableId.Persons;
 
                 userFieldsUserControl.PLRecalcableHelper = pLRecalcableHelper;
 			}

@@ -108,7 +108,7 @@ namespace Bureau
 				// the PL object, so the fields inside it resolve again.
 				SurroundingGrid.DataContext = plProgramUser;
 				DBFieldDataContextSubPath = "Selected.";
-				DBFieldTableId = 23;
+				DBFieldTableId = (short)BureauServer.Database.DatabaseDefinition.TableId.ProgramUsers;
 
 				basicInfoTabItem.DataContext = this;
 				ScrollGrid.DataContext = SurroundingGrid.DataContext;

@@ -73,7 +73,7 @@ namespace Bureau.Dialogs
 
                 IsChangeDialog = isChangeDialog;
                 // Selects which table the DB-bound fields of this dialog map to.
-                DBFieldTableId = (short)1;
+                DBFieldTableId = (short)BureauServer.Database.DatabaseDefinition.TableId.Activities;
 
                 comboMissions.ItemsSource = App.BureauServerAPI.Missions.GetList();
                 comboMissions.DisplayMemberPath = "Name";

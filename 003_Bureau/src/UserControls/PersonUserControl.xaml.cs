@@ -75,7 +75,7 @@ namespace Bureau.UserControls
 
                     // The customer number box takes its maximum length from the database; with no
                     // configured length the default stays.
-                    int? maxLength = AppDatabase.GetTextBoxMaxInputLength((short)11, "CustomerNo");
+                    int? maxLength = AppDatabase.GetTextBoxMaxInputLength((short)DatabaseDefinition.TableId.Customers, "CustomerNo");
                     if (maxLength != null)
                         this.CustomerNo.MaxLength = maxLength.Value;
                 }
