@@ -105,14 +105,14 @@ namespace Bureau.Dialogs
                     new List<ListFieldEntry>
                     {
                         new ListFieldEntry() {Hdr = "Fältnamn", Fld = "Name", 
-                            Width = new DataGridLength(130), MaxLength = AppDatabase.GetTextBoxMaxInputLength(25,
+                            Width = new DataGridLength(130), MaxLength = AppDatabase.GetTextBoxMaxInputLength((short)DatabaseDefinition.TableId.UserFieldDefinitions,
                             "Name").Value},
                         new ListFieldEntry() {Hdr= "Fälttyp", Fld = "Type", Width = new DataGridLength(130), ColumnControl = ColumnControl.ComboBox, 
                             ColumnDefinitionHandler = AddTypeColumn},
                         new ListFieldEntry() { Hdr = "Alternativ", Fld = "Alternatives", Width = new DataGridLength(130), ColumnControl = ColumnControl.ComboBox, 
                             ColumnDefinitionHandler = AddAlternativeColumn},
                         new ListFieldEntry() {Hdr = "Beskrivning", Fld = "Description", 
-                            Width = new DataGridLength(179), MaxLength = AppDatabase.GetTextBoxMaxInputLength(25,
+                            Width = new DataGridLength(179), MaxLength = AppDatabase.GetTextBoxMaxInputLength((short)DatabaseDefinition.TableId.UserFieldDefinitions,
                             "Description").Value}
                     };
 
