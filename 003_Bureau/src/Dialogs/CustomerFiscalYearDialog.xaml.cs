@@ -42,8 +42,7 @@ namespace Bureau.Dialogs
         {
             get
             {
-                ObservableCollection<FiscalYear> fys = this.dataGrid.ItemsSource as ObservableCollection<FiscalYear>;
-                return fys;
+                return this.dataGrid.ItemsSource as ObservableCollection<FiscalYear>;
             }
         }
         #endregion properties

@@ -416,8 +416,7 @@ namespace Bureau.KlientDLL
 		{
 			// Every "@" is doubled so the print engine prints it as text; running this twice on
 			// the same string doubles it again.
-			string tmp = str.Replace("@", "@@");
-			return tmp;
+			return str.Replace("@", "@@");
 		}
 
 		public void LPMLDrawText(string lpszBuf, string szFontName, int FontHeight, int RelLeft, int RelRight, bool bBold = false, bool bItalic = false, bool bUnderline = false)
