@@ -85,7 +85,7 @@ namespace Bureau.Dialogs
                     var ct = customerType.SelectedItem as CustomerFormSuc.CustomerTypeEntry;
                     // Only codes 140 and 190 count as enskild or privat; any other or no selection
                     // returns false.
-                    return ct.Code == 140 || ct.Code == 190;
+                    return ct.Code == (short)CustomerTypeEnum.EnskildFirma || ct.Code == (short)CustomerTypeEnum.Privatperson;
                 }
 
                 return false;
