@@ -178,7 +178,7 @@ namespace Bureau {
          /// Code 0 means all types.
          /// </summary>
          public static List<CustomerTypesSelectionEntry> customerTypes = new List<CustomerTypesSelectionEntry>() { 
-            new CustomerTypesSelectionEntry(  (short)0, "<Alla>" ), 
+            new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.All, "<Alla>" ), 
             new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.AB, "Aktiebolag/Ek. för." ), 
             new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.Stiftelse, "Ideella föreningar/Stiftelser" ), 
             new CustomerTypesSelectionEntry(  Customer.CustomerTypeEnum.HB, "Handels-/Kommanditbolag" ), 
@@ -200,7 +200,7 @@ namespace Bureau {
         /// means all statuses.
         /// </summary>
         protected List<CustomerStatusSelectionEntry> customerStatuses = new List<CustomerStatusSelectionEntry>() { 
-            new CustomerStatusSelectionEntry(  (short)0, "<Alla>" ), 
+            new CustomerStatusSelectionEntry(  Customer.CustomerStatusEnum.All, "<Alla>" ), 
             new CustomerStatusSelectionEntry(  Customer.CustomerStatusEnum.Active, "Aktiva" ), 
             new CustomerStatusSelectionEntry(  Customer.CustomerStatusEnum.NotActive, "Inaktiva" ), 
             new CustomerStatusSelectionEntry(  Customer.CustomerStatusEnum.Prospect, "Presumtiva" ), 

@@ -44,7 +44,7 @@ namespace Bureau {
         bool isLoadedCalled;
         protected SearchComboHelper searchComboHelper = new SearchComboHelper();
         public static List<CustomerListSuc.CustomerTypesSelectionEntry> customerTypes = new List<CustomerListSuc.CustomerTypesSelectionEntry>
-            {   new CustomerListSuc.CustomerTypesSelectionEntry((short) 0, "<Alla>"),
+            {   new CustomerListSuc.CustomerTypesSelectionEntry(Customer.CustomerTypeEnum.All, "<Alla>"),
                 new CustomerListSuc.CustomerTypesSelectionEntry(Customer.CustomerTypeEnum.EnskildFirma, "Enskilda firmor"),
                 new CustomerListSuc.CustomerTypesSelectionEntry(Customer.CustomerTypeEnum.Privatperson, "Privatpersoner")
             };
