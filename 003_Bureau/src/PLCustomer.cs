@@ -112,7 +112,6 @@ namespace Bureau
 		{
 			try
 			{
-				// B#41489
 				List<String> colNames, colDisp;
 				this.GetListOfColumnsToDisplay(out colNames, out colDisp);
 
@@ -268,7 +267,6 @@ namespace Bureau
 
 				foreach (Customer cs in BusinessObjectList)
 				{
-					// B#40989
 					if (idCustomerList.TryGetValue(cs.CustomerId, out tmpCustomer))
 					{
 						// A duplicate CustomerId is reported to the user, and the Add just after

@@ -69,7 +69,6 @@ namespace Bureau
 
 		protected override void UpdateBusinessObjectListEntry()
 		{
-			// B#41489
 			List<String> colNames, colDisp;
 			this.GetListOfColumnsToDisplay(out colNames, out colDisp);
 			// The server refreshes the selected list entry in place, using the same display
