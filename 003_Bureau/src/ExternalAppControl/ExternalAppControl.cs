@@ -188,10 +188,10 @@ namespace Bureau.ExternalAppControl
                     // Relies on the shape built by GetXMLParam: RootNode/Parameters/LoginData
                     // always exists there. Any other xmlCommand would throw here and end in the
                     // outer catch.
-                    XElement parametersElement = xmlCommand.Element((XName)"RootNode").Element((XName)"Parameters");
-                    XElement loginDataElement = parametersElement.Element((XName)"LoginData");
-                    loginDataElement.SetElementValue((XName)"UserName", (object)userName);
-                    loginDataElement.SetElementValue((XName)"Password", (object)password);
+                    XElement parametersElement = xmlCommand.Element("RootNode").Element("Parameters");
+                    XElement loginDataElement = parametersElement.Element("LoginData");
+                    loginDataElement.SetElementValue("UserName", (object)userName);
+                    loginDataElement.SetElementValue("Password", (object)password);
                 }
                 string detailedText = string.Empty;
                 if (!errorText.IsEmpty())
@@ -381,7 +381,7 @@ namespace Bureau.ExternalAppControl
         public static ExternalAppControl.ExternalAppOperationStatus RemoveCompany(CustomerApplicationData customerApplicationData)
         {
             XElement xmlResult;
-            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement((XName)"RemoveCompany"));
+            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("RemoveCompany"));
             return ExternalAppControl.ExecuteCommand(customerApplicationData.Application, customerApplicationData.Customer, "RemoveCompany", xmlParam, out xmlResult);
         }
 
@@ -396,7 +396,7 @@ namespace Bureau.ExternalAppControl
             ExternalAppControl.ExternalAppOperationStatus applicationData = ExternalAppControl.GetCustomerApplicationData(applEnum, customer, true, out customerApplicationData);
             if (!applicationData.IsOperationOK)
                 return applicationData;
-            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement((XName)"BackupCompany", (object)new XElement((XName)"FilePath", (object)filePath)));
+            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("BackupCompany", new XElement("FilePath", (object)filePath)));
             return ExternalAppControl.ExecuteCommand(applEnum, customer, "BackupCompany", xmlParam, out xmlResult);
         }
 
@@ -409,7 +409,7 @@ namespace Bureau.ExternalAppControl
         public static ExternalAppControl.ExternalAppOperationStatus GetBackupInfo(ApplEnum applEnum, string backupFilePath, out ExternalAppControl.BackupInfo backupInfo)
         {
             XElement xmlResult;
-            XDocument xmlParam = ExternalAppControl.GetXMLParam((CustomerApplicationData)null, new XElement((XName)"GetBackupInfo", (object)new XElement((XName)"FilePath", (object)backupFilePath)));
+            XDocument xmlParam = ExternalAppControl.GetXMLParam((CustomerApplicationData)null, new XElement("GetBackupInfo", new XElement("FilePath", (object)backupFilePath)));
             ExternalAppControl.ExternalAppOperationStatus externalAppOperationStatus = ExternalAppControl.ExecuteCommand(applEnum, (Customer)null, "GetBackupInfo", xmlParam, out xmlResult);
             backupInfo = new ExternalAppControl.BackupInfo();
             try
@@ -457,7 +457,7 @@ namespace Bureau.ExternalAppControl
             ExternalAppControl.ExternalAppOperationStatus applicationData = ExternalAppControl.GetCustomerApplicationData(applEnum, customer, false, out customerApplicationData);
             if (!applicationData.IsOperationOK)
                 return applicationData;
-            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement((XName)"RestoreCompanyBackup", (object)new XElement((XName)"FilePath", (object)filePath)));
+            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("RestoreCompanyBackup", new XElement("FilePath", (object)filePath)));
             return ExternalAppControl.ExecuteCommand(applEnum, customer, "RestoreCompanyBackup", xmlParam, out xmlResult);
         }
 
@@ -493,7 +493,7 @@ namespace Bureau.ExternalAppControl
             string applicationDirectory = App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(customerApplicationData.Customer.CustomerNo, customerApplicationData.Application);
             if (applicationDirectory.IsEmpty())
                 Trace.Write("Empty Path in ApplicationDataToFile. Customer: " + customerApplicationData.Customer.CustomerNo);
-            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement((XName)"ApplicationDataToFile", (object)new XElement((XName)"Path", (object)applicationDirectory)));
+            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("ApplicationDataToFile", new XElement("Path", (object)applicationDirectory)));
             return ExternalAppControl.ExecuteCommand(customerApplicationData.Application, customerApplicationData.Customer, "ApplicationDataToFile", xmlParam, out xmlResult);
         }
 
@@ -515,10 +515,10 @@ namespace Bureau.ExternalAppControl
                 if (!Directory.Exists(oldDataPath))
                     oldDataPath = string.Empty;
             }
-            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement((XName)"FileToApplicationData", new object[2]
+            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("FileToApplicationData", new object[2]
             {
-        (object) new XElement((XName) "Path", (object) applicationDirectory),
-        (object) new XElement((XName) "OldDataPath", (object) oldDataPath)
+        new XElement("Path", (object) applicationDirectory),
+        new XElement("OldDataPath", (object) oldDataPath)
             }));
             return ExternalAppControl.ExecuteCommand(customerApplicationData.Application, customerApplicationData.Customer, "FileToApplicationData", xmlParam, out xmlResult);
         }
@@ -686,7 +686,7 @@ namespace Bureau.ExternalAppControl
         {
             XElement xmlResult;
             string applicationDirectory = App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(customerApplicationData.Customer.CustomerNo, customerApplicationData.Application);
-            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement((XName)"CleanTempApplicationData", (object)new XElement((XName)"Path", (object)applicationDirectory)));
+            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("CleanTempApplicationData", new XElement("Path", (object)applicationDirectory)));
             return ExternalAppControl.ExecuteCommand(customerApplicationData.Application, customerApplicationData.Customer, "CleanTempApplicationData", xmlParam, out xmlResult);
         }
 
@@ -701,11 +701,11 @@ namespace Bureau.ExternalAppControl
             ExternalAppControl.ExternalAppOperationStatus applicationData = ExternalAppControl.GetCustomerApplicationData(applEnum, customer, true, out customerApplicationData);
             if (!applicationData.IsOperationOK)
                 return applicationData;
-            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement((XName)"GetSieFile", new object[3]
+            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("GetSieFile", new object[3]
             {
-        (object) new XElement((XName) "Type", (object) 4),
-        (object) new XElement((XName) "Date", (object) dateTime.ToShortDateString()),
-        (object) new XElement((XName) "FilePath", (object) filePath)
+        new XElement("Type", (object) 4),
+        new XElement("Date", (object) dateTime.ToShortDateString()),
+        new XElement("FilePath", (object) filePath)
             }));
             return ExternalAppControl.ExecuteCommand(applEnum, customer, "GetSieFile", xmlParam, out xmlResult);
         }
@@ -807,20 +807,20 @@ namespace Bureau.ExternalAppControl
                     // The responsible user may not be found. The name elements are then empty and
                     // the node is still sent.
                     ProgramUser programUser = App.BureauServerAPI.ProgramUsers.Get(mission.Responsible.ProgramUserId);
-                    xelement = new XElement((XName)"Mission", new object[3]
+                    xelement = new XElement("Mission", new object[3]
                     {
-            (object) new XElement((XName) "Name", (object) missionEnum.ToString()),
-            (object) new XElement((XName) "HasMission", (object) mission.HasMission),
-            (object) new XElement((XName) "Responsible", new object[2]
+            new XElement("Name", (object) missionEnum.ToString()),
+            new XElement("HasMission", (object) mission.HasMission),
+            new XElement("Responsible", new object[2]
             {
-              (object) new XElement((XName) "FirstName", (object) programUser?.FirstName),
-              (object) new XElement((XName) "LastName", (object) programUser?.LastName)
+              new XElement("FirstName", (object) programUser?.FirstName),
+              new XElement("LastName", (object) programUser?.LastName)
             })
                     });
-                    xelement.Add(new XElement((XName)"CurrentProgramUser", new object[2]
+                    xelement.Add(new XElement("CurrentProgramUser", new object[2]
                     {
-            (object) new XElement((XName) "IsResponsible", (object) responsible),
-            (object) new XElement((XName) "IsParticipant", (object) participant)
+            new XElement("IsResponsible", (object) responsible),
+            new XElement("IsParticipant", (object) participant)
                     }));
                 }
             }
@@ -840,24 +840,24 @@ namespace Bureau.ExternalAppControl
                 if (partners.Count == 1)
                 {
                     Customer partner = partners[0];
-                    xelement = new XElement((XName)"Spouse", new object[9]
+                    xelement = new XElement("Spouse", new object[9]
                     {
-            (object) new XElement((XName) "PersonalNo", (object) OrgNo.GetOrgNoForDisplay(partner.OrgNo)),
-            (object) new XElement((XName) "CustomerNo", (object) partner.CustomerNo),
-            (object) new XElement((XName) "FirstName", (object) partner.FirstName),
-            (object) new XElement((XName) "LastName", (object) partner.LastName),
-            (object) new XElement((XName) "Phone", (object) partner.Phone),
-            (object) new XElement((XName) "Phone2", (object) partner.Phone2),
-            (object) new XElement((XName) "PhoneMobile", (object) partner.PhoneMobile),
-            (object) new XElement((XName) "Email", (object) partner.Email),
-            (object) new XElement((XName) "RSVMedia", (object) partner.RSVMedia.ToString())
+            new XElement("PersonalNo", (object) OrgNo.GetOrgNoForDisplay(partner.OrgNo)),
+            new XElement("CustomerNo", (object) partner.CustomerNo),
+            new XElement("FirstName", (object) partner.FirstName),
+            new XElement("LastName", (object) partner.LastName),
+            new XElement("Phone", (object) partner.Phone),
+            new XElement("Phone2", (object) partner.Phone2),
+            new XElement("PhoneMobile", (object) partner.PhoneMobile),
+            new XElement("Email", (object) partner.Email),
+            new XElement("RSVMedia", (object) partner.RSVMedia.ToString())
                     });
                     // Points to the customer's own Inkomstdeklaration base directory, not the
                     // spouse's.
-                    xelement.Add((object)new XElement((XName)"TaxAppDirectory", (object)App.CurrentSession.DataDirectoryInfo.GetApplicationBaseDirectory(customer.CustomerNo, ApplEnum.Skatt)));
+                    xelement.Add(new XElement("TaxAppDirectory", (object)App.CurrentSession.DataDirectoryInfo.GetApplicationBaseDirectory(customer.CustomerNo, ApplEnum.Skatt)));
                 }
                 else
-                    xelement = new XElement((XName)"Spouse", (object)new XElement((XName)"PersonalNo", (object)OrgNo.GetOrgNoForDisplay(customer.SpousePNo)));
+                    xelement = new XElement("Spouse", new XElement("PersonalNo", (object)OrgNo.GetOrgNoForDisplay(customer.SpousePNo)));
             }
             return xelement;
         }
@@ -892,10 +892,10 @@ namespace Bureau.ExternalAppControl
             bool isParticipant = missionRoles.Exists((Predicate<CustomerMissionSelections.RoleInfo>)(ri => ri.ProgramUserId == App.CurrentSession.ProgramUser.ProgramUserId && ri.RoleType == ProgramUser.RoleTypeEnum.Participant));
             XElement spouseNode = ExternalAppControl.GetSpouseNode(customer, customerFromPersonalNoOrCustomerNo);
             XElement missionInfoNode = ExternalAppControl.GetMissionInfoNode(customer, applEnum, isResponsible, isParticipant);
-            return new XElement((XName)"OpenApplication", new object[]
+            return new XElement("OpenApplication", new object[]
             {
-        (object) new XElement((XName) "Missions", (object) missionInfoNode),
-        (object) new XElement((XName) "Applications",
+        new XElement("Missions", (object) missionInfoNode),
+        new XElement("Applications",
           (object) customer.ApplicationSelections.Applications.Where<CustomerApplicationSelections.CustomerApplicationInfo>((Func<CustomerApplicationSelections.CustomerApplicationInfo, bool>) (a =>
           {
             // Only programs that are in use and are real applications are listed. The one being
@@ -903,115 +903,115 @@ namespace Bureau.ExternalAppControl
             if (a.UsesApplication)
               return a.IsApplication;
             return false;
-          })).Select<CustomerApplicationSelections.CustomerApplicationInfo, XElement>((Func<CustomerApplicationSelections.CustomerApplicationInfo, XElement>) (a => new XElement((XName) "Application", new object[7]
+          })).Select<CustomerApplicationSelections.CustomerApplicationInfo, XElement>((Func<CustomerApplicationSelections.CustomerApplicationInfo, XElement>) (a => new XElement("Application", new object[7]
           {
-            (object) new XAttribute((XName) "Current", (object) (a.Application == applEnum)),
-            (object) new XElement((XName) "Application", (object) a.Application.ToString()),
-            (object) new XElement((XName) "ApplicationId", (object) ((short) a.Application).ToString()),
-            (object) new XElement((XName) "Path", (object) pathSettings.GetProgramPath(a.Application)),
-            (object) new XElement((XName) "ApplicationDirectory", (object) App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(customer.CustomerNo, a.Application)),
-            (object) new XElement((XName) "ApplicationBaseDirectory", (object) App.CurrentSession.DataDirectoryInfo.GetApplicationBaseDirectory(customer.CustomerNo, a.Application)),
-            (object) new XElement((XName) "ReadOnly", false)
+            (object) new XAttribute("Current", (object) (a.Application == applEnum)),
+            new XElement("Application", (object) a.Application.ToString()),
+            new XElement("ApplicationId", (object) ((short) a.Application).ToString()),
+            new XElement("Path", (object) pathSettings.GetProgramPath(a.Application)),
+            new XElement("ApplicationDirectory", (object) App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(customer.CustomerNo, a.Application)),
+            new XElement("ApplicationBaseDirectory", (object) App.CurrentSession.DataDirectoryInfo.GetApplicationBaseDirectory(customer.CustomerNo, a.Application)),
+            new XElement("ReadOnly", false)
           })))),
-        (object) new XElement((XName) "Customer", new object[]
+        new XElement("Customer", new object[]
           {
-                (object) new XElement((XName) "OnlineCompanyGuid", (object) customer.OnlineCompanyGuid),
-                (object) new XElement((XName) "CustomerId", (object) customer.CustomerId),
-                (object) new XElement((XName) "CustomerNo", (object) customer.CustomerNo),
-                (object) new XElement((XName) "OrgNo", (object) OrgNo.GetOrgNoForDisplay(customer.OrgNo)),
-                (object) new XElement((XName) "CompanyName", (object) customer.CompanyName),
-                (object) new XElement((XName) "FirstName", (object) customer.FirstName),
-                (object) new XElement((XName) "LastName", (object) customer.LastName),
-                (object) new XElement((XName) "Address", (object) customer.Address),
-                (object) new XElement((XName) "Address2", (object) customer.Address2),
-                (object) new XElement((XName) "ZipCode", (object) customer.ZipCode),
-                (object) new XElement((XName) "City", (object) customer.City),
-                (object) new XElement((XName) "Country", new object[]
+                new XElement("OnlineCompanyGuid", (object) customer.OnlineCompanyGuid),
+                new XElement("CustomerId", (object) customer.CustomerId),
+                new XElement("CustomerNo", (object) customer.CustomerNo),
+                new XElement("OrgNo", (object) OrgNo.GetOrgNoForDisplay(customer.OrgNo)),
+                new XElement("CompanyName", (object) customer.CompanyName),
+                new XElement("FirstName", (object) customer.FirstName),
+                new XElement("LastName", (object) customer.LastName),
+                new XElement("Address", (object) customer.Address),
+                new XElement("Address2", (object) customer.Address2),
+                new XElement("ZipCode", (object) customer.ZipCode),
+                new XElement("City", (object) customer.City),
+                new XElement("Country", new object[]
                 {
-            (object) new XElement((XName) "Code", (object) ExternalAppControl.GetXMLCountryCodeFromCountryId(customer.CountryId)),
-            (object) new XElement((XName) "Code3", (object) ExternalAppControl.GetXMLCountryCode3FromCountryId(customer.CountryId)),
-            (object) new XElement((XName) "Name", (object) ExternalAppControl.GetXMLCountryNativeFromCountryId(customer.CountryId)),
-            (object) new XElement((XName) "EnglishName", (object) ExternalAppControl.GetXMLCountryNameFromCountryId(customer.CountryId))
+            new XElement("Code", (object) ExternalAppControl.GetXMLCountryCodeFromCountryId(customer.CountryId)),
+            new XElement("Code3", (object) ExternalAppControl.GetXMLCountryCode3FromCountryId(customer.CountryId)),
+            new XElement("Name", (object) ExternalAppControl.GetXMLCountryNativeFromCountryId(customer.CountryId)),
+            new XElement("EnglishName", (object) ExternalAppControl.GetXMLCountryNameFromCountryId(customer.CountryId))
                 }),
-                (object) new XElement((XName) "VisitingAddress", (object) customer.VisitingAddress),
-                (object) new XElement((XName) "Phone", (object) customer.Phone),
-                (object) new XElement((XName) "Phone2", (object) customer.Phone2),
-                (object) new XElement((XName) "Fax", (object) customer.Fax),
-                (object) new XElement((XName) "Email", (object) customer.Email),
-                (object) new XElement((XName) "HomePage", (object) customer.HomePage),
-                (object) new XElement((XName) "CreditLimit", (object) customer.CreditLimit),
-                (object) new XElement((XName) "PG", (object) customer.PG),
-                (object) new XElement((XName) "BG", (object) customer.BG),
-                (object) new XElement((XName) "VAT", (object) customer.VAT),
-                (object) new XElement((XName) "EAN", (object) customer.EAN),
-                (object) new XElement((XName) "RSVMedia", (object) customer.RSVMedia.ToString()),
-                (object) new XElement((XName) "StocksA", (object) customer.StocksA),
-                (object) new XElement((XName) "StocksB", (object) customer.StocksB),
-                (object) new XElement((XName) "NomValueA", (object) customer.NomValueA),
-                (object) new XElement((XName) "NomValueB", (object) customer.NomValueB),
-                (object) new XElement((XName) "VotesA", (object) customer.VotesA),
-                (object) new XElement((XName) "VotesB", (object) customer.VotesB),
-                (object) new XElement((XName) "FemaleEmpl", (object) customer.FemaleEmpl),
-                (object) new XElement((XName) "MaleEmpl", (object) customer.MaleEmpl),
-                (object) new XElement((XName) "BoardSite", (object) customer.BoardSite),
-                (object) new XElement((XName) "DistrictCode", (object) customer.DistrictCode),
-                (object) new XElement((XName) "CivilStatus", (object) customer.CivilStatus.ToString()),
-                (object) new XElement((XName) "LineOfTrade", (object) customer.LineOfTrade?.LineOfTradeName),
-                (object) new XElement((XName) "Responsible", new object[3]
+                new XElement("VisitingAddress", (object) customer.VisitingAddress),
+                new XElement("Phone", (object) customer.Phone),
+                new XElement("Phone2", (object) customer.Phone2),
+                new XElement("Fax", (object) customer.Fax),
+                new XElement("Email", (object) customer.Email),
+                new XElement("HomePage", (object) customer.HomePage),
+                new XElement("CreditLimit", (object) customer.CreditLimit),
+                new XElement("PG", (object) customer.PG),
+                new XElement("BG", (object) customer.BG),
+                new XElement("VAT", (object) customer.VAT),
+                new XElement("EAN", (object) customer.EAN),
+                new XElement("RSVMedia", (object) customer.RSVMedia.ToString()),
+                new XElement("StocksA", (object) customer.StocksA),
+                new XElement("StocksB", (object) customer.StocksB),
+                new XElement("NomValueA", (object) customer.NomValueA),
+                new XElement("NomValueB", (object) customer.NomValueB),
+                new XElement("VotesA", (object) customer.VotesA),
+                new XElement("VotesB", (object) customer.VotesB),
+                new XElement("FemaleEmpl", (object) customer.FemaleEmpl),
+                new XElement("MaleEmpl", (object) customer.MaleEmpl),
+                new XElement("BoardSite", (object) customer.BoardSite),
+                new XElement("DistrictCode", (object) customer.DistrictCode),
+                new XElement("CivilStatus", (object) customer.CivilStatus.ToString()),
+                new XElement("LineOfTrade", (object) customer.LineOfTrade?.LineOfTradeName),
+                new XElement("Responsible", new object[3]
                 {
-            (object) new XElement((XName) "Signature", (object) customer.ResponsibleProgramUser.Signature),
-            (object) new XElement((XName) "FirstName", (object) customer.ResponsibleProgramUser.FirstName),
-            (object) new XElement((XName) "LastName", (object) customer.ResponsibleProgramUser.LastName)
+            new XElement("Signature", (object) customer.ResponsibleProgramUser.Signature),
+            new XElement("FirstName", (object) customer.ResponsibleProgramUser.FirstName),
+            new XElement("LastName", (object) customer.ResponsibleProgramUser.LastName)
                 }),
                 (object) spouseNode,
-                (object) new XElement((XName) "FiscalYears", (object) customer.FiscalYears.OrderBy<FiscalYear, DateTime>((Func<FiscalYear, DateTime>) (fy => fy.StartDate)).Select<FiscalYear, XElement>((Func<FiscalYear, XElement>) (fy => new XElement((XName) "FiscalYear", new object[2]
+                new XElement("FiscalYears", (object) customer.FiscalYears.OrderBy<FiscalYear, DateTime>((Func<FiscalYear, DateTime>) (fy => fy.StartDate)).Select<FiscalYear, XElement>((Func<FiscalYear, XElement>) (fy => new XElement("FiscalYear", new object[2]
                 {
-                  (object) new XElement((XName) "StartDate", (object) fy.StartDate),
-                  (object) new XElement((XName) "EndDate", (object) fy.EndDate)
+                  new XElement("StartDate", (object) fy.StartDate),
+                  new XElement("EndDate", (object) fy.EndDate)
                 })))),
-                (object) new XElement((XName) "Contacts", (object) customer.CustomerPersons.Select<CustomerPerson, XElement>((Func<CustomerPerson, XElement>) (cp => new XElement((XName) "Contact", new object[]
+                new XElement("Contacts", (object) customer.CustomerPersons.Select<CustomerPerson, XElement>((Func<CustomerPerson, XElement>) (cp => new XElement("Contact", new object[]
                 {
-                  (object) new XElement((XName) "FirstName", (object) cp.FirstName),
-                  (object) new XElement((XName) "LastName", (object) cp.LastName),
-                  (object) new XElement((XName) "PersonalNo", (object) OrgNo.GetOrgNoForDisplay(cp.PersonalNo)),
-                  (object) new XElement((XName) "Address", (object) cp.Address),
-                  (object) new XElement((XName) "Address2", (object) cp.Address2),
-                  (object) new XElement((XName) "ZipCode", (object) cp.ZipCode),
-                  (object) new XElement((XName) "City", (object) cp.City),
-                  (object) new XElement((XName) "Country", new object[]
+                  new XElement("FirstName", (object) cp.FirstName),
+                  new XElement("LastName", (object) cp.LastName),
+                  new XElement("PersonalNo", (object) OrgNo.GetOrgNoForDisplay(cp.PersonalNo)),
+                  new XElement("Address", (object) cp.Address),
+                  new XElement("Address2", (object) cp.Address2),
+                  new XElement("ZipCode", (object) cp.ZipCode),
+                  new XElement("City", (object) cp.City),
+                  new XElement("Country", new object[]
                   {
-                    (object) new XElement((XName) "Code", (object) ExternalAppControl.GetXMLCountryCodeFromCountryId(cp.CountryId)),
-                    (object) new XElement((XName) "Code3", (object) ExternalAppControl.GetXMLCountryCode3FromCountryId(cp.CountryId)),
-                    (object) new XElement((XName) "Name", (object) ExternalAppControl.GetXMLCountryNativeFromCountryId(cp.CountryId)),
-                    (object) new XElement((XName) "EnglishName", (object) ExternalAppControl.GetXMLCountryNameFromCountryId(cp.CountryId))
+                    new XElement("Code", (object) ExternalAppControl.GetXMLCountryCodeFromCountryId(cp.CountryId)),
+                    new XElement("Code3", (object) ExternalAppControl.GetXMLCountryCode3FromCountryId(cp.CountryId)),
+                    new XElement("Name", (object) ExternalAppControl.GetXMLCountryNativeFromCountryId(cp.CountryId)),
+                    new XElement("EnglishName", (object) ExternalAppControl.GetXMLCountryNameFromCountryId(cp.CountryId))
                   }),
-                  (object) new XElement((XName) "Phone", (object) cp.Phone),
-                  (object) new XElement((XName) "Phone2", (object) cp.Phone2),
-                  (object) new XElement((XName) "PhoneMobile", (object) cp.PhoneMobile),
-                  (object) new XElement((XName) "Fax", (object) cp.Fax),
-                  (object) new XElement((XName) "Email", (object) cp.Email),
-                  (object) new XElement((XName) "Email2", (object) cp.Email2),
-                  (object) new XElement((XName) "StocksA", (object) cp.StocksA),
-                  (object) new XElement((XName) "StocksB", (object) cp.StocksB),
-                  (object) new XElement((XName) "Votes", (object) cp.Votes),
-                  (object) new XElement((XName) "Authorized2Sign", (object) cp.Authorized2Sign),
-                  (object) new XElement((XName) "CompanyOwner", (object) cp.CompanyOwner),
-                  (object) new XElement((XName) "CEO", (object) cp.CEO),
-                  (object) new XElement((XName) "ViceCEO", (object) cp.ViceCEO),
-                  (object) new XElement((XName) "FinanceManager", (object) cp.FinanceManager),
-                  (object) new XElement((XName) "MainContact", (object) cp.Contact),
-                  (object) new XElement((XName) "Post", (object) cp.Post.ToString())
+                  new XElement("Phone", (object) cp.Phone),
+                  new XElement("Phone2", (object) cp.Phone2),
+                  new XElement("PhoneMobile", (object) cp.PhoneMobile),
+                  new XElement("Fax", (object) cp.Fax),
+                  new XElement("Email", (object) cp.Email),
+                  new XElement("Email2", (object) cp.Email2),
+                  new XElement("StocksA", (object) cp.StocksA),
+                  new XElement("StocksB", (object) cp.StocksB),
+                  new XElement("Votes", (object) cp.Votes),
+                  new XElement("Authorized2Sign", (object) cp.Authorized2Sign),
+                  new XElement("CompanyOwner", (object) cp.CompanyOwner),
+                  new XElement("CEO", (object) cp.CEO),
+                  new XElement("ViceCEO", (object) cp.ViceCEO),
+                  new XElement("FinanceManager", (object) cp.FinanceManager),
+                  new XElement("MainContact", (object) cp.Contact),
+                  new XElement("Post", (object) cp.Post.ToString())
                 })))),
-                (object) new XElement((XName) "CompanyStructure", new object[2]
+                new XElement("CompanyStructure", new object[2]
                 {
-                  (object) customerList.Where<Customer>((Func<Customer, bool>) (rc => rc.OrgNo == customer.MotherOrgNo)).Select<Customer, XElement>((Func<Customer, XElement>) (rc => new XElement((XName) "ParentCompany", new object[6]
+                  (object) customerList.Where<Customer>((Func<Customer, bool>) (rc => rc.OrgNo == customer.MotherOrgNo)).Select<Customer, XElement>((Func<Customer, XElement>) (rc => new XElement("ParentCompany", new object[6]
                   {
-                    (object) new XElement((XName) "OrgNo", (object) OrgNo.GetOrgNoForDisplay(rc.OrgNo)),
-                    (object) new XElement((XName) "CompanyName", (object) rc.CompanyName),
-                    (object) new XElement((XName) "FirstName", (object) rc.FirstName),
-                    (object) new XElement((XName) "LastName", (object) rc.LastName),
-                    (object) new XElement((XName) "CustomerType", (object) rc.CustomerType.ToString()),
-                    (object) new XElement((XName) "CivilStatus", (object) rc.CivilStatus.ToString())
+                    new XElement("OrgNo", (object) OrgNo.GetOrgNoForDisplay(rc.OrgNo)),
+                    new XElement("CompanyName", (object) rc.CompanyName),
+                    new XElement("FirstName", (object) rc.FirstName),
+                    new XElement("LastName", (object) rc.LastName),
+                    new XElement("CustomerType", (object) rc.CustomerType.ToString()),
+                    new XElement("CivilStatus", (object) rc.CivilStatus.ToString())
                   }))),
                   (object) ExternalAppControl.AddSubsidiaries(customer, customerList)
                 })
@@ -1026,14 +1026,14 @@ namespace Bureau.ExternalAppControl
         /// </summary>
         private static XElement AddSubsidiaries(Customer customer, List<Customer> relatedCustomerList)
         {
-            return new XElement((XName)"Subsidiaries", (object)relatedCustomerList.Where<Customer>((Func<Customer, bool>)(rc => rc.OrgNo != customer.MotherOrgNo)).Select<Customer, XElement>((Func<Customer, XElement>)(rc => new XElement((XName)"Subsidiary", new object[7]
+            return new XElement("Subsidiaries", (object)relatedCustomerList.Where<Customer>((Func<Customer, bool>)(rc => rc.OrgNo != customer.MotherOrgNo)).Select<Customer, XElement>((Func<Customer, XElement>)(rc => new XElement("Subsidiary", new object[7]
             {
-        (object) new XElement((XName) "OrgNo", (object) OrgNo.GetOrgNoForDisplay(rc.OrgNo)),
-        (object) new XElement((XName) "CompanyName", (object) rc.CompanyName),
-        (object) new XElement((XName) "FirstName", (object) rc.FirstName),
-        (object) new XElement((XName) "LastName", (object) rc.LastName),
-        (object) new XElement((XName) "CustomerType", (object) rc.CustomerType.ToString()),
-        (object) new XElement((XName) "CivilStatus", (object) rc.CivilStatus.ToString()),
+        new XElement("OrgNo", (object) OrgNo.GetOrgNoForDisplay(rc.OrgNo)),
+        new XElement("CompanyName", (object) rc.CompanyName),
+        new XElement("FirstName", (object) rc.FirstName),
+        new XElement("LastName", (object) rc.LastName),
+        new XElement("CustomerType", (object) rc.CustomerType.ToString()),
+        new XElement("CivilStatus", (object) rc.CivilStatus.ToString()),
         (object) ExternalAppControl.AddSubsidiaries(rc, App.BureauServerAPI.Customers.GetCustomerStructureList(rc.MotherOrgNo, rc.OrgNo))
             }))));
         }
