@@ -72,17 +72,17 @@ namespace Bureau.ExternalAppControl
                 Trace.Write("Error executing command: " + methodName);
                 // Unknown is only left in place if neither the dll call nor the catch set a
                 // status, so this branch adds "Okänt fel" to the text.
-                if (externalAppOperationStatus.CommandResult.Equals((object)ExecuteCommandResultEnum.Unknown))
+                if (externalAppOperationStatus.CommandResult.Equals(ExecuteCommandResultEnum.Unknown))
                 {
                     if (customer != null)
-                        Message.Error(string.Format("Det går inte att utföra kommandot i {3} för {0} ({1}). Okänt fel. \r\n\r\nFöljande har inträffat: {2}", (object)customer.DisplayName, (object)customer.CustomerNo, (object)externalAppOperationStatus.ErrorText, (object)applicationName));
+                        Message.Error(string.Format("Det går inte att utföra kommandot i {3} för {0} ({1}). Okänt fel. \r\n\r\nFöljande har inträffat: {2}", customer.DisplayName, customer.CustomerNo, externalAppOperationStatus.ErrorText, applicationName));
                     else
-                        Message.Error(string.Format("Det går inte att utföra kommandot i {0}. Okänt fel. \r\n\r\nFöljande har inträffat: {1}", (object)applicationName, (object)externalAppOperationStatus.ErrorText));
+                        Message.Error(string.Format("Det går inte att utföra kommandot i {0}. Okänt fel. \r\n\r\nFöljande har inträffat: {1}", applicationName, externalAppOperationStatus.ErrorText));
                 }
                 else if (customer != null)
-                    Message.Error(string.Format("Det går inte att utföra kommandot i {3} för {0} ({1}).\r\n\r\nFöljande har inträffat: {2}", (object)customer.DisplayName, (object)customer.CustomerNo, (object)externalAppOperationStatus.ErrorText, (object)applicationName));
+                    Message.Error(string.Format("Det går inte att utföra kommandot i {3} för {0} ({1}).\r\n\r\nFöljande har inträffat: {2}", customer.DisplayName, customer.CustomerNo, externalAppOperationStatus.ErrorText, applicationName));
                 else
-                    Message.Error(string.Format("Det går inte att utföra kommandot i {0}.\r\n\r\nFöljande har inträffat: {1}", (object)applicationName, (object)externalAppOperationStatus.ErrorText));
+                    Message.Error(string.Format("Det går inte att utföra kommandot i {0}.\r\n\r\nFöljande har inträffat: {1}", applicationName, externalAppOperationStatus.ErrorText));
             }
             return externalAppOperationStatus;
         }
@@ -126,7 +126,7 @@ namespace Bureau.ExternalAppControl
                     }
                     catch (Exception ex)
                     {
-                        Trace.ExceptionWrite(string.Format("Undantagsfel vid anrop av {0} i {1}.", (object)methodName, (object)dllFileName), ex);
+                        Trace.ExceptionWrite(string.Format("Undantagsfel vid anrop av {0} i {1}.", methodName, dllFileName), ex);
                         return new ExternalAppControl.ExternalAppOperationStatus(ExecuteCommandResultEnum.Error, "Fel vid anrop av program.");
                     }
                     try
@@ -146,16 +146,16 @@ namespace Bureau.ExternalAppControl
                             if (!xmlValue.IsEmptyTrimEnd())
                             {
                                 if (customer != null)
-                                    Trace.Write(string.Format("Appl: {1}. Method: {0}. Customer: {2} ({3}). LogMessage: '{4}'", (object)methodName, (object)applEnum.ToString(), (object)customer.CustomerNo, (object)customer.CustomerId, (object)xmlValue));
+                                    Trace.Write(string.Format("Appl: {1}. Method: {0}. Customer: {2} ({3}). LogMessage: '{4}'", methodName, applEnum.ToString(), customer.CustomerNo, customer.CustomerId, xmlValue));
                                 else
-                                    Trace.Write(string.Format("Appl: {1}. Method: {0}. LogMessage: '{2}'", (object)methodName, (object)applEnum.ToString(), (object)xmlValue));
+                                    Trace.Write(string.Format("Appl: {1}. Method: {0}. LogMessage: '{2}'", methodName, applEnum.ToString(), xmlValue));
                             }
                             // This result is shown to the user here and then returned.
                             // ExecuteCommand shows a second message for it as well, since it is
                             // neither Ok nor UserAbort.
                             if (commandResult == ExecuteCommandResultEnum.ParameterError)
                             {
-                                Message.Error(string.Format("Anropet till {0} misslyckades. Kontakta Ralverel support.", (object)CustomerApplicationSelections.CustomerApplicationInfo.GetGalbemexApplicationName(applEnum)));
+                                Message.Error(string.Format("Anropet till {0} misslyckades. Kontakta Ralverel support.", CustomerApplicationSelections.CustomerApplicationInfo.GetGalbemexApplicationName(applEnum)));
                                 return new ExternalAppControl.ExternalAppOperationStatus(commandResult, string.Empty);
                             }
                             // Connection details are only stored when the plugin reported more
@@ -190,8 +190,8 @@ namespace Bureau.ExternalAppControl
                     // outer catch.
                     XElement parametersElement = xmlCommand.Element("RootNode").Element("Parameters");
                     XElement loginDataElement = parametersElement.Element("LoginData");
-                    loginDataElement.SetElementValue("UserName", (object)userName);
-                    loginDataElement.SetElementValue("Password", (object)password);
+                    loginDataElement.SetElementValue("UserName", userName);
+                    loginDataElement.SetElementValue("Password", password);
                 }
                 string detailedText = string.Empty;
                 if (!errorText.IsEmpty())
@@ -269,7 +269,7 @@ namespace Bureau.ExternalAppControl
                         OpStatus opStatus = App.BureauServerAPI.CustomerApplicationsData.Insert(customerApplicationsData, out newId);
                         if (!opStatus.IsOK)
                         {
-                            Trace.Write(string.Format("Could not insert {0}(1)(2)'s connectInfo to ({3})", (object)customerApplicationsData.Customer.DisplayName, (object)customerApplicationsData.Customer.CustomerId, (object)customerApplicationsData.Customer.DisplayOrgNo, (object)customerApplicationsData.ApplicationData) + "Errorcode:" + opStatus.ErrorCode.ToString() + "\n CompleteMessage:" + opStatus.ErrorText + opStatus.OpCompletedMessage);
+                            Trace.Write(string.Format("Could not insert {0}(1)(2)'s connectInfo to ({3})", customerApplicationsData.Customer.DisplayName, customerApplicationsData.Customer.CustomerId, customerApplicationsData.Customer.DisplayOrgNo, customerApplicationsData.ApplicationData) + "Errorcode:" + opStatus.ErrorCode.ToString() + "\n CompleteMessage:" + opStatus.ErrorText + opStatus.OpCompletedMessage);
                             Message.Error("Fel vi databasanrop");
                         }
                     }
@@ -282,7 +282,7 @@ namespace Bureau.ExternalAppControl
                         OpStatus opStatus = App.BureauServerAPI.CustomerApplicationsData.Update(customerApplicationsData);
                         if (!opStatus.IsOK)
                         {
-                            Trace.Write(string.Format("Could not update {0}(1)(2)'s connectInfo({3}) to ({4})", (object)customerApplicationsData.Customer.DisplayName, (object)customerApplicationsData.Customer.CustomerId, (object)customerApplicationsData.Customer.DisplayOrgNo, (object)applicationData, (object)customerApplicationsData.ApplicationData) + "Errorcode:" + opStatus.ErrorCode.ToString() + "\n CompleteMessage:" + opStatus.ErrorText + opStatus.OpCompletedMessage);
+                            Trace.Write(string.Format("Could not update {0}(1)(2)'s connectInfo({3}) to ({4})", customerApplicationsData.Customer.DisplayName, customerApplicationsData.Customer.CustomerId, customerApplicationsData.Customer.DisplayOrgNo, applicationData, customerApplicationsData.ApplicationData) + "Errorcode:" + opStatus.ErrorCode.ToString() + "\n CompleteMessage:" + opStatus.ErrorText + opStatus.OpCompletedMessage);
                             Message.Error("Fel vi databasanrop");
                         }
                     }
@@ -347,7 +347,7 @@ namespace Bureau.ExternalAppControl
             }
             // Ok when no record is required or one exists. Otherwise a DatabaseNotFoundError with
             // a text naming the program.
-            return !errorIfNotExists || customerApplicationData.ApplicationData != null ? new ExternalAppControl.ExternalAppOperationStatus(ExecuteCommandResultEnum.Ok, string.Empty) : new ExternalAppControl.ExternalAppOperationStatus(ExecuteCommandResultEnum.DatabaseNotFoundError, string.Format("Det finns inget företag upplagt i {0} för kunden.", (object)CustomerApplicationSelections.CustomerApplicationInfo.GetGalbemexApplicationName(applEnum)));
+            return !errorIfNotExists || customerApplicationData.ApplicationData != null ? new ExternalAppControl.ExternalAppOperationStatus(ExecuteCommandResultEnum.Ok, string.Empty) : new ExternalAppControl.ExternalAppOperationStatus(ExecuteCommandResultEnum.DatabaseNotFoundError, string.Format("Det finns inget företag upplagt i {0} för kunden.", CustomerApplicationSelections.CustomerApplicationInfo.GetGalbemexApplicationName(applEnum)));
         }
 
         /// <summary>
@@ -396,7 +396,7 @@ namespace Bureau.ExternalAppControl
             ExternalAppControl.ExternalAppOperationStatus applicationData = ExternalAppControl.GetCustomerApplicationData(applEnum, customer, true, out customerApplicationData);
             if (!applicationData.IsOperationOK)
                 return applicationData;
-            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("BackupCompany", new XElement("FilePath", (object)filePath)));
+            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("BackupCompany", new XElement("FilePath", filePath)));
             return ExternalAppControl.ExecuteCommand(applEnum, customer, "BackupCompany", xmlParam, out xmlResult);
         }
 
@@ -409,7 +409,7 @@ namespace Bureau.ExternalAppControl
         public static ExternalAppControl.ExternalAppOperationStatus GetBackupInfo(ApplEnum applEnum, string backupFilePath, out ExternalAppControl.BackupInfo backupInfo)
         {
             XElement xmlResult;
-            XDocument xmlParam = ExternalAppControl.GetXMLParam((CustomerApplicationData)null, new XElement("GetBackupInfo", new XElement("FilePath", (object)backupFilePath)));
+            XDocument xmlParam = ExternalAppControl.GetXMLParam((CustomerApplicationData)null, new XElement("GetBackupInfo", new XElement("FilePath", backupFilePath)));
             ExternalAppControl.ExternalAppOperationStatus externalAppOperationStatus = ExternalAppControl.ExecuteCommand(applEnum, (Customer)null, "GetBackupInfo", xmlParam, out xmlResult);
             backupInfo = new ExternalAppControl.BackupInfo();
             try
@@ -457,7 +457,7 @@ namespace Bureau.ExternalAppControl
             ExternalAppControl.ExternalAppOperationStatus applicationData = ExternalAppControl.GetCustomerApplicationData(applEnum, customer, false, out customerApplicationData);
             if (!applicationData.IsOperationOK)
                 return applicationData;
-            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("RestoreCompanyBackup", new XElement("FilePath", (object)filePath)));
+            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("RestoreCompanyBackup", new XElement("FilePath", filePath)));
             return ExternalAppControl.ExecuteCommand(applEnum, customer, "RestoreCompanyBackup", xmlParam, out xmlResult);
         }
 
@@ -493,7 +493,7 @@ namespace Bureau.ExternalAppControl
             string applicationDirectory = App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(customerApplicationData.Customer.CustomerNo, customerApplicationData.Application);
             if (applicationDirectory.IsEmpty())
                 Trace.Write("Empty Path in ApplicationDataToFile. Customer: " + customerApplicationData.Customer.CustomerNo);
-            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("ApplicationDataToFile", new XElement("Path", (object)applicationDirectory)));
+            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("ApplicationDataToFile", new XElement("Path", applicationDirectory)));
             return ExternalAppControl.ExecuteCommand(customerApplicationData.Application, customerApplicationData.Customer, "ApplicationDataToFile", xmlParam, out xmlResult);
         }
 
@@ -517,8 +517,8 @@ namespace Bureau.ExternalAppControl
             }
             XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("FileToApplicationData", new object[2]
             {
-        new XElement("Path", (object) applicationDirectory),
-        new XElement("OldDataPath", (object) oldDataPath)
+        new XElement("Path", applicationDirectory),
+        new XElement("OldDataPath", oldDataPath)
             }));
             return ExternalAppControl.ExecuteCommand(customerApplicationData.Application, customerApplicationData.Customer, "FileToApplicationData", xmlParam, out xmlResult);
         }
@@ -584,7 +584,7 @@ namespace Bureau.ExternalAppControl
             // several aborts before the plugin is called.
             if (fromCustomerNo.Count != 1)
             {
-                Trace.Write(string.Format("CheckInOut::Can find customer {0} in database.", (object)customerApplicationData.Customer.CustomerNo));
+                Trace.Write(string.Format("CheckInOut::Can find customer {0} in database.", customerApplicationData.Customer.CustomerNo));
                 return new ExternalAppControl.ExternalAppOperationStatus(ExecuteCommandResultEnum.Error, "Uppdateringen av den lokala kunden misslyckades.");
             }
             Customer localCustomer = fromCustomerNo[0];
@@ -686,7 +686,7 @@ namespace Bureau.ExternalAppControl
         {
             XElement xmlResult;
             string applicationDirectory = App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(customerApplicationData.Customer.CustomerNo, customerApplicationData.Application);
-            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("CleanTempApplicationData", new XElement("Path", (object)applicationDirectory)));
+            XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("CleanTempApplicationData", new XElement("Path", applicationDirectory)));
             return ExternalAppControl.ExecuteCommand(customerApplicationData.Application, customerApplicationData.Customer, "CleanTempApplicationData", xmlParam, out xmlResult);
         }
 
@@ -704,8 +704,8 @@ namespace Bureau.ExternalAppControl
             XDocument xmlParam = ExternalAppControl.GetXMLParam(customerApplicationData, new XElement("GetSieFile", new object[3]
             {
         new XElement("Type", (object) 4),
-        new XElement("Date", (object) dateTime.ToShortDateString()),
-        new XElement("FilePath", (object) filePath)
+        new XElement("Date", dateTime.ToShortDateString()),
+        new XElement("FilePath", filePath)
             }));
             return ExternalAppControl.ExecuteCommand(applEnum, customer, "GetSieFile", xmlParam, out xmlResult);
         }
@@ -809,18 +809,18 @@ namespace Bureau.ExternalAppControl
                     ProgramUser programUser = App.BureauServerAPI.ProgramUsers.Get(mission.Responsible.ProgramUserId);
                     xelement = new XElement("Mission", new object[3]
                     {
-            new XElement("Name", (object) missionEnum.ToString()),
-            new XElement("HasMission", (object) mission.HasMission),
+            new XElement("Name", missionEnum.ToString()),
+            new XElement("HasMission", mission.HasMission),
             new XElement("Responsible", new object[2]
             {
-              new XElement("FirstName", (object) programUser?.FirstName),
-              new XElement("LastName", (object) programUser?.LastName)
+              new XElement("FirstName", programUser?.FirstName),
+              new XElement("LastName", programUser?.LastName)
             })
                     });
                     xelement.Add(new XElement("CurrentProgramUser", new object[2]
                     {
-            new XElement("IsResponsible", (object) responsible),
-            new XElement("IsParticipant", (object) participant)
+            new XElement("IsResponsible", responsible),
+            new XElement("IsParticipant", participant)
                     }));
                 }
             }
@@ -842,22 +842,22 @@ namespace Bureau.ExternalAppControl
                     Customer partner = partners[0];
                     xelement = new XElement("Spouse", new object[9]
                     {
-            new XElement("PersonalNo", (object) OrgNo.GetOrgNoForDisplay(partner.OrgNo)),
-            new XElement("CustomerNo", (object) partner.CustomerNo),
-            new XElement("FirstName", (object) partner.FirstName),
-            new XElement("LastName", (object) partner.LastName),
-            new XElement("Phone", (object) partner.Phone),
-            new XElement("Phone2", (object) partner.Phone2),
-            new XElement("PhoneMobile", (object) partner.PhoneMobile),
-            new XElement("Email", (object) partner.Email),
-            new XElement("RSVMedia", (object) partner.RSVMedia.ToString())
+            new XElement("PersonalNo", OrgNo.GetOrgNoForDisplay(partner.OrgNo)),
+            new XElement("CustomerNo", partner.CustomerNo),
+            new XElement("FirstName", partner.FirstName),
+            new XElement("LastName", partner.LastName),
+            new XElement("Phone", partner.Phone),
+            new XElement("Phone2", partner.Phone2),
+            new XElement("PhoneMobile", partner.PhoneMobile),
+            new XElement("Email", partner.Email),
+            new XElement("RSVMedia", partner.RSVMedia.ToString())
                     });
                     // Points to the customer's own Inkomstdeklaration base directory, not the
                     // spouse's.
-                    xelement.Add(new XElement("TaxAppDirectory", (object)App.CurrentSession.DataDirectoryInfo.GetApplicationBaseDirectory(customer.CustomerNo, ApplEnum.Skatt)));
+                    xelement.Add(new XElement("TaxAppDirectory", App.CurrentSession.DataDirectoryInfo.GetApplicationBaseDirectory(customer.CustomerNo, ApplEnum.Skatt)));
                 }
                 else
-                    xelement = new XElement("Spouse", new XElement("PersonalNo", (object)OrgNo.GetOrgNoForDisplay(customer.SpousePNo)));
+                    xelement = new XElement("Spouse", new XElement("PersonalNo", OrgNo.GetOrgNoForDisplay(customer.SpousePNo)));
             }
             return xelement;
         }
@@ -894,9 +894,9 @@ namespace Bureau.ExternalAppControl
             XElement missionInfoNode = ExternalAppControl.GetMissionInfoNode(customer, applEnum, isResponsible, isParticipant);
             return new XElement("OpenApplication", new object[]
             {
-        new XElement("Missions", (object) missionInfoNode),
+        new XElement("Missions", missionInfoNode),
         new XElement("Applications",
-          (object) customer.ApplicationSelections.Applications.Where<CustomerApplicationSelections.CustomerApplicationInfo>((Func<CustomerApplicationSelections.CustomerApplicationInfo, bool>) (a =>
+          customer.ApplicationSelections.Applications.Where<CustomerApplicationSelections.CustomerApplicationInfo>((Func<CustomerApplicationSelections.CustomerApplicationInfo, bool>) (a =>
           {
             // Only programs that are in use and are real applications are listed. The one being
             // opened is flagged Current="true".
@@ -905,115 +905,115 @@ namespace Bureau.ExternalAppControl
             return false;
           })).Select<CustomerApplicationSelections.CustomerApplicationInfo, XElement>((Func<CustomerApplicationSelections.CustomerApplicationInfo, XElement>) (a => new XElement("Application", new object[7]
           {
-            (object) new XAttribute("Current", (object) (a.Application == applEnum)),
-            new XElement("Application", (object) a.Application.ToString()),
+            new XAttribute("Current", (object) (a.Application == applEnum)),
+            new XElement("Application", a.Application.ToString()),
             new XElement("ApplicationId", (object) ((short) a.Application).ToString()),
-            new XElement("Path", (object) pathSettings.GetProgramPath(a.Application)),
-            new XElement("ApplicationDirectory", (object) App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(customer.CustomerNo, a.Application)),
-            new XElement("ApplicationBaseDirectory", (object) App.CurrentSession.DataDirectoryInfo.GetApplicationBaseDirectory(customer.CustomerNo, a.Application)),
+            new XElement("Path", pathSettings.GetProgramPath(a.Application)),
+            new XElement("ApplicationDirectory", App.CurrentSession.DataDirectoryInfo.GetApplicationDirectory(customer.CustomerNo, a.Application)),
+            new XElement("ApplicationBaseDirectory", App.CurrentSession.DataDirectoryInfo.GetApplicationBaseDirectory(customer.CustomerNo, a.Application)),
             new XElement("ReadOnly", false)
           })))),
         new XElement("Customer", new object[]
           {
-                new XElement("OnlineCompanyGuid", (object) customer.OnlineCompanyGuid),
-                new XElement("CustomerId", (object) customer.CustomerId),
-                new XElement("CustomerNo", (object) customer.CustomerNo),
-                new XElement("OrgNo", (object) OrgNo.GetOrgNoForDisplay(customer.OrgNo)),
-                new XElement("CompanyName", (object) customer.CompanyName),
-                new XElement("FirstName", (object) customer.FirstName),
-                new XElement("LastName", (object) customer.LastName),
-                new XElement("Address", (object) customer.Address),
-                new XElement("Address2", (object) customer.Address2),
-                new XElement("ZipCode", (object) customer.ZipCode),
-                new XElement("City", (object) customer.City),
+                new XElement("OnlineCompanyGuid", customer.OnlineCompanyGuid),
+                new XElement("CustomerId", customer.CustomerId),
+                new XElement("CustomerNo", customer.CustomerNo),
+                new XElement("OrgNo", OrgNo.GetOrgNoForDisplay(customer.OrgNo)),
+                new XElement("CompanyName", customer.CompanyName),
+                new XElement("FirstName", customer.FirstName),
+                new XElement("LastName", customer.LastName),
+                new XElement("Address", customer.Address),
+                new XElement("Address2", customer.Address2),
+                new XElement("ZipCode", customer.ZipCode),
+                new XElement("City", customer.City),
                 new XElement("Country", new object[]
                 {
-            new XElement("Code", (object) ExternalAppControl.GetXMLCountryCodeFromCountryId(customer.CountryId)),
-            new XElement("Code3", (object) ExternalAppControl.GetXMLCountryCode3FromCountryId(customer.CountryId)),
-            new XElement("Name", (object) ExternalAppControl.GetXMLCountryNativeFromCountryId(customer.CountryId)),
-            new XElement("EnglishName", (object) ExternalAppControl.GetXMLCountryNameFromCountryId(customer.CountryId))
+            new XElement("Code", ExternalAppControl.GetXMLCountryCodeFromCountryId(customer.CountryId)),
+            new XElement("Code3", ExternalAppControl.GetXMLCountryCode3FromCountryId(customer.CountryId)),
+            new XElement("Name", ExternalAppControl.GetXMLCountryNativeFromCountryId(customer.CountryId)),
+            new XElement("EnglishName", ExternalAppControl.GetXMLCountryNameFromCountryId(customer.CountryId))
                 }),
-                new XElement("VisitingAddress", (object) customer.VisitingAddress),
-                new XElement("Phone", (object) customer.Phone),
-                new XElement("Phone2", (object) customer.Phone2),
-                new XElement("Fax", (object) customer.Fax),
-                new XElement("Email", (object) customer.Email),
-                new XElement("HomePage", (object) customer.HomePage),
-                new XElement("CreditLimit", (object) customer.CreditLimit),
-                new XElement("PG", (object) customer.PG),
-                new XElement("BG", (object) customer.BG),
-                new XElement("VAT", (object) customer.VAT),
-                new XElement("EAN", (object) customer.EAN),
-                new XElement("RSVMedia", (object) customer.RSVMedia.ToString()),
-                new XElement("StocksA", (object) customer.StocksA),
-                new XElement("StocksB", (object) customer.StocksB),
-                new XElement("NomValueA", (object) customer.NomValueA),
-                new XElement("NomValueB", (object) customer.NomValueB),
-                new XElement("VotesA", (object) customer.VotesA),
-                new XElement("VotesB", (object) customer.VotesB),
-                new XElement("FemaleEmpl", (object) customer.FemaleEmpl),
-                new XElement("MaleEmpl", (object) customer.MaleEmpl),
-                new XElement("BoardSite", (object) customer.BoardSite),
-                new XElement("DistrictCode", (object) customer.DistrictCode),
-                new XElement("CivilStatus", (object) customer.CivilStatus.ToString()),
-                new XElement("LineOfTrade", (object) customer.LineOfTrade?.LineOfTradeName),
+                new XElement("VisitingAddress", customer.VisitingAddress),
+                new XElement("Phone", customer.Phone),
+                new XElement("Phone2", customer.Phone2),
+                new XElement("Fax", customer.Fax),
+                new XElement("Email", customer.Email),
+                new XElement("HomePage", customer.HomePage),
+                new XElement("CreditLimit", customer.CreditLimit),
+                new XElement("PG", customer.PG),
+                new XElement("BG", customer.BG),
+                new XElement("VAT", customer.VAT),
+                new XElement("EAN", customer.EAN),
+                new XElement("RSVMedia", customer.RSVMedia.ToString()),
+                new XElement("StocksA", customer.StocksA),
+                new XElement("StocksB", customer.StocksB),
+                new XElement("NomValueA", customer.NomValueA),
+                new XElement("NomValueB", customer.NomValueB),
+                new XElement("VotesA", customer.VotesA),
+                new XElement("VotesB", customer.VotesB),
+                new XElement("FemaleEmpl", customer.FemaleEmpl),
+                new XElement("MaleEmpl", customer.MaleEmpl),
+                new XElement("BoardSite", customer.BoardSite),
+                new XElement("DistrictCode", customer.DistrictCode),
+                new XElement("CivilStatus", customer.CivilStatus.ToString()),
+                new XElement("LineOfTrade", customer.LineOfTrade?.LineOfTradeName),
                 new XElement("Responsible", new object[3]
                 {
-            new XElement("Signature", (object) customer.ResponsibleProgramUser.Signature),
-            new XElement("FirstName", (object) customer.ResponsibleProgramUser.FirstName),
-            new XElement("LastName", (object) customer.ResponsibleProgramUser.LastName)
+            new XElement("Signature", customer.ResponsibleProgramUser.Signature),
+            new XElement("FirstName", customer.ResponsibleProgramUser.FirstName),
+            new XElement("LastName", customer.ResponsibleProgramUser.LastName)
                 }),
-                (object) spouseNode,
-                new XElement("FiscalYears", (object) customer.FiscalYears.OrderBy<FiscalYear, DateTime>((Func<FiscalYear, DateTime>) (fy => fy.StartDate)).Select<FiscalYear, XElement>((Func<FiscalYear, XElement>) (fy => new XElement("FiscalYear", new object[2]
+                spouseNode,
+                new XElement("FiscalYears", customer.FiscalYears.OrderBy<FiscalYear, DateTime>((Func<FiscalYear, DateTime>) (fy => fy.StartDate)).Select<FiscalYear, XElement>((Func<FiscalYear, XElement>) (fy => new XElement("FiscalYear", new object[2]
                 {
-                  new XElement("StartDate", (object) fy.StartDate),
-                  new XElement("EndDate", (object) fy.EndDate)
+                  new XElement("StartDate", fy.StartDate),
+                  new XElement("EndDate", fy.EndDate)
                 })))),
-                new XElement("Contacts", (object) customer.CustomerPersons.Select<CustomerPerson, XElement>((Func<CustomerPerson, XElement>) (cp => new XElement("Contact", new object[]
+                new XElement("Contacts", customer.CustomerPersons.Select<CustomerPerson, XElement>((Func<CustomerPerson, XElement>) (cp => new XElement("Contact", new object[]
                 {
-                  new XElement("FirstName", (object) cp.FirstName),
-                  new XElement("LastName", (object) cp.LastName),
-                  new XElement("PersonalNo", (object) OrgNo.GetOrgNoForDisplay(cp.PersonalNo)),
-                  new XElement("Address", (object) cp.Address),
-                  new XElement("Address2", (object) cp.Address2),
-                  new XElement("ZipCode", (object) cp.ZipCode),
-                  new XElement("City", (object) cp.City),
+                  new XElement("FirstName", cp.FirstName),
+                  new XElement("LastName", cp.LastName),
+                  new XElement("PersonalNo", OrgNo.GetOrgNoForDisplay(cp.PersonalNo)),
+                  new XElement("Address", cp.Address),
+                  new XElement("Address2", cp.Address2),
+                  new XElement("ZipCode", cp.ZipCode),
+                  new XElement("City", cp.City),
                   new XElement("Country", new object[]
                   {
-                    new XElement("Code", (object) ExternalAppControl.GetXMLCountryCodeFromCountryId(cp.CountryId)),
-                    new XElement("Code3", (object) ExternalAppControl.GetXMLCountryCode3FromCountryId(cp.CountryId)),
-                    new XElement("Name", (object) ExternalAppControl.GetXMLCountryNativeFromCountryId(cp.CountryId)),
-                    new XElement("EnglishName", (object) ExternalAppControl.GetXMLCountryNameFromCountryId(cp.CountryId))
+                    new XElement("Code", ExternalAppControl.GetXMLCountryCodeFromCountryId(cp.CountryId)),
+                    new XElement("Code3", ExternalAppControl.GetXMLCountryCode3FromCountryId(cp.CountryId)),
+                    new XElement("Name", ExternalAppControl.GetXMLCountryNativeFromCountryId(cp.CountryId)),
+                    new XElement("EnglishName", ExternalAppControl.GetXMLCountryNameFromCountryId(cp.CountryId))
                   }),
-                  new XElement("Phone", (object) cp.Phone),
-                  new XElement("Phone2", (object) cp.Phone2),
-                  new XElement("PhoneMobile", (object) cp.PhoneMobile),
-                  new XElement("Fax", (object) cp.Fax),
-                  new XElement("Email", (object) cp.Email),
-                  new XElement("Email2", (object) cp.Email2),
-                  new XElement("StocksA", (object) cp.StocksA),
-                  new XElement("StocksB", (object) cp.StocksB),
-                  new XElement("Votes", (object) cp.Votes),
-                  new XElement("Authorized2Sign", (object) cp.Authorized2Sign),
-                  new XElement("CompanyOwner", (object) cp.CompanyOwner),
-                  new XElement("CEO", (object) cp.CEO),
-                  new XElement("ViceCEO", (object) cp.ViceCEO),
-                  new XElement("FinanceManager", (object) cp.FinanceManager),
-                  new XElement("MainContact", (object) cp.Contact),
-                  new XElement("Post", (object) cp.Post.ToString())
+                  new XElement("Phone", cp.Phone),
+                  new XElement("Phone2", cp.Phone2),
+                  new XElement("PhoneMobile", cp.PhoneMobile),
+                  new XElement("Fax", cp.Fax),
+                  new XElement("Email", cp.Email),
+                  new XElement("Email2", cp.Email2),
+                  new XElement("StocksA", cp.StocksA),
+                  new XElement("StocksB", cp.StocksB),
+                  new XElement("Votes", cp.Votes),
+                  new XElement("Authorized2Sign", cp.Authorized2Sign),
+                  new XElement("CompanyOwner", cp.CompanyOwner),
+                  new XElement("CEO", cp.CEO),
+                  new XElement("ViceCEO", cp.ViceCEO),
+                  new XElement("FinanceManager", cp.FinanceManager),
+                  new XElement("MainContact", cp.Contact),
+                  new XElement("Post", cp.Post.ToString())
                 })))),
                 new XElement("CompanyStructure", new object[2]
                 {
-                  (object) customerList.Where<Customer>((Func<Customer, bool>) (rc => rc.OrgNo == customer.MotherOrgNo)).Select<Customer, XElement>((Func<Customer, XElement>) (rc => new XElement("ParentCompany", new object[6]
+                  customerList.Where<Customer>((Func<Customer, bool>) (rc => rc.OrgNo == customer.MotherOrgNo)).Select<Customer, XElement>((Func<Customer, XElement>) (rc => new XElement("ParentCompany", new object[6]
                   {
-                    new XElement("OrgNo", (object) OrgNo.GetOrgNoForDisplay(rc.OrgNo)),
-                    new XElement("CompanyName", (object) rc.CompanyName),
-                    new XElement("FirstName", (object) rc.FirstName),
-                    new XElement("LastName", (object) rc.LastName),
-                    new XElement("CustomerType", (object) rc.CustomerType.ToString()),
-                    new XElement("CivilStatus", (object) rc.CivilStatus.ToString())
+                    new XElement("OrgNo", OrgNo.GetOrgNoForDisplay(rc.OrgNo)),
+                    new XElement("CompanyName", rc.CompanyName),
+                    new XElement("FirstName", rc.FirstName),
+                    new XElement("LastName", rc.LastName),
+                    new XElement("CustomerType", rc.CustomerType.ToString()),
+                    new XElement("CivilStatus", rc.CivilStatus.ToString())
                   }))),
-                  (object) ExternalAppControl.AddSubsidiaries(customer, customerList)
+                  ExternalAppControl.AddSubsidiaries(customer, customerList)
                 })
           })
             });
@@ -1026,15 +1026,15 @@ namespace Bureau.ExternalAppControl
         /// </summary>
         private static XElement AddSubsidiaries(Customer customer, List<Customer> relatedCustomerList)
         {
-            return new XElement("Subsidiaries", (object)relatedCustomerList.Where<Customer>((Func<Customer, bool>)(rc => rc.OrgNo != customer.MotherOrgNo)).Select<Customer, XElement>((Func<Customer, XElement>)(rc => new XElement("Subsidiary", new object[7]
+            return new XElement("Subsidiaries", relatedCustomerList.Where<Customer>((Func<Customer, bool>)(rc => rc.OrgNo != customer.MotherOrgNo)).Select<Customer, XElement>((Func<Customer, XElement>)(rc => new XElement("Subsidiary", new object[7]
             {
-        new XElement("OrgNo", (object) OrgNo.GetOrgNoForDisplay(rc.OrgNo)),
-        new XElement("CompanyName", (object) rc.CompanyName),
-        new XElement("FirstName", (object) rc.FirstName),
-        new XElement("LastName", (object) rc.LastName),
-        new XElement("CustomerType", (object) rc.CustomerType.ToString()),
-        new XElement("CivilStatus", (object) rc.CivilStatus.ToString()),
-        (object) ExternalAppControl.AddSubsidiaries(rc, App.BureauServerAPI.Customers.GetCustomerStructureList(rc.MotherOrgNo, rc.OrgNo))
+        new XElement("OrgNo", OrgNo.GetOrgNoForDisplay(rc.OrgNo)),
+        new XElement("CompanyName", rc.CompanyName),
+        new XElement("FirstName", rc.FirstName),
+        new XElement("LastName", rc.LastName),
+        new XElement("CustomerType", rc.CustomerType.ToString()),
+        new XElement("CivilStatus", rc.CivilStatus.ToString()),
+        ExternalAppControl.AddSubsidiaries(rc, App.BureauServerAPI.Customers.GetCustomerStructureList(rc.MotherOrgNo, rc.OrgNo))
             }))));
         }
 
@@ -1095,8 +1095,8 @@ namespace Bureau.ExternalAppControl
             }
             catch (Exception ex)
             {
-                Trace.ExceptionWrite(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in: {1}", (object)subElement, (object)xmlElement.ToString()), ex);
-                throw new ArgumentException(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in: {1}", (object)subElement, (object)xmlElement.ToString()));
+                Trace.ExceptionWrite(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in: {1}", subElement, xmlElement.ToString()), ex);
+                throw new ArgumentException(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in: {1}", subElement, xmlElement.ToString()));
             }
         }
 
@@ -1108,8 +1108,8 @@ namespace Bureau.ExternalAppControl
             }
             catch (Exception ex)
             {
-                Trace.ExceptionWrite(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in \"{1}\" in: \n {2}", (object)subsubElement, (object)subElement, (object)xmlElement.ToString()), ex);
-                throw new ArgumentException(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in \"{1}\" in: \n {2}", (object)subsubElement, (object)subElement, (object)xmlElement.ToString()));
+                Trace.ExceptionWrite(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in \"{1}\" in: \n {2}", subsubElement, subElement, xmlElement.ToString()), ex);
+                throw new ArgumentException(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in \"{1}\" in: \n {2}", subsubElement, subElement, xmlElement.ToString()));
             }
         }
 
@@ -1125,8 +1125,8 @@ namespace Bureau.ExternalAppControl
             }
             catch (Exception ex)
             {
-                Trace.ExceptionWrite(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in: {1}", (object)subElement, (object)xmlElement.ToString()), ex);
-                throw new ArgumentException(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in: {1}", (object)subElement, (object)xmlElement.ToString()));
+                Trace.ExceptionWrite(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in: {1}", subElement, xmlElement.ToString()), ex);
+                throw new ArgumentException(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in: {1}", subElement, xmlElement.ToString()));
             }
         }
 
@@ -1142,8 +1142,8 @@ namespace Bureau.ExternalAppControl
             }
             catch (Exception ex)
             {
-                Trace.ExceptionWrite(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in \"{1}\" in: \n {2}", (object)subsubElement, (object)subElement, (object)xmlElement.ToString()), ex);
-                throw new ArgumentException(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in \"{1}\" in: \n {2}", (object)subsubElement, (object)subElement, (object)xmlElement.ToString()));
+                Trace.ExceptionWrite(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in \"{1}\" in: \n {2}", subsubElement, subElement, xmlElement.ToString()), ex);
+                throw new ArgumentException(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in \"{1}\" in: \n {2}", subsubElement, subElement, xmlElement.ToString()));
             }
         }
 
@@ -1155,8 +1155,8 @@ namespace Bureau.ExternalAppControl
             }
             catch (Exception ex)
             {
-                Trace.ExceptionWrite(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in: {1}", (object)subElement, (object)xmlDocument.ToString()), ex);
-                throw new ArgumentException(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in: {1}", (object)subElement, (object)xmlDocument.ToString()));
+                Trace.ExceptionWrite(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in: {1}", subElement, xmlDocument.ToString()), ex);
+                throw new ArgumentException(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in: {1}", subElement, xmlDocument.ToString()));
             }
         }
 
@@ -1172,8 +1172,8 @@ namespace Bureau.ExternalAppControl
             }
             catch (Exception ex)
             {
-                Trace.ExceptionWrite(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in \"{1}\" in: \n {2}", (object)subsubElement, (object)subElement, (object)xmlDocument.ToString()), ex);
-                throw new ArgumentException(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in \"{1}\" in: \n {2}", (object)subsubElement, (object)subElement, (object)xmlDocument.ToString()));
+                Trace.ExceptionWrite(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in \"{1}\" in: \n {2}", subsubElement, subElement, xmlDocument.ToString()), ex);
+                throw new ArgumentException(string.Format("Exception while parsing XML.\n Could not found \"{0}\" in \"{1}\" in: \n {2}", subsubElement, subElement, xmlDocument.ToString()));
             }
         }
 
@@ -1241,7 +1241,7 @@ namespace Bureau.ExternalAppControl
             {
                 get
                 {
-                    if (this.commandResult.Equals((object)ExecuteCommandResultEnum.Ok))
+                    if (this.commandResult.Equals(ExecuteCommandResultEnum.Ok))
                         return true;
                     else
                         return false;
@@ -1252,7 +1252,7 @@ namespace Bureau.ExternalAppControl
             {
                 get
                 {
-                    return this.commandResult.Equals((object)ExecuteCommandResultEnum.UserAbort);
+                    return this.commandResult.Equals(ExecuteCommandResultEnum.UserAbort);
                 }
             }
 
@@ -1263,7 +1263,7 @@ namespace Bureau.ExternalAppControl
             {
                 get
                 {
-                    if (this.commandResult.Equals((object)ExecuteCommandResultEnum.NotImplemented))
+                    if (this.commandResult.Equals(ExecuteCommandResultEnum.NotImplemented))
                         return false;
                     return true;
                 }
