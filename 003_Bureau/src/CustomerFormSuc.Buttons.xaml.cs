@@ -430,16 +430,16 @@ namespace Bureau
     private void AddDirectoryItem(System.Windows.Controls.ItemCollection items, string directory)
     {
       CustomTreeViewItemX treeViewItemX = new CustomTreeViewItemX();
-      treeViewItemX.Header = (object) directory.Substring(directory.LastIndexOf("\\") + 1);
+      treeViewItemX.Header = directory.Substring(directory.LastIndexOf("\\") + 1);
       // A folder with no marker file starts expanded. Setting IsExpanded after the item is added
       // raises the expand handler, which loads its subfolders.
       bool flag = !IsClosedFolder(directory);
-      treeViewItemX.Tag = (object) new DirectoryTreeInfo(DirectoryTreeItem.Folder, directory, flag);
+      treeViewItemX.Tag = new DirectoryTreeInfo(DirectoryTreeItem.Folder, directory, flag);
       treeViewItemX.FontWeight = FontWeights.Normal;
       treeViewItemX.Items.Add(dummyNode);
       treeViewItemX.Expanded += new RoutedEventHandler(foldersTree_Expanded);
       treeViewItemX.Collapsed += new RoutedEventHandler(foldersTree_Collapsed);
-      items.Add((object) treeViewItemX);
+      items.Add(treeViewItemX);
       treeViewItemX.IsExpanded = flag;
       treeViewItemX.IsInEditMode = false;
       Guid? rekoActivityId;
@@ -600,7 +600,7 @@ namespace Bureau
       {
         // The label is updated before the empty check, and the grid is cleared before reading, so
         // a read failure never leaves files from the previous folder shown.
-        CurrentFolder.Content = (object) App.CurrentSession.DataDirectoryInfo.GetCustomerDocumentShowPart(plCustomer.Selected.CustomerNo, directoryName);
+        CurrentFolder.Content = App.CurrentSession.DataDirectoryInfo.GetCustomerDocumentShowPart(plCustomer.Selected.CustomerNo, directoryName);
         if (directoryName.Equals(string.Empty))
           return;
         filesGrid.ItemsSource = null;
@@ -662,7 +662,7 @@ namespace Bureau
         catch
         {
           // After the first file that fails to open, the rest of the selection is skipped.
-          Message.Error(string.Format("Dokumentet '{0}' gick inte att öppna.", (object) fileInfoItem.Path));
+          Message.Error(string.Format("Dokumentet '{0}' gick inte att öppna.", fileInfoItem.Path));
           break;
         }
       }

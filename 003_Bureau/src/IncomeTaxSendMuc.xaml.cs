@@ -471,7 +471,7 @@ namespace Bureau
             ProgramUser.AccessRightsEnum accessRightsEnum = ProgramUser.AccessRightsEnum.User;
             if (App.CurrentSession.ProgramUser != null)
                 accessRightsEnum = (ProgramUser.AccessRightsEnum)App.CurrentSession.ProgramUser.AccessRights;
-            if (accessRightsEnum.Equals((object)ProgramUser.AccessRightsEnum.User))
+            if (accessRightsEnum.Equals(ProgramUser.AccessRightsEnum.User))
             {
                 this.rbUseSelection.Visibility = Visibility.Collapsed;
                 this.rbNotUseSelection.Visibility = Visibility.Collapsed;

@@ -325,7 +325,7 @@ namespace Bureau.Mucs
 
                     // Only the picker named "datePicker8" asks for change permission, and so takes
                     // the list lock, when focus leaves. If refused, nothing is saved.
-                    if (!pLRecalcableHelper.PLQueryChange_Fix((object)sender, new RoutedEventArgs()))
+                    if (!pLRecalcableHelper.PLQueryChange_Fix(sender, new RoutedEventArgs()))
                         return;
                 }
             }
