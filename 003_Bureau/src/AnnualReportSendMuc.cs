@@ -173,7 +173,7 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
       }
 
       btnCreateAnnualReportSend.ToolTip = null;
-      UserSelection.LoadSelection(App.XxProgramUserAppSettings.SelectionAnnualReportSend);
+      UserSelection.LoadSelection(App.ProgramUserAppSettings.SelectionAnnualReportSend);
 
       searchComboHelper.SetUpSearchCombo(this, mucSearchCombo, "CustomerId",
         new List<ListFieldEntry>
@@ -634,7 +634,7 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
   {
     bool groupCustomers = GroupList.IsChecked.HasValue && GroupList.IsChecked.Value;
 
-    App.XxProgramUserAppSettings.StoreGroupCustomers(ProgramUserAppSettings.GroupAnnualReportCustomersLabel, groupCustomers);
+    App.ProgramUserAppSettings.StoreGroupCustomers(ProgramUserAppSettings.GroupAnnualReportCustomersLabel, groupCustomers);
 
     if (groupCustomers) {
       CheckListGrid.DoGroupCheckList();
@@ -1662,7 +1662,7 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
 
   public override void Closing()
   {
-    UserSelection.Store(App.XxProgramUserAppSettings);
+    UserSelection.Store(App.ProgramUserAppSettings);
   }
 
   #endregion Required overrides

@@ -313,21 +313,21 @@ namespace Bureau
         /// Created on first use; ResetProgramUserAppSettings forces a fresh object on the next
         /// read.
         /// </summary>
-        static global::Bureau.Settings.ProgramUserAppSettings _xxProgramUserAppSettings = null;
-        internal static global::Bureau.Settings.ProgramUserAppSettings XxProgramUserAppSettings
+        static global::Bureau.Settings.ProgramUserAppSettings _programUserAppSettings = null;
+        internal static global::Bureau.Settings.ProgramUserAppSettings ProgramUserAppSettings
         {
             get
             {
-                if (_xxProgramUserAppSettings == null)
+                if (_programUserAppSettings == null)
                 {
-                    _xxProgramUserAppSettings = new global::Bureau.Settings.ProgramUserAppSettings();
+                    _programUserAppSettings = new global::Bureau.Settings.ProgramUserAppSettings();
                 }
-                return _xxProgramUserAppSettings;
+                return _programUserAppSettings;
             }
         }
         public static void ResetProgramUserAppSettings()
         {
-            _xxProgramUserAppSettings = null;
+            _programUserAppSettings = null;
         }
 
         internal static void CreateBureauDatabase(string databaseName)

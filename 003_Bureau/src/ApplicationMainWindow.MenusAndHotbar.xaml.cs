@@ -744,7 +744,7 @@ namespace Bureau
                 if (((App)Application.Current).LocalSettings == null)
                     ((App)Application.Current).LocalSettings = new LocalSettings();
 
-                App.XxProgramUserAppSettings.Load();
+                App.ProgramUserAppSettings.Load();
                 #endregion
                 }
             }

@@ -147,7 +147,7 @@ namespace Bureau
                 CheckList currentChecklist = this.CheckListDataGrid.SelectedValue as CheckList;
 
                 // Every selection is remembered so the muc reopens this checklist next time.
-                App.XxProgramUserAppSettings.LastUsedCheckList = currentChecklist.CheckListId.ToString();
+                App.ProgramUserAppSettings.LastUsedCheckList = currentChecklist.CheckListId.ToString();
             }
 
         }

@@ -180,10 +180,10 @@ namespace Bureau
             // With no explicit target, reopen the checklist last selected in the list; an empty
             // setting means none was stored and nothing is preselected.
             if (this.ActivateMucInfo == null &&
-                App.XxProgramUserAppSettings.LastUsedCheckList.Length > 0)
+                App.ProgramUserAppSettings.LastUsedCheckList.Length > 0)
             {
                 // Throws FormatException if the stored setting is not a valid Guid string.
-                Guid lastUsedId = new Guid(App.XxProgramUserAppSettings.LastUsedCheckList);
+                Guid lastUsedId = new Guid(App.ProgramUserAppSettings.LastUsedCheckList);
                 this.ActivateMucInfo = new ActivateMucInfo(lastUsedId, null);
 
                 // A dialog opened for New must not preselect the last used list, so its Id is

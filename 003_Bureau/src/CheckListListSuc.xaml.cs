@@ -204,7 +204,7 @@ namespace Bureau
             if (CheckListDataGrid.SelectedValue != null && CheckListDataGrid.SelectedValue is CheckList)
             {
                 CheckList cl = CheckListDataGrid.SelectedValue as CheckList;
-                App.XxProgramUserAppSettings.LastUsedCheckList = cl.CheckListId.ToString();
+                App.ProgramUserAppSettings.LastUsedCheckList = cl.CheckListId.ToString();
             }
         }
 

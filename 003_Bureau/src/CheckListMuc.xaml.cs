@@ -201,9 +201,9 @@ namespace Bureau
       // is already selected. A stored value that is not a valid Guid makes the Guid constructor
       // throw.
       if (ActivateMucInfo == null)
-        if (App.XxProgramUserAppSettings.LastUsedCheckList.Length > 0)
+        if (App.ProgramUserAppSettings.LastUsedCheckList.Length > 0)
         {
-          Guid uniqueId = new Guid(App.XxProgramUserAppSettings.LastUsedCheckList);
+          Guid uniqueId = new Guid(App.ProgramUserAppSettings.LastUsedCheckList);
           if (plCheckList.Selected == null || !plCheckList.Selected.CheckListId.Equals(uniqueId))
           {
             ActivateMucInfo = new ActivateMucInfo(uniqueId, null);
@@ -488,7 +488,7 @@ namespace Bureau
       // A null IsChecked counts as not grouped. The choice is stored before the views are
       // refreshed.
       bool bGroup = formSuc.GroupList.IsChecked.HasValue && formSuc.GroupList.IsChecked.Value;
-      App.XxProgramUserAppSettings.StoreGroupCustomers(ProgramUserAppSettings.GroupCheckListCustomersLabel, bGroup);
+      App.ProgramUserAppSettings.StoreGroupCustomers(ProgramUserAppSettings.GroupCheckListCustomersLabel, bGroup);
 
       if (bGroup)
         formSuc.CheckListGrid.DoGroupCheckList();

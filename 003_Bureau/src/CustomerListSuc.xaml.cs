@@ -349,7 +349,7 @@ namespace Bureau {
 
                 // The saved selection is loaded only after every combo has its ItemsSource, so the
                 // loaded values can be matched to items.
-                UserSelection.LoadSelection(App.XxProgramUserAppSettings.SelectionCustomer);
+                UserSelection.LoadSelection(App.ProgramUserAppSettings.SelectionCustomer);
                 // The role combo is enabled or disabled to match the program user that was just
                 // loaded.
                 HandleProgramUserRole();
@@ -599,7 +599,7 @@ namespace Bureau {
             plCustomer.RefreshAll();
             // A resort is needed after the refresh only in grouped mode, so that the members stay
             // under their parent.
-            if(App.XxProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel))
+            if(App.ProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel))
                 SortList();
             Trace.PerformanceTestStop(t0);
             int t1 = Trace.PerformanceTestStart("UpdateUserSelection SelectionText");
@@ -810,7 +810,7 @@ private bool isLoadedCalled = false;
             // This does nothing unless column 0 is the group image column. The column itself is
             // always kept visible, and only its header image and the row images change.
             if(customerDataGrid != null && customerDataGrid.Columns != null && customerDataGrid.Columns.Count > 0 && customerDataGrid.Columns[0].SortMemberPath.Equals("IsGroupParent")) {
-                bool use = App.XxProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel);
+                bool use = App.ProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel);
                 if(use) {
                     Customer.SetGroupImages();
                 }
@@ -840,13 +840,13 @@ private bool isLoadedCalled = false;
         }
 
         private void ConvertColumnSettingsIfNeeded(string dataGridKey) {
-            string settings = App.XxProgramUserAppSettings.GetColumnSettings(dataGridKey);
+            string settings = App.ProgramUserAppSettings.GetColumnSettings(dataGridKey);
             // Stored column settings that do not start with '=' are in the older format. They get
             // the "=23|" prefix and are saved back, so the conversion happens only once per key.
             // Empty settings are left alone.
             if (!settings.IsEmpty() && settings[0] != '=') {
                 settings = "=23|" + settings;
-                App.XxProgramUserAppSettings.StoreColumnSettings(dataGridKey, settings);
+                App.ProgramUserAppSettings.StoreColumnSettings(dataGridKey, settings);
             }
         }
 
@@ -952,7 +952,7 @@ private bool isLoadedCalled = false;
         }
 
         protected override bool FilterList(object o) {
-            if(App.XxProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel)) {
+            if(App.ProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel)) {
                 Customer cust = o as Customer;
                 // In grouped mode a row is shown if it is a group parent, is not in any group, has
                 // its parent in ExpandedCustomers, or has a parent whose state is Always. Rows
@@ -1067,7 +1067,7 @@ private bool isLoadedCalled = false;
         }
 
         public void SaveSelection() {
-            UserSelection.Store(App.XxProgramUserAppSettings);
+            UserSelection.Store(App.ProgramUserAppSettings);
         }
 
         private void menuItemInviteToVismaOnline_Click(object sender, RoutedEventArgs e) {
@@ -1200,7 +1200,7 @@ private bool isLoadedCalled = false;
         public bool GetGroupInfo(out string groupParentPropertyName, out string groupParentIdField, out string uniqueField) {
             // The property names are returned only in grouped mode. Otherwise all three are empty
             // and the method returns false.
-            if(App.XxProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel)) {
+            if(App.ProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel)) {
                 groupParentPropertyName = "GroupParent";
                 groupParentIdField = "GroupParentCustomerId";
                 uniqueField = "CustomerNo";

@@ -259,7 +259,7 @@ namespace Bureau
         // change does not reload the list. The finally block always re-enables it.
         plCustomer.SkipRefreshTemporarily = true;
 
-        GroupList.IsChecked = App.XxProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel);
+        GroupList.IsChecked = App.ProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel);
 
         ApplicationMainWindow.HideContextMenu(ListAndFormRB.ContextMenu);
 
@@ -2912,7 +2912,7 @@ namespace Bureau
     private void ExecuteGroupList(object sender, ExecutedRoutedEventArgs e)
     {
       var b = GroupList.IsChecked == true;
-      App.XxProgramUserAppSettings.StoreGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel, b);
+      App.ProgramUserAppSettings.StoreGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel, b);
 
       if (b)
       {
@@ -3157,7 +3157,7 @@ namespace Bureau
           // This is computed before the delete, while the customer is still in the list. When the
           // list is grouped, it is true only if the deleted customer was the last member of its
           // group. That case needs a full refresh and re-sort, because the group row disappears.
-          var updateListMucSupport = App.XxProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel)
+          var updateListMucSupport = App.ProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel)
                                      && cu.IsGroupMember
                                      && !(((List<Customer>)plCustomer.CustomerList).FindAll(c =>
                                        c.GroupParentCustomerId == cu.GroupParentCustomerId).Count > 1);

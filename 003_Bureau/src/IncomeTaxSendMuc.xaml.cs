@@ -99,7 +99,7 @@ namespace Bureau
                 sruFileDocument = "Blanketter.sru";
                 sruFileInfoDocument = "Info.sru";
                 btnCreateIncomeTaxSend.ToolTip = null;
-                UserSelection.LoadSelection(App.XxProgramUserAppSettings.SelectionIncomeTaxSend);
+                UserSelection.LoadSelection(App.ProgramUserAppSettings.SelectionIncomeTaxSend);
 
                 searchComboHelper.SetUpSearchCombo(this, mucSearchCombo, "CustomerId", new List<ListFieldEntry>()
           {
@@ -1019,7 +1019,7 @@ namespace Bureau
         private void ExecuteGroupList(object sender, ExecutedRoutedEventArgs e)
         {
             bool isGroupChecked = this.GroupList.IsChecked.HasValue && this.GroupList.IsChecked.Value;
-            App.XxProgramUserAppSettings.StoreGroupCustomers(BureauServer.BusinessObjects.ProgramUserAppSettings.GroupIncomeTaxCustomersLabel, isGroupChecked);
+            App.ProgramUserAppSettings.StoreGroupCustomers(BureauServer.BusinessObjects.ProgramUserAppSettings.GroupIncomeTaxCustomersLabel, isGroupChecked);
 
             if (isGroupChecked)
             {
@@ -2276,7 +2276,7 @@ namespace Bureau
         /// </summary>
         public override void Closing()
         {
-            UserSelection.Store(App.XxProgramUserAppSettings);
+            UserSelection.Store(App.ProgramUserAppSettings);
         }
         #endregion
 

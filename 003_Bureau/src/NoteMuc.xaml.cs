@@ -102,7 +102,7 @@ namespace Bureau
         plNote.CustomerNotesSelection.ResetSelection();
         if (!plNote.CustomerNotesSelection.IsToDoList)
           {
-          plNote.CustomerNotesSelection.LoadSelection(App.XxProgramUserAppSettings.SelectionCustomerNotes);
+          plNote.CustomerNotesSelection.LoadSelection(App.ProgramUserAppSettings.SelectionCustomerNotes);
           if (listSuc.NoteUC.CustomerCombo.SelectedIndex == -1)
             listSuc.NoteUC.CustomerCombo.SelectedIndex = 0;
           if (listSuc.NoteUC.ProgramUserCombo.SelectedIndex == -1)

@@ -355,7 +355,7 @@ namespace Bureau
 
 				// Grouping runs only in the customer view and only when the user setting asks for
 				// grouped customers.
-				if (App.CurrentMuc is CustomerMuc && App.XxProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel))
+				if (App.CurrentMuc is CustomerMuc && App.ProgramUserAppSettings.GetGroupCustomers(ProgramUserAppSettings.GroupCustomersLabel))
 				{
 					PrepareBusinessObjectListForGroupedSorting(null);
 				}

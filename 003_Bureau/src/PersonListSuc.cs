@@ -161,7 +161,7 @@ namespace Bureau
 
                 // Loads the saved filter after all combo sources are set, so the stored selected
                 // values can match an entry.
-                UserSelection.LoadSelection(App.XxProgramUserAppSettings.SelectionPerson);
+                UserSelection.LoadSelection(App.ProgramUserAppSettings.SelectionPerson);
 
                 UpDateExpanderHeaderText();
                 ShowSelectionText();
@@ -540,7 +540,7 @@ namespace Bureau
         {
             // Stores the filter in the per-user app settings, so LoadSelection in the constructor
             // restores it next time.
-            UserSelection.Store((ProgramUserAppSettings)App.XxProgramUserAppSettings);
+            UserSelection.Store((ProgramUserAppSettings)App.ProgramUserAppSettings);
         }
 
         /// <summary>

@@ -83,7 +83,7 @@ namespace Bureau {
                 // The stored selection has to be loaded before the combos and the PropertyChanged
                 // handler are wired, so the restored values don't each trigger a reload of the
                 // grid.
-                UserSelection.LoadSelection(App.XxProgramUserAppSettings.SelectionRespite);
+                UserSelection.LoadSelection(App.ProgramUserAppSettings.SelectionRespite);
                 searchComboHelper.SetUpSearchCombo(this, mucSearchCombo, "CustomerId", new List<ListFieldEntry> {
                    new ListFieldEntry { Hdr = "Kundnr", Fld = "CustomerNo" },
                    new ListFieldEntry { Hdr = "Namn", Fld = "DisplayName" },
@@ -570,7 +570,7 @@ namespace Bureau {
             bool groupCustomers = GroupList.IsChecked.HasValue && GroupList.IsChecked.Value;
             // The grouping choice is stored per user under the respite label, so it comes back the
             // next time the page opens.
-            App.XxProgramUserAppSettings.StoreGroupCustomers(ProgramUserAppSettings.GroupRespiteCustomersLabel, groupCustomers);
+            App.ProgramUserAppSettings.StoreGroupCustomers(ProgramUserAppSettings.GroupRespiteCustomersLabel, groupCustomers);
             if (groupCustomers)
                 CheckListGrid.DoGroupCheckList();
             // RespiteMuc_PropertyChanged kommer anropas via anropet OnpropertyChangedStatic
@@ -1263,7 +1263,7 @@ namespace Bureau {
         }
 
         public override void Closing() {
-            UserSelection.Store(App.XxProgramUserAppSettings);
+            UserSelection.Store(App.ProgramUserAppSettings);
         }
 
         #region Locking

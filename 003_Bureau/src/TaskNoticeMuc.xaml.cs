@@ -63,7 +63,7 @@ namespace Bureau
 		public override void Closing()
 		{
 			// save user selections
-			UserSelection.Store(App.XxProgramUserAppSettings);
+			UserSelection.Store(App.ProgramUserAppSettings);
 		}
 
 		#endregion
@@ -132,7 +132,7 @@ namespace Bureau
 					return;
 				}
 
-				UserSelection.LoadSelection(App.XxProgramUserAppSettings.SelectionTaskNotice);
+				UserSelection.LoadSelection(App.ProgramUserAppSettings.SelectionTaskNotice);
 
 				Selection.DataContext = UserSelection;
 				UserSelection.PropertyChanged += TaskNoticeSelection_PropertyChanged;

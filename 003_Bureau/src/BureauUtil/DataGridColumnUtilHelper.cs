@@ -4,7 +4,7 @@ using WPFUtil.DataGridColumnUtil;
 namespace Bureau.BureauUtil
 {
     /// <summary>
-    /// Implements IDataGridColumnUtil by forwarding every call to App.XxProgramUserAppSettings.
+    /// Implements IDataGridColumnUtil by forwarding every call to App.ProgramUserAppSettings.
     /// Grid column and sort settings are therefore kept per label in the application's user
     /// settings.
     /// </summary>
@@ -12,32 +12,32 @@ namespace Bureau.BureauUtil
     {
         public string GetColumnSettings(string label)
         {
-            return App.XxProgramUserAppSettings.GetColumnSettings(label);
+            return App.ProgramUserAppSettings.GetColumnSettings(label);
         }
 
         public bool StoreColumnSettings(string label, string value)
         {
-            return App.XxProgramUserAppSettings.StoreColumnSettings(label, value);
+            return App.ProgramUserAppSettings.StoreColumnSettings(label, value);
         }
 
         public void RestoreOriginalColumnSettings(string label)
         {
-            App.XxProgramUserAppSettings.RestoreOriginalColumnSettings(label);
+            App.ProgramUserAppSettings.RestoreOriginalColumnSettings(label);
         }
 
         public string GetColumnSortSettings(string label)
         {
-            return App.XxProgramUserAppSettings.GetColumnSortSettings(label);
+            return App.ProgramUserAppSettings.GetColumnSortSettings(label);
         }
 
         public bool StoreColumnSortSettings(string label, string value)
         {
-            return App.XxProgramUserAppSettings.StoreColumnSortSettings(label, value);
+            return App.ProgramUserAppSettings.StoreColumnSortSettings(label, value);
         }
 
         public bool GetGroupCustomers(string label)
         {
-            return App.XxProgramUserAppSettings.GetGroupCustomers(label);
+            return App.ProgramUserAppSettings.GetGroupCustomers(label);
         }
 
         public UserControl GetCurrentMuc()

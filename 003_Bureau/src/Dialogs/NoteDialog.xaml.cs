@@ -1187,7 +1187,7 @@ namespace Bureau.Dialogs
                             // ReminderDaysBefore is parsed on every due-date change; a non-numeric
                             // setting throws here. Example: due 2024-03-20 with "3" gives a
                             // reminder on 2024-03-17.
-                            double days = Double.Parse(App.XxProgramUserAppSettings.ReminderDaysBefore);
+                            double days = Double.Parse(App.ProgramUserAppSettings.ReminderDaysBefore);
                             DateTime d2 = d1.AddDays(-days);
                             this.datePickerRemindDate.SelectedDate = d2;
                         }

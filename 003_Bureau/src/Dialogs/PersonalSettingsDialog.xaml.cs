@@ -34,7 +34,7 @@ namespace Bureau.Dialogs
                     return;
                 }
 
-                string reminderDaysBeforeFromXcu = App.XxProgramUserAppSettings.ReminderDaysBefore;
+                string reminderDaysBeforeFromXcu = App.ProgramUserAppSettings.ReminderDaysBefore;
                 // An empty stored value leaves the text box at its markup default instead of
                 // blanking it.
                 if (!reminderDaysBeforeFromXcu.IsEmpty())
@@ -101,7 +101,7 @@ namespace Bureau.Dialogs
             }
 
             // The text is stored as typed, not the parsed number, so " 5" keeps its spaces.
-            App.XxProgramUserAppSettings.ReminderDaysBefore = reminderDaysBefore.Text;
+            App.ProgramUserAppSettings.ReminderDaysBefore = reminderDaysBefore.Text;
 
             var max = ((App)Application.Current).LocalSettings.UserInterfaceSettings.MaxNoInSeachResult;
             try

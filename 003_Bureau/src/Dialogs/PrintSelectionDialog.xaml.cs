@@ -354,14 +354,14 @@ namespace Bureau.Dialogs
 
                 // The saved role is stored as an int and cast back to SendToEnum. A stored number
                 // outside the enum still casts, but then matches no entry in groups.
-                SendTo = (SendToEnum)App.XxProgramUserAppSettings.GetSendTo();
+                SendTo = (SendToEnum)App.ProgramUserAppSettings.GetSendTo();
 
-                NoOfCols = App.XxProgramUserAppSettings.GetNoOfCols();
-                NoOfRows = App.XxProgramUserAppSettings.GetNoOfRows();
-                LeftMargin = App.XxProgramUserAppSettings.GetLeftMargin();
-                RightMargin = App.XxProgramUserAppSettings.GetRightMargin();
-                TopMargin = App.XxProgramUserAppSettings.GetTopMargin();
-                BottomMargin = App.XxProgramUserAppSettings.GetBottomMargin();
+                NoOfCols = App.ProgramUserAppSettings.GetNoOfCols();
+                NoOfRows = App.ProgramUserAppSettings.GetNoOfRows();
+                LeftMargin = App.ProgramUserAppSettings.GetLeftMargin();
+                RightMargin = App.ProgramUserAppSettings.GetRightMargin();
+                TopMargin = App.ProgramUserAppSettings.GetTopMargin();
+                BottomMargin = App.ProgramUserAppSettings.GetBottomMargin();
 
                 // Both special print types start hidden, and the switch below shows only the ones
                 // that fit this selection type. To-do is shown only for ProgramUser, and labels
@@ -516,7 +516,7 @@ namespace Bureau.Dialogs
             // types any changes to those fields are dropped.
             if (rbLabel.IsChecked ?? false)
             {
-                App.XxProgramUserAppSettings.SetLabelSettings(NoOfCols, NoOfRows, LeftMargin, RightMargin, TopMargin, BottomMargin, (int)SendTo);
+                App.ProgramUserAppSettings.SetLabelSettings(NoOfCols, NoOfRows, LeftMargin, RightMargin, TopMargin, BottomMargin, (int)SendTo);
             }
         }
 

@@ -2138,7 +2138,7 @@ namespace Bureau.KlientDLL
             switch (entry)
             {
                 case "FolderWide":
-                    result = (uint)(App.XxProgramUserAppSettings.GetBinderWide() ? 1 : 0);
+                    result = (uint)(App.ProgramUserAppSettings.GetBinderWide() ? 1 : 0);
                     break;
             }
             return result;
@@ -2151,7 +2151,7 @@ namespace Bureau.KlientDLL
                 case "FolderWide":
                     // The binder settings are saved as one set, so every other field is read back
                     // and written again unchanged.
-                    App.XxProgramUserAppSettings.SetBinderLabelSettings(App.XxProgramUserAppSettings.GetBinderHeaderText(), App.XxProgramUserAppSettings.GetBinderText1(), App.XxProgramUserAppSettings.GetBinderText2(), App.XxProgramUserAppSettings.GetBinderText3(), App.XxProgramUserAppSettings.GetBinderFooterText(), App.XxProgramUserAppSettings.GetBinderLogotypePath(), nValue != 0);
+                    App.ProgramUserAppSettings.SetBinderLabelSettings(App.ProgramUserAppSettings.GetBinderHeaderText(), App.ProgramUserAppSettings.GetBinderText1(), App.ProgramUserAppSettings.GetBinderText2(), App.ProgramUserAppSettings.GetBinderText3(), App.ProgramUserAppSettings.GetBinderFooterText(), App.ProgramUserAppSettings.GetBinderLogotypePath(), nValue != 0);
                     break;
                 default:
                     return false;
@@ -2165,22 +2165,22 @@ namespace Bureau.KlientDLL
             switch (entry)
             {
                 case "FolderHeader":
-                    result = App.XxProgramUserAppSettings.GetBinderHeaderText();
+                    result = App.ProgramUserAppSettings.GetBinderHeaderText();
                     break;
                 case "FolderText1":
-                    result = App.XxProgramUserAppSettings.GetBinderText1();
+                    result = App.ProgramUserAppSettings.GetBinderText1();
                     break;
                 case "FolderText2":
-                    result = App.XxProgramUserAppSettings.GetBinderText2();
+                    result = App.ProgramUserAppSettings.GetBinderText2();
                     break;
                 case "FolderText3":
-                    result = App.XxProgramUserAppSettings.GetBinderText3();
+                    result = App.ProgramUserAppSettings.GetBinderText3();
                     break;
                 case "FolderFooter":
-                    result = App.XxProgramUserAppSettings.GetBinderFooterText();
+                    result = App.ProgramUserAppSettings.GetBinderFooterText();
                     break;
                 case "FolderLogoTypePath":
-                    result = App.XxProgramUserAppSettings.GetBinderLogotypePath();
+                    result = App.ProgramUserAppSettings.GetBinderLogotypePath();
                     break;
             }
             return result;
@@ -2191,22 +2191,22 @@ namespace Bureau.KlientDLL
             switch (entry)
             {
                 case "FolderHeader":
-                    App.XxProgramUserAppSettings.SetBinderLabelSettings(value, App.XxProgramUserAppSettings.GetBinderText1(), App.XxProgramUserAppSettings.GetBinderText2(), App.XxProgramUserAppSettings.GetBinderText3(), App.XxProgramUserAppSettings.GetBinderFooterText(), App.XxProgramUserAppSettings.GetBinderLogotypePath(), App.XxProgramUserAppSettings.GetBinderWide());
+                    App.ProgramUserAppSettings.SetBinderLabelSettings(value, App.ProgramUserAppSettings.GetBinderText1(), App.ProgramUserAppSettings.GetBinderText2(), App.ProgramUserAppSettings.GetBinderText3(), App.ProgramUserAppSettings.GetBinderFooterText(), App.ProgramUserAppSettings.GetBinderLogotypePath(), App.ProgramUserAppSettings.GetBinderWide());
                     break;
                 case "FolderText1":
-                    App.XxProgramUserAppSettings.SetBinderLabelSettings(App.XxProgramUserAppSettings.GetBinderHeaderText(), value, App.XxProgramUserAppSettings.GetBinderText2(), App.XxProgramUserAppSettings.GetBinderText3(), App.XxProgramUserAppSettings.GetBinderFooterText(), App.XxProgramUserAppSettings.GetBinderLogotypePath(), App.XxProgramUserAppSettings.GetBinderWide());
+                    App.ProgramUserAppSettings.SetBinderLabelSettings(App.ProgramUserAppSettings.GetBinderHeaderText(), value, App.ProgramUserAppSettings.GetBinderText2(), App.ProgramUserAppSettings.GetBinderText3(), App.ProgramUserAppSettings.GetBinderFooterText(), App.ProgramUserAppSettings.GetBinderLogotypePath(), App.ProgramUserAppSettings.GetBinderWide());
                     break;
                 case "FolderText2":
-                    App.XxProgramUserAppSettings.SetBinderLabelSettings(App.XxProgramUserAppSettings.GetBinderHeaderText(), App.XxProgramUserAppSettings.GetBinderText1(), value, App.XxProgramUserAppSettings.GetBinderText3(), App.XxProgramUserAppSettings.GetBinderFooterText(), App.XxProgramUserAppSettings.GetBinderLogotypePath(), App.XxProgramUserAppSettings.GetBinderWide());
+                    App.ProgramUserAppSettings.SetBinderLabelSettings(App.ProgramUserAppSettings.GetBinderHeaderText(), App.ProgramUserAppSettings.GetBinderText1(), value, App.ProgramUserAppSettings.GetBinderText3(), App.ProgramUserAppSettings.GetBinderFooterText(), App.ProgramUserAppSettings.GetBinderLogotypePath(), App.ProgramUserAppSettings.GetBinderWide());
                     break;
                 case "FolderText3":
-                    App.XxProgramUserAppSettings.SetBinderLabelSettings(App.XxProgramUserAppSettings.GetBinderHeaderText(), App.XxProgramUserAppSettings.GetBinderText1(), App.XxProgramUserAppSettings.GetBinderText2(), value, App.XxProgramUserAppSettings.GetBinderFooterText(), App.XxProgramUserAppSettings.GetBinderLogotypePath(), App.XxProgramUserAppSettings.GetBinderWide());
+                    App.ProgramUserAppSettings.SetBinderLabelSettings(App.ProgramUserAppSettings.GetBinderHeaderText(), App.ProgramUserAppSettings.GetBinderText1(), App.ProgramUserAppSettings.GetBinderText2(), value, App.ProgramUserAppSettings.GetBinderFooterText(), App.ProgramUserAppSettings.GetBinderLogotypePath(), App.ProgramUserAppSettings.GetBinderWide());
                     break;
                 case "FolderFooter":
-                    App.XxProgramUserAppSettings.SetBinderLabelSettings(App.XxProgramUserAppSettings.GetBinderHeaderText(), App.XxProgramUserAppSettings.GetBinderText1(), App.XxProgramUserAppSettings.GetBinderText2(), App.XxProgramUserAppSettings.GetBinderText3(), value, App.XxProgramUserAppSettings.GetBinderLogotypePath(), App.XxProgramUserAppSettings.GetBinderWide());
+                    App.ProgramUserAppSettings.SetBinderLabelSettings(App.ProgramUserAppSettings.GetBinderHeaderText(), App.ProgramUserAppSettings.GetBinderText1(), App.ProgramUserAppSettings.GetBinderText2(), App.ProgramUserAppSettings.GetBinderText3(), value, App.ProgramUserAppSettings.GetBinderLogotypePath(), App.ProgramUserAppSettings.GetBinderWide());
                     break;
                 case "FolderLogoTypePath":
-                    App.XxProgramUserAppSettings.SetBinderLabelSettings(App.XxProgramUserAppSettings.GetBinderHeaderText(), App.XxProgramUserAppSettings.GetBinderText1(), App.XxProgramUserAppSettings.GetBinderText2(), App.XxProgramUserAppSettings.GetBinderText3(), App.XxProgramUserAppSettings.GetBinderFooterText(), value, App.XxProgramUserAppSettings.GetBinderWide());
+                    App.ProgramUserAppSettings.SetBinderLabelSettings(App.ProgramUserAppSettings.GetBinderHeaderText(), App.ProgramUserAppSettings.GetBinderText1(), App.ProgramUserAppSettings.GetBinderText2(), App.ProgramUserAppSettings.GetBinderText3(), App.ProgramUserAppSettings.GetBinderFooterText(), value, App.ProgramUserAppSettings.GetBinderWide());
                     break;
                 default:
                     return false;

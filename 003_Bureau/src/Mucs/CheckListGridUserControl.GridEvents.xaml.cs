@@ -364,11 +364,11 @@ namespace Bureau.Mucs
                 if (reset)
                 {
                     columnSettings = orgStoredColWidths;
-                    App.XxProgramUserAppSettings.RestoreOriginalColumnSettings(settingPrefix);
+                    App.ProgramUserAppSettings.RestoreOriginalColumnSettings(settingPrefix);
                 }
                 else
                 {
-                    columnSettings = App.XxProgramUserAppSettings.GetColumnSettings(settingPrefix);
+                    columnSettings = App.ProgramUserAppSettings.GetColumnSettings(settingPrefix);
                 }
 
                 // An empty setting leaves every column at its current width.
@@ -421,8 +421,8 @@ namespace Bureau.Mucs
         /// </summary>
         public static void DeleteStoredColumnWidths(Guid checkListId)
         {
-            App.XxProgramUserAppSettings.DeleteColumnSettings(GetStoredColumnWidthPrefix(checkListId, false));
-            App.XxProgramUserAppSettings.DeleteColumnSettings(GetStoredColumnWidthPrefix(checkListId, true));
+            App.ProgramUserAppSettings.DeleteColumnSettings(GetStoredColumnWidthPrefix(checkListId, false));
+            App.ProgramUserAppSettings.DeleteColumnSettings(GetStoredColumnWidthPrefix(checkListId, true));
         }
 
         /// <summary>
@@ -433,13 +433,13 @@ namespace Bureau.Mucs
         {
             string settingPrefix = GetStoredColumnWidthPrefix(destCheckListId, false);
             string checkListSettingPrefix = GetStoredColumnWidthPrefix(srcCheckListId, false);
-            App.XxProgramUserAppSettings.StoreColumnSettings(settingPrefix,
-                App.XxProgramUserAppSettings.GetColumnSettings(checkListSettingPrefix));
+            App.ProgramUserAppSettings.StoreColumnSettings(settingPrefix,
+                App.ProgramUserAppSettings.GetColumnSettings(checkListSettingPrefix));
 
             settingPrefix = GetStoredColumnWidthPrefix(destCheckListId, true);
             checkListSettingPrefix = GetStoredColumnWidthPrefix(srcCheckListId, true);
-            App.XxProgramUserAppSettings.StoreColumnSettings(settingPrefix,
-                App.XxProgramUserAppSettings.GetColumnSettings(checkListSettingPrefix));
+            App.ProgramUserAppSettings.StoreColumnSettings(settingPrefix,
+                App.ProgramUserAppSettings.GetColumnSettings(checkListSettingPrefix));
         }
 
         #region IPLRecalcable Members
@@ -545,7 +545,7 @@ namespace Bureau.Mucs
         /// </summary>
         public bool GetGroupInfo(out string groupParentPropertyName, out string groupParentIdField, out string uniqueField)
         {
-            if (App.XxProgramUserAppSettings.GetGroupCustomers(this.Label))
+            if (App.ProgramUserAppSettings.GetGroupCustomers(this.Label))
             {
                 groupParentPropertyName = "GroupParent";
                 groupParentIdField = "Customer.GroupParentCustomerId";

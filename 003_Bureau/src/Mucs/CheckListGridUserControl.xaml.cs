@@ -349,8 +349,8 @@ namespace Bureau.Mucs
                             if (isChangedCheckList)
                             {
                                 string currCheckListUnique = GetStoreCheckList(_currentCheckList.CheckListId);
-                                userSelection.Store(App.XxProgramUserAppSettings, currCheckListUnique, App.XxProgramUserAppSettings.GetCheckListSelection(currCheckListUnique));
-                                App.XxProgramUserAppSettings.StoreCheckListShowMode(currCheckListUnique, _currentCheckList.DisplayMode == global::BureauServer.BusinessObjects.CheckList.DisplayModeEnum.Short);
+                                userSelection.Store(App.ProgramUserAppSettings, currCheckListUnique, App.ProgramUserAppSettings.GetCheckListSelection(currCheckListUnique));
+                                App.ProgramUserAppSettings.StoreCheckListShowMode(currCheckListUnique, _currentCheckList.DisplayMode == global::BureauServer.BusinessObjects.CheckList.DisplayModeEnum.Short);
                             }
                             else
                             {
@@ -445,7 +445,7 @@ namespace Bureau.Mucs
 
                             // Group links are only built when the user's stored setting for this
                             // label asks for grouped customers.
-                            if (App.XxProgramUserAppSettings.GetGroupCustomers(Label))
+                            if (App.ProgramUserAppSettings.GetGroupCustomers(Label))
                                 PrepareCheckListRowsForGroupedSorting(null);
                         }
 
@@ -532,7 +532,7 @@ namespace Bureau.Mucs
             // visible, and only the header images are switched.
             if (CheckListDataGrid.Columns != null && CheckListDataGrid.Columns.Count > 0 && CheckListDataGrid.ColumnFromDisplayIndex(0).SortMemberPath.Equals("Customer.IsGroupParent"))
             {
-                bool isChecked = App.XxProgramUserAppSettings.GetGroupCustomers(Label);
+                bool isChecked = App.ProgramUserAppSettings.GetGroupCustomers(Label);
 
                 if (isChecked)
                     Customer.SetGroupImages();
@@ -738,7 +738,7 @@ namespace Bureau.Mucs
                 return string.Empty;
 
             string currCheckListUnique = GetStoreCheckList(_currentCheckList.CheckListId);
-            return App.XxProgramUserAppSettings.GetCheckListSelection(currCheckListUnique);
+            return App.ProgramUserAppSettings.GetCheckListSelection(currCheckListUnique);
         }
 
         /// <summary>
@@ -750,7 +750,7 @@ namespace Bureau.Mucs
                 return true;
 
             string currCheckListUnique = GetStoreCheckList(_currentCheckList.CheckListId);
-            return App.XxProgramUserAppSettings.GetCheckListShowMode(currCheckListUnique);
+            return App.ProgramUserAppSettings.GetCheckListShowMode(currCheckListUnique);
         }
 
         private static bool? GetCheckListShowMode(CheckList checkList)
@@ -759,7 +759,7 @@ namespace Bureau.Mucs
                 return true;
 
             string currCheckListUnique = GetStoreCheckList(checkList.CheckListId);
-            return App.XxProgramUserAppSettings.GetCheckListShowMode(currCheckListUnique);
+            return App.ProgramUserAppSettings.GetCheckListShowMode(currCheckListUnique);
         }
 
         /// <summary>

@@ -11,7 +11,7 @@ namespace Bureau.Settings {
         internal bool Load() {
             // Fills the shared settings instance through the server API; always reports success
             // whatever the load does.
-            App.BureauServerAPI.ProgramUserAppSettings.Load(App.XxProgramUserAppSettings);
+            App.BureauServerAPI.ProgramUserAppSettings.Load(App.ProgramUserAppSettings);
             return true;
 
         }

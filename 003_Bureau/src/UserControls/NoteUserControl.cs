@@ -657,7 +657,7 @@ namespace Bureau.UserControls
                         // In the to-do list the stored selection is loaded first and then
                         // overridden. The selection is always used, a missing user falls back to
                         // the logged-in user, and the status is forced to NotReady.
-                        UserSelection.LoadSelection(App.XxProgramUserAppSettings.SelectionToDoList);
+                        UserSelection.LoadSelection(App.ProgramUserAppSettings.SelectionToDoList);
 
                         UserSelection.UseSelection = true;
 
@@ -670,7 +670,7 @@ namespace Bureau.UserControls
                     }
                     else
                     {
-                        UserSelection.LoadSelection(App.XxProgramUserAppSettings.SelectionCustomerNotes);
+                        UserSelection.LoadSelection(App.ProgramUserAppSettings.SelectionCustomerNotes);
                     }
 
                     SelectionText.Content = GetSelectionText();
@@ -2033,7 +2033,7 @@ namespace Bureau.UserControls
         /// </summary>
         public void SaveSelection()
         {
-            UserSelection.Store(App.XxProgramUserAppSettings);
+            UserSelection.Store(App.ProgramUserAppSettings);
         }
 
         /// <summary>
