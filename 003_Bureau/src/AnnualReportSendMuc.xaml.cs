@@ -44,7 +44,7 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
     UserSelection.LockSelectionUpdate = true;
     // Access rights default to 120 when there is no session user, so the restricted branch below
     // is taken in that case.
-    ProgramUser.AccessRightsEnum accessRights = (ProgramUser.AccessRightsEnum) 120;
+    ProgramUser.AccessRightsEnum accessRights = ProgramUser.AccessRightsEnum.User;
 
     if (App.CurrentSession.ProgramUser != null) {
       accessRights = (ProgramUser.AccessRightsEnum) App.CurrentSession.ProgramUser.AccessRights;
@@ -52,7 +52,7 @@ public partial class AnnualReportSendMuc : global::Bureau.UserControls.MainUserC
 
     // With access rights 120 the user cannot choose another program user: the selection is forced
     // on, the radio buttons hidden and the combo fixed to the session user.
-    if (accessRights.Equals((ProgramUser.AccessRightsEnum)120))
+    if (accessRights.Equals(ProgramUser.AccessRightsEnum.User))
     {
       rbUseSelection.Visibility = Visibility.Hidden;
       rbNotUseSelection.Visibility = Visibility.Hidden;

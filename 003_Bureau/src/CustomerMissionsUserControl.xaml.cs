@@ -105,12 +105,12 @@ namespace Bureau
             new SkdTypeEntry(Customer.SkdTypeEnum.eSKDCustomer, Customer.GetSkdTypeName(Customer.SkdTypeEnum.eSKDCustomer)),            
             new SkdTypeEntry(Customer.SkdTypeEnum.eSKDBureau, Customer.GetSkdTypeName(Customer.SkdTypeEnum.eSKDBureau)),
             new SkdTypeEntry(Customer.SkdTypeEnum.PaperBureau, Customer.GetSkdTypeName(Customer.SkdTypeEnum.PaperBureau)),
-            new SkdTypeEntry((Customer.SkdTypeEnum)0, Customer.GetSkdTypeName((Customer.SkdTypeEnum)0))
+            new SkdTypeEntry(Customer.SkdTypeEnum.NotUsed, Customer.GetSkdTypeName(Customer.SkdTypeEnum.NotUsed))
         };
 
         protected List<PeriodicSummaryTypeEntry> PeriodicSummaryTypes = new List<PeriodicSummaryTypeEntry>()
         {
-            new PeriodicSummaryTypeEntry((Customer.PeriodicSummaryTypeEnum)0, Customer.GetPeriodicSummaryTypeName((Customer.PeriodicSummaryTypeEnum)0)),
+            new PeriodicSummaryTypeEntry(Customer.PeriodicSummaryTypeEnum.NotUsed, Customer.GetPeriodicSummaryTypeName(Customer.PeriodicSummaryTypeEnum.NotUsed)),
             new PeriodicSummaryTypeEntry(Customer.PeriodicSummaryTypeEnum.eBureau, Customer.GetPeriodicSummaryTypeName(Customer.PeriodicSummaryTypeEnum.eBureau)),
             new PeriodicSummaryTypeEntry(Customer.PeriodicSummaryTypeEnum.PaperBureau, Customer.GetPeriodicSummaryTypeName(Customer.PeriodicSummaryTypeEnum.PaperBureau)),
             new PeriodicSummaryTypeEntry(Customer.PeriodicSummaryTypeEnum.eCustomer, Customer.GetPeriodicSummaryTypeName(Customer.PeriodicSummaryTypeEnum.eCustomer)),
