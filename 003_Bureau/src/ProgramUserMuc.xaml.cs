@@ -448,7 +448,7 @@ namespace Bureau
 
             // Automatiskt satt om det är första medarbetaren.
             if (plProgramUser.BusinessObjectList.Count == 0)
-                pu.AccessRights = (Int16)140;
+                pu.AccessRights = (short)ProgramUser.AccessRightsEnum.BureauAdm;
 
             // The basic info tab is selected so entry of a new person starts on its first fields.
             this.formSuc.basicInfoTabItem.IsSelected = true;
