@@ -45,7 +45,7 @@ namespace Alsavan.ManagedBackup
 		}
 
 		/// <summary>
-		/// A true argument takes the dgi path and false takes the dgj path. The attribute lets
+		/// A true argument takes the DisposeNative path and false takes the FinalizeNative path. The attribute lets
 		/// corrupted-state exceptions from native cleanup reach this method.
 		/// </summary>
 		[HandleProcessCorruptedStateExceptions]
@@ -53,11 +53,11 @@ namespace Alsavan.ManagedBackup
 		{
 			if (disposing)
 			{
-				dgi();
+				DisposeNative();
 			}
 			else
 			{
-				dgj();
+				FinalizeNative();
 			}
 		}
 

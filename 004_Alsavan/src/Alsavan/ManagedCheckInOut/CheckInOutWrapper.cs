@@ -56,7 +56,7 @@ namespace Alsavan.ManagedCheckInOut
 		}
 
 		/// <summary>
-		/// dgk runs on explicit disposal and dgl runs from finalization. The attribute lets
+		/// DisposeNative runs on explicit disposal and FinalizeNative runs from finalization. The attribute lets
 		/// corrupted-state exceptions raised in the native cleanup be handled here.
 		/// </summary>
 		[HandleProcessCorruptedStateExceptions]
@@ -64,11 +64,11 @@ namespace Alsavan.ManagedCheckInOut
 		{
 			if (disposing)
 			{
-				dgk();
+				DisposeNative();
 			}
 			else
 			{
-				dgl();
+				FinalizeNative();
 			}
 		}
 

@@ -9,7 +9,7 @@ namespace Alsavan.ManagedDBLock
         internal unsafe CDBLockDerived *m_pDBLockNative;
 
         /// <summary>
-        /// The disposing flag picks dha for explicit disposal and dhb for finalizer cleanup.
+        /// The disposing flag picks DisposeNative for explicit disposal and FinalizeNative for finalizer cleanup.
         /// Corrupted-state exceptions are let through to this method.
         /// </summary>
         [HandleProcessCorruptedStateExceptions]
@@ -17,10 +17,10 @@ namespace Alsavan.ManagedDBLock
         {
           if(disposing)
           {
-            dha();
+            DisposeNative();
           } else
           {
-            dhb();
+            FinalizeNative();
           }
         }
 

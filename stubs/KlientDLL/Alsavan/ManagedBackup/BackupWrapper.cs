@@ -22,12 +22,12 @@ namespace Alsavan.ManagedBackup
         }
 
         // The cleanup Dispose calls: frees the native object, of which the stand-in makes none.
-        private unsafe void dgi()
+        private unsafe void DisposeNative()
         {
             m_pBackupNative = null;
         }
 
-        private unsafe void dgj()
+        private unsafe void FinalizeNative()
         {
             m_pBackupNative = null;
         }

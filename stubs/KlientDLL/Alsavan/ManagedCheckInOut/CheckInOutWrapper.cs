@@ -31,12 +31,12 @@ namespace Alsavan.ManagedCheckInOut
         }
 
         // The cleanup Dispose calls: frees the native object, of which the stand-in makes none.
-        private unsafe void dgk()
+        private unsafe void DisposeNative()
         {
             m_pCheckInOutNative = null;
         }
 
-        private unsafe void dgl()
+        private unsafe void FinalizeNative()
         {
             m_pCheckInOutNative = null;
         }

@@ -21,12 +21,12 @@ namespace Alsavan.ManagedDBLock
         }
 
         // The cleanup Dispose calls: frees the native lock, of which the stand-in makes none.
-        private unsafe void dha()
+        private unsafe void DisposeNative()
         {
             m_pDBLockNative = null;
         }
 
-        private unsafe void dhb()
+        private unsafe void FinalizeNative()
         {
             m_pDBLockNative = null;
         }
