@@ -10,10 +10,10 @@ internal unsafe partial class Module1
 {
     // Native globals: the application object, the PDF writer and handle, arrow sizes of a PDF line, a string id.
     internal static CKlientDLLApp* gpKlientDLLApp;
-    internal static CPdf* bdk;
-    internal static PDF_s* bdq;
-    internal static int bdr;
-    internal static int bdd;
+    internal static CPdf* gpPdf;
+    internal static PDF_s* gpPdfHandle;
+    internal static int gArrowLength;
+    internal static int gArrowHalfWidth;
     internal static uint bji;
 
     // CRT and Win32.
