@@ -50,12 +50,12 @@ internal unsafe partial class Module1
 			// is closed below.
 			if (*(int*)((nint)Module1.gpPdf + 64) == 1)
 			{
-				Module1.PDF_restore((PDF_s*)Module1.gpPdfHandle);
+				Module1.PDF_restore(Module1.gpPdfHandle);
 				*(int*)((nint)Module1.gpPdf + 64) = 0;
 			}
 			// The pointer is taken before dep runs so the same address is passed to delete with a
 			// size of 200 bytes.
-			CPdf* ptr = (CPdf*)Module1.gpPdf;
+			CPdf* ptr = Module1.gpPdf;
 			Module1.dep(Module1.gpPdf);
 			Module1.delete((void*)ptr, 200U);
 			Module1.gpPdf = null;
@@ -64,8 +64,8 @@ internal unsafe partial class Module1
 		{
 			// The document is closed before the handle is deleted, and gpPdfHandle is nulled so later draw
 			// calls see no handle.
-			Module1.PDF_close((PDF_s*)Module1.gpPdfHandle);
-			Module1.PDF_delete((PDF_s*)Module1.gpPdfHandle);
+			Module1.PDF_close(Module1.gpPdfHandle);
+			Module1.PDF_delete(Module1.gpPdfHandle);
 			Module1.gpPdfHandle = null;
 		}
 		return 1;
@@ -79,36 +79,36 @@ internal unsafe partial class Module1
 	/// </summary>
 	internal unsafe static void DrawPdfLine(int xPos, int yPos, int xEnd, int yEnd, [MarshalAs(UnmanagedType.U1)] bool bArrow)
 	{
-		Module1.PDF_moveto((PDF_s*)Module1.gpPdfHandle, Module1.dev((CPdf*)Module1.gpPdf, xPos), (float)Module1.dew((CPdf*)Module1.gpPdf, yPos));
+		Module1.PDF_moveto(Module1.gpPdfHandle, Module1.dev(Module1.gpPdf, xPos), (float)Module1.dew(Module1.gpPdf, yPos));
 		float num = xEnd;
 		float num2 = yEnd;
-		Module1.PDF_lineto((PDF_s*)Module1.gpPdfHandle, Module1.dev((CPdf*)Module1.gpPdf, num), (float)Module1.dew((CPdf*)Module1.gpPdf, num2));
-		Module1.PDF_stroke((PDF_s*)Module1.gpPdfHandle);
+		Module1.PDF_lineto(Module1.gpPdfHandle, Module1.dev(Module1.gpPdf, num), (float)Module1.dew(Module1.gpPdf, num2));
+		Module1.PDF_stroke(Module1.gpPdfHandle);
 		if (bArrow)
 		{
-			Module1.PDF_moveto((PDF_s*)Module1.gpPdfHandle, Module1.dev((CPdf*)Module1.gpPdf, num), (float)Module1.dew((CPdf*)Module1.gpPdf, num2));
+			Module1.PDF_moveto(Module1.gpPdfHandle, Module1.dev(Module1.gpPdf, num), (float)Module1.dew(Module1.gpPdf, num2));
 			if (yPos == yEnd)
 			{
 				int num3;
 				int num4;
 				if (xPos < xEnd)
 				{
-					num3 = (int)Module1.gArrowLength;
-					num4 = (int)Module1.gArrowHalfWidth;
+					num3 = Module1.gArrowLength;
+					num4 = Module1.gArrowHalfWidth;
 				}
 				else
 				{
-					num3 = -(int)Module1.gArrowLength;
-					num4 = (int)Module1.gArrowHalfWidth;
+					num3 = -Module1.gArrowLength;
+					num4 = Module1.gArrowHalfWidth;
 				}
 				// For a horizontal line the head base sits gArrowLength back from the tip and spans gArrowHalfWidth
 				// above and below it. Example: an end at (100, 50) going right with gArrowLength 6 and gArrowHalfWidth
 				// 3 gives base corners (94, 47) and (94, 53).
-				float num5 = yEnd - (int)Module1.gArrowHalfWidth;
+				float num5 = yEnd - Module1.gArrowHalfWidth;
 				float num6 = xEnd - num3;
-				Module1.PDF_lineto((PDF_s*)Module1.gpPdfHandle, Module1.dev((CPdf*)Module1.gpPdf, num6), (float)Module1.dew((CPdf*)Module1.gpPdf, num5));
-				Module1.PDF_lineto((PDF_s*)Module1.gpPdfHandle, Module1.dev((CPdf*)Module1.gpPdf, num6), (float)Module1.dew((CPdf*)Module1.gpPdf, num4 + yEnd));
-				Module1.PDF_lineto((PDF_s*)Module1.gpPdfHandle, Module1.dev((CPdf*)Module1.gpPdf, num), (float)Module1.dew((CPdf*)Module1.gpPdf, num2));
+				Module1.PDF_lineto(Module1.gpPdfHandle, Module1.dev(Module1.gpPdf, num6), (float)Module1.dew(Module1.gpPdf, num5));
+				Module1.PDF_lineto(Module1.gpPdfHandle, Module1.dev(Module1.gpPdf, num6), (float)Module1.dew(Module1.gpPdf, num4 + yEnd));
+				Module1.PDF_lineto(Module1.gpPdfHandle, Module1.dev(Module1.gpPdf, num), (float)Module1.dew(Module1.gpPdf, num2));
 			}
 			else if (xPos == xEnd)
 			{
@@ -116,32 +116,32 @@ internal unsafe partial class Module1
 				int num8;
 				if (yPos < yEnd)
 				{
-					num7 = (int)Module1.gArrowHalfWidth;
-					num8 = (int)Module1.gArrowLength;
+					num7 = Module1.gArrowHalfWidth;
+					num8 = Module1.gArrowLength;
 				}
 				else
 				{
-					num7 = (int)Module1.gArrowHalfWidth;
-					num8 = -(int)Module1.gArrowLength;
+					num7 = Module1.gArrowHalfWidth;
+					num8 = -Module1.gArrowLength;
 				}
 				// For a vertical line the base sits gArrowLength back along y and spans gArrowHalfWidth left and right
 				// of xEnd.
 				float num9 = yEnd - num8;
-				Module1.PDF_lineto((PDF_s*)Module1.gpPdfHandle, Module1.dev((CPdf*)Module1.gpPdf, xEnd - num7), (float)Module1.dew((CPdf*)Module1.gpPdf, num9));
-				Module1.PDF_lineto((PDF_s*)Module1.gpPdfHandle, Module1.dev((CPdf*)Module1.gpPdf, num7 + xEnd), (float)Module1.dew((CPdf*)Module1.gpPdf, num9));
-				Module1.PDF_lineto((PDF_s*)Module1.gpPdfHandle, Module1.dev((CPdf*)Module1.gpPdf, num), (float)Module1.dew((CPdf*)Module1.gpPdf, num2));
+				Module1.PDF_lineto(Module1.gpPdfHandle, Module1.dev(Module1.gpPdf, xEnd - num7), (float)Module1.dew(Module1.gpPdf, num9));
+				Module1.PDF_lineto(Module1.gpPdfHandle, Module1.dev(Module1.gpPdf, num7 + xEnd), (float)Module1.dew(Module1.gpPdf, num9));
+				Module1.PDF_lineto(Module1.gpPdfHandle, Module1.dev(Module1.gpPdf, num), (float)Module1.dew(Module1.gpPdf, num2));
 			}
-			Module1.PDF_fill_stroke((PDF_s*)Module1.gpPdfHandle);
+			Module1.PDF_fill_stroke(Module1.gpPdfHandle);
 		}
 	}
 
 	internal unsafe static void DrawPdfText(int xPos, int yPos, sbyte* text)
 	{
 		// The text origin is moved down by civ() from the converted y value.
-		double num = (double)Module1.dew((CPdf*)Module1.gpPdf, yPos);
+		double num = Module1.dew(Module1.gpPdf, yPos);
 		float num2 = (float)(num - Module1.civ());
-		Module1.PDF_set_text_pos((PDF_s*)Module1.gpPdfHandle, Module1.dev((CPdf*)Module1.gpPdf, xPos), num2);
-		Module1.PDF_show((PDF_s*)Module1.gpPdfHandle, text);
+		Module1.PDF_set_text_pos(Module1.gpPdfHandle, Module1.dev(Module1.gpPdf, xPos), num2);
+		Module1.PDF_show(Module1.gpPdfHandle, text);
 	}
 
 	internal unsafe static int OnReceiveRevProgress(CReceiveRev* p, CStringA* ModuleName, CStringA* Path, CStringA* SubmoduleName, CStringA* FileName, ulong Bytes, ulong Length)
