@@ -200,13 +200,13 @@ namespace TeldaLin.Assist.Addon.Bureau
                 }
 
                 // register BureauOutlookAddin
-                if (!MiscUtilities.RegisterComServer("BureauOutlookAddin.dll", true))
+                if (!MiscUtilities.RegisterComServer(CommonTaskFunctions.OutlookAddinFileName, true))
                 {
                     singleRunSuccess = false;
                 }
 
                 // register regasm for 64-bit .NET Framework
-                if (CommonTaskFunctions.Is64BitRegAsmAvailable() && !MiscUtilities.HandleComServerRegistration_x64FrameWork("BureauOutlookAddin.dll", true))
+                if (CommonTaskFunctions.Is64BitRegAsmAvailable() && !MiscUtilities.HandleComServerRegistration_x64FrameWork(CommonTaskFunctions.OutlookAddinFileName, true))
                 {
                     singleRunSuccess = false;
                 }

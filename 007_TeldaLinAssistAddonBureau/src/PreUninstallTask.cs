@@ -114,17 +114,17 @@ namespace TeldaLin.Assist.Addon.Bureau
         {
             bool NoFailureEncountered = true;
 
-            bool ServerAddIn32 = RegistryHelper.IsComClassRegistered("BureauOutlookAddin.Connect", RegistryView.Registry32);
+            bool ServerAddIn32 = RegistryHelper.IsComClassRegistered(CommonTaskFunctions.OutlookAddinProgId, RegistryView.Registry32);
 
             // The 64-bit view is checked only when 64-bit regasm exists, since unregistering there
             // relies on it.
-            bool ServerAddIn64 = CommonTaskFunctions.Is64BitRegAsmAvailable() && RegistryHelper.IsComClassRegistered("BureauOutlookAddin.Connect", RegistryView.Registry64);
+            bool ServerAddIn64 = CommonTaskFunctions.Is64BitRegAsmAvailable() && RegistryHelper.IsComClassRegistered(CommonTaskFunctions.OutlookAddinProgId, RegistryView.Registry64);
 
             if(ServerAddIn32)
             {
                 try
                 {
-                    if (!MiscUtilities.UnRegisterComServer("BureauOutlookAddin.dll", true))
+                    if (!MiscUtilities.UnRegisterComServer(CommonTaskFunctions.OutlookAddinFileName, true))
                     {
                         Logger.LogWarning("UnregisterOutlookAddin: Failed to unregister the Outlook add-in for 32-bit Outlook.");
 
@@ -151,7 +151,7 @@ namespace TeldaLin.Assist.Addon.Bureau
                 {
                     // The false argument requests unregistration through the 64-bit framework
                     // tools.
-                    if (!MiscUtilities.HandleComServerRegistration_x64FrameWork("BureauOutlookAddin.dll", false))
+                    if (!MiscUtilities.HandleComServerRegistration_x64FrameWork(CommonTaskFunctions.OutlookAddinFileName, false))
                     {
                         Logger.LogWarning("UnregisterOutlookAddin: Failed to unregister the Outlook add-in for 64-bit Outlook.");
 
