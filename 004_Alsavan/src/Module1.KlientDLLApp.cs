@@ -74,7 +74,7 @@ internal unsafe partial class Module1
 		return System.Runtime.InteropServices.Marshal.PtrToStringAnsi(stringPtr);
 		}
 
-	internal static unsafe sbyte* CStringToCoTaskMemAnsi(bp* str)
+	internal static unsafe sbyte* CStringToCoTaskMemAnsi(CStringA* str)
 	{
 		// The buffer is length + 1 bytes so the terminator fits. It comes from CoTaskMemAlloc, so
 		// whoever receives it frees it with CoTaskMemFree.
@@ -92,7 +92,7 @@ internal unsafe partial class Module1
 		return copy;
 	}
 
-	internal static unsafe int KlientDLLApp_CallLonAppBackup(CKlientDLLApp* p, bp* BackupFileName, bp* Server, bp* DBName, bp* KlientDataPath, bp* Signature, bp* UserName, int bForce)
+	internal static unsafe int KlientDLLApp_CallLonAppBackup(CKlientDLLApp* p, CStringA* BackupFileName, CStringA* Server, CStringA* DBName, CStringA* KlientDataPath, CStringA* Signature, CStringA* UserName, int bForce)
 	{
 		// Only exactly 1 counts as forcing. Any other nonzero value is treated as false.
 		bool force = bForce == 1;
@@ -105,7 +105,7 @@ internal unsafe partial class Module1
 		return (int)Alsavan.KlientDLL.KlientDLLWrapper.m_pKlientDLLWrapper.CallLonAppBackup(backupFileName, server, dbName, klientDataPath, signature, userName, force);
 	}
 
-	internal static unsafe int KlientDLLApp_CallLonAppRestore(CKlientDLLApp* p, bp* BackupFileName, bp* Server, bp* DBName, bp* KlientDataPath, bp* Signature, bp* UserName)
+	internal static unsafe int KlientDLLApp_CallLonAppRestore(CKlientDLLApp* p, CStringA* BackupFileName, CStringA* Server, CStringA* DBName, CStringA* KlientDataPath, CStringA* Signature, CStringA* UserName)
 	{
 		string userName = AssignCString2SystemString(cox((ch*)UserName));
 		string signature = AssignCString2SystemString(cox((ch*)Signature));
@@ -116,7 +116,7 @@ internal unsafe partial class Module1
 		return (int)Alsavan.KlientDLL.KlientDLLWrapper.m_pKlientDLLWrapper.CallLonAppRestore(backupFileName, server, dbName, klientDataPath, signature, userName);
 	}
 
-	internal static unsafe int KlientDLLApp_CallLonAppCopyCommonDataFiles(CKlientDLLApp* p, bp* DestPath, bool bFromServer)
+	internal static unsafe int KlientDLLApp_CallLonAppCopyCommonDataFiles(CKlientDLLApp* p, CStringA* DestPath, bool bFromServer)
 	{
 		string destPath = AssignCString2SystemString(cox((ch*)DestPath));
 		return (int)Alsavan.KlientDLL.KlientDLLWrapper.m_pKlientDLLWrapper.CallLonAppCopyCommonDataFiles(destPath, bFromServer);
@@ -150,19 +150,19 @@ internal unsafe partial class Module1
 		return Alsavan.KlientDLL.KlientDLLWrapper.m_pKlientDLLWrapper.CheckIfAbortDlgShouldBeVisible();
 	}
 
-	internal static unsafe bool KlientDLLApp_CallIsExternalAppCompanyInUse(CKlientDLLApp* p, bp* CustomerNo)
+	internal static unsafe bool KlientDLLApp_CallIsExternalAppCompanyInUse(CKlientDLLApp* p, CStringA* CustomerNo)
 	{
 		string customerNo = AssignCString2SystemString(cox((ch*)CustomerNo));
 		return Alsavan.KlientDLL.KlientDLLWrapper.m_pKlientDLLWrapper.CallIsExternalAppCompanyInUse(customerNo);
 	}
 
-	internal static unsafe bool KlientDLLApp_CallExternalAppDataToFile(CKlientDLLApp* p, bp* CustomerNo)
+	internal static unsafe bool KlientDLLApp_CallExternalAppDataToFile(CKlientDLLApp* p, CStringA* CustomerNo)
 	{
 		string customerNo = AssignCString2SystemString(cox((ch*)CustomerNo));
 		return Alsavan.KlientDLL.KlientDLLWrapper.m_pKlientDLLWrapper.CallExternalAppDataToFile(customerNo);
 	}
 
-	internal static unsafe bool KlientDLLApp_CallExternalAppFileToApplicationData(CKlientDLLApp* p, bp* CustomerNo, bool restoreBravarelCompanies)
+	internal static unsafe bool KlientDLLApp_CallExternalAppFileToApplicationData(CKlientDLLApp* p, CStringA* CustomerNo, bool restoreBravarelCompanies)
 	{
 		string customerNo = AssignCString2SystemString(cox((ch*)CustomerNo));
 		return Alsavan.KlientDLL.KlientDLLWrapper.m_pKlientDLLWrapper.CallExternalAppFileToApplicationData(customerNo, restoreBravarelCompanies);
@@ -178,7 +178,7 @@ internal unsafe partial class Module1
 		Alsavan.KlientDLL.KlientDLLWrapper.m_pKlientDLLWrapper.BackupConnectInfoForExternalApp();
 	}
 
-	internal static unsafe void KlientDLLApp_CallExternalAppCleanTempApplicationData(CKlientDLLApp* p, bp* CustomerNo)
+	internal static unsafe void KlientDLLApp_CallExternalAppCleanTempApplicationData(CKlientDLLApp* p, CStringA* CustomerNo)
 	{
 		string customerNo = AssignCString2SystemString(cox((ch*)CustomerNo));
 		Alsavan.KlientDLL.KlientDLLWrapper.m_pKlientDLLWrapper.CallExternalAppCleanTempApplicationData(customerNo);
@@ -282,7 +282,7 @@ internal unsafe partial class Module1
 
 	internal static unsafe void SktCheck_EraseAll(CSktCheck* p)
 	{
-		cos((bp*)p);
+		cos((CStringA*)p);
 	}
 
 	internal static unsafe void MissionRowArray_Serialize(cb* p, CArchive* ar)
@@ -523,7 +523,7 @@ internal unsafe partial class Module1
 		return aligned;
 	}
 
-	internal static unsafe bool TRDataTest_InitUserProfilingType(CTRDataTest* p, bp* ProgramName)
+	internal static unsafe bool TRDataTest_InitUserProfilingType(CTRDataTest* p, CStringA* ProgramName)
 	{
 		return true;
 	}
@@ -544,13 +544,13 @@ internal unsafe partial class Module1
 		return 1;
 	}
 
-	internal static unsafe bool TRDataTest_BrwLoadData(CTRDataTest* p, CAbortDlg* pAbortDlg, bp* RegisterNamnId, CTableReport* pTableReport, bool* bNewDataLoaded, bool bLoadNothing, bool bForceLoad, bool bOptimize)
+	internal static unsafe bool TRDataTest_BrwLoadData(CTRDataTest* p, CAbortDlg* pAbortDlg, CStringA* RegisterNamnId, CTableReport* pTableReport, bool* bNewDataLoaded, bool bLoadNothing, bool bForceLoad, bool bOptimize)
 	{
 		*bNewDataLoaded = false;
 		return true;
 	}
 
-	internal static unsafe int TRDataTest_GetRowCount(CTRDataTest* p, bp* RegisterNamnId)
+	internal static unsafe int TRDataTest_GetRowCount(CTRDataTest* p, CStringA* RegisterNamnId)
 	{
 		// The string at offset 304 is split on newlines, starting from position 0.
 		return GetSubStringCount(cox((ch*)*(int*)((byte*)p + 304)), (sbyte)'\n', 0);

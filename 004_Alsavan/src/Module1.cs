@@ -54,13 +54,13 @@ internal partial class Module1
 
     internal static unsafe void bnd(CGuid* p)
     {
-        cos((bp*)p);
+        cos((CStringA*)p);
     }
 
     [System.Runtime.CompilerServices.SpecialName]
     internal static unsafe CGuid* bmx(CGuid* p, CGuid* A_0)
     {
-        cot((bp*)p, (bp*)A_0);
+        cot((CStringA*)p, (CStringA*)A_0);
         return p;
     }
 
@@ -72,7 +72,7 @@ internal partial class Module1
 
     internal static unsafe void bnt(CColInfo* p)
     {
-        cos((bp*)((byte*)p + (nint)12));
+        cos((CStringA*)((byte*)p + (nint)12));
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
@@ -132,7 +132,7 @@ internal partial class Module1
         }
     }
 
-    internal static unsafe int bor(CBackup* p, bp* ModuleName, bp* Path, bp* SubmoduleName, bp* FileName, ulong Bytes, ulong Length)
+    internal static unsafe int bor(CBackup* p, CStringA* ModuleName, CStringA* Path, CStringA* SubmoduleName, CStringA* FileName, ulong Bytes, ulong Length)
     {
         // Return 1 to keep going and 0 to stop. When the byte at 16 is set, the callback skips the
         // abort check and the label update.
@@ -155,7 +155,7 @@ internal partial class Module1
             // offset 304, and that stored name is updated first.
             if ((byte)fileChanged != 0)
             {
-                cor((bp*)currentFile, FileName);
+                cor((CStringA*)currentFile, FileName);
                 uint stringId = bji;
                 csk((CAbortDlg*)((byte*)p + (nint)312), (int)stringId, cox((ch*)FileName));
             }
@@ -163,7 +163,7 @@ internal partial class Module1
         return 1;
     }
 
-    internal static unsafe int bot(CBackup* p, bp* Path)
+    internal static unsafe int bot(CBackup* p, CStringA* Path)
     {
         return 6;
     }
@@ -297,7 +297,7 @@ internal partial class Module1
         if (PQuery(59803u, 60745u, 2, 2, 59803u) == 1)
         {
             CKlientDLLApp* app = gpKlientDLLApp;
-            ccp(app, (bp*)((byte*)app + (nint)288), (bp*)((byte*)gpKlientDLLApp + (nint)292));
+            ccp(app, (CStringA*)((byte*)app + (nint)288), (CStringA*)((byte*)gpKlientDLLApp + (nint)292));
             btw(p);
         }
     }
@@ -329,7 +329,7 @@ internal partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static unsafe bool bse(CCheckInOut* p, int Op, int MiscOp, bp* FileList, bp* FileListHidden)
+    internal static unsafe bool bse(CCheckInOut* p, int Op, int MiscOp, CStringA* FileList, CStringA* FileListHidden)
     {
         // MiscOp 5 first runs operation 1 with misc op 1. If that fails, nothing else runs.
         if (MiscOp == 5 && !bse(p, 1, 1, FileList, FileListHidden))
@@ -664,7 +664,7 @@ internal partial class Module1
                 AfxThrowInvalidArgException();
             }
             // Elements are 4-byte string slots starting at the data pointer at offset 4.
-            bp* line = (bp*)(*(int*)((byte*)DiffLinesToPrint + (nint)4) + i * 4);
+            CStringA* line = (CStringA*)(*(int*)((byte*)DiffLinesToPrint + (nint)4) + i * 4);
             lines.Add(AssignCString2SystemString(cox((ch*)line)));
         }
         bwj((gl*)((byte*)p + (nint)4452)).DoPreviewDiffsInApp(lines);
@@ -716,10 +716,10 @@ internal partial class Module1
         // The two strings at offsets 4 and 8 are copied through cor rather than by raw copy. The
         // flag bytes follow as plain values.
         czn((CPOrgNo*)p, (CPOrgNo*)(byte*)A_0);
-        cor((bp*)((byte*)p + (nint)16), (bp*)((byte*)A_0 + (nint)16));
-        cor((bp*)((byte*)p + (nint)20), (bp*)((byte*)A_0 + (nint)20));
-        cor((bp*)((byte*)p + (nint)24), (bp*)((byte*)A_0 + (nint)24));
-        cor((bp*)((byte*)p + (nint)28), (bp*)((byte*)A_0 + (nint)28));
+        cor((CStringA*)((byte*)p + (nint)16), (CStringA*)((byte*)A_0 + (nint)16));
+        cor((CStringA*)((byte*)p + (nint)20), (CStringA*)((byte*)A_0 + (nint)20));
+        cor((CStringA*)((byte*)p + (nint)24), (CStringA*)((byte*)A_0 + (nint)24));
+        cor((CStringA*)((byte*)p + (nint)28), (CStringA*)((byte*)A_0 + (nint)28));
         *((byte*)p + (nint)32) = *((byte*)A_0 + (nint)32);
         *((byte*)p + (nint)33) = *((byte*)A_0 + (nint)33);
         *(sbyte*)((byte*)p + (nint)34) = *(sbyte*)((byte*)A_0 + (nint)34);
@@ -734,13 +734,13 @@ internal partial class Module1
     internal static unsafe CImportKlient* bxu(CImportKlient* p, CImportKlient* A_0)
     {
         czn((CPOrgNo*)p, (CPOrgNo*)(byte*)A_0);
-        cor((bp*)((byte*)p + (nint)16), (bp*)((byte*)A_0 + (nint)16));
-        cor((bp*)((byte*)p + (nint)20), (bp*)((byte*)A_0 + (nint)20));
-        cor((bp*)((byte*)p + (nint)24), (bp*)((byte*)A_0 + (nint)24));
-        cor((bp*)((byte*)p + (nint)28), (bp*)((byte*)A_0 + (nint)28));
-        cor((bp*)((byte*)p + (nint)32), (bp*)((byte*)A_0 + (nint)32));
+        cor((CStringA*)((byte*)p + (nint)16), (CStringA*)((byte*)A_0 + (nint)16));
+        cor((CStringA*)((byte*)p + (nint)20), (CStringA*)((byte*)A_0 + (nint)20));
+        cor((CStringA*)((byte*)p + (nint)24), (CStringA*)((byte*)A_0 + (nint)24));
+        cor((CStringA*)((byte*)p + (nint)28), (CStringA*)((byte*)A_0 + (nint)28));
+        cor((CStringA*)((byte*)p + (nint)32), (CStringA*)((byte*)A_0 + (nint)32));
         *(sbyte*)((byte*)p + (nint)36) = *(sbyte*)((byte*)A_0 + (nint)36);
-        cor((bp*)((byte*)p + (nint)40), (bp*)((byte*)A_0 + (nint)40));
+        cor((CStringA*)((byte*)p + (nint)40), (CStringA*)((byte*)A_0 + (nint)40));
         *(int*)((byte*)p + (nint)44 + (nint)8) = *(int*)((byte*)A_0 + (nint)44 + (nint)8);
         *(int*)((byte*)p + (nint)44 + (nint)12) = *(int*)((byte*)A_0 + (nint)44 + (nint)12);
         czn((CPOrgNo*)((byte*)p + (nint)60), (CPOrgNo*)((byte*)A_0 + (nint)60));

@@ -61,11 +61,11 @@ internal unsafe partial class Module1
     internal static uint cwj(CArchive* ar, void* buffer, uint count) { return 0; }
     internal static void cwk(CArchive* ar, void* buffer, uint count) { }
 
-    // ATL strings (bp is CStringA, ch its simple-string base).
-    internal static void cos(bp* p) { }
-    internal static void cot(bp* p, bp* source) { }
-    internal static void cor(bp* p, bp* source) { }
-    internal static int cop(bp* p, sbyte* other) { return 0; }
+    // ATL strings (CStringA, and ch its simple-string base).
+    internal static void cos(CStringA* p) { }
+    internal static void cot(CStringA* p, CStringA* source) { }
+    internal static void cor(CStringA* p, CStringA* source) { }
+    internal static int cop(CStringA* p, sbyte* other) { return 0; }
     internal static bool cou(ch* p) { return true; }
     internal static int cov(ch* p) { return 0; }
     internal static void cow(ch* p) { }
@@ -106,7 +106,7 @@ internal unsafe partial class Module1
     internal static void cis(ir* p, int newSize, int growBy) { }
     internal static void cfm(cb* p, int newSize, int growBy) { }
     internal static void byv(gr* p, int newSize, int growBy) { }
-    internal static void ccp(CKlientDLLApp* app, bp* a, bp* b) { }
+    internal static void ccp(CKlientDLLApp* app, CStringA* a, CStringA* b) { }
     internal static void bza(CDBData* p) { }
     internal static void bzb(CDBData* p, CPRecordSet* recordSet, CPDBConnection* connection) { }
     internal static bool cqg(uint handle, BookmarkRS* bookmark) { return false; }
@@ -122,5 +122,5 @@ internal unsafe partial class Module1
     internal static void csk(CAbortDlg* p, int stringId, sbyte* text) { }
     internal static void brh(CCheckInOut* p) { }
     internal static void btw(CCheckInOut* p) { }
-    internal static bool bsf(CCheckInOut* p, int op, bp* fileList, int mission) { return false; }
+    internal static bool bsf(CCheckInOut* p, int op, CStringA* fileList, int mission) { return false; }
 }

@@ -1,11 +1,8 @@
 // Stand-in for the native client DLL (C++/MFC): blank native types that 004_Alsavan's decompiled code reaches through pointers. Their real layout lives in the DLL, which can't be had here.
-global using bp = ATL.CStringA;
-
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
-// bp is the decompiler's second name for ATL::CStringA: both go to the same cos/cor, and CGuid is destroyed as either.
-// ch is its base, the simple string that cox/cov/cou/cow read.
+// ch is the base of ATL::CStringA, the simple string that cox/cov/cou/cow read.
 [NativeCppClass] internal struct ch { }
 
 // MFC, ATL and CRT types.
