@@ -1,4 +1,4 @@
-// Stand-in for the native client DLL (C++/MFC) and the CRT, MFC and PDF library it links: the Module1 natives that 004_Alsavan's decompiled code calls, with the signatures of their call sites.
+// Stand-in for the native client DLL (C++/MFC) and the CRT, MFC and PDF library it links: the Module1 natives that Alsavan's decompiled code calls, with the signatures of their call sites.
 // The DLL's own objects can't be had here, so their functions are blank: they change nothing and answer "no" / 0 / null.
 // Memory and CRT helpers that .NET can do itself do the real work; MFC's Afx throws become .NET exceptions.
 using System;

@@ -1,4 +1,4 @@
-// Stand-in for the native client DLL (C++/MFC): blank native types that 004_Alsavan's decompiled code reaches through pointers. Their real layout lives in the DLL, which can't be had here.
+// Stand-in for the native client DLL (C++/MFC): blank native types that Alsavan's decompiled code reaches through pointers. Their real layout lives in the DLL, which can't be had here.
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 

@@ -1,4 +1,4 @@
-// Stand-in for the native client DLL: the native half of BackupWrapper (004_Alsavan holds the managed half).
+// Stand-in for the native client DLL: the native half of BackupWrapper (Alsavan holds the managed half).
 // Backup and restore run in the native DLL, which can't be had here, so they answer failure.
 namespace Alsavan.ManagedBackup
 {

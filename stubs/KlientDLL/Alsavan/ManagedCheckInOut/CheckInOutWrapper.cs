@@ -1,4 +1,4 @@
-// Stand-in for the native client DLL: the native half of CheckInOutWrapper (004_Alsavan holds the managed half).
+// Stand-in for the native client DLL: the native half of CheckInOutWrapper (Alsavan holds the managed half).
 // Check-out and check-in run in the native DLL, which can't be had here, so they answer failure.
 using System;
 

@@ -1,4 +1,4 @@
-// Stand-in for the native client DLL: the native half of DBLockWrapper (004_Alsavan holds the managed half).
+// Stand-in for the native client DLL: the native half of DBLockWrapper (Alsavan holds the managed half).
 // Locks are kept by the native DLL's lock manager, which can't be had here, so no lock is granted.
 namespace Alsavan.ManagedDBLock
 {
