@@ -287,7 +287,7 @@ namespace BureauServer.DAL
                     string.Format("C.BureauId = {0} \n", commonParams.BureauId.ToStringSQL()) +
                     string.Format("AND CustomerType NOT IN ({0}, {1}) \n", (int)Customer.CustomerTypeEnum.EnskildFirma, (int)Customer.CustomerTypeEnum.Privatperson) +
                     string.Format("AND {0} <= FY.EndDate AND FY.EndDate < {1} \n", fromDate.ToStringSQL(), toDate.AddDays(1).ToStringSQL()) +
-                    string.Format("AND ((C.CustomerStatus = {0} AND EXISTS (SELECT NULL FROM CustomerMissions WHERE CustomerId = C.CustomerId AND MissionId = {1})) OR EXISTS (SELECT NULL FROM CheckPoints WHERE CustomerId = C.CustomerId AND Period >= {2} AND Period <= {3}  AND ActivityId = {4}))", (int)Customer.CustomerStatusEnum.Active, Mission.IncomeTaxesId.ToStringSQL(), (fromDate.Year * 100 + fromDate.Month) * 100 + fromDate.Day, (toDate.Year * 100 + toDate.Month) * 100 + toDate.Day, Mission.IncomeTaxesId.ToStringSQL());
+                    string.Format("AND ((C.CustomerStatus = {0} AND EXISTS (SELECT NULL FROM CustomerMissions WHERE CustomerId = C.CustomerId AND MissionId = {1})) OR EXISTS (SELECT NULL FROM CheckPoints WHERE CustomerId = C.CustomerId AND Period >= {2} AND Period <= {3}  AND ActivityId = {4}))", (int)Customer.CustomerStatusEnum.Active, Mission.IncomeTaxesId.ToStringSQL(), (fromDate.Year * 100 + fromDate.Month) * 100 + fromDate.Day, (toDate.Year * 100 + toDate.Month) * 100 + toDate.Day, Activity.IncomeTaxesSubmitted.ToStringSQL());
 
                 GetDataRows(commonParams.SqlConnection, "CheckPoints", query,
                     delegate(int noOfMainEntriesToAllocate) { customerStatistics.Capacity = noOfMainEntriesToAllocate; },
@@ -620,7 +620,7 @@ namespace BureauServer.DAL
                    "JOIN Customers AS C ON C.CustomerId = CP.CustomerId \n" +
                    "JOIN Activities AS A ON A.ActivityId = CP.ActivityId \n" +
                    string.Format("WHERE C.BureauId = {0} \n", commonParams.BureauId.ToStringSQL()) +
-                   "AND ( \n" +
+                   "AND (( \n" +
                    string.Format("CP.ActivityId = {0} \n", Activity.IncomeTaxesExported.ToStringSQL()) +
                    string.Format("AND CP.SignedDate = {0} \n", date.ToStringSQLWithTime()) +
                    string.Format("AND CP.Period >= {0} AND CP.Period <= {1} \n", (((fromDate.Year - 1) * 100 + fromDate.Month) * 100) + fromDate.Day, (((toDate.Year + 1) * 100 + toDate.Month) * 100) + toDate.Day) +
@@ -635,7 +635,7 @@ namespace BureauServer.DAL
                    string.Format("AND CP2.ActivityId = {0} \n", Activity.IncomeTaxesExported.ToStringSQL()) +
                    string.Format("AND CP2.SignedDate = {0} \n", date.ToStringSQLWithTime()) +
                    ") \n" +
-                   ") \n";
+                   ")) \n";
 
                 ServerBLL.ExecuteSQL(commonParams.SqlConnection, selection);
 

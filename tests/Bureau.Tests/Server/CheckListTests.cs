@@ -185,6 +185,71 @@ namespace Bureau.Tests.Server
             Assert.Single(server.CheckPoints.GetRekoCheckPointList(customerId));
         }
 
+        // An inactive customer whose income tax return was submitted in the range is still counted.
+        [Fact]
+        public void IncomeTaxStatisticsCountAnInactiveCustomerThatSubmitted()
+        {
+            Customer customer = db.NewCompany("6201", "Deklarerat AB");
+            customer.CustomerStatus = Customer.CustomerStatusEnum.NotActive;
+            FiscalYear year = server.FiscalYears.GetNew(customer.CustomerId);
+            year.StartDate = new DateTime(2019, 1, 1);
+            year.EndDate = new DateTime(2019, 12, 31);
+            customer.FiscalYears.Add(year);
+            Guid customerId = db.Insert(customer);
+            CheckPoint point = server.CheckPoints.GetNew();
+            point.CustomerId = customerId;
+            point.ActivityId = Activity.IncomeTaxesSubmitted;
+            point.Period = 20191231;
+            point.SignedDate = new DateTime(2020, 5, 2);
+            Guid id;
+            Assert.True(server.CheckPoints.Insert(point, out id).IsOK);
+
+            int count, forms, eSign, submitted;
+            server.CheckPoints.GetIncomeTaxSubmitStatistics(new DateTime(2019, 12, 1), new DateTime(2019, 12, 31), out count, out forms, out eSign, out submitted);
+            Assert.Equal(1, count);
+            Assert.Equal(1, submitted);
+        }
+
+        // Undoing an income tax export takes only this bureau's check points, also the submitted ones.
+        [Fact]
+        public void UndoingAnIncomeTaxExportLeavesOtherBureausSubmissions()
+        {
+            using (BureauDatabase own = new BureauDatabase())
+            {
+                ServerBLL ownServer = own.Server;
+                BureauServer.BusinessObjects.Bureau other = ownServer.Bureaus.Get(Guid.Empty);
+                other.Name = "Grannbyrån";
+                Guid otherBureauId;
+                // One database holds one bureau's row as the program reads it; the other is made the session's own.
+                Assert.True(ownServer.Bureaus.Insert(other, out otherBureauId).IsOK);
+                DateTime exported = new DateTime(2020, 4, 1, 10, 30, 0);
+                Guid[] customers = new Guid[2];
+                for (int i = 0; i < 2; i++)
+                {
+                    own.Open();
+                    Customer customer = own.NewCompany("630" + i, "Export " + i + " AB");
+                    if (i == 1)
+                        ownServer.SessionData.Bureau = other;
+                    customers[i] = own.Insert(customer);
+                    foreach (Guid activityId in new[] { Activity.IncomeTaxesExported, Activity.IncomeTaxesSubmitted })
+                    {
+                        CheckPoint point = ownServer.CheckPoints.GetNew();
+                        point.CustomerId = customers[i];
+                        point.ActivityId = activityId;
+                        point.Period = 20191231;
+                        point.SignedDate = exported;
+                        Guid id;
+                        Assert.True(ownServer.CheckPoints.Insert(point, out id).IsOK);
+                    }
+                }
+                own.Open();
+                Assert.True(ownServer.CheckPoints.DeleteListOfCheckPoints(new List<DateTime> { exported }, false, new DateTime(2019, 1, 1), new DateTime(2019, 12, 31)).IsOK);
+                Assert.Empty(ownServer.CheckPoints.GetCustomerCheckPoints(customers[0], Guid.Empty));
+                Assert.Equal(2, ownServer.CheckPoints.GetCustomerCheckPoints(customers[1], Guid.Empty).Count);
+            }
+            db.Open();
+        }
+
         // A check point ticked in the check list with another user's signature is stored with that user.
         [Fact]
         public void ANewCheckPointKeepsTheSignatureEntered()
