@@ -579,6 +579,11 @@ namespace Bureau.KlientDLL
         private void ResetCustomerTaxId(BureauServer.BusinessObjects.Customer customer)
         {
             // Reset tax ids to get a new ones if file is checked in to a different Salary program.
+            // A customer without a person list has no tax ids to reset.
+            if (customer.CustomerPersons == null)
+            {
+                return;
+            }
             foreach (CustomerPerson customerPerson in customer.CustomerPersons)
             {
                 Person person = customerPerson;
@@ -643,8 +648,8 @@ namespace Bureau.KlientDLL
             if ((destCheckPointsWithMissionActivityId != null) && (checkPointsWithMissionActivityId != null))
             {
                 // All matching destination checkpoints are deleted before the source ones are
-                // inserted. The first failure stops that loop, but the insert loop still runs, and
-                // the returned status is the last one set.
+                // inserted. The first failure stops that loop, and then nothing is inserted, so the
+                // failed status is returned.
                 foreach (BureauServer.BusinessObjects.CheckPoint destCheckPoint in destCheckPointsWithMissionActivityId)
                 {
                     opStatus = destCheckPointManager.Delete(destCheckPoint);
@@ -654,12 +659,15 @@ namespace Bureau.KlientDLL
                     }
                 }
 
-                foreach (BureauServer.BusinessObjects.CheckPoint checkPoint in checkPointsWithMissionActivityId)
+                if (opStatus.IsOK)
                 {
-                    opStatus = destCheckPointManager.Insert(checkPoint, out dummyCheckPointId);
-                    if (!opStatus.IsOK)
+                    foreach (BureauServer.BusinessObjects.CheckPoint checkPoint in checkPointsWithMissionActivityId)
                     {
-                        break;
+                        opStatus = destCheckPointManager.Insert(checkPoint, out dummyCheckPointId);
+                        if (!opStatus.IsOK)
+                        {
+                            break;
+                        }
                     }
                 }
             }
