@@ -678,10 +678,10 @@ namespace Bureau {
                 try {
                     UserSelection.LockSelectionUpdate = true;
                     // Any change to a filter field while selection is off switches the radio
-                    // button to "no selection". The radio button's own change is left out so the
+                    // button to "use selection". The radio button's own change is left out so the
                     // user's choice is not overwritten.
                     if(!UserSelection.UseSelection && !e.PropertyName.Equals("UseSelectionRB"))
-                        UserSelection.UseSelectionRB = CustomerListSelection.RBUseSelection.NoSelection;
+                        UserSelection.UseSelectionRB = CustomerListSelection.RBUseSelection.UseSelection;
 
                     if(e.PropertyName.Equals("ProgramUser")) {
                         HandleProgramUserRole();

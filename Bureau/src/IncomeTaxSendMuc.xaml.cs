@@ -2230,12 +2230,12 @@ namespace Bureau
                 try
                 {
                     UserSelection.LockSelectionUpdate = true;
-                    // When filtering is off, the radio value is forced to Och, unless that radio
-                    // is the property being changed right now.
+                    // When filtering is off, a filter change sets the radio value to use the
+                    // selection, unless that radio is the property being changed right now.
                     if (!UserSelection.UseSelection)
                     {
                         if(!e.PropertyName.Equals("UseSelectionRB"))
-                            UserSelection.UseSelectionRB = CheckListSelection.RBUseSelection.NoSelection;
+                            UserSelection.UseSelectionRB = CheckListSelection.RBUseSelection.UseSelection;
                     }
                     if (e.PropertyName.Equals("ProgramUser") )
                     {

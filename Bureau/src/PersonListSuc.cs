@@ -376,9 +376,9 @@ namespace Bureau
                     // and refreshing twice.
                     UserSelection.LockSelectionUpdate = true;
                     // When the filter is not in use, any change except the radio button itself
-                    // sets the radio button to "don't use selection".
+                    // sets the radio button to "use selection", so the changed filter applies.
                     if (!UserSelection.UseSelection && !e.PropertyName.Equals("UseSelectionRB"))
-                        UserSelection.UseSelectionRB = PersonListSelection.RBUseSelection.NoSelection;
+                        UserSelection.UseSelectionRB = PersonListSelection.RBUseSelection.UseSelection;
                 }
                 catch
                 {

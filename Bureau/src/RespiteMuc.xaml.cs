@@ -1225,10 +1225,10 @@ namespace Bureau {
                 try {
                     UserSelection.LockSelectionUpdate = true;
 
-                    // Turning the selection off also sets the radio state to "No", unless the
-                    // radio change is what raised this event.
+                    // A filter change while the selection is off sets the radio state to "use
+                    // selection", unless the radio change is what raised this event.
                     if (!UserSelection.UseSelection && !e.PropertyName.Equals("UseSelectionRB"))
-                        UserSelection.UseSelectionRB = SelectionBase.RBUseSelection.NoSelection;
+                        UserSelection.UseSelectionRB = SelectionBase.RBUseSelection.UseSelection;
 
                     if (e.PropertyName.Equals("ProgramUser")) {
                         this.HandleProgramUserRole();

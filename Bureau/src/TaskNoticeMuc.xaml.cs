@@ -200,11 +200,11 @@ namespace Bureau
 				try
 				{
 					UserSelection.LockSelectionUpdate = true;
-					// ensure that UseSelection is unmarked if defining property is changed
+					// ensure that UseSelection is marked if defining property is changed
 					if (!UserSelection.UseSelection &&
 						!e.PropertyName.Equals("UseSelectionRB"))
 					{
-						UserSelection.UseSelectionRB = TaskNoticeSelection.RBUseSelection.NoSelection;
+						UserSelection.UseSelectionRB = TaskNoticeSelection.RBUseSelection.UseSelection;
 					}
 
 					if (e.PropertyName.Equals("ProgramUser"))

@@ -102,11 +102,11 @@ namespace Bureau.UserControls
                 // re-enter this handler through PropertyChanged.
                 UserSelection.LockSelectionUpdate = true;
 
-                // When the selection is switched off, the radio value is forced to NotUse. A
-                // change to UseSelectionRB_2 itself is excluded so it is not overwritten while
-                // being set.
+                // When the selection is switched off, a filter change sets the radio value to
+                // UseSelection. A change to UseSelectionRB_2 itself is excluded so it is not
+                // overwritten while being set.
                 if (UserSelection.UseSelection == false && e.PropertyName.Equals("UseSelectionRB_2") == false)
-                    UserSelection.UseSelectionRB_2 = BureauServer.Selections.SelectionBase.RBUseSelection.NoSelection;
+                    UserSelection.UseSelectionRB_2 = BureauServer.Selections.SelectionBase.RBUseSelection.UseSelection;
 
                 //Hantera saker via e.PropertyName...
                 if (e.PropertyName.Equals("ReadyLatest"))
