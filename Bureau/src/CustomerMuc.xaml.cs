@@ -3173,6 +3173,7 @@ namespace Bureau
             Message.Error("Fel vid databasanrop");
             Trace.ExceptionWrite(
               "Error in CustomerMuc CustomerApplicationsData.Get \n", e);
+            return;
           }
 
           ExternalAppControl.ExternalAppControl.ExternalAppOperationStatus bravarelOs = null;
@@ -3211,6 +3212,7 @@ namespace Bureau
             Message.Error("Fel vid databasanrop");
             Trace.ExceptionWrite(
               "Error in CustomerMuc CustomerApplicationsData.Get \n", e);
+            return;
           }
 
           ExternalAppControl.ExternalAppControl.ExternalAppOperationStatus ecoEnterpriseOs = null;
