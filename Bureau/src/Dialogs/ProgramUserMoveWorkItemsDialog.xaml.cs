@@ -174,9 +174,10 @@ namespace Bureau.Dialogs
 
                     if (bNewDestPUCR)
                     {
-                        // The source's entry object itself is reused, so the role updates below
-                        // change it and the same instance then sits in both users' lists.
-                        destPucr = sourcePucr;
+                        // A copy of the source's entry is used, so the role updates below leave
+                        // the giver's own entry as it was.
+                        destPucr = new ProgramUser.ProgramUserCustomerRoles();
+                        Util.Object.ObjectHelper.AssignViaReflection(destPucr, sourcePucr);
                     }
 
                     destPucr.Accounting = this.InheritRole(sourcePucr.Accounting, destPucr.Accounting, bNewDestPUCR);
@@ -197,7 +198,7 @@ namespace Bureau.Dialogs
 
                     if (bNewDestPUCR)
                     {
-                        destProgramUser.ProgramUserRoles.Add(sourcePucr);
+                        destProgramUser.ProgramUserRoles.Add(destPucr);
                     }
                 }
             } // for all source CUT
