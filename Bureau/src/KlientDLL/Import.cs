@@ -347,9 +347,9 @@ namespace Bureau.KlientDLL
                 // Get a fixed document sequence reference.
                 docViewer.Document = xpsDocument.GetFixedDocumentSequence();
 
-                xpsDocument.Close(); // xpsDoucment closed after doc.viewer.
-
                 d.ShowDialog(System.Windows.Application.Current.MainWindow);
+
+                xpsDocument.Close(); // xpsDoucment closed after doc.viewer.
             }
         }
 
