@@ -260,13 +260,13 @@ namespace Bureau.Mucs
             ProgramUser.AccessRightsEnum aReg = ProgramUser.AccessRightsEnum.User;
             if (App.CurrentSession.ProgramUser != null)
                 aReg = (ProgramUser.AccessRightsEnum)(App.CurrentSession.ProgramUser.AccessRights);
-            // Basic users get a selection limited to their own program user id. This reads
-            // ProgramUser without the null check made just above.
+            // Basic users get a selection limited to their own program user id; a session without
+            // a program user has no id to give.
             if (aReg.Equals(ProgramUser.AccessRightsEnum.User))
             {
                 userSelection.UseSelection = true;
                 userSelection.ProgramUserIsActiveSelection = false;
-                userSelection.ProgramUser = App.CurrentSession.ProgramUser.ProgramUserId;
+                userSelection.ProgramUser = App.CurrentSession.ProgramUser?.ProgramUserId;
             }
             LoadData(checkList, accountingPeriod, accounting, salaries, vatAndEmploymentTaxes, onlyNaturalPersonCustomers, onlyCompanyCustomers, fromDate, toDate, userSelection);
         }
