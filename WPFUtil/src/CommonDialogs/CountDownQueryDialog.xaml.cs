@@ -61,6 +61,15 @@ namespace WPFUtil.CommonDialogs {
             this.countDownSecondsLeft.Text = this.CountDownSeconds.ToString();
         }
 
+        /// <summary>
+        /// Closing by the window frame or Alt+F4 passes neither button, so the saved cursor is put
+        /// back here; the buttons set a result and restore it themselves.
+        /// </summary>
+        private void CountDownQueryDialog_Closed(object sender, EventArgs e) {
+            if (this.DialogResult == WPFUtil.Enums.DialogResult.Closed)
+                Mouse.OverrideCursor = this.OldCursor;
+        }
+
         private void countDownQueryCancel_Click(object sender, RoutedEventArgs e) {
             Mouse.OverrideCursor = this.OldCursor;
             this.OldCursor = null;
