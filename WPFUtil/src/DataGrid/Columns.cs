@@ -258,7 +258,8 @@ namespace WPFUtil.DataGrid
           break;
         case ColumnControl.ComboBox:
           dgc = new System.Windows.Controls.DataGridComboBoxColumn() {
-            ItemsSource = itemsSource
+            ItemsSource = itemsSource,
+            SelectedValuePath = "Code"
           };
           break;
         case ColumnControl.Code:
@@ -309,9 +310,11 @@ namespace WPFUtil.DataGrid
       if (lfe.CSType != 0)
         Columns.SetCSType(dgc, lfe.CSType);
       // The binding is attached only when Fld is non-empty, so columns without a field stay
-      // unbound.
+      // unbound. A combo box column binds the field to the selected item's Code.
       if ((dgc is DataGridBoundColumn) && (lfe.Fld != null && lfe.Fld.Length > 0))
         (dgc as DataGridBoundColumn).Binding = b;
+      else if ((dgc is DataGridComboBoxColumn) && (lfe.Fld != null && lfe.Fld.Length > 0))
+        (dgc as DataGridComboBoxColumn).SelectedValueBinding = b;
 
       if (lfe.MinWidth.HasValue)
         dgc.MinWidth = (double)lfe.MinWidth;
@@ -393,8 +396,8 @@ namespace WPFUtil.DataGrid
     /// </summary>
     public class ComboBoxContent
     {
-      public string Code;
-      public string Show;
+      public string Code { get; set; }
+      public string Show { get; set; }
 
       public ComboBoxContent(string code, string show)
       {
