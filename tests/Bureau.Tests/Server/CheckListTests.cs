@@ -220,7 +220,7 @@ namespace Bureau.Tests.Server
                 BureauServer.BusinessObjects.Bureau other = ownServer.Bureaus.Get(Guid.Empty);
                 other.Name = "Grannbyrån";
                 Guid otherBureauId;
-                // One database holds one bureau's row as the program reads it; the other is made the session's own.
+                // The program reads a database's first bureau row; the second is made the session's bureau here.
                 Assert.True(ownServer.Bureaus.Insert(other, out otherBureauId).IsOK);
                 DateTime exported = new DateTime(2020, 4, 1, 10, 30, 0);
                 Guid[] customers = new Guid[2];
